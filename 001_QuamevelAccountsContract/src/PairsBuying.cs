@@ -1,0 +1,4 @@
+namespace Quamevel.Accounts.Contract;
+
+// Buy the pairs board for today.
+public sealed record PairsBuying(long AccountId, string Game);

@@ -1,0 +1,13 @@
+namespace Quamevel.Hokm;
+
+public interface IHandingOver
+{
+    (int, string, string)? HandoverAsked { get; }
+
+    /// <summary>
+    /// Changes with each new handover question, so a screen can tell one from the next.
+    /// </summary>
+    int HandoverVersion { get; }
+
+    void AnswerHandover(string answer);
+}
