@@ -8,3 +8,6 @@ public sealed record ShelfWhole(
 
 /// <summary>One rung of the ladder: a product and its price in cents.</summary>
 public sealed record Step(string Product, int Cents);
+
+/// <summary>One good on the shelf: its id, kind, name, price in coins and in cents.</summary>
+public sealed record Stocking(string Id, string Kind, string Name, long Coins, int Cents);

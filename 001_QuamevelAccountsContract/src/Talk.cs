@@ -29,3 +29,6 @@ public sealed record TalkEvent(
 /// included in this batch.
 /// </summary>
 public sealed record TalkNews(long Cursor, bool Missed, TalkEvent[] Events);
+
+/// <summary>One talk message as TalkLines.Message carries it; a downed message has no text.</summary>
+public sealed record MessageSeen(long Talk, long Id, long From, DateTime When, bool Down, string Handle, string Text);

@@ -6,7 +6,7 @@ namespace Quamevel.Hokm.Net;
 /// <summary>
 /// Hosts a table.
 /// </summary>
-public sealed class Host
+public sealed partial class Host
 {
     // The brain for a seat at a table that is only being read.
     private sealed class NoBrain : IPlayerBrain

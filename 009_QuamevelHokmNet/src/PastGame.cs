@@ -18,3 +18,6 @@ public readonly record struct PastGame(
     Sitter Partner,
     Sitter Left,
     Sitter Right);
+
+/// <summary>One player who sat at a past game: the account and the name shown.</summary>
+public readonly record struct Sitter(long Account, string Name);
