@@ -114,10 +114,10 @@ public sealed class KhabisGame
     public SeatView ViewFor(int seat) => new(
         Seat: seat, Rules: Rules, Hand: _hands[seat].ToArray(), Top: Top,
         Drawn: seat == Turn ? Drawn : null,
-        Pile: _pile.ToArray(), HandSizes: _hands.Select(h => h.Count).ToArray(),
+        Pile: _pile.ToArray(), HandCounts: _hands.Select(h => h.Count).ToArray(),
         Stock: _stock.Count, Dealer: Dealer, Turn: Turn, Direction: Direction,
         Wins: _wins.ToArray(), SaidTak: _said[seat], OwesTak: _owesTak.ToArray(),
-        Lacked: _lacks.Select(suits => suits.ToArray()).ToArray(),
+        Lacks: _lacks.Select(suits => suits.ToArray()).ToArray(),
         HandOver: HandOver, TakBlocked: _takBlocked[seat]);
 
     /// <summary>Every move a seat can make right now (none, unless it is that seat's turn).</summary>
@@ -156,7 +156,7 @@ public sealed class KhabisGame
             case MoveKind.Pass:
                 Drawn = null;
                 Turn = Rules.Next(seat, Direction);
-                return new Moved(seat, move, Array.Empty<Card>(), PassedIt: true, Reshuffled: false);
+                return new Moved(seat, move, Array.Empty<Card>(), Passed: true, Reshuffled: false);
 
             // A draw with sevens owed takes the whole debt in one move and clears it. The turn
             // passes only if SevenDrawEndsTurn.
@@ -195,7 +195,7 @@ public sealed class KhabisGame
 
                 // Going out ends the hand at once. The call check and the card's own effect never
                 // apply to the last card.
-                if (hand.Count == 0) return new Moved(seat, move, Array.Empty<Card>(), false, false, EndedHand: EndHand(seat));
+                if (hand.Count == 0) return new Moved(seat, move, Array.Empty<Card>(), false, false, HandOver: EndHand(seat));
 
                 var forgotTak = false;
                 if (hand.Count == 1 && Rules.TakPenalty > 0 && !_said[seat])
@@ -234,7 +234,7 @@ public sealed class KhabisGame
                         break;
                 }
                 return new Moved(seat, move, Array.Empty<Card>(), false, false,
-                    SkippedSeat: skipped, Reversed: reversed, PlayedAgain: playedAgain, ForgotTak: forgotTak);
+                    Skipped: skipped, Reversed: reversed, Again: playedAgain, OwesTak: forgotTak);
             }
         }
     }
@@ -265,7 +265,7 @@ public sealed class KhabisGame
         // One false press per turn cycle. Further presses return Nothing until this seat's next
         // turn.
         _takBlocked[seat] = true;
-        return new TakPress(Said: false, Taken: taken, Reshuffled: reshuffled);
+        return new TakPress(Saying: false, Drawn: taken, Reshuffled: reshuffled);
     }
 
     public bool TakBlocked(int seat) => _takBlocked[seat];

@@ -55,12 +55,12 @@ public sealed record Moved(
     IReadOnlyList<Card> Drawn,
     bool Passed,
     bool Reshuffled,
-    int? Skipped,
-    bool Reversed,
-    bool Again,
-    bool OwesTak,
-    TakMissed? Fined,
-    HandResult? HandOver);
+    int? Skipped = null,
+    bool Reversed = false,
+    bool Again = false,
+    bool OwesTak = false,
+    TakMissed? Fined = null,
+    HandResult? HandOver = null);
 
 /// <summary>The outcome of pressing a tak: whether it was said, and the cards drawn.</summary>
 public sealed record TakPress(bool Saying, IReadOnlyList<Card> Drawn, bool Reshuffled)

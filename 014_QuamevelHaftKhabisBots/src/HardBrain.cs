@@ -50,7 +50,7 @@ public sealed class HardBrain : IKhabisBrain
             return view.Top.Owed > 0 ? -3 * view.Top.Owed : -10;
         }
 
-        if (move.Kind == MoveKind.LeaveIt)
+        if (move.Kind == MoveKind.Pass)
         {
             return -2;
         }
