@@ -221,10 +221,10 @@ public sealed class KhabisHost
 	{
 		switch (moved.Move.Kind)
 		{
-			case MoveKind.PlayNames:
+			case MoveKind.Play:
 				_cord.TellAll(KhabisLines.Play(seat, moved.Move.Card.Value, moved.Move.Names));
 				break;
-			case MoveKind.DrawFromPile:
+			case MoveKind.Draw:
 				_cord.TellAll(KhabisLines.Drew(seat, moved.Drawn.Count, moved.Reshuffled, moved.Passed));
 				Tell(seat, KhabisLines.Got(moved.Drawn));
 				break;

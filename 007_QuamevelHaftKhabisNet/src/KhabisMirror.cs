@@ -539,23 +539,23 @@ public sealed class KhabisMirror
 
     /// <summary>The table as this chair sees it.</summary>
     public SeatView View() => new(
-        Me: Me,
+        Seat: Me,
         Rules: Rules,
         Hand: _hand.ToArray(),
         Top: Top,
         Drawn: Turn == Me ? Drawn : null,
         Pile: _pile.ToArray(),
-        Counts: _counts.ToArray(),
+        HandCounts: _counts.ToArray(),
         Stock: Stock,
         Dealer: Dealer,
         Turn: Turn,
         Direction: Direction,
         Wins: _wins.ToArray(),
-        Said: _said,
-        Owing: _owes.ToArray(),
-        Knows: _lacks.Select(suits => suits.ToArray()).ToArray(),
-        Over: HandOver,
-        Blocked: TakBlocked);
+        SaidTak: _said,
+        OwesTak: _owes.ToArray(),
+        Lacks: _lacks.Select(suits => suits.ToArray()).ToArray(),
+        HandOver: HandOver,
+        TakBlocked: TakBlocked);
     private bool _drewOwed, _drewPassed;
 
     private bool _said;
