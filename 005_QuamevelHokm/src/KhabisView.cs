@@ -469,8 +469,8 @@ public partial class KhabisView : Control
 		var rules = Game.Rules;
 		return moved.Move.Kind switch
 		{
-			MoveKind.Say when moved.Skipped is { } over => rules.Next(over, _shownDirection),
-			MoveKind.Say => rules.Next(moved.Seat, _shownDirection),
+			MoveKind.Play when moved.Skipped is { } over => rules.Next(over, _shownDirection),
+			MoveKind.Pass => rules.Next(moved.Seat, _shownDirection),
 			MoveKind.Draw when moved.Passed || (moved.Drawn.Count > 0 && _wasOwed && rules.SevenDrawEndsTurn) => rules.Next(moved.Seat, _shownDirection),
 			MoveKind.Play => rules.Next(moved.Seat, _shownDirection),
 			_ => null,

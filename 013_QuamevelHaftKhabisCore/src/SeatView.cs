@@ -74,4 +74,4 @@ public sealed record SeatView(
 /// <summary>
 /// Moves returns only Play, Draw and Pass kinds; Tak calls are not part of this list.
 /// </summary>
-public enum MoveKind { Play, Draw, Pass, Say }
+public enum MoveKind { Play, Draw, Pass }
