@@ -62,6 +62,13 @@ public sealed record Move(Card Card, IReadOnlyList<Card> Taken)
     public override string ToString() => Lays ? $"{Card} lays" : $"{Card} takes {string.Join(' ', Taken)}";
 
     /// <summary>
+    /// The same card taking the same cards, in any order, as <see cref="Takes.Allows"/> compares
+    /// captures.
+    /// </summary>
+    public bool Equals(Move? other) =>
+        other is not null && Card == other.Card && Taken.OrderBy(c => c).SequenceEqual(other.Taken.OrderBy(c => c));
+
+    /// <summary>
     /// XOR ignores order, so the same taken cards listed in any order hash alike. A card listed
     /// twice cancels itself out.
     /// </summary>
