@@ -47,6 +47,8 @@ public sealed class PasurHost
     private readonly int[] _ranOut;
     /// <summary>Seats that are sitting out</summary>
     private readonly bool[] _satOut;
+    /// <summary>Seats every seat has been told are gone, until they come back</summary>
+    private readonly bool[] _toldGone;
     /// <summary>Gestures one seat may make per turn.</summary>
     public const int GesturesPerTurn = 3;
     /// <summary>Turns taken so far in this match</summary>
@@ -71,6 +73,7 @@ public sealed class PasurHost
         if (names.Count != rules.Players) throw new PasurRuleException($"{names.Count} names for {rules.Players} chairs");
         Rules = rules; _cord = cord; _names = names; _cover = cover;
         _returns = new int[rules.Players]; _ranOut = new int[rules.Players]; _satOut = new bool[rules.Players];
+        _toldGone = new bool[rules.Players];
     }
     public PasurRules Rules { get; }
     public IReadOnlyList<IReadOnlyList<string>> Worn { get; init; }
@@ -172,7 +175,11 @@ public sealed class PasurHost
         while (true)
         {
             TakeBack();
-            if (_cord.Gone(seat)) { gone = true; break; }
+            if (_cord.Gone(seat))
+            {
+                if (!_toldGone[seat]) { _toldGone[seat] = true; _cord.TellAll(PasurLines.Gone(seat)); }
+                gone = true; break;
+            }
             var left = until - DateTime.UtcNow;
             if (left <= TimeSpan.Zero) break;
             // Waits are cut to at most BackEar, so returns and departures are checked at least
@@ -261,7 +268,7 @@ public sealed class PasurHost
             // resends that seat its seat and its hand.
             if (back != _returns[n])
             {
-                _returns[n] = back;
+                _returns[n] = back; _toldGone[n] = false;
                 _cord.Tell(n, PasurLines.Seat(n)); _cord.Tell(n, PasurLines.Hand(Game.Hand(n)));
                 _cord.TellAll(PasurLines.Back(n));
             }
