@@ -24,6 +24,28 @@ public static partial class Runs
             yield return new Card(trump, rank);
     }
 
+    /// <summary>
+    /// The suit's run in the hand: from the call's highest card not gone down, the cards the hand
+    /// holds, unbroken. A trump run counts from two cards, a plain run is its top three; shorter
+    /// runs are none.
+    /// </summary>
+    public static IReadOnlyList<Card> Longest(
+        IReadOnlyList<Card> hand,
+        Suit suit,
+        Suit? trump,
+        IEnumerable<Card> gone,
+        Call call,
+        bool jokers = false)
+    {
+        var out_ = new HashSet<Card>(gone);
+        IEnumerable<Card> down = suit == trump
+            ? TrumpDown(suit, call, jokers)
+            : call.Down().Select(rank => new Card(suit, rank));
+        Card[] run = [.. down.Where(card => !out_.Contains(card)).TakeWhile(hand.Contains)];
+        if (suit == trump) return run.Length >= TrumpShortest ? run : [];
+        return run.Length >= PlainLength ? run[..PlainLength] : [];
+    }
+
     /// <summary>The runs that can be matched with the cards not gone.</summary>
     public static IReadOnlyList<IReadOnlyList<Card>> Open(
         IReadOnlyList<Card> hand,

@@ -54,6 +54,14 @@ public sealed partial record SeatView(
 
     /// <summary>The number of tricks taken so far, over all seats.</summary>
     public int TricksTaken => TricksWon.Sum();
+    /// <summary>
+    /// Whether this seat may set a card down early now: the table plays early, a trick is led and
+    /// has not come to the seat, no card of its own is down, and its cooldown is over or a run is on.
+    /// </summary>
+    public bool CanPlayEarly =>
+        EarlyOffered && Phase == Phase.Playing && Turn != Seat && Trick.Count > 0
+        && Trick.All(play => play.Seat != Seat) && Early is null
+        && (EarlyCooldownLeft == 0 || RunBy is not null);
     /// <summary>The cards this seat may play early, or none when it cannot.</summary>
     public IReadOnlyList<Card> EarlyLegal => CanPlayEarly ? Tricks.Legal(Hand, Trick, Trump, Call) : [];
     /// <summary>Whether the given seat is listed in <see cref="EarlyDown"/>.</summary>

@@ -164,6 +164,8 @@ public sealed partial class ShelemGame
         RunBy == seat && Phase == Phase.Playing && _trick.Count == 0
             && RunLeft is [var next, ..] ? next : null;
     private readonly List<Card> _run = new();
+    /// <summary>A run is being carried on.</summary>
+    private bool InRun => RunBy is not null;
 
     /// <summary>
     /// The declarer also knows his laid-down cards are out of play, so they count as gone when he

@@ -28,9 +28,9 @@ namespace Quamevel.Shelem.Bots
 
         static Card Lead(IReadOnlyList<Card> hand, IReadOnlyList<Card> legal, Spot spot)
         {
-            // With a Normal call and no trump yet, the first led card sets trump in Value, so this
+            // With a Hokm call and no trump yet, the first led card sets trump in Value, so this
             // leads the top rank of the best suit rather than a low card.
-            if (spot.Call == Call.Normal && spot.Trump == null) {
+            if (spot.Call == Call.Hokm && spot.Trump == null) {
                 var best = Assess.BestSuit(hand);
                 var pool = legal.Where(card => !card.IsJoker && card.Suit == best).ToArray();
                 // Falls back to any non-joker card, and to jokers only when nothing else is legal,

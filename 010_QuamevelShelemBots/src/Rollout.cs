@@ -87,8 +87,8 @@ namespace Quamevel.Shelem.Bots
 
             // Play runs until all 12 tricks are won.
             while (won[0] + won[1] < 12) {
-                // Under a Normal call the first non-joker card played sets trump.
-                if (call == Call.Normal && trump == null && !pick.IsJoker)
+                // Under a Hokm call the first non-joker card played sets trump.
+                if (call == Call.Hokm && trump == null && !pick.IsJoker)
                     trump = pick.Suit;
                 hands[leading].Remove(pick);
                 trick.Add(new Play(leading, pick));

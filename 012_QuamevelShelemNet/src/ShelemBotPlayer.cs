@@ -31,9 +31,9 @@ public sealed class ShelemBotPlayer
         var view = mirror.View();
         return mirror.Phase switch
         {
-            Core.Phase.Bid => ShelemLines.MoveLine(_brain.Bids(view) is { } bid ? ShelemMove.Bid(bid) : ShelemMove.Pass),
-            Core.Phase.Lay => ShelemLines.MoveLine(Lay(_brain.Lays(view))),
-            Core.Phase.Play when view.Early is null && view.RunNext is null
+            Core.Phase.Bidding => ShelemLines.MoveLine(_brain.Bids(view) is { } bid ? ShelemMove.Bid(bid) : ShelemMove.Pass),
+            Core.Phase.Laying => ShelemLines.MoveLine(Lay(_brain.Lays(view))),
+            Core.Phase.Playing when view.Early is null && view.RunNext is null
                 => ShelemLines.MoveLine(ShelemMove.Play(_brain.Plays(view))),
             _ => null,
         };

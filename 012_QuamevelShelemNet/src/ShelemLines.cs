@@ -825,7 +825,7 @@ public static class ShelemLines
     {
         Call.Saras => "saras",
         Call.Naras => "naras",
-        Call.Tak => "tak",
+        Call.TakNaras => "tak",
         _ => "hokm",
     };
 
@@ -833,7 +833,7 @@ public static class ShelemLines
     {
         // Unknown words leave Hokm in the out value, but the return is false, so callers must
         // check it.
-        call = word switch { "saras" => Call.Saras, "naras" => Call.Naras, "tak" => Call.Tak, _ => Call.Hokm };
+        call = word switch { "saras" => Call.Saras, "naras" => Call.Naras, "tak" => Call.TakNaras, _ => Call.Hokm };
         return word is "hokm" or "saras" or "naras" or "tak";
     }
 

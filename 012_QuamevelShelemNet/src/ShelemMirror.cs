@@ -65,7 +65,7 @@ public sealed class ShelemMirror
     /// </summary>
     public string? FaceOf(int seat) =>
         string.IsNullOrEmpty(_faces[seat]) ? null : _faces[seat];
-    public Phase Phase { get; private set; } = Phase.Over;
+    public Phase Phase { get; private set; } = Phase.RoundOver;
     public int Dealer { get; private set; }
     public int Turn { get; private set; } = -1;
     public int Round { get; private set; }
@@ -263,7 +263,7 @@ public sealed class ShelemMirror
                 // The winner of the auction holds the widow for now, so the count grows by the
                 // widow size until "shlaid" takes it back off.
                 _counts[won] += Rules.WidowSize;
-                Phase = Phase.Lay;
+                Phase = Phase.Laying;
                 break;
             case "shwidow":
                 if (ShelemLines.TryCards(words.Skip(1), out var widow))
@@ -291,7 +291,7 @@ public sealed class ShelemMirror
                 // Undoes the widow added to the count at "shwon", leaving the declarer back at
                 // twelve cards.
                 _counts[span] -= Rules.WidowSize;
-                Phase = Phase.Play;
+                Phase = Phase.Playing;
                 break;
             case "shplay":
                 if (!Seat(words, 1, out var playSeat) || !Card.TryParse(words[2], out var card))
@@ -305,7 +305,7 @@ public sealed class ShelemMirror
                 {
                     LastRound = round;
                     Array.Copy(round.Scores.ToArray(), _scores, 2);
-                    Phase = Phase.Over;
+                    Phase = Phase.RoundOver;
                 }
                 break;
             case "shend":
@@ -355,7 +355,7 @@ public sealed class ShelemMirror
                     if (early == Me && Early != asked)
                     {
                         Early = asked;
-                        if (RunBy is null && Phase == Phase.Play && !CatchingUp)
+                        if (RunBy is null && Phase == Phase.Playing && !CatchingUp)
                         {
                             // The next early play opens once this many tricks are taken: with 3
                             // taken and a cooldown of 2, that is 3 + 1 + 2 = 6. Nothing is set
@@ -447,7 +447,7 @@ public sealed class ShelemMirror
     {
         Dealer = dealer;
         Round = round;
-        Phase = Phase.Bid;
+        Phase = Phase.Bidding;
         _hand.Clear();
         _played.Clear();
         _laid.Clear();
@@ -465,7 +465,7 @@ public sealed class ShelemMirror
         HighBidder = null;
         HighBid = 0;
         Declarer = null;
-        Call = Call.Grand;
+        Call = Call.Hokm;
         Trump = null;
         Array.Clear(_earlyDown);
         Early = null;
@@ -487,7 +487,7 @@ public sealed class ShelemMirror
     /// on this seat's lead before the first trick is taken.</summary>
     private IReadOnlyList<IReadOnlyList<Card>> MyRuns()
     {
-        if (Phase != Phase.Play || Turn != Me || _trick.Count > 0 || RunBy is not null
+        if (Phase != Phase.Playing || Turn != Me || _trick.Count > 0 || RunBy is not null
             || Early is not null || _tricks.Sum() != 0)
         {
             return Array.Empty<IReadOnlyList<Card>>();
@@ -501,8 +501,8 @@ public sealed class ShelemMirror
 
     private void Played(int seat, Card card)
     {
-        // In a Grand call with no trump yet, the first non-joker card played sets the trump suit.
-        if (Call == Call.Grand && Trump is null && !card.IsJoker)
+        // In a Hokm call with no trump yet, the first non-joker card played sets the trump suit.
+        if (Call == Call.Hokm && Trump is null && !card.IsJoker)
         {
             Trump = card.Suit;
         }

@@ -343,8 +343,8 @@ public sealed partial class ShelemHost
     {
         var clock = Game.Phase switch
         {
-            Phase.Bid => BidClock,
-            Phase.Layout => LayClock,
+            Phase.Bidding => BidClock,
+            Phase.Laying => LayClock,
             _ => PlayClock,
         };
         // The sit-out clock applies only when it is shorter. With PlayClock of 25 s and
@@ -365,7 +365,7 @@ public sealed partial class ShelemHost
         _cord.TellAll(ShelemLines.Turn(seat, (int)Math.Round(clock.TotalSeconds)));
         // An early card is played before a run's next card. Either one is played without hearing
         // the seat, so it counts neither as in time nor as a lapse.
-        if (game.Phase == Phase.Play && (game.EarlyOf(seat) ?? game.RunNext(seat)) is { } chosen)
+        if (game.Phase == Phase.Playing && (game.EarlyOf(seat) ?? game.RunNext(seat)) is { } chosen)
         {
             // EarlyOf is asked again only to choose the pause; the card itself was already chosen
             // above.
@@ -447,14 +447,30 @@ public sealed partial class ShelemHost
         var view = game.ViewFor(seat);
         switch (game.Phase)
         {
-            case Phase.Bid:
+            case Phase.Bidding:
                 return _cover.Bids(view) is { } amount ? ShelemMove.Bid(amount) : ShelemMove.Pass;
-            case Phase.Layout:
+            case Phase.Laying:
                 var laying = _cover.Lays(view);
                 return ShelemMove.Lay(laying.Cards, laying.Call);
             default:
                 return ShelemMove.Play(_cover.Plays(view));
         }
+    }
+
+    /// <summary>Whether a move fits the game for the seat now: a bid or a pass while bidding, the
+    /// declarer's laying of the widow, or a card it may play.</summary>
+    private bool Fits(ShelemMove move, int seat)
+    {
+        var game = Game;
+        return move.Kind switch
+        {
+            WordKind.Bid => game.Phase == Phase.Bidding && Rules.IsBid(move.Amount) && move.Amount >= game.NextBid,
+            WordKind.Pass => game.Phase == Phase.Bidding,
+            WordKind.Lay => game.Phase == Phase.Laying && seat == game.Declarer && move.Cards is { } cards
+                && cards.Count == Rules.WidowSize && cards.Distinct().Count() == cards.Count
+                && cards.All(game.Hand(seat).Contains) && (move.Call == Call.Hokm || Rules.NoHokmCalls),
+            _ => game.Legal(seat).Contains(move.Card),
+        };
     }
 
     /// <summary>A move made in time: the seat&apos;s lapses are cleared and it sits back in.</summary>
@@ -528,7 +544,7 @@ public sealed partial class ShelemHost
         var game = Game;
         // Only once a declarer is known and play has begun or ended. On the declarer's side, only
         // the declarer keeps; on the other side, only the seat after the declarer does.
-        return game is { Phase: Phase.Play or Phase.Done, Declarer: int person }
+        return game is { Phase: Phase.Playing or Phase.RoundOver, Declarer: int person }
             && seat == (ShelemRules.TeamOf(seat) == ShelemRules.TeamOf(person) ? person : ShelemRules.Next(person));
     }
 
@@ -549,7 +565,7 @@ public sealed partial class ShelemHost
             var game = Game;
             // Only the declarer may show lifted cards, and only while laying out. The cards go to
             // the other seats, not back to the declarer.
-            if (game is { Phase: Phase.Layout, Declarer: int person } && person == seat &&
+            if (game is { Phase: Phase.Laying, Declarer: int person } && person == seat &&
                 !TooMuch(_liftedLately[seat], LiftsPerSpell))
                 TellOthers(seat, ShelemLines.Lifted(seat, cards));
             // Each of these returns true even when the line is not passed on, so a refused gesture
@@ -595,7 +611,7 @@ public sealed partial class ShelemHost
         }
         if (line == "shsquare")
         {
-            if (Game is { Phase: Phase.Play } &&
+            if (Game is { Phase: Phase.Playing } &&
                 !TooMuch(_squaredLately[seat], SquaresPerSpell))
                 _cord.TellAll(ShelemLines.Squared(seat));
             return true;
