@@ -31,10 +31,10 @@ public static class Calls
     public static IReadOnlyList<Rank> Down(this Call call)
     {
         // Sorting by Height makes each call's order its own, and the deuce is dropped because it
-        // never leads a run.
+        // never leads a run; the joker is no rank of a suit.
         return Enum
             .GetValues<Rank>()
-            .Where(rank => rank != Rank.Two)
+            .Where(rank => rank != Rank.Two && rank != Rank.Joker)
             .OrderByDescending(rank => call.Height(rank))
             .ToArray();
     }

@@ -50,7 +50,7 @@ public static class ShelemDraw
     /// A shuffled pack turned up until both aces are out, and not one card
     /// after.
     /// </summary>
-    public static ShelemDrawing Open(IRandomSource random, int first) =>
+    public static ShelemDrawing Open(IRandomSource random, int first = 0) =>
         Open(first, () => Deck.Shuffled(random));
 
     /// <summary>

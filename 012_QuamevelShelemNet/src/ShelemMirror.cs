@@ -484,11 +484,11 @@ public sealed class ShelemMirror
     public IReadOnlyList<int> EarlyDown =>
         Enumerable.Range(0, 4).Where(seat => _earlyDown[seat]).ToArray();
     /// <summary>The runs that could still be opened from this hand, only
-    /// on this seat's lead before the first trick is taken.</summary>
+    /// on this seat's lead once the first trick is taken.</summary>
     private IReadOnlyList<IReadOnlyList<Card>> MyRuns()
     {
         if (Phase != Phase.Playing || Turn != Me || _trick.Count > 0 || RunBy is not null
-            || Early is not null || _tricks.Sum() != 0)
+            || Early is not null || _tricks.Sum() == 0)
         {
             return Array.Empty<IReadOnlyList<Card>>();
         }

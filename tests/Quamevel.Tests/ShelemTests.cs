@@ -1,0 +1,287 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Channels;
+using Quamevel.Cards;
+using Quamevel.Hokm.Transport;
+using Quamevel.Shelem.Bots;
+using Quamevel.Shelem.Core;
+using Quamevel.Shelem.Net;
+using Xunit;
+
+namespace Quamevel.Tests;
+
+public class ShelemTests
+{
+    private static Card C(Suit suit, Rank rank) => new(suit, rank);
+
+    // ---- job 1: a whole game by the rules
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void AWholeGameIsDrawnBidLaidPlayedAndScoredToAWinner(bool jokers)
+    {
+        var rules = ShelemRules.HouseOf(jokers) with { GameTo = 200 };
+        var draw = ShelemDraw.Open(new SeededRandom(7));
+        Assert.Equal(2, draw.Flips.Count(flip => flip.Card.Rank == Rank.Ace));
+        Assert.Equal(Rank.Ace, draw.Flips[^1].Card.Rank);
+        Assert.Equal(ShelemRules.Partner(draw.SeatOf(draw.First)), draw.SeatOf(draw.Partner));
+
+        var game = new ShelemGame(rules, new SeededRandom(11), ShelemRules.Before(draw.SeatOf(draw.First)));
+        Assert.Equal(draw.SeatOf(draw.First), game.Turn);
+        var scores = new int[2];
+        for (var round = 0; round < 100 && game.Winner is null; round++)
+        {
+            Assert.All(Enumerable.Range(0, 4), seat => Assert.Equal(12, game.Hand(seat).Count));
+            Assert.Equal(rules.WidowSize, game.Widow.Count);
+            while (game.Phase == Phase.Bidding)
+            {
+                if (game.HighBidder is null) game.Bid(game.Turn, game.NextBid);
+                else game.Pass(game.Turn);
+            }
+            var declarer = game.Declarer!.Value;
+            Assert.Equal(12 + rules.WidowSize, game.Hand(declarer).Count);
+            game.Lay(declarer, game.Hand(declarer).Take(rules.WidowSize).ToArray(), Call.Hokm);
+            while (game.Phase == Phase.Playing) game.Play(game.Turn, game.Legal(game.Turn)[0]);
+
+            var result = game.Results[^1];
+            Assert.Equal(rules.AllPoints, result.Points.Sum());
+            Assert.Equal(12, result.Tricks.Sum());
+            Assert.NotNull(result.Trump);
+            for (var team = 0; team < 2; team++) scores[team] += result.Delta[team];
+            Assert.Equal(scores, result.Scores);
+            if (game.Winner is null) game.NextRound();
+        }
+
+        Assert.NotNull(game.Winner);
+        var winner = game.Winner!.Value;
+        Assert.True(game.Score(winner) >= rules.GameTo && game.Score(winner) > game.Score(1 - winner));
+    }
+
+    // ---- job 2: bots bid, lay and play legally
+
+    public static TheoryData<string> Brains => new() { "easy", "hard", "random" };
+
+    private static IShelemBrain Brain(string name, ulong seed) => name switch
+    {
+        "easy" => new EasyBrain(),
+        "hard" => new HardBrain(new SeededRandom(seed), deals: 3),
+        _ => new RandomBrain(new SeededRandom(seed)),
+    };
+
+    [Theory]
+    [MemberData(nameof(Brains))]
+    public void BotsBidLayAndPlayOnlyWhatTheRulesAllow(string name)
+    {
+        var rules = ShelemRules.HouseOf(name == "hard") with { GameTo = 200 };
+        var brains = Enumerable.Range(0, 4).Select(seat => Brain(name, 40 + (ulong)seat)).ToArray();
+        var game = new ShelemGame(rules, new SeededRandom(5), 0);
+        for (var moves = 0; moves < 20_000 && game.Winner is null; moves++)
+        {
+            var seat = game.Turn;
+            var view = game.ViewFor(seat);
+            switch (game.Phase)
+            {
+                case Phase.Bidding:
+                    if (brains[seat].Bids(view) is { } bid)
+                    {
+                        Assert.True(rules.IsBid(bid) && bid >= game.NextBid);
+                        game.Bid(seat, bid);
+                    }
+                    else game.Pass(seat);
+                    break;
+                case Phase.Laying:
+                    var laying = brains[seat].Lays(view);
+                    Assert.Equal(rules.WidowSize, laying.Cards.Distinct().Count());
+                    Assert.All(laying.Cards, card => Assert.Contains(card, game.Hand(seat)));
+                    game.Lay(seat, laying.Cards, laying.Call);
+                    break;
+                case Phase.Playing:
+                    var card = brains[seat].Plays(view);
+                    Assert.Contains(card, view.Legal);
+                    game.Play(seat, card);
+                    break;
+                default:
+                    game.NextRound();
+                    break;
+            }
+        }
+        Assert.NotNull(game.Winner);
+    }
+
+    // ---- job 3: a kept table over loopback, through real cords
+
+    /// <summary>The cord the client's ShelemRoom hands its host: one Cord a chair, null for a chair nobody holds.</summary>
+    private sealed class RoomCord(Cord?[] chairs) : IShelemCord
+    {
+        private readonly Task<string?>?[] _pending = new Task<string?>?[chairs.Length];
+
+        public async Task<ShelemSaid?> Hear(TimeSpan within)
+        {
+            var listening = new List<(int Chair, Task<string?> Said)>();
+            for (var chair = 0; chair < chairs.Length; chair++)
+            {
+                if (Gone(chair)) continue;
+                _pending[chair] ??= chairs[chair]!.Hear(TimeSpan.FromMinutes(5));
+                listening.Add((chair, _pending[chair]!));
+            }
+            var clock = Task.Delay(within);
+            var done = await Task.WhenAny(listening.Select(one => one.Said).Append(clock));
+            if (done == clock) return null;
+            var (heard, pending) = listening.First(one => one.Said == done);
+            _pending[heard] = null;
+            var said = await pending;
+            return said is null ? null : new ShelemSaid(heard, said);
+        }
+
+        public void Tell(int chair, string line)
+        {
+            if (Gone(chair)) return;
+            chairs[chair]!.Tell(line);
+        }
+
+        public void TellAll(string line)
+        {
+            for (var chair = 0; chair < chairs.Length; chair++) Tell(chair, line);
+        }
+
+        public bool Gone(int chair) => chairs[chair] is not { } one || one.Broke is not null;
+
+        public int Returns(int chair) => 0;
+    }
+
+    /// <summary>A bot in a chair: hears the table's lines and answers those that ask for its move.</summary>
+    private static async Task Answer(Cord cord, ShelemBotPlayer bot, CancellationToken stop)
+    {
+        while (bot.Mirror.Winner is null && cord.Broke is null && !stop.IsCancellationRequested)
+        {
+            var line = await cord.Hear(TimeSpan.FromMilliseconds(200));
+            if (!string.IsNullOrEmpty(line) && bot.Hear(line) is { } move) cord.Tell(move);
+        }
+    }
+
+    [Fact]
+    public async Task AHostPlaysAWholeGameForFourBotChairsOverLoopbackCords()
+    {
+        using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(25));
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        try
+        {
+            var where = (IPEndPoint)listener.LocalEndpoint;
+            // Each chair dials as Doorway.Join does. Bots answer far faster than a player's 20 lines a
+            // second, so the host reads them with the uncapped limits a Doorway can be opened with.
+            var dialed = Enumerable.Range(0, 4)
+                .Select(_ => SocketWire.Dial(where, TimeSpan.FromSeconds(5)).ContinueWith(wire => new Cord(wire.Result)))
+                .ToArray();
+            var taken = new Cord?[4];
+            for (var chair = 0; chair < 4; chair++)
+                taken[chair] = new Cord(new SocketWire(await listener.AcceptTcpClientAsync(stop.Token)), Limits.FromTheHouse);
+            var mine = await Task.WhenAll(dialed);
+            var bots = new[]
+            {
+                new ShelemBotPlayer(new EasyBrain()), new ShelemBotPlayer(new HardBrain(new SeededRandom(3), deals: 2)),
+                new ShelemBotPlayer(new EasyBrain()), new ShelemBotPlayer(new RandomBrain(new SeededRandom(4))),
+            };
+            var answering = mine.Select((cord, chair) => Answer(cord, bots[chair], stop.Token)).ToArray();
+
+            var names = new[] { "Ana", "Bolt", "Gear", "Chip" };
+            var host = new ShelemHost(ShelemRules.House with { GameTo = 200 }, new RoomCord(taken), names, new EasyBrain())
+            {
+                BidClock = TimeSpan.FromSeconds(3), LayClock = TimeSpan.FromSeconds(3), PlayClock = TimeSpan.FromSeconds(3),
+                CoverPause = TimeSpan.Zero, RoundPause = TimeSpan.Zero, EarlyTurned = TimeSpan.Zero,
+                RunNextLed = TimeSpan.Zero, BackEar = TimeSpan.FromMilliseconds(200),
+            };
+            var winner = await host.Play(stop.Token).WaitAsync(TimeSpan.FromSeconds(25));
+            await Task.WhenAll(answering).WaitAsync(TimeSpan.FromSeconds(5));
+
+            Assert.Equal(winner, host.Game.Winner);
+            Assert.True(host.Game.Score(winner) >= 200);
+            Assert.All(taken, cord => Assert.Null(cord!.Broke));
+            foreach (var bot in bots)
+            {
+                Assert.Equal(winner, bot.Mirror.Winner);
+                Assert.Null(bot.Mirror.Doubt);
+                Assert.Equal(host.Order.Select(chair => names[chair]), bot.Mirror.Names);
+            }
+            Assert.Equal(host.Numbers.Count, host.Game.Results.Count + host.Game.Redeals);
+            foreach (var cord in taken.Concat(mine)) cord!.Dispose();
+        }
+        finally
+        {
+            listener.Stop();
+        }
+    }
+
+    // ---- job 4: a chair's copy of the table, and a bot answering over the wire
+
+    /// <summary>A table held in memory: what a chair is told goes straight to its listener, and what it answers
+    /// waits for the host. A chair with no listener is gone.</summary>
+    private sealed class HeldCord(params Func<int, string, string?>?[] chairs) : IShelemCord
+    {
+        private readonly Channel<ShelemSaid> _heard = Channel.CreateUnbounded<ShelemSaid>();
+        public readonly List<(int Chair, string Line)> Told = [];
+
+        public async Task<ShelemSaid?> Hear(TimeSpan within)
+        {
+            using var clock = new CancellationTokenSource(within);
+            try { return await _heard.Reader.ReadAsync(clock.Token); }
+            catch (OperationCanceledException) { return null; }
+        }
+
+        public void Say(int chair, string line) => _heard.Writer.TryWrite(new ShelemSaid(chair, line));
+
+        public void Tell(int chair, string line)
+        {
+            Told.Add((chair, line));
+            if (chairs[chair]?.Invoke(chair, line) is { } answer) Say(chair, answer);
+        }
+
+        public void TellAll(string line)
+        {
+            for (var chair = 0; chair < 4; chair++) Tell(chair, line);
+        }
+
+        public bool Gone(int chair) => chairs[chair] is null;
+        public int Returns(int chair) => 0;
+    }
+
+    private static string Seen(SeatView view) => string.Join(" | ",
+        view.Phase, view.Turn, view.Round, string.Join(",", view.Hand.Order()), string.Join(",", view.Trick),
+        view.Call, view.Trump, view.Declarer, view.HighBidder, view.HighBid, view.NextBid,
+        string.Join(",", view.HandCounts), string.Join(",", view.TricksWon), string.Join(",", view.Points),
+        string.Join(",", view.Scores), string.Join(",", view.Legal.Order()), string.Join(",", view.LaidDown.Order()),
+        string.Join(";", view.Runs.Select(run => string.Join(",", run))),
+        string.Join(";", view.Lacks.Select(row => string.Join(",", row))));
+
+    [Fact]
+    public async Task EachChairsMirrorSeesWhatTheGameShowsItsSeatAtEveryTurn()
+    {
+        var bots = Enumerable.Range(0, 4).Select(chair => new ShelemBotPlayer(new EasyBrain())).ToArray();
+        ShelemHost host = null!;
+        var compared = 0;
+        string? Chair(int chair, string line)
+        {
+            var answer = bots[chair].Hear(line);
+            var mirror = bots[chair].Mirror;
+            if (line.StartsWith("shturn ", StringComparison.Ordinal) && mirror.Turn == mirror.Me)
+            {
+                Assert.Equal(Seen(host.Game.ViewFor(mirror.Me)), Seen(mirror.View()));
+                compared++;
+            }
+            return answer;
+        }
+        var cord = new HeldCord(Chair, Chair, Chair, Chair);
+        host = new ShelemHost(ShelemRules.WithJokers with { GameTo = 200 }, cord, ["a", "b", "c", "d"], new EasyBrain())
+        {
+            CoverPause = TimeSpan.Zero, RoundPause = TimeSpan.Zero, EarlyTurned = TimeSpan.Zero, RunNextLed = TimeSpan.Zero,
+        };
+
+        var winner = await host.Play().WaitAsync(TimeSpan.FromSeconds(10));
+
+        Assert.True(compared > 48);
+        Assert.All(bots, bot => Assert.Equal(winner, bot.Mirror.Winner));
+        Assert.All(bots, bot => Assert.Null(bot.Mirror.Doubt));
+        Assert.Equal(ShelemLines.Over(host.Game.Results[^1]), ShelemLines.Over(bots[0].Mirror.LastRound!));
+    }
+}
