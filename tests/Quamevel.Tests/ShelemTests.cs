@@ -284,4 +284,180 @@ public class ShelemTests
         Assert.All(bots, bot => Assert.Null(bot.Mirror.Doubt));
         Assert.Equal(ShelemLines.Over(host.Game.Results[^1]), ShelemLines.Over(bots[0].Mirror.LastRound!));
     }
+
+    // ---- the rules the jobs rest on
+
+    private static Card[] Cards(string cards) =>
+        [.. cards.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(Card.Parse)];
+
+    /// <summary>The ordered pack dealt in twelves from seat 0, the last four the widow: seat 1 holds the ace of
+    /// clubs and the diamonds to the queen, seat 2 the king and ace of diamonds and the hearts to the jack, seat 3
+    /// the top hearts and the spades to the ten.</summary>
+    private static ShelemGame Ordered()
+    {
+        var pack = Deck.Ordered();
+        return ShelemGame.Staged(ShelemRules.House, new SeededRandom(1),
+            [.. Enumerable.Range(0, 4).Select(seat => (IReadOnlyList<Card>)pack[(seat * 12)..(seat * 12 + 12)])], pack[48..], dealer: 0);
+    }
+
+    [Theory]
+    [InlineData(3, 125)] // out of turn
+    [InlineData(2, 120)] // does not raise the standing bid
+    [InlineData(2, 170)] // over the top bid
+    [InlineData(2, 127)] // off the bid step
+    public void ABidOutOfTurnOrThatIsNoRaiseIsRefused(int seat, int amount)
+    {
+        var game = Ordered();
+        game.Bid(1, 120);
+
+        Assert.Throws<ShelemRuleException>(() => game.Bid(seat, amount));
+        Assert.Equal((120, 1, 2), (game.HighBid, game.HighBidder!.Value, game.Turn));
+    }
+
+    [Fact]
+    public void ACardThatDoesNotFollowTheLedSuitIsRefused()
+    {
+        var game = Ordered();
+        game.Bid(1, 100);
+        game.Pass(2);
+        game.Pass(3);
+        game.Pass(0);
+        game.Lay(1, game.Hand(1).Where(card => card.Suit == Suit.Spades).ToArray(), Call.Hokm);
+        game.Play(1, C(Suit.Diamonds, Rank.Two));
+
+        Assert.Equal(Suit.Diamonds, game.Trump);
+        Assert.Throws<ShelemRuleException>(() => game.Play(2, C(Suit.Hearts, Rank.Two)));
+        Assert.Equal([C(Suit.Diamonds, Rank.King), C(Suit.Diamonds, Rank.Ace)], game.Legal(2));
+        game.Play(2, C(Suit.Diamonds, Rank.Ace));
+    }
+
+    [Fact]
+    public void AnEarlyCardIsSetDownOffTurnAndPlayedWhenTheTrickComes()
+    {
+        var game = Ordered();
+        game.Bid(1, 100);
+        game.Pass(2);
+        game.Pass(3);
+        game.Pass(0);
+        game.Lay(1, game.Hand(1).Where(card => card.Suit == Suit.Spades).ToArray(), Call.Hokm);
+        Assert.False(game.ViewFor(0).CanPlayEarly); // nothing led yet
+        game.Play(1, C(Suit.Diamonds, Rank.Two));
+
+        Assert.True(game.ViewFor(0).CanPlayEarly);
+        Assert.False(game.ViewFor(2).CanPlayEarly); // on turn
+        game.PlayEarly(0, C(Suit.Clubs, Rank.Two));
+        Assert.False(game.ViewFor(0).CanPlayEarly);
+        game.Play(2, C(Suit.Diamonds, Rank.King));
+        game.Play(3, C(Suit.Hearts, Rank.Ace));
+        Assert.Equal([C(Suit.Clubs, Rank.Two)], game.Legal(0));
+        game.Play(0, C(Suit.Clubs, Rank.Two));
+        Assert.Equal(2, game.Turn);
+        game.Play(2, C(Suit.Diamonds, Rank.Ace));
+
+        Assert.False(game.ViewFor(0).CanPlayEarly); // cooling down
+        Assert.Throws<ShelemRuleException>(() => game.PlayEarly(0, C(Suit.Clubs, Rank.Three)));
+    }
+
+    [Theory]
+    [InlineData(120, 45, 5, 120)] // made: what was won past the bid counts
+    [InlineData(90, 75, 5, -100)] // failed
+    [InlineData(60, 105, 4, -200)] // failed, and outscored: doubled
+    [InlineData(70, 95, 12, 330)] // all twelve tricks pay the sweep
+    public void AContractIsScoredMadeOrFailed(int declarer, int challengers, int tricks, int paid)
+    {
+        var deltas = Scoring.Settle(ShelemRules.House, 1, 100, [challengers, declarer], [12 - tricks, tricks]);
+
+        Assert.Equal([challengers, paid], deltas);
+    }
+
+    [Theory]
+    [InlineData("AH KH QH 3C", "", "AH KH", true)] // a trump run from the top, any length from two
+    [InlineData("AH KH QH 3C", "", "AH KH QH", true)]
+    [InlineData("AH KH QH 3C", "", "KH QH", false)] // not from the top
+    [InlineData("KH QH 3C", "AH", "KH QH", true)] // the ace gone, the king is the top
+    [InlineData("AS KS QS JS", "", "AS KS QS", true)] // a plain run is its top three
+    [InlineData("AS KS QS JS", "", "AS KS QS JS", false)]
+    [InlineData("AS KS 3S", "", "AS KS 3S", false)] // broken
+    public void ARunIsLedOnlyFromTheTopOfASuit(string hand, string gone, string run, bool allowed)
+    {
+        Assert.Equal(allowed, Runs.Allowed(Cards(hand), Suit.Hearts, Cards(gone), Cards(run), Call.Hokm));
+    }
+
+    [Fact]
+    public void UnderNarasTheLowCardsRun()
+    {
+        Assert.Equal(Cards("3S 4S 5S"), Runs.Longest(Cards("3S 4S 5S 2S AS"), Suit.Spades, null, [], Call.Naras));
+        Assert.Empty(Runs.Longest(Cards("AS KS QS"), Suit.Spades, null, [], Call.Naras));
+    }
+
+    [Theory]
+    [InlineData("shmove bid 95")] // under the opening bid
+    [InlineData("shmove bid 170")] // over the top
+    [InlineData("shmove pass extra")] // not a move at all: dropped, and the clock covers it
+    [InlineData("shmove AS")] // a card while bidding
+    public async Task AHostSaysNoToAMoveThatDoesNotFitAndGoesOn(string wrong)
+    {
+        var bots = Enumerable.Range(0, 4).Select(_ => new ShelemBotPlayer(new EasyBrain())).ToArray();
+        var first = true;
+        var turn = "";
+        string? Chair(int chair, string line)
+        {
+            if (line.StartsWith("shturn ", StringComparison.Ordinal)) turn = line;
+            var answer = bots[chair].Hear(line);
+            if (answer is not null && first)
+            {
+                first = false;
+                return wrong;
+            }
+            // Told no, the chair answers its turn again.
+            return line.StartsWith("shno ", StringComparison.Ordinal) ? bots[chair].Hear(turn) : answer;
+        }
+        var cord = new HeldCord(Chair, Chair, Chair, Chair);
+        var host = new ShelemHost(ShelemRules.House with { GameTo = 200 }, cord, ["a", "b", "c", "d"], new EasyBrain())
+        {
+            BidClock = TimeSpan.FromMilliseconds(300), CoverPause = TimeSpan.Zero, RoundPause = TimeSpan.Zero,
+            EarlyTurned = TimeSpan.Zero, RunNextLed = TimeSpan.Zero,
+        };
+
+        var winner = await host.Play().WaitAsync(TimeSpan.FromSeconds(10));
+
+        var noes = cord.Told.Count(told => told.Line == ShelemLines.No("not a move now"));
+        Assert.Equal(ShelemLines.IsMove(wrong, out _) ? 1 : 0, noes);
+        Assert.Equal(winner, host.Game.Winner);
+    }
+
+    [Fact]
+    public async Task ASilentChairIsCoveredAndSatOutAndGesturesAreBounded()
+    {
+        var bots = Enumerable.Range(0, 4).Select(_ => new ShelemBotPlayer(new EasyBrain())).ToArray();
+        HeldCord cord = null!;
+        var spoke = false;
+        string? Chair(int chair, string line)
+        {
+            var answer = bots[chair].Hear(line);
+            if (chair == 0 && !spoke && line.StartsWith("shturn ", StringComparison.Ordinal))
+            {
+                spoke = true;
+                for (var said = 0; said < 5; said++) cord.Say(0, ShelemLines.Say("hi"));
+            }
+            return chair == 3 ? null : answer;
+        }
+        cord = new HeldCord(Chair, Chair, Chair, Chair);
+        var host = new ShelemHost(ShelemRules.House with { GameTo = 200 }, cord, ["a", "b", "c", "d"], new EasyBrain())
+        {
+            BidClock = TimeSpan.FromMilliseconds(100), LayClock = TimeSpan.FromMilliseconds(100),
+            PlayClock = TimeSpan.FromMilliseconds(100), SitOutClock = TimeSpan.FromMilliseconds(20),
+            CoverPause = TimeSpan.Zero, RoundPause = TimeSpan.Zero, EarlyTurned = TimeSpan.Zero, RunNextLed = TimeSpan.Zero,
+            BackEar = TimeSpan.FromMilliseconds(50),
+        };
+
+        var winner = await host.Play().WaitAsync(TimeSpan.FromSeconds(10));
+
+        var silent = bots[3].Mirror.Me;
+        Assert.Equal(winner, bots[3].Mirror.Winner);
+        Assert.True(host.SatOut(silent));
+        Assert.Single(cord.Told, told => told.Chair == 0 && told.Line == ShelemLines.SatOut(silent));
+        Assert.Equal(ShelemHost.GesturesPerTurn,
+            cord.Told.Count(told => told.Chair == 1 && told.Line == ShelemLines.Said(bots[0].Mirror.Me, "hi")));
+    }
 }
