@@ -202,6 +202,7 @@ public class ShelemTests
             {
                 Assert.Equal(winner, bot.Mirror.Winner);
                 Assert.Null(bot.Mirror.Doubt);
+                Assert.Equal(host.Order, bot.Mirror.Order);
                 Assert.Equal(host.Order.Select(chair => names[chair]), bot.Mirror.Names);
             }
             Assert.Equal(host.Numbers.Count, host.Game.Results.Count + host.Game.Redeals);
@@ -381,6 +382,28 @@ public class ShelemTests
     public void ARunIsLedOnlyFromTheTopOfASuit(string hand, string gone, string run, bool allowed)
     {
         Assert.Equal(allowed, Runs.Allowed(Cards(hand), Suit.Hearts, Cards(gone), Cards(run), Call.Hokm));
+    }
+
+    [Fact]
+    public void ARunIsLedOnceATrickIsTakenAndItsCardsAreForced()
+    {
+        var game = Ordered();
+        game.Bid(1, 100);
+        game.Pass(2);
+        game.Pass(3);
+        game.Pass(0);
+        game.Lay(1, Cards("2D 3D 4D 5D"), Call.Hokm);
+        Assert.Throws<ShelemRuleException>(() => game.LeadRun(1, Cards("AS KS")));
+        game.Play(1, C(Suit.Spades, Rank.Ace));
+        while (game.Trick.Count > 0) game.Play(game.Turn, game.Legal(game.Turn)[0]);
+
+        Assert.Equal(1, game.Turn);
+        Assert.Equal([Cards("KS QS JS")], game.RunsOf(1));
+        game.LeadRun(1, Cards("KS QS JS"));
+        Assert.Equal([C(Suit.Spades, Rank.King)], game.Legal(1));
+        game.Play(1, C(Suit.Spades, Rank.King));
+        while (game.Trick.Count > 0) game.Play(game.Turn, game.Legal(game.Turn)[0]);
+        Assert.Equal([C(Suit.Spades, Rank.Queen)], game.Legal(1));
     }
 
     [Fact]
