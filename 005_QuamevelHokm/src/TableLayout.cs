@@ -93,11 +93,6 @@ public sealed class TableLayout
     /// <summary>Which places keep a pile of tricks this deal; the table marks them.</summary>
     public bool[] PilesAt { get; } = new bool[4];
 
-    /// <summary>The table keeps its boards and buttons around it.</summary>
-    private readonly bool _framed;
-    /// <summary>The pack lies on the table beside the ring.</summary>
-    private readonly bool _withPack;
-
     private float Margin => Height * 0.03f;
     private float Gap => Height * 0.015f;
     /// <summary>The backs the others hold.</summary>
@@ -113,8 +108,6 @@ public sealed class TableLayout
         Height = size.Y;
         Safe = safe;
         Touch = touch;
-        _framed = framed;
-        _withPack = withPack;
         // A narrow screen has its cards made smaller so that a hand still fits between the seats.
         float tall = Mathf.Min(Height * 0.2f, Width * 0.12f);
         Card = new Vector2(tall * CardShape, tall);
