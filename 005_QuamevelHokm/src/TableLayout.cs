@@ -55,6 +55,9 @@ public sealed class TableLayout
     /// <summary>The sheet the table's art is measured on; its pieces are placed in its pixels.</summary>
     private static readonly Vector2 ArtSheet = new(1920, 1080);
 
+    /// <summary>How much wider than the table its ring is drawn.</summary>
+    private const float RingGrows = 1.08f;
+
     /// <summary>A plate's frame with its plaque under it, its width against its height.</summary>
     private const float PlateShape = 0.8f;
 
@@ -85,7 +88,7 @@ public sealed class TableLayout
     /// <summary>The ring the table is drawn in, a little wider than the table.</summary>
     public Rect2 RingRect => new(TableCentre - RingAxes, RingAxes * 2);
     /// <summary>The ring's half width and half height.</summary>
-    public Vector2 RingAxes => TableAxes * 1.08f;
+    public Vector2 RingAxes => TableAxes * RingGrows;
     /// <summary>The width of a round button.</summary>
     public float RoundButton => Height * 0.085f;
     /// <summary>The letter size of a seat's said words.</summary>
@@ -117,7 +120,8 @@ public sealed class TableLayout
         float high = (bottom - top) / 2 * 0.92f;
         float side = Safe + Margin + PlateSize.X + Gap + (Corners ? 0 : Back.Y + Gap)
             + (withPack ? Card.X * 0.9f + Gap : 0);
-        float wide = Mathf.Max(Mathf.Min(high * (Corners ? 2.6f : 2.3f), Width / 2 - side), high);
+        // The ring is drawn a little outside the table, and it is the ring that keeps clear.
+        float wide = Mathf.Max(Mathf.Min(high * (Corners ? 2.6f : 2.3f), (Width / 2 - side) / RingGrows), high);
         TableCentre = new Vector2(Width / 2, (top + bottom) / 2);
         TableAxes = new Vector2(wide, high);
     }
@@ -329,7 +333,7 @@ public sealed class TableLayout
         // The backs of a side seat run down its side of the table, turned across; the others lie
         // along a row.
         bool down = !Corners && place is 1 or 3;
-        float room = down ? plate.Size.Y * 1.4f : plate.Size.X * 1.2f;
+        float room = down ? plate.Size.Y * 1.4f : plate.Size.X;
         float step = count > 1 ? Mathf.Min(back.X * 0.28f, (room - back.X) / (count - 1)) : 0;
         float span = Mathf.Max(0, count - 1) * step;
         float off = (index - (count - 1) / 2f) * step;
@@ -381,10 +385,10 @@ public sealed class TableLayout
     // ── the trick ──────────────────────────────────────────────────────────────────────────
 
     /// <summary>
-    /// The trick is laid in a row across the middle: a corner table too low for its cards to lie
-    /// above and below one another.
+    /// The trick is laid in a row across the middle: seen from a chair the table is foreshortened,
+    /// and a cross would lie crowded; so is a table too low for cards above and below one another.
     /// </summary>
-    public bool TrickRow => Corners && TableAxes.Y * 2 < TableCard.Y * 2.1f;
+    public bool TrickRow => Seated || Corners && TableAxes.Y * 2 < TableCard.Y * 2.1f;
 
     /// <summary>Where a place's card lies in the trick: a cross about the middle, a saltire in the
     /// corners, or left to right in the row.</summary>
