@@ -304,7 +304,7 @@ public sealed class TableLayout
         float step = count > 1 ? Mathf.Min(Card.X * 0.62f, (HandRoom - Card.X) / (count - 1)) : 0;
         float left = (Width - ((count - 1) * step + Card.X)) / 2;
         float off = index - (count - 1) / 2f;
-        float bend = Tiles ? off * off * Height * 0.0022f : 0;
+        float bend = Tiles ? off * off * Height * 0.001f : 0;
         return new Rect2(left + index * step, HandTop + bend, Card);
     }
 
