@@ -115,6 +115,8 @@ public sealed class TableLayout
         float tall = Mathf.Min(Height * 0.2f, Width * 0.12f);
         Card = new Vector2(tall * CardShape, tall);
         // The table fills what the top and my fan leave, and keeps clear of the seats at its sides.
+        // At the sides the seat across holds the top; in the corners the top's middle is free but
+        // for the hokm plate of a table in play.
         float top = Corners ? Margin + (framed ? HokmHigh + Gap : 0) : Margin + PlateSize.Y + Gap;
         float bottom = HandTop - Gap;
         float high = (bottom - top) / 2 * 0.92f;
@@ -127,8 +129,9 @@ public sealed class TableLayout
     }
 
     /// <summary>
-    /// The layout for a screen: <paramref name="frame"/> keeps room for the boards and buttons of a
-    /// table being played, <paramref name="withPack"/> for the pack lying beside the ring.
+    /// The layout for a screen: <paramref name="frame"/> keeps room for the hokm plate over the
+    /// table of a game being played, <paramref name="withPack"/> for the pack lying beside the
+    /// ring.
     /// </summary>
     public static TableLayout Of(Control view, bool frame = false, bool withPack = false)
     {
