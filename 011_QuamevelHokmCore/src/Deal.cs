@@ -256,6 +256,18 @@ public sealed partial class Deal
         RunBy = seat;
     }
 
+    /// <summary>Whether a run is being led.</summary>
+    public bool InRun => RunBy is not null;
+
+    /// <summary>
+    /// The runs a seat may open now: only when it leads to an empty trick, with no run going and
+    /// no card of its own down early.
+    /// </summary>
+    private IReadOnlyList<IReadOnlyList<Card>> RunsOf(Seat seat) =>
+        Phase == DealPhase.Playing && seat == Turn && CurrentTrick.Count == 0 && !InRun && _early[(int)seat] is null
+            ? Runs.Open(_hands[(int)seat], Trump, _played.Select(play => play.Card), Call)
+            : [ ];
+
     /// <summary>Ends the run.</summary>
     private void EndRun()
     {
@@ -345,25 +357,25 @@ public sealed partial class Deal
     {
         var team = Seats.TeamOf(seat);
         return new SeatView(
-            Seat: seat,
+            Me: seat,
             Hakem: Hakem,
             Trump: Trump,
             Phase: Phase,
             Turn: Turn,
             Hand: _hands[(int)seat].ToArray(),
-            CurrentTrick: CurrentTrick?.Plays.ToArray() ?? [ ],
+            Trick: CurrentTrick?.Plays.ToArray() ?? [ ],
             TrickLeader: CurrentTrick?.Leader ?? Hakem,
-            OwnTeamTricks: _tricks[(int)team],
-            OtherTeamTricks: _tricks[(int)Seats.Other(team)],
+            TricksUs: _tricks[(int)team],
+            TricksThem: _tricks[(int)Seats.Other(team)],
             Played: _played.ToArray(),
             Legal: LegalMoves(seat),
-            HandSizes: [ _hands[0].Count, _hands[1].Count, _hands[2].Count, _hands[3].Count ],
+            CardsLeft: [ _hands[0].Count, _hands[1].Count, _hands[2].Count, _hands[3].Count ],
             Direction: _rules.Direction,
             TricksToWinHand: _rules.TricksToWinHand,
             Middle: Middle,
             MiddleOffered: _rules.MiddleOffered,
-            OwnMiddleLying: MiddleLying,
-            EarlyPlay: _rules.EarlyPlay,
+            MiddleLying: MiddleLying,
+            EarlyOffered: _rules.EarlyPlay,
             Early: _early[(int)seat],
             EarlyDown: EarlyDown,
             EarlyAgainAt: _earlyAgainAt[(int)seat],
@@ -371,7 +383,7 @@ public sealed partial class Deal
             Run: _run.ToArray(),
             RunBy: RunBy,
             Call: Call,
-            Naras: _rules.Naras);
+            NarasOffered: _rules.Naras);
     }
 
     private bool IsHandOver()

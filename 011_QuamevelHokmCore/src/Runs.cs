@@ -53,4 +53,24 @@ public static partial class Runs
         // The whole run must equal the cards, so a longer plain run cannot be opened at all.
         return cards.Count == 3 && run.SequenceEqual(cards);
     }
+
+    /// <summary>
+    /// The straight the hand holds in <paramref name="suit"/> from the highest card not yet
+    /// played down, in the call's order; empty when it is too short to be opened.
+    /// </summary>
+    private static IReadOnlyList<Card> Longest(
+        IReadOnlyList<Card> hand, Suit suit, Suit? trump, IEnumerable<Card> played, Call call)
+    {
+        var gone = played.ToHashSet();
+        var run = new List<Card>();
+        foreach (var rank in call.Down())
+        {
+            var card = new Card(suit, rank);
+            if (gone.Contains(card)) continue;
+            if (!hand.Contains(card)) break;
+            run.Add(card);
+        }
+        return suit == trump ? run.Count >= TrumpShortest ? run : [ ]
+            : run.Count == PlainLength ? run : [ ];
+    }
 }

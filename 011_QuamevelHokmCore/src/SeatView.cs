@@ -77,8 +77,8 @@ public sealed record SeatView(
     public Seat Partner => Seats.Partner(Me);
     public bool IsMyTurn => Turn == Me;
     public bool AmHakem => Hakem == Me;
-    public bool CanCallMiddle => MiddleOffered && Phase == DealPhase.Choosing && AmHakem;
-    public bool CanCallNaras => NarasOffered && Phase == DealPhase.Choosing && AmHakem;
+    public bool CanCallMiddle => MiddleOffered && Phase == DealPhase.NamingTrump && AmHakem;
+    public bool CanCallNaras => NarasOffered && Phase == DealPhase.NamingTrump && AmHakem;
     public bool Named => Trump is not null || NoHokm;
 
     /// <summary>
@@ -92,8 +92,8 @@ public sealed record SeatView(
     /// </summary>
     public SeatView Upright()
     {
-        // Only Saray and Tuppi hands are turned; any other call returns this same view unchanged.
-        if (Call is not (Call.Saray or Call.Tuppi))
+        // Only Naras and TakNaras hands are turned; any other call returns this same view unchanged.
+        if (Call is not (Call.Naras or Call.TakNaras))
         {
             return this;
         }

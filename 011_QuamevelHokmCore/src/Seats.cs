@@ -19,9 +19,9 @@ public static class Seats
     public static Seat Next(this Seat seat, TurnDirection direction) => (Seat)(((int)seat + (int)direction) % 4);
 
     /// <summary>
-    /// Any value other than A maps to A.
+    /// Any value other than NorthSouth maps to NorthSouth.
     /// </summary>
-    public static Team Other(this Team team) => team == Team.A ? Team.B : Team.A;
+    public static Team Other(this Team team) => team == Team.NorthSouth ? Team.EastWest : Team.NorthSouth;
 
     /// <summary>All four seats in order of play, starting at <paramref name="first"/>.</summary>
     public static Seat[] Around(Seat first, TurnDirection direction)

@@ -7,5 +7,5 @@ public static class Thirteen
 {
     /// <summary>The thirteen ranks, in the order of their values.</summary>
     public static IReadOnlyList<Rank> Ranks { get; } =
-        Enum.GetValues<Rank>().Where(rank => rank != Rank.BelowSeven).ToArray();
+        Enum.GetValues<Rank>().Where(rank => rank != Rank.Joker).ToArray();
 }
