@@ -60,14 +60,14 @@ public sealed class AutoTable
     /// nothing is asked of any brain until the cut is made.
     /// </summary>
     public bool CutDue => WaitsForTheCut && Game.Rules.TahBor && !Game.Winner.HasValue
-        && Game.Deal.Phase == DealPhase.MoreCalls && !Game.CutBy.HasValue;
+        && Game.Deal.Phase == DealPhase.NamingTrump && !Game.CutBy.HasValue;
 
     /// <summary>
     /// The seat due to move: the hakem while the calls stand, then the seat whose turn
     /// it is in play; <see langword="null"/> once the game is won or no seat is due.
     /// </summary>
     public Seat? Waiting => Game.Winner.HasValue ? null
-        : Game.Deal.Phase == DealPhase.MoreCalls ? Game.Deal.Hakem
+        : Game.Deal.Phase == DealPhase.NamingTrump ? Game.Deal.Hakem
         : Game.Deal.Phase == DealPhase.Playing ? Game.Deal.Turn : null;
 
     /// <summary>
@@ -87,7 +87,7 @@ public sealed class AutoTable
 
         // A scored deal is replaced here whatever brains are seated, so a table with no brains
         // still starts each new deal.
-        if (deal.Phase == DealPhase.Scored)
+        if (deal.Phase == DealPhase.Finished)
         {
             Game.NextDeal();
             return true;
@@ -108,11 +108,11 @@ public sealed class AutoTable
 
         var view = Game.ViewFor(seat.Value);
 
-        if (deal.Phase == DealPhase.MoreCalls)
+        if (deal.Phase == DealPhase.NamingTrump)
         {
             // A call is offered first, then the middle, and otherwise trump is named.
             if (view.CanCallNaras && brain.ChooseCall(view) is { } call
-                && call != Call.None) Game.NameCall(seat.Value, call);
+                && call != Call.Hokm) Game.NameCall(seat.Value, call);
             else if (view.CanCallMiddle && brain.CallsMiddle(view)) Game.CallMiddle(seat.Value);
             else Game.NameTrump(seat.Value, brain.ChooseTrump(view));
 

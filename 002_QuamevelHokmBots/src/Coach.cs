@@ -22,7 +22,7 @@ public static class Coach
         // A lead in tricks picks one general remark and a tie or deficit picks the other. Both
         // fallbacks carry -1 as the trick index, since no trick is named.
         bool defending = view.TricksUs > view.TricksThem;
-        var kind = defending ? AdviceKind.LeftItOnTheTable : AdviceKind.SaveNarrowly;
+        var kind = defending ? AdviceKind.WellPlayed : AdviceKind.TheirCards;
         if (view.Trump is not Suit trump) return new Advice(kind, null, null, null, -1);
 
         Seat me = view.Me;
@@ -98,7 +98,7 @@ public static class Coach
         int dealt = holding[0].Count;
         var sizes = Seats.All.Select(seat => seat == me ? holding[t].Count : dealt - before.Count(play => play.Seat == seat)).ToArray();
 
-        return new SeatView(me, view.Hakem, trump, DealPhase.Play, me, holding[t].ToArray(),
+        return new SeatView(me, view.Hakem, trump, DealPhase.Playing, me, holding[t].ToArray(),
             trick.Take(at).ToArray(), trick[0].Seat, won, lost, before,
             Legal(holding[t], trick, at).ToArray(), sizes, view.Direction, view.TricksToWinHand);
     }

@@ -47,7 +47,7 @@ public sealed class CountingBot : IPlayerBrain
 
         // No-hokm contracts are played by choosing on an upright view and mapping the pick back
         // through Calls.Upright, so the counting rules below serve both contracts.
-        if (view.Call is Call.NoHokmTop or Call.NoHokmLow)
+        if (view.Call is Call.TakNaras or Call.Naras)
             return Calls.Upright(view.Call, ChooseCard(view.Upright()));
 
         var recall = new Recall(view);
@@ -141,8 +141,8 @@ public sealed class CountingBot : IPlayerBrain
 
         // Beating and ranking use the plain Free contract, since no-hokm hands were mapped to an
         // upright view earlier.
-        var wins = legal.Where(card => TrickRules.Beats(card, best, led, trump, Call.Free))
-            .OrderBy(card => TrickRules.Strength(card, led, trump, Call.Free)).ToArray();
+        var wins = legal.Where(card => TrickRules.Beats(card, best, led, trump, Call.Hokm))
+            .OrderBy(card => TrickRules.Strength(card, led, trump, Call.Hokm)).ToArray();
 
         if (following)
         {

@@ -20,7 +20,7 @@ public interface IPlayerBrain
     bool CallsMiddle(SeatView view) => false;
 
     /// <summary>The contract for the hand; by default no special call.</summary>
-    Call ChooseCall(SeatView view) => Call.Free;
+    Call ChooseCall(SeatView view) => Call.Hokm;
 }
 
 /// <summary>
@@ -53,11 +53,11 @@ public static class NoHokmCall
     {
         // The low contract needs three near-top cards behind two top cards where the top contract
         // needs two.
-        int gozasht = Weigh(view, Call.NoHokmTop, nextWithTwo: 2);
-        int jam = Weigh(view, Call.NoHokmLow, nextWithTwo: 3);
+        int gozasht = Weigh(view, Call.TakNaras, nextWithTwo: 2);
+        int jam = Weigh(view, Call.Naras, nextWithTwo: 3);
         // A tie between non-zero weights goes to the top contract.
-        if (gozasht == 0 && jam == 0) return Call.Free;
-        return jam > gozasht ? Call.NoHokmLow : Call.NoHokmTop;
+        if (gozasht == 0 && jam == 0) return Call.Hokm;
+        return jam > gozasht ? Call.Naras : Call.TakNaras;
     }
 
     /// <summary>

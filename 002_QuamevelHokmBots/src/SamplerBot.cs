@@ -25,7 +25,7 @@ public sealed class SamplerBot : IPlayerBrain
         if (legal.Count == 1) return legal[0];
 
         // The value of each card is estimated in its own upright frame.
-        if (view.Call is Call.Middle or Call.Lower)
+        if (view.Call is Call.TakNaras or Call.Naras)
             return Calls.Upright(view.Call, ChooseCard(view.Upright()));
 
         var score = Weigh(view);
@@ -66,7 +66,7 @@ public sealed class SamplerBot : IPlayerBrain
     {
         // The partner's hand is turned into the upright frame as well, so it matches the view
         // built below.
-        if (partner is not null && view.Call is Call.Middle or Call.Lower)
+        if (partner is not null && view.Call is Call.TakNaras or Call.Naras)
             partner = partner.Select(card => Calls.Upright(view.Call, card)).ToArray();
         view = view.Upright();
         var legal = view.Legal;
@@ -208,7 +208,7 @@ public sealed class SamplerBot : IPlayerBrain
             played.Add(new CardPlay(current, card));
             if (trick.Count == 4)
             {
-                var taker = TrickRules.Best(trick, trump, Call.None).Seat;
+                var taker = TrickRules.Best(trick, trump, Call.Hokm).Seat;
                 won[(int)Seats.TeamOf(taker)]++;
                 trick.Clear();
                 leader = taker;

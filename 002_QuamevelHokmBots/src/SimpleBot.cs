@@ -16,7 +16,7 @@ public sealed class SimpleBot : IPlayerBrain
     {
         Suit best = default;
         int bestScore = int.MinValue;
-        foreach (Suit suit in new[] { Suit.Heart, Suit.Club, Suit.Spade, Suit.Crystal })
+        foreach (Suit suit in new[] { Suit.Hearts, Suit.Clubs, Suit.Spades, Suit.Diamonds })
         {
             int score = TrumpScore(view, suit);
             // Strict comparison keeps the earlier suit in the listed order when scores tie.
@@ -61,9 +61,9 @@ public sealed class SimpleBot : IPlayerBrain
             return legal[0];
         }
 
-        if (view.Call is Call.Double or Call.Triple)
+        if (view.Call is Call.Naras or Call.TakNaras)
         {
-            // A doubled or tripled call is handled by choosing for the upright view, then mapping
+            // A naras or tak-naras call is handled by choosing for the upright view, then mapping
             // that pick back through the call.
             return Calls.Upright(view.Call, ChooseCard(view.Upright()));
         }
@@ -118,8 +118,8 @@ public sealed class SimpleBot : IPlayerBrain
         // Winners are sorted by strength so the cheapest card that still takes the trick is
         // played.
         Card[] wins = legal
-            .Where(card => TrickRules.Beats(card, holder, led, trump, Call.None))
-            .OrderBy(card => TrickRules.Strength(card, led, trump, Call.None))
+            .Where(card => TrickRules.Beats(card, holder, led, trump, Call.Hokm))
+            .OrderBy(card => TrickRules.Strength(card, led, trump, Call.Hokm))
             .ToArray();
         return wins.Length != 0 ? wins[0] : Cheapest(legal, trump);
     }
