@@ -94,7 +94,7 @@ public class BotPlayer
         {
             // Answers at once on coming back, but only when it is this seat's turn in an
             // unfinished deal with cards in hand.
-            case "back" when Lines.IsBack(line, out var backWho) && backWho == Mirror.Me && Mirror.Turn == Mirror.Me && Mirror.Phase != DealPhase.Done && Mirror.View().Hand.Count > 0:
+            case "back" when Lines.IsBack(line, out var backWho) && backWho == Mirror.Me && Mirror.Turn == Mirror.Me && Mirror.Phase != DealPhase.Finished && Mirror.View().Hand.Count > 0:
                 // The answer given on coming back is remembered, so the turn
                 // line that follows does not ask the same question again.
                 _answeredOnBack = Decision();
@@ -198,11 +198,11 @@ public class BotPlayer
     private void Answer()
     {
         var view = Mirror.View();
-        if (view.CanCallNaras && ChooseCall(view) is { } call and not Call.None)
+        if (view.CanCallNaras && ChooseCall(view) is { } call and not Call.Hokm)
             Say(Lines.Call(call));
         else if (view.CanCallMiddle && CallsMiddle(view))
             Say("middle");
-        else if (view.Phase == DealPhase.Declaring)
+        else if (view.Phase == DealPhase.NamingTrump)
             Say(Lines.Hokm(ChooseTrump(view)));
         else if (view.Early is not null)
             return;

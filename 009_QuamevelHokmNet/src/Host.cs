@@ -218,7 +218,7 @@ public sealed partial class Host
         if (!Holds(from, word)) return;
         if (TooMuch(_saidLately[(int)from], SaysPerSpell)) return;
         // Sayings are held back only while a trick is underway in the one-card play phase.
-        if (SayingsWait && Game?.Deal is { Phase: DealPhase.OneCardPlay, CurrentTrick: { Count: > 0 } trick }
+        if (SayingsWait && Game?.Deal is { Phase: DealPhase.Playing, CurrentTrick: { Count: > 0 } trick }
             && !trick.IsComplete)
         {
             // Each seat may have at most two sayings held back during a trick; more are dropped.
@@ -289,6 +289,35 @@ public sealed partial class Host
         }
     }
 
+    /// <summary>
+    /// When the table lets it, the seats vote on playing naras and saras; enough yeses turn it on
+    /// for the whole game.
+    /// </summary>
+    async Task VoteOnNaras()
+    {
+        if (!NarasVote || _rules.Naras) return;
+        var votes = new bool?[4];
+        _cord.TellAll(Lines.VoteAsk(Seconds(VoteClock)));
+        var clock = Stopwatch.StartNew();
+        while (Array.IndexOf(votes, null) >= 0)
+        {
+            var left = VoteClock - clock.Elapsed;
+            if (left <= TimeSpan.Zero) break;
+            var heard = await Listen(left);
+            if (heard is null) break;
+            var (seat, line) = heard.Value;
+            if (!Lines.IsVote(line, out var yes)) { Chatter(seat, line); continue; }
+            // Only a seat's first vote counts.
+            if (votes[(int)seat] is not null) continue;
+            votes[(int)seat] = yes;
+            _cord.TellAll(Lines.Voted(seat, yes));
+        }
+
+        var on = votes.Count(vote => vote == true) >= VotesToTurnOn;
+        if (on) _rules = _rules with { Naras = true };
+        _cord.TellAll(Lines.VoteOver(on));
+    }
+
     async Task PlayTheGame()
     {
         var opening = await Shuffle();
@@ -303,14 +332,14 @@ public sealed partial class Host
     {
         while (true)
         {
-            if (Game!.Deal.Phase == DealPhase.HandComplete)
+            if (Game!.Deal.Phase == DealPhase.Finished)
             {
                 await EndHand();
                 if (Game.Winner is not null) break;
                 continue;
             }
 
-            if (Game.Deal.Phase == DealPhase.Drawing) await NameHokm();
+            if (Game.Deal.Phase == DealPhase.NamingTrump) await NameHokm();
             else await OneCard();
         }
 
@@ -658,6 +687,44 @@ public sealed partial class Host
         TellTheFirst();
     }
 
+    /// <summary>Whether this hand's hakem was drawn for, which is the first hand of a drawn game.</summary>
+    bool Drew => Game!.Drawn is not null && Game.Hands.Count == 0;
+
+    /// <summary>
+    /// The hakem's partner cuts the pack. A chair that knows the cut is asked and given
+    /// <see cref="CutClock"/>; one that does not, or is gone, has the table cut for it.
+    /// </summary>
+    async Task CutThePack()
+    {
+        if (!_rules.TahBor) return;
+        var cutter = Seats.Partner(Game!.Deal.Hakem);
+        if (_cord.Gone(cutter) || !_knowsCut[(int)cutter])
+        {
+            // Under pacing the table waits for the pack to reach a chair that is there.
+            if (Paced && Touchable(cutter)) await Linger((Drew ? CutReachedAfterDraw : CutReached) - _sinceHakem!.Elapsed);
+            MakeTheCut(cutter, null, false);
+            return;
+        }
+
+        _cord.TellAll(Lines.CutAsk(cutter, (int)CutClock.TotalMilliseconds));
+        var clock = Stopwatch.StartNew();
+        while (true)
+        {
+            var left = CutClock + CutGrace - clock.Elapsed;
+            if (left <= TimeSpan.Zero) break;
+            var heard = await Listen(left);
+            if (heard is null) break;
+            var (seat, line) = heard.Value;
+            if (seat == cutter && Lines.IsCut(line, out var cards) && Cutting.Allowed(cards))
+            {
+                MakeTheCut(cutter, cards, true);
+                return;
+            }
+            Chatter(seat, line);
+        }
+        MakeTheCut(cutter, null, true);
+    }
+
     /// <summary>Each seat's first cards, and how many were dealt.</summary>
     void TellTheFirst()
     {
@@ -703,8 +770,8 @@ public sealed partial class Host
         TellTurn(seat);
         var view = Game.ViewFor(seat);
         var suit = _cover.ChooseTrump(view);
-        var calls = view.CanCallNaras ? _cover.ChooseCall(view) : Call.None;
-        var middle = calls == Call.None && view.CanCallMiddle && _cover.CallsMiddle(view);
+        var calls = view.CanCallNaras ? _cover.ChooseCall(view) : Call.Hokm;
+        var middle = calls == Call.Hokm && view.CanCallMiddle && _cover.CallsMiddle(view);
         var clock = Stopwatch.StartNew();
         var said = false;
         // At most three wrong lines are answered; after that, or on timeout, the cover brain's
@@ -719,11 +786,11 @@ public sealed partial class Host
             // back in gets a full turn.
             if (line == "sitin") { clock.Restart(); TellTurn(seat); tries--; continue; }
             // A named hokm overrides any call or middle that the cover brain had chosen.
-            if (Lines.IsHokm(line, out var named)) { suit = named; middle = false; calls = Call.None; said = true; break; }
+            if (Lines.IsHokm(line, out var named)) { suit = named; middle = false; calls = Call.Hokm; said = true; break; }
             if (Lines.IsCall(line, out var calling) && view.CanCallNaras)
             { calls = calling; middle = false; said = true; break; }
             if (line == "middle" && view.CanCallMiddle)
-            { calls = Call.None; middle = true; said = true; break; }
+            { calls = Call.Hokm; middle = true; said = true; break; }
             _cord.Tell(seat, Lines.No(
                 line == "middle" ? "this table does not play the partner's middle"
                 : Lines.IsCall(line, out _) ? "this table does not play naras and saras" : "say hokm and a suit"));
@@ -733,7 +800,7 @@ public sealed partial class Host
         // brain counts as running out.
         if (said) InTime(seat); else RanOut(seat);
 
-        if (calls != Call.None)
+        if (calls != Call.Hokm)
         {
             Game.NameCall(seat, calls);
             _cord.TellAll(Lines.NoHokm(seat, calls));
@@ -750,7 +817,7 @@ public sealed partial class Host
         }
 
         // A call of naras or saras has no trump, so no hokm line is told for it.
-        if (calls == Call.None) _cord.TellAll(Lines.Hokm(seat, suit));
+        if (calls == Call.Hokm) _cord.TellAll(Lines.Hokm(seat, suit));
         foreach (var each in Seats.All)
             _cord.Tell(each, Lines.Hand(deal.HandOf(each)));
         _cord.TellAll(Lines.Dealt(deal.HandOf(seat).Count));
@@ -887,11 +954,29 @@ public sealed partial class Host
 
         if (Paced) await Linger(TrickShown);
         // A tea break is only taken between tricks and never in the middle of a led run.
-        if (_teaAsked is not null && deal.Phase == DealPhase.OneCardPlay && !deal.InRun)
+        if (_teaAsked is not null && deal.Phase == DealPhase.Playing && !deal.InRun)
             await TeaBreak();
     }
 
     string TeasLine() => Lines.Teas(TeaBreaks, _glasses[0] + _glasses[2], _glasses[1] + _glasses[3]);
+
+    /// <summary>
+    /// A seat with a glass left asks for a tea break: the other seats that are there are asked, and
+    /// the break is agreed once they all say yes.
+    /// </summary>
+    void AskForTea(Seat from)
+    {
+        if (TeaBreaks <= 0 || Game is null || Game.Winner is not null || _glasses[(int)from] <= 0
+            || _kettle is not null || _teaAsked is not null || _break is not null || _teaRefused[(int)from]) return;
+        var waiting = Seats.All.Where(seat => seat != from && !_cord.Gone(seat)).ToHashSet();
+        if (waiting.Count == 0)
+        {
+            TeaAgreed(from);
+            return;
+        }
+        _kettle = (from, waiting, Stopwatch.StartNew());
+        _cord.TellAll(Lines.Kettle(from, Seconds(TeaWait), waiting));
+    }
 
     /// <summary>
     /// A no ends the kettle at once; once every seat waited on said yes, the break is agreed.
@@ -1424,7 +1509,7 @@ public sealed partial class Host
         string? why = null;
         if (!MayCallOff) why = "a game is called off only at a circle's table";
         else if (Game is null) why = "a game is called off once its cards are dealt";
-        else if (Game.Deal.Phase == DealPhase.HandComplete) why = "this hand is over: ask in the next one";
+        else if (Game.Deal.Phase == DealPhase.Finished) why = "this hand is over: ask in the next one";
         else if (_calling is not null) why = "the table is already being asked";
         else if (_askedThisHand[(int)from]) why = "you have asked in this hand already";
 
@@ -1781,10 +1866,10 @@ public sealed partial class Host
         if (ended && !seeded) throw new HokmWireException("the hand's end was told and its seed was not");
         // A seed is only told once a hand is over, so a seed for a hand still in play cannot come
         // from this host.
-        if (seeded && phase != DealPhase.HandComplete) throw new HokmWireException("a seed was said for a hand that is not over");
+        if (seeded && phase != DealPhase.Finished) throw new HokmWireException("a seed was said for a hand that is not over");
         // After the hokm is named the rest of the cards are dealt and announced, so play cannot
         // have started without a full "dealt" line.
-        if (phase == DealPhase.OneCardPlay && !dealt) throw new HokmWireException("the hokm was said and the cards that follow it were not dealt");
+        if (phase == DealPhase.Playing && !dealt) throw new HokmWireException("the hokm was said and the cards that follow it were not dealt");
 
         for (int i = 0; i < 4; i++)
         {

@@ -239,7 +239,7 @@ public static class Lines
 
     public static bool IsCall(string line, out Call call)
     {
-        call = Core.Call.None;
+        call = Core.Call.Hokm;
         var words = Words(line);
         return words is { Length: 2 } && words[0] == "call" && ReadCall(words[1], out call);
     }
@@ -250,7 +250,7 @@ public static class Lines
         {
             Core.Call.Saras => "saras",
             Core.Call.Naras => "naras",
-            Core.Call.Tak => "tak",
+            Core.Call.TakNaras => "tak",
             _ => throw new ArgumentOutOfRangeException(nameof(call), "a hokm is said by its suit"),
         };
     }
@@ -261,11 +261,11 @@ public static class Lines
         {
             "saras" => Core.Call.Saras,
             "naras" => Core.Call.Naras,
-            "tak" => Core.Call.Tak,
-            _ => Core.Call.None,
+            "tak" => Core.Call.TakNaras,
+            _ => Core.Call.Hokm,
         };
-        // None is the failure value, so a word that is not a call reads as false.
-        return call != Core.Call.None;
+        // Hokm is the failure value, so a word that is not a call reads as false.
+        return call != Core.Call.Hokm;
     }
 
     public static string NoHokm(Seat seat, Call call) => "call " + Word(seat) + " " + Word(call);
@@ -273,7 +273,7 @@ public static class Lines
     public static bool IsNoHokm(string line, out Seat seat, out Call call)
     {
         seat = Seat.South;
-        call = Core.Call.None;
+        call = Core.Call.Hokm;
         var words = Words(line);
         return words is { Length: 3 }
             && words[0] == "call"

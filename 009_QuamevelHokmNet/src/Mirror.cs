@@ -135,7 +135,7 @@ public sealed partial class Mirror
     public Seat PackHolder { get; private set; }
     public (Seat Said, int? At, bool ByTheTable, int Left)? TahBor { get; private set; }
 
-    public DealPhase Phase { get; private set; } = DealPhase.ChoosingTrump;
+    public DealPhase Phase { get; private set; } = DealPhase.NamingTrump;
     public Seat Turn { get; private set; }
     public bool MiddleOffered { get; private set; }
     public (Seat Cut, Card Card)? Middle { get; private set; }

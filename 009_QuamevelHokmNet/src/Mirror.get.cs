@@ -14,29 +14,29 @@ public sealed partial class Mirror
         Seat leader = _trick.Count > 0 ? _trick[0].Seat : Hakem;
 
         return new SeatView(
-            Seat: seat,
+            Me: seat,
             Hakem: Hakem,
             Trump: Trump,
             Phase: Phase,
             Turn: Turn,
             Hand: _hand.ToArray(),
-            CurrentTrick: _trick.ToArray(),
-            TrickLed: leader,
-            MyTricks: _tricks[(int)side],
-            OtherTricks: _tricks[(int)Seats.Other(side)],
+            Trick: _trick.ToArray(),
+            TrickLeader: leader,
+            TricksUs: _tricks[(int)side],
+            TricksThem: _tricks[(int)Seats.Other(side)],
             Played: _played.ToArray(),
             Legal: Legal(),
             CardsLeft: _left.ToArray(),
             Direction: _rules.Direction,
-            TricksToWin: _rules.TricksToWinHand,
-            MiddleOfMine: Middle is { } said ? said.Card : null,
-            MiddleExchangedForMe: MiddleOffered && _rules.DealBatches.Count > 0 && _rules.DealBatches[0] > 2,
+            TricksToWinHand: _rules.TricksToWinHand,
+            Middle: Middle is { } said ? said.Card : null,
+            MiddleOffered: MiddleOffered && _rules.DealBatches.Count > 0 && _rules.DealBatches[0] > 2,
             MiddleLying: MiddleLying,
             EarlyOffered: EarlyOffered,
             Early: Early,
             EarlyDown: Seats.All.Where(seat => _earlyDown![(int)seat]).ToArray(),
-            EarlyCooldown: _earlyAgainAt,
-            RunsOpen: RunsOpen(),
+            EarlyAgainAt: _earlyAgainAt,
+            Runs: RunsOpen(),
             Run: Run,
             RunBy: RunBy,
             Call: Call,
@@ -49,7 +49,7 @@ public sealed partial class Mirror
     /// </summary>
     private IReadOnlyList<IReadOnlyList<Card>> RunsOpen() =>
         Me is { } mine && Phase == DealPhase.Playing && Turn == mine && _trick.Count == 0
-            && RunBy is null && Early is null && (Trump is not null || Call != Call.None)
+            && RunBy is null && Early is null && (Trump is not null || Call != Call.Hokm)
             ? Runs.Open(_hand, Trump, _played.Select(play => play.Card), Call)
             : Array.Empty<IReadOnlyList<Card>>();
 
@@ -176,7 +176,7 @@ public sealed partial class Mirror
         Hakem = hakem;
         Turn = hakem;
         Trump = null;
-        Call = Call.None;
+        Call = Call.Hokm;
         Middle = null;
         MiddleLying = false;
         Early = null;
@@ -184,7 +184,7 @@ public sealed partial class Mirror
         _earlyAgainAt = 0;
         EndRun();
         _runs.Clear();
-        Phase = DealPhase.ChoosingTrump;
+        Phase = DealPhase.NamingTrump;
         Opening = false;
         LastTrick = Array.Empty<CardPlay>();
         LastTrickWinner = null;
@@ -313,7 +313,7 @@ public sealed partial class Mirror
 
         // A call counts only when the hakem named it, and only at a table that offers rounds with
         // no hokm.
-        if (Call != Call.None && _namedBy == Hakem)
+        if (Call != Call.Hokm && _namedBy == Hakem)
         {
             if (!NarasOffered)
             {

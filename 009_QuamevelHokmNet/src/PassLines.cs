@@ -165,6 +165,24 @@ public static partial class PassLines
     /// </summary>
     public static IReadOnlyList<string> Things(string gift) => gift == NoGift ? [] : gift.Split(',', StringSplitOptions.RemoveEmptyEntries);
 
+    /// <summary>
+    /// One thing of a gift, "kind:what": a good by its name, a chest by its name, or a number of
+    /// coins above zero.
+    /// </summary>
+    public static bool ReadGift(string thing, out string kind, out string what)
+    {
+        var colon = thing.IndexOf(':');
+        kind = colon > 0 ? thing[..colon] : string.Empty;
+        what = colon > 0 ? thing[(colon + 1)..] : string.Empty;
+        return kind switch
+        {
+            CoinsGift => Long(what, out var coins) && coins > 0,
+            GoodGift or ChestGift => what.Length is > 0 and <= LongestName
+                && what.All(letter => letter is >= 'a' and <= 'z' or >= 'A' and <= 'Z' or >= '0' and <= '9' or '-' or '.' or '@' or '*'),
+            _ => false,
+        };
+    }
+
     public static (string Family, IReadOnlyList<string> Ranks, IReadOnlyList<string> Cards)? Cards(string what)
     {
         var at = what.IndexOf('@');

@@ -31,7 +31,7 @@ public sealed class Tempers
     /// <summary>kind is what a partner throws asking, and is the whole of a Partner's repertoire.</summary>
     public Tempers(IEnumerable<string>? kind = null, Random? dice = null)
     {
-        _kind = (kind ?? ThrowLines.All.Where(t => t.Family is ThrowLines.Family.Chirpy or ThrowLines.Family.Spiteful or ThrowLines.Family.Vain).Select(t => t.Name)).ToArray();
+        _kind = (kind ?? ThrowLines.All.Where(t => t.Family is ThrowLines.Family.Offering or ThrowLines.Family.Fall or ThrowLines.Family.Shower).Select(t => t.Name)).ToArray();
         if (_kind.Length == 0) throw new ArgumentException("a partner needs something kind to throw", nameof(kind));
         _dice = dice ?? new Random();
     }
