@@ -1,0 +1,187 @@
+using Quamevel.Cards;
+using Quamevel.Hokm.Bots;
+using Quamevel.Hokm.Core;
+using Xunit;
+
+namespace Quamevel.Tests;
+
+/// <summary>The Hokm rules and the bots that play them.</summary>
+public class HokmGameTests
+{
+    [Fact]
+    public void BotsStepAWholeGameFromTheDrawToAWinner()
+    {
+        var game = new HokmGame(HokmRules.Standard, new SeededRandom(7));
+        var table = new AutoTable(game, Brains.Road());
+        table.PlayOut();
+
+        Assert.NotNull(game.Drawn);
+        Assert.Equal(game.Drawn!.Value.Hakem, game.Hands[0].Hakem);
+        Assert.NotNull(game.Winner);
+        Assert.True(game.Score(game.Winner!.Value) >= HokmRules.Standard.HandsToWinGame);
+        Assert.Equal(game.Hands.Count, game.Rounds.Count);
+        Assert.Null(table.Waiting);
+    }
+
+    [Theory]
+    [InlineData("Road")]
+    [InlineData("StandIn")]
+    [InlineData("Table")]
+    [InlineData("Star")]
+    [InlineData("Judge")]
+    public void EachBrainBidsAndPlaysOnlyWhatTheRulesAllow(string which)
+    {
+        IPlayerBrain brain = which switch
+        {
+            "Road" => Brains.Road(),
+            "StandIn" => Brains.StandIn(),
+            "Table" => Brains.Table(),
+            "Star" => Brains.Star(),
+            _ => Brains.Judge(),
+        };
+        // Naras is on, so the calls played without a trump are offered too; the game refuses any
+        // card that does not follow, so a hand played out is a hand of legal moves.
+        var rules = HokmRules.Standard with { Naras = true, HandsToWinGame = 1 };
+        var game = new HokmGame(rules, new SeededRandom(11));
+        new AutoTable(game, brain).PlayOut();
+
+        Assert.NotNull(game.Winner);
+        Assert.Equal(DealPhase.Finished, game.Deal.Phase);
+    }
+
+    [Fact]
+    public void CoachGivesAdviceOnAPlayedHand()
+    {
+        var game = new HokmGame(HokmRules.Standard with { HandsToWinGame = 1 }, new SeededRandom(3));
+        new AutoTable(game, Brains.Table()).PlayOut();
+        var view = game.ViewFor(Seat.South);
+
+        var advice = Coach.Review(view, Brains.Judge());
+
+        Assert.True(advice.Trick >= -1 && advice.Trick < view.Played.Count / 4);
+        if (advice.Mine is { } mine) Assert.Contains(view.Played, play => play.Seat == Seat.South && play.Card == mine);
+        else Assert.Contains(advice.Kind, new[] { AdviceKind.WellPlayed, AdviceKind.TheirCards });
+    }
+
+    /// <summary>A deck that deals each seat the cards given for it, in the order the batches go round from the hakem.</summary>
+    static Card[] Stacked(HokmRules rules, Seat hakem, Dictionary<Seat, IEnumerable<Card>> hands)
+    {
+        var left = Seats.All.ToDictionary(seat => seat, seat => new Queue<Card>(hands[seat]));
+        var deck = new List<Card>();
+        foreach (var batch in rules.DealBatches)
+            foreach (var seat in Seats.Around(hakem, rules.Direction))
+                for (var i = 0; i < batch; i++) deck.Add(left[seat].Dequeue());
+        return deck.ToArray();
+    }
+
+    static IEnumerable<Card> All(Suit suit) => Thirteen.Ranks.Select(rank => new Card(suit, rank));
+
+    static readonly Dictionary<Seat, IEnumerable<Card>> OneSuitEach = new()
+    {
+        [Seat.South] = All(Suit.Spades), [Seat.East] = All(Suit.Clubs), [Seat.North] = All(Suit.Hearts), [Seat.West] = All(Suit.Diamonds),
+    };
+
+    [Fact]
+    public void ACardThatDoesNotFollowSuitIsRefused()
+    {
+        var rules = HokmRules.Standard;
+        var pack = Deck.Ordered();
+        // South holds low clubs and low diamonds, East the high ones; North hearts, West spades.
+        var deal = new Deal(rules, Seat.East, Stacked(rules, Seat.East, new()
+        {
+            [Seat.South] = pack[0..7].Concat(pack[13..19]),
+            [Seat.East] = pack[7..13].Concat(pack[19..26]),
+            [Seat.North] = All(Suit.Hearts),
+            [Seat.West] = All(Suit.Spades),
+        }));
+        deal.NameTrump(Seat.East, Suit.Hearts);
+        var lead = deal.HandOf(Seat.East)[0];
+        Assert.Equal(Suit.Clubs, lead.Suit);
+        deal.Play(Seat.East, lead);
+
+        // North cannot follow clubs, so its whole hand may go; West may not play out of turn.
+        Assert.Equal(deal.HandOf(Seat.North), deal.LegalMoves(Seat.North));
+        Assert.Throws<HokmRuleException>(() => deal.Play(Seat.West, deal.HandOf(Seat.West)[0]));
+        deal.Play(Seat.North, deal.HandOf(Seat.North)[0]);
+        deal.Play(Seat.West, deal.HandOf(Seat.West)[0]);
+
+        var diamond = deal.HandOf(Seat.South).First(card => card.Suit == Suit.Diamonds);
+        var error = Assert.Throws<HokmRuleException>(() => deal.Play(Seat.South, diamond));
+        Assert.Contains("has to follow", error.Message);
+        Assert.All(deal.LegalMoves(Seat.South), card => Assert.Equal(Suit.Clubs, card.Suit));
+        // The trick goes to North's trump.
+        deal.Play(Seat.South, deal.LegalMoves(Seat.South)[0]);
+        Assert.Equal(Seat.North, deal.Turn);
+    }
+
+    [Theory]
+    // South is hakem and sweeps with the trump: a kot.
+    [InlineData(Seat.South, true, false, 2)]
+    // East is hakem and South's side sweeps it: a shah kot.
+    [InlineData(Seat.East, true, true, 3)]
+    public void ATrumpCallSweptIsScoredAsAKot(Seat hakem, bool kot, bool shahKot, int hands)
+    {
+        var rules = HokmRules.Standard;
+        var deal = new Deal(rules, hakem, Stacked(rules, hakem, OneSuitEach));
+        deal.NameTrump(hakem, Suit.Spades);
+        while (deal.Phase == DealPhase.Playing) deal.Play(deal.Turn, deal.LegalMoves(deal.Turn)[0]);
+
+        var result = deal.Result!.Value;
+        Assert.Equal(Team.NorthSouth, result.Winner);
+        Assert.Equal(7, result.WinnerTricks);
+        Assert.Equal(0, result.LoserTricks);
+        Assert.Equal(kot, result.Kot);
+        Assert.Equal(shahKot, result.ShahKot);
+        Assert.Equal(hands, result.Hands);
+    }
+
+    [Theory]
+    // Hokm: the ace is highest; naras turns the order over; tak-naras turns it but keeps the ace on top.
+    [InlineData(Call.Hokm, "AH")]
+    [InlineData(Call.Naras, "2H")]
+    [InlineData(Call.TakNaras, "AH")]
+    [InlineData(Call.Saras, "AH")]
+    public void TheCallDecidesWhichCardTakesTheTrick(Call call, string winner)
+    {
+        Card.TryParse("5H", out var five);
+        Card.TryParse("AH", out var ace);
+        Card.TryParse("2H", out var two);
+        Card.TryParse("KS", out var off);
+        var plays = new[] { new CardPlay(Seat.South, five), new CardPlay(Seat.East, ace), new CardPlay(Seat.North, two), new CardPlay(Seat.West, off) };
+        Card.TryParse(winner, out var expected);
+        Assert.Equal(expected, TrickRules.Best(plays, null, call).Card);
+    }
+
+    [Fact]
+    public void ANarasCallIsPlayedWithoutATrumpAndNeverScoresAKot()
+    {
+        var rules = HokmRules.Standard with { Naras = true };
+        var deal = new Deal(rules, Seat.South, Stacked(rules, Seat.South, OneSuitEach));
+        Assert.Throws<HokmRuleException>(() => deal.NameCall(Seat.East, Call.Naras));
+        Assert.Throws<HokmRuleException>(() => deal.NameCall(Seat.South, Call.Hokm));
+        deal.NameCall(Seat.South, Call.Naras);
+        Assert.Null(deal.Trump);
+        while (deal.Phase == DealPhase.Playing) deal.Play(deal.Turn, deal.LegalMoves(deal.Turn)[0]);
+        // South leads spades nobody can follow, so it takes every trick, yet naras scores one hand.
+        Assert.False(deal.Result!.Value.Kot);
+        Assert.Equal(1, deal.Result.Value.Hands);
+    }
+
+    [Fact]
+    public void RunsAreOpenedFromTheTopOnlyTwoInTrumpOrExactlyThreeOutside()
+    {
+        Card C(string text) { Card.TryParse(text, out var card); return card; }
+        var hand = new[] { C("AS"), C("KS"), C("AH"), C("KH"), C("QH"), C("AD"), C("KD"), C("QD"), C("JD"), C("QC") };
+
+        var open = Runs.Open(hand, Suit.Spades, []);
+
+        // Spades is trump: two from the top. Hearts: exactly three. Diamonds run four, too long
+        // outside the trump. Clubs: no ace or king, so no run from the top.
+        Assert.Equal(2, open.Count);
+        Assert.Contains(open, run => run.SequenceEqual(new[] { C("AS"), C("KS") }));
+        Assert.Contains(open, run => run.SequenceEqual(new[] { C("AH"), C("KH"), C("QH") }));
+        Assert.False(Runs.Allowed(hand, Suit.Spades, [], new[] { C("AD"), C("KD"), C("QD") }));
+        // Once the ace of clubs and the king are gone, the queen is on top.
+        Assert.True(Runs.Allowed(hand.Append(C("JC")).Append(C("10C")).ToArray(), Suit.Spades, [C("AC"), C("KC")], new[] { C("QC"), C("JC"), C("10C") }));
+    }
+}
