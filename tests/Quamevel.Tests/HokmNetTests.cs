@@ -12,9 +12,9 @@ public class HokmNetTests
     static readonly HokmRules Short = HokmRules.Standard with { HandsToWinGame = 3 };
 
     /// <summary>Four chairs whose players said hello and left: the host's brain covers every seat.</summary>
-    sealed class LeftChairs(bool hellos) : ITableCord
+    sealed class LeftChairs(bool hellos, params Said[] then) : ITableCord
     {
-        readonly Queue<Said> _coming = new(hellos ? Seats.All.Select(seat => new Said(seat, Lines.Hello("p" + (int)seat))) : []);
+        readonly Queue<Said> _coming = new((hellos ? Seats.All.Select(seat => new Said(seat, Lines.Hello("p" + (int)seat))) : []).Concat(then));
         public List<string> Told { get; } = new();
         public Task<Said?> Hear(TimeSpan within) => Task.FromResult<Said?>(_coming.TryDequeue(out var said) ? said : null);
         public void Tell(Seat seat, string line) { }
@@ -79,5 +79,40 @@ public class HokmNetTests
 
         Assert.False(watcher.Honest);
         Assert.Contains(watcher.Complaints, complaint => complaint.Contains("not the one it promised"));
+    }
+
+    [Theory]
+    [InlineData(true, true)]
+    [InlineData(true, false)]
+    public async Task TwoYesVotesTurnNarasOnForTheGame(bool first, bool second)
+    {
+        var chairs = new LeftChairs(true, new Said(Seat.South, Lines.Vote(first)), new Said(Seat.East, Lines.Vote(second)),
+            new Said(Seat.South, Lines.Vote(!first)));
+        var host = new Host(Short, chairs, Brains.Road()) { NarasVote = true, VoteClock = TimeSpan.FromSeconds(1) };
+        await host.Play().WaitAsync(TimeSpan.FromSeconds(10));
+
+        var on = first && second;
+        Assert.Equal(on, host.Game!.Rules.Naras);
+        Assert.Contains(Lines.VoteOver(on), chairs.Told);
+        // A seat's second vote is not counted.
+        Assert.Equal(2, chairs.Told.Count(line => Lines.Verb(line) == "voted"));
+        Assert.Equal(on, chairs.Told.Contains("rule naras"));
+    }
+
+    [Fact]
+    public async Task TheTableCutsThePackForAHakemsPartnerWhoIsGone()
+    {
+        var (host, said) = await Played();
+        var cuts = said.Where(line => Lines.IsCutMade(line, out _, out _, out _)).ToList();
+
+        Assert.Equal(host.Openings.Count, cuts.Count);
+        for (var hand = 0; hand < cuts.Count; hand++)
+        {
+            Lines.IsCutMade(cuts[hand], out var cutter, out var cards, out var byTheHost);
+            Assert.True(byTheHost);
+            Assert.Equal(Seats.Partner(host.Game!.Hands[hand].Hakem), cutter);
+            Assert.Equal(Cutting.ByTheTable(host.Openings[hand].Seed), cards);
+        }
+        Assert.DoesNotContain(said, line => Lines.Verb(line) == "cutting");
     }
 }
