@@ -22,6 +22,19 @@ public static partial class Keeper
     static readonly System.TimeSpan Thinking = System.TimeSpan.FromMilliseconds(1500);
 
     /// <summary>
+    /// Opens the doorway a kept table listens on. When the port asked for is already held (another
+    /// table is kept on this machine), the door opens on a free one; the beacon says which.
+    /// </summary>
+    internal static Doorway Door(IPAddress on, int port)
+    {
+        try { return new Doorway(on, port); }
+        catch (SocketException e) when (e.SocketErrorCode == SocketError.AddressAlreadyInUse && port != 0)
+        {
+            return new Doorway(on, 0);
+        }
+    }
+
+    /// <summary>
     /// Keeps a table on this machine. It opens and announces a doorway, fills the chairs
     /// nobody took with bots, and plays with the door open for those who come back.
     /// </summary>

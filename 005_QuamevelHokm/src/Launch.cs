@@ -11,4 +11,9 @@ public static class Launch {
 	public static string[] Said => Listens ? OS.GetCmdlineUserArgs() : Nothing;
 	public static string[] All => Listens ? OS.GetCmdlineArgs().Concat(OS.GetCmdlineUserArgs()).ToArray() : Nothing;
 	public static bool Sandbox => Said.Contains("--sandbox");
+
+	/// <summary>
+	/// Keeps the language now spoken in the settings file, so the next launch opens in it.
+	/// </summary>
+	public static void Save() => Session.Language = Words.Code;
 }

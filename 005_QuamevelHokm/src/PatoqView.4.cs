@@ -449,11 +449,7 @@ public partial class PatoqView : Control
                     if (up.Position.X >= lefts[place] && up.Position.X <= lefts[place] + widths[place])
                     {
                         var reading = accounts[place];
-                        Scene.Go(new Godot.Collections.Array<Node>
-                        {
-                            Installation.Authored("res://scene/AccountView.tscn")
-                                .Go(node => ((AccountView)node).Reading = reading)
-                        });
+                        ShowTheirCard(reading, names[place]);
                         break;
                     }
                 }
@@ -497,11 +493,7 @@ public partial class PatoqView : Control
                         > H * 0.012f)
                         down = null;
                     else
-                        Scene.Go(new Godot.Collections.Array<Node>
-                        {
-                            Installation.Authored("res://scene/AccountView.tscn")
-                                .Go(node => ((AccountView)node).Reading = account)
-                        });
+                        ShowTheirCard(account, row.Handle);
                 }
             };
         }
