@@ -1,3 +1,4 @@
+using FileAccess = Godot.FileAccess;
 using System.Globalization;
 using Godot;
 

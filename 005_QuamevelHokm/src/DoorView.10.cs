@@ -204,7 +204,7 @@ public partial class DoorView : Control
 
         panel.AddChild(Look.Text("or type the code", new Rect2(right, 250, 420, 26), 16, Look.BoneDim));
 
-        _code = Look.Field("4821", 26, 4, keyboard: LineEdit.VirtualKeyboardTypeEnum.Number);
+        _code = Look.Field("4821", 26, 4, keys: LineEdit.VirtualKeyboardTypeEnum.Number);
         _code.Position = new Vector2(right, 282);
         _code.Size = new Vector2(150, 54);
         _code.Alignment = HorizontalAlignment.Center;
@@ -252,7 +252,7 @@ public partial class DoorView : Control
     void PlayOnline()
     {
         // A table already kept online is reopened instead of starting a second one.
-        var own = LiveTables.Own(watching: false);
+        var own = LiveTables.Own(pasur: false);
         if (own != null)
         {
             LiveTables.Open(own, GetTree());
@@ -433,7 +433,7 @@ public partial class DoorView : Control
                 new Rect2(30, 64, 500, 60), 15);
 
             var box = Look.Field("you@example.com", DoorLineSize, 254,
-                keyboard: LineEdit.VirtualKeyboardTypeEnum.EmailAddress);
+                keys: LineEdit.VirtualKeyboardTypeEnum.EmailAddress);
             box.Position = new Vector2(30, 140);
             box.Size = new Vector2(500, 52);
             // Typed text survives a rebuild of the panel; only with none does the stored address
@@ -467,7 +467,7 @@ public partial class DoorView : Control
             // not only while the six are what was sent: a code the field
             // cuts down to four is a code that cannot be typed in full.
             var digits = Look.Field(new string('0', Math.Max(1, _online.CodeDigits)), 30, _online.CodeDigits,
-                keyboard: LineEdit.VirtualKeyboardTypeEnum.Number);
+                keys: LineEdit.VirtualKeyboardTypeEnum.Number);
             digits.Position = new Vector2(30, 140);
             digits.Size = new Vector2(240, 58);
             digits.Alignment = HorizontalAlignment.Center;

@@ -40,7 +40,7 @@ public partial class DoorView : Control
         list.AddThemeFontSizeOverride("font_size", DoorLineSize);
         for (var i = 0; i < offered.Count; i++)
         {
-            words.AddItem(offered[i].Display, i);
+            words.AddItem(offered[i].Name, i);
             // Only the entry whose code matches the current language is selected; with no match
             // the button keeps its default selection.
             if (offered[i].Code == Words.Code)
@@ -1025,21 +1025,5 @@ public partial class DoorView : Control
             return;
         }
         _sash.Wire = _online;
-    }
-
-    private enum Panel
-    {
-        Doors,
-        Open,
-        Find,
-        About,
-        Settings,
-        Shelem,
-        Story,
-        CrossHouse,
-        HaftKhabis,
-        PasurKafi,
-        /// <summary>The provider page: signing in at the door, outside a game.</summary>
-        SignIn,
     }
 }

@@ -114,7 +114,7 @@ public partial class DoorView : Control
         }) { Kinds = new[] { Kit.Kind.Main, Kit.Kind.Plain } });
     }
 
-    private void PlayAlone()
+    private void PlayHokmAlone()
     {
         LetGo();
         Session.Source = Keeper.Alone(null);
@@ -139,7 +139,7 @@ public partial class DoorView : Control
         private static string Pack => CardArt.Houses;
 
         /// <summary>This suit's king, drawn from the chosen pack alone.</summary>
-        private Texture2D King => CardArt.Face(new Card(Suit, Rank.King), Pack);
+        private Texture2D King => CardArt.Face(new Quamevel.Cards.Card(Suit, Rank.King), Pack);
 
         /// <summary>The circular window in this medallion's own space — the section's centre and its
         /// width are scaled by the medallion's width, which is all the control knows about its size.</summary>
@@ -321,6 +321,12 @@ public partial class DoorView : Control
 
         private double _since;
         private string _soon;
+        // What the spot last showed, so the poll rebuilds it only when something changed.
+        private int _waiting = -1;
+        private string _said;
+        private string _badges;
+        private string _given;
+        private string _coming;
 
         /// <summary>
         /// Width of the shelf in chest units: three places plus one for each lead chest, with a

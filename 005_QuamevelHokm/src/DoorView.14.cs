@@ -401,8 +401,8 @@ public partial class DoorView : Control
                 WordsUnder
                     ? any ? Kit.EnamelNavy : new Color(0.33f, 0.24f, PassPlaqueHigh)
                     : Painted ? any ? Tiles.Cobalt : Tiles.InkSoft : new Color(Look.Cream, any ? 1f : 0.82f)
-                , alignment: HorizontalAlignment.Left,
-                vertical: Beside ? VerticalAlignment.Center : VerticalAlignment.Top,
+                , align: HorizontalAlignment.Left,
+                valign: Beside ? VerticalAlignment.Center : VerticalAlignment.Top,
                 font: face
             );
 
@@ -562,7 +562,7 @@ public partial class DoorView : Control
                 s.Y - size * 0.75f);
 
             // Night disc, cream numeral.
-            on.DrawCircle(pos, size * 0.72f, Night, true, -1f, true);
+            on.DrawCircle(pos, size * 0.72f, Look.Night, true, -1f, true);
             // The numeral is centred across a box twice the size wide around pos.
             on.DrawString(Bold,
                 new Vector2(pos.X - size, pos.Y + size * 0.36f), Words.N(many),
@@ -657,7 +657,7 @@ public partial class DoorView : Control
                                 HorizontalAlignment.Center,
                                 s.X,
                                 size,
-                                new Color(Night, 0.8f)
+                                new Color(Look.Night, 0.8f)
                             );
                         }
                     }
@@ -683,7 +683,7 @@ public partial class DoorView : Control
         {
             Color shadow = painted
                 ? new Color(Tiles.Ink, full ? 0.16f : Gap)
-                : new Color(Night, full ? 0.5f : 0.35f);
+                : new Color(Look.Night, full ? 0.5f : 0.35f);
 
             // Squashes the circle into an ellipse with the spot's aspect ratio, centred in it. The
             // transform is reset afterwards so later drawing is not distorted.
@@ -691,9 +691,18 @@ public partial class DoorView : Control
             on.DrawCircle(Vector2.Zero, s.X * 0.48f, shadow, true, -1f, true);
             on.DrawSetTransform(Vector2.Zero);
         }
+        /// <summary>A filled plate, its top corners rounded by <paramref name="top"/> and its bottom ones by <paramref name="bottom"/>.</summary>
+        private static StyleBoxFlat Plate(Color fill, float top, float bottom)
+        {
+            var plate = new StyleBoxFlat { BgColor = fill, AntiAliasing = true };
+            plate.CornerRadiusTopLeft = plate.CornerRadiusTopRight = Mathf.RoundToInt(top);
+            plate.CornerRadiusBottomLeft = plate.CornerRadiusBottomRight = Mathf.RoundToInt(bottom);
+            return plate;
+        }
+
         private static void DrawChest(CanvasItem on, Vector2 s, bool lit, float alpha = 1f)
         {
-            Color shade = new Color(Night, 0.55f * alpha);
+            Color shade = new Color(Look.Night, 0.55f * alpha);
             Color wood = new Color(new Color("5a2e17"), alpha);
             Color face = new Color(new Color("74401f"), alpha);
             Color iron = new Color(lit ? GoldBright : Gold, alpha);

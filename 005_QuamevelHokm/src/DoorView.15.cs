@@ -60,7 +60,7 @@ public partial class DoorView : Control
             Games = Games.Select(game => (Word: game.Word, Key: game.Key)).ToArray(),
             At = Array.FindIndex(Games, game => game == Chosen),
             Pool = pool,
-            Turned = Choose,
+            Turned = TurnedTo,
             Stood = CompleteDisc,
             Opened = OpenTheMedal,
         };
@@ -75,12 +75,12 @@ public partial class DoorView : Control
             int w = way;
             var hand = Bare(arrowSize * 1.3f, (c, b) => c.DrawTextureRect(arrow, new Rect2(Vector2.Zero, arrowSize), false));
             hand.Position = new Vector2(Middle(835 + w * 350), Top(342)) - hand.Size / 2f;
-            hand.Pressed += () => drum.Spin(w);
+            hand.Pressed += () => drum.Go(drum.Target + w);
             AddChild(hand);
         }
         yield return true;
 
-        if (LanternShown) AddChild(new PassPlaque { Position = new Vector2(FromLeft(24), Top(292)), Size = new Vector2(428, 150) * s, Open = ShowThePass, Pass = () => new PassSaid(SecretWay()) });
+        if (LanternShown) AddChild(new PassPlaque { Position = new Vector2(FromLeft(24), Top(292)), Size = new Vector2(428, 150) * s, Open = ShowThePass, Pass = () => Launch.Said.Contains("--pass-sample") ? DoorPass.Sample() : _online?.Pass });
 
         int n = Games.Length;
         float disc = 96 * s;
@@ -98,10 +98,10 @@ public partial class DoorView : Control
             var medalSize = new Vector2(disc, across * 1.3f);
             var medal = Bare(medalSize, (c, b) =>
             {
-                c.DrawTextureRect(emblem, new Rect2((b.X - across) / 2, (b.Y - across) / 2, across, across), false, Kermanshah.Warmest);
+                c.DrawTextureRect(emblem, new Rect2((b.X - across) / 2, (b.Y - across) / 2, across, across), false, Warmest);
             });
             medal.Position = new Vector2(dots[i], medalY) - medalSize / 2f;
-            medal.Pressed += () => drum.Turn(at);
+            medal.Pressed += () => drum.GoTo(at);
             AddChild(medal);
         }
         var ring = new FanusRing { Size = Size, MouseFilter = MouseFilterEnum.Ignore, Dots = dots, Y = medalY, Radius = across * 0.535f, Drum = drum };
@@ -115,7 +115,7 @@ public partial class DoorView : Control
         _title = new Drawn { Position = new Vector2(FromLeft(24), Top(6)), Size = new Vector2(port, 112 * s), MouseFilter = MouseFilterEnum.Ignore, Paint = (on, b) => DrawTheTitle(on, b) };
         AddChild(_title);
         var mark = new Vector2(108, 121) * s;
-        var suits = new[] { Suit.Said, Suit.Ousteay, Suit.Gol, Suit.Digh };
+        var suits = new[] { Suit.Diamonds, Suit.Hearts, Suit.Spades, Suit.Clubs };
         for (int i = 0; i < suits.Length; i++)
         {
             var suit = suits[i];
@@ -127,7 +127,7 @@ public partial class DoorView : Control
             yield return true;
         }
         int mottoSize = Mathf.RoundToInt(27 * s);
-        _motto = new Drawn { Position = new Vector2(FromLeft(24), Top(243)), Size = new Vector2(port, 40 * s), MouseFilter = MouseFilterEnum.Ignore, Paint = (on, b) => DrawMotto(on, b, mottoSize) };
+        _motto = new Drawn { Position = new Vector2(FromLeft(24), Top(243)), Size = new Vector2(port, 40 * s), MouseFilter = MouseFilterEnum.Ignore, Paint = (on, b) => DrawTheMotto(on, b, mottoSize) };
         AddChild(_motto);
 
         // the two niches, the Circle and the Bazaar, side by side at the right
@@ -197,7 +197,7 @@ public partial class DoorView : Control
         });
         help.MouseDefaultCursorShape = CursorShape.PointingHand;
         help.Position = new Vector2(left, bareAt);
-        help.Pressed += ShowHelp;
+        help.Pressed += ShowSupport;
         if (Session.SignedIn)
         {
             int askWorking = Session.HelpUnread;
@@ -231,7 +231,7 @@ public partial class DoorView : Control
         {
             Position = new Vector2(FromRight(1648) - boardWide, Bottom(918) - boardHigh),
             Size = new Vector2(boardWide, boardHigh),
-            Wire = Wire,
+            Wire = () => CupWire,
             Game = () => (_pasurChosen, _khabisChosen, _shelemChosen),
             OpenAll = ShowTheCups,
             OpenOne = ShowTheCupOf,
@@ -263,5 +263,74 @@ public partial class DoorView : Control
         if (turn >= 0 && float.TryParse(Launch.Said.ElementAtOrDefault(turn + 1), CultureInfo.InvariantCulture, out var hold)) drum.Hold(hold);
         RoomFromTheCommandLine();
         if (!_schoolShown && Launch.Said.Contains("--school")) { _schoolShown = true; SchoolView.Open(this); }
+    }
+
+    /// <summary>The warm ivory the lantern's medallions are lit with.</summary>
+    private static readonly Color Warmest = new("f6dfb4");
+
+    /// <summary>The door's one scale: design units to the screen, as <see cref="RaiseTheDoor"/> reckons it.</summary>
+    private float DoorScale => Mathf.Min((W - Safe * 2f) / DoorWide, H / DoorHigh);
+
+    /// <summary>The drum turned to another game: it is chosen, and the title and the motto say it.</summary>
+    private void TurnedTo(int at)
+    {
+        Choose(Games[at].Key);
+        if (_title != null && IsInstanceValid(_title)) _title.QueueRedraw();
+        SayTheMotto();
+    }
+
+    /// <summary>The drum stood on its game: the door is laid again for it, its ways, niches and board.</summary>
+    private void CompleteDisc()
+    {
+        if (_panel == Panel.Doors && !Covered) Show(Panel.Doors);
+    }
+
+    /// <summary>The game in front of the drum was opened: it is entered by its first open way.</summary>
+    private void OpenTheMedal()
+    {
+        var way = WaysOf().Select(way => way.Open).FirstOrDefault(open => open != null);
+        if (way != null) EnterTheGame(way);
+    }
+
+    /// <summary>A suit's medallion opens that house's page.</summary>
+    private void OpenTheChapter(Suit suit)
+    {
+        if (Covered) return;
+        AddChild(new HousePage(suit));
+    }
+
+    /// <summary>A way of playing is taken from the door, unless a page lies over it.</summary>
+    private void EnterTheGame(Action way)
+    {
+        if (Covered) return;
+        way();
+    }
+
+    /// <summary>The plaque with its word cut into it: <paramref name="box"/> and <paramref name="size"/> are in design units.</summary>
+    private void EngravedWord(CanvasItem on, Texture2D plaque, string word, Rect2 box, Color ink, float size)
+    {
+        float s = DoorScale;
+        var rect = new Rect2(box.Position * s, box.Size * s);
+        if (plaque != null) on.DrawTextureRect(plaque, rect, false);
+        Cut(on, word, rect, ink, Mathf.RoundToInt(size * s));
+    }
+
+    /// <summary>A way's word cut into its plate, as large as the plate lets it be: <paramref name="box"/> is in design units.</summary>
+    private void Engraved(CanvasItem on, string word, Rect2 box, Color ink)
+    {
+        float s = DoorScale;
+        var rect = new Rect2(box.Position * s, box.Size * s);
+        Cut(on, word, rect, ink, Mathf.RoundToInt(rect.Size.Y * 0.36f));
+    }
+
+    /// <summary>The word centred in the rect, with a dark cut a little below it so it reads as carved.</summary>
+    private static void Cut(CanvasItem on, string word, Rect2 rect, Color ink, int most)
+    {
+        int size = Look.Fits(Look.Bold, word, most, rect.Size.X * 0.9f);
+        var font = Look.Bold;
+        var at = new Vector2(rect.Position.X, rect.Position.Y + (rect.Size.Y + font.GetAscent(size) - font.GetDescent(size)) / 2f);
+        var cut = Mathf.Max(1f, size * 0.06f);
+        on.DrawString(font, at + new Vector2(0, cut), word, HorizontalAlignment.Center, rect.Size.X, size, new Color(0, 0, 0, 0.45f));
+        on.DrawString(font, at, word, HorizontalAlignment.Center, rect.Size.X, size, ink);
     }
 }

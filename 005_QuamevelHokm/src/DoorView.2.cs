@@ -1,3 +1,4 @@
+using FileAccess = Godot.FileAccess;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -204,6 +205,18 @@ public partial class DoorView : Control {
     Show(Panel.Doors);
   }
 
+  /// <summary>The flourish ground takes the screen in the door's place; leaving it opens the door again.</summary>
+  private void ShowFeel() {
+    LetGo();
+    _listening.Cancel();
+    var tree = GetTree();
+    var ground = new FlourishGround();
+    ground.SetAnchorsPreset(LayoutPreset.FullRect);
+    tree.Root.AddChild(ground);
+    tree.CurrentScene = ground;
+    QueueFree();
+  }
+
   /// <summary>Back one screen, for Escape and a phone's back button. True when the step was taken.</summary>
   private bool StepBack() {
     // A sheet over the panel handles its own back, so the step counts as taken and nothing under
@@ -223,7 +236,6 @@ public partial class DoorView : Control {
       else BackToTheGear();
       return true;
     }
-    if (_panel is not (Panel.GiftPile or Panel.GiftPiles or Panel.GiftOpen)) return false;
     GoHome();
     return true;
   }
@@ -231,12 +243,12 @@ public partial class DoorView : Control {
   public override void _UnhandledInput(InputEvent @event) {
     // The event is marked handled only when a step was really taken, so a refused Escape still
     // reaches other handlers.
-    if (!@event.IsActionPressed("ui_cancel") || !GoBack.Step()) return;
+    if (!@event.IsActionPressed("ui_cancel") || !GoBack.Step(phone: false)) return;
     GetViewport().SetInputAsHandled();
   }
 
   public override void _Notification(int what) {
-    if (what == NotificationWMGoBackRequest) GoBack.Step(system: true);
+    if (what == NotificationWMGoBackRequest) GoBack.Step(phone: true);
     if (what == NotificationApplicationPaused) LeaveForANewer();
     if (what == NotificationApplicationResumed || what == NotificationApplicationFocusIn) {
       BackFromTheMail();

@@ -561,10 +561,10 @@ public partial class DoorView : Control
         _newerSeen = Newer.Said;
         if (Newer.Must)
         {
-            // When an update is required, the guide is let go and any panel other than the door or
-            // help gives way to the door before the card appears.
+            // When an update is required, the guide is let go and any panel other than the door
+            // gives way to the door before the card appears.
             this.LetGo();
-            if (_panel is not (Panel.Doors or Panel.Support)) Show(Panel.Doors);
+            if (_panel != Panel.Doors) Show(Panel.Doors);
             this.AskToGetTheNewer(must: true);
         }
         else if (!SiteUpdate.On && !StoreUpdate.On && Newer.ShowTheShould())

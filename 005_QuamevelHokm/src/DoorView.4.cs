@@ -75,7 +75,7 @@ public partial class DoorView : Control
         }
         _backToDoors = true;
         // In sample mode the view works without a connection and gets no wire.
-        if (!sample && !Connect(background: false))
+        if (!sample && !Connect(quiet: false))
             return;
         _pairs = new PairsView { Size = Size };
         if (!sample) _pairs.Wire = _online;
@@ -99,7 +99,7 @@ public partial class DoorView : Control
     private void PairsHungUp()
     {
         // The wire is renewed only while the pairs view is open and a connection could be made.
-        if (_pairs is null || !Connect(background: false)) return;
+        if (_pairs is null || !Connect(quiet: false)) return;
         _pairs.Wire = _online;
         _online!.LookPairs();
     }
@@ -137,7 +137,7 @@ public partial class DoorView : Control
     private void ShowPasurBoard()
     {
         _backToDoors = true;
-        if (!Launch.Said.Contains("--ladder-sample") && !Connect(background: false))
+        if (!Launch.Said.Contains("--ladder-sample") && !Connect(quiet: false))
             return;
         OpenThePasurBoard();
     }
@@ -161,7 +161,7 @@ public partial class DoorView : Control
     // its old one.
     private void PasurHallHungUp()
     {
-        if (_pasurHall is null || !Connect(background: false)) return;
+        if (_pasurHall is null || !Connect(quiet: false)) return;
         _pasurHall.Wire = _online;
     }
 
@@ -181,7 +181,7 @@ public partial class DoorView : Control
     {
         _backToDoors = true;
         var sample = Launch.Said.Contains("--patoq-sample");
-        if (!sample && !Connect(background: false))
+        if (!sample && !Connect(quiet: false))
             return;
         _patoq = new PatoqView { Size = Size };
         if (!sample) _patoq.Wire = _online;
@@ -324,7 +324,7 @@ public partial class DoorView : Control
 
     private void PatoqHungUp()
     {
-        if (_patoq is null || !Connect(background: false)) return;
+        if (_patoq is null || !Connect(quiet: false)) return;
         _patoq.Wire = _online;
     }
 

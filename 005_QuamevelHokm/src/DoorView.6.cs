@@ -258,7 +258,7 @@ public partial class DoorView : Control
         // game to 200.
         _pricesAsked = 0; _chosenPrice = null; _chosenRounds = 3;
         _khabisPlayers = Session.KhabisPlayers;
-        Show(Session.SignedIn ? Panel.Prices : Panel.SigningIn);
+        Show(Session.SignedIn ? Panel.Online : Panel.SignIn);
     }
 
     /// A Khabis stakes card was picked — sit at that table once the house lists its rooms.
@@ -335,7 +335,7 @@ public partial class DoorView : Control
         // This is set even if the connect below fails, so closing returns to the doors.
         _backToDoors = true;
         // the board is on the wire unless this is a sample launch
-        if (!Launch.Said.Contains("--ladder-sample") && !Connect(false, asking: false)) return;
+        if (!Launch.Said.Contains("--ladder-sample") && !Connect(false, play: false)) return;
         OpenTheKhabisBoard();
     }
 
@@ -354,7 +354,7 @@ public partial class DoorView : Control
 
     /// Hand an open hall the current link again.
     private void KhabisHallHungUp()
-    { if (_khabisHall is null || !Connect(false, asking: false)) return; _khabisHall.Wire = _online; }
+    { if (_khabisHall is null || !Connect(false, play: false)) return; _khabisHall.Wire = _online; }
 
     /// Turn onto the Khabis table over the seated wire.
     private void ToTheKhabisTable()
@@ -415,7 +415,7 @@ public partial class DoorView : Control
         _pricesSample = false;
         if (!Connect(false)) return;
         _pricesAsked = 0; _chosenPrice = null; _chosenRounds = 0;
-        Show(Session.SignedIn ? Panel.Prices : Panel.SigningIn);
+        Show(Session.SignedIn ? Panel.Online : Panel.SignIn);
     }
 
     private void PlayShelemOnline()
@@ -428,7 +428,7 @@ public partial class DoorView : Control
         if (!Connect(false)) return;
         _pricesAsked = 0; _chosenPrice = null; _chosenRounds = 200;
         _shelemJokers = Session.ShelemJokers; // the house we ask for, kept in the session
-        Show(Session.SignedIn ? Panel.Prices : Panel.SigningIn);
+        Show(Session.SignedIn ? Panel.Online : Panel.SignIn);
     }
 
     /// A Shelem stakes card was picked — sit at that table once the house lists its rooms.
@@ -480,7 +480,7 @@ public partial class DoorView : Control
     private void ShowShelemBoard()
     {
         _backToDoors = true;
-        if (!Launch.Said.Contains("--ladder-sample") && !Connect(false, asking: false)) return;
+        if (!Launch.Said.Contains("--ladder-sample") && !Connect(false, play: false)) return;
         OpenTheShelemBoard();
     }
 
@@ -497,7 +497,7 @@ public partial class DoorView : Control
 
     /// Hand an open hall the current link again.
     private void ShelemHallHungUp()
-    { if (_shelemHall is null || !Connect(false, asking: false)) return; _shelemHall.Wire = _online; }
+    { if (_shelemHall is null || !Connect(false, play: false)) return; _shelemHall.Wire = _online; }
 
     /// Turn onto the Shelem table over the seated wire.
     private void ToTheShelemTable()

@@ -431,11 +431,11 @@ public partial class DoorView : Control
 
         if (_hall is { } hall)
         {
-            Button middleRule = Kit.Button(PartnersMiddleWord(hall.PartnersMiddle), new Vector2(H * 0.4f, Kit.Tall(H) * 0.8f),
+            Button middleRule = Kit.Button(PartnerMiddleLabel(hall.PartnersMiddle), new Vector2(H * 0.4f, Kit.Tall(H) * 0.8f),
                 Mathf.RoundToInt(H * 0.026f), Kit.Kind.Plain);
             middleRule.Position = new Vector2(Safe + H * 0.04f, H * 0.88f);
             // The toggle is written to the hall right away, and the button text follows it.
-            middleRule.Pressed += () => { hall.PartnersMiddle = !hall.PartnersMiddle; middleRule.Text = PartnersMiddleWord(hall.PartnersMiddle); };
+            middleRule.Pressed += () => { hall.PartnersMiddle = !hall.PartnersMiddle; middleRule.Text = PartnerMiddleLabel(hall.PartnersMiddle); };
             AddChild(middleRule);
         }
 

@@ -304,7 +304,7 @@ public partial class DoorView : Control
         var cancel = Kit.Fitting("not now", H, H * 0.18f, Kit.Kind.Plain);
         // Cancel goes back to the door when the screen was opened from the door or nobody is
         // signed in.
-        cancel.Pressed += () => { _online?.VouchForget(); Show((_backToDoors || !Session.SignedIn) ? Panel.Doors : Panel.Down); };
+        cancel.Pressed += () => { _online?.VouchForget(); Show((_backToDoors || !Session.SignedIn) ? Panel.Doors : Panel.Online); };
         Put(sheet, cancel, inside, inside.Size.X - cancel.Size.X, top + H * 0.29f);
         KitTrouble(sheet, inside);
     }
@@ -531,9 +531,54 @@ public partial class DoorView : Control
     /// </summary>
     public bool InSteps { get; set; }
 
+    /// <summary>
+    /// The door sets itself up whenever it enters the tree: laid beside the splash (which has set
+    /// <see cref="InSteps"/> and then drives <see cref="LayStep"/>), or opened as the scene when
+    /// another screen goes back to res://scenes/Door.tscn, when it is laid whole at once.
+    /// </summary>
+    public override void _Ready()
+    {
+        var args = Launch.Said;
+        GoBack.On(this, StepBack);
+        Newer.HeraldOpens = ShowTheCupOf;
+        // What the screen that sent the player back here had to say goes on the door line, once.
+        _tableSaid = Session.DoorSays;
+        Session.DoorSays = null;
+        _eraseDigitsFrom = After(args, "--erase-digits");
+        _signInDigitsFrom = After(args, "--sign-in-digits");
+        MusicPlayer.Begin(MusicPlayer.Place.Door);
+        Show(Panel.Doors);
+        StartTheGuide(args);
+        RehearseTheNewer();
+        TakeInvite(args);
+        TakeFriend(args);
+        LookForAnInviteOnce();
+        RoomFromFlags(args);
+        GiftFromTheCommandLine();
+        if (args.Contains("--prices-sample")) ShowPricesSample();
+        if (args.Contains("--sash-sample")) ShowTheSash();
+        // A cup's end or a circle's table sends the player back to that page, not the bare door.
+        if (Session.CupsOpen is { } cup) { Session.CupsOpen = null; ShowTheCupOf(cup); }
+        else if (Session.BackToCircle != null) ShowThePatoqs();
+        AskThePurse();
+        // "--alone" deals a game against the bots straight away, once a run.
+        if (!_aloneShown && args.Contains("--alone")) { _aloneShown = true; Callable.From(PlayAlone).CallDeferred(); }
+        // A player the door does not know yet is asked, once a run, whether they know cards at all.
+        else if (!Session.Known && !_eveningAsked) { _eveningAsked = true; GetTree().CreateTimer(1.0).Timeout += FirstEvening; }
+    }
+
+    static bool _eveningAsked;
+
+    /// <summary>The launch argument after <paramref name="flag"/>, or null.</summary>
+    static string? After(string[] args, string flag)
+    {
+        int at = Array.IndexOf(args, flag);
+        return at >= 0 && at + 1 < args.Length ? args[at + 1] : null;
+    }
+
     void BuildTileDoor()
     {
-        _laying = FanusSteps().GetEnumerator();
+        _laying = RaiseTheDoor().GetEnumerator();
         // When laid in steps, the enumerator is left for LayStep to drive; otherwise it is run to
         // the end at once.
         if (InSteps) return;          // the steps are laid one at a time through LayStep
@@ -608,25 +653,25 @@ public partial class DoorView : Control
     void PlayPasurAlone()
     {
         AddChild(new Choice("Pasur against the bot", "how hard should it play?",
-            ("easy", () => Solo(PasurSolo.Level.Easy)),
-            ("hard", () => Solo(PasurSolo.Level.Hard)))
+            ("easy", () => DealPasur(PasurSolo.Level.Easy)),
+            ("hard", () => DealPasur(PasurSolo.Level.Hard)))
         { Kinds = new Kit.Kind[] { Kit.Kind.Plain, Kit.Kind.Main } });
     }
 
     void PlayKhabisAlone()
     {
         AddChild(new Choice("Haft khabis against the bots", "how many at the table, you among them?",
-            ("two", () => Alone(2)),
-            ("three", () => Alone(3)),
-            ("four", () => Alone(4)))
+            ("two", () => AskKhabisLevel(2)),
+            ("three", () => AskKhabisLevel(3)),
+            ("four", () => AskKhabisLevel(4)))
         { Kinds = new Kit.Kind[] { Kit.Kind.Plain, Kit.Kind.Plain, Kit.Kind.Main } });
     }
 
     void PlayShelemAlone()
     {
         AddChild(new Choice("Shelem against the bots", "how hard should they play?",
-            ("easy", () => SoloWire(ShelemSolo.Level.Easy)),
-            ("hard", () => SoloWire(ShelemSolo.Level.Hard)))
+            ("easy", () => AskShelemLength(ShelemSolo.Level.Easy)),
+            ("hard", () => AskShelemLength(ShelemSolo.Level.Hard)))
         { Kinds = new Kit.Kind[] { Kit.Kind.Plain, Kit.Kind.Main } });
     }
 

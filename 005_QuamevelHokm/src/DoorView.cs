@@ -203,7 +203,7 @@ public partial class DoorView : Control
         _backToDoors = true;
         var sample = Launch.Said.Contains("--cups-sample");
         // The sample needs no server. A real cups page is not shown at all when connecting fails.
-        if (!sample && !Connect(askAboutTheMachine: false)) return;
+        if (!sample && !Connect(quiet: false)) return;
         var cup = CupsView.Ask;
         var wire = cup != null ? CupWire : null;
         // A cup asked for by number decides which game's page opens by looking it up in the wire's
@@ -231,7 +231,7 @@ public partial class DoorView : Control
     void TellCupMail(bool on)
     {
         _backToDoors = true;
-        if (!Connect(askAboutTheMachine: false)) return;
+        if (!Connect(quiet: false)) return;
         _online.Notify("email", on);
     }
 
@@ -240,7 +240,7 @@ public partial class DoorView : Control
     void CupsHungUp()
     {
         // Re-lending is only done when a cups page is open and the connection could be made again.
-        if (_cups == null || !Connect(askAboutTheMachine: false)) return;
+        if (_cups == null || !Connect(quiet: false)) return;
         _cups.Wire = _online;
     }
 
@@ -252,7 +252,7 @@ public partial class DoorView : Control
         // a fresh wire.
         LetGo();
         _backToDoors = true;
-        if (!Connect(askAboutTheMachine: false)) return;
+        if (!Connect(quiet: false)) return;
         Show(Panel.Erase);
     }
 
@@ -452,7 +452,7 @@ public partial class DoorView : Control
             // ask.
             var awaiting = _online?.ErasingAwaited;
             LetGo();
-            if (!Connect(askAboutTheMachine: false)) return false;
+            if (!Connect(quiet: false)) return false;
             // Coming back from this reconnect returns to the doors.
             _backToDoors = true;
             if (awaiting != null) _online.AwaitErasing(awaiting);

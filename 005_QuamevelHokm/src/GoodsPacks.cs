@@ -105,6 +105,108 @@ public static partial class GoodsPacks
         });
     }
 
+    /// <summary>
+    /// Fetches the site's list of packs, then each lacking pack it names: a pack too big is refused,
+    /// one whose sum does not match what came is dropped, and one that came whole is kept under its
+    /// sum and mounted on the main thread.
+    /// </summary>
+    static async System.Threading.Tasks.Task Bring(string origin, string folder, string[] lacking, string agent)
+    {
+        using var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromMinutes(5) };
+        http.DefaultRequestHeaders.UserAgent.ParseAdd(agent);
+        // The list names each pack with its file, its size and its SHA-256 sum:
+        // { "thrones": { "file": "thrones.pck", "size": 123, "sum": "ab12..." }, ... }
+        using var list = System.Text.Json.JsonDocument.Parse(await http.GetStringAsync($"{origin}/packs.json"));
+        System.IO.Directory.CreateDirectory(folder);
+        foreach (string pack in lacking)
+        {
+            if (!list.RootElement.TryGetProperty(pack, out var said)) continue;
+            string file = said.GetProperty("file").GetString() ?? throw new FormatException($"{pack} names no file");
+            long size = said.GetProperty("size").GetInt64();
+            string sum = (said.GetProperty("sum").GetString() ?? string.Empty).ToLowerInvariant();
+            if (sum.Length != 64) throw new FormatException($"{pack} has no sum");
+            if (size <= 0 || size > Most) { GD.Print($"[goods] {pack} is too big to fetch"); continue; }
+            string place = FileOf(folder, pack, sum);
+            if (!System.IO.File.Exists(place))
+            {
+                string part = place + ".part";
+                await using (var from = await http.GetStreamAsync($"{origin}/{Uri.EscapeDataString(file)}"))
+                await using (var to = System.IO.File.Create(part))
+                {
+                    var buffer = new byte[81920];
+                    long got = 0;
+                    int read;
+                    while ((read = await from.ReadAsync(buffer)) > 0)
+                    {
+                        got += read;
+                        if (got > Most) throw new System.IO.InvalidDataException($"{pack} is bigger than it said");
+                        await to.WriteAsync(buffer.AsMemory(0, read));
+                    }
+                }
+                string came;
+                await using (var read = System.IO.File.OpenRead(part))
+                    came = Convert.ToHexString(await System.Security.Cryptography.SHA256.HashDataAsync(read)).ToLowerInvariant();
+                if (came != sum)
+                {
+                    System.IO.File.Delete(part);
+                    throw new System.IO.InvalidDataException($"{pack} did not come whole");
+                }
+                System.IO.File.Move(part, place, true);
+            }
+            // Mounting and forgetting the art caches touch the engine, so they run on the main thread.
+            string kept = place;
+            Callable.From(() => Came(folder, pack, kept)).CallDeferred();
+        }
+    }
+
+    /// <summary>
+    /// Whether a pack file holds only goods: a Godot pack, not encrypted, of at most MostFiles files,
+    /// each under one of the Places the game carries images from or among the imported files.
+    /// </summary>
+    static bool Plain(string file)
+    {
+        try
+        {
+            var info = new System.IO.FileInfo(file);
+            if (!info.Exists || info.Length > Most) return false;
+            using var read = new System.IO.BinaryReader(info.OpenRead());
+            if (read.ReadUInt32() != 0x43504447) return false;          // "GDPC"
+            uint format = read.ReadUInt32();
+            read.ReadUInt32(); read.ReadUInt32(); read.ReadUInt32();     // the engine's version
+            if (format < 2) return false;
+            uint flags = read.ReadUInt32();
+            if ((flags & 1) != 0) return false;                          // an encrypted directory
+            read.ReadUInt64();                                           // where the files begin
+            if (format >= 3)
+            {
+                // Later packs keep their directory elsewhere and say where.
+                long directory = (long)read.ReadUInt64();
+                read.BaseStream.Position = directory;
+            }
+            else
+            {
+                read.BaseStream.Position += 16 * 4;                      // reserved
+            }
+            uint count = read.ReadUInt32();
+            if (count > MostFiles) return false;
+            for (uint i = 0; i < count; i++)
+            {
+                int length = read.ReadInt32();
+                if (length <= 0 || length > 4096) return false;
+                string path = System.Text.Encoding.UTF8.GetString(read.ReadBytes(length)).TrimEnd('\0');
+                if (path.StartsWith("res://")) path = path["res://".Length..];
+                read.ReadUInt64(); read.ReadUInt64(); read.ReadBytes(16); read.ReadUInt32();
+                if (path.Contains("..")) return false;
+                if (!path.StartsWith(Imported) && !System.Linq.Enumerable.Any(Places, path.StartsWith)) return false;
+            }
+            return true;
+        }
+        catch (Exception error) when (error is System.IO.IOException or System.UnauthorizedAccessException)
+        {
+            return false;
+        }
+    }
+
     /// <summary>The file a pack is kept in, named after the first sixteen characters of its sum.</summary>
     static string FileOf(string folder, string pack, string sum) => System.IO.Path.Combine(folder, $"{pack}-{sum[..16]}.pck");
 

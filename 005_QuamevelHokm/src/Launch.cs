@@ -1,3 +1,4 @@
+using System;
 using Godot;
 using System.Linq;
 namespace Quamevel.Hokm;
@@ -11,6 +12,9 @@ public static class Launch {
 	public static string[] Said => Listens ? OS.GetCmdlineUserArgs() : Nothing;
 	public static string[] All => Listens ? OS.GetCmdlineArgs().Concat(OS.GetCmdlineUserArgs()).ToArray() : Nothing;
 	public static bool Sandbox => Said.Contains("--sandbox");
+
+	/// <summary>The flourish the trial table shows after "--flourish-trial" ("all" for each in turn); null for no trial.</summary>
+	public static string FlourishTrial => Array.IndexOf(Said, "--flourish-trial") is var at and >= 0 && at + 1 < Said.Length ? Said[at + 1] : null;
 
 	/// <summary>
 	/// Keeps the language now spoken in the settings file, so the next launch opens in it.

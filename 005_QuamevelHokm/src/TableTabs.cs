@@ -1,3 +1,4 @@
+using Timer = Godot.Timer;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,3 +1,4 @@
+using FileAccess = Godot.FileAccess;
 using System;
 using System.Collections.Generic;
 using System.Linq;
