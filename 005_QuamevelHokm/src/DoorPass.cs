@@ -89,9 +89,9 @@ public partial class DoorPass : Control
         // The first night is already taken; a night within the flames is ready, unless its upper lane is locked.
         PassLines.Stands Stands(int at, bool high) => at switch
         {
-            0 => PassLines.Stands.Owned,
-            _ when flames >= needs[at] => !high || upperOpen ? PassLines.Stands.Free : PassLines.Stands.WaitingForFounder,
-            _ => PassLines.Stands.Waiting,
+            0 => PassLines.Stands.Taken,
+            _ when flames >= needs[at] => !high || upperOpen ? PassLines.Stands.Open : PassLines.Stands.Locked,
+            _ => PassLines.Stands.Far,
         };
 
         // The sample lists must keep one entry per night: "needs", "lower" and "upper" are indexed
@@ -109,11 +109,11 @@ public partial class DoorPass : Control
     /// <summary>The night the page opens on: the first ready to take, else the first still to reach, else the last.</summary>
     internal static int Opening(PassSaid pass)
     {
-        var ready = pass.Steps.FirstOrDefault(step => step.Lower == PassLines.Stands.Free || step.Upper == PassLines.Stands.Free);
+        var ready = pass.Steps.FirstOrDefault(step => step.Lower == PassLines.Stands.Open || step.Upper == PassLines.Stands.Open);
         // FirstOrDefault gives a step with No 0 when nothing matches, so No > 0 is the test for a
         // match; night numbers therefore start at 1.
         if (ready.No > 0) return ready.No;
-        var ahead = pass.Steps.FirstOrDefault(step => step.Lower == PassLines.Stands.Waiting || step.Upper == PassLines.Stands.Waiting);
+        var ahead = pass.Steps.FirstOrDefault(step => step.Lower == PassLines.Stands.Far || step.Upper == PassLines.Stands.Far);
         if (ahead.No > 0) return ahead.No;
         // An empty pass opens on 0, which Build reads as "no night" and leaves the row at its
         // start.
@@ -257,7 +257,7 @@ public partial class DoorPass : Control
                     Stands = stands, Upper = high,
                     Position = new Vector2(at - cord / 2, y), Size = new Vector2(cord, cord * 1.3f),
                 };
-                if (stands == PassLines.Stands.Free)
+                if (stands == PassLines.Stands.Open)
                     lantern.Take = () => { if (!Sampled) Wire?.TakeLantern(step.No, high); };
                 strip.AddChild(lantern);
                 var under = y + cord * 1.36f;
@@ -265,32 +265,32 @@ public partial class DoorPass : Control
                 var plaque = new Vector2(pitch * 0.9f, detail);
                 var pieces = things.Count;
                 // A gift ready to take breathes a halo; one already taken wears a seal.
-                if (stands == PassLines.Stands.Free)
+                if (stands == PassLines.Stands.Open)
                     strip.AddChild(new Breathing { Position = panel, Size = plaque, MouseFilter = MouseFilterEnum.Ignore,
                         Paint = (on, s) => GiftLooks.DrawHalo(on, new Rect2(Vector2.Zero, s), pieces) });
                 strip.AddChild(new GiftSpot { Things = things, Position = panel, Size = plaque, Material = GiftLooks.For(stands),
                     Open = open ??= thing => GiftPage.Open(this, thing, Sampled ? null : Wire) });
-                if (stands == PassLines.Stands.Owned)
+                if (stands == PassLines.Stands.Taken)
                     strip.AddChild(new Drawn { Position = panel, Size = plaque, MouseFilter = MouseFilterEnum.Ignore,
                         Paint = (on, s) => GiftLooks.DrawSeal(on, new Rect2(Vector2.Zero, s), pieces) });
                 var ink = high ? GoldInk : SilverInk;
                 strip.AddChild(Text(GiftName(gifts, true), new Vector2(at - pitch * 0.48f, under + detail + h * 0.006f),
                     new Vector2(pitch * 0.96f, lane * 3.4f), lane,
-                    stands switch { PassLines.Stands.Owned => ink with { A = 0.7f}, PassLines.Stands.Waiting or PassLines.Stands.WaitingForFounder => ink with { A = 0.45f}, _ => ink }));
-                if (stands == PassLines.Stands.Free)
+                    stands switch { PassLines.Stands.Taken => ink with { A = 0.7f}, PassLines.Stands.Far or PassLines.Stands.Locked => ink with { A = 0.45f}, _ => ink }));
+                if (stands == PassLines.Stands.Open)
                 {
                     var pill = new Vector2(pitch * 0.36f, lane * 1.2f);
                     var take = GiftLooks.Pill(pill, Mathf.RoundToInt(lane * 0.78f), () => { if (!Sampled) Wire?.TakeLantern(step.No, high); });
                     take.Position = new Vector2(at - pill.X / 2, under + detail - pill.Y - lane * 0.4f);
                     strip.AddChild(take);
                 }
-                else if (stands == PassLines.Stands.Waiting)
+                else if (stands == PassLines.Stands.Far)
                     strip.AddChild(Text(Words.T("{0} flames to go", Words.N(Math.Max(1, step.Flames - seen.Flames))),
                         new Vector2(at - pitch * 0.48f, under + detail * 0.5f - lane * 0.7f),
                         new Vector2(pitch * 0.96f, lane * 1.4f), lane, Amber, Look.Bold));
             }
             strip.AddChild(Text(Flamed(step.Flames), new Vector2(at - pitch / 2, loop - lane * 2.1f),
-                new Vector2(pitch, lane * 1.4f), lane, step.Lower != PassLines.Stands.Waiting ? Amber : Amber with { A = 0.55f }, Look.Bold));
+                new Vector2(pitch, lane * 1.4f), lane, step.Lower != PassLines.Stands.Far ? Amber : Amber with { A = 0.55f }, Look.Bold));
         }
         var feet = top + (upper + loop) / 2 + cord * 0.35f;        // The two strips read as one ribbon.
         var way = h * 0.085f;
@@ -336,13 +336,13 @@ public partial class DoorPass : Control
             if (taken != _revealed)
             {
                 _revealed = taken;
-                var reveal = GiftReveal.Show(this, taken.Thing, taken.Coins);
+                var reveal = GiftReveal.Show(this, taken.Got, taken.Score);
                 if (reveal is not null) reveal.Wire = Wire;
             }
-            Label(taken.Coins > 0 && !taken.Thing.StartsWith("coins:", StringComparison.Ordinal)
-                ? Words.T("You held {0} already: {1} coins instead.", GiftName(taken.Thing), Words.Grouped(taken.Coins))
-                : Words.T("Taken: {0}", GiftName(taken.Thing)), new Vector2(0, h * 0.95f), new Vector2(W, small * 1.5f), small, Bone);
-            if (PassLines.Things(taken.Thing).Contains("good:deck.divan") && Decks.Has("divan") && Decks.Mine != "divan")
+            Label(taken.Score > 0 && !taken.Got.StartsWith("coins:", StringComparison.Ordinal)
+                ? Words.T("You held {0} already: {1} coins instead.", GiftName(taken.Got), Words.Grouped(taken.Score))
+                : Words.T("Taken: {0}", GiftName(taken.Got)), new Vector2(0, h * 0.95f), new Vector2(W, small * 1.5f), small, Bone);
+            if (PassLines.Things(taken.Got).Contains("good:deck.divan") && Decks.Has("divan") && Decks.Mine != "divan")
             {
                 var mine = Kit.Button("Wear it now", new Vector2(h * 0.30f, Kit.Tall(h) * 0.8f), Mathf.RoundToInt(h * 0.026f), Kit.Kind.Main);
                 mine.Position = new Vector2(W - h * 0.34f, h * 0.90f);

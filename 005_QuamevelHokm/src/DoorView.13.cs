@@ -26,7 +26,7 @@ public partial class DoorView : Control
         "among Footmen", "among Horsemen", "among Champions", "among Generals", "among Viziers", "among Kings",
     };
 
-    private static readonly (int Min, string Article, string Noun)[] Lengths =
+    private static readonly (int Rounds, string Title, string Play)[] Lengths =
     {
         (0, "cards", "crown"),
         (5, "half", "glass"),

@@ -136,8 +136,8 @@ public partial class DoorView : Control
             // A step the player can take for themselves is worth saying
             // before one that waits on them.
             RoadSaid road = _online?.Road;
-            // Only a stop in the Kept state prompts the "step" hint.
-            if (road != null && road.Stops.Any(static stop => stop.State == Net.Gift.Kept))
+            // Only a stop in the Open state prompts the "step" hint.
+            if (road != null && road.Stops.Any(static stop => stop.State == Net.Gift.Open))
                 Guide.Say(this, "step");
         }
     }
@@ -381,7 +381,7 @@ public partial class DoorView : Control
         // A claim already in flight blocks a second press, just as blank text does.
         if (string.IsNullOrWhiteSpace(code) || _online is { Claiming: true }) return;
         if (!this.Connect(false, false)) return;
-        _online.ClaimInvite(code.Trim(), "typed");
+        _online.ClaimInvite(code.Trim(), "typed", null);
         // Recording the talk version here means WatchTheInvitePage redraws only on replies that
         // come after this claim.
         _inviteSeen = _online.TalkVersion;
@@ -418,12 +418,12 @@ public partial class DoorView : Control
             new Rect2(left, at, width, H * DoorView.PassPlaqueHigh), H, 1f);
         float field = H * 0.42f;
         var box = this.KitField(page, "K7QM3R",
-            new Rect2(Kit.Along(column, 0, field), at + H * 0.16f, field, H * 0.09f), 12);
+            new Rect2(Kit.Along(column, 0, field), at + H * 0.16f, field, H * 0.09f), 12, LineEdit.VirtualKeyboardTypeEnum.Default);
         box.AddThemeFontSizeOverride("font_size", Mathf.RoundToInt(H * 0.045f));
         box.Alignment = HorizontalAlignment.Center;
         // Fills the box from the typed text first, then from an invite still pending, and
         // otherwise leaves it empty.
-        box.Text = _typedInvite ?? Session.PendingInvite?.Invite ?? string.Empty;
+        box.Text = _typedInvite ?? Session.PendingInvite?.Code ?? string.Empty;
         box.TextChanged += (text) => _typedInvite = text;
         box.GrabFocus(); box.CaretColumn = box.Text.Length;
         bool busy = _online is { Claiming: true };
@@ -663,7 +663,7 @@ public partial class DoorView : Control
         var args = Launch.Said;
         int at = Array.IndexOf(args, "--newer");
         if (at >= 0 && at + 1 < args.Length)
-            this.GetTree().CreateTimer(2).Timeout += () => Newer.Hear(args[at + 1] == "must");
+            this.GetTree().CreateTimer(2).Timeout += () => Newer.Hear(args[at + 1] == "must", Newer.At);
         int seen = Array.IndexOf(args, "--notice");
         if (seen >= 0 && seen + 1 < args.Length)
             this.GetTree().CreateTimer(1).Timeout += () => Newer.HearNotice(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), args[seen + 1]);
@@ -681,7 +681,7 @@ public partial class DoorView : Control
         var button = Kit.Round(high, true, DoorView.DrawNightButton);
         button.Position = new Godot.Vector2(left, top);
         button.MouseDefaultCursorShape = CursorShape.PointingHand;
-        button.Pressed += this.ToggleNight;
+        button.Pressed += this.FlipNight;
         AddChild(button);
     }
 
@@ -700,6 +700,14 @@ public partial class DoorView : Control
         Godot.Vector2 box = new(size * tile.GetWidth() / tile.GetHeight(), size);
         on.DrawTextureRect(tile, new Rect2(s / 2 - box / 2, box), false, Night.Painted);
         return true;
+    }
+
+    /// <summary>The night button: the sun while the door is dark, the moon while it is light.</summary>
+    private static void DrawNightButton(CanvasItem on, Godot.Vector2 s)
+    {
+        if (LayRound(on, s, Night.On ? "round-sun" : "round-moon")) return;
+        if (Night.On) DrawSunMark(on, s / 2, s.X, Kit.OnNavy);
+        else DrawMoonMark(on, s / 2, s.X, Kit.OnNavy);
     }
 
     private static void DrawSunMark(CanvasItem on, Vector2 at, float size, Godot.Color colour)

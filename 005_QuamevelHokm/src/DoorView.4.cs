@@ -108,13 +108,13 @@ public partial class DoorView : Control
     {
         var sample = Launch.Said.Contains("--pairs-sample");
         if (sample) PairsSample.Lay();
-        var btn = Kit.Round(high, primary: true);
+        var btn = Kit.Round(high, true);
         btn.Position = new Vector2(left, top);
         btn.MouseDefaultCursorShape = Control.CursorShape.PointingHand;
         btn.Pressed += ShowThePairs;
         btn.AddChild(new PairsMark(
-            () => sample ? PairsSample.Board : _online?.Board,
-            () => sample ? PairsSample.Waiting : (_online?.PairsRooms ?? []).Length,
+            () => sample ? PairsSample.Last : _online?.Pairs,
+            () => sample ? PairsSample.Version : _online?.PairsVersion ?? 0,
             Session.SignedIn || sample)
         {
             Size = new Vector2(high, high),

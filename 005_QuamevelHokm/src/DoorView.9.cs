@@ -243,7 +243,7 @@ public partial class DoorView : Control
                 }
                 else
                 {
-                    Tiles.DrawInitial(on, mat, bedded, personName, highLight: false);
+                    Tiles.DrawInitial(on, mat, bedded, personName, false);
                 }
 
                 var miniRect = new Rect2(Vector2.Zero, throne.Picture.GetSize() * miniScale);
@@ -267,7 +267,7 @@ public partial class DoorView : Control
                 }
                 else
                 {
-                    Tiles.DrawInitial(on, mat, madius, personName, highLight: false);
+                    Tiles.DrawInitial(on, mat, madius, personName, false);
                 }
 
                 Tiles.DrawWindowEdge(on, mat, madius);
@@ -321,7 +321,7 @@ public partial class DoorView : Control
         if (!Session.SignedIn)
         {
             var go = Kit.Button("sign in", new Vector2(chipSize.X, Kit.Tall(Tall) * 0.85f),
-                Mathf.RoundToInt(Tall * 0.027f));
+                Mathf.RoundToInt(Tall * 0.027f), Kit.Kind.Main);
             go.MouseDefaultCursorShape = CursorShape.PointingHand;
             go.Position = new Vector2(farX - chipSize.X / 2, mcY);
             go.Pressed += SignInAtTheDoor;
@@ -349,6 +349,36 @@ public partial class DoorView : Control
         chip.Position = new Vector2(farX - chip.Size.X / 2, mcY);
         AddChild(chip);
         _purseRect = new Rect2(chip.Position, chip.Size);
+    }
+
+    /// <summary>
+    /// The farr of the open door's game above the purse, with the place on its board when one is
+    /// known; it opens that board. Returns where the next row starts.
+    /// </summary>
+    private float TileFarr(float x, float wide, float top)
+    {
+        var game = BoardGame;
+        var farr = Session.FarrOf(game);
+        if (farr == null)
+        {
+            return top;
+        }
+
+        int? place = Session.RankPlaceOf(game);
+        float high = Tall * 0.05f;
+        var tile = Bare(new Vector2(wide, high), (on, s) =>
+        {
+            Tiles.DrawFarr(on, new Vector2(s.Y * 0.5f, s.Y * 0.5f), s.Y * 0.9f);
+            int size = Mathf.RoundToInt(s.Y * 0.5f);
+            string said = place is { } at ? Words.T("{0} farr · no. {1}", Words.N(farr.Farr), Words.N(at)) : Words.N(farr.Farr);
+            on.DrawString(Look.Bold, new Vector2(s.Y, s.Y * 0.5f + size * 0.36f), said,
+                HorizontalAlignment.Center, s.X - s.Y, size, Tiles.Cream);
+        });
+        tile.Position = new Vector2(x - wide / 2, top);
+        tile.MouseDefaultCursorShape = CursorShape.PointingHand;
+        tile.Pressed += () => ShowBoardOf(game);
+        AddChild(tile);
+        return top + high + H * 0.01f;
     }
 
     /// <summary>

@@ -36,7 +36,7 @@ namespace Quamevel.Hokm
             ground = string.Empty;
             // An empty or null word never reaches the parser. On failure the outs stay 0, 0 and
             // empty.
-            return emblem is { Length: > 0 } && PatoqLines.IsEmblemWord(emblem, ref frame, ref symbol, ref ground);
+            return emblem is { Length: > 0 } && PatoqLines.IsEmblemWord(emblem, out frame, out symbol, out ground);
         }
 
         /// <summary>One emblem, spelled the one way it may be spelled.</summary>
@@ -111,7 +111,7 @@ namespace Quamevel.Hokm
             // An empty name shows "?".
             var letter = name.Length > 0 ? name.Substring(0, 1).ToUpperInvariant() : "?";
             PatoqView.Write(on, Look.Bold, letter, Mathf.RoundToInt(r * 1.1f), Kit.OnNavy,
-                centre.X - r, r * 2, centre.Y + r * 0.4f);
+                centre.X - r, r * 2, centre.Y + r * 0.4f, HorizontalAlignment.Center);
         }
 
         private static Rect2 Fitted(Texture2D picture, Rect2 box)

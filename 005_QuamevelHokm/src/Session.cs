@@ -1108,10 +1108,10 @@ public static class Session
     }
 
     /// <summary>
-    /// Stored as "name|token|game". A missing name or token reads null, and an empty game reads
+    /// Stored as "code|how|from". A missing code or how reads null, and an empty from reads
     /// null.
     /// </summary>
-    public static (string Name, string Token, string Game)? PendingInvite
+    public static (string Code, string How, string From)? PendingInvite
     {
         get
         {
@@ -1123,7 +1123,7 @@ public static class Session
         }
         set => Keep("invite-pending",
             value is { } one
-                ? $"{one.Name}|{one.Token}|{one.Game}"
+                ? $"{one.Code}|{one.How}|{one.From}"
                 : string.Empty);
     }
 

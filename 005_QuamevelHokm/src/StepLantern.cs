@@ -1,6 +1,6 @@
 using System;
 using Godot;
-using Quamevel.Hokm.Net.PassLines;
+using static Quamevel.Hokm.Net.PassLines;
 
 namespace Quamevel.Hokm;
 
@@ -30,7 +30,7 @@ public partial class StepLantern : Control
     /// </summary>
     public override void _Process(double delta)
     {
-        if (Stands == Stands.Bid)
+        if (Stands == Stands.Open)
             QueueRedraw();
     }
 
@@ -48,12 +48,12 @@ public partial class StepLantern : Control
 
     public override void _Draw()
     {
-        // Dark and Wall both fall to the "off" image, and they differ only by the tint applied
+        // Far and Locked both fall to the "off" image, and they differ only by the tint applied
         // below.
         string mode = Stands switch
         {
-            Stands.Lit => "on",
-            Stands.Bid => "waiting",
+            Stands.Taken => "on",
+            Stands.Open => "waiting",
             _ => "off",
         };
         Texture2D img = Upper ? DoorPass.UpperPiece(mode) : DoorPass.Piece(mode);
@@ -67,7 +67,7 @@ public partial class StepLantern : Control
         float w = h * img.GetWidth() / img.GetHeight();
         if (w > sz.X) { w = sz.X; h = w * img.GetHeight() / img.GetWidth(); }
         Rect2 box = new((sz.X - w) / 2, 0, w, h);
-        if (Stands == Stands.Bid)
+        if (Stands == Stands.Open)
         {
             // The pulse runs from 0 to 1 at 2.4 radians a second, about one beat every 2.6
             // seconds, so each ring's alpha swings between 0.04 and 0.09.
@@ -83,10 +83,10 @@ public partial class StepLantern : Control
         }
         // A shut team is the painted image drawn faded; the faded step reads as still asleep, not mistaken for lit.
         Color col = Colors.White;
-        if (Stands == Stands.Dark) col = new Color(0.55f, 0.52f, 0.6f, 0.85f);
-        if (Stands == Stands.Wall) col = new Color(0.6f, 0.6f, 0.65f, 0.9f);
+        if (Stands == Stands.Far) col = new Color(0.55f, 0.52f, 0.6f, 0.85f);
+        if (Stands == Stands.Locked) col = new Color(0.6f, 0.6f, 0.65f, 0.9f);
         DrawTextureRect(img, box, false, col, false);
-        if (Stands == Stands.Wall)
+        if (Stands == Stands.Locked)
         {
             Texture2D pin = DoorPass.UpperPiece("lock");
             if (pin != null)

@@ -34,8 +34,8 @@ public partial class DoorView
         {
             // While queued, the length comes from the queue itself so the screen matches what was
             // asked for; Pasur has only the classic length, 0.
-            _chosenRounds = _pricesShelem ? _online!.ShelemQueuedAt!.Value.Rounds
-                : _pricesKhabis ? _online!.KhabisQueuedAt!.Value.Rounds
+            _chosenRounds = _pricesShelem ? _online!.ShelemQueuedAt!.Value.GamTo
+                : _pricesKhabis ? _online!.KhabisQueuedAt!.Value.Hands
                 : _pricesPasur ? 0 : _online!.QueuedRounds;
         }
         if (_pricesKhabis && _online?.KhabisQueuedAt is { } asked)
@@ -92,7 +92,7 @@ public partial class DoorView
                     : _chosenRounds == 0 && _pricesPasur is false && _pricesKhabis is false
                         && Session.LastPrice is { } lastPlayed && offered.Contains(lastPlayed)
                         ? lastPlayed
-                        : held ?? offered.FirstOrDefault(HasSpot, offered.FirstOrDefault());
+                        : held ?? offered.FirstOrDefault(price => WaitingAt(price) > 0, offered.FirstOrDefault());
         if (offered.Length > 0)
         {
             _chosenPrice = fitting;
@@ -101,7 +101,7 @@ public partial class DoorView
         AddChild(Kit.Ground(Size, "online"));
         _grown = 1f;
         _lift = 0f;
-        AddChild(Kit.Back(H, Safe, () => Go(DoorView.Panel.Doors), "the door"));
+        AddChild(Kit.Back(H, Safe, () => Show(DoorView.Panel.Doors), "the door"));
         var purse = Kit.Purse(H, W, Safe, PricesPurseNow, ShowTheKiosk, true);
         AddChild(purse);
         var sheet = new Rect2(Safe + (H * 0.03f), H * 0.28f, W - (2f * (Safe + (H * 0.03f))), (H * 0.675f) + Extra);
@@ -299,6 +299,70 @@ public partial class DoorView
                 ? _online.Rooms
                 : _online.ShortRooms.TryGetValue(rounds, out var shortPrices) ? shortPrices : Array.Empty<int>();
         return offered.Where(price => price > 0).Distinct().OrderBy(price => price).ToArray();
+    }
+
+    /// <summary>Whether the house prices a table of this length at all.</summary>
+    private bool HasSpot(int rounds) => PricesOf(rounds).Length > 0;
+
+    /// <summary>The sheet the prices lie on when the place has no picture: a shadowed paper card.</summary>
+    private void Pill(CanvasItem on, Vector2 size)
+    {
+        var box = new StyleBoxFlat
+        {
+            BgColor = Kit.Paper,
+            ShadowColor = new Color(0, 0, 0, SunEdge),
+            ShadowSize = Math.Max(4, (int)MathF.Round(H * 0.016f)),
+            ShadowOffset = new Vector2(0, H * 0.006f),
+            AntiAliasing = true,
+        };
+        box.SetCornerRadiusAll((int)MathF.Round(H * 0.016f));
+        on.DrawStyleBox(box, new Rect2(Vector2.Zero, size));
+    }
+
+    /// <summary>A step to the next price either way: a round chevron, quiet when there is no step to take.</summary>
+    private static Button Arrow(bool rightward, float size, bool live, Action step)
+    {
+        var arrow = Bare(new Vector2(size, size), (on, s) =>
+        {
+            on.DrawCircle(s / 2, s.X * 0.46f, new Color(Tiles.Cobalt, 0.12f), true, -1, true);
+            float way = rightward ? 1f : -1f, reach = s.X * 0.14f;
+            var tip = s / 2 + new Vector2(way * reach, 0);
+            var tail = s / 2 - new Vector2(way * reach, 0);
+            on.DrawPolyline(new[] { tail + new Vector2(0, -reach * 1.6f), tip, tail + new Vector2(0, reach * 1.6f) },
+                Tiles.Cobalt, Mathf.Max(2f, s.X * 0.07f), true);
+        });
+        if (!live) Quiet(arrow);
+        else
+        {
+            arrow.MouseDefaultCursorShape = CursorShape.PointingHand;
+            arrow.Pressed += step;
+        }
+        return arrow;
+    }
+
+    /// The second call: the kit's plain button when its art is shipped, a paper pill otherwise.
+    private Button PlainButton(string text, float wide, Action press)
+    {
+        Button button;
+        if (Tiles.Kit("button-plain") != null)
+        {
+            var fontSize = Look.Fits(Look.Bold, Words.T(text), Mathf.RoundToInt(H * 0.034f), wide - Kit.Tall(H) * 1.3f);
+            button = Kit.Button(text, new Vector2(wide, Kit.Tall(H)), fontSize, Kit.Kind.Plain);
+        }
+        else
+        {
+            button = Pill(text, Kit.Paper, Kit.Paper.Darkened(0.05f), Kit.Paper.Darkened(0.12f), Tiles.Cobalt,
+                Look.Bold, Mathf.RoundToInt(H * 0.034f), H * 0.075f, wide);
+        }
+        button.MouseDefaultCursorShape = CursorShape.PointingHand;
+        button.Pressed += press;
+        return button;
+    }
+
+    /// <summary>Sits down at the chosen price.</summary>
+    private void StartPlay()
+    {
+        if (_chosenPrice is { } price) SitDownAt(price);
     }
 
     private static string LengthName(int rounds)
