@@ -2,7 +2,7 @@ using System;
 using Godot;
 using System.Linq;
 namespace Quamevel.Hokm;
-public static class Launch {
+public static partial class Launch {
 	/// <summary>
 	/// Outside debug builds every option is ignored, so release players can't switch on sandbox
 	/// from the command line.
@@ -15,9 +15,4 @@ public static class Launch {
 
 	/// <summary>The flourish the trial table shows after "--flourish-trial" ("all" for each in turn); null for no trial.</summary>
 	public static string FlourishTrial => Array.IndexOf(Said, "--flourish-trial") is var at and >= 0 && at + 1 < Said.Length ? Said[at + 1] : null;
-
-	/// <summary>
-	/// Keeps the language now spoken in the settings file, so the next launch opens in it.
-	/// </summary>
-	public static void Save() => Session.Language = Words.Code;
 }
