@@ -129,6 +129,9 @@ public partial class MusicPlayer : Control
     // own, so every player has to be told.
     private static event Action? Moved;
 
+    /// <summary>Has every player on screen drawn again, after a change made elsewhere (the level from the gear).</summary>
+    public static void Refresh() => Moved?.Invoke();
+
     /// <summary>
     /// Every player on screen listens while it is in the tree and stops on leaving, so a freed
     /// player is never asked to redraw.

@@ -91,6 +91,12 @@ public static class Pointer
         button.MouseDefaultCursorShape = Control.CursorShape.Arrow;
     }
 
+    /// <summary>The face of something under the pointer lifts a little, a twentieth of its height.</summary>
+    public static void Drift(Control face) => face.Position = new Vector2(0, -face.Size.Y * 0.05f);
+
+    /// <summary>The face settles back when the pointer leaves.</summary>
+    public static void Settle(Control face) => face.Position = Vector2.Zero;
+
     /// <summary>If the button was marked to keep the plain arrow.</summary>
     public static bool IsStill(Control button)
     {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Security.Cryptography;
 using Godot;
 using Quamevel.Stubs;
 
@@ -44,7 +43,7 @@ public static class Vouching
 
     /// <summary>A fresh nonce for one ask of the sheet.</summary>
     public static string Nonce() =>
-        Convert.ToBase64String(RandomNumberGenerator.GetBytes(24)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(24)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
     /// <summary>Shows Google's sheet for this nonce.</summary>
     public static void AskGoogle(string nonce) => SignInSheet.Ask(nonce);
