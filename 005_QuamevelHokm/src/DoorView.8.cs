@@ -540,6 +540,8 @@ public partial class DoorView : Control
     {
         var args = Launch.Said;
         GoBack.On(this, StepBack);
+        GoBack.Rehearse(this);
+        NoticeBar.Ensure(this);
         Newer.HeraldOpens = ShowTheCupOf;
         // What the screen that sent the player back here had to say goes on the door line, once.
         _tableSaid = Session.DoorSays;
