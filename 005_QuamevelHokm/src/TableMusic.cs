@@ -34,24 +34,26 @@ public partial class TableMusic : Control
     {
         bool shown = _shown();
         if (Visible != shown) Visible = shown;
-        if (_player != null && _layout() is { } layout) _player.Position = At(layout, _player.Size);
+        // The table may lay itself after the music is added, so the player waits for the layout.
+        if (_player == null) Lay();
+        else if (_layout() is { } layout) _player.Position = At(layout);
     }
 
     private void Lay()
     {
-        _player?.QueueFree();
         var layout = _layout();
         if (layout == null) return;
+        _player?.QueueFree();
         var exit = layout.ExitButton;
         _player = _full
             ? MusicPlayer.Make(MusicPlayer.Place.Table, GetViewportRect().Size, () => { _full = false; Lay(); }, over: true)
             : MusicPlayer.MakeMini(MusicPlayer.Place.Table, exit.Size.Y, () => { _full = true; Lay(); });
-        _player.Position = At(layout, _player.Size);
+        _player.Position = At(layout);
         AddChild(_player);
     }
 
     /// <summary>Beside the way out, at its top.</summary>
-    private static Vector2 At(TableLayout layout, Vector2 size)
+    private static Vector2 At(TableLayout layout)
     {
         var exit = layout.ExitButton;
         return new Vector2(exit.End.X + layout.Safe * 0.5f, exit.Position.Y);
