@@ -1,10 +1,13 @@
 using System.Collections.Concurrent;
+using System.Net;
 using System.Threading.Channels;
 using Quamevel.Cards;
 using Quamevel.HaftKhabis.Bots;
 using Quamevel.HaftKhabis.Core;
 using Quamevel.HaftKhabis.Net;
+using Quamevel.Hokm.Transport;
 using Xunit;
+using Lines = Quamevel.Hokm.Net.Lines;
 
 namespace Quamevel.Tests;
 
@@ -234,29 +237,100 @@ public class KhabisTests
         public int Returns(int chair) => 0;
     }
 
-    private static KhabisHost Host(KhabisRules rules, IKhabisCord cord, double turnClock = 2) =>
-        new(rules, cord, [.. Enumerable.Range(0, rules.Players).Select(chair => $"chair {chair}")], new HardBrain())
+    private static KhabisHost Host(KhabisRules rules, IKhabisCord cord, string[]? names = null, double turnClock = 2) =>
+        new(rules, cord, names ?? [.. Enumerable.Range(0, rules.Players).Select(chair => $"chair {chair}")], new HardBrain())
         {
             TurnClock = TimeSpan.FromSeconds(turnClock), TakClock = TimeSpan.FromSeconds(0.2), CoverPause = TimeSpan.Zero,
             HandPause = TimeSpan.Zero, BackEar = TimeSpan.FromSeconds(0.05), SitOutClock = TimeSpan.FromSeconds(0.05),
         };
 
-    // Job 3: a kept table plays a whole game for its chairs, the empty chair by the cover brain.
-    [Fact]
-    public async Task TheHostPlaysAWholeGameForItsChairs()
+    /// <summary>KhabisRoom's RoomCord, which the client keeps private: a Cord per chair, a null one for a
+    /// chair nobody sat in.</summary>
+    private sealed class RoomCord(Cord?[] chairs) : IKhabisCord
     {
-        var rules = KhabisRules.House with { Players = 3, HandsToWin = 2 };
-        var bots = new KhabisBotPlayer?[] { new(new HardBrain()), new(new HardBrain()), null };
-        var cord = new LoopCord(bots);
-        var host = Host(rules, cord);
+        private readonly Task<string?>?[] _pending = new Task<string?>?[chairs.Length];
 
-        var winner = await host.Play().WaitAsync(TimeSpan.FromSeconds(10));
+        public async Task<KhabisSaid?> Hear(TimeSpan within)
+        {
+            var listening = new List<(int Chair, Task<string?> Done)>();
+            for (var chair = 0; chair < chairs.Length; chair++)
+                if (!Gone(chair))
+                {
+                    _pending[chair] ??= chairs[chair]!.Hear(TimeSpan.FromMinutes(5));
+                    listening.Add((chair, _pending[chair]!));
+                }
+            var clock = Task.Delay(within);
+            var done = await Task.WhenAny(listening.Select(one => (Task)one.Done).Append(clock));
+            if (done == clock) return null;
+            var (heard, finished) = listening.First(one => one.Done == done);
+            _pending[heard] = null;
+            return await finished is { } card ? new KhabisSaid(heard, card) : null;
+        }
+
+        public void Tell(int chair, string line)
+        {
+            if (!Gone(chair)) chairs[chair]!.Tell(line);
+        }
+
+        public void TellAll(string line)
+        {
+            for (var chair = 0; chair < chairs.Length; chair++) Tell(chair, line);
+        }
+
+        public bool Gone(int chair) => chairs[chair] is not { } cord || cord.Broke is not null;
+
+        public int Returns(int chair) => 0;
+    }
+
+    // Job 3: a kept table plays a whole game through a Doorway on 127.0.0.1, as KhabisRoom joins it:
+    // two bot players that came through the door, and the empty chair played by the cover brain.
+    [Fact]
+    public async Task TheHostPlaysAWholeGameForItsChairsThroughADoorway()
+    {
+        using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        using var door = new Doorway(IPAddress.Loopback, 0);
+        var rules = KhabisRules.House with { Players = 3, HandsToWin = 2 };
+        // Each player joins as KhabisRoom.Sit does, and the room takes it at the door and hears its
+        // dress and hello, as KhabisRoom.Fill does.
+        var mine = new Cord[2];
+        var chairs = new Cord?[3];
+        var names = new[] { "Ana", "Dara", "Bolt" };
+        for (var chair = 0; chair < 2; chair++)
+        {
+            mine[chair] = await Doorway.Join(new IPEndPoint(IPAddress.Loopback, door.Port), TimeSpan.FromSeconds(5));
+            mine[chair].Tell(KhabisLines.Dress(0, KhabisDress.Everybodys));
+            mine[chair].Tell(Lines.Hello(names[chair]));
+            chairs[chair] = await door.Next(stop.Token);
+            while (await chairs[chair]!.Hear(Doorway.Knocking) is { } line && !Lines.IsHello(line, out names[chair])) { }
+        }
+        var bots = new[] { new KhabisBotPlayer(new HardBrain()), new KhabisBotPlayer(new HardBrain()) };
+        // A player's cord takes at most 20 lines a second, so each bot thinks a moment before it answers.
+        var answering = mine.Select(async (cord, chair) =>
+        {
+            while (bots[chair].Mirror.Winner is null && cord.Broke is null && !stop.IsCancellationRequested)
+                if (await cord.Hear(TimeSpan.FromMilliseconds(200)) is { } line && bots[chair].Hear(line) is { } move)
+                {
+                    await Task.Delay(30, stop.Token);
+                    cord.Tell(move);
+                }
+        }).ToArray();
+        var host = Host(rules, new RoomCord(chairs), names);
+
+        var winner = await host.Play(stop.Token);
+        await Task.WhenAll(answering).WaitAsync(stop.Token);
 
         Assert.Equal(host.Game!.Winner, winner);
         Assert.Equal(2, host.Game.Wins(winner));
         Assert.Equal(host.Game.Results.Count, host.Numbers.Count);
-        Assert.Contains(cord.Told, told => told.Line == KhabisLines.Gone(host.Order.ToList().IndexOf(2)));
-        Assert.All(bots.Take(2), bot => Assert.Equal(winner, bot!.Mirror.Winner));
+        Assert.All(chairs.Take(2), cord => Assert.Null(cord!.Broke));
+        foreach (var bot in bots)
+        {
+            Assert.Equal(winner, bot.Mirror.Winner);
+            Assert.Null(bot.Mirror.Doubt);
+            Assert.Equal(host.Order.Select(chair => names[chair]), bot.Mirror.Names);
+            Assert.True(bot.Mirror.Gone[host.Order.ToList().IndexOf(2)]);
+        }
+        foreach (var cord in chairs.Take(2).Concat(mine)) cord!.Dispose();
     }
 
     // Job 4: each seat's mirror, built only from the host's lines, keeps the table the host

@@ -1,11 +1,11 @@
 using System.Net;
-using System.Net.Sockets;
 using Quamevel.Cards;
 using Quamevel.Hokm.Transport;
 using Quamevel.Pasur.Bots;
 using Quamevel.Pasur.Core;
 using Quamevel.Pasur.Net;
 using Xunit;
+using Lines = Quamevel.Hokm.Net.Lines;
 
 namespace Quamevel.Tests;
 
@@ -75,27 +75,24 @@ public class PasurTests
         Assert.True(takes > 0);
     }
 
-    // Job 3: the host keeps a table over real Cords on 127.0.0.1, as PasurRoom joins them: seat 0 a
+    // Job 3: the host keeps a table through a Doorway on 127.0.0.1, as PasurRoom joins it: seat 0 a
     // bot reading its PasurMirror that stays silent until it sits out, then sits back in; seat 1 a
     // computer seat (no cord) that the cover plays.
     [Fact]
-    public async Task AHostPlaysAMatchOverLoopbackCordsWithASeatThatSitsOutAndBackIn()
+    public async Task AHostPlaysAMatchThroughADoorwayWithASeatThatSitsOutAndBackIn()
     {
-        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var where = (IPEndPoint)listener.LocalEndpoint;
-        var accepted = listener.AcceptTcpClientAsync(timeout.Token).AsTask();
-        using var seat = new Cord(await SocketWire.Dial(where, TimeSpan.FromSeconds(5)));
-        using var kept = new Cord(new SocketWire(await accepted), Limits.FromAPlayer);
-        listener.Stop();
-
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        using var door = new Doorway(IPAddress.Loopback, 0);
+        // The seat joins as PasurRoom.Sit does: its dress, then its hello; the room takes it at the
+        // door and hears its introduction, as PasurRoom.Fill does.
         var dress = new PasurDress("gold", "blue", 2, string.Empty, string.Empty, null);
+        using var seat = await Doorway.Join(new IPEndPoint(IPAddress.Loopback, door.Port), TimeSpan.FromSeconds(5));
         seat.Tell(PasurLines.Dress(0, dress));
-        var told = await kept.Hear(TimeSpan.FromSeconds(5));
-        Assert.True(PasurLines.IsDress(told!, out _, out var heard));
+        seat.Tell(Lines.Hello("Ana"));
+        using var kept = await door.Next(timeout.Token);
+        var (name, heard) = await Introduce(kept);
 
-        var host = new PasurHost(PasurRules.House with { Target = 15 }, new RoomCord([kept, null]), ["Ana", PasurRoomBot], new GreedyBrain())
+        var host = new PasurHost(PasurRules.House with { Target = 15 }, new RoomCord([kept, null]), [name, PasurRoomBot], new GreedyBrain())
         {
             Dress = [heard, PasurDress.Everybodys],
             TurnClock = TimeSpan.FromMilliseconds(300),
@@ -141,6 +138,19 @@ public class PasurTests
     }
 
     const string PasurRoomBot = "Chip";
+
+    /// <summary>What PasurRoom.Introduce reads from a seat that has just come through the door: its
+    /// dress, then its hello.</summary>
+    static async Task<(string Name, PasurDress Dress)> Introduce(Cord cord)
+    {
+        var dress = PasurDress.Everybodys;
+        while (await cord.Hear(Doorway.Knocking) is { } line)
+        {
+            if (PasurLines.IsDress(line, out _, out var worn)) dress = worn;
+            else if (Lines.IsHello(line, out var name)) return (name, dress);
+        }
+        throw new TimeoutException("the seat never said hello");
+    }
 
     // Job 4: each seat's PasurMirror, fed only the lines the host tells it, matches what the game
     // lets that seat know at every turn and at the end of every round.

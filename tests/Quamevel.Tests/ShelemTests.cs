@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Threading.Channels;
 using Quamevel.Cards;
 using Quamevel.Hokm.Transport;
@@ -7,6 +6,7 @@ using Quamevel.Shelem.Bots;
 using Quamevel.Shelem.Core;
 using Quamevel.Shelem.Net;
 using Xunit;
+using Lines = Quamevel.Hokm.Net.Lines;
 
 namespace Quamevel.Tests;
 
@@ -150,68 +150,76 @@ public class ShelemTests
         public int Returns(int chair) => 0;
     }
 
-    /// <summary>A bot in a chair: hears the table's lines and answers those that ask for its move.</summary>
+    /// <summary>A bot in a chair: hears the table's lines and answers those that ask for its move, after a
+    /// moment's thought, since a player's cord takes at most 20 lines a second.</summary>
     private static async Task Answer(Cord cord, ShelemBotPlayer bot, CancellationToken stop)
     {
         while (bot.Mirror.Winner is null && cord.Broke is null && !stop.IsCancellationRequested)
         {
             var line = await cord.Hear(TimeSpan.FromMilliseconds(200));
-            if (!string.IsNullOrEmpty(line) && bot.Hear(line) is { } move) cord.Tell(move);
+            if (string.IsNullOrEmpty(line) || bot.Hear(line) is not { } move) continue;
+            await Task.Delay(25, stop);
+            cord.Tell(move);
         }
     }
 
-    [Fact]
-    public async Task AHostPlaysAWholeGameForFourBotChairsOverLoopbackCords()
+    /// <summary>The name ShelemRoom.Introduce hears from a chair that has just come through the door, past
+    /// its dress.</summary>
+    private static async Task<string> Introduce(Cord cord)
     {
-        using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(25));
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        try
+        while (await cord.Hear(Doorway.Knocking) is { } line)
         {
-            var where = (IPEndPoint)listener.LocalEndpoint;
-            // Each chair dials as Doorway.Join does. Bots answer far faster than a player's 20 lines a
-            // second, so the host reads them with the uncapped limits a Doorway can be opened with.
-            var dialed = Enumerable.Range(0, 4)
-                .Select(_ => SocketWire.Dial(where, TimeSpan.FromSeconds(5)).ContinueWith(wire => new Cord(wire.Result)))
-                .ToArray();
-            var taken = new Cord?[4];
-            for (var chair = 0; chair < 4; chair++)
-                taken[chair] = new Cord(new SocketWire(await listener.AcceptTcpClientAsync(stop.Token)), Limits.FromTheHouse);
-            var mine = await Task.WhenAll(dialed);
-            var bots = new[]
-            {
-                new ShelemBotPlayer(new EasyBrain()), new ShelemBotPlayer(new HardBrain(new SeededRandom(3), deals: 2)),
-                new ShelemBotPlayer(new EasyBrain()), new ShelemBotPlayer(new RandomBrain(new SeededRandom(4))),
-            };
-            var answering = mine.Select((cord, chair) => Answer(cord, bots[chair], stop.Token)).ToArray();
-
-            var names = new[] { "Ana", "Bolt", "Gear", "Chip" };
-            var host = new ShelemHost(ShelemRules.House with { GameTo = 200 }, new RoomCord(taken), names, new EasyBrain())
-            {
-                BidClock = TimeSpan.FromSeconds(3), LayClock = TimeSpan.FromSeconds(3), PlayClock = TimeSpan.FromSeconds(3),
-                CoverPause = TimeSpan.Zero, RoundPause = TimeSpan.Zero, EarlyTurned = TimeSpan.Zero,
-                RunNextLed = TimeSpan.Zero, BackEar = TimeSpan.FromMilliseconds(200),
-            };
-            var winner = await host.Play(stop.Token).WaitAsync(TimeSpan.FromSeconds(25));
-            await Task.WhenAll(answering).WaitAsync(TimeSpan.FromSeconds(5));
-
-            Assert.Equal(winner, host.Game.Winner);
-            Assert.True(host.Game.Score(winner) >= 200);
-            Assert.All(taken, cord => Assert.Null(cord!.Broke));
-            foreach (var bot in bots)
-            {
-                Assert.Equal(winner, bot.Mirror.Winner);
-                Assert.Null(bot.Mirror.Doubt);
-                Assert.Equal(host.Order, bot.Mirror.Order);
-                Assert.Equal(host.Order.Select(chair => names[chair]), bot.Mirror.Names);
-            }
-            Assert.Equal(host.Numbers.Count, host.Game.Results.Count + host.Game.Redeals);
-            foreach (var cord in taken.Concat(mine)) cord!.Dispose();
+            if (Lines.IsHello(line, out var name)) return name;
         }
-        finally
+        throw new TimeoutException("the chair never said hello");
+    }
+
+    [Fact]
+    public async Task AHostPlaysAWholeGameForFourBotChairsThroughADoorway()
+    {
+        using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        using var door = new Doorway(IPAddress.Loopback, 0);
+        // Each chair joins as ShelemRoom.Sit does, and the room takes it at the door and hears its
+        // introduction, as ShelemRoom.Fill does.
+        var mine = new Cord[4];
+        var taken = new Cord?[4];
+        var names = new string[4];
+        for (var chair = 0; chair < 4; chair++)
         {
-            listener.Stop();
+            mine[chair] = await Doorway.Join(new IPEndPoint(IPAddress.Loopback, door.Port), TimeSpan.FromSeconds(5));
+            mine[chair].Tell(ShelemLines.Dress(0, ShelemDress.Everybodys));
+            mine[chair].Tell(Lines.Hello(new[] { "Ana", "Bolt", "Gear", "Chip" }[chair]));
+            taken[chair] = await door.Next(stop.Token);
+            names[chair] = await Introduce(taken[chair]!);
         }
+        var bots = new[]
+        {
+            new ShelemBotPlayer(new EasyBrain()), new ShelemBotPlayer(new HardBrain(new SeededRandom(3), deals: 2)),
+            new ShelemBotPlayer(new EasyBrain()), new ShelemBotPlayer(new RandomBrain(new SeededRandom(4))),
+        };
+        var answering = mine.Select((cord, chair) => Answer(cord, bots[chair], stop.Token)).ToArray();
+
+        var host = new ShelemHost(ShelemRules.House with { GameTo = 100 }, new RoomCord(taken), names, new EasyBrain())
+        {
+            BidClock = TimeSpan.FromSeconds(3), LayClock = TimeSpan.FromSeconds(3), PlayClock = TimeSpan.FromSeconds(3),
+            CoverPause = TimeSpan.Zero, RoundPause = TimeSpan.Zero, EarlyTurned = TimeSpan.Zero,
+            RunNextLed = TimeSpan.Zero, BackEar = TimeSpan.FromMilliseconds(200),
+        };
+        var winner = await host.Play(stop.Token);
+        await Task.WhenAll(answering).WaitAsync(stop.Token);
+
+        Assert.Equal(winner, host.Game.Winner);
+        Assert.True(host.Game.Score(winner) >= 100);
+        Assert.All(taken, cord => Assert.Null(cord!.Broke));
+        foreach (var bot in bots)
+        {
+            Assert.Equal(winner, bot.Mirror.Winner);
+            Assert.Null(bot.Mirror.Doubt);
+            Assert.Equal(host.Order, bot.Mirror.Order);
+            Assert.Equal(host.Order.Select(chair => names[chair]), bot.Mirror.Names);
+        }
+        Assert.Equal(host.Numbers.Count, host.Game.Results.Count + host.Game.Redeals);
+        foreach (var cord in taken.Concat(mine)) cord!.Dispose();
     }
 
     // ---- job 4: a chair's copy of the table, and a bot answering over the wire
