@@ -10,6 +10,18 @@ namespace Quamevel.Hokm;
 public sealed record FarrSaid(int Farr, int Peak, int Idle);
 
 /// <summary>
+/// What the last game moved a seat's farr: by how much in all, the win or loss it was made of,
+/// the kots in it, the room's weight in hundredths, and whether the seat left the table.
+/// </summary>
+public readonly record struct Move(int By, int Result, int Kots, int Room, bool Left);
+
+/// <summary>
+/// One stop of a road: its place on the road, the farr it begins at, the coins it gives and
+/// where its gift stands.
+/// </summary>
+public readonly record struct RoadStop(int Step, int Begins, int Gift = 0, Gift State = default);
+
+/// <summary>
 /// The stops of a road: which stop a count stands at, the next one, and how far along it is.
 /// </summary>
 public sealed record RoadSaid(IReadOnlyList<RoadStop> Stops)
