@@ -72,7 +72,7 @@ namespace Quamevel.Hokm
                 if (mine)
                 {
                     Foot(card, Priced(FaceArmed(face), PillButton(new Vector2(size.X * 0.84f, pill), Pill.Mine, Words.T("yours"), false)), 1);
-                    Foot(card, PillButton(new Vector2(size.X * 0.6f, pill * 0.85f), worn ? Pill.Disabled : Pill.Plain,
+                    Foot(card, PillButton(new Vector2(size.X * 0.6f, pill * 0.85f), worn ? Pill.Off : Pill.Plain,
                         Words.T(worn ? "you wear it" : "wear it"), false,
                         worn ? null : () => { FaceArt.Choose(face); Build(); }));
                     return card;
@@ -84,7 +84,7 @@ namespace Quamevel.Hokm
                 // The button is disabled when the player is not signed in (and this is not a
                 // sample) or while a face purchase is already under way.
                 bool busy = !canBuy || wire.BuyingThree;
-                Foot(card, Priced(FaceArmed(face), PillButton(new Vector2(size.X * 0.84f, pill), busy ? Pill.Disabled : Pill.Connected,
+                Foot(card, Priced(FaceArmed(face), PillButton(new Vector2(size.X * 0.84f, pill), busy ? Pill.Off : Pill.Pay,
                     armed ? Words.T("tap to pay {0} coins", coins) : coins, !armed, busy ? null : () =>
                     {
                         if (!armed) { _arming = FaceArmed(face); Build(); return; }
@@ -315,7 +315,7 @@ namespace Quamevel.Hokm
             // A limited purchase in flight blocks every limited card, not only the one being
             // bought.
             bool busy = !canBuy || wire.BuyingLimited != null;
-            Foot(card, Priced(LimitedArmed(offer), PillButton(new Vector2(size.X * 0.84f, pill), busy ? Pill.Disabled : Pill.Connected,
+            Foot(card, Priced(LimitedArmed(offer), PillButton(new Vector2(size.X * 0.84f, pill), busy ? Pill.Off : Pill.Pay,
                 armed ? Words.T("tap to pay {0} coins", coins) : coins, !armed, busy ? null : () =>
                 {
                     if (!armed) { _arming = LimitedArmed(offer); Build(); return; }
@@ -362,7 +362,7 @@ namespace Quamevel.Hokm
                 if (mine)
                 {
                     Foot(tile, Priced(TableArmed(card), PillButton(new Vector2(size.X * 0.84f, pill), Pill.Mine, Words.T("yours"), false)), 1);
-                    Foot(tile, PillButton(new Vector2(size.X * 0.6f, pill * 0.85f), worn ? Pill.Selected : Pill.Plain,
+                    Foot(tile, PillButton(new Vector2(size.X * 0.6f, pill * 0.85f), worn ? Pill.Off : Pill.Plain,
                         Words.T(worn ? "you play on it" : "play on it"), false,
                         worn ? null : () => { Tables.Play(card); Build(); }));
                     return tile;
@@ -370,7 +370,7 @@ namespace Quamevel.Hokm
                 bool armed = _arming == TableArmed(card);
                 string coins = Words.Grouped(offer.PriceOf(i));
                 bool busy = !canBuy || wire.BuyingTable;
-                Foot(tile, Priced(TableArmed(card), PillButton(new Vector2(size.X * 0.84f, pill), busy ? Pill.Disabled : Pill.Connected, armed ? Words.T("tap to pay {0} coins", coins) : coins, !armed, busy ? null : () =>
+                Foot(tile, Priced(TableArmed(card), PillButton(new Vector2(size.X * 0.84f, pill), busy ? Pill.Off : Pill.Pay, armed ? Words.T("tap to pay {0} coins", coins) : coins, !armed, busy ? null : () =>
                 {
                     if (!armed) { _arming = TableArmed(card); Build(); return; }
                     _arming = null;
@@ -457,7 +457,7 @@ namespace Quamevel.Hokm
                 // pill.
                 bool busy = !canBuy || !good.ForCoins;
                 string coins = !good.ForCoins ? good.Price : armed ? Words.T("tap to pay {0} coins", Words.N(good.Coins)) : Words.N(good.Coins);
-                Foot(card, Priced(good.Id, PillButton(new Vector2(size.X * 0.84f, pill), busy ? Pill.Disabled : Pill.Connected, coins, good.ForCoins && !armed,
+                Foot(card, Priced(good.Id, PillButton(new Vector2(size.X * 0.84f, pill), busy ? Pill.Off : Pill.Pay, coins, good.ForCoins && !armed,
                     busy ? null : () =>
                     {
                         if (!armed) { _arming = good.Id; Build(); return; }
@@ -513,7 +513,7 @@ namespace Quamevel.Hokm
                 // Without a store the bundle can never be armed, and its pill stays disabled.
                 bool armed = _arming == bundle.Id && store != null;
                 string coins = armed ? Words.T("tap to pay {0}", bundle.Price) : bundle.Price;
-                Foot(card, Priced(bundle.Id, PillButton(new Vector2(size.X * 0.86f, pill), store == null ? Pill.Disabled : Pill.Connected, coins, false,
+                Foot(card, Priced(bundle.Id, PillButton(new Vector2(size.X * 0.86f, pill), store == null ? Pill.Off : Pill.Pay, coins, false,
                     store == null ? null : () =>
                     {
                         if (!armed) { _arming = bundle.Id; Build(); return; }

@@ -83,16 +83,16 @@ namespace Quamevel.Hokm
                 DrawFitted(on, art, artAt);
                 float left = textLeft, right = width - pad;
 
-                on.DrawString(Old.headFont, new Vector2(left, pad + Old.headFont.GetAscent(nameSize)), chest.Name,
+                on.DrawString(Look.Bold, new Vector2(left, pad + Look.Bold.GetAscent(nameSize)), chest.Name,
                     lead, width - pad - left, nameSize, Colors.White);
 
                 float y = pad + nameSize * 1.5f;
-                on.DrawString(Old.font, new Vector2(left, y + Old.font.GetAscent(heading)), Words.T("always"),
+                on.DrawString(Look.Serif, new Vector2(left, y + Look.Serif.GetAscent(heading)), Words.T("always"),
                     lead, width - pad - left, heading, new Color(0.92f, 0.78f, 0.45f));
                 foreach (string words in always)
                 {
                     y += line;
-                    on.DrawString(Old.font, new Vector2(left + scale * 0.016f, y + Old.font.GetAscent(body)), words,
+                    on.DrawString(Look.Serif, new Vector2(left + scale * 0.016f, y + Look.Serif.GetAscent(body)), words,
                         lead, width - pad - left - scale * 0.016f, body, new Color(0.97f, 0.94f, 0.84f));
                 }
 
@@ -101,12 +101,12 @@ namespace Quamevel.Hokm
                     // The "sometimes" heading is drawn just above y, not at its ascent like the
                     // "always" heading.
                     y += gap + heading * 1.9f;
-                    on.DrawString(Old.font, new Vector2(left, y - heading * 0.4f), Words.T("sometimes"),
+                    on.DrawString(Look.Serif, new Vector2(left, y - heading * 0.4f), Words.T("sometimes"),
                         lead, width - pad - left, heading, new Color(0.8f, 0.72f, 0.54f));
                     foreach ((string words, _) in maybe)
                     {
                         y += line;
-                        on.DrawString(Old.font, new Vector2(left + scale * 0.016f, y + Old.font.GetAscent(body)), words,
+                        on.DrawString(Look.Serif, new Vector2(left + scale * 0.016f, y + Look.Serif.GetAscent(body)), words,
                             lead, width - pad - left - scale * 0.016f, body, new Color(0.86f, 0.82f, 0.72f));
                     }
                 }
@@ -117,7 +117,7 @@ namespace Quamevel.Hokm
                     // Each promise is measured with the same size and width used when sizing the
                     // card, so y moves on by exactly what promiseHeight added.
                     float reading = LineHeight(promise, body - 2, text);
-                    on.DrawMultilineString(Old.font, new Vector2(left, y + Old.font.GetAscent(body - 2)), promise,
+                    on.DrawMultilineString(Look.Serif, new Vector2(left, y + Look.Serif.GetAscent(body - 2)), promise,
                             lead, right - left, body - 2, -1, new Color(0.98f, 0.9f, 0.55f));
                     y += reading;
                 }
@@ -144,14 +144,14 @@ namespace Quamevel.Hokm
             }
             else if (!Session.SignedIn && !_sample)
             {
-                buy = PillButton(new Vector2(bar, pillHeight), Pill.Pay, Words.T("sign in"), false, () => WelcomeView.Sign());
+                buy = PillButton(new Vector2(bar, pillHeight), Pill.Pay, Words.T("sign in"), false, () => EmitSignal(SignalName.SignIn));
             }
             else
             {
                 // While an opening is running, the pill shows as busy and has no action, matching
                 // the guard in Buy.
                 bool busy = wire.Opening || _opening != null;
-                buy = PillButton(new Vector2(bar, pillHeight), busy ? Pill.Busy : Pill.Pay, Words.T("tap to pay {0}", chest.Price), false, busy ? null : () => Buy(chest, store));
+                buy = PillButton(new Vector2(bar, pillHeight), busy ? Pill.Off : Pill.Pay, Words.T("tap to pay {0}", chest.Price), false, busy ? null : () => Buy(chest, store));
                 _payButton = buy;
             }
             buy.Position = new Vector2(start, pillTop);

@@ -192,7 +192,7 @@ public partial class ShopView
             PatoqView.Write(on, Look.Serif, said, Look.Fits(Look.Serif, said, lines, s.X * 0.88f),
                 Tiles.InkSoft, s.X * 0.06f, s.X * 0.88f, s.Y * 0.71f + lines * 0.5f, HorizontalAlignment.Center);
         });
-        Foot(card, PillButton(new(size.X * 0.84f, pill), mine == 0 ? Pill.Off : Pill.Soft,
+        Foot(card, PillButton(new(size.X * 0.84f, pill), mine == 0 ? Pill.Off : Pill.Plain,
             Words.T("choose"), false, mine == 0 ? null : () => { _selling = true; _arming = null; Build(); }), 0);
         return card;
     }
@@ -231,7 +231,7 @@ public partial class ShopView
             // A listing with a bid can no longer be taken back, so its button does nothing.
             if (auction.Bids > 0) { Foot(card, PillButton(pillSize, Pill.Mine, Words.T("being bid on"), false, null), 0); return card; }
             var taking = _arming == Armed("back", auction.Id);
-            Foot(card, PillButton(pillSize, wire.MarketBusy ? Pill.Off : Pill.Soft,
+            Foot(card, PillButton(pillSize, wire.MarketBusy ? Pill.Off : Pill.Plain,
                 taking ? Words.T("tap again") : Words.T("take it back"), false,
                 wire.MarketBusy ? null : () =>
                 {
@@ -399,8 +399,8 @@ public partial class ShopView
         var less = new Vector2(size.X * 0.4f, pill);
         // The lower and higher buttons sit one and a fifth pill heights above the foot pill.
         var notch = size.Y - size.Y * 0.05f - pill - pill * 1.2f;
-        var down = PillButton(less, step == 0 ? Pill.Off : Pill.Soft, Words.T("lower"), false, step == 0 ? null : () => { _startStep[ware.Copy] = step - 1; _arming = null; Build(); });
-        var up = PillButton(less, step >= ladder.Count - 1 ? Pill.Off : Pill.Soft, Words.T("higher"), false, step >= ladder.Count - 1 ? null : () => { _startStep[ware.Copy] = step + 1; _arming = null; Build(); });
+        var down = PillButton(less, step == 0 ? Pill.Off : Pill.Plain, Words.T("lower"), false, step == 0 ? null : () => { _startStep[ware.Copy] = step - 1; _arming = null; Build(); });
+        var up = PillButton(less, step >= ladder.Count - 1 ? Pill.Off : Pill.Plain, Words.T("higher"), false, step >= ladder.Count - 1 ? null : () => { _startStep[ware.Copy] = step + 1; _arming = null; Build(); });
         // The two buttons swap sides for right-to-left text.
         down.Position = new(Words.Rtl ? size.X * 0.52f : size.X * 0.08f, notch);
         up.Position = new(Words.Rtl ? size.X * 0.08f : size.X * 0.52f, notch);

@@ -28,6 +28,14 @@ public partial class ShopView : Control
         Mine = 1,
         Plain = 2,
         Off = 3,
+        /// <summary>A card's face alone, to be tapped.</summary>
+        Tap = 4,
+        /// <summary>A card's face under the words.</summary>
+        DrawFace = 5,
+        /// <summary>Dealt already: the door no longer.</summary>
+        Loaded = 6,
+        /// <summary>Worn already.</summary>
+        Worn = 7,
     }
 
     /// <summary>The "Limited" heading with its gold rules and the line about numbered copies.</summary>

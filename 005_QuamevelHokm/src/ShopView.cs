@@ -451,7 +451,7 @@ public partial class ShopView : Control
 
     /// <summary>The tag tied to a card's foot — a door that may be opened, coins it
     /// needs, or a closed door — or a tap's own plate, which eats its taps like one.</summary>
-    private Godot.Button PillButton(Vector2 size, Pill kind, string text, bool coins, Action press)
+    private Godot.Button PillButton(Vector2 size, Pill kind, string text, bool coins, Action press = null)
     {
         var pill = Plate(size, (on, s) =>
         {
@@ -477,15 +477,13 @@ public partial class ShopView : Control
                     var band = Mathf.RoundToInt(s.Y * 0.3f);
                     int top = band * 3 / 10;
                     int tall = (int)(band * 0.92f);
-                    var maker = Draw.For(Go.Currency, _currency);
-                    var bar = Currency.Bar(_currency!, tall);
                     // Centred as one line, coins and all: the coins sit with
                     // the word rather than off to the side of it.
-                    float run = bar.X + pad / 3 + maker.MeasureWidth(text, band, maker.Weight(new TextStyle { Weight = Weight.Bold }));
+                    float run = tall + pad / 3 + Look.Bold.GetStringSize(text, HorizontalAlignment.Left, -1f, band).X;
                     float left = (s.X - run) / 2;
-                    Draw.Currency(on, _currency!, new Vector2(left, s.Y * 0.08f + (band - tall) / 2), tall);
-                    maker.Write(on, TextStyle.Heading, text, band, PatoqView.Paper,
-                        left + bar.X + pad / 3, run, s.Y * 0.08f + top, Align.Left);
+                    DrawCoinMark(on, new Vector2(left + tall / 2f, s.Y * 0.08f + band / 2f), tall);
+                    on.DrawString(Look.Bold, new Vector2(left + tall + pad / 3, s.Y * 0.08f + top + Look.Bold.GetAscent(band) * 0.7f), text,
+                        HorizontalAlignment.Left, -1f, band, PatoqView.Paper);
                 }
                 else
                     PatoqView.Write(on, Look.Bold, Words.T(text), Mathf.RoundToInt(s.Y * 0.3f), PatoqView.Paper,
