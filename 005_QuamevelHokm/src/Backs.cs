@@ -439,7 +439,7 @@ public static class Backs
 		if (back.Length == 0 || !Contract(back)) return false;
 		var path = PathOf(back);
 		//. An imported picture is a resource ; a loose one is only a file.
-		return ResourceLoader.Exists(path) || FileAccess.FileExists(path);
+		return ResourceLoader.Exists(path) || Godot.FileAccess.FileExists(path);
 	}
 
 	private static string PathOf(string back) => $"res://assets/backs/{back.Replace('.', '-')}.jpg";
@@ -463,7 +463,7 @@ public static class Backs
 		// CacheMode.Reuse shares Godot's own cached copy, so this dictionary and the resource
 		// cache point at one texture rather than two.
 		if (ResourceLoader.Exists(path)) return ResourceLoader.Load<Texture2D>(path, null, ResourceLoader.CacheMode.Reuse);
-		if (!FileAccess.FileExists(path)) return null;
+		if (!Godot.FileAccess.FileExists(path)) return null;
 		var image = Image.LoadFromFile(ProjectSettings.GlobalizePath(path));
 		if (image is null || image.IsEmpty()) return null;
 		// Mipmaps are built here because a texture made from a raw image has none, and a shrunken

@@ -221,7 +221,7 @@ public static class Tables
 		if (table == Default) return true;
 		if (!Quamevel.Accounts.Contract.Tables.Fine(table.Replace("place-", string.Empty, StringComparison.Ordinal))) return false;
 		string path = $"{Root}/{table}-ground.jpg";
-		return ResourceLoader.Exists(path) || FileAccess.FileExists(path);
+		return ResourceLoader.Exists(path) || Godot.FileAccess.FileExists(path);
 	}
 
 	/// <summary>A table's ground picture, the shared ground for everybody's.</summary>

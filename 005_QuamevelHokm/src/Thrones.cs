@@ -551,7 +551,7 @@ public static class Thrones
 	private static bool Cut(string name)
 	{
 		string cut = Root + "/" + name + ".png";
-		return ResourceLoader.Exists(cut) || FileAccess.FileExists(cut);
+		return ResourceLoader.Exists(cut) || Godot.FileAccess.FileExists(cut);
 	}
 
 	// A loading job for one set's throne picture.
@@ -700,7 +700,7 @@ public static class Thrones
 		// given mipmaps.
 		if (ResourceLoader.Exists(path))
 			picture = GD.Load<Texture2D>(path);
-		else if (FileAccess.FileExists(path))
+		else if (Godot.FileAccess.FileExists(path))
 		{
 			var image = Image.LoadFromFile(ProjectSettings.GlobalizePath(path));
 			if (image != null && !image.IsEmpty())
