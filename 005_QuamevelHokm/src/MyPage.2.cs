@@ -297,9 +297,9 @@ public partial class MyPage : Control
 				Fit(on, face, box.GetCenter(), box.Size.X, box.Size.Y, small: true);
 		}, () => CardsAsPlayed(), null, false));
 		var worn = Session.SealWorn;
-		things.Add(new Thing("the badge", worn is null ? "no badge yet" : BadgeArt.Name(worn.Value.Award), fresh, (on, box) =>
+		things.Add(new Thing("the badge", worn is null ? "no badge yet" : BadgeArt.Name(worn.Value.Name), fresh, (on, box) =>
 		{
-			var award = worn?.Award ?? TradeGood.Current.Badge;
+			var award = worn?.Name ?? BadgeArt.Groups[0].Badge;
 			on.DrawCircle(box.GetCenter(), box.Size.Y * 0.4f, Kit.WaxBurst, true, -1, true);
 			Tiles.DrawFaceRim(on, box.GetCenter(), box.Size.Y * 0.4f * .92f, box.Size.Y * .44f, Tiles.Gold);
 			if (BadgeArt.Seal(award) is { } sealed_)

@@ -296,7 +296,8 @@ public partial class MyPage : Control
                     c.DrawRect(new Rect2(x, box.Y - line, line * 5, line), ink);
             var font = Look.Bold;
             int px = Look.Fits(font, Words.T(name), size, box.X - round);
-            Floater.StampWords(c, name, new Rect2(new Vector2(0, top), new Vector2(box.X, box.Y - top - H * .01f)), px, chosen ? paper : Tiles.Cobalt, Look.Bold);
+            float under = box.Y - top - H * .01f;
+            c.DrawString(font, new Vector2(0, top + (under + font.GetAscent(px) - font.GetDescent(px)) / 2f), Words.T(name), HorizontalAlignment.Center, box.X, px, chosen ? paper : Tiles.Cobalt);
             if (dot) c.DrawCircle(new Vector2(box.X - gap * 2, gap * 2), H * .011f, Kit.Flame);
         }
         // An unknown section is treated as the first tab, so the joining strip never sits above

@@ -223,15 +223,15 @@ public partial class MyPage : Control
         track.Paint = (on2, s) =>
         {
             Look.Logo(on2, radius => Look.Shadow(radius, offset: new Vector2(0f, 2f)));
-            // The track follows MyNotice.On when drawn, not the on value it was made with.
-            Look.Logo(on2, radius => Look.Fill(MyNotice.On == true ? Tiles.DayEmerald : new Color(0f, 0f, 0f, 0.36f)));
-            Look.Logo(on2, radius => Look.Ring(MyNotice.On == true ? Tiles.Gold : Colors.White with { A = 0.45f }));
+            // The track shows the value the switch was made with.
+            Look.Logo(on2, radius => Look.Fill(on ? Tiles.DayEmerald : new Color(0f, 0f, 0f, 0.36f)));
+            Look.Logo(on2, radius => Look.Ring(on ? Tiles.Gold : Colors.White with { A = 0.45f }));
             float head = s.Y * 0.72f;
             float room = s.X - s.Y;
             // The knob moves from the left end to the right end across room, the width less one
             // height.
-            float at = MyNotice.On == true ? s.Y / 2f + room : s.Y / 2f;
-            on2.DrawCircle(new Vector2(at, s.Y / 2f), head / 2f, MyNotice.On == true ? Colors.White : Colors.White.Darkened(0.35f));
+            float at = on ? s.Y / 2f + room : s.Y / 2f;
+            on2.DrawCircle(new Vector2(at, s.Y / 2f), head / 2f, on ? Colors.White : Colors.White.Darkened(0.35f));
             on2.DrawCircle(new Vector2(at, s.Y / 2f), head / 2f, Tiles.Gold, false, Mathf.Max(1.5f, head * 0.06f));
         };
         control.AddChild(track);

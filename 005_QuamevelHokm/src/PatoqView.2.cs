@@ -528,7 +528,7 @@ public partial class PatoqView : Control
             // A positive number is sent as an account; anything else, including zero or an
             // unparsable code, goes as a code name.
             wire.AskFriend(to is > 0 ? to : 0, codeName: to > 0 ? null : code);
-            if (MikanPad.VkOpen) MikanPad.Close();
+            if (DisplayServer.VirtualKeyboardGetHeight() > 0) DisplayServer.VirtualKeyboardHide();
         }
         // The trouble of a sent request, or the code a friend's link brought.
         string? word = _friendSent ? wire.TalkTrouble : null;
