@@ -68,7 +68,7 @@ public partial class MyPage : Control
                 {
                     string throne = @set.Folder;
                     shown.Add(Choice(tile, @set.Name, @set.Rarity, now?.Head.Throne == throne, true,
-                        (on, _) => Draws.Ring(on, null, Tiles.Gold, Look.Serif, top),
+                        (on, rect) => { if (Thrones.Throne(throne, false) is { } piece) Fit(on, piece.Picture, rect.GetCenter(), rect.Size.X, rect.Size.Y); },
                         () => StandHere(place, throne),
                         Thrones.Fetch(throne, false), true, null, false));
                 }
@@ -84,7 +84,7 @@ public partial class MyPage : Control
                     shown.Add(Choice(tile, name,
                         felt == "tile" ? "common" : Tables.RarityOf(felt),
                         now?.Head.Table == felt, true,
-                        (on, rect) => on.DrawTextureRect(Tables.Fetch(felt), rect, false),
+                        (on, rect) => Tables.DrawSmall(on, felt, ShopView.TableRoom(rect)),
                         () => StandHere(place, felt),
                         Tables.Fetch(felt), true, null, false));
                 }
