@@ -91,7 +91,7 @@ public partial class PlayerCard : Control
     public static IEnumerable<string> SampleLines(string whose, long account, string name)
     {
         yield return ProfileLines.Head(new ProfileHead(whose, account, name, "2024-03", "IR", "kot", "-"));
-        yield return ProfileLines.Standing(whose, new ProfileRank(7, 2450, 12, 9, [("night", 2), ("week", 1)]));
+        yield return ProfileLines.Standing(whose, new ProfileRank(7, 2450, 12, 9, [("hakem-kot", 2), ("champion", 1)]));
         yield return ProfileLines.Record(whose, new ProfileRecord(412, 233, 31, 12, 140, 88, 3, 9, 14, 3));
         yield return ProfileLines.Beside(whose, new ProfileNear(105, "Reza", 96));
         yield return ProfileLines.Rival(whose, new ProfileNear(102, "Neda", 41));
