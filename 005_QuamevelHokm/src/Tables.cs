@@ -219,7 +219,7 @@ public static class Tables
 	public static bool Has(string table)
 	{
 		if (table == Default) return true;
-		if (!Quamevel.Accounts.Contract.Tables.Fine(table.Replace("place-", string.Empty, StringComparison.Ordinal))) return false;
+		if (!Quamevel.Accounts.Contract.Tables.Fine(table)) return false;
 		string path = $"{Root}/{table}-ground.jpg";
 		return ResourceLoader.Exists(path) || Godot.FileAccess.FileExists(path);
 	}
