@@ -137,7 +137,7 @@ public partial class DoorView : Control
             // before one that waits on them.
             RoadSaid road = _online?.Road;
             // Only a stop in the Kept state prompts the "step" hint.
-            if (road != null && road.Stops.Any(static stop => stop.State == Net.Gift.Kept))
+            if (road != null && road.Stops.Any(static stop => stop.State == Net.Gift.Open))
                 Guide.Say(this, "step");
         }
     }

@@ -1381,9 +1381,9 @@ public partial class LadderView : Control
                     PatoqView.Write(on, Look.Serif, said, Mathf.RoundToInt(h * 0.019f), Tiles.InkSoft,
                         left, labelWide, nameY + h * 0.028f, HorizontalAlignment.Center);
                 // A gift waiting to be taken has its own button; the first step has none.
-                if (stop.State is Gift.None or Gift.Ready)
+                if (stop.State is Gift.None or Gift.Open)
                     continue;
-                var taken = stop.State == Gift.Given;
+                var taken = stop.State == Gift.Taken;
                 var coin = h * 0.016f;
                 var coins = taken ? Words.T("{0} coins, taken", stop.Gift) : Words.T("{0} coins", stop.Gift);
                 var coinsSize = Mathf.RoundToInt(h * 0.019f);
@@ -1413,7 +1413,7 @@ public partial class LadderView : Control
             var stop = road.Stops[step];
             // Only a gift ready to be taken gets a button. Given and locked gifts are drawn as
             // seals in the paint above.
-            if (stop.State != Gift.Ready)
+            if (stop.State != Gift.Open)
                 continue;
             var centre = stone(step);
             var coin = h * 0.024f;
@@ -1903,9 +1903,9 @@ public partial class LadderView : Control
             // Step 0 has no gift. Steps past the peak are locked. The first five are given, and
             // the rest are ready to take.
             var state = step == 0 ? Gift.None
-                : fresh || peak < lines[step] ? Gift.Locked
-                : step <= 5 ? Gift.Given
-                : Gift.Ready;
+                : fresh || peak < lines[step] ? Gift.Far
+                : step <= 5 ? Gift.Taken
+                : Gift.Open;
             say(FarrLines.Stop(new RoadStop(step, lines[step], gifts[step], state)));
         }
         sayMine(10);
