@@ -345,44 +345,8 @@ namespace Quamevel.Hokm
             if (offer is not { Places: { Count: > 0 } places }) { Note("no tables are on sale just now", Heading(description, Words.T("when you are hakem, everyone plays on your table"))); return; }
             float top = Heading(description, Words.T("new ones in {0}", Kiosk.Soon(offer.MinutesLeft)));
             bool canBuy = Session.SignedIn || _sample;
-            Cards(places.Count, top, (i, size) =>
-            {
-                var card = places[i];
-                bool mine = offer.IsMine(i);
-                bool worn = mine && Session.Table == card.Back;
-                float pill = PillHigh(size);
-                var body = Tables.Fetch(card.Back);
-                var tile = CardFace(size, body, 0f, (on, s) =>
-                {
-                    float bleed = s.X * 0.08f;
-                    float half = s.Y * 0.92f - pill * (mine ? 2.2f : 1f);
-                    Night.DrawTable(on, Brought.Has(body) ? Tables.Of(card.Back) : null,
-                        new Rect2(bleed, s.Y * 0.06f, s.X - bleed * 2f, half - s.Y * 0.06f));
-                });
-                if (mine)
-                {
-                    Foot(tile, Priced(TableArmed(card), PillButton(new Vector2(size.X * 0.84f, pill), Pill.Mine, Words.T("yours"), false)), 1);
-                    Foot(tile, PillButton(new Vector2(size.X * 0.6f, pill * 0.85f), worn ? Pill.Off : Pill.Plain,
-                        Words.T(worn ? "you play on it" : "play on it"), false,
-                        worn ? null : () => { Tables.Play(card); Build(); }));
-                    return tile;
-                }
-                bool armed = _arming == TableArmed(card);
-                string coins = Words.Grouped(offer.PriceOf(i));
-                bool busy = !canBuy || wire.BuyingTable;
-                Foot(tile, Priced(TableArmed(card), PillButton(new Vector2(size.X * 0.84f, pill), busy ? Pill.Off : Pill.Pay, armed ? Words.T("tap to pay {0} coins", coins) : coins, !armed, busy ? null : () =>
-                {
-                    if (!armed) { _arming = TableArmed(card); Build(); return; }
-                    _arming = null;
-                    // The table is checked by its index i in the new hearing's places. This relies
-                    // on the weekly places keeping their order between hearings.
-                    _paying = (TableArmed(card), heard => heard.TableOffers is { Places: { Count: > 0 } } now && now.IsMine(i));
-                    if (_sample) SampleBuyTable(wire, offer, i);
-                    else wire.BuyTable(offer.Place, i);
-                    Build();
-                })));
-                return tile;
-            });
+            // Each card is laid by the table shelf's own cards, which buy and wear through the wire.
+            Cards(places.Count, top, new TableCards { offers = offer, shop = this, wire = wire, canBuy = canBuy }.Card);
         }
 
         /// <summary>The largest 16:10 part of a room, centred in it.</summary>
