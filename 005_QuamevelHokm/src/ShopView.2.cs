@@ -125,7 +125,7 @@ namespace Quamevel.Hokm
             }
             float top = Heading(Words.T("three flourishes every day, each on one card"), Words.T("new ones in {0}", Kiosk.Soon(offers.MinutesLeft)));
             bool canBuy = Session.SignedIn || _sample;
-            Cards(offers.Places.Count, top, (i, size) => FlourishCard(wire, offers, i, size, canBuy));
+            Cards(offers.Places.Count, top, new FlourishShelf { offers = offers, view = this, canBuy = canBuy, wire = wire }.Tile);
             MyCardsButton();
         }
 
@@ -178,7 +178,7 @@ namespace Quamevel.Hokm
             }
             float top = Heading(description, offers == null ? Words.T("when you are hakem, everyone sees your card back") : Words.T("new ones in {0}", Kiosk.Soon(offers.MinutesLeft)));
             bool canBuy = Session.SignedIn || _sample;
-            System.Func<int, Vector2, Control> week = (i, size) => BackCard(wire, offers, i, size, canBuy);
+            System.Func<int, Vector2, Control> week = new BackShelf { view = this, wire = wire, limited = limited, canBuy = canBuy, offers = offers }.Tile;
             if (limited != null)
             {
                 // A missing weekly offer becomes zero cards, and only the limited row is laid.
