@@ -72,7 +72,7 @@ namespace Quamevel.Hokm
                 if (mine)
                 {
                     Foot(card, Priced(FaceArmed(face), PillButton(new Vector2(size.X * 0.84f, pill), Pill.Mine, Words.T("yours"), false)), 1);
-                    Foot(card, PillButton(new Vector2(size.X * 0.6f, pill * 0.85f), worn ? Pill.Disabled : Pill.Plain,
+                    Foot(card, PillButton(new Vector2(size.X * 0.6f, pill * 0.85f), worn ? Pill.Off : Pill.Plain,
                         Words.T(worn ? "you wear it" : "wear it"), false,
                         worn ? null : () => { FaceArt.Choose(face); Build(); }));
                     return card;
@@ -84,7 +84,7 @@ namespace Quamevel.Hokm
                 // The button is disabled when the player is not signed in (and this is not a
                 // sample) or while a face purchase is already under way.
                 bool busy = !canBuy || wire.BuyingThree;
-                Foot(card, Priced(FaceArmed(face), PillButton(new Vector2(size.X * 0.84f, pill), busy ? Pill.Disabled : Pill.Connected,
+                Foot(card, Priced(FaceArmed(face), PillButton(new Vector2(size.X * 0.84f, pill), busy ? Pill.Off : Pill.Pay,
                     armed ? Words.T("tap to pay {0} coins", coins) : coins, !armed, busy ? null : () =>
                     {
                         if (!armed) { _arming = FaceArmed(face); Build(); return; }
@@ -125,7 +125,7 @@ namespace Quamevel.Hokm
             }
             float top = Heading(Words.T("three flourishes every day, each on one card"), Words.T("new ones in {0}", Kiosk.Soon(offers.MinutesLeft)));
             bool canBuy = Session.SignedIn || _sample;
-            Cards(offers.Places.Count, top, (i, size) => FlourishCard(wire, offers, i, size, canBuy));
+            Cards(offers.Places.Count, top, new FlourishShelf { offers = offers, view = this, canBuy = canBuy, wire = wire }.Tile);
             MyCardsButton();
         }
 
@@ -178,7 +178,7 @@ namespace Quamevel.Hokm
             }
             float top = Heading(description, offers == null ? Words.T("when you are hakem, everyone sees your card back") : Words.T("new ones in {0}", Kiosk.Soon(offers.MinutesLeft)));
             bool canBuy = Session.SignedIn || _sample;
-            System.Func<int, Vector2, Control> week = (i, size) => BackCard(wire, offers, i, size, canBuy);
+            System.Func<int, Vector2, Control> week = new BackShelf { view = this, wire = wire, limited = limited, canBuy = canBuy, offers = offers }.Tile;
             if (limited != null)
             {
                 // A missing weekly offer becomes zero cards, and only the limited row is laid.
@@ -315,7 +315,7 @@ namespace Quamevel.Hokm
             // A limited purchase in flight blocks every limited card, not only the one being
             // bought.
             bool busy = !canBuy || wire.BuyingLimited != null;
-            Foot(card, Priced(LimitedArmed(offer), PillButton(new Vector2(size.X * 0.84f, pill), busy ? Pill.Disabled : Pill.Connected,
+            Foot(card, Priced(LimitedArmed(offer), PillButton(new Vector2(size.X * 0.84f, pill), busy ? Pill.Off : Pill.Pay,
                 armed ? Words.T("tap to pay {0} coins", coins) : coins, !armed, busy ? null : () =>
                 {
                     if (!armed) { _arming = LimitedArmed(offer); Build(); return; }
@@ -345,44 +345,8 @@ namespace Quamevel.Hokm
             if (offer is not { Places: { Count: > 0 } places }) { Note("no tables are on sale just now", Heading(description, Words.T("when you are hakem, everyone plays on your table"))); return; }
             float top = Heading(description, Words.T("new ones in {0}", Kiosk.Soon(offer.MinutesLeft)));
             bool canBuy = Session.SignedIn || _sample;
-            Cards(places.Count, top, (i, size) =>
-            {
-                var card = places[i];
-                bool mine = offer.IsMine(i);
-                bool worn = mine && Session.Table == card.Back;
-                float pill = PillHigh(size);
-                var body = Tables.Fetch(card.Back);
-                var tile = CardFace(size, body, 0f, (on, s) =>
-                {
-                    float bleed = s.X * 0.08f;
-                    float half = s.Y * 0.92f - pill * (mine ? 2.2f : 1f);
-                    Night.DrawTable(on, Brought.Has(body) ? Tables.Of(card.Back) : null,
-                        new Rect2(bleed, s.Y * 0.06f, s.X - bleed * 2f, half - s.Y * 0.06f));
-                });
-                if (mine)
-                {
-                    Foot(tile, Priced(TableArmed(card), PillButton(new Vector2(size.X * 0.84f, pill), Pill.Mine, Words.T("yours"), false)), 1);
-                    Foot(tile, PillButton(new Vector2(size.X * 0.6f, pill * 0.85f), worn ? Pill.Selected : Pill.Plain,
-                        Words.T(worn ? "you play on it" : "play on it"), false,
-                        worn ? null : () => { Tables.Play(card); Build(); }));
-                    return tile;
-                }
-                bool armed = _arming == TableArmed(card);
-                string coins = Words.Grouped(offer.PriceOf(i));
-                bool busy = !canBuy || wire.BuyingTable;
-                Foot(tile, Priced(TableArmed(card), PillButton(new Vector2(size.X * 0.84f, pill), busy ? Pill.Disabled : Pill.Connected, armed ? Words.T("tap to pay {0} coins", coins) : coins, !armed, busy ? null : () =>
-                {
-                    if (!armed) { _arming = TableArmed(card); Build(); return; }
-                    _arming = null;
-                    // The table is checked by its index i in the new hearing's places. This relies
-                    // on the weekly places keeping their order between hearings.
-                    _paying = (TableArmed(card), heard => heard.TableOffers is { Places: { Count: > 0 } } now && now.IsMine(i));
-                    if (_sample) SampleBuyTable(wire, offer, i);
-                    else wire.BuyTable(offer.Place, i);
-                    Build();
-                })));
-                return tile;
-            });
+            // Each card is laid by the table shelf's own cards, which buy and wear through the wire.
+            Cards(places.Count, top, new TableCards { offers = offer, shop = this, wire = wire, canBuy = canBuy }.Card);
         }
 
         /// <summary>The largest 16:10 part of a room, centred in it.</summary>
@@ -457,7 +421,7 @@ namespace Quamevel.Hokm
                 // pill.
                 bool busy = !canBuy || !good.ForCoins;
                 string coins = !good.ForCoins ? good.Price : armed ? Words.T("tap to pay {0} coins", Words.N(good.Coins)) : Words.N(good.Coins);
-                Foot(card, Priced(good.Id, PillButton(new Vector2(size.X * 0.84f, pill), busy ? Pill.Disabled : Pill.Connected, coins, good.ForCoins && !armed,
+                Foot(card, Priced(good.Id, PillButton(new Vector2(size.X * 0.84f, pill), busy ? Pill.Off : Pill.Pay, coins, good.ForCoins && !armed,
                     busy ? null : () =>
                     {
                         if (!armed) { _arming = good.Id; Build(); return; }
@@ -513,7 +477,7 @@ namespace Quamevel.Hokm
                 // Without a store the bundle can never be armed, and its pill stays disabled.
                 bool armed = _arming == bundle.Id && store != null;
                 string coins = armed ? Words.T("tap to pay {0}", bundle.Price) : bundle.Price;
-                Foot(card, Priced(bundle.Id, PillButton(new Vector2(size.X * 0.86f, pill), store == null ? Pill.Disabled : Pill.Connected, coins, false,
+                Foot(card, Priced(bundle.Id, PillButton(new Vector2(size.X * 0.86f, pill), store == null ? Pill.Off : Pill.Pay, coins, false,
                     store == null ? null : () =>
                     {
                         if (!armed) { _arming = bundle.Id; Build(); return; }
