@@ -535,7 +535,7 @@ public partial class BacksPage : Control
         Look.Fit(note, Look.Serif, Mathf.RoundToInt(H * 0.021f), inset.Size.X);
         AddChild(note);
         var worn = _picked == Worn;
-        var wear = Kit.Fitting(worn ? "worn" : "wear it", H, H * 0.3f, worn ? Kit.Kind.Enamel : Kit.Kind.Ivory);
+        var wear = Kit.Fitting(worn ? "worn" : "wear it", H, H * 0.3f, worn ? Kit.Kind.Main : Kit.Kind.Plain);
         // The wear button stands just above the note pinned to the bottom of the inset.
         wear.Position = new Vector2(inset.GetCenter().X - wear.Size.X / 2, note.Position.Y - wear.Size.Y - H * 0.008f);
         if (worn)

@@ -371,7 +371,7 @@ public partial class BadgeCard : Control
         // The pill widens to fit its translated text plus padding of 1.3 times its height, and
         // never shrinks below the size asked for.
         float fitted = Look.Bold.GetStringSize(Words.T(text), HorizontalAlignment.Left, -1, small).X + (size.Y * 1.3f);
-        Button button = Kit.Button(text, new Vector2(Mathf.Max(size.X, fitted), size.Y), small, main ? Kit.Kind.Grant : Kit.Kind.Action);
+        Button button = Kit.Button(text, new Vector2(Mathf.Max(size.X, fitted), size.Y), small, main ? Kit.Kind.Main : Kit.Kind.Plain);
         button.MouseDefaultCursorShape = CursorShape.PointingHand;
         return button;
     }

@@ -222,8 +222,8 @@ public partial class CupsView : Control
 			var net = Mathf.RoundToInt(this.H * 0.034f);
 			var bonus = Mathf.RoundToInt(this.H * 0.03f);
 			var (tally, bonuses) = past is { } bill ? (Words.T("{0} played, {1} a place", bill.Played, bill.Entry), string.Empty) : underneath;
-			Write(on, Look.Bold, tally, net, Tiles.OnNavy, 0f, size.X, ht * (playing ? 0.78f : 0.818f));
-			Write(on, Look.Bold, bonuses, bonus, Tiles.Navy, 0f, size.X, ht * 0.852f);
+			Write(on, Look.Bold, tally, net, Kit.OnNavy, 0f, size.X, ht * (playing ? 0.78f : 0.818f));
+			Write(on, Look.Bold, bonuses, bonus, Kit.Navy, 0f, size.X, ht * 0.852f);
 		};
 
 		foyer.AddChild(art);

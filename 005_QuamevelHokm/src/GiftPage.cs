@@ -120,7 +120,7 @@ namespace Quamevel.Hokm
                 {
                     (string deck, string label) = wears[i];
                     bool mine = Decks.Mine == deck;
-                    Button tab = Kit.Button(label, half, Mathf.RoundToInt(s * 0.03f), mine ? Kit.Kind.Small : Kit.Kind.Plain);
+                    Button tab = Kit.Button(label, half, Mathf.RoundToInt(s * 0.03f), mine ? Kit.Kind.Main : Kit.Kind.Plain);
                     // Places the two buttons side by side along the bottom of the panel, one inner
                     // margin apart.
                     tab.Position = new Vector2(inner + i * (half.X + inner), board.Y - half.Y - inner * 0.8f);

@@ -52,8 +52,15 @@ public static class Kit
     static readonly List<Control> Wholes = [];
 
     /// A button's face: an enamel plate for what you press, paper for a door, red
-    /// for what you press when you mean it.
-    public enum Kind { Main, Plain, Danger }
+    /// for what you press when you mean it, paper in faded ink for what is
+    /// already so or not on now.
+    public enum Kind { Main, Plain, Danger, Quiet }
+
+    /// The red of a wax seal.
+    public static readonly Color WaxBurst = new("9b1c1f");
+
+    /// The orange dot of something new, unread.
+    public static readonly Color Flame = new("e8642a");
 
     /// The scrollbars of the whole game, dressed once in the sheet's edge colour.
     public static void DressScrollbars()
@@ -99,10 +106,11 @@ public static class Kit
         if (face == null)
         {
             // Without the kit's picture there is still a button.
-            Button plaque = Tiles.PlaqueButton(english, size, fontSize, enamel: kind != Kind.Main);
+            Button plaque = Tiles.PlaqueButton(english, size, fontSize, forward: kind != Kind.Main);
             // The fallback plaque is given the red ink for a danger button. On the kit's face the
             // ink is set further down.
             if (kind == Kind.Danger) Ink(plaque, Tiles.RankRed);
+            else if (kind == Kind.Quiet) Ink(plaque, PaperInk with { A = 0.55f });
             return plaque;
         }
 
@@ -135,6 +143,7 @@ public static class Kit
         {
             Kind.Main => OnNavy,
             Kind.Danger => Crimson,
+            Kind.Quiet => PaperInk with { A = 0.55f },
             _ => PaperInk,
         });
         // Disabled words keep the ink's colour at 45% opacity. A danger button fades to the plain
@@ -270,6 +279,43 @@ public static class Kit
         button.MouseExited += () => button.Modulate = Colors.White;
         return button;
     }
+
+    /// A small round act at the end of a row: a cross in a ring, its words on hover.
+    public static Button MadeAct(Rect2 row, float h, string english)
+    {
+        float side = Mathf.Min(row.Size.Y * 0.8f, h * 0.05f);
+        var button = new Button
+        {
+            Flat = true,
+            Size = new Vector2(side, side),
+            Position = new Vector2(row.End.X - side - h * 0.01f, row.Position.Y + (row.Size.Y - side) / 2f),
+            TooltipText = english,
+            FocusMode = Control.FocusModeEnum.None,
+            MouseDefaultCursorShape = Control.CursorShape.PointingHand,
+        };
+        button.AddChild(new Drawn
+        {
+            Size = button.Size,
+            MouseFilter = Control.MouseFilterEnum.Ignore,
+            Paint = (on, s) =>
+            {
+                float r = s.X / 2f, line = Mathf.Max(1.5f, s.X * 0.08f);
+                on.DrawArc(s / 2f, r - line, 0, Mathf.Tau, 32, PaperInk with { A = 0.6f }, line, true);
+                float arm = r * 0.36f;
+                on.DrawLine(s / 2f - new Vector2(arm, arm), s / 2f + new Vector2(arm, arm), Crimson, line, true);
+                on.DrawLine(s / 2f + new Vector2(-arm, arm), s / 2f + new Vector2(arm, -arm), Crimson, line, true);
+            },
+        });
+        button.MouseEntered += () => button.Modulate = Hover;
+        button.MouseExited += () => button.Modulate = Colors.White;
+        return button;
+    }
+
+    /// The tip of one blade of a fan of <paramref name="blades"/> standing on <paramref name="root"/>:
+    /// the fan spreads <paramref name="spread"/> across, reaches <paramref name="reach"/> up and stands
+    /// <paramref name="lift"/> off its root; blade 0 is the leftmost.
+    public static Vector2 Fan(Vector2 root, float reach, float spread, float lift, int blade, int blades) =>
+        new(root.X - spread / 2f + spread * (blade + 0.5f) / Mathf.Max(1, blades), root.Y - lift - reach);
 
     /// The page's one name: where it is, set beside the way out.
     public static Label Title(string english, float h, float safe, float room = -1f)

@@ -162,7 +162,7 @@ public partial class LadderView : Control
         {
             var on = window == _hallWindow;
             var pill = Kit.Fitting(name, H, H * 0.2f,
-                on ? Kit.Kind.Plain : Kit.Kind.Chalk);
+                on ? Kit.Kind.Plain : Kit.Kind.Quiet);
             if (!on)
             {
                 pill.MouseDefaultCursorShape = CursorShape.PointingHand;
@@ -1829,7 +1829,7 @@ public partial class LadderView : Control
     {
         if (Tiles.Kit("button-main") is not null)
         {
-            var button = Kit.Fitting(text, H, wide, forward ? Kit.Kind.Plain : Kit.Kind.Chalk);
+            var button = Kit.Fitting(text, H, wide, forward ? Kit.Kind.Plain : Kit.Kind.Quiet);
             button.MouseDefaultCursorShape = CursorShape.PointingHand;
             button.Pressed += press;
             return button;

@@ -110,6 +110,25 @@ namespace Quamevel.Hokm
             SpacingGlyph = 2,
         };
 
+        /// <summary>
+        /// Figures in even columns, for tallies that line up: the system's monospace face, falling
+        /// back through it to whatever the system has.
+        /// </summary>
+        public static Font Mono => _mono ??= new SystemFont { FontNames = ["DejaVu Sans Mono", "Menlo", "Consolas", "monospace"] };
+        private static Font _mono;
+
+        /// <summary>How wide <paramref name="text"/> runs on one line at <paramref name="size"/>.</summary>
+        public static float Measure(string text, int size, Font font) =>
+            font.GetStringSize(text, HorizontalAlignment.Left, -1, size).X;
+
+        /// <summary>A plain fill of <paramref name="colour"/>, rounded a little, for a control's face.</summary>
+        public static StyleBoxFlat Fill(Color colour)
+        {
+            var box = new StyleBoxFlat { BgColor = colour, AntiAliasing = true };
+            box.SetCornerRadiusAll(8);
+            return box;
+        }
+
         public static Font Bold => _bold ??= new FontVariation
         {
             BaseFont = Serif,
@@ -703,7 +722,7 @@ namespace Quamevel.Hokm
         };
     }
 
-    public class RoundButton : Button
+    public partial class RoundButton : Button
     {
         public Action<CanvasItem, Vector2> Face { get; set; }
 

@@ -8,4 +8,6 @@ public enum Moment
     Cut = 0,
     Win = 1,
     Loss = 2,
+    Sweep = 3,
+    Take = 4,
 }

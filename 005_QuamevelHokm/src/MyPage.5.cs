@@ -60,7 +60,7 @@ public partial class MyPage : Control
             if (offered[one].Code == Words.Code) language.Select(one);
         }
         // The index from ItemSelected is a long. It is cast to int to read the offered list.
-        language.ItemSelected += pick => { Words.Name(offered[(int)pick].Code); Session.Tongue = offered[(int)pick].Code; Launch.Save(); };
+        language.ItemSelected += pick => { Words.Choose(offered[(int)pick].Code); Session.Tongue = offered[(int)pick].Code; Launch.Save(); };
         // When the page is rebuilt with the list meant to be open, it opens again once the new
         // picker is ready.
         if (_languagesDown) language.Ready += () => language.ShowPopup();

@@ -2,30 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
-using Quamevel.Accounts.Client;
 
 namespace Quamevel.Hokm;
 
 public partial class MyPage : Control
 {
-    [Signal] public delegate void ErasingEventHandler();
-    [Signal] public delegate void ClosedEventHandler();
-    [Signal] public delegate void ClockChangedEventHandler();
-    [Signal] public delegate void CupMailChangedEventHandler(bool on);
-    [Signal] public delegate void PurseEventHandler();
-    [Signal] public delegate void SupportEventHandler();
-    [Signal] public delegate void MyTablesEventHandler();
-    [Signal] public delegate void VouchAskedEventHandler(string provider);
-    [Signal] public delegate void MyCardsEventHandler();
-    [Signal] public delegate void MyBacksEventHandler();
-    [Signal] public delegate void MyBadgesEventHandler();
-    [Signal] public delegate void MyTableLookEventHandler();
-    [Signal] public delegate void TiesWantedEventHandler();
-    [Signal] public delegate void AskedTheHouseEventHandler();
-    [Signal] public delegate void SignInEventHandler();
-    [Signal] public delegate void SignedOutEventHandler();
-    [Signal] public delegate void NameKeptEventHandler(string name);
-
     private enum Kind { Main, Plain, Danger, Quiet }
 
     private sealed partial class OwnCard

@@ -385,7 +385,7 @@ public partial class PatoqView : Control
             for (var place = 2; place >= 0; place--)
             {
                 if (place >= names.Length) continue;
-                var ink = mine[place] ? Tiles.Danger : Tiles.Cobalt;
+                var ink = mine[place] ? Tiles.RedInk : Tiles.Cobalt;
                 var shade = mine[place] ? 0.15f : 0.05f;
                 // A one-pixel stroke at each step's left edge, drawn at a stronger alpha than the
                 // step's fill.
@@ -407,7 +407,7 @@ public partial class PatoqView : Control
                             Kit.Fan(new Vector2(centre, tops[0] * 0.55f), H * 0.1f, H * 0.06f, H * 0.015f, 0, 6),
                             new Vector2(centre - H * 0.026f, tops[0] * 0.55f),
                             new Vector2(centre + H * 0.026f, tops[0] * 0.55f)
-                        }, Tiles.DayMid);
+                        }, Tiles.Gold);
                 if (place == 0 && Tiles.Piece("crown") is { } crown)
                 {
                     var width = H * 0.05f;
@@ -512,7 +512,7 @@ public partial class PatoqView : Control
             if (place is { } number)
             {
                 // Places 1 to 3 get the stronger medal colour.
-                var medal = place <= 3 ? Tiles.DayMid : Tiles.DayHalf;
+                var medal = place <= 3 ? Tiles.Gold : Tiles.InkSoft;
                 canvas.DrawCircle(new Vector2(pad + h * 0.02f, size.Y / 2),
                     Mathf.Min(h * 0.026f, size.Y * 0.4f), medal);
                 Write(canvas, Look.Title(Mathf.RoundToInt(size.Y * 0.42f)),
@@ -524,13 +524,13 @@ public partial class PatoqView : Control
             var read = mine ? Look.Bold : Look.Mono;
             var nameSize = TextFit(name, read, Mathf.RoundToInt(size.Y * 0.42f), size.X * 0.24f);
             Write(canvas, read, name, nameSize,
-                mine ? Tiles.Danger : Tiles.Ink, at, size.X * 0.26f, size.Y * 0.66f,
+                mine ? Tiles.RedInk : Tiles.Ink, at, size.X * 0.26f, size.Y * 0.66f,
                 HorizontalAlignment.Left, true, nameSize);
             var shownSize = TextFit(shown, Look.Bold, Mathf.RoundToInt(size.Y * 0.42f), size.X * 0.18f);
             Write(canvas, Look.Bold, shown, shownSize, Tiles.Ink,
                 size.X * 0.45f, size.X * 0.18f, size.Y * 0.66f,
                 HorizontalAlignment.Center, false, shownSize);
-            Write(canvas, Look.Mono, detail, Mathf.RoundToInt(size.Y * 0.3f), Tiles.DayHalf,
+            Write(canvas, Look.Mono, detail, Mathf.RoundToInt(size.Y * 0.3f), Tiles.InkSoft,
                 size.X * 0.66f, size.X * 0.32f, size.Y * 0.5f);
         };
         return card;

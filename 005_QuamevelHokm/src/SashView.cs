@@ -582,7 +582,7 @@ public partial class SashView : Control
             var fit = Look.Bold.GetStringSize(Words.T(text), HorizontalAlignment.Left, -1,
                 fontSize).X + size.Y * 1.3f;
             var kit = Kit.Button(text, new(Mathf.Max(size.X, fit), size.Y), fontSize,
-                main ? Kit.Kind.Primary : Kit.Kind.Secondary);
+                main ? Kit.Kind.Main : Kit.Kind.Plain);
             kit.MouseDefaultCursorShape = CursorShape.PointingHand;
             return kit;
         }

@@ -233,7 +233,7 @@ public partial class SchoolRound : Control
         {
             var (label, go) = answers[i];
             var button = Kit.Button(label, size, Mathf.RoundToInt(plate * 0.03f),
-                i == 0 ? Kit.Kind.Primary : Kit.Kind.Secondary);
+                i == 0 ? Kit.Kind.Main : Kit.Kind.Plain);
             button.Position = new Vector2(x0 + i * (size.X + gap), layout.TableCentre.Y + plate * 0.12f);
             button.Pressed += go;
             _answers.AddChild(button);

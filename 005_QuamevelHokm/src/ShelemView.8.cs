@@ -5,7 +5,6 @@ using Quamevel.Cards;
 using Quamevel.Hokm.Net;
 using Quamevel.Shelem.Core;
 using Godot;
-using Words = Quamevel.Hokm.Core.Words;
 
 namespace Quamevel.Hokm
 {

@@ -1,6 +1,6 @@
 using System;
 using Godot;
-using Quamevel.Hokm.Net.PassLines;
+using static Quamevel.Hokm.Net.PassLines;
 
 namespace Quamevel.Hokm;
 

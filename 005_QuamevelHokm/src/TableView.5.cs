@@ -199,7 +199,7 @@ namespace Quamevel.Hokm
 				on.DrawTexture(Marks.Rosette, new Rect2(size.X / 2f - 24f, size.Y / 2f - 24f, 48, 48));
 				var writ = Look.Gold;
 				writ.A = 0.92f;
-				on.DrawString(Look.Words, new Vector2(4f, size.Y + 16f),
+				on.DrawString(Look.Serif, new Vector2(4f, size.Y + 16f),
 					_source.Naras == Suit.Spade ? Words.T("NARAS - SPADE") : Words.T("NARAS - CLUB"),
 					HorizontalAlignment.Left, -1f, 20, writ);
 			};
@@ -403,7 +403,7 @@ namespace Quamevel.Hokm
 			{
 				var (corners, seated, chair, name) = choices[i];
 				bool chosen = i == now;
-				kinds[i] = chosen ? Kit.Kind.Gold : Kit.Kind.Quiet;
+				kinds[i] = chosen ? Kit.Kind.Main : Kit.Kind.Quiet;
 				rows[i] = (name, () =>
 				{
 					// Choosing the view already in use does nothing, so the scene is not reloaded.

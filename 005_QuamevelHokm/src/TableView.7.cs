@@ -7,6 +7,7 @@ using Quamevel.Hokm.Core;
 using Quamevel.HaftKhabis.Bots;
 using Quamevel.Accounts.Contract;
 using Quamevel.Cards;
+using Card = Quamevel.Cards.Card;
 using Quamevel.Pasur.Bots;
 using Quamevel.Shelem.Bots;
 

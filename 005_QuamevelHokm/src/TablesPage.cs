@@ -319,7 +319,7 @@ public partial class TablesPage : Control
             }, x, nameWide, s.Y * .44f + h * .036f, align);
         };
         _over.AddChild(plaque);
-        var wear = Kit.Fitting(worn ? "worn" : "wear it", h, h * .24f, worn ? Kit.Kind.Pink : Kit.Kind.Primary);
+        var wear = Kit.Fitting(worn ? "worn" : "wear it", h, h * .24f, worn ? Kit.Kind.Quiet : Kit.Kind.Main);
         float lineY = rect.Size.Y - h * .05f;
         wear.Position = new Vector2(Words.Rtl ? pad : rect.Size.X - pad - wear.Size.X,
             (lineY - wear.Size.Y) / 2 + h * .008f);

@@ -62,6 +62,21 @@ public static class Tiles
 	public static readonly Color Gold = new("e2b64a");
 	public static readonly Color RankRed = new("bf2a26");
 	public static readonly Color RankBlack = new("1c1712");
+	/// <summary>The pale metal of a list's panel.</summary>
+	public static readonly Color Titanium = new("e3e5e8");
+
+	/// <summary>The gilt frame line of a numbered card, in pixels; what lies over the card keeps inside it.</summary>
+	public const float Frame = 2f;
+
+	/// <summary>The mark of what is yours already: a gold tick in a navy ring, centred on <paramref name="centre"/>.</summary>
+	public static void DrawMine(CanvasItem on, Vector2 centre)
+	{
+		var r = centre.Y * 0.7f;
+		on.DrawCircle(centre, r, Quamevel.Hokm.Kit.EnamelNavy, true, -1f, true);
+		on.DrawArc(centre, r, 0f, Mathf.Tau, 32, Gold, Mathf.Max(1f, r * 0.12f), true);
+		on.DrawPolyline([centre + new Vector2(-r * 0.45f, 0f), centre + new Vector2(-r * 0.1f, r * 0.35f), centre + new Vector2(r * 0.5f, -r * 0.4f)],
+			Gold, Mathf.Max(1.5f, r * 0.18f), true);
+	}
 
 	/// <summary>A piece off the table sheets, png or jpg, or none if there is no such piece.</summary>
 	public static Texture2D Piece(string name) =>
