@@ -182,7 +182,7 @@ public partial class KhabisView : Control
 		_throw = TableLayout.Tiles ? Tiles.RoundPiece("button-throw", _layout.RoundButton, null) : Look.Round(_layout.RoundButton, (on, at) => Tray.DrawThing(on, "tomato", at, 30f));
 		_throw.Pressed += () => { _tray!.Visible = !_tray.Visible; _phrases!.Visible = false; if (!_tray.Visible) Disarm(); };
 		_top.AddChild(_throw);
-		_tray = new Tray { Visible = false, Mode = wired.ThrowsCounted ? (Session.SignedIn ? Tray.Counting.Yours : Tray.Counting.Local) : Tray.Counting.None };
+		_tray = new Tray { Visible = false, Mode = wired.ThrowsCounted ? (Session.SignedIn ? Tray.Counting.Counted : Tray.Counting.Guest) : Tray.Counting.Free };
 		_tray.Armed += thing =>
 		{
 			// With two players there is only one other seat to aim at, so the thing is thrown at

@@ -371,7 +371,7 @@ public sealed class KhabisWired : IKhabisTable
             case "kfine" or "kfalse":
                 _owes.Remove(seat);
                 var toll = new TakMissed(seat, CardsDrawn(seat, heard), heard.Length > 3 && heard[3] == "1");
-                _happened.Enqueue(new KhabisEvent(say is "kfine" ? KhabisEvent.Kind.Fine : KhabisEvent.Kind.NoFine, seat, null, toll));
+                _happened.Enqueue(new KhabisEvent(say is "kfine" ? KhabisEvent.Kind.Fined : KhabisEvent.Kind.FalseTak, seat, null, toll));
                 break;
         }
     }

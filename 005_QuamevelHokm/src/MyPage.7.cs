@@ -156,14 +156,14 @@ public partial class MyPage : Godot.Control
         // Quiet pills have no border; others get a border that scales with H, thinner for primary
         // (0.2% of H) than for the rest (0.3%), and never under one pixel. With H = 1080, primary
         // gives round(2.16) = 2 and the others round(3.24) = 3.
-        box.SetBorderWidthAll(pill.kind == Kind.Quiet ? 0 : Mathf.Max(1, Mathf.RoundToInt(H * (pill.kind == Kind.Primary ? 0.002f : 0.003f))));
+        box.SetBorderWidthAll(pill.kind == Kind.Quiet ? 0 : Mathf.Max(1, Mathf.RoundToInt(H * (pill.kind == Kind.Main ? 0.002f : 0.003f))));
         // Half the pill's height as radius turns the ends into full semicircles; at high = 44 the
         // radius is 22.
         box.SetCornerRadiusAll(Mathf.RoundToInt(pill.high / 2f));
         box.ContentMarginLeft = box.ContentMarginRight = pill.margin;
         // Only the primary kind is raised, so only it gets a shadow; the soft black and the small
         // downward offset set it just above the page.
-        if (pill.kind == Kind.Primary)
+        if (pill.kind == Kind.Main)
         {
             box.ShadowColor = new Color(0f, 0f, 0f, 0.22f);
             box.ShadowSize = 3;

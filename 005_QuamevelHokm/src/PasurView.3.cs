@@ -229,7 +229,7 @@ public partial class PasurView : Control
 
     void Show(PasurEvent happened)
     {
-        if (happened.What == PasurEvent.Kind.Deal)
+        if (happened.What == PasurEvent.Kind.Dealt)
         {
             if (happened.Fresh) DrawSayings();   // before Settle lays their hand out
             DealIn(happened.Fresh, happened.CaughtUp);

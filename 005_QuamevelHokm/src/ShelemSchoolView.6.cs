@@ -16,6 +16,6 @@ namespace Quamevel.Hokm
 			public static Func<string, Card> Art;
 		}
 
-		private enum Doing { Play, Pick, Choose, Bid, Pass, Lay }
+		private enum Doing { Play, Pick, Choose, Bid, Pass, Lay, Number }
 	}
 }

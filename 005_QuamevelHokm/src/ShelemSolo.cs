@@ -247,5 +247,7 @@ public sealed record ShelemEvent(ShelemEvent.Kind What, int Seat = -1, int? Bid 
         Played,
         /// <summary>A round is over; <c>Round</c> is its result.</summary>
         RoundOver,
+        /// <summary>The turn moved on with nothing else to tell: the hand is drawn again.</summary>
+        TurnChanged,
     }
 }

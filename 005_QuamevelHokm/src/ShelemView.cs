@@ -428,7 +428,7 @@ public partial class ShelemView : Control
         {
             Visible = false,
             Mode = wired is { ThrowsCounted: true }
-                ? Session.SignedIn ? Tray.Counting.Your : Tray.Counting.Once
+                ? Session.SignedIn ? Tray.Counting.Counted : Tray.Counting.Guest
                 : Tray.Counting.Free,
         };
         _tray.Armed += thing => _armed = thing;

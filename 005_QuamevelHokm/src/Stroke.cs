@@ -4,6 +4,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using Godot;
 using Quamevel.Cards;
+using FileAccess = Godot.FileAccess;
 
 namespace Quamevel.Hokm;
 
@@ -623,7 +624,7 @@ public static class FlourishCard
             on.DrawRect(new Rect2(drawn.Position + new Vector2(veil, veil),
                 drawn.Size - new Vector2(2 * veil, 2 * veil)),
                 Night.Pick(new Color(Tiles.DayCobalt, 0.85f * ink.A),
-                    new Color(Kit.Ink, 0.85f * ink.A)));
+                    new Color(Kit.PaperInk, 0.85f * ink.A)));
             on.DrawString(Look.Title(legend), new Vector2(middle.Position.X,
                 middle.GetCenter().Y + legend * 0.35f), Words.T(Name(family)),
                 HorizontalAlignment.Center, middle.Size.X, legend,

@@ -305,8 +305,8 @@ namespace Quamevel.Hokm
 			{
 				Visible = false,
 				Mode = wired != null && wired.Counts
-					? (Session.SignedIn ? Tray.Counting.Signed : Tray.Counting.Guest)
-					: Tray.Counting.None
+					? (Session.SignedIn ? Tray.Counting.Counted : Tray.Counting.Guest)
+					: Tray.Counting.Free
 			};
 			_tray.ChangeAsked += PickTheTray;
 			_tray.MoreAsked += MoreOf;
