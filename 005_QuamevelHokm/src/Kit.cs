@@ -100,7 +100,7 @@ public static class Kit
 
     /// The button to press and the way out — the texture is sliced into corners,
     /// edges and a middle that stretches to fill the button.
-    public static Button Button(string english, Vector2 size, int fontSize, Kind kind)
+    public static Button Button(string english, Vector2 size, int fontSize, Kind kind = Kind.Main)
     {
         Texture2D face = Tiles.Kit(kind == Kind.Main ? "button-main" : "button-plain");
         if (face == null)
@@ -810,7 +810,8 @@ public static class Kit
     }
 
     /// The text box a page asks with — the kit's field plate where there is one.
-    public static LineEdit Field(string placeholder, float h, int fontSize, int maxLength, LineEdit.VirtualKeyboardTypeEnum keys)
+    public static LineEdit Field(string placeholder, float h, int fontSize, int maxLength = 0,
+        LineEdit.VirtualKeyboardTypeEnum keys = LineEdit.VirtualKeyboardTypeEnum.Default)
     {
         var field = Look.Field(placeholder, fontSize, maxLength, true, keys);
         Texture2D plate = Tiles.Kit("field");

@@ -265,7 +265,7 @@ namespace Quamevel.Hokm
         /// An outline-only box. outside grows it beyond its rect by that many pixels on every side,
         /// so the ring can sit around an item without covering it.
         /// </summary>
-        public static StyleBoxFlat Ring(Color colour, float width, float radius, float outside = 0f)
+        public static StyleBoxFlat Ring(Color colour, float width, float radius = 0f, float outside = 0f)
         {
             var ring = new StyleBoxFlat
             {

@@ -396,7 +396,7 @@ public static class Brush
 
     /// Progress through one span of a moment: 0 before it opens, 1 once
     /// closed.
-    public static float Span(float t, float from, float to) =>
+    public static float Span(float t, float from, float to = 1f) =>
         Mathf.Clamp((t - from) / Mathf.Max(to - from, 0.0001f), 0f, 1f);
 
     /// Level through a moment: fades in by `comes`, holds, and fades out over

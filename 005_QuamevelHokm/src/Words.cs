@@ -413,7 +413,7 @@ public static class Words
     }
 
     /// <summary>An alignment turned over to the session's reading direction: unchanged in a left-to-right tongue; in a right-to-left one Left becomes Right.</summary>
-    public static HorizontalAlignment Along(HorizontalAlignment align) =>
+    public static HorizontalAlignment Along(HorizontalAlignment align = HorizontalAlignment.Left) =>
         Rtl && align == HorizontalAlignment.Left ? HorizontalAlignment.Right : align;
 
     /// <summary>The suit's own name in the tongue the session speaks: Core's English name through <see cref="T(string)"/>.</summary>
