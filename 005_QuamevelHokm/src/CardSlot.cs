@@ -58,14 +58,14 @@ public partial class CardSlot : Control
     /// Lies on the floor (Pasur), not in a hand.
     public bool OnTheFloor { get; set; }
 
-    /// How many card edges a pack shows below its top card.
+    /// How thick the card stands, in pixels: its edge shows below it.
     public float Thick { get; set; }
 
     /// How high the card is off the cloth: 0 lying, 1 a full hop.
     public float Air { get => _air; set { _air = value; QueueRedraw(); } }
     float _air;
 
-    /// How far the card bows while it is riffled.
+    /// How far the card bows while it is riffled: 0 flat, 1 a full arch, which looks shorter from above.
     public float Bend { get => _bend; set { _bend = value; QueueRedraw(); } }
     float _bend;
 
@@ -139,6 +139,7 @@ public partial class CardSlot : Control
 
     Vector2 _pressedAt, _grip, _velocity;
     int _zBefore;
+    Vector2 _scaleBefore = Vector2.One;
 
     public CardSlot()
     {
@@ -233,11 +234,11 @@ public partial class CardSlot : Control
     public void ShowLarge(bool large)
     {
         _large?.Kill();
-        if (large) { _zBefore = ZIndex; ZIndex = 30; }
+        if (large) { _zBefore = ZIndex; _scaleBefore = Scale; ZIndex = 30; }
         else ZIndex = _zBefore;
         PivotOffset = Size / 2f;
         _large = CreateTween();
-        _large.TweenProperty(this, "scale", large ? new Vector2(2f, 2f) : Vector2.One, 0.14)
+        _large.TweenProperty(this, "scale", large ? _scaleBefore * 2f : _scaleBefore, 0.14)
             .SetTrans(Tween.TransitionType.Cubic).SetEase(Tween.EaseType.Out);
     }
 
@@ -411,12 +412,12 @@ public partial class CardSlot : Control
             DrawStyleBox(Rounded(new Color(0, 0, 0, 0.28f - 0.1f * Mathf.Clamp(_air, 0f, 1f)), radius),
                 new Rect2(fall + (size - size * lift) / 2, size * lift));
         }
-        for (int edge = Mathf.CeilToInt(Thick); edge >= 1; edge--)
-            DrawStyleBox(Rounded(edge % 2 == 0 ? SuitArt.Paper.Darkened(0.25f) : SuitArt.Paper.Darkened(0.12f), radius),
-                new Rect2(new Vector2(edge * 0.35f, edge * 0.8f), size));
+        if (Thick > 0)
+            DrawStyleBox(Rounded(SuitArt.Paper.Darkened(0.2f), radius), new Rect2(new Vector2(0, Thick), size));
 
         var middle = size / 2;
-        DrawSetTransformMatrix(new Transform2D(0f, new Vector2(Mathf.Max(0.001f, _width) * lift, lift), _bend, middle)
+        float bowed = 1f - 0.1f * Mathf.Clamp(_bend, 0f, 1f);
+        DrawSetTransformMatrix(new Transform2D(0f, new Vector2(Mathf.Max(0.001f, _width) * lift, lift * bowed), 0f, middle)
             * Transform2D.Identity.Translated(-middle));
 
         var whole = new Rect2(Vector2.Zero, size);
