@@ -4,6 +4,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using Godot;
 using Quamevel.Cards;
+using FileAccess = Godot.FileAccess;
 
 namespace Quamevel.Hokm;
 
@@ -395,7 +396,7 @@ public static class Brush
 
     /// Progress through one span of a moment: 0 before it opens, 1 once
     /// closed.
-    public static float Span(float t, float from, float to) =>
+    public static float Span(float t, float from, float to = 1f) =>
         Mathf.Clamp((t - from) / Mathf.Max(to - from, 0.0001f), 0f, 1f);
 
     /// Level through a moment: fades in by `comes`, holds, and fades out over
@@ -623,7 +624,7 @@ public static class FlourishCard
             on.DrawRect(new Rect2(drawn.Position + new Vector2(veil, veil),
                 drawn.Size - new Vector2(2 * veil, 2 * veil)),
                 Night.Pick(new Color(Tiles.DayCobalt, 0.85f * ink.A),
-                    new Color(Kit.Ink, 0.85f * ink.A)));
+                    new Color(Kit.PaperInk, 0.85f * ink.A)));
             on.DrawString(Look.Title(legend), new Vector2(middle.Position.X,
                 middle.GetCenter().Y + legend * 0.35f), Words.T(Name(family)),
                 HorizontalAlignment.Center, middle.Size.X, legend,

@@ -1,17 +1,12 @@
 namespace Quamevel.Hokm;
 
-/// <summary>
-/// The school's voice packs, one a language, each a folder of recordings beside its said.json.
-/// A pack may come after the build, with the goods, so a language wanted again is looked for
-/// afresh.
-/// </summary>
+/// The hokm school's recorded voice, one pack a language, laid out as the other
+/// lessons' voices are (LessonVoice): the recordings and their said.json.
 public static class VoicePacks
 {
-    private const string Root = "res://assets/sound/voice/hokm";
+    /// Where a language's pack is kept.
+    public static string FolderOf(string code) => "res://assets/sound/voice/hokm/" + code;
 
-    /// <summary>The folder a language's pack is kept in.</summary>
-    public static string FolderOf(string code) => Root + "/" + code;
-
-    /// <summary>The language is wanted now: what the school kept of its pack is forgotten, so a pack that came since is read.</summary>
+    /// A tongue was chosen: what the school kept and told of its pack is read afresh.
     public static void Want(string code) => SchoolVoice.Came(code);
 }
