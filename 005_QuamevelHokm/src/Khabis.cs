@@ -36,7 +36,7 @@ public interface IKhabisTable
 	public int? Winner { get; }
 
 	public SeatView View { get; }
-	public IReadOnlyList<Move> Legal();
+	public IReadOnlyList<HaftKhabis.Core.Move> Legal();
 
 	public IReadOnlyList<HandResult> Results { get; }
 
@@ -69,7 +69,7 @@ public interface IKhabisTable
 	/// Local tables are never online unless they say so.
 	/// </summary>
 	public bool Online => false;
-	public void Play(Move move);
+	public void Play(HaftKhabis.Core.Move move);
 	public void NextHand();
 
 	public bool Autoplay { get; }

@@ -101,7 +101,7 @@ public sealed class KhabisSolo : IKhabisTable
 	/// The same faces sat down again, dealt from a fresh seed.
 	public IKhabisTable Again() => new KhabisSolo(Players, Strength, (ulong)GD.Randi() << 32 | GD.Randi(), Autoplay);
 
-	public IReadOnlyList<Move> Legal() => _game.Legal(Me);
+	public IReadOnlyList<HaftKhabis.Core.Move> Legal() => _game.Legal(Me);
 
 	/// Events still waiting for the scene to show them.
 	public bool Pending => _happened.Count > 0;
@@ -131,7 +131,7 @@ public sealed class KhabisSolo : IKhabisTable
 		return press.Saying;
 	}
 
-	public void Play(Move move) => Played(Me, move);
+	public void Play(HaftKhabis.Core.Move move) => Played(Me, move);
 
 	public void Clocks(double seconds)
 	{
@@ -188,7 +188,7 @@ public sealed class KhabisSolo : IKhabisTable
 
 	/// A move for the table to show. The clock of whoever owed Tak is taken down with
 	/// it.
-	void Played(int seat, Move move)
+	void Played(int seat, HaftKhabis.Core.Move move)
 	{
 		turnFor = 0;
 		var moved = _game.Play(seat, move);

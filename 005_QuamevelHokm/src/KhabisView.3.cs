@@ -212,7 +212,7 @@ public partial class KhabisView : Control
         { _pressedFalsely = true; _tak.EmitSignal(BaseButton.SignalName.Pressed); return; }
 
         // the rehearser's own brain, the seeing as it stands
-        Move m = _rehearser.Choose(Game.View);
+        HaftKhabis.Core.Move m = _rehearser.Choose(Game.View);
         switch (m.Kind)
         {
             case MoveKind.Draw:
@@ -545,7 +545,7 @@ public partial class KhabisView : Control
         _top.AddChild(_sort);
 
         _keep = Kit.Button("keep it", new Vector2(H * 0.22f, H * 0.07f), Mathf.RoundToInt(H * 0.03f), Kit.Kind.Plain);
-        _keep.Pressed += () => Act(Move.Pass);
+        _keep.Pressed += () => Act(HaftKhabis.Core.Move.Pass);
         _top.AddChild(_keep);
 
         foreach (Suit suit in Enum.GetValues<Suit>())

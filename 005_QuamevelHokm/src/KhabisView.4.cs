@@ -387,7 +387,7 @@ public partial class KhabisView {
 
 	/// <summary>What playing this card will do. Each suit of the jack is
 	/// a move of its own, so the list is per suit rather than per card.</summary>
-	private List<Move> PlaysOf(Card card) => Game.Legal()
+	private List<HaftKhabis.Core.Move> PlaysOf(Card card) => Game.Legal()
 		.Where(move => move.Kind == MoveKind.Play && move.Card == card).ToList();
 
 	/// <summary>A tap on one of my cards: lifts it, or plays it when it
@@ -462,7 +462,7 @@ public partial class KhabisView {
 		if (_naming is not Card card) return;
 		_naming = null;
 		Sound.Play("tap");
-		Act(Move.Play(card, suit));
+		Act(HaftKhabis.Core.Move.Play(card, suit));
 	}
 
 	/// <summary>The suit buttons stand on a ring round the jack on the
@@ -484,7 +484,7 @@ public partial class KhabisView {
 
 	private void DrawFromPack() {
 		if (!MyTurn || _naming is not null) return;
-		if (Game.Legal().Contains(Move.Draw)) Act(Move.Draw);
+		if (Game.Legal().Contains(HaftKhabis.Core.Move.Draw)) Act(HaftKhabis.Core.Move.Draw);
 		else Shake(_pack);
 	}
 
@@ -507,9 +507,9 @@ public partial class KhabisView {
 	/// <summary>The pack is lit when drawing is on offer and nothing has
 	/// been drawn or is being named.</summary>
 	private bool PackLit => MyTurn && _naming is null && Game.Drawn is null
-		&& Game.Legal().Contains(Move.Draw);
+		&& Game.Legal().Contains(HaftKhabis.Core.Move.Draw);
 
-	private void Act(Move move) {
+	private void Act(HaftKhabis.Core.Move move) {
 		if (!MyTurn) return;
 		_lifted = null;
 		// the sent card stays out of interaction until the answer for it comes

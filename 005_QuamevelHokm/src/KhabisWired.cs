@@ -94,13 +94,13 @@ public sealed class KhabisWired : IKhabisTable
     /// After this seat has sent a move, nothing counts as legal until the next kturn names this
     /// seat.
     /// </summary>
-    public IReadOnlyList<Move> Legal() => _answered ? Array.Empty<Move>() : Mirror.Legal();
+    public IReadOnlyList<HaftKhabis.Core.Move> Legal() => _answered ? Array.Empty<HaftKhabis.Core.Move>() : Mirror.Legal();
 
     /// <summary>The share of this seat's wait left, for the toll ring (Quamevel.Hokm.Net.TableEnd).</summary>
     public float? TakLeft(int seat) => _owes.TryGetValue(seat, out var owes) ? (float)(owes / _owesFrom) : (float?)null;
 
     /// <summary>The turn clock, when one is running (Quamevel.Hokm.Net.TableEnd's contract).</summary>
-    public (double Elapsed, double Limit)? TurnClock =>
+    public (double Left, double Of)? TurnClock =>
         _turnOf > 0 && Mirror.Started && !Mirror.HandOver && !Mirror.Winner.HasValue ? (_turnFor, _turnOf) : null;
 
     /// <summary>
@@ -117,7 +117,7 @@ public sealed class KhabisWired : IKhabisTable
         return !view.TakBlocked && (Mirror.Owing.Contains(Mirror.Me) || (view.Hand.Count == 2 && !view.SaidTak));
     }
 
-    public void Play(Move move)
+    public void Play(HaftKhabis.Core.Move move)
     {
         _answered = true;
         _cord.Tell(KhabisLines.MoveLine(move));
@@ -356,7 +356,7 @@ public sealed class KhabisWired : IKhabisTable
                 Drew(seat, heard);
                 break;
             case "kpass":
-                _happened.Enqueue(new KhabisEvent(KhabisEvent.Kind.Moved, seat, Moved(seat, Move.Pass), null));
+                _happened.Enqueue(new KhabisEvent(KhabisEvent.Kind.Moved, seat, Moved(seat, HaftKhabis.Core.Move.Pass), null));
                 break;
             case "kowes" when heard.Length == 3 && KhabisLines.Int(heard[2], out var afterFor):
                 // _owesFrom never drops below 1, so TakLeft never divides by zero; a wait of 3
@@ -387,7 +387,7 @@ public sealed class KhabisWired : IKhabisTable
     {
         var top = Mirror.Top;
         var backed = top.Card.Rank == Rank.Jack ? top.Suit : (Suit?)null;
-        var move = Move.Play(top.Card, backed);
+        var move = HaftKhabis.Core.Move.Play(top.Card, backed);
         if (held > 1)
         {
             var rules = Mirror.Rules;
@@ -415,7 +415,7 @@ public sealed class KhabisWired : IKhabisTable
     private void Drew(int seat, string[] words)
     {
         var passes = words.Length > 4 && words[4] == "1";
-        var result = Moved(seat, Move.Draw) with
+        var result = Moved(seat, HaftKhabis.Core.Move.Draw) with
         {
             Drawn = CardsDrawn(seat, words),
             Reshuffled = words.Length > 3 && words[3] == "1",
@@ -444,6 +444,6 @@ public sealed class KhabisWired : IKhabisTable
         return Enumerable.Repeat(default(Card), words.Length > 2 && KhabisLines.Int(words[2], out var drawn) ? drawn : 0).ToArray();
     }
 
-    private static Moved Moved(int seat, Move move)
+    private static Moved Moved(int seat, HaftKhabis.Core.Move move)
         => new(seat, move, Array.Empty<Card>(), false, false, null, false, false, false, null, null);
 }

@@ -12,7 +12,7 @@ using Quamevel.Pasur.Core;
 public sealed record PasurEvent(
     PasurEvent.Kind What,
     int Seat = -1,
-    Move Move = null,
+    Pasur.Core.Move Move = null,
     bool Sur = false,
     RoundResult Round = null,
     bool Fresh = false,
@@ -27,7 +27,7 @@ public sealed record PasurEvent(
     public static PasurEvent Dealt(bool fresh, bool caughtUp = false) =>
         new(Kind.Dealt, Fresh: fresh, CaughtUp: caughtUp);
 
-    public static PasurEvent Played(int seat, Move move, bool sur, RoundResult round) =>
+    public static PasurEvent Played(int seat, Pasur.Core.Move move, bool sur, RoundResult round) =>
         new(Kind.Played, seat, move, sur, round);
 }
 
@@ -61,11 +61,11 @@ public interface IPasurTable
     bool LastDeal { get; }
     bool RoundOver { get; }
     int? Winner { get; }
-    IReadOnlyList<Move> Legal();
+    IReadOnlyList<Pasur.Core.Move> Legal();
     IReadOnlyList<RoundResult> Rounds { get; }
     bool TryNext(out PasurEvent happened);
     bool Pending { get; }
-    void Play(Move move);
+    void Play(Pasur.Core.Move move);
     void Update(double seconds);
     bool DealsItself { get; }
     void NextRound();
@@ -196,7 +196,7 @@ public sealed class PasurSolo : IPasurTable
     public bool RoundOver => Game.RoundOver;
     public int? Winner => Game.Winner;
 
-    public IReadOnlyList<Move> Legal() => Game.Legal(Mine);
+    public IReadOnlyList<Pasur.Core.Move> Legal() => Game.Legal(Mine);
 
     public bool DealsItself => true;
     public bool Pending => _happened.Count > 0;
@@ -214,7 +214,7 @@ public sealed class PasurSolo : IPasurTable
 
     public bool TryNext(out PasurEvent happened) => _happened.TryDequeue(out happened);
 
-    public void Play(Move move) => Played(Mine, move);
+    public void Play(Pasur.Core.Move move) => Played(Mine, move);
 
     public void Update(double seconds)
     {
@@ -238,11 +238,11 @@ public sealed class PasurSolo : IPasurTable
         }
         // Only the bot seat and an autoplayed seat reach here, so _myBrain is set whenever Mine is
         // on turn.
-        Move move = Game.Turn == Bot ? _brain.Choose(Game.ViewFor(Bot)) : _myBrain.Choose(Game.ViewFor(Mine));
+        Pasur.Core.Move move = Game.Turn == Bot ? _brain.Choose(Game.ViewFor(Bot)) : _myBrain.Choose(Game.ViewFor(Mine));
         Played(Game.Turn, move);
     }
 
-    private void Played(int seat, Move move)
+    private void Played(int seat, Pasur.Core.Move move)
     {
         Played play = Game.Play(seat, move);
         // The play event goes in before any new deal, so the table shows the card landing before

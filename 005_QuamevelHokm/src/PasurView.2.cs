@@ -487,7 +487,7 @@ public partial class PasurView
             if (_lifted == card)
             {
                 var options = Takes.Options(card, Game.Floor, Game.Rules.Eleven);
-                if (options.Count == 1) Act(new Move(card, options[0]));
+                if (options.Count == 1) Act(new Pasur.Core.Move(card, options[0]));
                 else if (options.Count == 0) LayLifted();
                 else Shake(_mine[card]);
             }

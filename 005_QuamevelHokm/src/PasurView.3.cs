@@ -61,7 +61,7 @@ public partial class PasurView : Control
         {
             // With no take aimed at, laying is tried, and it is sent only if the game lists it
             // among legal moves.
-            var down = Move.Lay(card);
+            var down = Pasur.Core.Move.Lay(card);
             if (Game.Legal().Contains(down)) Act(down);
             else { slot.FlyHome(0.18); Shake(slot); }
         }
@@ -70,7 +70,7 @@ public partial class PasurView : Control
     void LayLifted()
     {
         if (_lifted is not { } card) return;
-        var down = Move.Lay(card);
+        var down = Pasur.Core.Move.Lay(card);
         if (Game.Legal().Contains(down)) Act(down);
         else Shake(_mine[card]);
     }
@@ -215,7 +215,7 @@ public partial class PasurView : Control
         if (Game.DealsItself) Game.Update(delta);
     }
 
-    void Act(Move move)
+    void Act(Pasur.Core.Move move)
     {
         if (!MyTurn) return;
         // Hand and pick state are cleared before sending so a second throw cannot send a second
@@ -237,7 +237,7 @@ public partial class PasurView : Control
         else Played(happened.Seat, happened.Move, happened.Sur, happened.Round);
     }
 
-    async void Played(int seat, Move move, bool sur, RoundResult? over)
+    async void Played(int seat, Pasur.Core.Move move, bool sur, RoundResult? over)
     {
         _busy = true;
         if (seat == Game.Me)
@@ -306,7 +306,7 @@ public partial class PasurView : Control
 
     // A taking that holds a counting card: a club, a jack, an ace or the ten
     // of diamonds.
-    static bool Counts(Move move) => move.Taken.Append(move.Card)
+    static bool Counts(Pasur.Core.Move move) => move.Taken.Append(move.Card)
         .Any(c => c.Suit == Suit.Clubs || c.Rank is Rank.Jack or Rank.Ace ||
                   c.Suit == Suit.Diamonds && c.Rank == Rank.Ten);
 

@@ -10,7 +10,7 @@ public partial class PasurView : Control
 {
     // The played card sweeps over what it takes, gathering each taken card
     // into the stack in turn, the newest on top.
-    async Task Pick(bool sur, Move move, CardSlot card, string family, List<CardSlot> taken, bool full)
+    async Task Pick(bool sur, Pasur.Core.Move move, CardSlot card, string family, List<CardSlot> taken, bool full)
     {
         var centre = _layout.TableCentre;
         var axes = _layout.TableAxes;

@@ -167,14 +167,14 @@ public sealed class PasurWired : IPasurTable {
 
 	/// <summary>The line to the table is gone with nothing left to play.</summary>
 	public bool Lost => _cord.Broke != null && _lines.Count == 0 && !Mirror.Winner.HasValue;
-	public IReadOnlyList<Move> Legal() =>
+	public IReadOnlyList<Pasur.Core.Move> Legal() =>
 		Mirror.MyTurn ? Takes.Moves(Mirror.Hand, Mirror.Floor, Rules) : [];
 	public bool TryNext(out PasurEvent happened) {
 		while (_happened.Count == 0 && _lines.TryDequeue(out var line)) Take(line);
 		return _happened.TryDequeue(out happened);
 	}
 
-	public void Play(Move move) {
+	public void Play(Pasur.Core.Move move) {
 		// Set before sending, so the bot does not send a second move while the server's reply is
 		// still on its way. "pturn" clears it again.
 		_answered = true;

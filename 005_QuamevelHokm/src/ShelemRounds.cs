@@ -35,13 +35,13 @@ public partial class ShelemRounds : Control
 
     /// <summary>The spoken name of how a round was called.</summary>
     private static string CallOf(RoundResult round) =>
-        round.Call switch { Call.Saras => Words.T("saras"), Call.Naras => Words.T("naras"),
-            Call.TakNaras => Words.T("tak naras"), _ => round.Trump is Suit r ? Words.Suit(r) : Words.T("hokm") };
+        round.Call switch { Quamevel.Shelem.Core.Call.Saras => Words.T("saras"), Quamevel.Shelem.Core.Call.Naras => Words.T("naras"),
+            Quamevel.Shelem.Core.Call.TakNaras => Words.T("tak naras"), _ => round.Trump is Suit r ? Words.Suit(r) : Words.T("hokm") };
 
     /// <summary>The jewel for how a round was called, or null for a round with no suit to name.</summary>
     private static Texture2D? JewelOf(RoundResult round) =>
-        round.Call switch { Call.Saras => Tiles.Jewel(Quamevel.Hokm.Core.Call.Saras), Call.Naras => Tiles.Jewel(Quamevel.Hokm.Core.Call.Naras),
-            Call.TakNaras => Tiles.Jewel(Quamevel.Hokm.Core.Call.TakNaras), _ => round.Trump is Suit r ? Tiles.Jewel(r) : null };
+        round.Call switch { Quamevel.Shelem.Core.Call.Saras => Tiles.Jewel(Quamevel.Hokm.Core.Call.Saras), Quamevel.Shelem.Core.Call.Naras => Tiles.Jewel(Quamevel.Hokm.Core.Call.Naras),
+            Quamevel.Shelem.Core.Call.TakNaras => Tiles.Jewel(Quamevel.Hokm.Core.Call.TakNaras), _ => round.Trump is Suit r ? Tiles.Jewel(r) : null };
 
     /// <summary>A number with its sign in front: a plus or a plain hyphen, then the spoken figure;
     /// zero stays bare.</summary>

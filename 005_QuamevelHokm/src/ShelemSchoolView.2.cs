@@ -450,7 +450,7 @@ public partial class ShelemSchoolView : Control
                             // alias Call at the top of the file points at the Hokm core type that
                             // Called expects.
                             Deal(string.Join(' ', Row(Quamevel.Shelem.Core.Call.Saras)), 0);
-                            Called(Call.Saras);
+                            Called(Core.Call.Saras);
                         },
                     },
                     new()
@@ -461,7 +461,7 @@ public partial class ShelemSchoolView : Control
                             // As above, Row takes the Shelem core call and Called takes the
                             // aliased one, so both spellings are needed.
                             Deal(string.Join(' ', Row(Quamevel.Shelem.Core.Call.Naras)), 0);
-                            Called(Call.Naras);
+                            Called(Core.Call.Naras);
                         },
                     },
                     new()
@@ -472,7 +472,7 @@ public partial class ShelemSchoolView : Control
                             // Same split as the two steps above: the full name goes to Row and the
                             // alias goes to Called.
                             Deal(string.Join(' ', Row(Quamevel.Shelem.Core.Call.TakNaras)), 0);
-                            Called(Call.TakNaras);
+                            Called(Core.Call.TakNaras);
                         },
                     },
                     new()
@@ -482,7 +482,7 @@ public partial class ShelemSchoolView : Control
                         Lay = () =>
                         {
                             Deal(string.Empty, 0);
-                            Called(Call.Naras);
+                            Called(Core.Call.Naras);
                             Pickable(2, "9S");
                             // In naras the smallest card wins, so the three is the answer.
                             Pickable(3, "3S");
@@ -498,7 +498,7 @@ public partial class ShelemSchoolView : Control
                         Lay = () =>
                         {
                             Deal(string.Empty, 0);
-                            Called(Call.TakNaras);
+                            Called(Core.Call.TakNaras);
                             Pickable(2, "7S");
                             // With no ace on the table, the two is on top in tak naras.
                             Pickable(3, "2S");
@@ -653,7 +653,7 @@ public partial class ShelemSchoolView : Control
                             // Clears the hearts hokm left by the earlier joker steps, so this
                             // trick is played with no hokm.
                             _hokm = null;
-                            Called(Call.Saras);
+                            Called(Core.Call.Saras);
                             OnTheTable(2, "9S", false);
                             CardSlot joker = OnTheTable(3, "JR", false);
                             CardSlot king = OnTheTable(0, "KS", false);
@@ -681,7 +681,7 @@ public partial class ShelemSchoolView : Control
                         Answer = new Act(Doing.Lay),
                         Lay = () =>
                         {
-                            _round = Call.Hokm;
+                            _round = Core.Call.Hokm;
                             Deal(Eighteen, 12);
                             _crown = 0;
                         },

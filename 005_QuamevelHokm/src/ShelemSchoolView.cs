@@ -361,7 +361,7 @@ public partial class ShelemSchoolView : Control
         // A new lesson shows its title banner for 1.8 seconds.
         _banner = 1.8;
         _hokm = null;
-        _round = Call.None;
+        _round = Core.Call.Hokm;
         _bid = 0;
         Array.Clear(_points);
         Array.Clear(_taken);

@@ -98,7 +98,7 @@ public sealed class ShelemSolo : IShelemTable
         if (Pending || Game.Phase == Phase.RoundOver) return;
         var seat = Game.Turn;
         // an early card or a started run plays itself, one beat apart
-        if (seat == Me && Game.Phase == Phase.Play && (Game.EarlyOf(Me) ?? Game.RunNext(Me)) is { } runCard)
+        if (seat == Me && Game.Phase == Phase.Playing && (Game.EarlyOf(Me) ?? Game.RunNext(Me)) is { } runCard)
         {
             _beat += seconds;
             if (_beat < Beat) return;
@@ -112,7 +112,7 @@ public sealed class ShelemSolo : IShelemTable
         _beat = 0;
         // These launch flags are the only thing that makes the table wait for the human's run
         // choice. Without them, the autoplay brain plays on.
-        if (seat == Me && Game.Phase == Phase.Play && Game.RunsOf(Me).Count > 0 &&
+        if (seat == Me && Game.Phase == Phase.Playing && Game.RunsOf(Me).Count > 0 &&
             (Launch.Said.Contains("--run") || Launch.Said.Contains("--run-pick")))
             return;
         var brain = seat == Me ? _myBrain : _brains[seat];
@@ -126,7 +126,7 @@ public sealed class ShelemSolo : IShelemTable
         var view = Game.ViewFor(seat);
         switch (Game.Phase)
         {
-            case Phase.NonTaught:
+            case Phase.Bidding:
                 Say(seat, brain.Bids(view));
                 break;
             case Phase.Laying:
@@ -232,7 +232,7 @@ public sealed class ShelemSolo : IShelemTable
 
 /// what happened at a Shelem table
 public sealed record ShelemEvent(ShelemEvent.Kind What, int Seat = -1, int? Bid = null,
-    Call Call = Call.None, Card Card = default, Suit? HokmNamed = null, int? TrickTakenBy = null,
+    Call Call = Call.Hokm, Card Card = default, Suit? HokmNamed = null, int? TrickTakenBy = null,
     RoundResult? Round = null, bool CaughtUp = false, IReadOnlyList<Card>? Run = null)
 {
     public enum Kind

@@ -32,9 +32,9 @@ public partial class ShelemView
     }
 
     /// <summary>
-    /// _shownCall is null before a call is shown, and then sorting uses Call.None.
+    /// _shownCall is null before a call is shown, and then sorting uses Call.Hokm.
     /// </summary>
-    List<Card> Sorted(IEnumerable<Card> cards) => Session.Sorting.Sort(cards, _shownTrump, JewelOf(_shownCall ?? Call.None));
+    List<Card> Sorted(IEnumerable<Card> cards) => Session.Sorting.Sort(cards, _shownTrump, JewelOf(_shownCall ?? Quamevel.Shelem.Core.Call.Hokm));
 
     void OnSortInput(InputEvent input)
     {
@@ -135,7 +135,7 @@ public partial class ShelemView
         // On autoplay the seat never gets MyTurn, so in the demo the turn is read off the view
         // itself: an opening phase, this seat to play, and nothing early or pending.
         bool mine = MyTurn ||
-            (demo && !_busy && !_table.Pending && view.Phase == Phase.Opening && view.Turn == _table.Me &&
+            (demo && !_busy && !_table.Pending && view.Phase == Phase.Playing && view.Turn == _table.Me &&
              view.Early is null && view.RunNext is null && !_table.Answered);
         // The run is offered only before the trick has any card, while no run is already sent and
         // no sheet is shown. If any of these fails, an open pick is closed below.
@@ -197,7 +197,7 @@ public partial class ShelemView
         // In a game without a call, a trump run is cut after the picked card but never below two
         // cards: picking the first card of a five-card run keeps 2, picking the fourth keeps 4.
         // Any other run is always led whole.
-        int keep = view.Call == Call.None && Tricks.IsTrump(run[0], view.Trump)
+        int keep = view.Call == Quamevel.Shelem.Core.Call.Hokm && Tricks.IsTrump(run[0], view.Trump)
             ? Math.Max(2, run.ToList().IndexOf(card) + 1)
             : run.Count;
         LeadMyRun(run.Take(keep).ToArray());
@@ -466,7 +466,7 @@ public partial class ShelemView
             }
             Settle(0.0);
             var face = new[] { 0, 0 };
-            var late = new RoundResult(1, me, me, 165, Call.None, Suit.Clubs, Array.Empty<Card>(), face,
+            var late = new RoundResult(1, me, me, 165, Quamevel.Shelem.Core.Call.Hokm, Suit.Clubs, Array.Empty<Card>(), face,
                 new[] { 12, 12 }, face, face);
             _busy = true;
             await Sweep(late);

@@ -20,13 +20,13 @@ public partial class ShelemView : Control
     private float H => Size.Y;
     private Vector2 CardSize => _layout.Card;
     private Vector2 Middle => Tiles.On ? _layout.RingRect.GetCenter() : Size / 2f;
-    private bool MyWord => Mine(Quamevel.Shelem.Core.Phase.Word);
+    private bool MyWord => Mine(Quamevel.Shelem.Core.Phase.Bidding);
     private bool MyLaying => Mine(Quamevel.Shelem.Core.Phase.Laying);
     /// <summary>
     /// A card already chosen early or a queued run means the play is taken care of, so the hand is
     /// not offered even on our turn.
     /// </summary>
-    private bool MyTurn => Mine(Quamevel.Shelem.Core.Phase.Play) && !V.Early.HasValue && !V.RunNext.HasValue;
+    private bool MyTurn => Mine(Quamevel.Shelem.Core.Phase.Playing) && !V.Early.HasValue && !V.RunNext.HasValue;
 
     /// <summary>
     /// Nothing is ours while an animation runs, a reply is pending or already given, or autoplay

@@ -279,7 +279,7 @@ public partial class ShelemView : Control
             // While reseating, plates keep their animated positions and their marks stay hidden.
             if (!_reseating) { plate.Size = at.Size; plate.Position = at.Position; }
             // No seat glows as the turn while the screen is busy or the game has ended.
-            plate.IsTurn = !_busy && V.Phase != Quamevel.Shelem.Core.Phase.Ended && V.Turn is { } turn && turn == s;
+            plate.IsTurn = !_busy && V.Phase != Quamevel.Shelem.Core.Phase.RoundOver && V.Turn is { } turn && turn == s;
             plate.Seat = (Seat)chair;
             plate.IsHakem = _hakem == s;
             plate.Wears = _seated ? Houses[s] : null;
@@ -382,7 +382,7 @@ public partial class ShelemView : Control
         if (MyLaying) return _calling ? Words.T("make your call") : Words.T(_table.Rules.WidowSize > 4
             ? "pick six to lay down" : "pick four to lay down");
         // Under a random call with no trump yet, my first card decides the hokm.
-        if (MyTurn && _shownCall == Quamevel.Shelem.Core.Call.Random && _shownTrump is null)
+        if (MyTurn && _shownCall == Quamevel.Shelem.Core.Call.Hokm && _shownTrump is null)
             return Words.T("your first card names the hokm");
         return string.Empty;
     }

@@ -19,9 +19,9 @@ namespace Quamevel.Hokm {
             // Centers four buttons and three gaps across the width.
             float x = (Size.X - size.X * 4 - gap * 3) / 2;
             int font = Mathf.RoundToInt(H * 0.032f);
-            (Call call, string label)[] calls = { (Call.Hokm, "hokm"), (Call.Saras, "saras"), (Call.Naras, "naras"), (Call.TakNaras, "tak naras") };
+            (Call call, string label)[] calls = { (Quamevel.Shelem.Core.Call.Hokm, "hokm"), (Quamevel.Shelem.Core.Call.Saras, "saras"), (Quamevel.Shelem.Core.Call.Naras, "naras"), (Quamevel.Shelem.Core.Call.TakNaras, "tak naras") };
             foreach ((Call call, string label) in calls) {
-                var button = Kit.Button(label, size, font, call == Call.Hokm ? Kit.Kind.Main : Kit.Kind.Plain);
+                var button = Kit.Button(label, size, font, call == Quamevel.Shelem.Core.Call.Hokm ? Kit.Kind.Main : Kit.Kind.Plain);
                 button.Position = new Vector2(x, y);
                 // A copy per button keeps each handler bound to its own call.
                 Call said = call;
@@ -131,9 +131,9 @@ namespace Quamevel.Hokm {
         /// Any call other than saras, naras or tak naras, including none, maps to hokm.
         /// </summary>
         private static Hokm.Core.Call RoundOf(Call? call) => call switch {
-            Call.Saras => Hokm.Core.Call.Saras,
-            Call.Naras => Hokm.Core.Call.Naras,
-            Call.TakNaras => Hokm.Core.Call.TakNaras,
+            Quamevel.Shelem.Core.Call.Saras => Hokm.Core.Call.Saras,
+            Quamevel.Shelem.Core.Call.Naras => Hokm.Core.Call.Naras,
+            Quamevel.Shelem.Core.Call.TakNaras => Hokm.Core.Call.TakNaras,
             _ => Hokm.Core.Call.Hokm,
         };
 

@@ -119,14 +119,14 @@ public partial class ShelemView : Control
 
     /// <summary>
     /// Only the three named calls carry over to their Hokm counterparts; every other call maps to
-    /// Nothing.
+    /// Hokm.
     /// </summary>
     private static Quamevel.Hokm.Core.Call JewelOf(Quamevel.Shelem.Core.Call call) => call switch
     {
-        { } c when c == Quamevel.Shelem.Core.Call.Hokm => Quamevel.Hokm.Core.Call.Hokm,
-        { } c when c == Quamevel.Shelem.Core.Call.Scipio => Quamevel.Hokm.Core.Call.Scipio,
-        { } c when c == Quamevel.Shelem.Core.Call.Shelem => Quamevel.Hokm.Core.Call.Shelem,
-        _ => Quamevel.Hokm.Core.Call.Nothing,
+        { } c when c == Quamevel.Shelem.Core.Call.Saras => Quamevel.Hokm.Core.Call.Saras,
+        { } c when c == Quamevel.Shelem.Core.Call.Naras => Quamevel.Hokm.Core.Call.Naras,
+        { } c when c == Quamevel.Shelem.Core.Call.TakNaras => Quamevel.Hokm.Core.Call.TakNaras,
+        _ => Quamevel.Hokm.Core.Call.Hokm,
     };
 
     /// <summary>

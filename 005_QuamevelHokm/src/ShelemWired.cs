@@ -136,7 +136,7 @@ public sealed partial class ShelemWired : IShelemTable
     /// no winner is known.
     /// </summary>
     public bool Lost => _cord.Broke is not null && _lines.Count == 0 && Mirror.Winner is null;
-    public (double For, double Of)? TurnClock => _turnOf > 0 && Mirror.Started && Mirror.Phase != Phase.GameOver && Mirror.Winner is null
+    public (double Clock, double Budget)? TurnClock => _turnOf > 0 && Mirror.Started && Mirror.Phase != Phase.RoundOver && Mirror.Winner is null
         ? (_turnFor, _turnOf)
         : null;
 
@@ -217,7 +217,7 @@ public sealed partial class ShelemWired : IShelemTable
         // it has already answered this turn.
         if (_myBrain is null || Pending || Mirror.CatchingUp || !Mirror.Started || _answered)
             return;
-        if (Mirror.Turn != Mirror.Me || Mirror.Phase == Phase.GameOver)
+        if (Mirror.Turn != Mirror.Me || Mirror.Phase == Phase.RoundOver)
             return;
         _wait -= seconds;
         if (_wait > 0)
@@ -225,7 +225,7 @@ public sealed partial class ShelemWired : IShelemTable
         var before = Mirror.View();
         // In a trick that has an early card or a pending run, the bot does not play; those moves
         // are left to the player.
-        if (before.Phase == Phase.Trick && (before.Early is not null || before.RunNext is not null))
+        if (before.Phase == Phase.Playing && (before.Early is not null || before.RunNext is not null))
             return;
         switch (Mirror.Phase)
         {
