@@ -67,7 +67,7 @@ public static class KhabisSchool
     /// The hand against the teacher: two seats, the teacher playing easy.
     /// </summary>
     public static KhabisSolo Hand() => new(2, KhabisSolo.Level.Easy,
-        seed: ((ulong)(uint)GD.Randi() << 32) | (uint)GD.Randi(), instant: Launch.Said.Contains("--autoplay"), again: true);
+        seed: ((ulong)(uint)GD.Randi() << 32) | (uint)GD.Randi(), autoplay: Launch.Said.Contains("--autoplay"), inSchool: true);
 
     /// <summary>
     /// Open the hand against the teacher.

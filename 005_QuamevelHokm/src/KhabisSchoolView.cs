@@ -183,7 +183,7 @@ public partial class KhabisSchoolView : Control
 		GoBack.On(this, () => { Leave(); return true; });
 		Shot.Take(this, Launch.Said);
 		Sound.Wake();
-		Sound.Music();
+		Sound.Music(null);
 		TreeExiting += KhabisVoice.Hush;
 	}
 
@@ -296,7 +296,7 @@ public partial class KhabisSchoolView : Control
 		_top.AddChild(_tak);
 		// The keep button's act reaches the step's judge like any other move. Each step decides
 		// whether keeping counts.
-		_keep = Kit.Button("keep it", new Vector2(H * 0.22f, H * 0.07f), Mathf.RoundToInt(H * 0.03f));
+		_keep = Kit.Button("keep it", new Vector2(H * 0.22f, H * 0.07f), Mathf.RoundToInt(H * 0.03f), Kit.Kind.Plain);
 		_keep.Pressed += () => Try(new Act(Doing.Keep));
 		_top.AddChild(_keep);
 		// Four suits, tried in the game's own order. A hand's own

@@ -41,7 +41,7 @@ public partial class KhabisView
         }
         for (var i = 0; i < cards; i++)
         {
-            var face = NewCard(default, OwedSize, reveal: true);
+            var face = NewCard(default, OwedSize, true, false);
             // Each new owed card goes one layer above the last, so the newest sits on top; it
             // starts at 27, just over the glow's 26.
             face.ZIndex = 27 + _owed.Count;
@@ -122,7 +122,7 @@ public partial class KhabisView
             {
                 return;
             }
-            ShakeScreen((0, 11), (-6, -7), (5, 4), (-3, -2), (1, 1));
+            ShakeScreen([(0, 11), (-6, -7), (5, 4), (-3, -2), (1, 1)]);
             var side = 1f;
             foreach (var card in _pile)
             {

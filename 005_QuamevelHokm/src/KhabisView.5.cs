@@ -222,7 +222,7 @@ public partial class KhabisView : Control {
 			if (from is not null) {
 				_theirs[seat].RemoveAt(_theirs[seat].Count - 1);
 			}
-			mine = NewCard(card, PileSize);
+			mine = NewCard(card, PileSize, false, false);
 			mine.Position = from?.Position ?? HandEnd(seat);
 			from?.QueueFree();
 		}

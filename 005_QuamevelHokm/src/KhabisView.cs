@@ -182,7 +182,7 @@ public partial class KhabisView : Control
 		_throw = TableLayout.Tiles ? Tiles.RoundPiece("button-throw", _layout.RoundButton, null) : Look.Round(_layout.RoundButton, (on, at) => Tray.DrawThing(on, "tomato", at, 30f));
 		_throw.Pressed += () => { _tray!.Visible = !_tray.Visible; _phrases!.Visible = false; if (!_tray.Visible) Disarm(); };
 		_top.AddChild(_throw);
-		_tray = new Tray { Visible = false, Mode = wired.ThrowsCounted ? (Session.SignedIn ? Tray.Counting.Yours : Tray.Counting.Local) : Tray.Counting.None };
+		_tray = new Tray { Visible = false, Mode = wired.ThrowsCounted ? (Session.SignedIn ? Tray.Counting.Counted : Tray.Counting.Guest) : Tray.Counting.Free };
 		_tray.Armed += thing =>
 		{
 			// With two players there is only one other seat to aim at, so the thing is thrown at
@@ -325,7 +325,7 @@ public partial class KhabisView : Control
 
 	private static Texture2D? SealOf(Rank rank) => rank switch { Rank.Seven => Seals?[0], Rank.Eight => Turn?[3], Rank.Ten => Seals?[2], Rank.Ace => Turn?[0], Rank.Jack => More?[0], _ => null };
 
-	private static Texture2D? SuitSeal(Suit suit) => Suits is { } s ? s[suit switch { Suit.Lotus => 0, Suit.Moth => 1, Suit.Hookah => 2, _ => 3 }] : null;
+	private static Texture2D? SuitSeal(Suit suit) => Suits is { } s ? s[suit switch { Suit.Clubs => 0, Suit.Diamonds => 1, Suit.Hearts => 2, _ => 3 }] : null;
 
 	private static Texture2D? EmptySeal => More?[1];
 

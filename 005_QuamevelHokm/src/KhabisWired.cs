@@ -174,7 +174,7 @@ public sealed class KhabisWired : IKhabisTable
         // the current hand in their place.
         _happened.Clear();
         if (Mirror.Started && !Mirror.Winner.HasValue && Mirror.Hand.Count > 0)
-            _happened.Enqueue(new KhabisEvent(KhabisEvent.Kind.Dealt, -1, null, null, redeal: true));
+            _happened.Enqueue(new KhabisEvent(KhabisEvent.Kind.Dealt, -1, null, null, CaughtUp: true));
     }
 
     /// <summary>Counts the toll's wait down and the turn up.</summary>
@@ -210,7 +210,7 @@ public sealed class KhabisWired : IKhabisTable
     {
         if (KhabisLines.IsThrew(line, out var thrower, out var thrown, out var said))
         {
-            _gestures.Enqueue(new KhabisGesture(thrower, thrown, said));
+            _gestures.Enqueue(new KhabisGesture(thrower, thrown, said, null));
             return;
         }
         if (KhabisLines.IsSaid(line, out var speaker, out var question))
@@ -345,7 +345,7 @@ public sealed class KhabisWired : IKhabisTable
             case "khand":
                 // A khand right after a catch-up redeals only when HandStarted finds the hand
                 // already under way.
-                _happened.Enqueue(new KhabisEvent(KhabisEvent.Kind.Dealt, -1, null, null, redeal: _caughtUp && HandStarted()));
+                _happened.Enqueue(new KhabisEvent(KhabisEvent.Kind.Dealt, -1, null, null, CaughtUp: _caughtUp && HandStarted()));
                 _handDealt = true;
                 _caughtUp = false;
                 break;
@@ -371,7 +371,7 @@ public sealed class KhabisWired : IKhabisTable
             case "kfine" or "kfalse":
                 _owes.Remove(seat);
                 var toll = new TakMissed(seat, CardsDrawn(seat, heard), heard.Length > 3 && heard[3] == "1");
-                _happened.Enqueue(new KhabisEvent(say is "kfine" ? KhabisEvent.Kind.Fine : KhabisEvent.Kind.NoFine, seat, null, toll));
+                _happened.Enqueue(new KhabisEvent(say is "kfine" ? KhabisEvent.Kind.Fined : KhabisEvent.Kind.FalseTak, seat, null, toll));
                 break;
         }
     }

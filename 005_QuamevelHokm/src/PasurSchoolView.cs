@@ -133,7 +133,7 @@ public partial class PasurSchoolView : Control
         GoBack.On(this, () => { Leave(); return true; }); // Android back = the human's cancel
         Shot.Take(this, Launch.Said);
         Sound.Wake();
-        Sound.Music();
+        Sound.Music(null);
         TreeExiting += PasurVoice.Hush;
     }
 
@@ -201,7 +201,7 @@ public partial class PasurSchoolView : Control
         {
             var mine = i == 0;
             var name = mine ? Session.Name : "Fereydun";
-            var plate = new SeatPlate { Seat = mine ? Seat.Middle : Seat.Opposite, IsMe = mine, PlayerName = name, OnTiles = TableLayout.Tiles, OnCloth = TableLayout.Cloth, MouseFilter = MouseFilterEnum.Ignore, Avatar = mine ? FaceArt.Of(FaceArt.Mine) : FaceArt.Of(School.KingName(Suit.Spades)) };
+            var plate = new SeatPlate { Seat = mine ? Seat.South : Seat.North, IsMe = mine, PlayerName = name, OnTiles = TableLayout.Tiles, OnCloth = TableLayout.Cloth, MouseFilter = MouseFilterEnum.Ignore, Avatar = mine ? FaceArt.Of(FaceArt.Mine) : FaceArt.Of(School.KingName(Suit.Spades)) };
             _plates[i] = plate;
             _top.AddChild(plate);
         }
@@ -218,7 +218,7 @@ public partial class PasurSchoolView : Control
         }
         for (var i = 0; i < 2; i++)
         {
-            var seat = i == 0 ? Seat.Middle : Seat.Opposite;
+            var seat = i == 0 ? Seat.South : Seat.North;
             var plate = _layout.Plate(seat);
             _plates[i].Position = plate.Position;
             _plates[i].Size = plate.Size;
@@ -1043,7 +1043,7 @@ public partial class PasurSchoolView : Control
 
     void DrawBubble(CanvasItem on, string text, bool waits)
     {
-        var plate = _layout.Plate(Seat.Opposite);
+        var plate = _layout.Plate(Seat.North);
         var (box, size) = BubbleBox(text, waits);
         var tail = new Godot.Vector2(plate.End.X - size * 0.2f, plate.Position.Y + plate.Size.Y * 0.35f);
         var start = new Godot.Vector2(box.Position.X + size, box.Position.Y + size * 1.4f);
@@ -1066,7 +1066,7 @@ public partial class PasurSchoolView : Control
     (Rect2 Box, int Size) BubbleBox(string text, bool waits)
     {
         var size = Mathf.RoundToInt(H * 0.03f);
-        var plate = _layout.Plate(Seat.Opposite);
+        var plate = _layout.Plate(Seat.North);
         var left = plate.End.X + size * 1.2f;
         // The bubble is capped at 95% of the screen height in width so lines stay short on wide
         // screens.

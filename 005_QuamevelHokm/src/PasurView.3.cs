@@ -254,8 +254,8 @@ public partial class PasurView : Control
         { slot = mine; _mine.Remove(move.Card); }
         else if (_theirs.Count > 0)
         { slot = _theirs[^1]; _theirs.RemoveAt(_theirs.Count - 1); }
-        else { slot = NewCard(default, BackSize, true); slot.Position = TheirHome(0, 1); }
-        var card = NewCard(move.Card, FloorSize);   // the face, where the played slot was
+        else { slot = NewCard(default, BackSize, true, false); slot.Position = TheirHome(0, 1); }
+        var card = NewCard(move.Card, FloorSize, false, false);   // the face, where the played slot was
         card.Position = slot.Position + slot.Size / 2 - FloorSize / 2;
         // The face starts at the played slot's drawn width so the swap from slot to face does not
         // jump in size.

@@ -360,8 +360,8 @@ public partial class PasurView : Control
         // only get wood.
         _tray = new Tray { Visible = false,
             Mode = Game.ThrowsCounted
-                ? (Session.SignedIn ? Tray.Counting.Picking : Tray.Counting.WoodOnly)
-                : Tray.Counting.Uncounted };
+                ? (Session.SignedIn ? Tray.Counting.Counted : Tray.Counting.Guest)
+                : Tray.Counting.Free };
         _tray.Armed += thing =>
         {
             // A throw disarms and hides the tray before sending, so one pick sends one throw.

@@ -44,7 +44,7 @@ public partial class ShelemSchoolView : Godot.Control
             // gaps between them. For example, with H = 1000 and W = 1600 the buttons are 85, 240
             // and 180 wide with 16 gaps, so the group is 638 wide and starts at 481.
             var at = (W - button * 2 - bid.X - pass.X - gap * 3) / 2;
-            var up = Kit.Round(button, style: false, draw: (on, size) => ShelemView.DrawSign(on, size, down: false));
+            var up = Kit.Round(button, main: false, picture: (on, size) => ShelemView.DrawSign(on, size, down: false));
             up.Position = new Vector2(at, row);
             // The sign drawn with down: false lowers the call by one step, so it is shut off once
             // the call is already at the lowest allowed.
@@ -57,7 +57,7 @@ public partial class ShelemSchoolView : Godot.Control
             said.Pressed += () => Try(new Act(Doing.Bid, null, _asking), null, said);
             _row.AddChild(said);
             at += bid.X + gap;
-            var down = Kit.Round(button, style: false, draw: (on, size) => ShelemView.DrawSign(on, size, down: true));
+            var down = Kit.Round(button, main: false, picture: (on, size) => ShelemView.DrawSign(on, size, down: true));
             down.Position = new Vector2(at, row);
             // The sign drawn with down: true raises the call, so it is shut off at the top of the
             // ladder.

@@ -16,7 +16,7 @@ public partial class ShelemView : Control
 			// The timer can fire after this view has been freed, so it returns without doing
 			// anything.
 			if (!IsInstanceValid(this)) return;
-			ShakeScreen((0, 11), (-6, -7), (5, 4), (-3, -2), (1, 1));
+			ShakeScreen([(0, 11), (-6, -7), (5, 4), (-3, -2), (1, 1)]);
 
 			// The index logged is the last position in the trick, which is the cutter's place once
 			// it has landed.

@@ -258,7 +258,7 @@ public partial class ShelemView
         {
             var card = cards[i];
             var at = RunRow.InFront(_layout!, place, i, cards.Count);
-            var landed = NewCard(card, at.Size);
+            var landed = NewCard(card, at.Size, false, false);
             landed.ZIndex = 4;
             _runSlots[card] = landed;
             _runOrder.Add(card);
@@ -373,7 +373,7 @@ public partial class ShelemView
             {
                 continue;
             }
-            var twin = mine ? NewCard(card, CardSize, false, true) : NewCard(default, BackSize(seat), back: true);
+            var twin = mine ? NewCard(card, CardSize, false, true) : NewCard(default, BackSize(seat), true, false);
             twin.Position = slot.Position;
             twin.Rotation = slot.Rotation;
             if (mine)
@@ -508,7 +508,7 @@ public partial class ShelemView
             // follow clockwise, 30° apart.
             float angle = -Mathf.Pi / 2 + Mathf.Tau * i / 12;
             var spot = center + new Vector2(Mathf.Cos(angle) * rx, Mathf.Sin(angle) * ry);
-            var card = NewCard(known[i] ?? default, size, back: true);
+            var card = NewCard(known[i] ?? default, size, true, false);
             card.Position = from - size / 2;
             card.Scale = Vector2.One * 0.55f;
             card.Rotation = 0;

@@ -23,14 +23,14 @@ public partial class ShelemView : Control
 
         foreach (var card in view.Hand)
         {
-            _mine[card] = NewCard(card, CardSize, facedown: false, dimWhenBare: true);
+            _mine[card] = NewCard(card, CardSize, faceDown: false, mine: true);
         }
         for (int seat = 0; seat < 4; seat++)
         {
             if (seat == _table.Me) continue;
             for (int i = 0; i < view.HandCounts[seat]; i++)
             {
-                var slot = NewCard(default, BackSize(seat), facedown: true, dimWhenBare: false);
+                var slot = NewCard(default, BackSize(seat), faceDown: true, mine: false);
                 slot.Position = Middle;
                 _theirs[seat].Add(slot);
             }
@@ -49,7 +49,7 @@ public partial class ShelemView : Control
             foreach (var play in view.Trick)
             {
                 var where = _layout.TrickCard(Place(play.Seat));
-                var slot = NewCard(play.Card, where.Size, facedown: false, dimWhenBare: false);
+                var slot = NewCard(play.Card, where.Size, faceDown: false, mine: false);
                 (slot.Home, slot.HomeAngle) = Lie(play.Card, play.Seat, where);
                 slot.Position = slot.Home;
                 slot.Rotation = slot.HomeAngle;
@@ -65,7 +65,7 @@ public partial class ShelemView : Control
         {
             for (int i = 0; i < _table.Rules.WidowSize; i++)
             {
-                var slot = NewCard(default, WidowCard, facedown: true, dimWhenBare: false);
+                var slot = NewCard(default, WidowCard, faceDown: true, mine: false);
                 slot.Position = WidowHome(i);
                 _widow.Add(slot);
             }
@@ -204,7 +204,7 @@ public partial class ShelemView : Control
             var taken = V.Hand.Where(card => !_mine.ContainsKey(card)).ToArray();
             for (int i = 0; i < taken.Length; i++)
             {
-                var slot = NewCard(taken[i], CardSize, facedown: false, dimWhenBare: true);
+                var slot = NewCard(taken[i], CardSize, faceDown: false, mine: true);
                 slot.Position = _widow[i].Position;
                 _mine[taken[i]] = slot;
             }
@@ -213,7 +213,7 @@ public partial class ShelemView : Control
         {
             foreach (var _ in _widow)
             {
-                var slot = NewCard(default, BackSize(declarer), facedown: true, dimWhenBare: false);
+                var slot = NewCard(default, BackSize(declarer), faceDown: true, mine: false);
                 slot.Position = Middle - BackSize(declarer) / 2;
                 _theirs[declarer].Add(slot);
             }
@@ -313,7 +313,7 @@ public partial class ShelemView : Control
 
     private CardSlot LaidBack(Vector2 from)
     {
-        var slot = NewCard(default, _layout.PileSize, facedown: true, dimWhenBare: false);
+        var slot = NewCard(default, _layout.PileSize, faceDown: true, mine: false);
         slot.Position = from;
         return slot;
     }
@@ -327,7 +327,7 @@ public partial class ShelemView : Control
         int place = Place(seat);
         var where = _layout.TrickCard(place);
         var (rest, lean) = Lie(played.Card, seat, where);
-        var slot = NewCard(played.Card, where.Size, facedown: false, dimWhenBare: false);
+        var slot = NewCard(played.Card, where.Size, faceDown: false, mine: false);
         slot.ZIndex = 10 + _trick.Count;
         (slot.Home, slot.HomeAngle) = (rest, lean);
         CardThrow.AddSquareTap(slot, SquareTapped);

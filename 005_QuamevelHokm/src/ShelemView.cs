@@ -276,8 +276,8 @@ public partial class ShelemView : Control
             if (_earlySlots[seat] != slot) return;
             _earlySlots[seat] = null;
             _earlyGoing[seat] = false;
-            var revealed = mine ? NewCard(card, CardSize, foreignTurned: false, taken: true)
-                : NewCard(default, BackSize(seat), faceDown: true, sized: false);
+            var revealed = mine ? NewCard(card, CardSize, faceDown: false, mine: true)
+                : NewCard(default, BackSize(seat), faceDown: true, mine: false);
             revealed.Position = slot.Position + (slot.Size - revealed.Size) / 2f;
             revealed.Rotation = slot.Rotation;
             // The slot is swapped for an ordinary hand or back card so that the fans own it again.
@@ -428,7 +428,7 @@ public partial class ShelemView : Control
         {
             Visible = false,
             Mode = wired is { ThrowsCounted: true }
-                ? Session.SignedIn ? Tray.Counting.Your : Tray.Counting.Once
+                ? Session.SignedIn ? Tray.Counting.Counted : Tray.Counting.Guest
                 : Tray.Counting.Free,
         };
         _tray.Armed += thing => _armed = thing;
