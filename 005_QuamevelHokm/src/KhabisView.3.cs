@@ -351,6 +351,14 @@ public partial class KhabisView : Control
         LayTable(Tables.Worn(string.Empty, ""));
     }
 
+    /// <summary>On the way out the back, the deck and the cloth go back to the plain ones the door shows.</summary>
+    private void Undress()
+    {
+        Backs.Dress("banner", 0);
+        CardArt.Deal(null);
+        Tables.Dress("tile", 0);
+    }
+
     private void LayTable(string table, int no = 0)
     {
         _place = table;

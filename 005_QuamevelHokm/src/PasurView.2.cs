@@ -21,7 +21,7 @@ public partial class PasurView : Control
         {
             new SideTally(0, 30, 8, true, true, false, 2, 1, 1, 18),
             new SideTally(1, 22, 5, false, false, true, 2, 3, 0, 7), }, 0, Array.Empty<Card>());
-        Card[] Bun(Suit suit, params Rank[] ranks) => ranks.Select(rank => new Card(rank, suit)).ToArray();
+        Card[] Bun(Suit suit, params Rank[] ranks) => ranks.Select(rank => new Card(suit, rank)).ToArray();
         Card[][] piles =
         {
             Bun(Suit.Spades, Rank.Three, Rank.Five, Rank.Six, Rank.Eight, Rank.Nine, Rank.Queen, Rank.King, Rank.Ace)
@@ -204,7 +204,7 @@ public partial class PasurView : Control
     {
         // Only hand cards that have a slot are laid out; their index is among those, so gaps never
         // open in the fan.
-        var mine = Game.MyHand.Where(card => bup(_mine.GetValueOrDefault(card))).ToList();
+        var mine = Game.MyHand.Where(card => NotWaiting(_mine.GetValueOrDefault(card))).ToList();
         for (var i = 0; i < mine.Count; i++)
         {
             if (!_mine.TryGetValue(mine[i], out var slot)) continue;
@@ -216,9 +216,9 @@ public partial class PasurView : Control
             if (!slot.Landing) slot.Scale = Vector2.One;                // a landing card keeps its pop to the end
             if (!slot.Dragging) Put(slot, home, slot.HomeAngle, seconds);
         }
-        var theirs = _theirs.Where(bup).ToList();
+        var theirs = _theirs.Where(NotWaiting).ToList();
         for (var i = 0; i < theirs.Count; i++) Put(theirs[i], TheirHome(i, theirs.Count), TheirAngle(i, theirs.Count), seconds);
-        var floor = floorToo ? Game.Floor.Where(card => bup(_floor.GetValueOrDefault(card))).ToList() : new List<Card>();
+        var floor = floorToo ? Game.Floor.Where(card => NotWaiting(_floor.GetValueOrDefault(card))).ToList() : new List<Card>();
         for (var i = 0; i < floor.Count; i++)
         {
             if (!_floor.TryGetValue(floor[i], out var slot)) continue;
@@ -338,6 +338,13 @@ public partial class PasurView : Control
     // A card takes the way there from where it is standing — see CardSlot.
     private static void Put(CardSlot slot, Vector2 to, float angle, double seconds) => slot.MoveTo(to, angle, seconds);
 
+    /// <summary>A face dealt to the table wears the seal of my flourish, as my hand's cards do in Settle.</summary>
+    private void WearSeal(CardSlot slot)
+    {
+        slot.Seal = Flourishes.Family(Game.FlourishesOf(Game.Me), slot.Card, _takes);
+        slot.Repaint();
+    }
+
     private CardSlot NewCard(Card card, Vector2 size, bool faceDown, bool mine)
     {
         var slot = new CardSlot
@@ -426,7 +433,7 @@ public partial class PasurView
             // nothing to the stagger.
             if (caughtUp) { slot.Position = home; return; }   // arrived with the board, not dealt to it
             slot.Position = new Vector2(W / 2f - slot.Size.X / 2f, H / 2f - slot.Size.Y / 2f);
-            if (flourish) Flourish(slot);
+            if (flourish) WearSeal(slot);
             // Remembers when the latest card starts, so the closing timer waits for its
             // 0.42-second flight to end.
             last = off;
@@ -471,7 +478,7 @@ public partial class PasurView
         _busy = true;
         // The board stays busy until the last card lands, plus 0.1 seconds: with nine cards dealt,
         // last is 3.36 and the wait is 3.88 seconds.
-        GetTree().CreateTimer(caughtUp ? 0.05 : last + 0.42 + 0.1, true).Timeout += () => { _busy = false; Settle(0); _resumed = true; SettleResume(); };
+        GetTree().CreateTimer(caughtUp ? 0.05 : last + 0.42 + 0.1, true).Timeout += () => { _busy = false; Settle(0); };
     }
 
     private bool MyTurn => !_busy && !_sent && !Game.Pending && !Game.RoundOver && !Game.Winner.HasValue && Game.Turn == Game.Me && !Game.Autoplay;

@@ -135,7 +135,7 @@ public partial class PasurView : Control
 
     /// <summary>What this card may do to the floor, as the rules put it.</summary>
     List<IReadOnlyList<Card>> Left(Card card) =>
-        Takes.Options(card, Game.Floor, Game.Rules.Eleven).Where(bus).ToList();
+        Takes.Options(card, Game.Floor, Game.Rules.Eleven).Where(option => option.All(c => NotWaiting(_floor.GetValueOrDefault(c)))).ToList();
 
     HashSet<Card> Lit(Card card) => Left(card).SelectMany(o => o).ToHashSet();
 
@@ -175,7 +175,7 @@ public partial class PasurView : Control
         if (shown is null) return "";
         // For a lifted 5 with picks of 4 and 2 the line reads the words for 5 + 4 + 2 = 11.
         var numbers = new[] { first }.Concat(shown.Select(c => Takes.Value(c).GetValueOrDefault()))
-            .Select(Words.N);
+            .Select(n => Words.N(n));
         var total = first + shown.Sum(c => Takes.Value(c).GetValueOrDefault());
         return string.Join(" + ", numbers) + " = " + Words.N(total);
     }
@@ -229,7 +229,7 @@ public partial class PasurView : Control
 
     void Show(PasurEvent happened)
     {
-        if (happened.What == PasurEvent.Kind.Deal)
+        if (happened.What == PasurEvent.Kind.Dealt)
         {
             if (happened.Fresh) DrawSayings();   // before Settle lays their hand out
             DealIn(happened.Fresh, happened.CaughtUp);
@@ -294,7 +294,7 @@ public partial class PasurView : Control
             foreach (var c in move.Taken) _floor.Remove(c);
             card.Won = true;
             card.Repaint();
-            await Gather(card, taken, given, clean, sur, move);
+            await Pick(sur, move, card, given, taken, clean);
             // On a sur the playing card does not join the stack; it is laid across it instead.
             if (!sur) taken.Insert(0, card);
             await ToThePile(taken, side, sur ? card : null);

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Quamevel.Accounts.Contract;
 using Godot;
 using Quamevel.Cards;
+using Card = Quamevel.Cards.Card;
 using Quamevel.Pasur.Bots;
 using Quamevel.Pasur.Core;
 using Quamevel.Pasur.Net;

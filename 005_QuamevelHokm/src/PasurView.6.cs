@@ -40,7 +40,7 @@ public partial class PasurView : Control
     static readonly Color SealGold = new(0.86f, 0.65f, 0.20f);
     static readonly Color SealLight = new(0.98f, 0.87f, 0.52f);
     static readonly Color SealInk = new(0.45f, 0.08f, 0.06f);
-    private void DrawTile(CanvasItem canvas, Vector2 size) => Tables.DrawRing(canvas, _place, new Rect2(Vector2.Zero, size), seat: Tables.NoOnTheTable(_place));
+    private void DrawTile(CanvasItem canvas, Vector2 size) => Tables.DrawRing(canvas, _place, new Rect2(Vector2.Zero, size), existing: Tables.NoOnTheTable(_place));
     private readonly HashSet<CardSlot> _waiting = [];
 
     /// <summary>

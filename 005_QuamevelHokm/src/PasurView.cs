@@ -128,7 +128,7 @@ public partial class PasurView : Control
             _layout = TableLayout.Of(this, withPack: true);
             QueueRedraw();
             doubt.Lay(Size);
-            Settle(0, layHand: !_busy);
+            if (!_busy) Settle(0);
         };
         GoBack.On(this, StepBack);
         Shot.Take(this, Launch.Said);
@@ -166,16 +166,24 @@ public partial class PasurView : Control
 
     private void Dress()
     {
-        // Hooked before the tiles check so the session is disposed however the table was dressed.
-        TreeExiting += Session.Dispose;
+        // Hooked before the tiles check so the table is undressed however it was dressed.
+        TreeExiting += Undress;
         if (!Tiles.On) return;
         _dressing = new Control { MouseFilter = MouseFilterEnum.Ignore };
         _dressing.SetAnchorsPreset(LayoutPreset.FullRect);
         _ground.AddChild(_dressing);
         _ring = new Drawn { MouseFilter = MouseFilterEnum.Ignore };
-        _ring.Paint = PaintRing;
+        _ring.Paint = DrawTile;
         _ground.AddChild(_ring);
         LayTable(Tables.Worn(Worn.Table));
+    }
+
+    /// <summary>On the way out the back, the deck and the cloth go back to the plain ones the door shows.</summary>
+    private void Undress()
+    {
+        Backs.Dress("banner", 0);
+        CardArt.Deal(null);
+        Tables.Dress("tile", 0);
     }
 
     /// Lays the named table's ground under the cards.

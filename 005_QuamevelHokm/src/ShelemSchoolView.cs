@@ -4,6 +4,7 @@ using Godot;
 using Quamevel.Cards;
 using Quamevel.Hokm.Core;
 using Quamevel.Shelem.Core;
+using Call = Quamevel.Hokm.Core.Call;
 
 namespace Quamevel.Hokm;
 

@@ -628,12 +628,20 @@ public partial class ShelemView : Control
         _dressing = new Control { MouseFilter = MouseFilterEnum.Ignore };
         _dressing.SetAnchorsPreset(LayoutPreset.FullRect);
         _ground.AddChild(_dressing);
-        _glass = new GlassPane(OnTheGlass);
+        _glass = new GlassPane(Slots);
         _ground.AddChild(_glass);
         _ring = new Drawn { MouseFilter = MouseFilterEnum.Ignore };
-        _ring.Paint = PaintRing;
+        _ring.Paint = DrawTheRing;
         _ground.AddChild(_ring);
         LayTable(Tables.Worn(string.Empty, PricePlace), 0);
+    }
+
+    /// <summary>On the way out the back, the deck and the cloth go back to the plain ones the door shows.</summary>
+    private void Undress()
+    {
+        Backs.Dress("banner", 0);
+        CardArt.Deal(null);
+        Tables.Dress("tile", 0);
     }
 
     /// <summary>Dresses the table in a place's cloth and lays its ground picture beneath.</summary>
