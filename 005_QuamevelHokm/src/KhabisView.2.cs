@@ -419,6 +419,24 @@ public partial class KhabisView
         }
     }
 
+    // The seat's plaque, cut from its art, with a seal in each socket won so far.
+    private void DrawWins(CanvasItem on, Vector2 size, int seat)
+    {
+        if (Wins is not { } art) return;
+        var plate = art[OfThree ? 0 : 1];
+        var region = PlaqueRegion;
+        var whole = plate.GetSize();
+        on.DrawTextureRectRegion(plate, new Rect2(Vector2.Zero, size), new Rect2(region.Position * whole, region.Size * whole));
+        for (var i = 0; i < Math.Min(_shownWins[seat], Game.Rules.HandsToWin); i++)
+        {
+            var (inside, half) = Socket(i, size);
+            DrawWinSeal(on, art[2], new Rect2(inside - new Vector2(half, half), new Vector2(half, half) * 2f));
+        }
+    }
+
+    // One won seal, filling its square.
+    private static void DrawWinSeal(CanvasItem on, Texture2D seal, Rect2 rect) => on.DrawTextureRect(seal, rect, false);
+
     private void PlaceWins()
     {
         for (var seat = 0; seat < Players; seat++)

@@ -541,7 +541,7 @@ public partial class KhabisView : Control
         _top.AddChild(_tak);
 
         _sortFace = new Drawn { MouseFilter = MouseFilterEnum.Ignore };
-        _sortFace.Paint = DrawSort;
+        _sortFace.Paint = ShelemView.DrawSort;
         _sort = Tiles.RoundPiece("button", _layout.SortButton.Size.X, null);
         _sort.AddChild(_sortFace);
         _sort.Pressed += () =>

@@ -21,7 +21,7 @@ public partial class KhabisView {
 	/// <summary>Where every resting card belongs. Safe to call any time
 	/// after setup; moves what is idle and leaves the in-flight alone
 	/// unless seconds is 0.</summary>
-	private void Settle(double seconds) {
+	private void Settle(double seconds = 0) {
 		// Gestures are settled before any card is moved, so a drag that has just ended is no
 		// longer counted as dragging when homes are handed out below.
 		SettleGestures();

@@ -602,6 +602,35 @@ public partial class KhabisView : Control {
 		ToTheDoor();
 	}
 
+	/// The sheet after a hand: who went out and the wins so far. Next deals the next hand; once
+	/// the match is decided it offers again, the door or the tournament.
+	private void ShowSheet(HandResult hand) {
+		_sheet = new KhabisSheet {
+			Names = Enumerable.Range(0, Players).Select(Game.NameOf).ToArray(),
+			Wins = Enumerable.Range(0, Players).Select(Game.Wins).ToArray(),
+			HandsToWin = Game.Rules.HandsToWin,
+			Hand = hand,
+			Winner = Game.Winner,
+			Me = Game.Me,
+			Cup = Game is KhabisWired { CupEnd.Cup: not null },
+		};
+		_sheet.SetAnchorsPreset(LayoutPreset.FullRect);
+		_sheet.Next += () => {
+			_sheet?.QueueFree();
+			_sheet = null;
+			Game.NextHand();
+		};
+		_sheet.Again += () => {
+			if (Game.Again() is not { } next) { ToTheDoor(); return; }
+			Next = next;
+			GetTree().ReloadCurrentScene();
+		};
+		_sheet.Door += ToTheDoor;
+		_sheet.Cups += ToTheCup;
+		_top.AddChild(_sheet);
+		Sound.Play("page");
+	}
+
 	private void ToTheDoor() {
 		// When the game is not yet won and StepAway takes the table, the game is not left here.
 		if (Game.Winner is null && LiveTables.StepAway(Game)) {

@@ -101,7 +101,7 @@ public partial class ShelemView
         _top!.AddChild(_sortPanel);
     }
 
-    static void DrawSort(CanvasItem on, Vector2 size)
+    internal static void DrawSort(CanvasItem on, Vector2 size)
     {
         float s = size.X;
         float w = Mathf.Max(1.5f, s * 0.045f);
