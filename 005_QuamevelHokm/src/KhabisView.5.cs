@@ -618,6 +618,7 @@ public partial class KhabisView : Control {
 		_sheet.Next += () => {
 			_sheet?.QueueFree();
 			_sheet = null;
+			_busy = false;
 			Game.NextHand();
 		};
 		_sheet.Again += () => {

@@ -902,6 +902,51 @@ public partial class PasurSchoolView : Control
 
     static string RankWord(Rank rank) => rank == Rank.Queen ? "queen" : rank == Rank.King ? "king" : "jack";
 
+    /// <summary>
+    /// A take judged by what it adds up to: short of eleven it waits for more picks, and past it,
+    /// or with other cards than the wanted ones, the line says so. In the line {0} is what the
+    /// taken cards add up to, {1} the held card and {2} the whole.
+    /// </summary>
+    Verdict SumJudge(Card held, IReadOnlyList<Card>? taken, IReadOnlyList<Card> wanted, string line)
+    {
+        if (taken == null) return Verdict.Hold;
+        var sum = taken.Sum(card => Takes.Value(card) ?? 0);
+        var own = Takes.Value(held) ?? 0;
+        if (own + sum < 11) return Verdict.Hold;
+        return own + sum == 11 && taken.OrderBy(card => card).SequenceEqual(wanted.OrderBy(card => card))
+            ? Verdict.Yes
+            : Verdict.No(line, sum, own, own + sum);
+    }
+
+    /// <summary>
+    /// Lesson one: a card dropped on a pile. The right pile takes it, the wrong one says why and
+    /// the card shakes back home; the step is done once the hand is empty.
+    /// </summary>
+    void ToPile(CardSlot slot, bool numbers)
+    {
+        var value = Takes.Value(slot.Card);
+        if (value.HasValue != numbers)
+        {
+            if (value is { } counts) Wrong(slot, PasurSchool.ValuesIsNumber, counts);
+            else Wrong(slot, PasurSchool.ValuesIsFace, RankWord(slot.Card.Rank));
+            return;
+        }
+        var pile = numbers ? _numbersPile : _facesPile;
+        _hand.Remove(slot);
+        _gone.Add(slot);
+        _lifted = null;
+        slot.Playable = false;
+        slot.Lifted = false;
+        slot.Repaint();
+        // Each card lands on top of the ones piled before it.
+        slot.ZIndex = 10 + _pileCount++;
+        Sound.Play("play");
+        slot.GlideTo(pile.GetCenter() - slot.Size / 2f, 0, 0.3, true);
+        slot.CreateTween().TweenProperty(slot, "scale", SmallSize / slot.Size, 0.3);
+        if (_hand.Count == 0) Rest();
+        else Settle(0.15);
+    }
+
     /// <summary>A wrong move is spoken and shown with its reason, and the card shakes at its home.</summary>
     void Wrong(CardSlot? slot, string line, params object[] args)
     {

@@ -551,6 +551,45 @@ public partial class PasurView : Control
         Sound.Play("page", 0f);
     }
 
+    /// <summary>
+    /// The sheet after a round: its tallies, the piles and the totals. Next deals the next round
+    /// (on a wired table the house deals it); once the game is decided the sheet offers again,
+    /// the door or the tournament.
+    /// </summary>
+    private void ShowSheet(RoundResult over)
+    {
+        var game = Game;
+        _sheet = new PasurSheet
+        {
+            Round = over, Totals = new[] { game.Score(0), game.Score(1) }, Piles = new[] { game.Taken(0), game.Taken(1) },
+            Names = new[] { game.NameOf(0), game.NameOf(1) }, Winner = game.Winner,
+            Target = game.Rules.Target, MySide = game.Rules.SideOf(game.Me),
+            HouseDeals = game is PasurWired, Cup = game is PasurWired { CupEnd.Cup: not null },
+        };
+        _sheet.SetAnchorsPreset(LayoutPreset.FullRect);
+        _sheet.Next += () =>
+        {
+            _sheet?.QueueFree();
+            _sheet = null;
+            _busy = false;
+            Game.NextRound();
+        };
+        _sheet.Again += () =>
+        {
+            if (Game is PasurSolo solo)
+            {
+                Next = new PasurSolo(solo.Strength, (ulong)GD.Randi() << 32 | GD.Randi(), solo.Autoplay, false);
+                GetTree().ReloadCurrentScene();
+                return;
+            }
+            ToTheDoor();
+        };
+        _sheet.Door += ToTheDoor;
+        _sheet.Cups += ToTheCup;
+        _top.AddChild(_sheet);
+        Sound.Play("page", 0f);
+    }
+
     private void FillBookLedger(Book book)
     {
         book.Ledger.Clear();
