@@ -222,7 +222,7 @@ public partial class ShelemSchoolView : Control
                             // still open.
                             _crown = null;
                             Deal(Twelve, 12);
-                            Bids(1, 105);
+                            Bids(1, 105, 0);
                             // The next allowed bid is 110, that is 105 plus the minimum raise of
                             // 5. The learner must press plus twice to reach 120.
                             Asks(110);
@@ -243,7 +243,7 @@ public partial class ShelemSchoolView : Control
                         Lay = () =>
                         {
                             Deal("KH 9S 7D QC 3H 2S JD 6C 4H 8S 2D 3C", 12);
-                            Bids(3, 150);
+                            Bids(3, 150, 0);
                             // The learner is offered 155, that is 150 plus 5. The only accepted
                             // answer is to pass.
                             Asks(155);

@@ -29,7 +29,7 @@ public partial class ShelemSchoolView : Control
             ? Verdict.Ignore
             : act.Card == C(right) ? Verdict.Yes : Verdict.No(wrong);
 
-    private void PointCard(double when, string text, float i) =>
+    private void PointCard(double when, string text, float i = 0) =>
         Later(when, () =>
         {
             var card = C(text);

@@ -44,9 +44,9 @@ public partial class ShelemSchoolView : Godot.Control
             // gaps between them. For example, with H = 1000 and W = 1600 the buttons are 85, 240
             // and 180 wide with 16 gaps, so the group is 638 wide and starts at 481.
             var at = (W - button * 2 - bid.X - pass.X - gap * 3) / 2;
-            var up = Kit.Round(button, main: false, picture: (on, size) => ShelemView.DrawSign(on, size, down: false));
+            var up = Kit.Round(button, main: false, picture: (on, size) => ShelemView.DrawSign(on, size, plus: false));
             up.Position = new Vector2(at, row);
-            // The sign drawn with down: false lowers the call by one step, so it is shut off once
+            // The sign drawn with plus: false lowers the call by one step, so it is shut off once
             // the call is already at the lowest allowed.
             up.Disabled = _asking <= _lowest;
             up.Pressed += () => Raise(-Rules.BidStep);
@@ -57,9 +57,9 @@ public partial class ShelemSchoolView : Godot.Control
             said.Pressed += () => Try(new Act(Doing.Bid, null, _asking), null, said);
             _row.AddChild(said);
             at += bid.X + gap;
-            var down = Kit.Round(button, main: false, picture: (on, size) => ShelemView.DrawSign(on, size, down: true));
+            var down = Kit.Round(button, main: false, picture: (on, size) => ShelemView.DrawSign(on, size, plus: true));
             down.Position = new Vector2(at, row);
-            // The sign drawn with down: true raises the call, so it is shut off at the top of the
+            // The sign drawn with plus: true raises the call, so it is shut off at the top of the
             // ladder.
             down.Disabled = _asking >= Rules.MaxBid;
             down.Pressed += () => Raise(Rules.BidStep);
@@ -91,7 +91,7 @@ public partial class ShelemSchoolView : Godot.Control
                 b.Position = new Vector2(at, row);
                 // Each handler captures its own loop variable, so every button sends its own
                 // number.
-                b.Pressed += () => Try(new Act(Doing.Number, null, said), null, b);
+                b.Pressed += () => Try(new Act(Doing.Choose, null, said), null, b);
                 _row.AddChild(b);
                 at += size.X + gap;
             }

@@ -42,7 +42,7 @@ public partial class ShelemSchoolView : Control
     private Suit? _hokm;
     private Call _round;
     private string _sum;
-    private (int, int, int)? _board;
+    private (int Bid, int Us, int Them)? _board;
     private int _asking;
     private int _lowest;
     private int _turn;

@@ -430,7 +430,7 @@ public partial class ShelemView : Control
         // or 505 points.
         _table = Next ?? ShelemSolo.Deal(
             Launch.Said.Contains("--shelem-200") ? 200 : 505,
-            Launch.Said.Contains("--shelem-easy") ? ShelemSolo.Level.Easy : ShelemSolo.Level.Normal,
+            Launch.Said.Contains("--shelem-easy") ? ShelemSolo.Level.Easy : ShelemSolo.Level.Hard,
             Launch.Said.Contains("--autoplay"),
             SaidSeed(),
             Launch.Said.Contains("--shelem-jokers"));

@@ -59,7 +59,7 @@ public partial class ShelemView : Control
             }
             // A run still under way is laid out without motion, because this layout rebuilds a
             // round already in progress.
-            if (view.RunBy is { } runner && view.RunLeft.Count > 0) LayRun(runner, view.RunLeft, animate: false);
+            if (view.RunBy is { } runner && view.RunLeft.Count > 0) LayRun(runner, view.RunLeft, flying: false);
         }
         else if (view.Phase == Phase.Bidding)
         {
@@ -85,7 +85,7 @@ public partial class ShelemView : Control
         // earlier round.
         _asking = view.NextBid; // the bidding strip opens where the round stands
         _busy = false;
-        SyncEarly(animate: false);
+        SyncEarly(flying: false);
         Settle(0);
     }
 

@@ -20,14 +20,14 @@ namespace Quamevel.Hokm
 		private IReadOnlyList<string> _sayings = Phrases.Drawn();
 		private readonly List<CardSlot>[] _piles = { new(), new() };
 		private readonly List<(int Seat, Card Card)> _thisTrick = new(4);
-		private List<(int Seat, Card Card)> _lastTrick = new();
-		private readonly Dictionary<(int, int), (Vector2? Point, int Rotation)> _kept = new();
+		private List<(int Player, Card Card)> _lastTrick = new();
+		private readonly Dictionary<(int, int), (Vector2? At, int Quarters)> _kept = new();
 		private readonly Dictionary<(int Seat, int Value), Vector2> _lain = new();
 		private readonly List<Rect2> _barred = new();
 		private ulong _barredAt = ulong.MaxValue;
 		private readonly Dictionary<Card, CardSlot> _runSlots = new();
 		private readonly List<Card> _runOrder = new();
-		private readonly List<(int At, Card Card)> _taken = new();
+		private readonly List<(int Team, Card Card)> _taken = new();
 		private readonly Dictionary<Card, ulong> _landsAt = new();
 		private readonly HashSet<Card> _straight = new();
 		private readonly Dictionary<Card, CardSlot> _mine = new();

@@ -35,7 +35,7 @@ public partial class ShelemView : Control
     private ulong _sortPressedAt;
     private bool _sortHeld, _handSorted;
     private ulong _shovedAt;
-    private (int, int, int)? _shovedTo;
+    private (int Index, int Across, int Down)? _shovedTo;
     private const ulong ShoveEvery = 80;
     private RunLeadButton _runLead;
     private bool _runPicking;
@@ -67,7 +67,7 @@ public partial class ShelemView : Control
     private Suit? _shownTrump;
     private bool _busy, _seated, _reseating, _washing;
     private Card? _lifted;
-    private (int, int[])? _theyLift;
+    private (int seat, int[] who)? _theyLift;
     private string _liftSaid;
     private bool _calling;
     private ShelemSheet _sheet;
