@@ -39,7 +39,7 @@ public partial class ShelemRounds : Control
             Quamevel.Shelem.Core.Call.TakNaras => Words.T("tak naras"), _ => round.Trump is Suit r ? Words.Suit(r) : Words.T("hokm") };
 
     /// <summary>The jewel for how a round was called, or null for a round with no suit to name.</summary>
-    private static Texture2D? JewelOf(RoundResult round) =>
+    internal static Texture2D? JewelOf(RoundResult round) =>
         round.Call switch { Quamevel.Shelem.Core.Call.Saras => Tiles.Jewel(Quamevel.Hokm.Core.Call.Saras), Quamevel.Shelem.Core.Call.Naras => Tiles.Jewel(Quamevel.Hokm.Core.Call.Naras),
             Quamevel.Shelem.Core.Call.TakNaras => Tiles.Jewel(Quamevel.Hokm.Core.Call.TakNaras), _ => round.Trump is Suit r ? Tiles.Jewel(r) : null };
 

@@ -412,7 +412,9 @@ public partial class ShelemView : Control
 			if (rect.Size != Vector2.Zero && slot.Quarters % 2 == 1) rect = rect.Grow((rect.Size.X - rect.Size.Y) / 2);
 			_barred.Add(rect);
 		}
-		foreach (var slot in _hand) add(slot);
+		// the plates and buttons on the screen, walked with the same layer and the same cap
+		var barring = new Barring(into, most);
+		BarUnder(this, ref barring);
 		foreach (var slot in _mine.Values) add(slot);
 		foreach (var pile in _theirs) foreach (var slot in pile) add(slot);
 		return _barred;
@@ -424,6 +426,14 @@ public partial class ShelemView : Control
 		var (share, acrossX, downY, quarters) = PlaceOf(slot);
 		_kept[(side, slot.Tag)] = (share, quarters);
 		if (_table is ShelemWired wired) wired.Arrange(slot.Tag, acrossX, downY, quarters);
+	}
+
+	// turned where it lies: the turn is kept with whatever place was kept, and told to the table
+	private void RememberTurn(CardSlot slot, int side)
+	{
+		var at = _kept.TryGetValue((side, slot.Tag), out var had) ? had.At : null;
+		_kept[(side, slot.Tag)] = (at, slot.Quarters);
+		if (_table is ShelemWired wired) wired.ArrangeTurn(slot.Tag, slot.Quarters);
 	}
 
 	// what he has put down in a pile so far: every move, one gesture a step, never more often than that, and never the same place twice

@@ -429,6 +429,35 @@ public partial class ShelemView
         ShowSheet(round);
     }
 
+    /// <summary>
+    /// The sheet after a round: the bid, what each side took and the scores. Next plays on
+    /// (online the house deals, so it only closes); once the game is decided it offers again,
+    /// the door or the tournament. A solo round is kept here for the rounds list.
+    /// </summary>
+    void ShowSheet(RoundResult round)
+    {
+        if (_table is not ShelemWired) _rounds.Add(round);
+        _sheet = new ShelemSheet
+        {
+            Round = round, MyTeam = _table.MyTeam, Winner = _table.Winner, GameTo = _table.GameTo,
+            DeclarerName = _table.NameOf(round.Declarer), Mark = ShelemRounds.JewelOf(round),
+            AllPoints = _table.Rules.AllPoints, Online = _table.Online,
+        };
+        _sheet.SetAnchorsPreset(LayoutPreset.FullRect);
+        _sheet.Next += () =>
+        {
+            _sheet?.QueueFree();
+            _sheet = null;
+            _busy = false;
+            _table.NextRound();
+        };
+        _sheet.Again += PlayAgain;
+        _sheet.Door += ToTheDoor;
+        _sheet.Cups += ToTheCup;
+        _top!.AddChild(_sheet);
+        Sound.Play("page", 0f);
+    }
+
     // `--shelem-sweep [seconds]` plays the sweep with twelve set taken cards
     // that many seconds after launch (six when none are given): the pile
     // fades, the dozen cards arc out to a ring, turn face up, gather and
