@@ -200,11 +200,11 @@ public sealed partial class ShelemWired : IShelemTable
             return;
         _behind = false;
         while (TryNext(out _)) { }
-        // Once caught up, one turn-changed event is queued, so the view redraws the hand when a
-        // game is in progress and the hand is not empty.
+        // Once caught up, one caught-up deal is queued, so the view lays the table as it stands
+        // when a game is in progress and the hand is not empty.
         _happened.Clear();
         if (Mirror.Started && Mirror.Winner is null && Mirror.Hand.Count > 0)
-            _happened.Enqueue(new ShelemEvent(ShelemEvent.Kind.TurnChanged, -1, null, default, default, null, null, null, true, null));
+            _happened.Enqueue(new ShelemEvent(ShelemEvent.Kind.Dealt, -1, null, default, default, null, null, null, true, null));
     }
 
     public void Clocks(double seconds) => _turnFor += seconds;
@@ -325,6 +325,91 @@ public sealed partial class ShelemWired : IShelemTable
             Take(line);
         }
         return _happened.TryDequeue(out happened!);
+    }
+
+    /// <summary>
+    /// One line told to the mirror, and what it did handed on as events: the deal once my hand is
+    /// in, each word, the win (with my widow), the call, a run, each card and the round's verdict.
+    /// </summary>
+    private void Take(string line)
+    {
+        if (Lines.IsPurse(line, out var coins))
+        {
+            Purse = coins;
+            return;
+        }
+        var heard = ShelemLines.Words(line);
+        if (heard is ["shfarr", var a, var b] && ShelemLines.Int(a, out var before) && ShelemLines.Int(b, out var after))
+        {
+            Farr = (before, after);
+            return;
+        }
+        var say = heard.Length > 0 ? heard[0] : "";
+        var seat = heard.Length > 1 && ShelemLines.Int(heard[1], out var whose) ? whose : -1;
+        // The trump and the trick are read before the mirror hears a card, so the event can say
+        // whether the card named the hokm and who took the trick it ended.
+        var trumpBefore = Mirror.Trump;
+        var trickBefore = Mirror.View().Trick;
+        if (!Mirror.Hear(line)) return;
+        if (say is "shcatchup") TakenBack = true;
+        // During a catch-up no events are made; once it is over the table is laid as it stands.
+        if (Mirror.CatchingUp) return;
+        switch (say)
+        {
+            case "shcaughtup" when Mirror.Started && Mirror.Hand.Count > 0:
+                _happened.Enqueue(new ShelemEvent(ShelemEvent.Kind.Dealt, CaughtUp: true));
+                break;
+            case "shhand" when !Started():
+                _happened.Enqueue(new ShelemEvent(ShelemEvent.Kind.Dealt));
+                break;
+            case "shturn":
+                _turnFor = 0;
+                _turnOf = Mirror.Clock;
+                if (seat == Mirror.Me)
+                {
+                    _answered = false;
+                    _wait = 0.9;
+                }
+                break;
+            case "shbid":
+                _happened.Enqueue(new ShelemEvent(ShelemEvent.Kind.Spoke, seat, Mirror.HighBid));
+                break;
+            case "shpass":
+                _happened.Enqueue(new ShelemEvent(ShelemEvent.Kind.Spoke, seat));
+                break;
+            case "shredeal":
+                _happened.Enqueue(new ShelemEvent(ShelemEvent.Kind.AllPassed));
+                break;
+            case "shwon":
+                // My win came with the widow behind it (Whole held it back for that).
+                while (_lines.TryPeek(out var widow) && widow.StartsWith("shwidow ", System.StringComparison.Ordinal))
+                    Mirror.Hear(_lines.Dequeue());
+                _happened.Enqueue(new ShelemEvent(ShelemEvent.Kind.Won, seat));
+                break;
+            case "shlaid":
+                _happened.Enqueue(new ShelemEvent(ShelemEvent.Kind.Laid, seat, Call: Mirror.Call));
+                break;
+            case "shran":
+                if (seat == Mirror.Me) _runAsked = null;
+                _happened.Enqueue(new ShelemEvent(ShelemEvent.Kind.Ran, seat, Run: [.. Mirror.Run]));
+                break;
+            case "shplay" when heard.Length > 2 && Card.TryParse(heard[2], out var card):
+                int? taker = trickBefore.Count == 3
+                    ? Tricks.Best([.. trickBefore, new Play(seat, card)], Mirror.Trump, Mirror.Call).Seat
+                    : null;
+                _happened.Enqueue(new ShelemEvent(ShelemEvent.Kind.Played, seat, Card: card,
+                    HokmNamed: trumpBefore is null ? Mirror.Trump : null, TrickTakenBy: taker));
+                break;
+            case "shover" when Mirror.LastRound is { } round:
+                // The verdict came with the opening of its deal, and the end when it settles the
+                // game (Whole held it back for them).
+                while (_lines.TryPeek(out var next) && (next.StartsWith("shopen ", System.StringComparison.Ordinal)
+                    || next.StartsWith("shend ", System.StringComparison.Ordinal)))
+                    Mirror.Hear(_lines.Dequeue());
+                Rounds.Add(round);
+                _happened.Enqueue(new ShelemEvent(ShelemEvent.Kind.RoundOver, Round: round));
+                break;
+        }
     }
 
     /// <summary>Whether a line can be taken now, or has to wait for the lines that complete it.</summary>
