@@ -229,7 +229,7 @@ public partial class ShelemView : Control
     {
         _busy = true;
         _shownCall = call;
-        if (call != Quamevel.Shelem.Core.Call.Hokm) { _score.Shine(); Sound.Play("hokm"); }
+        _score.Shine(); Sound.Play("hokm");
         if (seat == _table.Me)
         {
             foreach (var card in V.LaidDown)
