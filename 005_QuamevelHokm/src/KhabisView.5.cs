@@ -603,8 +603,10 @@ public partial class KhabisView : Control {
 	}
 
 	/// The sheet after a hand: who went out and the wins so far. Next deals the next hand; once
-	/// the match is decided it offers again, the door or the tournament.
+	/// the match is decided it offers again, the door or the tournament. With tiles on, a decided
+	/// match opens the book instead, as the hokm table does.
 	private void ShowSheet(HandResult hand) {
+		if (Game.Winner is not null && TableLayout.Tiles) { ShowBook(); return; }
 		_sheet = new KhabisSheet {
 			Names = Enumerable.Range(0, Players).Select(Game.NameOf).ToArray(),
 			Wins = Enumerable.Range(0, Players).Select(Game.Wins).ToArray(),

@@ -554,10 +554,12 @@ public partial class PasurView : Control
     /// <summary>
     /// The sheet after a round: its tallies, the piles and the totals. Next deals the next round
     /// (on a wired table the house deals it); once the game is decided the sheet offers again,
-    /// the door or the tournament.
+    /// the door or the tournament. With tiles on, a decided game opens the book instead, as the
+    /// hokm table does.
     /// </summary>
     private void ShowSheet(RoundResult over)
     {
+        if (Game.Winner is not null && TableLayout.Tiles) { ShowBook(); return; }
         var game = Game;
         _sheet = new PasurSheet
         {
