@@ -41,7 +41,7 @@ public partial class KhabisView
         }
         for (var i = 0; i < cards; i++)
         {
-            var face = NewCard(default, OwedSize, reveal: true);
+            var face = NewCard(default, OwedSize, true, false);
             // Each new owed card goes one layer above the last, so the newest sits on top; it
             // starts at 27, just over the glow's 26.
             face.ZIndex = 27 + _owed.Count;
@@ -122,7 +122,7 @@ public partial class KhabisView
             {
                 return;
             }
-            ShakeScreen((0, 11), (-6, -7), (5, 4), (-3, -2), (1, 1));
+            ShakeScreen([(0, 11), (-6, -7), (5, 4), (-3, -2), (1, 1)]);
             var side = 1f;
             foreach (var card in _pile)
             {
@@ -418,6 +418,24 @@ public partial class KhabisView
             _ground.AddChild(plaque);
         }
     }
+
+    // The seat's plaque, cut from its art, with a seal in each socket won so far.
+    private void DrawWins(CanvasItem on, Vector2 size, int seat)
+    {
+        if (Wins is not { } art) return;
+        var plate = art[OfThree ? 0 : 1];
+        var region = PlaqueRegion;
+        var whole = plate.GetSize();
+        on.DrawTextureRectRegion(plate, new Rect2(Vector2.Zero, size), new Rect2(region.Position * whole, region.Size * whole));
+        for (var i = 0; i < Math.Min(_shownWins[seat], Game.Rules.HandsToWin); i++)
+        {
+            var (inside, half) = Socket(i, size);
+            DrawWinSeal(on, art[2], new Rect2(inside - new Vector2(half, half), new Vector2(half, half) * 2f));
+        }
+    }
+
+    // One won seal, filling its square.
+    private static void DrawWinSeal(CanvasItem on, Texture2D seal, Rect2 rect) => on.DrawTextureRect(seal, rect, false);
 
     private void PlaceWins()
     {

@@ -222,7 +222,7 @@ public partial class KhabisView : Control {
 			if (from is not null) {
 				_theirs[seat].RemoveAt(_theirs[seat].Count - 1);
 			}
-			mine = NewCard(card, PileSize);
+			mine = NewCard(card, PileSize, false, false);
 			mine.Position = from?.Position ?? HandEnd(seat);
 			from?.QueueFree();
 		}
@@ -600,6 +600,38 @@ public partial class KhabisView : Control {
 		GD.Print("to the tournament");
 		Session.CupsOpen = (Game as KhabisWired)?.CupEnd.Cup;
 		ToTheDoor();
+	}
+
+	/// The sheet after a hand: who went out and the wins so far. Next deals the next hand; once
+	/// the match is decided it offers again, the door or the tournament. With tiles on, a decided
+	/// match opens the book instead, as the hokm table does.
+	private void ShowSheet(HandResult hand) {
+		if (Game.Winner is not null && TableLayout.Tiles) { ShowBook(); return; }
+		_sheet = new KhabisSheet {
+			Names = Enumerable.Range(0, Players).Select(Game.NameOf).ToArray(),
+			Wins = Enumerable.Range(0, Players).Select(Game.Wins).ToArray(),
+			HandsToWin = Game.Rules.HandsToWin,
+			Hand = hand,
+			Winner = Game.Winner,
+			Me = Game.Me,
+			Cup = Game is KhabisWired { CupEnd.Cup: not null },
+		};
+		_sheet.SetAnchorsPreset(LayoutPreset.FullRect);
+		_sheet.Next += () => {
+			_sheet?.QueueFree();
+			_sheet = null;
+			_busy = false;
+			Game.NextHand();
+		};
+		_sheet.Again += () => {
+			if (Game.Again() is not { } next) { ToTheDoor(); return; }
+			Next = next;
+			GetTree().ReloadCurrentScene();
+		};
+		_sheet.Door += ToTheDoor;
+		_sheet.Cups += ToTheCup;
+		_top.AddChild(_sheet);
+		Sound.Play("page");
 	}
 
 	private void ToTheDoor() {

@@ -325,7 +325,7 @@ public partial class KhabisView : Control
 
 	private static Texture2D? SealOf(Rank rank) => rank switch { Rank.Seven => Seals?[0], Rank.Eight => Turn?[3], Rank.Ten => Seals?[2], Rank.Ace => Turn?[0], Rank.Jack => More?[0], _ => null };
 
-	private static Texture2D? SuitSeal(Suit suit) => Suits is { } s ? s[suit switch { Suit.Lotus => 0, Suit.Moth => 1, Suit.Hookah => 2, _ => 3 }] : null;
+	private static Texture2D? SuitSeal(Suit suit) => Suits is { } s ? s[suit switch { Suit.Clubs => 0, Suit.Diamonds => 1, Suit.Hearts => 2, _ => 3 }] : null;
 
 	private static Texture2D? EmptySeal => More?[1];
 

@@ -61,7 +61,7 @@ public partial class PasurView : Control
         {
             // With no take aimed at, laying is tried, and it is sent only if the game lists it
             // among legal moves.
-            var down = Move.Lay(card);
+            var down = Pasur.Core.Move.Lay(card);
             if (Game.Legal().Contains(down)) Act(down);
             else { slot.FlyHome(0.18); Shake(slot); }
         }
@@ -70,7 +70,7 @@ public partial class PasurView : Control
     void LayLifted()
     {
         if (_lifted is not { } card) return;
-        var down = Move.Lay(card);
+        var down = Pasur.Core.Move.Lay(card);
         if (Game.Legal().Contains(down)) Act(down);
         else Shake(_mine[card]);
     }
@@ -135,7 +135,7 @@ public partial class PasurView : Control
 
     /// <summary>What this card may do to the floor, as the rules put it.</summary>
     List<IReadOnlyList<Card>> Left(Card card) =>
-        Takes.Options(card, Game.Floor, Game.Rules.Eleven).Where(bus).ToList();
+        Takes.Options(card, Game.Floor, Game.Rules.Eleven).Where(option => option.All(c => NotWaiting(_floor.GetValueOrDefault(c)))).ToList();
 
     HashSet<Card> Lit(Card card) => Left(card).SelectMany(o => o).ToHashSet();
 
@@ -175,7 +175,7 @@ public partial class PasurView : Control
         if (shown is null) return "";
         // For a lifted 5 with picks of 4 and 2 the line reads the words for 5 + 4 + 2 = 11.
         var numbers = new[] { first }.Concat(shown.Select(c => Takes.Value(c).GetValueOrDefault()))
-            .Select(Words.N);
+            .Select(n => Words.N(n));
         var total = first + shown.Sum(c => Takes.Value(c).GetValueOrDefault());
         return string.Join(" + ", numbers) + " = " + Words.N(total);
     }
@@ -215,7 +215,7 @@ public partial class PasurView : Control
         if (Game.DealsItself) Game.Update(delta);
     }
 
-    void Act(Move move)
+    void Act(Pasur.Core.Move move)
     {
         if (!MyTurn) return;
         // Hand and pick state are cleared before sending so a second throw cannot send a second
@@ -237,7 +237,7 @@ public partial class PasurView : Control
         else Played(happened.Seat, happened.Move, happened.Sur, happened.Round);
     }
 
-    async void Played(int seat, Move move, bool sur, RoundResult? over)
+    async void Played(int seat, Pasur.Core.Move move, bool sur, RoundResult? over)
     {
         _busy = true;
         if (seat == Game.Me)
@@ -254,8 +254,8 @@ public partial class PasurView : Control
         { slot = mine; _mine.Remove(move.Card); }
         else if (_theirs.Count > 0)
         { slot = _theirs[^1]; _theirs.RemoveAt(_theirs.Count - 1); }
-        else { slot = NewCard(default, BackSize, true); slot.Position = TheirHome(0, 1); }
-        var card = NewCard(move.Card, FloorSize);   // the face, where the played slot was
+        else { slot = NewCard(default, BackSize, true, false); slot.Position = TheirHome(0, 1); }
+        var card = NewCard(move.Card, FloorSize, false, false);   // the face, where the played slot was
         card.Position = slot.Position + slot.Size / 2 - FloorSize / 2;
         // The face starts at the played slot's drawn width so the swap from slot to face does not
         // jump in size.
@@ -294,7 +294,7 @@ public partial class PasurView : Control
             foreach (var c in move.Taken) _floor.Remove(c);
             card.Won = true;
             card.Repaint();
-            await Gather(card, taken, given, clean, sur, move);
+            await Pick(sur, move, card, given, taken, clean);
             // On a sur the playing card does not join the stack; it is laid across it instead.
             if (!sur) taken.Insert(0, card);
             await ToThePile(taken, side, sur ? card : null);
@@ -306,7 +306,7 @@ public partial class PasurView : Control
 
     // A taking that holds a counting card: a club, a jack, an ace or the ten
     // of diamonds.
-    static bool Counts(Move move) => move.Taken.Append(move.Card)
+    static bool Counts(Pasur.Core.Move move) => move.Taken.Append(move.Card)
         .Any(c => c.Suit == Suit.Clubs || c.Rank is Rank.Jack or Rank.Ace ||
                   c.Suit == Suit.Diamonds && c.Rank == Rank.Ten);
 
