@@ -5,6 +5,7 @@ using System.Linq;
 using Godot;
 
 using Quamevel.Hokm.Net;
+using FileAccess = Godot.FileAccess;
 
 namespace Quamevel.Hokm;
 

@@ -1,5 +1,6 @@
 using System.Globalization;
 using Godot;
+using FileAccess = Godot.FileAccess;
 
 namespace Quamevel.Hokm;
 

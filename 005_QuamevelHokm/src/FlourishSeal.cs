@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Godot;
 using Quamevel.Cards;
+using FileAccess = Godot.FileAccess;
 
 namespace Quamevel.Hokm;
 

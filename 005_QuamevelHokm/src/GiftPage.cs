@@ -4,6 +4,7 @@ using Godot;
 using Quamevel.Cards;
 using Quamevel.Hokm.Net;
 using Quamevel.Accounts.Contract;
+using Card = Quamevel.Cards.Card;
 
 namespace Quamevel.Hokm
 {

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text.Json;
 using Godot;
 using Quamevel.Hokm.Net;
+using FileAccess = Godot.FileAccess;
 
 namespace Quamevel.Hokm;
 

@@ -2,6 +2,7 @@ using Godot;
 using System.Collections.Generic;
 using System.Linq;
 using G = Godot.Collections;
+using FileAccess = Godot.FileAccess;
 
 namespace Quamevel.Hokm;
 

@@ -6,6 +6,7 @@ using System.Text.Json;
 using Godot;
 using Quamevel.Cards;
 using Quamevel.Hokm.Core;
+using FileAccess = Godot.FileAccess;
 
 namespace Quamevel.Hokm;
 

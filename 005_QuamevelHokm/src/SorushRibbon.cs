@@ -1,5 +1,6 @@
 using System;
 using Godot;
+using FileAccess = Godot.FileAccess;
 
 namespace Quamevel.Hokm;
 

@@ -6,6 +6,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Godot;
+using FileAccess = Godot.FileAccess;
 
 namespace Quamevel.Hokm;
 

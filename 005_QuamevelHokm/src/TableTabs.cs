@@ -6,6 +6,7 @@ using Godot;
 using Quamevel.Hokm.Core;
 using Quamevel.HaftKhabis.Core;
 using Quamevel.Pasur.Core;
+using Timer = Godot.Timer;
 
 namespace Quamevel.Hokm;
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Godot;
 using Quamevel.Hokm.Net;
+using FileAccess = Godot.FileAccess;
 
 namespace Quamevel.Hokm;
 

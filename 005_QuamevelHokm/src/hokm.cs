@@ -13,6 +13,7 @@ using Quamevel.Hokm.Bots;
 using Quamevel.Hokm.Core;
 using Quamevel.Hokm.Net;
 using Quamevel.Hokm.Transport;
+using FileAccess = Godot.FileAccess;
 
 namespace Quamevel.Hokm;
 
