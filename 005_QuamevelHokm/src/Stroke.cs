@@ -224,7 +224,7 @@ public static class Brush
 
     /// The point and outward normal a fraction of the way round a card's rim,
     /// starting at its top left and walking clockwise.
-    public static (Vector2 at, Vector2 outward) Around(Rect2 card, float along)
+    public static (Vector2 At, Vector2 Outward) Around(Rect2 card, float along)
     {
         // PosMod wraps any fraction, including negatives, into [0, 1): -0.25 lands at 0.75, the
         // left edge.
