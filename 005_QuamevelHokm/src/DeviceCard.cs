@@ -1,6 +1,7 @@
 using FileAccess = Godot.FileAccess;
 using System.Globalization;
 using Godot;
+using FileAccess = Godot.FileAccess;
 
 namespace Quamevel.Hokm;
 
