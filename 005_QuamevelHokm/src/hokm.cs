@@ -1,4 +1,3 @@
-using FileAccess = Godot.FileAccess;
 using System;
 using System.Collections.Generic;
 using System.Linq;
