@@ -1,4 +1,3 @@
-using FileAccess = Godot.FileAccess;
 using System.Globalization;
 using Godot;
 using FileAccess = Godot.FileAccess;

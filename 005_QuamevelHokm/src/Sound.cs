@@ -1,4 +1,3 @@
-using FileAccess = Godot.FileAccess;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

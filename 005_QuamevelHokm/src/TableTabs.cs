@@ -1,4 +1,3 @@
-using Timer = Godot.Timer;
 using System;
 using System.Collections.Generic;
 using System.Linq;
