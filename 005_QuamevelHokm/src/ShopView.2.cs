@@ -11,8 +11,6 @@ namespace Quamevel.Hokm
 {
     public partial class ShopView : Control
     {
-        [Signal] public delegate void MyCardsEventHandler();
-
         /// <summary>Sets a pill at the foot of a card, centred, lifted by whole pills
         /// when more than one is stacked there.</summary>
         private void Foot(Control card, Button pill, int up = 0)
@@ -36,7 +34,7 @@ namespace Quamevel.Hokm
             var sold = all.Where(c => c.ForMoney).ToArray();
             float top = Heading(Words.T("every chest says what is inside"), Words.T("tap a chest for the odds"));
             if (sold.Length == 0) { Note("no chests are sold just now", top); return; }
-            Cards(sold.Length, top, (i, size) => ChestCard(wire, all, sold[i], size));
+            Cards(sold.Length, top, new ChestShelf { sold = sold, all = all, view = this, wire = wire }.Tile);
         }
 
         // ---- faces  --------------------------------------------------------

@@ -26,13 +26,12 @@ namespace Quamevel.Hokm
             };
             menu.GuiInput += (inputEvent) =>
             {
-                // Only a left click on the dimmed backdrop closes the card, and not while a modal
-                // is up; the event is marked handled so the click does not reach whatever lies
-                // under it.
-                if (inputEvent is InputEventMouseButton press && press.Pressed && press.ButtonIndex == MouseButton.Left && !Scene.Modal)
+                // Only a left click on the dimmed backdrop closes the card; the event is marked
+                // handled so the click does not reach whatever lies under it.
+                if (inputEvent is InputEventMouseButton press && press.Pressed && press.ButtonIndex == MouseButton.Left)
                 {
                     GetViewport().SetInputAsHandled();
-                    _menuChest = null;
+                    _looking = null;
                     Build();
                 }
             };
@@ -44,7 +43,7 @@ namespace Quamevel.Hokm
             string[] always = inside.Where(thing => thing.falls >= 100)
                 .Select(thing => thing.thing).Prepend(Words.T("{0} to {1} coins", Words.Grouped(chest.Least), Words.Grouped(chest.Most))).ToArray();
             (string thing, decimal falls)[] maybe = inside.Where(thing => thing.falls < 100).ToArray();
-            List<string> promises = chest.Promises();
+            IReadOnlyList<string> promises = chest.Promises();
 
             float width = Mathf.Min(Panel.Size.X * 0.78f, H * 1.3f);
             float pad = H * 0.045f;
@@ -56,7 +55,8 @@ namespace Quamevel.Hokm
             float gap = H * 0.022f;
             float pillHeight = H * 0.07f;
             // The promises can run to several lines each — measure them first and size the card against them.
-            float promiseHeight = Enumerable.Sum(promises, (string promise) => LineHeight(promise, body - 2, text));
+            var measure = new ChestSheet { text = text, small = body - 2 };
+            float promiseHeight = Enumerable.Sum(promises, (string promise) => measure.PromiseHigh(promise));
             // The card's height adds up the same rows the paint step walks through, in the same
             // order; a row added to one has to be added to the other, or the text runs past the
             // card or leaves a gap.
@@ -103,7 +103,7 @@ namespace Quamevel.Hokm
                     y += gap + heading * 1.9f;
                     on.DrawString(Look.Serif, new Vector2(left, y - heading * 0.4f), Words.T("sometimes"),
                         lead, width - pad - left, heading, new Color(0.8f, 0.72f, 0.54f));
-                    foreach ((string words, _) in maybe)
+                    foreach ((string words, decimal _) in maybe)
                     {
                         y += line;
                         on.DrawString(Look.Serif, new Vector2(left + scale * 0.016f, y + Look.Serif.GetAscent(body)), words,
@@ -116,7 +116,7 @@ namespace Quamevel.Hokm
                     y += gap;
                     // Each promise is measured with the same size and width used when sizing the
                     // card, so y moves on by exactly what promiseHeight added.
-                    float reading = LineHeight(promise, body - 2, text);
+                    float reading = measure.PromiseHigh(promise);
                     on.DrawMultilineString(Look.Serif, new Vector2(left, y + Look.Serif.GetAscent(body - 2)), promise,
                             lead, right - left, body - 2, -1, new Color(0.98f, 0.9f, 0.55f));
                     y += reading;
@@ -125,7 +125,7 @@ namespace Quamevel.Hokm
             AddChild(card);
 
             float pillTop = height - pad - pillHeight;
-            Button mine = PillButton(new Vector2(H * 0.24f, pillHeight), Pill.Plain, Words.T("not now"), false, () => { _menuChest = null; Build(); });
+            Button mine = PillButton(new Vector2(H * 0.24f, pillHeight), Pill.Plain, Words.T("not now"), false, () => { _looking = null; Build(); });
             // The pay bar is at most 44% of the height and leaves room on the row for the "not
             // now" pill and a gap.
             float bar = Mathf.Min(H * 0.44f, width - pad * 2 - mine.Size.X - gap);
@@ -310,7 +310,7 @@ namespace Quamevel.Hokm
             };
         }
 
-        private static string SampleOffersLine(IEnumerable<int> bought) => FlourishLines.Offers(245, SampleOffers.Select(offer => (offer.Place, offer.Flourish, offer.Coins, bought.Contains(offer.Place), offer.Price)));
+        private static string SampleOffersLine(IEnumerable<int> bought) => FlourishLines.Offers(245, SampleOffers.Select(offer => (offer.Rarity, offer.Kind, offer.Price, bought.Contains(offer.Rarity), offer.Name)));
 
         /// Like <see cref="SampleBuyFace"/>: coins off, the good announced, and the offers sent
         /// again with this place bought.
@@ -324,7 +324,7 @@ namespace Quamevel.Hokm
             };
         }
 
-        private static string SampleBacksLine(IEnumerable<int> bought) => BackLines.Offers(6005, SampleBacks.Select(offer => (offer.Place, offer.Back, offer.Coins, bought.Contains(offer.Place), offer.Price)));
+        private static string SampleBacksLine(IEnumerable<int> bought) => BackLines.Offers(6005, SampleBacks.Select(offer => (offer.Rarity, offer.Kind, offer.Price, bought.Contains(offer.Rarity), offer.Name)));
 
         private void SampleBuyBack(WiredTable wire, BackOffers offers, BackOffer offer)
         {
@@ -338,19 +338,12 @@ namespace Quamevel.Hokm
 
         private void SampleBuyLimited(WiredTable wire, LimitedOffer offer)
         {
-            GetTree().CreateTimer(0.4, processAlways: true, processInPhysics: false, ignoreTimeScale: false).Timeout += () =>
-            {
-                Session.Purse = Math.Max(0, (Session.Purse ?? 0) - offer.Coins);
-                // Only the offer matching both month and rarity is replaced; every other limited
-                // offer is passed through unchanged.
-                wire.Overhear(BackLines.LimitedState(wire.LimitedOffers.Select(each => each.Month == offer.Month && each.Rarity == offer.Rarity
-                    ? new LimitedOffer(each.Month, each.Rarity, each.Items, each.Coins, each.Ends, each.Condition, 0.05, false) : each)));
-                // The "got" line follows the new offer state after a further 0.4 seconds.
-                GetTree().CreateTimer(0.4, processAlways: true, processInPhysics: false, ignoreTimeScale: false).Timeout += () => wire.Overhear(Lines.Got(offer.Picked));
-            };
+            // The sale lands as the other sample purchases do, after a short wait: one fewer left,
+            // the next number his, the coins off, and the news overheard.
+            GetTree().CreateTimer(0.4, processAlways: true, processInPhysics: false, ignoreTimeScale: false).Timeout += new LimitedSale { offer = offer, wire = wire }.Land;
         }
 
-        private static string SampleTablesLine(IEnumerable<int> bought) => TableLines.Offers(6005, SampleTables.Select(offer => (offer.Place, offer.Table, offer.Coins, bought.Contains(offer.Place), offer.Price)));
+        private static string SampleTablesLine(IEnumerable<int> bought) => TableLines.Offers(6005, SampleTables.Select(offer => (offer.Rarity, offer.Kind, offer.Price, bought.Contains(offer.Rarity), offer.Name)));
 
         private void SampleBuyTable(WiredTable wire, TableOffers offers, TableOffer offer)
         {

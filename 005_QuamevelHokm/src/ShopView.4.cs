@@ -130,40 +130,43 @@ public partial class ShopView
         var all = MarketKinds.Select(kind => Words.T(kind.Item2))
             .Concat(new[] { Words.T("numbered"), Words.T("mine"), Words.T(_marketCheap ? "cheapest first" : "ending first") }).ToArray();
         var high = Kit.Tall(H) * 0.8f;
+        var x = panel.Position.X + H * 0.06f;
+        var room = panel.Size.X - H * 0.12f;
+        var bar = new MarketBar { view = this, gap = gap, x = x, room = room, top = top };
         // Shrinks the row height at most six times, each time by no more than 30 percent, until
         // the search box and chips fit; after six tries the row may still overflow.
         for (int guard = 0; guard < 6; guard++)
         {
-            // The box takes a fifth of the width, plus four gaps, plus every chip's fitted label.
-            float needed = width * 0.2f + gap * 4 + all.Sum(label => Look.Fits(Look.Serif, label, Kit.Tall(H) * 0.8f, width));
+            // The box takes a fifth of the width, plus four gaps, plus every chip at this height.
+            bar.high = high;
+            float needed = width * 0.2f + gap * 4 + all.Sum(bar.Measure);
             if (needed <= width) break;
             high *= Math.Max(0.7f, width / needed);
         }
+        bar.high = high;
         var teeth = Godot.Mathf.RoundToInt(high * 0.42f);
-        var x = panel.Position.X + H * 0.06f;
-        var room = panel.Size.X - H * 0.12f;
         var finder = Kit.Field(Words.T("find by name"), H, teeth);
         finder.Text = _marketFind;
         finder.Size = new(room * 0.2f, high);
         finder.Position = new(Words.Rtl ? x + room - finder.Size.X : x, top);
-        finder.TextSubmitted += _ => Build();
+        finder.TextSubmitted += bar.Searched;
         // Without a virtual keyboard, the list refilters on every keystroke, and typing also
         // pushes back the next market ask.
         if (!DisplayServer.HasFeature(DisplayServer.Feature.VirtualKeyboard))
         {
-            finder.TextChanged += _ => { _marketAsked = Time.GetTicksMsec(); Build(); };
+            finder.TextChanged += typed => { _marketAsked = Time.GetTicksMsec(); bar.Searching(typed); };
         }
         AddChild(finder);
         // Build recreates the box, so focus and caret are put back while the player types.
         if (_marketTyping) { finder.GrabFocus(); finder.CaretColumn = finder.Text.Length; }
-        var x1 = room * 0.2f + gap * 2;
+        // The chips follow the box along the row; each press rebuilds the list.
+        bar.at = room * 0.2f + gap * 2;
         foreach (var (key, label) in MarketKinds)
-        { var k = key; x1 = Kit.Chip(Words.T(label), x1, high, _marketKind == k, () => { _marketKind = k; Build(); }); }
-        x1 += gap * 2;
-        x1 = Kit.Chip(Words.T("numbered"), x1, high, _marketNumbered, () => { _marketNumbered = !_marketNumbered; Build(); });
-        x1 = Kit.Chip(Words.T("mine"), x1, high, _marketMine, () => { _marketMine = !_marketMine; Build(); });
-        Kit.Chip(Words.T(_marketCheap ? "cheapest first" : "ending first"), x1, high, _marketCheap,
-            () => { _marketCheap = !_marketCheap; Build(); });
+            bar.Toggle(label, _marketKind == key, new KindChoice { key = key, bar = bar }.Choose);
+        bar.at += gap * 2;
+        bar.Toggle("numbered", _marketNumbered, bar.FlipNumbered);
+        bar.Toggle("mine", _marketMine, bar.FlipMine);
+        bar.Toggle(_marketCheap ? "cheapest first" : "ending first", _marketCheap, bar.FlipCheap);
         return top + high + H * 0.02f;
     }
 

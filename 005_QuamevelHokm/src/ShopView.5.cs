@@ -112,7 +112,7 @@ public partial class ShopView : Control
     // A throne's short name, or its id where it has none.
     private static string ThroneSet(ThroneOffer offer) => ThroneLines.Short(offer.Throne) ?? offer.Throne;
 
-    // The thrones on offer, one card each; tap once to arm, again to pay.
+    // The thrones on offer, one card each; tap once to arm, again to pay, and wear one once his.
     private void ShelfThroneOffers(WiredTable wire)
     {
         string title = Words.T("three thrones every week, drawn for you");
@@ -124,38 +124,8 @@ public partial class ShopView : Control
         }
         float top = Heading(title, Words.T("new ones in {0}", Kiosk.Soon(offers.MinutesLeft)));
         bool canBuy = Session.SignedIn || _sample;  // login precedes all shopping
-        Cards(offers.Places.Count, top, (index, at) =>
-        {
-            var offer = offers.Places[index];
-            // Armed keys are compared as strings shared with chest and bundle ids. The "throne:"
-            // prefix keeps a throne place from matching one of those ids.
-            bool armed = _arming == ThroneArmed(offer);
-            Godot.Button button = Look.Plated(new Godot.Vector2(220, 96), (on, size) =>
-            {
-                on.DrawString(Look.Bold, new Godot.Vector2(16, 30), Words.T(ThroneSet(offer)), fontSize: 15, modulate: Look.Bone);
-                if (offer.Bought) Look.DrawCaps(on, "yours", new Godot.Vector2(16, size.Y - 18), 11, Look.GoldBright);
-                else if (armed) Look.DrawCaps(on, Words.T("tap to pay {0}", offer.Coins), new Godot.Vector2(16, size.Y - 18), 12, Look.GoldBright);
-                else
-                {
-                    Look.DrawCoin(on, new Godot.Vector2(24, size.Y - 24), 18);
-                    on.DrawString(Look.Serif, new Godot.Vector2(38, size.Y - 18), offer.Coins.ToString(), fontSize: 16, modulate: Look.GoldBright);
-                }
-            });
-            button.Position = at;
-            // A buy needs a signed-in session. Sample mode lifts that rule so screenshots can show
-            // the purchase flow.
-            button.Disabled = offer.Bought || !canBuy;
-            button.Pressed += () =>
-            {
-                // The first tap only arms the button and rebuilds. Since the handler captured
-                // `armed` when it was built, the rebuilt button is the one that pays.
-                if (!armed) { _arming = ThroneArmed(offer); Build(); return; }
-                _arming = null;
-                if (_sample) SampleBuyThrone(wire, offers, offer);
-                else if (!wire.BuyThrone(offer.Place)) Build();
-            };
-            return button;
-        });
+        // Each card is laid by the throne shelf's own cards, which buy and wear through the wire.
+        Cards(offers.Places.Count, top, new ThroneShelf { offers = offers, view = this, wire = wire, canBuy = canBuy }.Tile);
     }
 
     // The sample's throne offers, with the places in 'bought' marked as bought.

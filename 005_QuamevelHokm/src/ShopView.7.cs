@@ -12,6 +12,9 @@ public partial class ShopView : Control
     /// number his, the coins off the purse, and the news heard as if from the room.</summary>
     private sealed partial class LimitedSale
     {
+        public LimitedOffer offer;
+        public WiredTable wire;
+
         internal void Land()
         {
             int at = SampleLimited.FindIndex(each => each.Back == offer.Back);
@@ -23,8 +26,7 @@ public partial class ShopView : Control
             // with 3 left the next is 98. This is read before Left drops, so it must stay above
             // the decrement.
             int mine = held.Edition - held.Left + 1;
-            held.Left = SampleLimited[at].Left - 1;
-            held.Mine = mine;
+            held = held with { Left = SampleLimited[at].Left - 1, Mine = mine };
             // LimitedOffer is copied out, changed and written back. Without this store the list
             // would keep the old count and number.
             SampleLimited[at] = held;
@@ -386,7 +388,7 @@ public partial class ShopView : Control
                 PatoqView.Write(on, Look.Bold, Words.T(offer.Rarity), rarity, RarityColour(offer.Rarity), side, s.X - side * 2f, s.Y * 0.07f, HorizontalAlignment.Center, false);
                 Quamevel.Cards.Card card = default;
                 // When the flourish's card cannot be parsed, only the rarity is drawn.
-                if (parts is not { } part || !Quamevel.Cards.Card.TryParse(part.Item2, ref card)) return;
+                if (parts is not { } part || !Quamevel.Cards.Card.TryParse(part.Item2, out card)) return;
                 float tall = offer.Bought ? 0.34f : 0.44f;
                 FlourishCard.Draw(on, new Rect2(s.X * 0.18f, s.Y * 0.12f, s.X * 0.64f, s.Y * tall), card,
                     Brought.Has(brings) ? part.Item1 : string.Empty, "win", false);
@@ -399,7 +401,7 @@ public partial class ShopView : Control
                     text, Tiles.InkSoft, side, s.X - side * 2f, y + text * 1.3f, HorizontalAlignment.Center, false);
             };
             Quamevel.Cards.Card shown = default;
-            if (parts is { } seen && Quamevel.Cards.Card.TryParse(seen.Item2, ref shown))
+            if (parts is { } seen && Quamevel.Cards.Card.TryParse(seen.Item2, out shown))
             {
                 float tall = offer.Bought ? 0.34f : 0.44f;
                 var play = new Button

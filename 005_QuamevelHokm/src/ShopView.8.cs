@@ -9,15 +9,6 @@ namespace Quamevel.Hokm;
 /// <summary>The cupboard: every chest with its arrangement and its art, bought for server coins.</summary>
 public partial class ShopView : Control
 {
-    /// <summary>The window closed.</summary>
-    [Signal] public delegate void ClosedEventHandler();
-
-    /// <summary>Go to the cards to wear what was bought.</summary>
-    [Signal] public delegate void MyCardsEventHandler();
-
-    /// <summary>Sign in, before buying.</summary>
-    [Signal] public delegate void SignInEventHandler();
-
     /// <summary>The look of a price pill.</summary>
     private enum Pill
     {
@@ -41,6 +32,9 @@ public partial class ShopView : Control
     /// <summary>The "Limited" heading with its gold rules and the line about numbered copies.</summary>
     private sealed partial class LimitedBanner
     {
+        /// <summary>The screen height the banner's type is sized by.</summary>
+        public float h;
+
         internal void Draw(CanvasItem on, Vector2 s)
         {
             // Heights follow the screen height h, so the banner scales with the window rather than

@@ -13,9 +13,11 @@ namespace Quamevel.Hokm;
 /// </summary>
 public partial class ShopView : Control
 {
+    /// <summary>The window closed.</summary>
     [Signal] public delegate void ClosedEventHandler();
+    /// <summary>Sign in, before buying.</summary>
     [Signal] public delegate void SignInEventHandler();
-    /// <summary>The wearer's own cards, where those are also worn.</summary>
+    /// <summary>The wearer's own cards, where those are also worn: go to them to wear what was bought.</summary>
     [Signal] public delegate void MyCardsEventHandler();
 
     private ChestOpening? _opening;
