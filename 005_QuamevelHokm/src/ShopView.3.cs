@@ -371,8 +371,8 @@ namespace Quamevel.Hokm
             };
         }
 
-        /// For testing from the command line: <c>--bazaar-buy key</c> presses that good's pill once,
-        /// half a second after the shelves are laid.
+        /// For testing from the command line: <c>--bazaar-buy key</c> presses that good's pill half a
+        /// second after the shelves are laid, and again to pay once the first tap has armed it.
         private void BuyFromTheCommandLine()
         {
             string[] commandLine = Launch.Said;
@@ -384,12 +384,9 @@ namespace Quamevel.Hokm
             string key = commandLine.ElementAtOrDefault(at + 1);
             if (key == null || !_pills.ContainsKey(key)) return;
             _boughtFromTheCommandLine = true;
-            GetTree().CreateTimer(0.5, processAlways: true, processInPhysics: false, ignoreTimeScale: false).Timeout += () =>
-            {
-                // The pill is looked up again when the timer fires, since a rebuild in between may
-                // have replaced or freed the one seen earlier.
-                if (_pills.TryGetValue(key, out Button pill) && GodotObject.IsInstanceValid(pill)) pill.EmitSignal(BaseButton.SignalName.Pressed);
-            };
+            // The pill is looked up again at each press, since a rebuild in between may have
+            // replaced or freed the one seen earlier.
+            GetTree().CreateTimer(0.5, processAlways: true, processInPhysics: false, ignoreTimeScale: false).Timeout += new PillTap { view = this, key = key }.PressAgain;
         }
 
         internal static WiredTable SampleWire()

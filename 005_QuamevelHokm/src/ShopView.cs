@@ -452,10 +452,12 @@ public partial class ShopView : Control
     private float PillHigh(Vector2 card) => Mathf.Min(Kit.Tall(H) * 0.9f, card.Y * 0.16f);
 
     /// <summary>The tag tied to a card's foot — a door that may be opened, coins it
-    /// needs, or a closed door — or a tap's own plate, which eats its taps like one.</summary>
+    /// needs, or a closed door — or a tap's own plate, which eats its taps like one.
+    /// The shop's own tags (pay, mine, plain, off) are painted whole by <see cref="PillPaint"/>,
+    /// body and words; the card-face kinds keep the drawing below.</summary>
     private Godot.Button PillButton(Vector2 size, Pill kind, string text, bool coins, Action press = null)
     {
-        var pill = Plate(size, (on, s) =>
+        Action<CanvasItem, Vector2> face = (on, s) =>
         {
             switch (kind)
             {
@@ -491,7 +493,8 @@ public partial class ShopView : Control
                     PatoqView.Write(on, Look.Bold, Words.T(text), Mathf.RoundToInt(s.Y * 0.3f), PatoqView.Paper,
                         pad, s.X - pad * 2, s.Y * 0.32f, HorizontalAlignment.Center);
             }
-        });
+        };
+        var pill = Plate(size, kind <= Pill.Off ? new PillPaint { kind = kind, text = text, coins = coins }.Paint : face);
         if (press is null || kind is Pill.Mine or Pill.Off) { pill.Disabled = true; Pointer.Still(pill); }
         else pill.Pressed += press;
         return pill;
