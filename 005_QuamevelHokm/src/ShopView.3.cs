@@ -38,8 +38,8 @@ namespace Quamevel.Hokm
             AddChild(menu);
 
             IReadOnlyList<(string thing, decimal falls)> inside = chest.Inside();
-            // Goods at 100 or more are listed under "always", with the coin range on top; goods
-            // below 100 go under "sometimes".
+            // Goods at 100 or more are listed under "always inside", with the coin range on top;
+            // goods below 100 go under "maybe inside", with their odds.
             string[] always = inside.Where(thing => thing.falls >= 100)
                 .Select(thing => thing.thing).Prepend(Words.T("{0} to {1} coins", Words.Grouped(chest.Least), Words.Grouped(chest.Most))).ToArray();
             (string thing, decimal falls)[] maybe = inside.Where(thing => thing.falls < 100).ToArray();
@@ -55,8 +55,13 @@ namespace Quamevel.Hokm
             float gap = H * 0.022f;
             float pillHeight = H * 0.07f;
             // The promises can run to several lines each — measure them first and size the card against them.
-            var measure = new ChestSheet { text = text, small = body - 2 };
-            float promiseHeight = Enumerable.Sum(promises, (string promise) => measure.PromiseHigh(promise));
+            // The sheet paints the card from these, and measures the promises just as it paints them.
+            var sheet = new ChestSheet
+            {
+                shop = this, chest = chest, store = store, always = always, maybe = maybe, promises = promises, h = H,
+                text = text, pad = pad, nameSize = nameSize, heading = heading, body = body, small = small, line = line, gap = gap,
+            };
+            float promiseHeight = Enumerable.Sum(promises, (string promise) => sheet.PromiseHigh(promise));
             // The card's height adds up the same rows the paint step walks through, in the same
             // order; a row added to one has to be added to the other, or the text runs past the
             // card or leaves a gap.
@@ -76,56 +81,12 @@ namespace Quamevel.Hokm
             Rect2 artAt = new(rtl ? width - pad - artSide : pad, pad, artSide, height - pad * 2 - pillHeight - gap);
             float textLeft = rtl ? pad : pad + artSide + pad * 0.6f;
             Texture2D art = Tiles.Bazaar(Kiosk.ArtOf(goods, chest.Id));
-            float scale = H;
-            Drawn card = new Drawn { Size = new Vector2(width, height), Position = at, MouseFilter = MouseFilterEnum.Stop };
-            card.Paint = (on, _) =>
-            {
-                DrawFitted(on, art, artAt);
-                float left = textLeft, right = width - pad;
-
-                on.DrawString(Look.Bold, new Vector2(left, pad + Look.Bold.GetAscent(nameSize)), chest.Name,
-                    lead, width - pad - left, nameSize, Colors.White);
-
-                float y = pad + nameSize * 1.5f;
-                on.DrawString(Look.Serif, new Vector2(left, y + Look.Serif.GetAscent(heading)), Words.T("always"),
-                    lead, width - pad - left, heading, new Color(0.92f, 0.78f, 0.45f));
-                foreach (string words in always)
-                {
-                    y += line;
-                    on.DrawString(Look.Serif, new Vector2(left + scale * 0.016f, y + Look.Serif.GetAscent(body)), words,
-                        lead, width - pad - left - scale * 0.016f, body, new Color(0.97f, 0.94f, 0.84f));
-                }
-
-                if (maybe.Length > 0)
-                {
-                    // The "sometimes" heading is drawn just above y, not at its ascent like the
-                    // "always" heading.
-                    y += gap + heading * 1.9f;
-                    on.DrawString(Look.Serif, new Vector2(left, y - heading * 0.4f), Words.T("sometimes"),
-                        lead, width - pad - left, heading, new Color(0.8f, 0.72f, 0.54f));
-                    foreach ((string words, decimal _) in maybe)
-                    {
-                        y += line;
-                        on.DrawString(Look.Serif, new Vector2(left + scale * 0.016f, y + Look.Serif.GetAscent(body)), words,
-                            lead, width - pad - left - scale * 0.016f, body, new Color(0.86f, 0.82f, 0.72f));
-                    }
-                }
-
-                foreach (string promise in promises)
-                {
-                    y += gap;
-                    // Each promise is measured with the same size and width used when sizing the
-                    // card, so y moves on by exactly what promiseHeight added.
-                    float reading = measure.PromiseHigh(promise);
-                    on.DrawMultilineString(Look.Serif, new Vector2(left, y + Look.Serif.GetAscent(body - 2)), promise,
-                            lead, right - left, body - 2, -1, new Color(0.98f, 0.9f, 0.55f));
-                    y += reading;
-                }
-            };
+            (sheet.rtl, sheet.lead, sheet.artAt, sheet.textLeft, sheet.art) = (rtl, lead, artAt, textLeft, art);
+            Drawn card = new Drawn { Size = new Vector2(width, height), Position = at, MouseFilter = MouseFilterEnum.Stop, Paint = sheet.Draw };
             AddChild(card);
 
             float pillTop = height - pad - pillHeight;
-            Button mine = PillButton(new Vector2(H * 0.24f, pillHeight), Pill.Plain, Words.T("not now"), false, () => { _looking = null; Build(); });
+            Button mine = PillButton(new Vector2(H * 0.24f, pillHeight), Pill.Plain, Words.T("not now"), false, sheet.Close);
             // The pay bar is at most 44% of the height and leaves room on the row for the "not
             // now" pill and a gap.
             float bar = Mathf.Min(H * 0.44f, width - pad * 2 - mine.Size.X - gap);
@@ -144,14 +105,14 @@ namespace Quamevel.Hokm
             }
             else if (!Session.SignedIn && !_sample)
             {
-                buy = PillButton(new Vector2(bar, pillHeight), Pill.Pay, Words.T("sign in"), false, () => EmitSignal(SignalName.SignIn));
+                buy = PillButton(new Vector2(bar, pillHeight), Pill.Pay, Words.T("sign in"), false, sheet.SignIn);
             }
             else
             {
                 // While an opening is running, the pill shows as busy and has no action, matching
                 // the guard in Buy.
                 bool busy = wire.Opening || _opening != null;
-                buy = PillButton(new Vector2(bar, pillHeight), busy ? Pill.Off : Pill.Pay, Words.T("tap to pay {0}", chest.Price), false, busy ? null : () => Buy(chest, store));
+                buy = PillButton(new Vector2(bar, pillHeight), busy ? Pill.Off : Pill.Pay, Words.T("tap to pay {0}", chest.Price), false, busy ? null : sheet.BuyNow);
                 _payButton = buy;
             }
             buy.Position = new Vector2(start, pillTop);
