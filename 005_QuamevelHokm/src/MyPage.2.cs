@@ -21,7 +21,7 @@ public partial class MyPage : Control
 		// Tabs span at most 60% of the board, and none is wider than 0.125 of the height.
 		var width = Mathf.Min(H * 0.125f, (board.Size.X * 0.6f - gap * (tabs.Length - 1)) / tabs.Length);
 		var inset = H * 0.035f;
-		var widest = tabs.Max(tab => Look.Bold.GetStringSize(Words.T(tab.Label), fontSize: Small).X);
+		var widest = tabs.Max(tab => Look.Bold.GetStringSize(Words.T(tab.Say), fontSize: Small).X);
 		// The tab font shrinks so the widest label fits in 78% of a tab, but never below 0.016 or
 		// above 0.022 of the height.
 		var fontSize = Mathf.Max(Mathf.RoundToInt(H * 0.016f), Mathf.Min(Mathf.RoundToInt(H * 0.022f), Mathf.FloorToInt(H * 0.022f * width * 0.78f / widest)));
@@ -173,7 +173,7 @@ public partial class MyPage : Control
 		var plaque = new VBoxContainer { Position = room.Position, Size = room.Size, Alignment = BoxContainer.AlignmentMode.Center, MouseFilter = Control.MouseFilterEnum.Ignore };
 		plaque.AddThemeConstantOverride("separation", Mathf.RoundToInt(H * 0.004f));
 		// This throws if _tab is not one of Tabs' keys.
-		var header = PatoqView.Label(Words.T(Tabs.First(one => one.Key == _tab).Label), size, PatoqView.Paper, Look.Title(size), room.Size.X);
+		var header = PatoqView.Label(Words.T(Tabs.First(one => one.id == _tab).label), size, PatoqView.Paper, Look.Title(size), room.Size.X);
 		header.AutowrapMode = TextServer.AutowrapMode.Off;
 		header.AddThemeColorOverride("font_outline_color", Kit.TitleEdge);
 		header.AddThemeConstantOverride("outline_size", Mathf.Max(3, size / 12));
@@ -354,10 +354,10 @@ public partial class MyPage : Control
 			var illustration = new Rect2(size.X * 0.06f, now, size.X * 0.88f, words - small * 1.15f - now);
 			thing.Picture(on, illustration);
 			PatoqView.Write(on, Look.Serif, Words.T(thing.Heading), small, Tiles.InkSoft,
-				margin, size.X - margin * 2, words, HorizontalAlignment.Center, full: false);
+				margin, size.X - margin * 2, words, HorizontalAlignment.Center, theirs: false);
 			if (line)
 				PatoqView.Write(on, Look.Bold, Words.T(thing.Chosen), bold, Tiles.Cobalt,
-					margin, size.X - margin * 2, caption, HorizontalAlignment.Center, full: false);
+					margin, size.X - margin * 2, caption, HorizontalAlignment.Center, theirs: false);
 			Kit.DrawButton(on, cap, Kit.Kind.Main, thing.Does, Mathf.RoundToInt(h * 0.027f));
 			if (thing.New)
 				DrawNew(on, new Vector2(Words.Rtl ? margin * 1.5f : size.X - margin * 1.5f, margin * 1.5f), h * 0.012f);

@@ -193,3 +193,83 @@ public partial class MyPage : Control
         }
     }
 }
+
+public partial class MyPage
+{
+    /// <summary>What the own card is drawn from: the page, its sizes and the player's standing.</summary>
+    private sealed partial class OwnCard
+    {
+        internal MyPage gvu;
+        internal Rect2 where;
+        internal float h, r, inset, wide, nameLine, mottoLine, underLine, rule, loose;
+        internal Vector2 face;
+        internal Texture2D picture;
+        internal string name, mottoId, mottoWords;
+        internal int nameFits, mottoSize, small;
+        internal bool mottoShown, ranked;
+        internal Font mottoFont;
+        internal RankSaid rank;
+        internal FarrSaid farr;
+        internal RoadSaid road;
+        internal IReadOnlyList<(string, int)> wears;
+        internal Button footSeal;
+        internal List<Button> footBadges;
+    }
+
+    /// <summary>
+    /// The player's own card on the shelf: the face, the name (or the field while renaming), the
+    /// motto, the rank and farr, and the seals and badges worn at its foot.
+    /// </summary>
+    private void AddMe(Rect2 where)
+    {
+        var h = H;
+        var r = Mathf.Min(where.Size.X * 0.2f, h * 0.085f);
+        var inset = h * 0.04f;
+        var nameSize = Mathf.RoundToInt(h * 0.032f);
+        var own = new OwnCard
+        {
+            gvu = this, where = where, h = h, r = r, inset = inset, wide = where.Size.X - inset * 2,
+            face = new Vector2(where.Size.X / 2, h * 0.04f + r),
+            picture = FaceArt.Of(FaceArt.Mine), name = Session.Name, nameFits = nameSize, small = Small,
+            mottoId = Session.Motto ?? string.Empty, mottoShown = Session.SignedIn, mottoSize = Small,
+            mottoFont = Words.Rtl ? Look.Serif : PlayerCard.Slanted,
+            loose = h * 0.02f, rank = Session.Rank, farr = Session.Farr, road = Session.Road,
+            wears = Session.SealsWorn.Select(worn => (worn.Name, worn.No)).ToArray(),
+        };
+        own.mottoWords = own.mottoId.Length > 0 ? PlayerCard.Motto(own.mottoId) : Words.T("no motto");
+        own.ranked = Session.SignedIn && own.rank?.Step != null;
+        own.nameLine = own.face.Y + r * 1.1f + nameSize * 1.2f;
+        own.mottoLine = own.nameLine + Small * 1.5f;
+        own.underLine = (own.mottoShown ? own.mottoLine : own.nameLine) + Small * 1.5f;
+        own.rule = own.underLine + Small * 1.2f;
+        AddChild(new Drawn { Position = where.Position, Size = where.Size, MouseFilter = MouseFilterEnum.Ignore, Paint = own.DrawCard });
+        // The face, and the name while it may be changed, are taps over the drawn card.
+        var faceTap = Bare(new Vector2(r * 2.2f, r * 2.2f));
+        faceTap.Position = where.Position + own.face - new Vector2(r * 1.1f, r * 1.1f);
+        faceTap.Pressed += own.FacePressed;
+        AddChild(faceTap);
+        if (_editing)
+            BuildField(where, own.nameLine, nameSize, own.wide, inset);
+        else if (Session.MayRename)
+        {
+            var nameTap = Bare(new Vector2(own.wide, nameSize * 1.6f));
+            nameTap.Position = where.Position + new Vector2(inset, own.nameLine - nameSize * 1.2f);
+            nameTap.Pressed += own.StartEditing;
+            AddChild(nameTap);
+        }
+        // The foot's buttons are placed and shown by the paint, which alone knows where it fits them.
+        own.footSeal = Bare(Vector2.One);
+        own.footSeal.Visible = false;
+        own.footSeal.Pressed += () => { _seal = true; Build(); };
+        AddChild(own.footSeal);
+        own.footBadges = new List<Button>();
+        foreach (var worn in own.wears)
+        {
+            var tap = Bare(Vector2.One);
+            tap.Visible = false;
+            tap.Pressed += new BadgeTap { seal = worn, card = own }.Open;
+            AddChild(tap);
+            own.footBadges.Add(tap);
+        }
+    }
+}

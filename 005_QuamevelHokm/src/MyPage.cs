@@ -53,7 +53,7 @@ public partial class MyPage : Control
     public string Tab => _tab;
     // The tabs a player gets; only Look and Settings before signing in.
     private static (string Key, string Say)[] Standing => Session.SignedIn ? Tabs
-        : Tabs.Where(one => one.Key is "look" or "settings").ToArray();
+        : Tabs.Where(one => one.id is "look" or "settings").ToArray();
     /// <summary>
     /// Changing the table resets both version marks to -1, so the next frame sees a change and
     /// redraws from the new table rather than keeping the old one's view.
@@ -78,7 +78,7 @@ public partial class MyPage : Control
          Session.Motto == null ||
          Wire?.Sash == null);
     bool ChestsWait => Session.SignedIn &&
-        Wire?.Sash is { } sash && sash.Badges.Any(c => c.Best == null);
+        Wire?.Sash is { } sash && sash.Badges.Any(c => sash.ChestToTake(c.Id, Session.BadgeChestsAsked) != null);
     float W => Size.X;
     float H => Kit.Unit(Size);
     float Extra => Size.Y - H;
