@@ -221,7 +221,7 @@ public partial class MyPage : Control
 		}
 		face.Paint = (on, size) =>
 		{
-			Kit.DrawCard(on, new Rect2(Vector2.Zero, size), H, small: true);
+			Kit.DrawCard(on, new Rect2(Vector2.Zero, size), H);
 			var bar = H * 0.012f;
 			on.DrawCircle(new Vector2(size.X / 2, bar + H * 0.056f / 2), H * 0.056f * 0.3f, PatoqView.Paper, true, -1, true);
 			PatoqView.Write(on, Look.Serif, Words.T(name), fontSize, Tiles.Ink,
@@ -258,7 +258,7 @@ public partial class MyPage : Control
 					Tiles.DrawInitial(on, at, new Vector2(radius, radius), Session.Name, false);
 				Tiles.DrawFaceRim(on, at, radius, radius * 1.1f, Tiles.Gold);
 				on.DrawArc(at, radius * 1.1f, 0, Mathf.Tau, 48, new Color(Tiles.Ink, 0.6f), 1.5f, true);
-			}, () => Open(FaceArt.Mine, (who, mark) => Session.SetMark(this, during: who, wore: mark ? "wear" : "unwear"), progress: "making your mark", seal: "face"), null, IsNew("face")),
+			}, () => Choose("face"), null, IsNew("face")),
 		};
 		// Signed-out players see only the face card, laid in the space of a 2-by-3 grid.
 		if (!Session.SignedIn)
@@ -271,40 +271,40 @@ public partial class MyPage : Control
 			var seat = Thrones.All.First(set => set.Folder == Thrones.Mine);
 			things.Add(new Thing("the throne", seat.Name, fresh, (on, box) =>
 			{
-				var piece = Thrones.Throne(seat.Folder, facing: false);
+				var piece = Thrones.Throne(seat.Folder, false);
 				if (piece != null)
 					Fit(on, piece.Picture, box.GetCenter(), box.Size.X, box.Size.Y);
-			}, () => Open(Thrones.Mine, (name, mark) => Session.SetThrone(this, name, mark), progress: "sitting down", seal: "throne"), null, IsNew("throne")));
+			}, () => Choose("throne"), null, IsNew("throne")));
 		}
 		things.Add(new Thing("the card back", Backs.Called(Backs.Mine), fresh, (on, box) =>
 		{
 			var face = Backs.Picture(Backs.Mine) ?? CardArt.Back();
 			if (face != null)
-				BackPlates.Engrave(on, Backs.Mine, Backs.MyNo, Fit(on, face, box.GetCenter(), box.Size.X, box.Size.Y, small: true));
-		}, () => Open(Backs.Mine, (name, mark) => Session.SetBack(this, name, mark), progress: "changing", seal: "back"), Backs.Mine, IsNew("back")));
+				BackPlates.Engrave(on, Backs.Mine, Backs.MyNo, Fit(on, face, box.GetCenter(), box.Size.X, box.Size.Y, true));
+		}, () => EmitSignal(SignalName.MyBacks), Backs.Mine, IsNew("back")));
 		things.Add(new Thing("the table", Tables.Called(Tables.Mine), fresh, (on, box) =>
-			Tables.DrawSmall(on, Tables.Mine, ShopView.TableRoom(box), false, null, null, Tables.MyNo), () => Open(Tables.Mine, (name, mark) => Session.SetTable(this, name, mark), progress: "changing", seal: "table"), null, IsNew("table")));
+			Tables.DrawSmall(on, Tables.Mine, ShopView.TableRoom(box), false, null, null, Tables.MyNo), () => EmitSignal(SignalName.MyTables), null, IsNew("table")));
 		things.Add(new Thing("the card pack", DeckName(Decks.Mine), fresh, (on, box) =>
 		{
 			var face = CardArt.Face(new Card(Suit.Spades, Rank.Ace), PackOf(Decks.Mine));
 			if (face != null)
-				Fit(on, face, box.GetCenter(), box.Size.X, box.Size.Y, small: true);
-		}, () => Open(Decks.Mine, (name, mark) => Session.SetDeck(this, name, mark), progress: "changing", seal: "deck"), null, false));
+				Fit(on, face, box.GetCenter(), box.Size.X, box.Size.Y, true);
+		}, () => Choose("pack"), null, false));
 		things.Add(new Thing("my cards", Words.T("{0} flourishes", Flourishes.Owned.Count), fresh, (on, box) =>
 		{
 			var face = CardArt.Face(new Card(Suit.Spades, Rank.Ace));
 			if (face != null)
-				Fit(on, face, box.GetCenter(), box.Size.X, box.Size.Y, small: true);
-		}, () => CardsAsPlayed(), null, false));
+				Fit(on, face, box.GetCenter(), box.Size.X, box.Size.Y, true);
+		}, () => EmitSignal(SignalName.MyCards), null, false));
 		var worn = Session.SealWorn;
 		things.Add(new Thing("the badge", worn is null ? "no badge yet" : BadgeArt.Name(worn.Value.Name), fresh, (on, box) =>
 		{
 			var award = worn?.Name ?? BadgeArt.Groups[0].Badge;
 			on.DrawCircle(box.GetCenter(), box.Size.Y * 0.4f, Kit.WaxBurst, true, -1, true);
 			Tiles.DrawFaceRim(on, box.GetCenter(), box.Size.Y * 0.4f * .92f, box.Size.Y * .44f, Tiles.Gold);
-			if (BadgeArt.Seal(award) is { } sealed_)
+			if (BadgeArt.Motif(award) is { } sealed_)
 				Fit(on, sealed_, box.GetCenter(), box.Size.Y * 0.84f, box.Size.Y * 0.84f);
-		}, () => Settings(this, in waiting), null, false));
+		}, () => OpenBadge(), null, false));
 		// With more than six cards there are 2 rows of 4. Otherwise there are up to 3 across, with
 		// rows rounded up: 5 cards give (5+2)/3 = 2 rows.
 		LayLook(room, things, things.Count > 6 ? 2 : (things.Count + 2) / 3, things.Count > 6 ? 4 : 3);
@@ -340,7 +340,7 @@ public partial class MyPage : Control
 		var face = new Drawn { MouseFilter = Control.MouseFilterEnum.Ignore, Size = size };
 		face.Paint = (on, size) =>
 		{
-			Kit.DrawCard(on, new Rect2(Vector2.Zero, size), h, small: false);
+			Kit.DrawCard(on, new Rect2(Vector2.Zero, size), h);
 			var margin = h * 0.02f;
 			var cap = new Rect2(size.X * 0.12f, size.Y - margin - h * 0.066f, size.X * 0.76f, h * 0.066f);
 			// With no chosen name the heading drops down next to the button, and the picture gets
