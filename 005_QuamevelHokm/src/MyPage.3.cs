@@ -267,89 +267,32 @@ public partial class MyPage : Control
             What = what,
             Paint = (on, at) =>
             {
-                var tile = Kit.Tile(new Rect2(Vector2.Zero, size), mine);
-                if (!mine)
-                    tile.Inset(
-                        Quamevel.Cards.Theme.Game.Padding,
-                        H * 0.01f
-                    );
-
-                var window = Kit.Field(tile, size, mine, gap: H * 0.01f, name, under);
-                on.DrawRect(tile, mine ? Tiles.CreamSoft : new Color(
-                    Quamevel.Cards.Theme.Game.Bg.R,
-                    Quamevel.Cards.Theme.Game.Bg.G,
-                    Quamevel.Cards.Theme.Game.Bg.B,
-                    .22f
-                ), true);
-
-                if (!Rareness.Shows(rarity))
+                // The tile is a card; the worn one is ringed in gold and carries the worn mark.
+                var card = new Rect2(Vector2.Zero, at).Grow(-1f);
+                Kit.DrawCard(on, card, H, mine);
+                if (mine && framed)
+                    on.DrawStyleBox(Look.Ring(Tiles.Gold, Mathf.Max(2f, H * 0.004f), H * 0.018f, 0f), card);
+                var nameSize = Mathf.RoundToInt(H * 0.022f);
+                var underSize = Mathf.RoundToInt(H * 0.018f);
+                var below = under ?? rarity;
+                var words = (name.Length > 0 ? nameSize * 1.3f : 0f) + (below.Length > 0 ? underSize * 1.3f : 0f);
+                var inset = H * 0.012f;
+                picture(on, new Rect2(inset, inset, at.X - inset * 2f, at.Y - inset * 2f - words));
+                var line = at.Y - inset;
+                if (below.Length > 0)
                 {
-                    Kit.Name(on, name, H * .78f, tile, mine);
+                    // A number held is written plainly; a rarity in its own colour.
+                    var colour = under is null ? ShopView.RarityColour(rarity) : Tiles.InkSoft;
+                    PatoqView.Write(on, Look.Serif, Words.T(below), underSize, colour, inset, at.X - inset * 2f, line - underSize * 0.3f, HorizontalAlignment.Center, false);
+                    line -= underSize * 1.3f;
                 }
-
-                picture(on, window);
-                if (!held)
-                {
-                    var under = GetThemeStyle("normal") as StyleBoxFlat;
-                    on.DrawStyleBox(new StyleBoxFlat
-                    {
-                        BgColor = (under?.BgColor ?? Colors.White) * new Color(1, 1, 1, .55f),
-                        CornerRadiusTopLeft = (int)(H * .032f),
-                        CornerRadiusTopRight = (int)(H * .032f),
-                        CornerRadiusBottomLeft = (int)(H * .032f),
-                        CornerRadiusBottomRight = (int)(H * .032f),
-                    }, new Rect2(Vector2.Zero, size));
-
-                    if (Rareness.Shows(rarity))
-                    {
-                        Kit.Framing(rarity, H, size, on, frame:true);
-                        Rareness.Plaque(on, rarity, H, new Vector2(0, Kit.Margin(H)), false, false);
-                        Rareness.Description(on, BuyingPage.Line(rarity), H, size, size.Y * .85f, true);
-                    }
-                    Kit.Frame(size, Tiles.Cobalt, H, 3);
-                    Kit.Name(on, name, Quamevel.Cards.Theme.Game.NameSize.For(H), size, false, Tiles.Cobalt);
-                    return;
-                }
-
-                if (!mine)
-                {
-                    if (framed)
-                        Kit.Color(on, Tiles.Scarlet, size, alpha: .14f);
-                    if (rarity != "")
-                        Kit.Framing(rarity, H, size, on);
-                    return;
-                }
-
-                var rail = Mathf.Min(size.X, size.Y);
-                if (framed)
-                    tile.Fill(Quamevel.Cards.Theme.Game.TileSelect);
-
-                Kit.Frame(tile, Tiles.CobaltSoft, H, 1);
-                Rareness.Framing(rarity, H, size, on);
-                Rareness.Plaque(on, rarity, H, new Vector2(0, Kit.Margin(H)), false, true, true);
-                Rareness.Description(on, BuyingPage.Line(rarity), H, size, size.Y * .85f, mine);
-
-                if (!framed)
-                {
-                    var mark = H * 0.052f;
-                    var cornerSize = new Vector2(mark, mark * 1.4f);
-                    var mine = new Rect2(new Vector2(size.X - mark, 0), cornerSize);
-                    on.DrawRect(mine, Tiles.GoldRing);
-                    on.DrawLine(new Vector2(size.X - mark * 1.55f, 0), new Vector2(size.X - mark, mark),
-                        Tiles.GoldRing, rail * 0.05f);
-                    on.DrawLine(new Vector2(size.X, mark * 0.25f), new Vector2(size.X - mark * 0.25f, mark * 1.55f),
-                        Tiles.GoldRing, rail * 0.055f);
-
-                    var boldness = H * .023f;
-                    var letters = MyPage.One(Words.T("Your").ToUpperInvariant(), size,
-                        boldness, Tiles.CobaltInk, mine, Kit.ToLeft(), mine.Position.Y + mine.Size.Y * .42f);
-                    Render.Fitting(letters, new Vector2(mark, cornerSize.Y * .34f), 0.96f);
-                    on.DrawMultilineStringOutline(Look.Serif, letters.Text, letters.Offset,
-                        letters.Width, letters.Align, letters.Size, letters.Lines,
-                        Mathf.RoundToInt(boldness * 1.2f), Tiles.GoldRing);
-                    on.DrawMultilineString(Look.Serif, letters.Text, letters.Offset,
-                        letters.Width, letters.Align, letters.Size, letters.Lines, Tiles.CobaltInk);
-                }
+                if (name.Length > 0)
+                    PatoqView.Write(on, Look.Bold, name, Look.Fits(Look.Bold, name, nameSize, at.X - inset * 2f), held ? Tiles.Ink : Tiles.InkSoft, inset, at.X - inset * 2f, line - nameSize * 0.3f, HorizontalAlignment.Center, false);
+                var corner = new Vector2(Words.Rtl ? H * 0.012f * 1.6f : at.X - H * 0.012f * 1.6f, H * 0.012f * 1.6f);
+                if (mine)
+                    Kit.DrawWorn(on, corner, H * 0.018f);
+                else if (fresh)
+                    DrawNew(on, corner, H * 0.011f);
             },
         };
         control.AddChild(face);
@@ -379,7 +322,7 @@ public partial class MyPage : Control
         // Without a sash only the seals worn in the session are known, with no value and no chest.
         if (sash is null)
             seals.AddRange(Session.SealsWorn.Select(seal =>
-                (seal.id, seal.value, (long?)null, false)));
+                (seal.Name, seal.No, (long?)null, false)));
         else
         {
             var wears = sash.Wears.Select(badge => badge.Id).ToList();
@@ -389,11 +332,11 @@ public partial class MyPage : Control
             seals.AddRange(sash.Badges
                 .Where(badge => badge.Step > 0)
                 .OrderBy(badge => wears.IndexOf(badge.Id))
-                .ThenByDescending(badge => badge.Kept)
+                .ThenByDescending(badge => badge.Capped)
                 .ThenByDescending(badge => badge.Step)
                 .ThenByDescending(badge => badge.Steps.Length == 0 ? 0 : badge.Steps[^1])
                 .Select(badge => (badge.Id, badge.Step, (long?)badge.Value,
-                    !badge.Kept && badge.Step > 180 && !asked.Contains(badge.Id))));
+                    sash.ChestToTake(badge.Id, asked) != null)));
         }
 
         var title = room.Position.Y + H * 0.03f;
@@ -409,7 +352,7 @@ public partial class MyPage : Control
             {
                 MouseFilter = MouseFilterEnum.Ignore,
                 Size = control.Size,
-                Paint = (on, size) => BadgeArt.Draw(on, size / 2, r, string.Empty),
+                Paint = (on, size) => BadgeArt.Draw(on, size / 2, r, string.Empty, 0),
             };
             control.AddChild(sample);
             control.Pressed += () => EmitSignal(SignalName.MyBadges);
@@ -443,6 +386,9 @@ public partial class MyPage : Control
         title = room.Position.Y + H * .02f;
         var respect = H * .062f;
         var cap = H * (seals.Count == 1 ? .15f : seals.Count <= 3 ? .115f : .1f);
+        // The radius that lets this many rows, each a badge, its name and a gap, stand above the
+        // button.
+        float Tall(int count) => ((room.End.Y - title - space - collect.Size.Y) / count - label - gap) / 2;
 
         var rows = 1;
         // Adds rows, up to three, while a badge still fits at least the tap size in that many
@@ -503,9 +449,13 @@ public partial class MyPage : Control
                 What = BadgeArt.Fetch(badge, step),
                 Paint = (on, size) =>
                 {
-                    var c = size / 2;
+                    var c = new Vector2(size.X / 2, r);
                     var under = BadgeArt.Name(badge);
-                    var shown = BadgeArt.Draw(on, c, r, under, 1);
+                    if (chest)
+                        BadgeArt.DrawChestGlow(on, c, r);
+                    BadgeArt.Draw(on, c, r, badge, step, value);
+                    PatoqView.Write(on, Look.Bold, under, named, Tiles.Ink, 0, size.X, r * 2 + label * 0.7f, HorizontalAlignment.Center, false);
+                    var shown = r + 1f;
                     if (chest)
                         on.DrawArc(c, shown, 0, Mathf.Tau, 48,
                             new Color(Tiles.Gold.R, Tiles.Gold.G, Tiles.Gold.B, .45f), 2, true);
@@ -516,8 +466,8 @@ public partial class MyPage : Control
             control.AddChild(face);
             if (chest)
                 _glowing.Add(face);
-            control.MouseEntered += () => _over[control] = true;
-            control.MouseExited += () => _over.Remove(control);
+            control.MouseEntered += () => face.Position = new Vector2(0, -H * 0.006f);
+            control.MouseExited += () => face.Position = Vector2.Zero;
             control.Pressed += () => OpenBadge(badge);
             AddChild(control);
         }
@@ -542,7 +492,7 @@ public partial class MyPage : Control
             return;
         }
         // With no name the worn seal is opened; with none worn the full list opens.
-        var its = badge ?? Session.SealWorn?.id;
+        var its = badge ?? Session.SealWorn?.Name;
         if (its is null)
         {
             EmitSignal(SignalName.MyBadges);
@@ -650,11 +600,7 @@ public partial class MyPage : Control
             var from = 0;
             var more = Pill("more games", Kind.Plain, () =>
             {
-                _shown = from + LadderView.Steps;
-                // Clearing the pin and keeping the page height let the rebuild keep its place
-                // instead of jumping back.
-                Hardware.MyPagePinned = null;
-                Handoff.PageHeight = H;
+                _shown = from + GamesAtATime;
                 Build();
             }, 0, false);
             more.CustomMinimumSize = more.Size;
@@ -673,9 +619,6 @@ public partial class MyPage : Control
             if (!GodotObject.IsInstanceValid(scroll))
                 return;
             scroll.ScrollVertical = to;
-            // The handler is added after the scroll is set, so setting it does not start the
-            // quickening.
-            scroll.ScrollingStopped += () => Slide.Quicken(column);
         }).CallDeferred();
     }
 
