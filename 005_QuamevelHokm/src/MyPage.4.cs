@@ -105,8 +105,7 @@ public partial class MyPage : Control
                         : "your address is shown to nobody",
                         _addressShown, Pill(_addressShown ? "hide" : "show address", Kind.Plain, () => { _addressShown = !_addressShown; Build(); })));
                     rows.Add(("tournament news by email", "a letter when your tournament table sits down", false,
-                        Switch(Session.CupMail, on => Session.SetCupMail(on, this, () => Back.Visible)
-                            .GetAwaiter().OnCompleted(() => Session.Sync(this, Build)))));
+                        Switch(Session.CupMail, on => { Session.CupMail = on; EmitSignal(SignalName.CupMailChanged, on); })));
                     // The ties are asked for once per page; _tiesAsked stops every rebuild from
                     // emitting TiesWanted again.
                     if (Vouching.Any && !_tiesAsked)
@@ -122,12 +121,11 @@ public partial class MyPage : Control
                         // A tie found with a label counts as connected and shows its second item,
                         // or nothing when that is null.
                         rows.Add(shown is not { Item1: not null } at ? (label, "sign in with one press, no code", false,
-                                Pill("connect", Kind.Plain, () => Vouching.SignIn(provider, "in the door", this, () => Back.Visible,
-                                    () => Session.Sync(this, Build, wait: true)))) :
-                            (label, at.Item2 ?? "", true, Pill("connected", Kind.Quiet, () => Vouching.PinWith(this, () => Back.Visible))));
+                                Pill("connect", Kind.Plain, () => EmitSignal(SignalName.VouchAsked, provider))) :
+                            (label, at.Item2 ?? "", true, Pill("connected", Kind.Quiet, () => EmitSignal(SignalName.VouchAsked, provider))));
                     }
                 }
-                else rows.Add(("a guest on this device", "sign in, and your coins, your rank and your badges are kept", false, Pill("sign in", Kind.Main, () => Session.Ask("8u9os.wh9goaso", h, this, Build), h * 0.26f)));
+                else rows.Add(("a guest on this device", "sign in, and your coins, your rank and your badges are kept", false, Pill("sign in", Kind.Main, () => EmitSignal(SignalName.SignIn), h * 0.26f)));
                 // If Play Games is neither signed in nor present, no Play Games row is added.
                 if (PlayGames.In) rows.Add(("Play Games", "your badges are on your Google profile too", false, Pill("open", Kind.Plain, PlayGames.Show)));
                 else if (PlayGames.There) rows.Add(("Play Games", "connect, and your badges are on your Google profile too", false, Pill("connect", Kind.Plain, ConnectPlayGames)));
@@ -136,23 +134,23 @@ public partial class MyPage : Control
                 // The about row's support button carries a small flame square in its corner while
                 // a support answer is unread.
                 bool unread = needsHelp;
-                var write = Pill("write to support", Kind.Plain, () => Analytics.Open("discord"));
+                var write = Pill("write to support", Kind.Plain, () => EmitSignal(SignalName.Support));
                 if (unread) write.AddChild(new Drawn { Size = write.Size, MouseFilter = MouseFilterEnum.Ignore, Paint = (c, _) => { c.DrawRect(new Rect2(2, 2, H * 0.014f, H * 0.014f), Kit.Flame); } });
                 rows.Add(("support", "your questions to the house, and its answers", false, write));
-                rows.Add(("Discord", "where the players are, and the news of the game", false, Pill("open", Kind.Plain, () => Analytics.Open("discord"))));
-                rows.Add(("privacy", "what the house keeps about you, and for how long", false, Pill("privacy policy", Kind.Plain, () => Analytics.Open("privacy"))));
-                rows.Add(("licences", "the engine, the fonts and what else the game is built with", false, Pill("open", Kind.Plain, () => Licences(h))));
+                rows.Add(("Discord", "where the players are, and the news of the game", false, Pill("open", Kind.Plain, () => OS.ShellOpen(DoorView.DiscordAt))));
+                rows.Add(("privacy", "what the house keeps about you, and for how long", false, Pill("privacy policy", Kind.Plain, () => OS.ShellOpen(DoorView.PrivacyAt))));
+                rows.Add(("licences", "the engine, the fonts and what else the game is built with", false, Pill("open", Kind.Plain, () => { _licences = true; Build(); })));
                 break;
             case "sound":
-                rows.Add(("sound", "how loud the game is", false, Loudness(Session.Sound, loud => Session.Set("sound", loud, thisGame: true))));
-                rows.Add(("music", "the door's tune and the tune under the table", false, Loudness(Session.Music, loud => { Session.Set("music", loud, thisGame: true); MusicPlayer.Refresh(); })));
-                rows.Add(("effects", "the cards, the calls and the flourishes", false, Loudness(Session.Effects, loud => Session.Set("effects", loud, thisGame: true))));
+                rows.Add(("sound", "how loud the game is", false, Loudness(Session.Sound, loud => Session.Sound = loud)));
+                rows.Add(("music", "the door's tune and the tune under the table", false, Loudness(Session.Music, loud => { Session.Music = loud; MusicPlayer.Refresh(); })));
+                rows.Add(("effects", "the cards, the calls and the flourishes", false, Loudness(Session.Effects, loud => Session.Effects = loud)));
                 rows.Add(("table music", "which tune plays under the table", false, Tunes()));
                 break;
             default:
                 rows.Add(("language", "the words of the whole game", false, Languages()));
                 rows.Add(("light or dark", "the colours of the whole game, the table too", false, NightWays()));
-                if (FullScreen.AtADesk) rows.Add(("full screen", "the game fills the whole screen, or sits in a window", false, Switch(Session.FullScreen, on => FullScreen.Fill(on))));
+                if (FullScreen.AtADesk) rows.Add(("full screen", "the game fills the whole screen, or sits in a window", false, Switch(Session.FullScreen, on => FullScreen.Choose(this, on))));
                 rows.Add(("your clock", "hours and days are shown by it", false, ClockNow()));
                 rows.Add(("flourishes", "in full, or calm with fewer sparks", false, FlourishWays()));
                 if (Reach.Known) rows.Add(("a card in one press", "with the keys or a controller: on, one press plays the card. off, the first lifts it and the second plays", false,
@@ -166,9 +164,9 @@ public partial class MyPage : Control
                 // The story only exists on a road not yet walked.
                 if (Session.RoadWalked < Road.Seeds.Length)
                     rows.Add(("the story", "told in your first games alone", false, Switch(Session.TellsTheStory,
-                        on => { Session.TellsTheStory = on; Session.TellWhen = Session.RoadWalked; })));
+                        on => Session.TellsTheStory = on)));
                 rows.Add(("Sorush's hints", "a word the first time you meet something, and a few gifts on the way. off, the gifts wait too", false,
-                    Switch(Guide.On, on => { Guide.On = on; Build(); })));
+                    Switch(Guide.On, on => { Guide.Switch(on); Build(); })));
                 break;
         }
         // h is captured by the closures above and read again by the layout below, so it is reset
@@ -252,11 +250,11 @@ public partial class MyPage : Control
         float bottom = room.End.Y - Kit.Tall(H);
         if (Session.SignedIn)
         {
-            var out_ = Pill("sign out", Kind.Plain, () => Session.SignOut(this, Build, wait: false), H * .28f);
+            var out_ = Pill("sign out", Kind.Plain, () => EmitSignal(SignalName.SignedOut), H * .28f);
             out_.Position = new Vector2(room.Position.X + Along(room.Size.X, 0, out_.Size.X), bottom);
             AddChild(out_);
         }
-        var delete = Pill(Session.SignedIn ? "delete my account" : "forget this device", Kind.Danger, () => Session.Forget(this));
+        var delete = Pill(Session.SignedIn ? "delete my account" : "forget this device", Kind.Danger, () => EmitSignal(SignalName.Erasing));
         delete.Position = new Vector2(room.Position.X + Along(room.Size.X, room.Size.X - delete.Size.X, delete.Size.X), bottom);
         AddChild(delete);
     }
