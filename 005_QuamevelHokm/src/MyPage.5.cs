@@ -60,7 +60,7 @@ public partial class MyPage : Control
             if (offered[one].Code == Words.Code) language.Select(one);
         }
         // The index from ItemSelected is a long. It is cast to int to read the offered list.
-        language.ItemSelected += pick => { Words.Choose(offered[(int)pick].Code); Session.Tongue = offered[(int)pick].Code; Launch.Save(); };
+        language.ItemSelected += pick => { Words.Choose(offered[(int)pick].Code); Session.Language = offered[(int)pick].Code; Launch.Save(); };
         // When the page is rebuilt with the list meant to be open, it opens again once the new
         // picker is ready.
         if (_languagesDown) language.Ready += () => language.ShowPopup();
@@ -89,13 +89,15 @@ public partial class MyPage : Control
     void AddClocks(Rect2 room)
     {
         float tall = Kit.Tall(H) + H * 0.02f;
+        // Back leaves the list for the game section's rows.
+        void GoTo() { _clocks = false; Build(); }
         var back = Kit.Fitting("back", H, H * 0.16f, Kit.Kind.Plain);
         back.Pressed += GoTo;
         back.Position = new Vector2(room.Position.X + Along(room.Size.X, room.Size.X - back.Size.X - H * 0.02f, back.Size.X), room.Position.Y);
         AddChild(back);
         float act = room.Size.X - back.Size.X - H * 0.06f;
         var panelOf = new Drawn { Position = new Vector2(room.Position.X + Along(room.Size.X, 0f, act), room.Position.Y), Size = new Vector2(act, tall), MouseFilter = MouseFilterEnum.Ignore,
-            Paint = (on, s) => Look.Panel(on, new Rect2(Vector2.Zero, s), allowTap: false) };
+            Paint = (on, s) => Kit.DrawPanel(on, new Rect2(Vector2.Zero, s), H, 0.11f) };
         AddChild(panelOf);
         float gap = H * 0.014f;
         float wide = room.Size.X - H * 0.025f;
@@ -131,66 +133,45 @@ public partial class MyPage : Control
         {
             // Each time the text changes, every row is thrown away and drawn again from nothing.
             list.GetChildren().ToList().ForEach(one => one.QueueFree());
-            string[] taken = MyClock.Taken();
-            // The typed name is cut at the end and passed through Keep.Min before it is matched
-            // against the clocks kept.
-            string demand = Keep.Min(asked.TrimEnd());
-            bool there = taken.Contains(demand);
-            // One more slot is counted for a typed city not yet kept, and none when nothing is
-            // typed.
-            int slots = taken.Length + (!there && demand != string.Empty ? 1 : 0);
+            // The zones the typing reaches, best first; blank typing reaches them all.
+            var found = MyClock.Found(asked);
             // The rows are rounded up, and there is always at least one, so the scroll never
-            // shrinks to nothing. For example, 5 slots with 2 across gives 3 rows.
-            list.CustomMinimumSize = new Vector2(wide, (cell.Y + gap) * Mathf.Max(1, (slots + across - 1) / across));
+            // shrinks to nothing. For example, 5 clocks with 2 across gives 3 rows.
+            list.CustomMinimumSize = new Vector2(wide, (cell.Y + gap) * Mathf.Max(1, (found.Count + across - 1) / across));
             int at = 0;
-            void One(CityClock.Shown shown)
+            void One(string zone)
             {
                 // Each clock takes the next tile in reading order. at grows once per clock within
                 // this one pass of Rows.
                 int tile = at++;
-                var pressed = Round(cell.X, Colors.Black with { A = 0.18f }, (on, s) => { on.DrawCircle(s / 2f, s.X * 0.4f, Colors.White with { A = 0.16f }); });
+                var pressed = Bare(cell);
                 // The ring is never thinner than 1.6 pixels. Above that it grows with the height.
                 static float gold(Vector2 s) => Mathf.Max(1.6f, s.Y * 0.07f);
-                Look.Logo(pressed, s => Look.Ring(Colors.White with { A = 0.6f }, 1f, gold(s)));
                 pressed.Position = new Vector2(Along(wide, tile % across * (cell.X + gap), cell.X), tile / across * (cell.Y + gap));
                 var face = new Drawn { MouseFilter = MouseFilterEnum.Ignore, Size = cell };
                 face.Paint = (on, s) =>
                 {
                     // chosen is worked out each time the face is drawn, so it follows inUse as it
                     // changes.
-                    bool chosen = shown.Place == inUse;
-                    Look.Logo(on, radius => Look.Shadow(radius, offset: new Vector2(0f, -1f)));
-                    Look.Logo(on, radius => Look.Fill(chosen ? Colors.White with { A = 0.92f } : new Color(0f, 0f, 0f, 0.36f)));
-                    Look.Logo(on, radius => Look.Ring(Colors.White with { A = 0.7f }, 1f, gold(s)));
-                    Look.Logo(on, radius => Look.Logo(on, Words.Along(HorizontalAlignment.Center), radius,
-                        shown.Name ?? MyClock.Place(shown.Place), H * 0.032f,
-                        chosen ? Kit.PaperInk : Colors.White with { A = 0.6f }, Look.Split.Soft, 6));
-                    // A clock with no name of its own shows the place and its hour. One with a
-                    // name shows its When.
-                    Look.Logo(on, radius => Look.Text(ClockSaid(shown.Name is null ? shown.Place : shown.When), radius,
-                        (int)(H * 0.026f), chosen ? Kit.PaperInk : Colors.White.Darkened(0.3f)));
+                    bool chosen = zone == inUse;
+                    var box = new Rect2(Vector2.Zero, s);
+                    on.DrawStyleBox(Look.Fill(chosen ? Colors.White with { A = 0.92f } : new Color(0f, 0f, 0f, 0.36f)), box);
+                    on.DrawStyleBox(Look.Ring(Colors.White with { A = 0.7f }, gold(s), H * 0.012f), box);
+                    // The place, and under it the hour it reads now.
+                    PatoqView.Write(on, Look.Bold, MyClock.Place(zone), Mathf.RoundToInt(H * 0.032f),
+                        chosen ? Kit.PaperInk : Colors.White with { A = 0.6f }, s.X * 0.06f, s.X * 0.88f, s.Y * 0.48f, HorizontalAlignment.Center, false);
+                    PatoqView.Write(on, Look.Serif, MyClock.HourIn(zone), Mathf.RoundToInt(H * 0.026f),
+                        chosen ? Kit.PaperInk : Colors.White.Darkened(0.3f), s.X * 0.06f, s.X * 0.88f, s.Y * 0.84f, HorizontalAlignment.Center, false);
                 };
                 list.AddChild(face);
                 pressed.MouseEntered += () => face.Position = new Vector2(0f, -H * 0.006f);
                 pressed.MouseExited += () => face.Position = Vector2.Zero;
                 // Choosing a clock clears the typing and rebuilds the page, which closes the
                 // search.
-                pressed.Pressed += () => { Play(Sound.Select); inUse = shown.Place; MyClock.Name = shown.Place; _clockTyped = string.Empty; Build(); };
+                pressed.Pressed += () => { Sound.Play("tap"); inUse = zone; Session.Clock = zone; EmitSignal(SignalName.ClockChanged); _clockTyped = string.Empty; Build(); };
                 list.AddChild(pressed);
-                Rect2 named = new Rect2(Vector2.Zero, cell);
-                named.Position = pressed.Position;
-                var trash = Kit.MadeAct(named, H, Words.T("remove this clock"));
-                # pragma warning disable VSTHRD101
-                // If the clock just removed was the one in use, inUse takes whatever MyClock.Name
-                // now holds. The rows are then redrawn with the same typed text.
-                async void Drop() { if (await Flow.Ask(this, Words.T("remove this clock"), H)) { MyClock.Remove(shown.Place); if (inUse == shown.Place) inUse = MyClock.Name; Rows(_clockTyped); } }
-                # pragma warning restore VSTHRD101
-                trash.Pressed += Drop;
-                list.AddChild(trash);
             }
-            MyClock.Standing(demand).ToList().ForEach(One);
-            // A city not kept yet stands too, so the answer to what was typed is on screen.
-            if (!there && demand != string.Empty) One(new CityClock.Shown(default, demand));
+            foreach (string zone in found) One(zone);
         }
         field.TextChanged += typed => { _clockTyped = typed; Rows(typed); };
         field.TextSubmitted += typed =>
@@ -198,10 +179,11 @@ public partial class MyPage : Control
             string city = typed.Trim();
             // Submitting with nothing typed leaves the list without choosing.
             if (city == string.Empty) { GoTo(); return; }
-            var known = Session.IDs.Places.Find(place => place.Place == city);
-            // A typed city is put in use only when it matches a known place or a clock already
-            // kept. Otherwise the text is just cleared.
-            if (known.Place != null || MyClock.Taken().Contains(city)) MyClock.Name = city;
+            var known = MyClock.Places.FirstOrDefault(place => place.Name == city);
+            // A typed city is put in use only when it names a known place or is a zone offered.
+            // Otherwise the text is just cleared.
+            string zone = known.Id ?? (MyClock.Offered().Contains(city) ? city : null);
+            if (zone != null) { Session.Clock = zone; EmitSignal(SignalName.ClockChanged); }
             _clockTyped = string.Empty;
             Build();
         };
@@ -222,10 +204,16 @@ public partial class MyPage : Control
         var track = new Drawn { MouseFilter = MouseFilterEnum.Ignore, Size = small };
         track.Paint = (on2, s) =>
         {
-            Look.Logo(on2, radius => Look.Shadow(radius, offset: new Vector2(0f, 2f)));
+            // The track is fully rounded, its ends half its height.
+            var band = new Rect2(Vector2.Zero, s);
+            var rounded = Look.Fill(on ? Tiles.DayCobalt : new Color(0f, 0f, 0f, 0.36f));
+            rounded.SetCornerRadiusAll(Mathf.RoundToInt(s.Y / 2f));
+            rounded.ShadowColor = new Color(0f, 0f, 0f, 0.22f);
+            rounded.ShadowOffset = new Vector2(0f, 2f);
+            rounded.ShadowSize = 2;
             // The track shows the value the switch was made with.
-            Look.Logo(on2, radius => Look.Fill(on ? Tiles.DayEmerald : new Color(0f, 0f, 0f, 0.36f)));
-            Look.Logo(on2, radius => Look.Ring(on ? Tiles.Gold : Colors.White with { A = 0.45f }));
+            on2.DrawStyleBox(rounded, band);
+            on2.DrawStyleBox(Look.Ring(on ? Tiles.Gold : Colors.White with { A = 0.45f }, Mathf.Max(1.5f, s.Y * 0.04f), s.Y / 2f), band);
             float head = s.Y * 0.72f;
             float room = s.X - s.Y;
             // The knob moves from the left end to the right end across room, the width less one
@@ -421,10 +409,10 @@ public partial class MyPage : Control
         IReadOnlyList<Quamevel.Hokm.Net.PastGame> behind = Wire?.Behind;
         if (behind != null)
         {
-            int shown = Array.FindIndex(Groups, one => one.Group == _group);
+            int shown = Array.FindIndex(Groups, one => one.id == _group);
             // An opened group is shown only while a past game still counts for it. Otherwise the
             // page falls back to the card, and the group is cleared.
-            if (shown >= 0 && behind.Any(past => Groups[shown].WonOf(past) > 0))
+            if (shown >= 0 && behind.Any(past => Groups[shown].weigh(past) > 0))
             {
                 AddGames(room, behind, Groups[shown]);
                 return;
@@ -444,9 +432,9 @@ public partial class MyPage : Control
             {
                 // A tile opens its group only when a past game in it counts. Other tiles cannot be
                 // pressed.
-                if (tile >= Groups.Length || behind is null || !behind.Any(past => Groups[tile].WonOf(past) > 0))
+                if (tile >= Groups.Length || behind is null || !behind.Any(past => Groups[tile].weigh(past) > 0))
                     return null;
-                return () => OpenGroup(Groups[tile].Group);
+                return () => OpenGroup(Groups[tile].id);
             },
             null);
     }
@@ -456,14 +444,14 @@ public partial class MyPage : Control
         IReadOnlyList<GameBehind> behind = Wire?.BehindAt(game);
         if (behind != null)
         {
-            int shown = Array.FindIndex(OtherGroups, one => one.Group == _group);
-            if (shown >= 0 && behind.Any(one => OtherGroups[shown].WonOf(one) > 0))
+            int shown = Array.FindIndex(OtherGroups, one => one.id == _group);
+            if (shown >= 0 && behind.Any(one => OtherGroups[shown].weigh(one) > 0))
             {
                 var group = OtherGroups[shown];
-                GameBehind[] games = behind.Where(one => group.WonOf(one) > 0).ToArray();
-                AddGamesHead(room, group.Group == "games"
+                GameBehind[] games = behind.Where(one => group.weigh(one) > 0).ToArray();
+                AddGamesHead(room, group.id == "games"
                     ? Words.T("your last {0} online games", behind.Count)
-                    : Words.T(group.Name) + " · " + Words.Grouped(games.Length), out Rect2 rest);
+                    : Words.T(group.label) + " · " + Words.Grouped(games.Length), out Rect2 rest);
                 LayOtherGames(rest, games, game);
                 return;
             }
@@ -482,9 +470,9 @@ public partial class MyPage : Control
             (account, name) => PlayerCard.Over(this, wire, account, name, false, _sample, null, null, "record", game),
             tile =>
             {
-                if (tile >= OtherGroups.Length || behind is null || !behind.Any(one => OtherGroups[tile].WonOf(one) > 0))
+                if (tile >= OtherGroups.Length || behind is null || !behind.Any(one => OtherGroups[tile].weigh(one) > 0))
                     return null;
-                return () => OpenGroup(OtherGroups[tile].Group);
+                return () => OpenGroup(OtherGroups[tile].id);
             },
             game);
     }
