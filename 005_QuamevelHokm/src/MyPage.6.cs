@@ -15,7 +15,7 @@ public partial class MyPage : Control
 
         float header = top * 0.065f;
         Button back = Pill("showcase", MyPage.Kind.Plain,
-            () => { _placing = default(int?); AddContent(room); }, 0f, false, "back");
+            () => { _placing = default(int?); Build(); }, 0f, false, "back");
         back.Position = new Vector2(
             room.Position.X + Along(room.Size.X, 0f, back.Size.X),
             room.Position.Y + (header - back.Size.Y) / 2f);
@@ -37,8 +37,8 @@ public partial class MyPage : Control
         }
         float top2 = room.Position.Y + header + top * 0.012f;
         float spacing = top * 0.014f;
-        Button[] kinds = ShownKinds.Select(one => Pill(one.Label, _placingKind == one.Name,
-            () => { _placingKind = one.Name; AddPlacing(room, place); })).ToArray();
+        Button[] kinds = ShownKinds.Select(one => Pill(one.label, _placingKind == one.kind,
+            () => { _placingKind = one.kind; Build(); })).ToArray();
         float strip = kinds.Sum(pill => pill.Size.X) + spacing * (kinds.Length - 1);
         float kind_x = (room.Size.X - strip) / 2f;
         foreach (Button pill in kinds)
@@ -67,7 +67,7 @@ public partial class MyPage : Control
                 foreach (Thrones.Set @set in Thrones.Here.Where(@set => Thrones.Owns(@set.Folder)))
                 {
                     string throne = @set.Folder;
-                    shown.Add(Choice(tile, @set.Name, @set.Rarity, now?.Head.Throne == throne, true,
+                    shown.Add(Choice(tile, @set.Name, @set.Rarity, now?.Name == throne, true,
                         (on, rect) => { if (Thrones.Throne(throne, false) is { } piece) Fit(on, piece.Picture, rect.GetCenter(), rect.Size.X, rect.Size.Y); },
                         () => StandHere(place, throne),
                         Thrones.Fetch(throne, false), true, null, false));
@@ -83,7 +83,7 @@ public partial class MyPage : Control
                     string name = Tables.Called(felt);
                     shown.Add(Choice(tile, name,
                         felt == "tile" ? "common" : Tables.RarityOf(felt),
-                        now?.Head.Table == felt, true,
+                        now?.Name == felt, true,
                         (on, rect) => Tables.DrawSmall(on, felt, ShopView.TableRoom(rect)),
                         () => StandHere(place, felt),
                         Tables.Fetch(felt), true, null, false));
@@ -103,7 +103,7 @@ public partial class MyPage : Control
                 {
                     string id = badge.Id;
                     int step = badge.Step;
-                    shown.Add(Choice(tile, BadgeArt.Name(id), string.Empty, now?.Head.Badge == id, true,
+                    shown.Add(Choice(tile, BadgeArt.Name(id), string.Empty, now?.Name == id, true,
                         (on, rect) => BadgeArt.Draw(on, rect.GetCenter(), rect.Size.Y * 0.42f, id, 5, 1),
                         () => StandHere(place, id),
                         BadgeArt.Fetch(id, step), true, null, false));
@@ -117,9 +117,8 @@ public partial class MyPage : Control
                 {
                     shown.Add(Choice(tile, Backs.Called(worn),
                         worn == "banner" ? "common" : Backs.RarityOf(worn),
-                        now?.Head.Back == worn, true,
-                        (on, rect) => on.DrawTexture(Backs.Fetch(worn),
-                            rect.GetCenter() - Backs.Fetch(worn).GetSize() / 2f),
+                        now?.Name == worn, true,
+                        (on, rect) => { if (Backs.Picture(worn) is { } art) Fit(on, art, rect.GetCenter(), rect.Size.X, rect.Size.Y, true); },
                         () => StandHere(place, worn),
                         Backs.Fetch(worn), true, null, false));
                 }
@@ -162,11 +161,23 @@ public partial class MyPage : Control
         }
     }
 
+    /// <summary>Puts the named thing of the kind being placed at the place, or empties the place
+    /// when there is no name, and goes back to the showcase.</summary>
+    private void StandHere(int place, string name)
+    {
+        if (name is null)
+            Wire?.EmptyPlace(place);
+        else
+            Wire?.ShowIn(place, _placingKind, name);
+        _placing = null;
+        Build();
+    }
+
     private void AddMottos(Rect2 room)
     {
         float top = H;
         float header = top * 0.065f;
-        Button back = Pill(Tabs.First(one => one.Tab == _tab).Label, MyPage.Kind.Plain,
+        Button back = Pill(Tabs.First(one => one.id == _tab).label, MyPage.Kind.Plain,
             () => { _choosing = null; Build(); }, 0f, false, "back");
         back.Position = new Vector2(
             room.Position.X + Along(room.Size.X, 0f, back.Size.X),
