@@ -197,7 +197,7 @@ public partial class HelpView : Control
         Build();
     }
 
-    private IReadOnlyList<HelpSaid> Helps => _sample ? Samples.Helps : Wire?.Helps ?? Array.Empty<HelpSaid>();
+    private IReadOnlyList<HelpSaid> Helps => _sample ? Samples.Helps : (IReadOnlyList<HelpSaid>?)Wire?.Helps ?? Array.Empty<HelpSaid>();
     /// <summary>
     /// A page is shown only when its id matches the ticket asked for, so a page still held for a
     /// previous ticket never appears under a new one.
@@ -401,7 +401,7 @@ public partial class HelpView : Control
         Suggestions();
     }
 
-    private IReadOnlyList<HelpBookSaid> Suggested => _sample ? Samples.Suggested : Wire?.Suggested ?? Array.Empty<HelpBookSaid>();
+    private IReadOnlyList<HelpBookSaid> Suggested => _sample ? Samples.Suggested : (IReadOnlyList<HelpBookSaid>?)Wire?.Suggested ?? Array.Empty<HelpBookSaid>();
 
     /// <summary>Redraws just the suggestions under the question being typed: it does not rebuild the page, so the picture and the field stay as they are.</summary>
     private void Suggestions()

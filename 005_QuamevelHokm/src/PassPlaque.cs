@@ -468,7 +468,7 @@ public partial class PassPlaque : Control
 
     static (IReadOnlyList<string> Colours, int More) PrizesOf(PassSaid pass)
     {
-        var all = pass.Steps.SelectMany(step => new[] { (step.LowerGift, step.Lower), (step.UpperGift, step.Upper) })
+        var all = pass.Steps.SelectMany(step => new[] { (step.LowerGift, step.Lower), (LowerGift: step.UpperGift, Lower: step.Upper) })
             .Where(lane => lane.Lower is PassLines.Stands.Locked or PassLines.Stands.Open)
             .SelectMany(lane => PassLines.Things(lane.LowerGift)).ToList();
         // Only gifts read as "good" are offered for the row of pictures.

@@ -224,6 +224,16 @@ public partial class PatoqView : Control
                 rect.Grow(unit * 0.12f));
     }
 
+    /// <summary>A tile of the circle's paper: framed when the frame art is there, else the
+    /// punchboard's card. unit is the frame's measure, 0.009 of the height.</summary>
+    internal static void DrawTile(CanvasItem on, Rect2 rect, float unit, bool lit)
+    {
+        if (Tiles.Patoq("frame") is { } frame)
+            DrawFrame(on, frame, rect, unit, lit, unit * 0.6f);
+        else
+            Kit.DrawCard(on, rect, unit / 0.009f, lit);
+    }
+
     /// <summary>A corner ornament: a curved cobalt wedge from the corner at, running dx and
     /// dy, with a red and gold dot in it.</summary>
     private static void DrawSpandrel(CanvasItem on, Vector2 at, float dx, float dy, float size)

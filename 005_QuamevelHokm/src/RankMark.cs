@@ -31,7 +31,7 @@ public static class RankMark
 		return Words.T("{0} {1}", Names[g], s);
 	}
 
-	public static string RankName(int step) => Words.T(Names[LadderLines.Of(Mathf.Clamp(step, 0, LadderLines.Steps - 1)).Group]);
+	public static string RankName(int step) => Words.T(Names[LadderLines.Of(Mathf.Clamp(step, 0, LadderLines.Steps - 1)).RankIndex]);
 
 	public static string Said(RankSaid rank) => rank.Step is { } s ? Name(s) : Words.T("no rank yet");
 

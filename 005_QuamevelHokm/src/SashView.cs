@@ -144,7 +144,7 @@ public partial class SashView : Control
         _glowing.Clear();
         QueueRedraw();
         AddChild(Kit.Back(H, Safe, () => EmitSignal(SignalName.Closed),
-            label: (Mine ? BackLabel : "back")));
+            english: (Mine ? BackLabel : "back")));
 
         var sash = Shelf;
         AddChild(Kit.Title("Badges", H, Safe,

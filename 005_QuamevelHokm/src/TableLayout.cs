@@ -606,4 +606,10 @@ public sealed class TableLayout
     public Vector2 CornerOpens => Corners
         ? new Vector2(Safe + Margin, Plate(0).Position.Y - Gap)
         : new Vector2(SayButton.Position.X, SortButton.Position.Y - Gap);
+
+    /// <summary>The talk badge: beside the flag along the exit's row in the corners, else
+    /// under the view button.</summary>
+    public Vector2 TalkAt => Corners
+        ? new Vector2(FlagAt.X + RoundButton + Gap, FlagAt.Y)
+        : new Vector2(ViewButton.Position.X, ViewButton.End.Y + Gap);
 }

@@ -341,6 +341,9 @@ public partial class TalkDrawer : Control {
         }
     }
 
+    /// A filled main button; its place and size are set by the caller.
+    static Button Solid(string english, int font) => Kit.Button(english, Vector2.Zero, font, Kit.Kind.Main);
+
     Control Bubble(NoteSaid note, bool pair, float wide) {
         // A marker note is a centered line between the bubbles, not a bubble.
         string marker = Emblem.Note(note.Down ? null : note.Text, note.Handle);
@@ -369,11 +372,11 @@ public partial class TalkDrawer : Control {
         }
         // A bubble is as wide as its words want to be, up to three quarters of
         // the wall.
-        string line = note.Down ? Words.T("this message was taken down") : note.Text;
-        Label words = new() { Text = line, AutowrapMode = TextServer.AutowrapMode.WordSmart,
+        string said = note.Down ? Words.T("this message was taken down") : note.Text;
+        Label words = new() { Text = said, AutowrapMode = TextServer.AutowrapMode.WordSmart,
             AutoTranslateMode = Node.AutoTranslateModeEnum.Disabled,
             CustomMinimumSize = new Vector2(Mathf.Min(wide * 0.75f,
-                Look.Serif.GetStringSize(line, HorizontalAlignment.Left, -1, font).X + H * 0.03f), 0) };
+                Look.Serif.GetStringSize(said, HorizontalAlignment.Left, -1, font).X + H * 0.03f), 0) };
         words.AddThemeFontOverride("font", Look.Serif);
         words.AddThemeFontSizeOverride("font_size", font);
         words.AddThemeColorOverride("font_color", mine ? PatoqView.Paper : note.Down ? Tiles.InkSoft : Tiles.Ink);

@@ -208,20 +208,20 @@ internal partial class Typing : Control
 
         if (_digits)
         {
-            Reach.Bind(Bottom("⌫", 1f, false, () => Send(Godot.Key.Backspace)), button: JoyButton.X);
-            Reach.Bind(Bottom(Words.T("done"), 1f, true, Done), button: JoyButton.Start);
+            Reach.Bind(Bottom("⌫", 1f, false, () => Send(Godot.Key.Backspace)), Godot.Key.None, JoyButton.X);
+            Reach.Bind(Bottom(Words.T("done"), 1f, true, Done), Godot.Key.None, JoyButton.Start);
             return;
         }
 
         // The flip rebuilds straight away, and Build frees the key that was pressed during its own
         // Pressed signal; QueueFree keeps it alive until the frame ends.
-        Reach.Bind(Bottom(_persian ? "EN" : "فا", 1f, false, () => { _persian = !_persian; Build(); }), button: JoyButton.RightShoulder);
+        Reach.Bind(Bottom(_persian ? "EN" : "فا", 1f, false, () => { _persian = !_persian; Build(); }), Godot.Key.None, JoyButton.RightShoulder);
         var shift = Bottom("⇧", 1f, _capitals, () => { _capitals = !_capitals; Build(); });
         if (_persian) shift.Disabled = true; // Persian has no separate capitals to give way to.
-        else Reach.Bind(shift, button: JoyButton.LeftShoulder);
-        Reach.Bind(Bottom("␣", 3.5f, false, () => Write(' ')), button: JoyButton.Y);
-        Reach.Bind(Bottom("⌫", 1.5f, false, () => Send(Godot.Key.Backspace)), button: JoyButton.X);
-        Reach.Bind(Bottom(Words.T("done"), 2f, true, Done), button: JoyButton.Start);
+        else Reach.Bind(shift, Godot.Key.None, JoyButton.LeftShoulder);
+        Reach.Bind(Bottom("␣", 3.5f, false, () => Write(' ')), Godot.Key.None, JoyButton.Y);
+        Reach.Bind(Bottom("⌫", 1.5f, false, () => Send(Godot.Key.Backspace)), Godot.Key.None, JoyButton.X);
+        Reach.Bind(Bottom(Words.T("done"), 2f, true, Done), Godot.Key.None, JoyButton.Start);
     }
 
     private Button Key(string word, Rect2 where, bool main, System.Action press)
