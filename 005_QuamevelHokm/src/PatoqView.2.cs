@@ -37,7 +37,7 @@ public partial class PatoqView : Control
                 _wire.AskBids();
                 // An invite waiting under a code is claimed as soon as the box opens.
                 if (Session.PendingInvite is { } promise)
-                    _wire.ClaimInvite(promise.Code, promise.From, promise.Alias);
+                    _wire.ClaimInvite(promise.Code, promise.How, promise.From);
             }
             // Choosing the open table again asks the new wire for its board and what it shows.
             if (_chosen is { } open)
@@ -56,7 +56,7 @@ public partial class PatoqView : Control
 
     public override void _Ready()
     {
-        Kit.Seat(this, seal: true);
+        Kit.Seat(this, whole: true);
         GoBack.On(this, () => { Leave(); return true; });
         MouseFilter = MouseFilterEnum.Stop;
         // The way back is set in that moment and nowhere else: a table not entered by the
@@ -531,13 +531,10 @@ public partial class PatoqView : Control
         Callable.From(() => { if (!_friendSent) field.GrabFocus(); }).CallDeferred();
         void Add()
         {
-            wire.TalkLooked = true;
+            _friendSent = true;
             string code = field.Text.Trim();
-            long to = 0;
-            _ = long.TryParse(code, out to);
-            // A positive number is sent as an account; anything else, including zero or an
-            // unparsable code, goes as a code name.
-            wire.AskFriend(to is > 0 ? to : 0, codeName: to > 0 ? null : code);
+            // The code goes to the house as typed, trimmed.
+            wire.AddFriend(code);
             if (DisplayServer.VirtualKeyboardGetHeight() > 0) DisplayServer.VirtualKeyboardHide();
         }
         // The trouble of a sent request, or the code a friend's link brought.
@@ -553,7 +550,7 @@ public partial class PatoqView : Control
                 word is null ? Tiles.Cobalt : Tiles.RedInk,
                 HorizontalAlignment.Center, VerticalAlignment.Top));
         float half = (text - H * 0.02f) / 2;
-        AddRow([Simple("close", Kind.Plain, () => { wire.TalkLooked = true; _asking = null; _friendCodeTyped = string.Empty; }, half, null, false, false, false),
+        AddRow([Simple("close", Kind.Plain, () => { _friendSent = false; _asking = null; _friendCodeTyped = string.Empty; }, half, null, false, false, false),
             Simple("add", Kind.Main, Add, half, "plus", wire.TalkAsked, false, false)],
             new Vector2(at.X + pad, at.Y + h - H * 0.13f), new Vector2(text, H * 0.07f));
     }

@@ -728,7 +728,7 @@ public partial class PatoqView : Control
             sheet.End.Y - (H * 0.055f) - top
         );
 
-        var tabs = Tabs.Where(tab => tab.key != "settings" || sets).ToArray();
+        var tabs = Tabs.Where(tab => tab.Id != "settings" || sets).ToArray();
 
         // The tabs share at most six tenths of the panel's width, and none is wider than a set size.
         var coachBetween = H * 0.016f;
@@ -756,7 +756,7 @@ public partial class PatoqView : Control
         var handles = circle.Members.Take(3).Select(member => member.Handle).ToArray();
 
         // One size for every tab's words, set by the longest, between a floor and a ceiling.
-        var longest = tabs.Max(tab => Words.T(tab.key).Length);
+        var longest = tabs.Max(tab => Words.T(tab.Label).Length);
 
         // The text size is fitted so the longest translated label fills about 78% of a tab's
         // width, held between 1.6% and 2.2% of H. This assumes at least one tab, since Max throws

@@ -514,16 +514,16 @@ public partial class PatoqView : Control
                 at += h * 0.04f + pad * 0.5f;
             }
             var read = mine ? Look.Bold : Look.Mono;
-            var nameSize = TextFit(name, read, Mathf.RoundToInt(size.Y * 0.42f), size.X * 0.24f);
+            var nameSize = Look.Fits(read, name, Mathf.RoundToInt(size.Y * 0.42f), size.X * 0.24f);
             Write(canvas, read, name, nameSize,
                 mine ? Tiles.RedInk : Tiles.Ink, at, size.X * 0.26f, size.Y * 0.66f,
-                HorizontalAlignment.Left, true, nameSize);
-            var shownSize = TextFit(shown, Look.Bold, Mathf.RoundToInt(size.Y * 0.42f), size.X * 0.18f);
+                HorizontalAlignment.Left, true);
+            var shownSize = Look.Fits(Look.Bold, shown, Mathf.RoundToInt(size.Y * 0.42f), size.X * 0.18f);
             Write(canvas, Look.Bold, shown, shownSize, Tiles.Ink,
                 size.X * 0.45f, size.X * 0.18f, size.Y * 0.66f,
-                HorizontalAlignment.Center, false, shownSize);
+                HorizontalAlignment.Center, false);
             Write(canvas, Look.Mono, detail, Mathf.RoundToInt(size.Y * 0.3f), Tiles.InkSoft,
-                size.X * 0.66f, size.X * 0.32f, size.Y * 0.5f);
+                size.X * 0.66f, size.X * 0.32f, size.Y * 0.5f, HorizontalAlignment.Left);
         };
         return card;
     }

@@ -91,21 +91,21 @@ public partial class PatoqView : Control
 			// Copied into the loop so that each chip's lambda keeps its own level.
 			string picked = level;
 			plays.AddChild(Chip(level, level == circle.Bot,
-				() => wire.SetCircle(circle.Id, true, null, null, null, null, picked)));
+				() => wire.SetPatoq(circle.Id, "bot", picked)));
 		}
 		SettingsRow();
 		HBoxContainer titled = Setting("titles");
 		titled.AddChild(Chip("people only", !circle.BotTitles,
-			() => wire.SetCircle(circle.Id, true, null, false)));
+			() => wire.SetPatoq(circle.Id, "titles", "off")));
 		titled.AddChild(Chip("bots too", circle.BotTitles,
-			() => wire.SetCircle(circle.Id, true, null, true)));
+			() => wire.SetPatoq(circle.Id, "titles", "on")));
 		SettingsRow();
 		bool talk = wire.TalkLocks.GetValueOrDefault(circle.Id);
 		HBoxContainer chats = Setting("messages at our table");
 		chats.AddChild(Chip("allowed", !talk,
-			() => wire.SetCircle(circle.Id, true, null, null, talk: false)));
+			() => wire.SetPatoq(circle.Id, "talk", "off")));
 		chats.AddChild(Chip("not while we play", talk,
-			() => wire.SetCircle(circle.Id, true, null, null, talk: true)));
+			() => wire.SetPatoq(circle.Id, "talk", "on")));
 		SettingsRow();
 		// A circle with no recorded end of night is shown as ending at 6:00.
 		int hour = wire.NightEnds.GetValueOrDefault(circle.Id, 6);
@@ -129,7 +129,7 @@ public partial class PatoqView : Control
 		};
 		night.AddChild(change);
 		if (Zone() is { } here && here != circle.Clock)
-			night.AddChild(Chip("use my clock", false, () => wire.SetCircle(circle.Id, true, null, null, null, MyClock.In(here), null)));
+			night.AddChild(Chip("use my clock", false, () => wire.SetPatoq(circle.Id, "clock", MyClock.In(here))));
 		if (_nightOpen == circle.Id)
 			AddNight(column, wire, circle, hour, wide, Chip);
 		// Only on the redraw right after opening is the row remembered, and the flag is cleared
@@ -141,7 +141,7 @@ public partial class PatoqView : Control
 		Label invite = Cell(circle.Code, Body, Tiles.Cobalt, Bold, 0, true);
 		invite.SizeFlagsVertical = SizeFlags.ShrinkCenter;
 		code.AddChild(invite);
-		code.AddChild(Chip("a new code", false, () => wire.NewCircleCode(circle.Id)));
+		code.AddChild(Chip("a new code", false, () => wire.NewCode(circle.Id)));
 		column.AddChild(Label("the old code stops working; everybody in stays in", Mathf.RoundToInt(H * 0.021f), Tiles.InkSoft, Serif, wide));
 	}
 
@@ -157,7 +157,7 @@ public partial class PatoqView : Control
 			// A copy per pass; the lambda would otherwise capture the loop counter.
 			int hout = at;
 			row.AddChild(said(Words.Digits($"{hout}:00"), hout == hour,
-				() => wire.SetCircle(circle.Id, true, null, null, null, null, null, hout)));
+				() => wire.SetPatoq(circle.Id, "night", hout.ToString(CultureInfo.InvariantCulture))));
 		}
 		column.AddChild(row);
 		column.AddChild(Label("by the clock of this city", hint, Tiles.InkSoft, Serif, wide));
@@ -171,17 +171,17 @@ public partial class PatoqView : Control
 		FlowContainer cities = RunningRow();
 		column.AddChild(cities);
 		field.TextChanged += text => ListCities(cities, field, text,
-			city => wire.SetCircle(circle.Id, true, null, null, null, MyClock.In(city), null));
+			city => wire.SetPatoq(circle.Id, "clock", MyClock.In(city)));
 		field.TextSubmitted += _ =>
 		{
 			// Submitting with Enter takes the first city currently listed, and does nothing when
 			// the list is empty.
 			string? city = cities.GetChildOrNull<Button>(0)?.Text;
-			if (city != null) wire.SetCircle(circle.Id, true, null, null, null, MyClock.In(city), null);
+			if (city != null) wire.SetPatoq(circle.Id, "clock", MyClock.In(city));
 		};
 		// Filled once with empty text so the list shows before anything is typed.
 		ListCities(cities, field, string.Empty,
-			city => wire.SetCircle(circle.Id, true, null, null, null, MyClock.In(city), null));
+			city => wire.SetPatoq(circle.Id, "clock", MyClock.In(city)));
 	}
 
 	/// <summary>The circle's invite, until somebody uses it: where it is, and the ways to carry
@@ -192,7 +192,7 @@ public partial class PatoqView : Control
 		// The first person sitting is the host; an empty table has no host.
 		bool host = lobby.Sitting.Count > 0 && lobby.Sitting[0] == Session.Name;
 		int large = Mathf.RoundToInt(H * 0.045f);
-		string circleName = wire.Patoqs.FirstOrDefault(patoq => patoq.Id == lobby.Circle)?.Name ?? string.Empty;
+		string circleName = wire.Patoqs.FirstOrDefault(patoq => patoq.Id == lobby.Patoq)?.Name ?? string.Empty;
 		AddBoard(new Rect2(side.Position.X - H * 0.015f, H * 0.11f, side.Size.X + H * 0.015f, H * 0.8f));
 		AddWords(Words.T("a table for {0}", circleName), H * 0.14f, large, Tiles.Cobalt, Title(large));
 		AddWords("the code", H * 0.23f, Small, Tiles.InkSoft, Serif);
@@ -280,7 +280,7 @@ public partial class PatoqView : Control
 	/// </summary>
 	private static void DrawChair(CanvasItem on, Vector2 size, string? name, bool host, float h)
 	{
-		if (name != null) Kit.DrawCard(on, new Rect2(Vector2.Zero, size).Grow(-2), h, emphatic: true);
+		if (name != null) Kit.DrawCard(on, new Rect2(Vector2.Zero, size).Grow(-2), h, lit: true);
 		else
 		{
 			StyleBoxFlat box = new()
@@ -407,8 +407,8 @@ public partial class PatoqView : Control
 
 	/// <summary>The page's button: the picture written before the words, both centred, on a
 	/// face the size of the words themselves and not the button's.</summary>
-	private Button KitButton(string text, Kind kind, Action press, float wide, string? icon, bool busy, bool small,
-		bool inPage)
+	private Button Simple(string text, Kind kind, Action press, float wide = 0, string? icon = null, bool busy = false, bool small = false,
+		bool inPage = false)
 	{
 		float high = H * (small ? 0.056f : 0.072f);
 		int writing = Mathf.RoundToInt(H * (small ? 0.021f : 0.027f));

@@ -32,22 +32,22 @@ public partial class PatoqView : Control
     static readonly Ranking[] Rankings =
     [
         new("score", "the score", () => L10n.Pick("man", "woman", "robot"),
-            r => r.Score, r => r.Score.ToString("0.#"), r => r.Percent + "%", r => r.Play > 0, null),
-        new("rate", "win rate", () => L10n.Pick("man", "woman", "robot"), r => r.Percent,
-            r => r.Percent + "%", r => $"{r.Wins}/{r.Play}", r => r.Play > 0, () => L10n.T("rate_note")),
+            r => Points(r), r => Signed(Points(r)), r => Percent(r.Won, r.Games), r => r.Games > 0, null),
+        new("rate", "win rate", () => L10n.Pick("man", "woman", "robot"), r => Share(r.Won, r.Games),
+            r => Percent(r.Won, r.Games), r => $"{r.Won}/{r.Games}", r => r.Games > 0, () => L10n.T("rate_note")),
         new("kots", "most kots given", () => L10n.Pick("man", "woman", "robot"),
-            r => r.KotsGiven, r => r.KotsGiven + " · " + r.Etab,
-            r => $"{r.CardRatio}/card", r => r.Play > 0, () => L10n.T("kots_note")),
+            r => Kots(r), r => r.KotsGiven + " · " + r.ShahKotsGiven,
+            r => Percent(r.KotsGiven, r.Games), r => r.Games > 0, () => L10n.T("kots_note")),
         new("kotted", "most kotted", () => L10n.Pick("man", "woman", "robot"),
-            r => r.BeenKotted, r => r.BeenKotted + " · " + r.Eboard,
-            r => $"{r.FaceRatio}/card", r => r.Play > 0, () => L10n.T("kotted_note")),
-        new("hakem", "hakem rate", () => L10n.Pick("man", "woman", "robot"), r => r.HakemRatio,
-            r => r.HakemRatio + "%",
-            r => $"+{r.Charge}/+{-r.Loss}", r => r.Play > 0, () => L10n.T("hakem_note")),
-        new("rounds", "rounds +/-", () => L10n.Pick("man", "woman", "robot"), r => r.Rounds,
-            r => "+" + r.Rounds, _ => "", r => r.Play > 0, null),
-        new("games", "most games", () => L10n.Pick("man", "woman", "robot"), r => r.Play,
-            r => r.Play + " " + L10n.T("rounds"), r => $"{r.Wins}/{r.Play}", r => r.Play > 0, null),
+            r => Kotted(r), r => r.KotsTaken + " · " + r.ShahKotsTaken,
+            r => Percent(r.KotsTaken, r.Games), r => r.Games > 0, () => L10n.T("kotted_note")),
+        new("hakem", "hakem rate", () => L10n.Pick("man", "woman", "robot"), r => Share(r.HakemHeld, r.TimesHakem),
+            r => Percent(r.HakemHeld, r.TimesHakem),
+            r => $"{r.HakemHeld}/{r.TimesHakem}", r => r.TimesHakem > 0, () => L10n.T("hakem_note")),
+        new("rounds", "rounds +/-", () => L10n.Pick("man", "woman", "robot"), r => r.RoundsWon - r.RoundsLost,
+            r => Signed(r.RoundsWon - r.RoundsLost), _ => "", r => r.Games > 0, null),
+        new("games", "most games", () => L10n.Pick("man", "woman", "robot"), r => r.Games,
+            r => r.Games + " " + L10n.T("rounds"), r => $"{r.Won}/{r.Games}", r => r.Games > 0, null),
     ];
 
     /// "circle games", "coin games", "tournaments" - the boards the numbers can come from.
@@ -109,6 +109,62 @@ public partial class PatoqView : Control
     /// </summary>
     private int _drawn = -1;
 
+    /// <summary>The line to the house this view reads; set through Wire.</summary>
+    private WiredTable? _wire;
+    /// <summary>Opened with '--patoq-sample': a sample circle, and nothing asked of the house.</summary>
+    private bool _sample;
+    /// <summary>Seconds since the patoqs were last asked for.</summary>
+    private double _sinceAsked;
+    /// <summary>How often, in seconds, the patoqs are asked for afresh.</summary>
+    private const double AskEvery = 20;
+    /// <summary>The felt's noise and its rim, made once for every view.</summary>
+    private static NoiseTexture2D? _felt;
+    private static GradientTexture2D? _shade;
+
+    // -- the friends page -------------------------------------------------------
+
+    /// <summary>True while the friends page stands in place of a circle's page.</summary>
+    private bool _friendsShown;
+    /// <summary>The chat open on the messages tab, or null for the list of chats.</summary>
+    private (bool Pair, long Other, string Name)? _chatOn;
+    /// <summary>The note whose actions are open.</summary>
+    private long? _noteActions;
+    /// <summary>The newest note of the open chat already marked read.</summary>
+    private long _readSent;
+    private bool _emojiOpen;
+    private int _emojiRolled;
+    private bool _chatFocused;
+    /// <summary>A friend's code was sent from the add sheet and its answer is awaited.</summary>
+    private bool _friendSent;
+    /// <summary>The friend's code and the circle's code already offered from a link, so each opens its sheet once.</summary>
+    private string? _friendOffered;
+    private string? _inviteOffered;
+    /// <summary>The chest of an invite being opened over the view.</summary>
+    private ChestOpening? _inviteOpening;
+
+    // -- the sheets and the page -------------------------------------------------
+
+    /// <summary>The sheet open over the view: "make", "join", "friend", "emblem", or null.</summary>
+    private string? _asking;
+    /// <summary>A join was sent from the join sheet, so the circle's trouble is its answer.</summary>
+    private bool _joinSent;
+    /// <summary>The next build starts the page at its top.</summary>
+    private bool _fresh;
+    /// <summary>The page's scroll, read back so a rebuild keeps its place.</summary>
+    private ScrollContainer? _page;
+    private bool _seatedFromTheCommandLine;
+
+    // -- the settings tab --------------------------------------------------------
+
+    /// <summary>The name field, what was typed in it, and the circle and name it started from.</summary>
+    private LineEdit? _renaming;
+    private string? _renameText;
+    private (long, string)? _renameFrom;
+    /// <summary>The circle whose hour list is open (0 for none), whether it just opened, and its row.</summary>
+    private long _nightOpen;
+    private bool _nightReveal;
+    private HBoxContainer? _nightShown;
+
     /// <summary>
     /// Starts from Session.BackToCircle; null means nothing is chosen, and NotChosen is then true
     /// for any id that is not null.
@@ -136,13 +192,4 @@ public partial class PatoqView : Control
     /// </summary>
     private string _board = "circle";
 
-    private sealed partial record Ranking(
-        string Id,
-        string Label,
-        Func<string> Heading,
-        Func<PatoqRow, double> Key,
-        Func<PatoqRow, string> Value,
-        Func<PatoqRow, string> Detail,
-        Func<PatoqRow, bool> Counts,
-        Func<string>? Note);
 }

@@ -16,6 +16,7 @@ namespace Quamevel.Hokm
         {
             // Until the friend list has arrived, only a waiting line shows, so an empty list is
             // never read as no friends.
+            void Heading(string english) => column.AddChild(Label(english, Body, Tiles.Cobalt, Look.Bold, wide));
             if (!wire.FriendsHeard) { column.AddChild(Label("asking the house about your friends", Small, Tiles.InkSoft, Look.Serif, wide)); return; }
             if (wire.AsksIn.Count > 0)
             {
@@ -24,9 +25,9 @@ namespace Quamevel.Hokm
                 {
                     var row = Row();
                     row.AddChild(Cell(mate.Handle, Small, Tiles.Ink, Look.Bold, wide * 0.4f, true));
-                    row.AddChild(Simple("yes", Kind.Main, () => wire.Answer(true, mate.AccountId), wide * 0.14f));
-                    row.AddChild(Simple("no", Kind.Plain, () => wire.Answer(false, mate.AccountId), wide * 0.12f));
-                    row.AddChild(Simple("block", Kind.Danger, () => wire.BlockHandle(mate.AccountId), wide * 0.14f));
+                    row.AddChild(Simple("yes", Kind.Main, () => wire.FriendDeed("yes", mate.AccountId), wide * 0.14f));
+                    row.AddChild(Simple("no", Kind.Plain, () => wire.FriendDeed("no", mate.AccountId), wide * 0.12f));
+                    row.AddChild(Simple("block", Kind.Danger, () => wire.FriendDeed("block", mate.AccountId), wide * 0.14f));
                     column.AddChild(row);
                 }
                 Rule(column, wide);
@@ -43,7 +44,7 @@ namespace Quamevel.Hokm
             // request either way. The match is on handle, not account id, so two players sharing a
             // name hide each other.
             var known = wire.Friends.Concat(wire.AsksOut).Concat(wire.AsksIn).Select(mate => mate.Handle).ToHashSet();
-            var met = Session.LastTable.Where(entry => !known.Contains(entry.Name)).ToArray();
+            var met = Session.LastTable.Where(entry => !known.Contains(entry.Wore)).ToArray();
             if (met.Length > 0)
             {
                 Rule(column, wide);
@@ -51,8 +52,8 @@ namespace Quamevel.Hokm
                 foreach (var entry in met)
                 {
                     var row = Row();
-                    row.AddChild(Cell(entry.Name, Small, Tiles.Ink, Look.Bold, wide * 0.45f, true));
-                    row.AddChild(Simple("be friends", Kind.Plain, () => wire.AddFriend(entry.Seat), wide * 0.2f, "plus", wire.TalkAsked));
+                    row.AddChild(Cell(entry.Wore, Small, Tiles.Ink, Look.Bold, wide * 0.45f, true));
+                    row.AddChild(Simple("be friends", Kind.Plain, () => wire.AskBySeat(entry.Seat), wide * 0.2f, "plus", wire.TalkAsked));
                     column.AddChild(row);
                 }
             }
@@ -64,7 +65,7 @@ namespace Quamevel.Hokm
                 {
                     var row = Row();
                     row.AddChild(Cell(mate.Handle, Small, Tiles.Ink, Look.Serif, wide * 0.45f, true));
-                    row.AddChild(Simple("take it back", Kind.Plain, () => wire.FriendDeed("forget", mate.AccountId), wide * 0.2f));
+                    row.AddChild(Simple("take it back", Kind.Plain, () => wire.FriendDeed("drop", mate.AccountId), wide * 0.2f));
                     column.AddChild(row);
                 }
             }
@@ -80,7 +81,7 @@ namespace Quamevel.Hokm
                 string text = Words.T(word);
                 var pill = Pill(text, wire.Hidden == hidden,
                     new Vector2(Look.Bold.GetStringSize(text, HorizontalAlignment.Left, -1, size).X + H * 0.07f, H * 0.055f),
-                    size, () => wire.HideSelf(hidden));
+                    size, () => wire.HideMe(hidden));
                 pill.SizeFlagsVertical = SizeFlags.ShrinkCenter;  // a table's row sizes to its tallest child
                 showRow.AddChild(pill);
             }
@@ -93,7 +94,7 @@ namespace Quamevel.Hokm
                 {
                     var row = Row();
                     row.AddChild(Cell(mate.Handle, Small, Tiles.InkSoft, Look.Serif, wide * 0.45f, true));
-                    row.AddChild(Simple("unblock", Kind.Plain, () => wire.Lift(mate.AccountId), wide * 0.18f));
+                    row.AddChild(Simple("unblock", Kind.Plain, () => wire.FriendDeed("unblock", mate.AccountId), wide * 0.18f));
                     column.AddChild(row);
                 }
             }
@@ -108,7 +109,7 @@ namespace Quamevel.Hokm
             column.AddChild(Label("next friend: a king's chest", Body, Tiles.Ink, Look.Bold, wide));
             // Only delivered invites get an open row. Those still waiting are listed by name
             // further down.
-            foreach ((bool delivered, long invite, DateTime _, string guest) in wire.InviteLinesSaid.Where(line => line.Delivered))
+            foreach ((bool delivered, long invite, DateTime _, string guest) in wire.InviteLinesSaid.Where(line => line.Item1))
             {
                 var row = Row();
                 var name = Cell(Words.T("an invite gift: {0}", guest), Small, Tiles.Ink, Look.Bold, wide * 0.5f, false);
@@ -126,7 +127,7 @@ namespace Quamevel.Hokm
                 column.AddChild(Label(Words.T("{0} came with your code · {1} reached Footman 2", Words.N(said), Words.N(reached)), Small, Tiles.Ink, Look.Serif, wide));
             }
             // Names invites that are not yet delivered.
-            var named = wire.InviteLinesSaid.Where(line => !line.Delivered).Select(line => line.Name).ToArray();
+            var named = wire.InviteLinesSaid.Where(line => !line.Item1).Select(line => line.Item4).ToArray();
             if (named.Length > 0)
             {
                 // A right-to-left language joins the names with its own comma.
@@ -155,7 +156,7 @@ namespace Quamevel.Hokm
             var offer = Kiosk.Arts(wire.Chests);
             // Uses the silver chest's art when the offer has one. Otherwise it falls back to the
             // second built-in art.
-            string art = offer.TryGetValue("silver", out var silver) ? silver.Chest : Kiosk.Art[1];
+            string art = offer.TryGetValue("silver", out var silver) ? silver.Art : Kiosk.Art[1];
             // the banner's coins corner, and centred on the play field
             var corner = new Rect2(W - Safe - H * 0.3f, H * 0.03f, H * 0.25f, H * 0.07f);
             var field = new Rect2(W / 2f - H * 0.06f, H / 2f - H * 0.06f, H * 0.12f, H * 0.12f);
@@ -226,7 +227,7 @@ namespace Quamevel.Hokm
                 // Copies the chat into its own local so the press handler and the painter each
                 // keep this row's chat.
                 var shown = chat;
-                row.Pressed += () => _chatOn = (shown.Pair, shown.Other, shown.Who());
+                row.Pressed += () => _chatOn = (shown.Pair, shown.Other, shown.Name);
                 var face = new Drawn { MouseFilter = MouseFilterEnum.Ignore, Size = row.CustomMinimumSize };
                 // Copies H and the font sizes into locals so the painter uses the sizes this row
                 // was built with.
@@ -237,7 +238,7 @@ namespace Quamevel.Hokm
                     on.DrawRect(new Rect2(H * 0.004f, H * 0.02f, size.X - H * 0.008f, size.Y - H * 0.04f), Tiles.Cobalt, false, 1f);
                     float tall = size.Y * 0.4f;
                     float inner = Words.Rtl ? H * 0.012f : H * 0.02f;
-                    var name = Look.Text(shown.Who(), new Rect2(inner, size.Y / 2f - tall, size.X - H * 0.16f, tall), small);
+                    var name = Look.Text(shown.Name, new Rect2(inner, size.Y / 2f - tall, size.X - H * 0.16f, tall), small);
                     // The name is always laid out left to right, even in a right-to-left language.
                     name.LayoutDirection = Control.LayoutDirectionEnum.Ltr;
                     on.DrawSymbol(Symbol.Person, new Vector2(inner + h * 0.01f, size.Y / 2f), h * 0.028f, Tiles.Cobalt, true, 2f);
@@ -304,7 +305,7 @@ namespace Quamevel.Hokm
                     thread.AddChild(Bubble(wire, note, pair, sets, wide));
                 // mark as read once per newest note this page shows, not every time
                 // the panel redraws
-                long newestShown = open.Notes.LastOrDefault(note => !note.Mine)?.Id ?? 0;
+                long newestShown = open.Notes.LastOrDefault(note => note.From != wire.MyAccount)?.Id ?? 0;
                 // Sends the read mark only when the newest note from the other side is newer than
                 // the last one marked. A redraw that shows the same notes sends nothing. Notes of
                 // your own never move the mark, and an empty thread leaves it at 0.
@@ -336,7 +337,7 @@ namespace Quamevel.Hokm
             field.FocusEntered += () => _chatFocused = true;
             field.FocusExited += () => _chatFocused = false;
             // Enter clears the stored draft before sending.
-            field.TextSubmitted += text => { _chatTyped = ""; wire.Say(pair, other, text); };
+            field.TextSubmitted += text => { _chatTyped = ""; wire.WriteChat(text); };
             AddChild(field);
             // Gives focus back after a redraw if the field had it, so typing goes on without a
             // click.
@@ -349,7 +350,7 @@ namespace Quamevel.Hokm
                 room.Size.X, trayHere - H * 0.01f), H, field,
                 picture => _chatTyped = field.Text, _emojiRolled, rolled => _emojiRolled = rolled));
             // Clears the stored draft and sends the field's current text.
-            var send2 = Simple("send", Kind.Main, () => { _chatTyped = ""; wire.Say(pair, other, field.Text); },
+            var send2 = Simple("send", Kind.Main, () => { _chatTyped = ""; wire.WriteChat(field.Text); },
                 button, "send", wire.TalkAsked, false, false);
             send2.Position = new Vector2(Words.Rtl ? strip.Position.X : strip.End.X - button,
                 strip.Position.Y + (send * 0.9f - send2.Size.Y) / 2f);
