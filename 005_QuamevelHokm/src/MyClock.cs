@@ -259,4 +259,14 @@ public static class MyClock
 
     static string _read;
     static TimeZoneInfo _zone;
+
+    /// <summary>The zone a place stands for: an offered zone by the city it reads as, translated or
+    /// as written; a zone id, or anything else, is returned as it is.</summary>
+    public static string In(string place)
+    {
+        foreach (string zone in Offered())
+            foreach (string name in SaidAs(zone))
+                if (name == place) return zone;
+        return place;
+    }
 }

@@ -289,7 +289,7 @@ public partial class PatoqView : Control
     });
 
     /// <summary>A coin for a place, with its label on it when there is one.</summary>
-    internal static void DrawCoin(CanvasItem on, Vector2 centre, float r, int? place, string? label)
+    internal static void DrawCoin(CanvasItem on, Vector2 centre, float r, int? place = null, string? label = null)
     {
         // A coin without a label first tries the tiled coin and returns when that draws. Only a
         // label, or a failed tile, falls through to the drawn coin.
@@ -352,6 +352,8 @@ public partial class PatoqView : Control
 
     private int Body => Mathf.RoundToInt(H * 0.03f);
 
+    private int Tiny => Mathf.RoundToInt(H * 0.021f);
+
     private float W => Size.X;
 
     /// <summary>The unit everything is measured in: the height, and on a tall or narrow
@@ -374,7 +376,7 @@ public partial class PatoqView : Control
         string? sound = Emblem.Note(note.Down ? null : note.Text, note.Handle);
         if (sound is not null)
         {
-            Label emoji = Cell(sound, Tiny, Tiles.InkSoft, Look.Serif, wide, clear: true);
+            Label emoji = Cell(sound, Tiny, Tiles.InkSoft, Look.Serif, wide, name: true);
             emoji.HorizontalAlignment = HorizontalAlignment.Center;
             emoji.ClipText = false;
             Look.Fit(emoji, Look.Serif, Tiny, wide);
@@ -387,7 +389,7 @@ public partial class PatoqView : Control
         // In a group, another writer's note carries their handle above it.
         if (!pair && !mine)
         {
-            Label who = Cell(note.Handle, Tiny, Tiles.Cobalt, Look.Bold, 0, clear: true);
+            Label who = Cell(note.Handle, Tiny, Tiles.Cobalt, Look.Bold, 0, name: true);
             stack.AddChild(Aligned(who, mine));
         }
         string words = note.Down ? Words.T("this message was taken down") : note.Text;
@@ -437,7 +439,7 @@ public partial class PatoqView : Control
         }
         stack.AddChild(Aligned(bubble, mine));
         stack.AddChild(Aligned(Cell(Stamp(note.At), Tiny, Tiles.InkSoft, Look.Serif, 0,
-            clear: false), mine));
+            name: false), mine));
         // The note's actions: the report, and in a group the reader runs, the removal
         // and the mute.
         if (_noteActions == note.Id)
@@ -461,7 +463,7 @@ public partial class PatoqView : Control
                 }));
                 act.AddChild(Simple("stop them writing", Kind.Plain, () =>
                 {
-                    wire.MuteMember(pot.Other, note.From, mute: true);
+                    wire.MuteMember(pot.Other, note.From, on: true);
                     _noteActions = null;
                 }));
             }
@@ -555,6 +557,9 @@ public partial class PatoqView : Control
             new Vector2(at.X + pad, at.Y + h - H * 0.13f), new Vector2(text, H * 0.07f));
     }
 
+    /// <summary>The page a friend's link carries its code to.</summary>
+    private const string FriendAt = "https://cardhouse.example/friend/";
+
     /// <summary>Opens a link that sends the friend code: through is the address up to the
     /// message, which is appended escaped.</summary>
     private void SendFriendCode(string through, string code)
@@ -604,7 +609,7 @@ public partial class PatoqView : Control
             (Seat.North, "Sara"),
             (Seat.West, "Kaveh"),
         ];
-        test.Overhear(InviteLines.List(opened: 3, sent: 1, taken: 3));
+        test.Overhear(InviteLines.List(came: 3, earned: 1, lines: 3));
         test.Overhear(InviteLines.Line(true, 7, earlier, "Kaveh"));
         test.Overhear(InviteLines.Line(false, 8, earlier, "Mina"));
         test.Overhear(InviteLines.Line(false, 9, earlier, "Arash"));
@@ -622,7 +627,7 @@ public partial class PatoqView : Control
             _chatOn = (true, 42, "Sara");
             test.OpenChat(pair: true, other: 42);
             test.Overhear(TalkLines.Page(12, pair: true, other: 42,
-                newest: false, messages: 4));
+                muted: false, many: 4));
             test.Overhear(TalkLines.Message(12, 1, from: 42,
                 earlier, false, "Sara", "salam! bazi emshab?"));
             test.Overhear(TalkLines.Message(12, 2, from: 41,

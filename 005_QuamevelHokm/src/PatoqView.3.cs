@@ -673,6 +673,25 @@ public partial class PatoqView : Control
 
         var cross = (inner - (H * 0.02f)) / 2;
 
+        // Makes the circle under the typed name, by the player's clock, or joins with the typed
+        // code; nothing is sent for an empty field.
+        void Click()
+        {
+            if (making)
+            {
+                if (_nameTyped.Trim() is not { Length: > 0 } named) return;
+                wire.FoundPatoq(named, Zone());
+                _asking = null;
+            }
+            else
+            {
+                if (_codeTyped.Trim() is not { Length: > 0 } code) return;
+                _joinSent = true;
+                wire.JoinPatoq(code);
+            }
+            Fresh();
+        }
+
         var leave = Simple("close", Kind.Plain, () =>
         {
             _asking = null;

@@ -164,7 +164,7 @@ public partial class PatoqView : Control
     // settings and talk tabs, otherwise the wrench, the seal, two speech
     // bubbles, three figures, or the crown.
     internal static void DrawTabPicture(CanvasItem on, string key, Vector2 centre,
-        float r, string[] faces)
+        float r, string[] faces = null)
     {
         // Shipped pictures are looked up only for these three keys; every other key goes to its
         // drawing or to the crown.
@@ -245,6 +245,15 @@ public partial class PatoqView : Control
     /// Setting the drawn mark to -1 makes the next redraw start over, whatever it last recorded.
     /// </summary>
     void Fresh() { _fresh = true; _drawn = -1; }
+
+    /// <summary>Keeps what the open sheet's field holds, the new circle's name or the code, and
+    /// redraws.</summary>
+    void Fresh(string keep)
+    {
+        if (_asking == "make") _nameTyped = keep;
+        else _codeTyped = keep;
+        Fresh();
+    }
 
     // A row's points: three for a win, one for each kot given and one off
     // for each kot taken, a shah kot counting twice either way.

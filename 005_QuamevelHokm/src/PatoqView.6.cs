@@ -51,6 +51,31 @@ public partial class PatoqView : Control
 		float label = Mathf.Min(wide * 0.24f, H * 0.24f);
 		int chip = Mathf.RoundToInt(H * 0.022f);
 		float high = H * 0.055f;
+		// One setting's row: its name in the label's width, then what it holds.
+		HBoxContainer Setting(string english)
+		{
+			HBoxContainer row = Row();
+			Label named = Cell(Words.T(english), Small, Tiles.InkSoft, Serif, label);
+			named.SizeFlagsVertical = SizeFlags.ShrinkCenter;
+			row.AddChild(named);
+			column.AddChild(row);
+			return row;
+		}
+		// The rule under a setting.
+		void SettingsRow() => Rule(column, wide);
+		// A chip of a setting: the chosen one lit and not pressed again.
+		Button Chip(string english, bool on, Action press)
+		{
+			string text = Words.T(english);
+			return Pill(text, on, new Vector2(Bold.GetStringSize(text, HorizontalAlignment.Left, -1, chip).X + H * 0.05f, high),
+				chip, press);
+		}
+		// A name is saved as typed, less its edges; an empty one is not sent.
+		void Save()
+		{
+			if (_renaming is { } field && field.Text.Trim() is { Length: > 0 } typed)
+				wire.SetPatoq(circle.Id, "name", typed);
+		}
 		// A name typed but not saved survives a redraw only when it was typed for this same circle
 		// and differs from the name it started from; otherwise the field starts again from the
 		// circle's current name.
@@ -77,8 +102,7 @@ public partial class PatoqView : Control
 				MouseFilter = MouseFilterEnum.Ignore,
 				CustomMinimumSize = new Vector2(high * 1.15f, high * 1.15f),
 				SizeFlagsVertical = SizeFlags.ShrinkCenter,
-				Paint = (on, size) => on.DrawCenterTexture(Emblem.Half(emblem, Mathf.RoundToInt(high),
-					Emblem.Shape(called)), size / 2),
+				Paint = (on, size) => Emblem.Draw(on, size / 2, size.X / 2, emblem, called),
 			};
 			HBoxContainer emblemRow = Setting("emblem");
 			emblemRow.AddChild(picture);
@@ -145,6 +169,85 @@ public partial class PatoqView : Control
 		column.AddChild(Label("the old code stops working; everybody in stays in", Mathf.RoundToInt(H * 0.021f), Tiles.InkSoft, Serif, wide));
 	}
 
+	/// <summary>Opens the emblem sheet for a circle, at the emblem it wears when it has one.</summary>
+	private void OpenPicture(CircleSaid circle)
+	{
+		if (Emblem.Read(Wire?.Emblems.GetValueOrDefault(circle.Id) ?? string.Empty, out int frame, out int symbol, out string ground))
+			_emblemPick = (frame, symbol, ground);
+		_asking = "emblem";
+		Fresh();
+	}
+
+	/// <summary>The emblem sheet: the emblem as picked, its frame and symbol a step either way,
+	/// its ground from the stock colours, and the buttons to close or to save it.</summary>
+	private void AddEmblemAsking(WiredTable wire, CircleSaid circle)
+	{
+		ColorRect veil = new() { Color = new Color(0, 0, 0, 0.45f), Size = Size, MouseFilter = MouseFilterEnum.Stop };
+		AddChild(veil);
+		float w = Mathf.Min(W - Safe * 2 - H * 0.1f, H * 0.8f), h = H * 0.62f;
+		Vector2 at = new((W - w) / 2, (H - h) / 2);
+		AddChild(Kit.Sheet(new Rect2(at, new Vector2(w, h)), H));
+		float pad = H * 0.06f, inner = w - pad * 2;
+		AddChild(Look.Text("the circle's emblem", new Rect2(at.X + pad, at.Y + H * 0.04f, inner, Body * 1.5f), Body,
+			Tiles.Cobalt, HorizontalAlignment.Center, VerticalAlignment.Top, Bold));
+		(int frame, int symbol, string ground) = _emblemPick;
+		string word = Emblem.Word(frame, symbol, ground);
+		string called = circle.Name;
+		float face = H * 0.07f;
+		AddChild(new Drawn
+		{
+			Position = new Vector2(at.X + w / 2 - face, at.Y + H * 0.1f),
+			Size = new Vector2(face * 2, face * 2),
+			MouseFilter = MouseFilterEnum.Ignore,
+			Paint = (on, size) => Emblem.Draw(on, size / 2, face, word, called),
+		});
+		int chip = Mathf.RoundToInt(H * 0.022f);
+		Vector2 step = new(H * 0.07f, H * 0.05f);
+		int frames = Mathf.Max(1, Emblem.Frames);
+		// A step either way through the frames or the symbols, round from the last to the first.
+		void Stepper(string english, float y, int count, int now, Action<int> set)
+		{
+			AddRow([Pill("‹", false, step, chip, () => { set(Mathf.PosMod(now - 2, count) + 1); Fresh(); }),
+					Pill(Words.T(english), true, new Vector2(H * 0.2f, step.Y), chip, () => { }),
+					Pill("›", false, step, chip, () => { set(Mathf.PosMod(now, count) + 1); Fresh(); })],
+				new Vector2(at.X + pad, y), new Vector2(inner, step.Y));
+		}
+		Stepper("frame", at.Y + H * 0.26f, frames, frame, picked => _emblemPick = (picked, symbol, ground));
+		Stepper("symbol", at.Y + H * 0.32f, Emblem.Symbols, symbol, picked => _emblemPick = (frame, picked, ground));
+		HBoxContainer grounds = new() { Position = new Vector2(at.X + pad, at.Y + H * 0.39f), Size = new Vector2(inner, step.Y),
+			Alignment = BoxContainer.AlignmentMode.Center };
+		grounds.AddThemeConstantOverride("separation", Mathf.RoundToInt(H * 0.008f));
+		for (int i = 0; i < Emblem.Grounds.Length; i++)
+		{
+			string stock = (i + 1).ToString(CultureInfo.InvariantCulture);
+			Color colour = Emblem.Grounds[i];
+			bool on = Emblem.Ground(ground) == colour;
+			Button swatch = new() { CustomMinimumSize = new Vector2(step.Y, step.Y), FocusMode = FocusModeEnum.None,
+				MouseDefaultCursorShape = CursorShape.PointingHand };
+			StyleBoxEmpty bare = new();
+			foreach (string state in new[] { "normal", "hover", "pressed", "focus", "disabled" })
+				swatch.AddThemeStyleboxOverride(state, bare);
+			swatch.AddChild(new Drawn
+			{
+				Size = swatch.CustomMinimumSize,
+				MouseFilter = MouseFilterEnum.Ignore,
+				Paint = (canvas, s) =>
+				{
+					canvas.DrawCircle(s / 2, s.X * 0.42f, colour, true, -1, true);
+					if (on) canvas.DrawArc(s / 2, s.X * 0.48f, 0, Mathf.Tau, 32, Tiles.Gold, 2f, true);
+				},
+			});
+			swatch.Pressed += () => { _emblemPick = (frame, symbol, stock); Fresh(); };
+			grounds.AddChild(swatch);
+		}
+		AddChild(grounds);
+		float half = (inner - H * 0.02f) / 2;
+		AddRow([Simple("close", Kind.Plain, () => { _asking = null; Fresh(); }, half),
+				Simple("save", Kind.Main, () => { wire.SetPatoq(circle.Id, "emblem", word); _asking = null; Fresh(); }, half, null,
+					wire.PatoqAsked)],
+			new Vector2(at.X + pad, at.Y + h - H * 0.11f), new Vector2(inner, H * 0.07f));
+	}
+
 	/// <summary>The hour the night ends, a tap apart, and the city the clock is set by.</summary>
 	private void AddNight(VBoxContainer column, WiredTable wire, CircleSaid circle, int hour, float wide,
 		Func<string, bool, Action, Button> said)
@@ -182,6 +285,43 @@ public partial class PatoqView : Control
 		// Filled once with empty text so the list shows before anything is typed.
 		ListCities(cities, field, string.Empty,
 			city => wire.SetPatoq(circle.Id, "clock", MyClock.In(city)));
+	}
+
+	/// <summary>A row that runs on to the next line when it is full.</summary>
+	private HFlowContainer RunningRow()
+	{
+		HFlowContainer row = new();
+		row.AddThemeConstantOverride("h_separation", Mathf.RoundToInt(H * 0.01f));
+		row.AddThemeConstantOverride("v_separation", Mathf.RoundToInt(H * 0.01f));
+		return row;
+	}
+
+	/// <summary>The cities the typed text reaches, a chip each, the one pressed handed to pick by
+	/// its zone.</summary>
+	private void ListCities(FlowContainer cities, LineEdit field, string text, Action<string> pick)
+	{
+		foreach (Node child in cities.GetChildren())
+			child.QueueFree();
+		int size = Mathf.RoundToInt(H * 0.021f);
+		foreach (string zone in MyClock.Found(text).Take(8))
+		{
+			string city = MyClock.Place(zone);
+			Button chip = Pill(city, false, new Vector2(Bold.GetStringSize(city, HorizontalAlignment.Left, -1, size).X + H * 0.05f,
+				H * 0.05f), size, () => pick(zone));
+			chip.Text = city; // read back when the field is submitted
+			chip.SelfModulate = Colors.Transparent; // the pill draws its own words
+			cities.AddChild(chip);
+		}
+	}
+
+	/// <summary>A line of words across the side, centred, at y.</summary>
+	private void AddWords(string text, float y, int size, Color ink, Font font)
+	{
+		Rect2 side = Side;
+		Label words = Look.Text(text, new Rect2(side.Position.X + H * 0.04f, y, side.Size.X - H * 0.08f, size * 1.5f), size, ink,
+			HorizontalAlignment.Center, VerticalAlignment.Top, font);
+		words.AutowrapMode = TextServer.AutowrapMode.WordSmart;
+		AddChild(words);
 	}
 
 	/// <summary>The circle's invite, until somebody uses it: where it is, and the ways to carry
@@ -235,7 +375,7 @@ public partial class PatoqView : Control
 			{
 				int wanted = length;
 				bool chosen = wire.LobbyRounds == wanted;
-				Button choice = Simple(Words.T("{0} rounds", wanted), chosen ? Kind.Main : Kind.Plain, () => wire.SetLobbyRounds(wanted),
+				Button choice = Simple(Words.T("{0} rounds", wanted), chosen ? Kind.Main : Kind.Plain, () => wire.SetRounds(wanted),
 					side.Size.X * 0.17f, null, false, true, false);
 				// The length already chosen ignores the pointer, so it cannot be pressed again.
 				if (chosen) choice.MouseFilter = MouseFilterEnum.Ignore;
@@ -314,6 +454,8 @@ public partial class PatoqView : Control
 
 	/// <summary>The circle's invite: the page that carries the link in, and the friend's code
 	/// if this phone has one, so the circle the person joins knows whose doing it was.</summary>
+	private const string InviteAt = "https://cardhouse.example/circle/";
+
 	private string CircleLink(string code)
 		=> InviteAt + code + (Wire?.FriendCode is { Length: > 0 } mine ? "?from=" + mine : string.Empty);
 

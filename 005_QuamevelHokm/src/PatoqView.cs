@@ -12,6 +12,128 @@ namespace Quamevel.Hokm
     /// </summary>
     public sealed partial class PatoqView : Control
     {
+        /// <summary>The friends page beside the shelf: its two tabs, my code and the ways to send
+        /// it, then the friends or the chats below, or the one chat open.</summary>
+        private void AddFriends(WiredTable wire, int scrolled)
+        {
+            var sheet = Side;
+            AddPanel(sheet);
+            var room = new Rect2(sheet.Position.X + H * 0.05f, sheet.Position.Y + H * 0.04f,
+                sheet.Size.X - H * 0.1f, sheet.Size.Y - H * 0.08f);
+            int size = Mathf.RoundToInt(H * 0.023f);
+            var tabs = Row();
+            tabs.Position = room.Position;
+            tabs.LayoutDirection = Words.Rtl ? Control.LayoutDirectionEnum.Rtl : Control.LayoutDirectionEnum.Ltr;
+            foreach ((string key, string said) in new[] { ("friends", "my friends"), ("messages", "messages") })
+            {
+                string text = Words.T(said);
+                tabs.AddChild(Pill(text, _friendsTab == key,
+                    new Vector2(Look.Bold.GetStringSize(text, HorizontalAlignment.Left, -1, size).X + H * 0.07f, H * 0.055f),
+                    size, () => { _friendsTab = key; _chatOn = null; Fresh(); }));
+            }
+            AddChild(tabs);
+            float top = room.Position.Y + H * 0.075f;
+            var below = new Rect2(room.Position.X, top, room.Size.X, room.End.Y - top);
+            if (_friendsTab == "messages" && _chatOn is { } chat)
+            {
+                AddChat(wire, below, chat.Pair, chat.Other, chat.Name, false, () =>
+                {
+                    _chatOn = null;
+                    wire.CloseChat();
+                    Fresh();
+                });
+                return;
+            }
+            if (_friendsTab != "messages")
+            {
+                // My code, and the ways to hand it on or to add a friend by theirs.
+                var mine = Row();
+                mine.Position = new Vector2(room.Position.X, top);
+                mine.Size = new Vector2(room.Size.X, H * 0.068f);
+                mine.LayoutDirection = tabs.LayoutDirection;
+                var said = Cell(Words.T("my code: {0}", wire.FriendCode), Small, Tiles.Ink, Look.Bold, 0, true);
+                said.SizeFlagsVertical = SizeFlags.ShrinkCenter;
+                mine.AddChild(said);
+                string code = wire.FriendCode;
+                if (code is { Length: > 0 })
+                {
+                    float icon = H * 0.055f;
+                    mine.AddChild(IconButton("whatsapp", "send on WhatsApp", icon, () => SendFriendCode("https://wa.me/?text=", code)));
+                    mine.AddChild(IconButton("telegram", "Telegram", icon, () => SendFriendCode("https://t.me/share/url?url=", code)));
+                    mine.AddChild(IconButton("copy", "copy", icon, () => CopyFriendCode(code)));
+                }
+                mine.AddChild(Simple("add with a code", Kind.Main, () => { _asking = "friend"; _friendSent = false; Fresh(); },
+                    0f, "plus", wire.TalkAsked, true, true));
+                AddChild(mine);
+                top += H * 0.085f;
+            }
+            _page = new ScrollContainer
+            {
+                Position = new Vector2(room.Position.X, top),
+                Size = new Vector2(room.Size.X, room.End.Y - top),
+                HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled,
+            };
+            var column = new VBoxContainer { CustomMinimumSize = new Vector2(room.Size.X - H * 0.03f, 0) };
+            column.AddThemeConstantOverride("separation", Mathf.RoundToInt(H * 0.012f));
+            column.LayoutDirection = Words.Rtl ? Control.LayoutDirectionEnum.Rtl : Control.LayoutDirectionEnum.Ltr;
+            _page.AddChild(column);
+            AddChild(_page);
+            if (_friendsTab == "messages")
+                AddChatList(column, wire, column.CustomMinimumSize.X);
+            else
+                AddFriendRows(column, wire, column.CustomMinimumSize.X);
+            // Back to where it was scrolled once the list has been laid out.
+            var page = _page;
+            Callable.From(async () =>
+            {
+                await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
+                if (GodotObject.IsInstanceValid(page)) page.ScrollVertical = scrolled;
+            }).CallDeferred();
+        }
+
+        /// <summary>The friends' tablet at the top of the shelf, lit while their page shows, with
+        /// the count of what waits to be read.</summary>
+        private void AddFriendsTablet(VBoxContainer column, float wide, float high)
+        {
+            if (Wire is not { } wire) return;
+            var card = new Button { CustomMinimumSize = new Vector2(wide, high), FocusMode = FocusModeEnum.None };
+            var none = new StyleBoxEmpty();
+            foreach (string state in new[] { "normal", "hover", "pressed", "focus", "disabled" })
+                card.AddThemeStyleboxOverride(state, none);
+            card.MouseDefaultCursorShape = CursorShape.PointingHand;
+            card.Pressed += () =>
+            {
+                // Like the circles' tablets, it takes no tap while the player is in a lobby.
+                if (Wire?.Lobby != null) return;
+                _friendsShown = true;
+                Fresh();
+            };
+            bool chosen = _friendsShown;
+            float h = H;
+            int waiting = wire.TalkUnread;
+            card.AddChild(new Drawn
+            {
+                MouseFilter = MouseFilterEnum.Ignore,
+                Size = card.CustomMinimumSize,
+                Paint = (on, size) =>
+                {
+                    DrawListCard(on, size, chosen, h);
+                    float r = size.Y * 0.3f;
+                    float begins = size.Y * 0.22f + r * 2 + size.Y * 0.15f;
+                    float ends = size.X - begins - size.Y * 0.3f;
+                    DrawTabPicture(on, "people", new Vector2(Mirror(size.Y * 0.22f, r * 2, size.X) + r, size.Y / 2), r, []);
+                    Write(on, Look.Bold, Words.T("friends and messages"), Mathf.RoundToInt(size.Y * 0.24f), Tiles.Cobalt,
+                        Mirror(begins, ends, size.X), ends, size.Y * 0.58f, Words.Along());
+                    if (waiting <= 0) return;
+                    var dot = new Vector2(Mirror(size.X - size.Y * 0.3f, size.Y * 0.2f, size.X) + size.Y * 0.1f, size.Y * 0.28f);
+                    on.DrawCircle(dot, size.Y * 0.13f, Tiles.RankRed, true, -1, true);
+                    Write(on, Look.Bold, Words.N(waiting), Mathf.RoundToInt(size.Y * 0.16f), Tiles.Cream,
+                        dot.X - size.Y * 0.13f, size.Y * 0.26f, dot.Y + size.Y * 0.06f, HorizontalAlignment.Center);
+                },
+            });
+            column.AddChild(card);
+        }
+
         private void AddFriendRows(VBoxContainer column, WiredTable wire, float wide)
         {
             // Until the friend list has arrived, only a waiting line shows, so an empty list is
@@ -238,20 +360,36 @@ namespace Quamevel.Hokm
                     on.DrawRect(new Rect2(H * 0.004f, H * 0.02f, size.X - H * 0.008f, size.Y - H * 0.04f), Tiles.Cobalt, false, 1f);
                     float tall = size.Y * 0.4f;
                     float inner = Words.Rtl ? H * 0.012f : H * 0.02f;
-                    var name = Look.Text(shown.Name, new Rect2(inner, size.Y / 2f - tall, size.X - H * 0.16f, tall), small);
-                    // The name is always laid out left to right, even in a right-to-left language.
-                    name.LayoutDirection = Control.LayoutDirectionEnum.Ltr;
-                    on.DrawSymbol(Symbol.Person, new Vector2(inner + h * 0.01f, size.Y / 2f), h * 0.028f, Tiles.Cobalt, true, 2f);
+                    // The name is set in its own direction, whatever the language's.
+                    Write(on, Look.Bold, shown.Name, small, Tiles.Ink, inner + h * 0.05f, size.X - H * 0.16f - h * 0.05f,
+                        size.Y / 2f - tall * 0.1f, HorizontalAlignment.Left, true);
+                    DrawPerson(on, new Vector2(inner + h * 0.01f, size.Y / 2f), h * 0.028f, Tiles.Cobalt);
                     // A missing last message is drawn as an empty line.
-                    foreach (var item in Symbols.Note(on, new Rect2(inner + h * 0.018f, size.Y / 2f - tall, size.X - H * 0.16f - tall, size.Y * 0.8f), shown.Last ?? "", h * 0.026f, tiny)) name.DrawChild(item);
+                    Write(on, Look.Serif, shown.Last ?? "", tiny, Tiles.InkSoft, inner + h * 0.05f, size.X - H * 0.16f - h * 0.05f,
+                        size.Y / 2f + tall * 0.7f, HorizontalAlignment.Left, true);
                     // The play marker sits a little further in from the edge in a right-to-left
                     // language: 0.055 of H against 0.047.
                     on.DrawCircle(new Vector2(size.X - (Words.Rtl ? H * 0.055f : H * 0.047f), size.Y / 2f), h * 0.014f, Tiles.Cobalt);
-                    on.DrawSymbol(Symbol.Play, new Vector2(size.X - (Words.Rtl ? H * 0.055f : H * 0.047f), size.Y / 2f), h * 0.016f, Tiles.Gold, true, 2f);
+                    DrawPlay(on, new Vector2(size.X - (Words.Rtl ? H * 0.055f : H * 0.047f), size.Y / 2f), h * 0.016f, Tiles.Gold);
                 };
                 row.AddChild(face);
                 column.AddChild(row);
             }
+        }
+
+        /// <summary>A figure: a head over the curve of the shoulders, r across.</summary>
+        private static void DrawPerson(CanvasItem on, Vector2 centre, float r, Color ink)
+        {
+            on.DrawCircle(centre - new Vector2(0, r * 0.35f), r * 0.3f, ink, true, -1, true);
+            on.DrawArc(centre + new Vector2(0, r * 0.75f), r * 0.55f, Mathf.Pi, Mathf.Tau, 16, ink, 2f, true);
+        }
+
+        /// <summary>The play mark: a triangle pointing along the reading, r from its centre.</summary>
+        private static void DrawPlay(CanvasItem on, Vector2 centre, float r, Color ink)
+        {
+            float way = Words.Rtl ? -1f : 1f;
+            on.DrawColoredPolygon([centre + new Vector2(way * r, 0), centre + new Vector2(-way * r * 0.6f, -r * 0.85f),
+                centre + new Vector2(-way * r * 0.6f, r * 0.85f)], ink);
         }
 
         private void AddChat(WiredTable wire, Rect2 room, bool pair, long other, string name, bool sets, Action back)
