@@ -43,7 +43,7 @@ public partial class PatoqView : Control
             r => Percent(r.KotsTaken, r.Games), r => r.Games > 0, () => L10n.T("kotted_note")),
         new("hakem", "hakem rate", () => L10n.Pick("man", "woman", "robot"), r => Share(r.HakemHeld, r.TimesHakem),
             r => Percent(r.HakemHeld, r.TimesHakem),
-            r => $"{r.HakemHeld}/{r.TimesHakem}", r => r.TimesHakem > 0, () => L10n.T("hakem_note")),
+            r => $"{r.HakemHeld}/{r.TimesHakem}", r => r.Games > 0, () => L10n.T("hakem_note")),
         new("rounds", "rounds +/-", () => L10n.Pick("man", "woman", "robot"), r => r.RoundsWon - r.RoundsLost,
             r => Signed(r.RoundsWon - r.RoundsLost), _ => "", r => r.Games > 0, null),
         new("games", "most games", () => L10n.Pick("man", "woman", "robot"), r => r.Games,

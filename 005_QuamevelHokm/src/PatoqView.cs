@@ -349,7 +349,7 @@ namespace Quamevel.Hokm
                 // Copies the chat into its own local so the press handler and the painter each
                 // keep this row's chat.
                 var shown = chat;
-                row.Pressed += () => _chatOn = (shown.Pair, shown.Other, shown.Name);
+                row.Pressed += () => { _chatOn = (shown.Pair, shown.Other, shown.Name); Fresh(); };
                 var face = new Drawn { MouseFilter = MouseFilterEnum.Ignore, Size = row.CustomMinimumSize };
                 // Copies H and the font sizes into locals so the painter uses the sizes this row
                 // was built with.
