@@ -37,7 +37,7 @@ public partial class PatoqView : Control
                 _wire.AskBids();
                 // An invite waiting under a code is claimed as soon as the box opens.
                 if (Session.PendingInvite is { } promise)
-                    _wire.ClaimInvite(promise.Code, promise.From, promise.Alias);
+                    _wire.ClaimInvite(promise.Code, promise.How, promise.From);
             }
             // Choosing the open table again asks the new wire for its board and what it shows.
             if (_chosen is { } open)
@@ -56,7 +56,7 @@ public partial class PatoqView : Control
 
     public override void _Ready()
     {
-        Kit.Seat(this, seal: true);
+        Kit.Seat(this, whole: true);
         GoBack.On(this, () => { Leave(); return true; });
         MouseFilter = MouseFilterEnum.Stop;
         // The way back is set in that moment and nowhere else: a table not entered by the
@@ -224,6 +224,16 @@ public partial class PatoqView : Control
                 rect.Grow(unit * 0.12f));
     }
 
+    /// <summary>A tile of the circle's paper: framed when the frame art is there, else the
+    /// punchboard's card. unit is the frame's measure, 0.009 of the height.</summary>
+    internal static void DrawTile(CanvasItem on, Rect2 rect, float unit, bool lit)
+    {
+        if (Tiles.Patoq("frame") is { } frame)
+            DrawFrame(on, frame, rect, unit, lit, unit * 0.6f);
+        else
+            Kit.DrawCard(on, rect, unit / 0.009f, lit);
+    }
+
     /// <summary>A corner ornament: a curved cobalt wedge from the corner at, running dx and
     /// dy, with a red and gold dot in it.</summary>
     private static void DrawSpandrel(CanvasItem on, Vector2 at, float dx, float dy, float size)
@@ -279,7 +289,7 @@ public partial class PatoqView : Control
     });
 
     /// <summary>A coin for a place, with its label on it when there is one.</summary>
-    internal static void DrawCoin(CanvasItem on, Vector2 centre, float r, int? place, string? label)
+    internal static void DrawCoin(CanvasItem on, Vector2 centre, float r, int? place = null, string? label = null)
     {
         // A coin without a label first tries the tiled coin and returns when that draws. Only a
         // label, or a failed tile, falls through to the drawn coin.
@@ -342,6 +352,8 @@ public partial class PatoqView : Control
 
     private int Body => Mathf.RoundToInt(H * 0.03f);
 
+    private int Tiny => Mathf.RoundToInt(H * 0.021f);
+
     private float W => Size.X;
 
     /// <summary>The unit everything is measured in: the height, and on a tall or narrow
@@ -364,7 +376,7 @@ public partial class PatoqView : Control
         string? sound = Emblem.Note(note.Down ? null : note.Text, note.Handle);
         if (sound is not null)
         {
-            Label emoji = Cell(sound, Tiny, Tiles.InkSoft, Look.Serif, wide, clear: true);
+            Label emoji = Cell(sound, Tiny, Tiles.InkSoft, Look.Serif, wide, name: true);
             emoji.HorizontalAlignment = HorizontalAlignment.Center;
             emoji.ClipText = false;
             Look.Fit(emoji, Look.Serif, Tiny, wide);
@@ -377,7 +389,7 @@ public partial class PatoqView : Control
         // In a group, another writer's note carries their handle above it.
         if (!pair && !mine)
         {
-            Label who = Cell(note.Handle, Tiny, Tiles.Cobalt, Look.Bold, 0, clear: true);
+            Label who = Cell(note.Handle, Tiny, Tiles.Cobalt, Look.Bold, 0, name: true);
             stack.AddChild(Aligned(who, mine));
         }
         string words = note.Down ? Words.T("this message was taken down") : note.Text;
@@ -427,7 +439,7 @@ public partial class PatoqView : Control
         }
         stack.AddChild(Aligned(bubble, mine));
         stack.AddChild(Aligned(Cell(Stamp(note.At), Tiny, Tiles.InkSoft, Look.Serif, 0,
-            clear: false), mine));
+            name: false), mine));
         // The note's actions: the report, and in a group the reader runs, the removal
         // and the mute.
         if (_noteActions == note.Id)
@@ -451,7 +463,7 @@ public partial class PatoqView : Control
                 }));
                 act.AddChild(Simple("stop them writing", Kind.Plain, () =>
                 {
-                    wire.MuteMember(pot.Other, note.From, mute: true);
+                    wire.MuteMember(pot.Other, note.From, on: true);
                     _noteActions = null;
                 }));
             }
@@ -521,13 +533,10 @@ public partial class PatoqView : Control
         Callable.From(() => { if (!_friendSent) field.GrabFocus(); }).CallDeferred();
         void Add()
         {
-            wire.TalkLooked = true;
+            _friendSent = true;
             string code = field.Text.Trim();
-            long to = 0;
-            _ = long.TryParse(code, out to);
-            // A positive number is sent as an account; anything else, including zero or an
-            // unparsable code, goes as a code name.
-            wire.AskFriend(to is > 0 ? to : 0, codeName: to > 0 ? null : code);
+            // The code goes to the house as typed, trimmed.
+            wire.AddFriend(code);
             if (DisplayServer.VirtualKeyboardGetHeight() > 0) DisplayServer.VirtualKeyboardHide();
         }
         // The trouble of a sent request, or the code a friend's link brought.
@@ -543,10 +552,13 @@ public partial class PatoqView : Control
                 word is null ? Tiles.Cobalt : Tiles.RedInk,
                 HorizontalAlignment.Center, VerticalAlignment.Top));
         float half = (text - H * 0.02f) / 2;
-        AddRow([Simple("close", Kind.Plain, () => { wire.TalkLooked = true; _asking = null; _friendCodeTyped = string.Empty; }, half, null, false, false, false),
+        AddRow([Simple("close", Kind.Plain, () => { _friendSent = false; _asking = null; _friendCodeTyped = string.Empty; }, half, null, false, false, false),
             Simple("add", Kind.Main, Add, half, "plus", wire.TalkAsked, false, false)],
             new Vector2(at.X + pad, at.Y + h - H * 0.13f), new Vector2(text, H * 0.07f));
     }
+
+    /// <summary>The page a friend's link carries its code to.</summary>
+    private const string FriendAt = "https://cardhouse.example/friend/";
 
     /// <summary>Opens a link that sends the friend code: through is the address up to the
     /// message, which is appended escaped.</summary>
@@ -597,7 +609,7 @@ public partial class PatoqView : Control
             (Seat.North, "Sara"),
             (Seat.West, "Kaveh"),
         ];
-        test.Overhear(InviteLines.List(opened: 3, sent: 1, taken: 3));
+        test.Overhear(InviteLines.List(came: 3, earned: 1, lines: 3));
         test.Overhear(InviteLines.Line(true, 7, earlier, "Kaveh"));
         test.Overhear(InviteLines.Line(false, 8, earlier, "Mina"));
         test.Overhear(InviteLines.Line(false, 9, earlier, "Arash"));
@@ -615,7 +627,7 @@ public partial class PatoqView : Control
             _chatOn = (true, 42, "Sara");
             test.OpenChat(pair: true, other: 42);
             test.Overhear(TalkLines.Page(12, pair: true, other: 42,
-                newest: false, messages: 4));
+                muted: false, many: 4));
             test.Overhear(TalkLines.Message(12, 1, from: 42,
                 earlier, false, "Sara", "salam! bazi emshab?"));
             test.Overhear(TalkLines.Message(12, 2, from: 41,

@@ -164,7 +164,7 @@ public partial class PatoqView : Control
     // settings and talk tabs, otherwise the wrench, the seal, two speech
     // bubbles, three figures, or the crown.
     internal static void DrawTabPicture(CanvasItem on, string key, Vector2 centre,
-        float r, string[] faces)
+        float r, string[] faces = null)
     {
         // Shipped pictures are looked up only for these three keys; every other key goes to its
         // drawing or to the crown.
@@ -245,6 +245,15 @@ public partial class PatoqView : Control
     /// Setting the drawn mark to -1 makes the next redraw start over, whatever it last recorded.
     /// </summary>
     void Fresh() { _fresh = true; _drawn = -1; }
+
+    /// <summary>Keeps what the open sheet's field holds, the new circle's name or the code, and
+    /// redraws.</summary>
+    void Fresh(string keep)
+    {
+        if (_asking == "make") _nameTyped = keep;
+        else _codeTyped = keep;
+        Fresh();
+    }
 
     // A row's points: three for a win, one for each kot given and one off
     // for each kot taken, a shah kot counting twice either way.
@@ -514,16 +523,16 @@ public partial class PatoqView : Control
                 at += h * 0.04f + pad * 0.5f;
             }
             var read = mine ? Look.Bold : Look.Mono;
-            var nameSize = TextFit(name, read, Mathf.RoundToInt(size.Y * 0.42f), size.X * 0.24f);
+            var nameSize = Look.Fits(read, name, Mathf.RoundToInt(size.Y * 0.42f), size.X * 0.24f);
             Write(canvas, read, name, nameSize,
                 mine ? Tiles.RedInk : Tiles.Ink, at, size.X * 0.26f, size.Y * 0.66f,
-                HorizontalAlignment.Left, true, nameSize);
-            var shownSize = TextFit(shown, Look.Bold, Mathf.RoundToInt(size.Y * 0.42f), size.X * 0.18f);
+                HorizontalAlignment.Left, true);
+            var shownSize = Look.Fits(Look.Bold, shown, Mathf.RoundToInt(size.Y * 0.42f), size.X * 0.18f);
             Write(canvas, Look.Bold, shown, shownSize, Tiles.Ink,
                 size.X * 0.45f, size.X * 0.18f, size.Y * 0.66f,
-                HorizontalAlignment.Center, false, shownSize);
+                HorizontalAlignment.Center, false);
             Write(canvas, Look.Mono, detail, Mathf.RoundToInt(size.Y * 0.3f), Tiles.InkSoft,
-                size.X * 0.66f, size.X * 0.32f, size.Y * 0.5f);
+                size.X * 0.66f, size.X * 0.32f, size.Y * 0.5f, HorizontalAlignment.Left);
         };
         return card;
     }

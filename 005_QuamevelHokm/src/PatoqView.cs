@@ -12,10 +12,133 @@ namespace Quamevel.Hokm
     /// </summary>
     public sealed partial class PatoqView : Control
     {
+        /// <summary>The friends page beside the shelf: its two tabs, my code and the ways to send
+        /// it, then the friends or the chats below, or the one chat open.</summary>
+        private void AddFriends(WiredTable wire, int scrolled)
+        {
+            var sheet = Side;
+            AddPanel(sheet);
+            var room = new Rect2(sheet.Position.X + H * 0.05f, sheet.Position.Y + H * 0.04f,
+                sheet.Size.X - H * 0.1f, sheet.Size.Y - H * 0.08f);
+            int size = Mathf.RoundToInt(H * 0.023f);
+            var tabs = Row();
+            tabs.Position = room.Position;
+            tabs.LayoutDirection = Words.Rtl ? Control.LayoutDirectionEnum.Rtl : Control.LayoutDirectionEnum.Ltr;
+            foreach ((string key, string said) in new[] { ("friends", "my friends"), ("messages", "messages") })
+            {
+                string text = Words.T(said);
+                tabs.AddChild(Pill(text, _friendsTab == key,
+                    new Vector2(Look.Bold.GetStringSize(text, HorizontalAlignment.Left, -1, size).X + H * 0.07f, H * 0.055f),
+                    size, () => { _friendsTab = key; _chatOn = null; Fresh(); }));
+            }
+            AddChild(tabs);
+            float top = room.Position.Y + H * 0.075f;
+            var below = new Rect2(room.Position.X, top, room.Size.X, room.End.Y - top);
+            if (_friendsTab == "messages" && _chatOn is { } chat)
+            {
+                AddChat(wire, below, chat.Pair, chat.Other, chat.Name, false, () =>
+                {
+                    _chatOn = null;
+                    wire.CloseChat();
+                    Fresh();
+                });
+                return;
+            }
+            if (_friendsTab != "messages")
+            {
+                // My code, and the ways to hand it on or to add a friend by theirs.
+                var mine = Row();
+                mine.Position = new Vector2(room.Position.X, top);
+                mine.Size = new Vector2(room.Size.X, H * 0.068f);
+                mine.LayoutDirection = tabs.LayoutDirection;
+                var said = Cell(Words.T("my code: {0}", wire.FriendCode), Small, Tiles.Ink, Look.Bold, 0, true);
+                said.SizeFlagsVertical = SizeFlags.ShrinkCenter;
+                mine.AddChild(said);
+                string code = wire.FriendCode;
+                if (code is { Length: > 0 })
+                {
+                    float icon = H * 0.055f;
+                    mine.AddChild(IconButton("whatsapp", "send on WhatsApp", icon, () => SendFriendCode("https://wa.me/?text=", code)));
+                    mine.AddChild(IconButton("telegram", "Telegram", icon, () => SendFriendCode("https://t.me/share/url?url=", code)));
+                    mine.AddChild(IconButton("copy", "copy", icon, () => CopyFriendCode(code)));
+                }
+                mine.AddChild(Simple("add with a code", Kind.Main, () => { _asking = "friend"; _friendSent = false; Fresh(); },
+                    0f, "plus", wire.TalkAsked, true, true));
+                AddChild(mine);
+                top += H * 0.085f;
+            }
+            _page = new ScrollContainer
+            {
+                Position = new Vector2(room.Position.X, top),
+                Size = new Vector2(room.Size.X, room.End.Y - top),
+                HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled,
+            };
+            var column = new VBoxContainer { CustomMinimumSize = new Vector2(room.Size.X - H * 0.03f, 0) };
+            column.AddThemeConstantOverride("separation", Mathf.RoundToInt(H * 0.012f));
+            column.LayoutDirection = Words.Rtl ? Control.LayoutDirectionEnum.Rtl : Control.LayoutDirectionEnum.Ltr;
+            _page.AddChild(column);
+            AddChild(_page);
+            if (_friendsTab == "messages")
+                AddChatList(column, wire, column.CustomMinimumSize.X);
+            else
+                AddFriendRows(column, wire, column.CustomMinimumSize.X);
+            // Back to where it was scrolled once the list has been laid out.
+            var page = _page;
+            Callable.From(async () =>
+            {
+                await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
+                if (GodotObject.IsInstanceValid(page)) page.ScrollVertical = scrolled;
+            }).CallDeferred();
+        }
+
+        /// <summary>The friends' tablet at the top of the shelf, lit while their page shows, with
+        /// the count of what waits to be read.</summary>
+        private void AddFriendsTablet(VBoxContainer column, float wide, float high)
+        {
+            if (Wire is not { } wire) return;
+            var card = new Button { CustomMinimumSize = new Vector2(wide, high), FocusMode = FocusModeEnum.None };
+            var none = new StyleBoxEmpty();
+            foreach (string state in new[] { "normal", "hover", "pressed", "focus", "disabled" })
+                card.AddThemeStyleboxOverride(state, none);
+            card.MouseDefaultCursorShape = CursorShape.PointingHand;
+            card.Pressed += () =>
+            {
+                // Like the circles' tablets, it takes no tap while the player is in a lobby.
+                if (Wire?.Lobby != null) return;
+                _friendsShown = true;
+                Fresh();
+            };
+            bool chosen = _friendsShown;
+            float h = H;
+            int waiting = wire.TalkUnread;
+            card.AddChild(new Drawn
+            {
+                MouseFilter = MouseFilterEnum.Ignore,
+                Size = card.CustomMinimumSize,
+                Paint = (on, size) =>
+                {
+                    DrawListCard(on, size, chosen, h);
+                    float r = size.Y * 0.3f;
+                    float begins = size.Y * 0.22f + r * 2 + size.Y * 0.15f;
+                    float ends = size.X - begins - size.Y * 0.3f;
+                    DrawTabPicture(on, "people", new Vector2(Mirror(size.Y * 0.22f, r * 2, size.X) + r, size.Y / 2), r, []);
+                    Write(on, Look.Bold, Words.T("friends and messages"), Mathf.RoundToInt(size.Y * 0.24f), Tiles.Cobalt,
+                        Mirror(begins, ends, size.X), ends, size.Y * 0.58f, Words.Along());
+                    if (waiting <= 0) return;
+                    var dot = new Vector2(Mirror(size.X - size.Y * 0.3f, size.Y * 0.2f, size.X) + size.Y * 0.1f, size.Y * 0.28f);
+                    on.DrawCircle(dot, size.Y * 0.13f, Tiles.RankRed, true, -1, true);
+                    Write(on, Look.Bold, Words.N(waiting), Mathf.RoundToInt(size.Y * 0.16f), Tiles.Cream,
+                        dot.X - size.Y * 0.13f, size.Y * 0.26f, dot.Y + size.Y * 0.06f, HorizontalAlignment.Center);
+                },
+            });
+            column.AddChild(card);
+        }
+
         private void AddFriendRows(VBoxContainer column, WiredTable wire, float wide)
         {
             // Until the friend list has arrived, only a waiting line shows, so an empty list is
             // never read as no friends.
+            void Heading(string english) => column.AddChild(Label(english, Body, Tiles.Cobalt, Look.Bold, wide));
             if (!wire.FriendsHeard) { column.AddChild(Label("asking the house about your friends", Small, Tiles.InkSoft, Look.Serif, wide)); return; }
             if (wire.AsksIn.Count > 0)
             {
@@ -24,9 +147,9 @@ namespace Quamevel.Hokm
                 {
                     var row = Row();
                     row.AddChild(Cell(mate.Handle, Small, Tiles.Ink, Look.Bold, wide * 0.4f, true));
-                    row.AddChild(Simple("yes", Kind.Main, () => wire.Answer(true, mate.AccountId), wide * 0.14f));
-                    row.AddChild(Simple("no", Kind.Plain, () => wire.Answer(false, mate.AccountId), wide * 0.12f));
-                    row.AddChild(Simple("block", Kind.Danger, () => wire.BlockHandle(mate.AccountId), wide * 0.14f));
+                    row.AddChild(Simple("yes", Kind.Main, () => wire.FriendDeed("yes", mate.AccountId), wide * 0.14f));
+                    row.AddChild(Simple("no", Kind.Plain, () => wire.FriendDeed("no", mate.AccountId), wide * 0.12f));
+                    row.AddChild(Simple("block", Kind.Danger, () => wire.FriendDeed("block", mate.AccountId), wide * 0.14f));
                     column.AddChild(row);
                 }
                 Rule(column, wide);
@@ -43,7 +166,7 @@ namespace Quamevel.Hokm
             // request either way. The match is on handle, not account id, so two players sharing a
             // name hide each other.
             var known = wire.Friends.Concat(wire.AsksOut).Concat(wire.AsksIn).Select(mate => mate.Handle).ToHashSet();
-            var met = Session.LastTable.Where(entry => !known.Contains(entry.Name)).ToArray();
+            var met = Session.LastTable.Where(entry => !known.Contains(entry.Wore)).ToArray();
             if (met.Length > 0)
             {
                 Rule(column, wide);
@@ -51,8 +174,8 @@ namespace Quamevel.Hokm
                 foreach (var entry in met)
                 {
                     var row = Row();
-                    row.AddChild(Cell(entry.Name, Small, Tiles.Ink, Look.Bold, wide * 0.45f, true));
-                    row.AddChild(Simple("be friends", Kind.Plain, () => wire.AddFriend(entry.Seat), wide * 0.2f, "plus", wire.TalkAsked));
+                    row.AddChild(Cell(entry.Wore, Small, Tiles.Ink, Look.Bold, wide * 0.45f, true));
+                    row.AddChild(Simple("be friends", Kind.Plain, () => wire.AskBySeat(entry.Seat), wide * 0.2f, "plus", wire.TalkAsked));
                     column.AddChild(row);
                 }
             }
@@ -64,7 +187,7 @@ namespace Quamevel.Hokm
                 {
                     var row = Row();
                     row.AddChild(Cell(mate.Handle, Small, Tiles.Ink, Look.Serif, wide * 0.45f, true));
-                    row.AddChild(Simple("take it back", Kind.Plain, () => wire.FriendDeed("forget", mate.AccountId), wide * 0.2f));
+                    row.AddChild(Simple("take it back", Kind.Plain, () => wire.FriendDeed("drop", mate.AccountId), wide * 0.2f));
                     column.AddChild(row);
                 }
             }
@@ -80,7 +203,7 @@ namespace Quamevel.Hokm
                 string text = Words.T(word);
                 var pill = Pill(text, wire.Hidden == hidden,
                     new Vector2(Look.Bold.GetStringSize(text, HorizontalAlignment.Left, -1, size).X + H * 0.07f, H * 0.055f),
-                    size, () => wire.HideSelf(hidden));
+                    size, () => wire.HideMe(hidden));
                 pill.SizeFlagsVertical = SizeFlags.ShrinkCenter;  // a table's row sizes to its tallest child
                 showRow.AddChild(pill);
             }
@@ -93,7 +216,7 @@ namespace Quamevel.Hokm
                 {
                     var row = Row();
                     row.AddChild(Cell(mate.Handle, Small, Tiles.InkSoft, Look.Serif, wide * 0.45f, true));
-                    row.AddChild(Simple("unblock", Kind.Plain, () => wire.Lift(mate.AccountId), wide * 0.18f));
+                    row.AddChild(Simple("unblock", Kind.Plain, () => wire.FriendDeed("unblock", mate.AccountId), wide * 0.18f));
                     column.AddChild(row);
                 }
             }
@@ -108,7 +231,7 @@ namespace Quamevel.Hokm
             column.AddChild(Label("next friend: a king's chest", Body, Tiles.Ink, Look.Bold, wide));
             // Only delivered invites get an open row. Those still waiting are listed by name
             // further down.
-            foreach ((bool delivered, long invite, DateTime _, string guest) in wire.InviteLinesSaid.Where(line => line.Delivered))
+            foreach ((bool delivered, long invite, DateTime _, string guest) in wire.InviteLinesSaid.Where(line => line.Item1))
             {
                 var row = Row();
                 var name = Cell(Words.T("an invite gift: {0}", guest), Small, Tiles.Ink, Look.Bold, wide * 0.5f, false);
@@ -126,7 +249,7 @@ namespace Quamevel.Hokm
                 column.AddChild(Label(Words.T("{0} came with your code · {1} reached Footman 2", Words.N(said), Words.N(reached)), Small, Tiles.Ink, Look.Serif, wide));
             }
             // Names invites that are not yet delivered.
-            var named = wire.InviteLinesSaid.Where(line => !line.Delivered).Select(line => line.Name).ToArray();
+            var named = wire.InviteLinesSaid.Where(line => !line.Item1).Select(line => line.Item4).ToArray();
             if (named.Length > 0)
             {
                 // A right-to-left language joins the names with its own comma.
@@ -155,7 +278,7 @@ namespace Quamevel.Hokm
             var offer = Kiosk.Arts(wire.Chests);
             // Uses the silver chest's art when the offer has one. Otherwise it falls back to the
             // second built-in art.
-            string art = offer.TryGetValue("silver", out var silver) ? silver.Chest : Kiosk.Art[1];
+            string art = offer.TryGetValue("silver", out var silver) ? silver.Art : Kiosk.Art[1];
             // the banner's coins corner, and centred on the play field
             var corner = new Rect2(W - Safe - H * 0.3f, H * 0.03f, H * 0.25f, H * 0.07f);
             var field = new Rect2(W / 2f - H * 0.06f, H / 2f - H * 0.06f, H * 0.12f, H * 0.12f);
@@ -226,7 +349,7 @@ namespace Quamevel.Hokm
                 // Copies the chat into its own local so the press handler and the painter each
                 // keep this row's chat.
                 var shown = chat;
-                row.Pressed += () => _chatOn = (shown.Pair, shown.Other, shown.Who());
+                row.Pressed += () => { _chatOn = (shown.Pair, shown.Other, shown.Name); Fresh(); };
                 var face = new Drawn { MouseFilter = MouseFilterEnum.Ignore, Size = row.CustomMinimumSize };
                 // Copies H and the font sizes into locals so the painter uses the sizes this row
                 // was built with.
@@ -237,20 +360,36 @@ namespace Quamevel.Hokm
                     on.DrawRect(new Rect2(H * 0.004f, H * 0.02f, size.X - H * 0.008f, size.Y - H * 0.04f), Tiles.Cobalt, false, 1f);
                     float tall = size.Y * 0.4f;
                     float inner = Words.Rtl ? H * 0.012f : H * 0.02f;
-                    var name = Look.Text(shown.Who(), new Rect2(inner, size.Y / 2f - tall, size.X - H * 0.16f, tall), small);
-                    // The name is always laid out left to right, even in a right-to-left language.
-                    name.LayoutDirection = Control.LayoutDirectionEnum.Ltr;
-                    on.DrawSymbol(Symbol.Person, new Vector2(inner + h * 0.01f, size.Y / 2f), h * 0.028f, Tiles.Cobalt, true, 2f);
+                    // The name is set in its own direction, whatever the language's.
+                    Write(on, Look.Bold, shown.Name, small, Tiles.Ink, inner + h * 0.05f, size.X - H * 0.16f - h * 0.05f,
+                        size.Y / 2f - tall * 0.1f, HorizontalAlignment.Left, true);
+                    DrawPerson(on, new Vector2(inner + h * 0.01f, size.Y / 2f), h * 0.028f, Tiles.Cobalt);
                     // A missing last message is drawn as an empty line.
-                    foreach (var item in Symbols.Note(on, new Rect2(inner + h * 0.018f, size.Y / 2f - tall, size.X - H * 0.16f - tall, size.Y * 0.8f), shown.Last ?? "", h * 0.026f, tiny)) name.DrawChild(item);
+                    Write(on, Look.Serif, shown.Last ?? "", tiny, Tiles.InkSoft, inner + h * 0.05f, size.X - H * 0.16f - h * 0.05f,
+                        size.Y / 2f + tall * 0.7f, HorizontalAlignment.Left, true);
                     // The play marker sits a little further in from the edge in a right-to-left
                     // language: 0.055 of H against 0.047.
                     on.DrawCircle(new Vector2(size.X - (Words.Rtl ? H * 0.055f : H * 0.047f), size.Y / 2f), h * 0.014f, Tiles.Cobalt);
-                    on.DrawSymbol(Symbol.Play, new Vector2(size.X - (Words.Rtl ? H * 0.055f : H * 0.047f), size.Y / 2f), h * 0.016f, Tiles.Gold, true, 2f);
+                    DrawPlay(on, new Vector2(size.X - (Words.Rtl ? H * 0.055f : H * 0.047f), size.Y / 2f), h * 0.016f, Tiles.Gold);
                 };
                 row.AddChild(face);
                 column.AddChild(row);
             }
+        }
+
+        /// <summary>A figure: a head over the curve of the shoulders, r across.</summary>
+        private static void DrawPerson(CanvasItem on, Vector2 centre, float r, Color ink)
+        {
+            on.DrawCircle(centre - new Vector2(0, r * 0.35f), r * 0.3f, ink, true, -1, true);
+            on.DrawArc(centre + new Vector2(0, r * 0.75f), r * 0.55f, Mathf.Pi, Mathf.Tau, 16, ink, 2f, true);
+        }
+
+        /// <summary>The play mark: a triangle pointing along the reading, r from its centre.</summary>
+        private static void DrawPlay(CanvasItem on, Vector2 centre, float r, Color ink)
+        {
+            float way = Words.Rtl ? -1f : 1f;
+            on.DrawColoredPolygon([centre + new Vector2(way * r, 0), centre + new Vector2(-way * r * 0.6f, -r * 0.85f),
+                centre + new Vector2(-way * r * 0.6f, r * 0.85f)], ink);
         }
 
         private void AddChat(WiredTable wire, Rect2 room, bool pair, long other, string name, bool sets, Action back)
@@ -304,7 +443,7 @@ namespace Quamevel.Hokm
                     thread.AddChild(Bubble(wire, note, pair, sets, wide));
                 // mark as read once per newest note this page shows, not every time
                 // the panel redraws
-                long newestShown = open.Notes.LastOrDefault(note => !note.Mine)?.Id ?? 0;
+                long newestShown = open.Notes.LastOrDefault(note => note.From != wire.MyAccount)?.Id ?? 0;
                 // Sends the read mark only when the newest note from the other side is newer than
                 // the last one marked. A redraw that shows the same notes sends nothing. Notes of
                 // your own never move the mark, and an empty thread leaves it at 0.
@@ -336,7 +475,7 @@ namespace Quamevel.Hokm
             field.FocusEntered += () => _chatFocused = true;
             field.FocusExited += () => _chatFocused = false;
             // Enter clears the stored draft before sending.
-            field.TextSubmitted += text => { _chatTyped = ""; wire.Say(pair, other, text); };
+            field.TextSubmitted += text => { _chatTyped = ""; wire.WriteChat(text); };
             AddChild(field);
             // Gives focus back after a redraw if the field had it, so typing goes on without a
             // click.
@@ -349,7 +488,7 @@ namespace Quamevel.Hokm
                 room.Size.X, trayHere - H * 0.01f), H, field,
                 picture => _chatTyped = field.Text, _emojiRolled, rolled => _emojiRolled = rolled));
             // Clears the stored draft and sends the field's current text.
-            var send2 = Simple("send", Kind.Main, () => { _chatTyped = ""; wire.Say(pair, other, field.Text); },
+            var send2 = Simple("send", Kind.Main, () => { _chatTyped = ""; wire.WriteChat(field.Text); },
                 button, "send", wire.TalkAsked, false, false);
             send2.Position = new Vector2(Words.Rtl ? strip.Position.X : strip.End.X - button,
                 strip.Position.Y + (send * 0.9f - send2.Size.Y) / 2f);
