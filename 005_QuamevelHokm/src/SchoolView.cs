@@ -107,23 +107,6 @@ public partial class SchoolView : Control
     /// <summary>شمارشِ بیکاری.</summary>
     private double _idle;
 
-    /// <summary>گام آموزش.</summary>
-    /// <param name="Line">گفتارِ آموزگار؛ «{0}» جای Args است.</param>
-    /// <param name="Args">چیزهایی که در گفتار می‌نشینند.</param>
-    /// <param name="Lay">چیدنِ میز برای این گام.</param>
-    /// <param name="Named">یافتنِ چیزی که گفتار نامش را برده.</param>
-    /// <param name="Carries">کارتی که می‌شود کشید.</param>
-    /// <param name="Tap">پاسخ به لمس.</param>
-    /// <param name="Between">کارت‌های میانِ دو کارت.</param>
-    private readonly record struct Step(
-        string Line,
-        object[]? Args = null,
-        Action? Lay = null,
-        Func<string, object?>? Named = null,
-        Func<CardSlot, bool>? Carries = null,
-        Func<Hit, Verdict>? Tap = null,
-        Func<CardSlot, CardSlot, IReadOnlyList<CardSlot>>? Between = null);
-
     /// <inheritdoc />
     public override void _Ready()
     {

@@ -259,7 +259,7 @@ public sealed partial class SoloTable : ITableSource
         new[] { ("four-aces", 4) },
     };
 
-    public IReadOnlyList<(string Action, int Global)> SealsOf(Seat seat) =>
+    public IReadOnlyList<(string, int)> SealsOf(Seat seat) =>
         // The sample mode dresses its own figures; otherwise only our own seat wears seals.
         Launch.Said.Contains("--badges-sample") ? SampleSeals[(int)seat]
         : InSchool || _who[(int)seat] is not null ? HonourLines.Bare
@@ -272,13 +272,13 @@ public sealed partial class SoloTable : ITableSource
     public IReadOnlyList<CardPlay> Flips => _game.Drawn?.Flips ?? Array.Empty<CardPlay>();
 
     /// <summary>The pair that changed seats, when one needed a second round.</summary>
-    public (Seat First, Seat Second)? Swapped => _game.Drawn?.Swap;
+    public (Seat, Seat)? Swapped => _game.Drawn?.Swap;
 
     /// <summary>Whose pack this is, for cutting it; rotates with the deal.</summary>
     public Seat PackHolder => _game.PackHolder;
 
     /// <summary>The cut the partner is asked for, when this table cuts.</summary>
-    public (Seat Partner, int? CutBy, double Idle)? TahBor => _cuts ? (Seats.Partner(_game.Deal.Hakem), _game.CutBy, CutSeconds) : null;
+    public (Seat, int?, double)? TahBor => _cuts ? (Seats.Partner(_game.Deal.Hakem), _game.CutBy, CutSeconds) : null;
 
     private readonly bool _cuts;
 

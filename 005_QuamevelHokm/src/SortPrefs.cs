@@ -62,7 +62,7 @@ public sealed record SortPrefs(
 	public List<Cards.Card> Sort(
 		IEnumerable<Cards.Card> hand,
 		Cards.Suit? trump,
-		Hokm.Core.Call call = Hokm.Core.Call.Null)
+		Hokm.Core.Call call = Hokm.Core.Call.Hokm)
 	{
 		var all = hand.ToList();
 

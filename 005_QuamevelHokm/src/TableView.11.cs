@@ -511,7 +511,6 @@ public partial class TableView : Godot.Control
         Flourishing().Taken(trick, best, number, taking, around, wait);
     }
 
-    bool Lost => _source is WiredTable { Dropped: true, OfTheHouse: true };
 
     public override void _UnhandledInput(InputEvent @event)
     {

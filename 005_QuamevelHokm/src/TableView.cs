@@ -45,7 +45,6 @@ public partial class TableView : Control
     private static bool _glanceRehearsed;
     private TableLife _life;
     private Drawn _ring;
-    private bool _looking;
     private GlassPane _glass;
     private bool _guideSpeaks;
     private string _guideNoted;
@@ -62,7 +61,6 @@ public partial class TableView : Control
     private Control _dress;
     private FromMyChair _fromMyChair;
 
-    private ITableSource _source;
     private TableLayout _layout;
     private Figure _partner;
 
@@ -132,12 +130,9 @@ public partial class TableView : Control
     private int _tick;
     private Vector2? _still;
     private Tween _shaking;
-    public const string GameIsOver = "that game is over";
     private const double AwayTooLong = 10;
-    private WiredTable _comeback;
 
     private const float SignJewel = 1.4f;
-    private const float SignWords = 0.58f;
     private Drawn _narasSign;
     private Control _narasTap;
     private NarasToldView _narasTold;
@@ -149,7 +144,6 @@ public partial class TableView : Control
     private Control _waiting;
     private Label _waitingTitle, _waitingLine;
     private Button _waitingOut;
-    private ColorRect _dim;
 
     private ulong _shovedAt;
     private double _clock;
@@ -160,21 +154,15 @@ public partial class TableView : Control
     private int _dealNumber;
     private bool _dealWaits;
     private (int, int, int) _shovedTo;
-    private double _sinceLetGo;
     private const int OnTheTable = 3;
     private const ulong ShoveEvery = 80;
     private Account _account;
     private PlayerCard _profile;
-    private bool _dialled, _afresh;
     private ulong _pausedAt;
-    private Choice _asking;
     private int _pilesUsBefore, _pilesThemBefore;
     private Button _pilesHome;
     private FlourishTrick _flourishes;
-    private Card? _flying, _lifted;
-    private Control _lost;
-    private static bool _rehearsed;
-    private double _hold;
+    private Card? _flying;
     private int _reachBrought;
     private CardSlot _reachStood;
     private int _reachLocked;

@@ -332,7 +332,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
 
     private static readonly TimeSpan Asleep = TimeSpan.FromSeconds(8);
 
-    private static readonly SeededRandom AutoCuts = new((ulong)Random.Shared.NextInt64());
+    private static readonly Quamevel.Cards.SeededRandom AutoCuts = new((ulong)Random.Shared.NextInt64());
 
     private static readonly bool LineAFrame = Launch.Said.Contains("--line-a-frame");
 

@@ -487,7 +487,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
 
     public int SmokeOf(Seat seat) => _mirror.Smokes[(int)seat];
 
-    public IReadOnlyList<(string Week, int Places)> SealsOf(Seat seat) => _mirror.Seals[(int)seat];
+    public IReadOnlyList<(string, int)> SealsOf(Seat seat) => _mirror.Seals[(int)seat];
 
     public IReadOnlyList<WornCard> FlourishesOf(Seat seat) => _mirror.Flourishes[(int)seat];
     /// <summary>The flips, if the beat was taken; nothing otherwise.</summary>
@@ -513,7 +513,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
     public Seat PackHolder => _mirror.PackHolder;
 
     /// <summary>The cut this seat is asked for, with what is left of it, if one is being asked.</summary>
-    public (Seat, int? Answered, double Left)? TahBor
+    public (Seat, int?, double)? TahBor
         => _mirror.TahBor is (var seat, var answered, _, var left)
             ? (seat, answered, left / 1000d)
             : null;

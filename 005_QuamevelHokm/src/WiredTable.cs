@@ -705,7 +705,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
         return false;
     }
 
-    public (int Seat, string Account, string Player)? HandoverAsked { get; private set; }
+    public (int, string, string)? HandoverAsked { get; private set; }
     public int HandoverVersion { get; private set; }
     public (string Here, string Took)? MovedTo { get; private set; }
 
