@@ -104,7 +104,7 @@ public static class CardThrow
             if (Mathf.Abs(Mathf.Abs(read) - Mathf.Pi) < 0.01f) read = angle < 0 ? -Mathf.Pi : Mathf.Pi;
             slot.Rotation = read;
             slot.FaceDown = true;
-            slot.Flip(duration * 0.42, up: true, delay: 0);
+            slot.Flip(duration * 0.42, turnUp: true, delay: 0);
         }
         Tween tween = owner.CreateTween();
         tween.TweenProperty(slot, "position", rest, duration).SetTrans(Tween.TransitionType.Quart).SetEase(Tween.EaseType.Out);

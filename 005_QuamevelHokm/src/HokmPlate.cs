@@ -12,7 +12,7 @@ namespace Quamevel.Hokm;
 public partial class HokmPlate : Control
 {
     public string Hakem { get; set; } = "";
-    public Call Round { get; set; } = Call.None;
+    public Call Round { get; set; } = Core.Call.Hokm;
     /// <summary>Pasur is played, and this board is carrying it rather than hokm.</summary>
     public bool Pasur { get; set; }
     public bool OnTiles { get; set; }
@@ -119,7 +119,7 @@ public partial class HokmPlate : Control
             var door = new Rect2(14, (Size.Y - 50) / 2f, 50, 50);
             var box = Look.PaperBox();
             DrawStyleBox(box, door);
-            DrawStyleBox(Look.Ring(Look.Gold, 1f), door);
+            DrawStyleBox(Look.Ring(Look.Gold, 1f, box.CornerRadiusTopLeft), door);
             float sign = door.End.X + 12;
             Look.DrawCaps(this, "hokm", new Vector2(sign, 26), 10, Look.BoneDim, HorizontalAlignment.Left);
             if (Trump is {} suit)
@@ -355,7 +355,7 @@ public partial class HokmPlate : Control
         else
         {
             int size = Mathf.RoundToInt(plate.Reach * scale.Y * 1.1f);
-            if (Round == Call.None)
+            if (Round == Core.Call.Hokm)
                 Centred(Look.Serif, "?", at, scale.X * WellRound, size, plate.Dark ? ink : Tiles.DayInkSoft);
             else
                 Centred(Look.Bold, NameOf(Round), at, scale.X * WellRound, Mathf.RoundToInt(size * 0.5f), plate.Dark ? ink : Tiles.DayInk);
@@ -691,7 +691,7 @@ public partial class HokmPlate : Control
             DoorView.DrawFourCards(this, new Vector2(at.X + room / 2, at.Y - size * 0.34f), size * 1.15f, Tiles.DayInk);
             return;
         }
-        if (Round == Call.None)
+        if (Round == Core.Call.Hokm)
         {
             DrawString(Look.Serif, at, "?", HorizontalAlignment.Center, room, size, ink);
             return;
@@ -708,9 +708,9 @@ public partial class HokmPlate : Control
     public Suit? Trump { get; set; }
 
     /// <summary>A round has been named, so it is the round and not a question asked.</summary>
-    private bool Named => Trump != null || Round != Call.None;
+    private bool Named => Trump != null || Round != Core.Call.Hokm;
 
-    public static string NameOf(Call call) => call switch { Call.Saras => Words.T("saras"), Call.Naras => Words.T("naras"), Call.TakNaras => Words.T("tak naras"), _ => "" };
+    public static string NameOf(Call call) => call switch { Core.Call.Saras => Words.T("saras"), Core.Call.Naras => Words.T("naras"), Core.Call.TakNaras => Words.T("tak naras"), _ => "" };
 
     private void DrawOnTile(Texture2D piece)
     {

@@ -13,7 +13,7 @@ public interface ICallingOff
 
     bool MayAskToCallOff { get; }
 
-    (Seat, IReadOnlyList<Seat>)? Calling { get; }
+    (Seat asker, IReadOnlyList<Seat> waiting)? Calling { get; }
 
     /// <summary>
     /// Null while that seat has not answered yet.

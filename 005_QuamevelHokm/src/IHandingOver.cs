@@ -2,7 +2,7 @@ namespace Quamevel.Hokm;
 
 public interface IHandingOver
 {
-    (int, string, string)? HandoverAsked { get; }
+    (int Seat, string Account, string Player)? HandoverAsked { get; }
 
     /// <summary>
     /// Changes with each new handover question, so a screen can tell one from the next.

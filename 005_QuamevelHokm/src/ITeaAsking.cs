@@ -13,7 +13,7 @@ public interface ITeaAsking
 
     bool MayAskForTea { get; }
 
-    (Seat, IReadOnlyList<Seat>)? Kettle { get; }
+    (Seat Asker, IReadOnlyList<Seat> Asked)? Kettle { get; }
 
     /// <summary>
     /// Null while that seat has not answered yet.

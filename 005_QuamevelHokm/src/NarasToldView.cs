@@ -99,11 +99,11 @@ public sealed partial class NarasToldView : Control
         // first no-hokm row.
         float leadAt = -1;
         IEnumerable<Call> no = _trump != null
-            ? Enumerable.Prepend(Calls.NoHokm, Call.Hokm)
+            ? Enumerable.Prepend(Calls.NoHokm, Core.Call.Hokm)
             : Calls.NoHokm;
         foreach (var call in no)
         {
-            if (call == Call.Hokm)
+            if (call == Core.Call.Hokm)
             {
                 // A hokm row carries a height of -1 so the loop that lays out hands skips it.
                 rows.Add((y, call, Words.T("hokm"), -1));
@@ -149,11 +149,11 @@ public sealed partial class NarasToldView : Control
             {
                 // The call now in play is drawn in red so it stands out from the others.
                 var ink = called == playing ? Tiles.RedInk : Tiles.Ink;
-                float at = called == Call.Hokm ? inset : nameAt;
-                float slot = called == Call.Hokm ? room : nameCol;
+                float at = called == Core.Call.Hokm ? inset : nameAt;
+                float slot = called == Core.Call.Hokm ? room : nameCol;
                 float next = 0;
                 // The hokm row shows an emblem only once a trump suit is known.
-                var tile = called == Call.Hokm
+                var tile = called == Core.Call.Hokm
                     ? (trump is Suit made ? Tiles.Jewel(made) : null)
                     : Tiles.Jewel(called);
                 if (tile is Texture2D mark)
@@ -167,7 +167,7 @@ public sealed partial class NarasToldView : Control
                 }
                 on.DrawString(Look.Bold, new Vector2(Words.Rtl ? at : at + next, rowY + name),
                     rowName, align, slot - next, name, ink);
-                if (called == Call.Hokm)
+                if (called == Core.Call.Hokm)
                 {
                     on.DrawMultilineString(Look.Serif, new Vector2(inset, rowY + name * 1.25f + small),
                         hokmSaid, align, room, small, -1, Tiles.InkSoft);
@@ -196,7 +196,7 @@ public sealed partial class NarasToldView : Control
             {
                 panel.AddChild(new CardSlot
                 {
-                    Card = new Card(Suit.Spade, pass),
+                    Card = new Card(Suit.Spades, pass),
                     Position = new Vector2(next, handY),
                     Size = cardSize,
                     MouseFilter = MouseFilterEnum.Ignore,

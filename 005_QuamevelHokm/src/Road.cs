@@ -140,11 +140,11 @@ public static class Road
         var advice = Coach.Review(view, Brains.Judge(), 0.2);
         return advice.Kind switch
         {
-            Quamevel.Hokm.Bots.AdviceKind.HokmTooEarly => Words.T("You played the {0} too early; the {1} was still out.", Words.Card(advice.Mine!.Value), Words.Card(advice.Higher!.Value)),
-            Quamevel.Hokm.Bots.AdviceKind.HokmOnToppedTrick => Words.T("You threw the {0} under the {1} already on the table; a small {2} would have done.", Words.Card(advice.Mine!.Value), Words.Card(advice.Higher!.Value), Words.Suit(advice.Suit!.Value)),
-            Quamevel.Hokm.Bots.AdviceKind.WastedHokmOnPartner => Words.T("You trumped a trick your partner already had. That hokm was wasted."),
-            Quamevel.Hokm.Bots.AdviceKind.TrumpedRatherThanFollow => Words.T("When you were out of {0} you didn't trump, and the trick went to them.", Words.Suit(advice.Suit!.Value)),
-            Quamevel.Hokm.Bots.AdviceKind.CouldNotHelp => Words.T("They had the cards this round, father."),
+            Quamevel.Hokm.Bots.AdviceKind.TooEarly => Words.T("You played the {0} too early; the {1} was still out.", Words.Card(advice.Mine!.Value), Words.Card(advice.Higher!.Value)),
+            Quamevel.Hokm.Bots.AdviceKind.OnTheTable => Words.T("You threw the {0} under the {1} already on the table; a small {2} would have done.", Words.Card(advice.Mine!.Value), Words.Card(advice.Higher!.Value), Words.Suit(advice.Suit!.Value)),
+            Quamevel.Hokm.Bots.AdviceKind.TrumpedPartner => Words.T("You trumped a trick your partner already had. That hokm was wasted."),
+            Quamevel.Hokm.Bots.AdviceKind.DidNotTrump => Words.T("When you were out of {0} you didn't trump, and the trick went to them.", Words.Suit(advice.Suit!.Value)),
+            Quamevel.Hokm.Bots.AdviceKind.TheirCards => Words.T("They had the cards this round, father."),
             _ => Words.T("You played that round well, father."),
         };
     }

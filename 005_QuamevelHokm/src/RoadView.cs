@@ -114,7 +114,7 @@ public partial class RoadView : Control
 
     private void Start(SeatView view)
     {
-        if (view.Phase == DealPhase.HakemChoice || view.Hand.Count == 0)
+        if (view.Phase == DealPhase.NamingTrump || view.Hand.Count == 0)
             return;
         _started = true;
         if (Session.TellsTheStory && Road.StartChapter(_game) is { } open)

@@ -35,7 +35,7 @@ public sealed class SampleCalling : ICallingOff
     /// <summary>
     /// The flag mode has no call running, so only the ask button shows.
     /// </summary>
-    public (Core.Seat, IReadOnlyList<Core.Seat>)? Calling
+    public (Core.Seat asker, IReadOnlyList<Core.Seat> waiting)? Calling
         => _mode == "flag" ? null
         : Answering ? (Core.Seats.Partner(Me), new[] { Me, Core.Seats.Next(Me, Direction) })
         : (Me, new[] { Core.Seats.Partner(Me), Core.Seats.Next(Me, Direction) });

@@ -19,7 +19,7 @@ public sealed class SampleHandover : IHandingOver
         HandoverAsked = (1, parts.Length > 0 ? parts[0] : "phone", parts.Length > 1 ? parts[1] : string.Empty);
     }
 
-    public (int, string, string)? HandoverAsked { get; private set; }
+    public (int Seat, string Account, string Player)? HandoverAsked { get; private set; }
     public int HandoverVersion { get; private set; }
 
     public void AnswerHandover(string answer)

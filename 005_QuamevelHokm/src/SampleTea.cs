@@ -25,7 +25,7 @@ public sealed class SampleTea : ITeaAsking
     /// </summary>
     public int MyGlasses => _mode == "drunk" ? 0 : 1;
     public bool MayAskForTea => _mode is not ("ask" or "answer" or "drunk");
-    public (Seat, IReadOnlyList<Seat>)? Kettle => _mode switch
+    public (Seat Asker, IReadOnlyList<Seat> Asked)? Kettle => _mode switch
     {
         "ask" => (Me, Seats.All.Where(seat => seat != Me).ToArray()),
         "answer" => (Seats.Partner(Me), Seats.All.Where(seat => seat != Seats.Partner(Me)).ToArray()),

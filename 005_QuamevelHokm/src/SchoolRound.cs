@@ -141,7 +141,7 @@ public partial class SchoolRound : Control
     {
         _modal = shown;
         if (shown.seal) Sound.Play("school-seal");
-        SchoolVoice.Say(shown.text);
+        SchoolVoice.Say(shown.text, []);
         _idle = 0;
         _idleFor = 7;
 
@@ -299,10 +299,10 @@ public partial class SchoolRound : Control
         float inner = pad * 0.8f;
         float y = rect.Position.Y + inner;
         DrawString(Look.Bold, new Vector2(rect.Position.X + inner, y + pad * 0.8f), Words.T(School.Speaker),
-            Words.Along(), rect.Size.X - inner * 2, Mathf.RoundToInt(pad * 0.8f), Tiles.RedInk);
+            Words.Along(HorizontalAlignment.Left), rect.Size.X - inner * 2, Mathf.RoundToInt(pad * 0.8f), Tiles.RedInk);
         y += pad * 1.1f;
         SchoolVoice.DrawSaid(this, Look.Serif, new Vector2(rect.Position.X + inner, y + pad * 0.9f), text,
-            Words.Along(), rect.Size.X - inner * 2, pad, Tiles.Ink);
+            Words.Along(HorizontalAlignment.Left), rect.Size.X - inner * 2, pad, Tiles.Ink);
         if (shown.seal)
         {
             var center = new Vector2(rect.GetCenter().X, y + lines.Y + pad * 0.8f + seal);

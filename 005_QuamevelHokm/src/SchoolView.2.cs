@@ -259,7 +259,7 @@ public partial class SchoolView : Control
             on.DrawTextureRect(mark, new Rect2(at - new Vector2(wide, drawn)/2, wide, drawn), false);
             return;
         }
-        SuitArt.Draw(on, suit, at, radius, suit is QuamevelCards.Suit.Heart or QuamevelCards.Suit.Diamond ? Tiles.RankRed : Tiles.RankBlack, false);
+        SuitArt.Draw(on, suit, at, radius, suit is QuamevelCards.Suit.Hearts or QuamevelCards.Suit.Diamonds ? Tiles.RankRed : Tiles.RankBlack, false);
     }
 
     private static void PaintSpot(CanvasItem on, Rect2 where)

@@ -12,16 +12,16 @@ public partial class SchoolView : Control
 	enum Verdict { Keep, Wrong, Done }
 
 	/// <summary>Which card takes the trick, then which of your trumps takes it.</summary>
-	sealed partial class aoa
+	sealed partial class HokmLesson
 	{
 		/// <summary>An Ace of the led suit, more of that suit, and one or two small trumps, led from a random seat.</summary>
 		internal void DealTrick()
 		{
-			iiu.Clear();
-			iiu.ShowHokm(trump);
+			view.Clear();
+			view.ShowHokm(trump);
 
-			var led = plain[iiu._dice.Next(3)];
-			var hand = iiu.Shuffled(AllCards());
+			var led = plain[view._dice.Next(3)];
+			var hand = view.Shuffled(AllCards());
 
 			int trumps = who == 1 ? 2 : 1;
 			// The Ace always leads; with one trump there are two more of the led suit, with two
@@ -32,14 +32,14 @@ public partial class SchoolView : Control
 				.ToList();
 			// Only the followers are shuffled, so cards[0] stays the led Ace and the winning trump
 			// can sit in any later seat.
-			var rest = iiu.Shuffled(cards.Skip(1).ToList());
+			var rest = view.Shuffled(cards.Skip(1).ToList());
 			cards = new[] { cards[0] }.Concat(rest).ToList();
 
 			// Seats are filled in play order starting at a random seat, wrapping past 3 back to 0;
 			// the Ace lands in the first seat.
-			var first = iiu._dice.Next(4);
+			var first = view._dice.Next(4);
 			for (int i = 0; i < 4; i++)
-				trick[(first + i) % 4] = iiu.Played((first + i) % 4, cards[i], i * 0.12);
+				trick[(first + i) % 4] = view.Played((first + i) % 4, cards[i], i * 0.12);
 		}
 
 		internal Verdict PickWinner(Hit hit)
@@ -53,45 +53,45 @@ public partial class SchoolView : Control
 			var led = trick.Where(slot => slot.Card.Suit != trump).Select(slot => slot.Card.Suit).First();
 			// With no call in force, the strongest card by TrickRules wins; a small trump beats
 			// the led Ace.
-			var best = trick.MaxBy(slot => TrickRules.Strength(slot.Card, led, trump, Call.None))!;
+			var best = trick.MaxBy(slot => TrickRules.Strength(slot.Card, led, trump, Core.Call.Hokm))!;
 
 			if (chosen != best)
 			{
 				// Picking the other trump means the learner saw the trump but chose the smaller
 				// one, so the hint is about comparing trumps.
 				if (chosen.Card.Suit == trump)
-					iiu.Wrong(chosen, "If two people play a hokm, the bigger hokm wins.");
+					view.Wrong(chosen, "If two people play a hokm, the bigger hokm wins.");
 				else
-					iiu.Wrong(chosen, "That little {0} is a hokm, so it beats the {1}.",
+					view.Wrong(chosen, "That little {0} is a hokm, so it beats the {1}.",
 						Words.Card(best.Card), Words.Card(chosen.Card));
 				return Verdict.Wrong;
 			}
 
-			iiu.Right(chosen);
+			view.Right(chosen);
 			// The first trick has one trump, the second two; after the second the drill ends.
 			if (++who >= 3)
 				return Verdict.Done;
-			iiu.Later(DealTrick, 0.9);
+			view.Later(DealTrick, 0.9);
 			return Verdict.Keep;
 		}
 
 		/// <summary>Three of the led suit on the table (the last one a trump on the second round), and two trumps in your hand.</summary>
 		internal void DealTable()
 		{
-			iiu.Clear();
-			iiu.ShowHokm(trump);
+			view.Clear();
+			view.ShowHokm(trump);
 
-			ledNow = plain[iiu._dice.Next(3)];
+			ledNow = plain[view._dice.Next(3)];
 			var other = plain.First(suit => suit != ledNow);
 
-			var three = iiu.Shuffled(AllCards()).Where(card => card.Suit == ledNow).Take(3)
+			var three = view.Shuffled(AllCards()).Where(card => card.Suit == ledNow).Take(3)
 				.OrderBy(card => card.Rank).ToList();
 			// Seats 1 to 3 play the middle, lowest, then highest card; on the second deal the
 			// highest is replaced by the Four of trumps.
 			var cards = new[] { three[1], three[0], take == 1 ? new Card(trump, Rank.Four) : three[2] };
 			table = new();
 			for (int i = 0; i < 3; i++)
-				table.Add(iiu.Played(1 + i, cards[i], i * 0.3));
+				table.Add(view.Played(1 + i, cards[i], i * 0.3));
 
 			// On the second deal the small trump is the Two, below the Four already on the table,
 			// so only the Jack can take the trick.
@@ -102,9 +102,9 @@ public partial class SchoolView : Control
 				new(other, Rank.Ace),
 				new(other, Rank.Seven),
 			};
-			mine = iiu.Hand(five.OrderBy(card => card.Ordinal).ToList());
+			mine = view.Hand(five.OrderBy(card => card.Ordinal).ToList());
 			// The current step's text gets the led suit's name as its argument.
-			iiu._steps[iiu._at].Args = [Words.Suit(ledNow)];
+			view._steps[view._at].Args = [Words.Suit(ledNow)];
 		}
 
 		/// <summary>
@@ -121,26 +121,26 @@ public partial class SchoolView : Control
 
 			if (slot.Card.Suit != trump)
 			{
-				iiu.Wrong(slot, "That one can't take it. Play a hokm.");
+				view.Wrong(slot, "That one can't take it. Play a hokm.");
 				return Verdict.Wrong;
 			}
 
 			// The chosen trump must beat everything already played, including a trump laid on the
 			// table.
 			var mightWin = table.Select(played => played.Card).Append(slot.Card).ToList();
-			if (mightWin.MaxBy(card => TrickRules.Strength(card, ledNow, trump, Call.None)) != slot.Card)
+			if (mightWin.MaxBy(card => TrickRules.Strength(card, ledNow, trump, Core.Call.Hokm)) != slot.Card)
 			{
-				iiu.Wrong(slot, "If two people play a hokm, the bigger hokm wins.");
+				view.Wrong(slot, "If two people play a hokm, the bigger hokm wins.");
 				return Verdict.Wrong;
 			}
 
 			mine.Remove(slot);
-			iiu.Fly(slot, iiu._layout.TrickCard(0).Position);
-			iiu.Right(slot);
+			view.Fly(slot, view._layout.TrickCard(0).Position);
+			view.Right(slot);
 			// Two tables are dealt; the second is the one with a trump already played.
 			if (++take >= 2)
 				return Verdict.Done;
-			iiu.Later(DealTable, 0.9);
+			view.Later(DealTable, 0.9);
 			return Verdict.Keep;
 		}
 	}

@@ -183,10 +183,10 @@ public static class SchoolVoice
         Kept? kept = null;
         string folder = VoicePacks.FolderOf(code);
         string index = folder + "/said.json";
-        if (FileAccess.FileExists(index))
+        if (Godot.FileAccess.FileExists(index))
         {
             kept = new() { Root = folder };
-            using JsonDocument said = JsonDocument.Parse(FileAccess.GetFileAsString(index));
+            using JsonDocument said = JsonDocument.Parse(Godot.FileAccess.GetFileAsString(index));
             if (said.RootElement.TryGetProperty("lines", out JsonElement lines))
                 foreach (JsonProperty n in lines.EnumerateObject())
                     kept.Lines[n.Name] = n.Value.GetString() ?? "";

@@ -54,7 +54,7 @@ public partial class ScoreSheet : Control
         void Block(string who, float y, int hands, int taken)
         {
             DrawString(Look.Serif, new Vector2(14, y + 1), Words.T(who),
-                size: 17, modulateColor: Look.Ink);
+                fontSize: 17, modulate: Look.Ink);
             // One dot per round up to ToWin; hands beyond ToWin draw no extra dots, and ToWin of
             // zero draws none.
             for (int i = 0; i < ToWin; i++)
@@ -142,7 +142,7 @@ public partial class ScoreSheet : Control
         // The baseline sits about a third of the font size below the centre, so the line appears
         // vertically centred.
         DrawString(font, new Vector2(centre.X - m.X / 2, centre.Y + size * 0.34f), text,
-            size: size, modulateColor: colour);
+            fontSize: size, modulate: colour);
     }
 
     /// <summary>

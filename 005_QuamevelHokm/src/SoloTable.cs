@@ -27,6 +27,42 @@ public sealed partial class SoloTable : ITableSource
     private readonly ulong _seed;
 
     /// <summary>
+    /// A table dealt from the seed: the player at South and three bots; School plays its short
+    /// rules and never cuts, a road deck sits the road's bots.
+    /// </summary>
+    public SoloTable(ulong seed, bool inSchool)
+    {
+        _seed = seed;
+        InSchool = inSchool;
+        Me = Seat.South;
+        _game = new HokmGame(inSchool ? School.Rules : HokmRules.Standard, new SeededRandom(seed));
+        _who = Seats.All.Select((seat, i) => seat == Me ? null : BotNames[i - 1]).ToArray();
+        _table = new AutoTable(_game, Seats.All
+            .Select(seat => seat == Me ? null : Road.GameOf(seed) > 0 ? Brains.Road() : Brains.Table()).ToArray());
+        _cuts = !inSchool && _game.Rules.TahBor;
+    }
+
+    private static readonly string[] BotNames = { "Bolt", "Gear", "Chip" };
+
+    /// <summary>
+    /// Makes a move and holds a trick it finished on screen for a while; the move that wins the
+    /// game leaves the last deal waiting on our tap.
+    /// </summary>
+    private void Take(Action move)
+    {
+        var deal = _game.Deal;
+        var done = deal.CompletedTricks.Count;
+        move();
+        if (deal.CompletedTricks.Count > done)
+        {
+            _held = deal.CompletedTricks[^1].Plays;
+            _hold = Pace.TrickShown;
+        }
+        if (_game.Winner is not null) _awaitingTap = true;
+        Version++;
+    }
+
+    /// <summary>
     /// Rebuilds a table from the kept string "seed|move,move,...": deals again from the same seed,
     /// then replays each move through the same checks live play uses. Returns null when the string
     /// is empty, has no seed before the bar, or the seed is not a number.
@@ -167,7 +203,7 @@ public sealed partial class SoloTable : ITableSource
     /// cutting never count as our turn.
     /// </summary>
     private bool MyTurn =>
-        _game.Winner is null && _game.Deal.Phase == DealPhase.InProgress && _game.Deal.Turn == Me;
+        _game.Winner is null && _game.Deal.Phase == DealPhase.Playing && _game.Deal.Turn == Me;
 
     /// <summary>
     /// False while a run we led still has cards to follow, because Update plays those on its own.
@@ -413,7 +449,7 @@ public sealed partial class SoloTable : ITableSource
         var before = _game.Deal;
         // A middle lying while it is not our partner's turn to take it is taken by that partner
         // after MiddleReach seconds, 1.2 seconds, unless TakeMiddle refuses.
-        if (before.MiddleLying && before.Phase == DealPhase.InProgress && Seats.Partner(before.Hakem) != Me)
+        if (before.MiddleLying && before.Phase == DealPhase.Playing && Seats.Partner(before.Hakem) != Me)
         {
             _middleWait += seconds;
             if (_middleWait >= MiddleReach && _game.TakeMiddle(Seats.Partner(before.Hakem)))
@@ -432,7 +468,7 @@ public sealed partial class SoloTable : ITableSource
             _held = Array.Empty<CardPlay>();
             Version++;
         }
-        if (_game.Winner is null && _game.Deal.Phase is DealPhase.NamingTrump or DealPhase.InProgress)
+        if (_game.Winner is null && _game.Deal.Phase is DealPhase.NamingTrump or DealPhase.Playing)
         {
             _clockRunning = true;
             _turnSoFar += seconds;
@@ -445,7 +481,7 @@ public sealed partial class SoloTable : ITableSource
             return;
         }
         var deal = _game.Deal;
-        if (deal.Phase == DealPhase.HandComplete)
+        if (deal.Phase == DealPhase.Finished)
         {
             if (!_showingResult)
             {
@@ -643,7 +679,7 @@ public sealed partial class SoloTable : ITableSource
     /// <summary>A hand the hakem declines a hokm for, when the rules for it are on.</summary>
     public void CallNoHokm(Call call)
     {
-        if (!WaitingOnMyHokm || !View.CanCallNaras || call == Call.None) return;
+        if (!WaitingOnMyHokm || !View.CanCallNaras || call == Call.Hokm) return;
         MineInTime();
         _game.NameCall(Me, call);
         _pause = Pace.BotThinks();
@@ -657,9 +693,9 @@ public sealed partial class SoloTable : ITableSource
     {
         // A call given at startup stands in for the brain's own.
         int at = Array.IndexOf(Launch.Said, "--call");
-        Call past = at >= 0 && at + 1 < Launch.Said.Length && Lines.ReadCall(Launch.Said[at + 1], out var said) ? said : Call.None;
-        var call = View.CanCallNaras ? past != Call.None ? past : brain.ChooseCall(View) : Call.None;
-        if (call != Call.None) CallNoHokm(call);
+        Call past = at >= 0 && at + 1 < Launch.Said.Length && Lines.ReadCall(Launch.Said[at + 1], out var said) ? said : Call.Hokm;
+        var call = View.CanCallNaras ? past != Call.Hokm ? past : brain.ChooseCall(View) : Call.Hokm;
+        if (call != Call.Hokm) CallNoHokm(call);
         else if (View.CanCallMiddle && brain.CallsMiddle(View)) CallMiddle();
         else NameHokm(brain.ChooseTrump(View));
     }

@@ -58,7 +58,7 @@ public partial class TableView : Control
 			plate.IsHakem = !waiting && !_hidingHakem && view.Hakem == seatKey;
 			plate.IsTurn = !waiting && !_source.GameOver && _source.HandJustOver is null
 				&& view.Turn == seatKey
-				&& view.Phase is DealPhase.NeedData or DealPhase.NeedHokm;
+				&& view.Phase is DealPhase.Playing or DealPhase.NamingTrump;
 			// My own plate shows only while waiting; after that the cloth case below decides it.
 			plate.Visible = seatKey != view.Me || waiting;
 			plate.OnTiles = TableLayout.Tiles;
@@ -136,9 +136,9 @@ public partial class TableView : Control
 		var turnName = _source.NameOf(view.Turn);
 		if (turnName is not null && view.Turn != view.Me)
 		{
-			if (view.Phase == DealPhase.NeedData)
+			if (view.Phase == DealPhase.Playing)
 				return Words.T("{0} is thinking", turnName);
-			if (view.Phase == DealPhase.NeedHokm && view.Hakem == view.Turn)
+			if (view.Phase == DealPhase.NamingTrump && view.Hakem == view.Turn)
 				return Words.T("{0} is naming the hokm", turnName);
 		}
 

@@ -241,7 +241,7 @@ public partial class TableView : Godot.Control
         // timed.
         bool ticking = spent >= 0 && !_dealing && !_ceremony.Running && _source.OnTable.Count < 4
             && _source.HandJustOver == null && !_source.GameOver
-            && view.Phase is DealPhase.Trumping or DealPhase.Playing;
+            && view.Phase is DealPhase.NamingTrump or DealPhase.Playing;
         foreach (Seat seat in Seats.All)
         {
             SeatPlate plate = _plates[(int)seat];
@@ -372,7 +372,7 @@ public partial class TableView : Godot.Control
             {
                 Thing = thing, Middle = middle, HandTop = _layout.MyCard(0, 13).Position.Y - 12f,
                 MyTurn = () => _source.View.Turn == _source.View.Me
-                    && _source.View.Phase is DealPhase.Trumping or DealPhase.Playing,
+                    && _source.View.Phase is DealPhase.NamingTrump or DealPhase.Playing,
                 Thump = ShakeScreen, Size = new Vector2(_layout.Width, _layout.Height),
             });
             return;

@@ -60,7 +60,7 @@ public partial class TableView : Control
     private int _flipsShown = -1;
     private int _dealtAt = -1;
     private string _dressed = "tile";
-    private readonly List<(Seat, Card?, double, bool)> _launches = new();
+    private readonly List<(Seat seat, Card? card, double at, bool middle)> _launches = new();
     private readonly List<Card> _order = new();
     private readonly List<Card> _seenMine = new();
     private readonly int[] _shown = new int[4];

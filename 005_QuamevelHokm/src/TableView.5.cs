@@ -200,7 +200,7 @@ namespace Quamevel.Hokm
 				var writ = Look.Gold;
 				writ.A = 0.92f;
 				on.DrawString(Look.Serif, new Vector2(4f, size.Y + 16f),
-					_source.Naras == Suit.Spade ? Words.T("NARAS - SPADE") : Words.T("NARAS - CLUB"),
+					_source.Naras == Suit.Spades ? Words.T("NARAS - SPADE") : Words.T("NARAS - CLUB"),
 					HorizontalAlignment.Left, -1f, 20, writ);
 			};
 			_over.AddChild(_narasSign);
@@ -508,7 +508,7 @@ namespace Quamevel.Hokm
 			panel.Paint = (on, size) => on.DrawStyleBox(Look.Plate(false, 14), new Rect2(Vector2.Zero, size));
 			panel.AddChild(Look.Text("name the hokm", new Rect2(0, 18, 480, 34), 27, Look.GoldBright, HorizontalAlignment.Center, VerticalAlignment.Top));
 			panel.AddChild(Look.Text("you are hakem this round. these are your first five.", new Rect2(0, 52, 480, 24), 16, Look.BoneDim, HorizontalAlignment.Center, VerticalAlignment.Top));
-			Suit[] suits = { Suit.Spade, Suit.Heart, Suit.Diamond, Suit.Club };
+			Suit[] suits = { Suit.Spades, Suit.Hearts, Suit.Diamonds, Suit.Clubs };
 			for (int i = 0; i < suits.Length; i++)
 			{
 				var suit = suits[i];

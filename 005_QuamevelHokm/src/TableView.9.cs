@@ -339,10 +339,10 @@ public partial class TableView : Control
             _opened = true;
             return false;
         }
-        var tahBor = view.Phase != DealPhase.Bargaining ? null : _source.TahBor;
+        var tahBor = view.Phase != DealPhase.NamingTrump ? null : _source.TahBor;
         // A new deal in bargaining, seen by the score total changing, reopens the deal so the next
         // steps can animate it.
-        if (total != _dealtAt && view.Phase == DealPhase.Bargaining)
+        if (total != _dealtAt && view.Phase == DealPhase.NamingTrump)
         {
             if (view.Hand.Count > 0 || tahBor != null)
             {

@@ -102,7 +102,7 @@ public static class Throwables
 		// the file itself in a project run from the source.
 		if (ResourceLoader.Exists(path)) return GD.Load<Texture2D>(path);
 		// Neither packed nor on disk: no picture, and the table's card stands in.
-		if (!FileAccess.FileExists(path)) return null;
+		if (!Godot.FileAccess.FileExists(path)) return null;
 		var image = Image.LoadFromFile(ProjectSettings.GlobalizePath(path));
 		if (image is null || image.IsEmpty()) return null;
 		// Mipmaps keep the picture smooth when it is drawn much smaller than its file.

@@ -54,7 +54,7 @@ public partial class Toss : Control {
     var aside = _side * _dice.RandfRange(-0.2f, 0.2f) * edge;
     // Volleys and strikers hit the card itself, only half as far aside; the rest stop short of its
     // front edge by Spring units plus the edge depth.
-    _hit = _flight is Flight.Volley or Flight.Striker
+    _hit = _flight is Flight.Burst or Flight.Striker
       ? Target + aside * 0.5f
       : Target - _toward * (front + Unit * Spring) + aside;
     _stop = Target - _toward * (front + Unit * 0.5f) + _side * _dice.RandfRange(-0.3f, 0.3f) * edge;
@@ -150,7 +150,7 @@ public partial class Toss : Control {
         break;
       default:
         _height = _drop * (1 - s * s);
-        _turn = _flight == Flight.Volley ? _spin * Mathf.Pi * s : 0;
+        _turn = _flight == Flight.Burst ? _spin * Mathf.Pi * s : 0;
         break;
     }
   }
@@ -166,7 +166,7 @@ public partial class Toss : Control {
     }
     // A parabola 4s(1-s) peaks at _hopHeight halfway, at s = 0.5.
     _height = _hopHeight * 4 * s * (1 - s);
-    if (_flight == Flight.Volley) _turn = _spin * Mathf.Pi * (1 + 0.25f * s);
+    if (_flight == Flight.Burst) _turn = _spin * Mathf.Pi * (1 + 0.25f * s);
     // The push-off squash is strongest at the start, 22 percent wide and short, and gone by s =
     // 0.3.
     var push = Mathf.Clamp(1 - s / 0.3f, 0f, 1f) * 0.22f;
@@ -262,7 +262,7 @@ public partial class Toss : Control {
       DrawCircle(Vector2.Zero, shadow, new Color(0, 0, 0, 0.3f / (1 + 0.8f * _height)));
       var side = "top";
       var scale = _squash * (1 + 0.35f * _height);
-      if (_flight == Flight.Volley && Throwables.Art(Thing, "mark") != null) {
+      if (_flight == Flight.Burst && Throwables.Art(Thing, "mark") != null) {
         // Cosine of the turn-over picks the face: top while positive, mark when turned away.
         var facing = Mathf.Cos(_over);
         side = facing >= 0 ? "top" : "mark";

@@ -624,7 +624,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
 
     Quamevel.Hokm.Core.Seat ITeaAsking.Me => Me;
 
-    public (Quamevel.Hokm.Core.Seat, IReadOnlyList<Quamevel.Hokm.Core.Seat>)? Kettle =>
+    public (Quamevel.Hokm.Core.Seat Asker, IReadOnlyList<Quamevel.Hokm.Core.Seat> Asked)? Kettle =>
         _mirror.Kettle is (var asker, _, var mine) ? (asker, mine) : null;
 
     public bool? TeaAnswer(Quamevel.Hokm.Core.Seat seat) => _mirror.TeaAnswer(seat);

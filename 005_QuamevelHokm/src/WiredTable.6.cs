@@ -432,11 +432,11 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
     /// unfinished, and both the server's turn and the mirror point at us during play.
     /// </summary>
     public bool WaitingOnMyCard => !_answered && !Dropped && _mirror.Me is not null
-        && _mirror.Winner is null && _turnOf == _mirror.Me && _mirror.Phase == DealPhase.Play && _mirror.Turn == _mirror.Me
+        && _mirror.Winner is null && _turnOf == _mirror.Me && _mirror.Phase == DealPhase.Playing && _mirror.Turn == _mirror.Me
         // A sun the house is asking about belongs to its window, not the play button.
         && _mirror.Early is null && _runAsked is null && _mirror.MyRunNext is null;
     public bool WaitingOnMyHokm => !_answered && !Dropped && _mirror.Me is not null
-        && _mirror.Winner is null && _turnOf == _mirror.Me && _mirror.Phase == DealPhase.Declare
+        && _mirror.Winner is null && _turnOf == _mirror.Me && _mirror.Phase == DealPhase.NamingTrump
         && _mirror.Hakem == _mirror.Me;
     /// <summary>True when our line broke in the middle of a sitting that has not moved elsewhere.</summary>
     public bool Dropped => _cord?.Broke is not null && _mirror.Me is not null

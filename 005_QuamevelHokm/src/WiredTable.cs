@@ -304,7 +304,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
         && _callAskedInHand != _mirror.HandsPlayed;
 
     /// <summary>The vote that runs: who asked, and who is asked.</summary>
-    public (Seat, IReadOnlyList<Seat>)? Calling =>
+    public (Seat asker, IReadOnlyList<Seat> waiting)? Calling =>
         _mirror.Calling is { } calling ? (calling.Item1, calling.Item3) : null;
 
     public bool? CallAnswer(Seat seat) => _mirror.CallAnswer(seat);
@@ -705,7 +705,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
         return false;
     }
 
-    public (int, string, string)? HandoverAsked { get; private set; }
+    public (int Seat, string Account, string Player)? HandoverAsked { get; private set; }
     public int HandoverVersion { get; private set; }
     public (string Here, string Took)? MovedTo { get; private set; }
 
