@@ -128,6 +128,23 @@ public partial class SeatPlate : Control
     /// <summary>The whole second the ring shows -- the live one, or the spoken one.</summary>
     private int ShownSeconds => ClockSaid > 0 ? Mathf.CeilToInt(ClockSaid * 30) : ClockSeconds;
 
+    /// <summary>The timer's ring: an arc round the seat's oval for the share of the turn still
+    /// left, from the top, red once the turn hurries.</summary>
+    private void DrawClock(Vector2 centre, Vector2 radii, float size, float left, float? thickness = null)
+    {
+        var width = thickness ?? Mathf.Max(2f, size * 0.04f);
+        var colour = ShownSeconds <= BlinkHurries ? new Color("ff4a2a") : Look.GoldBright;
+        const int Steps = 64;
+        var sweep = Mathf.Tau * Mathf.Clamp(left, 0f, 1f);
+        var points = new Vector2[Steps + 1];
+        for (var i = 0; i <= Steps; i++)
+        {
+            var angle = -Mathf.Pi / 2 + sweep * i / Steps;
+            points[i] = centre + new Vector2(Mathf.Cos(angle) * radii.X, Mathf.Sin(angle) * radii.Y);
+        }
+        DrawPolyline(points, colour, width, true);
+    }
+
     public bool IsEmpty { get; set; }
     public Texture2D? Avatar { get; set; }
     public IReadOnlyList<(string, int)> Seals { get; set; } = Array.Empty<(string, int)>();
