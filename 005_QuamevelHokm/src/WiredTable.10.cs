@@ -325,7 +325,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
                 foreach (Mood heardMood in _moodsHeard)
                 {
                     Mood still = heardMood;
-                    still.Still = true;
+                    still = still with { Still = true };
                     _moods.Enqueue(still);
                 }
                 foreach (Arranged heardPile in _pilesHeard) _arranged.Enqueue(heardPile);
@@ -426,7 +426,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
                 ShopVersion++;
                 break;
             case "gifted":
-                if (!Line.IsGifted(line, out string theirs, out string opened, out long spendKopecks, out string[] ids))
+                if (!Line.IsGifted(line, out long theirs, out string opened, out long spendKopecks, out string[] ids))
                     break;
                 LastSpill = new Spilled(opened, spendKopecks, ids);
                 Session.GivenChests = Session.GivenChests.Where(gift => gift.Id != theirs).ToArray();
@@ -472,7 +472,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
                     }
                     else _justBought = boughtId;
                 }
-                else if (!_watched.Contains(boughtId) && _unwatched.All(unwatched => unwatched.Id != boughtId))
+                else if (!_watched.Contains(boughtId) && _unwatched.All(unwatched => unwatched.Reference != boughtId))
                     _unwatched.Add(new Unwatched(boughtId, boughtMark, boughtAt, boughtLimbs));
                 ShopVersion++;
                 break;
@@ -488,7 +488,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
                     Sold full = _goods[goodAt];
                     // Sold is copied out, changed and written back, since changing the copy alone
                     // would not update the list entry.
-                    if (full.Id == gotId) { full.Mine = true; _goods[goodAt] = full; }
+                    if (full.Id == gotId) { full = full with { Mine = true }; _goods[goodAt] = full; }
                 }
                 bool isFace = _goods.Any(good => good.Kind == "face") || FaceArt.IsWorld(gotId) && FaceArt.Of(gotId) != null;
                 if (isFace) Session.OwnFace(gotId, true);
@@ -516,7 +516,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
                 _moreTrouble = Plain(noMore);
                 break;
             case "sale":
-                if (!Line.IsSale(line, out string id, out string kind, out long priceKopeck, out long priceWat,
+                if (!Line.IsSale(line, out string id, out string kind, out long priceKopeck, out int priceWat,
                                  out bool mine, out string opens))
                     break;
                 _goods.Add(new Sold(id, kind, opens, priceKopeck, priceWat, mine));

@@ -481,14 +481,14 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
                 if (!TalkLines.IsAsked(line, out var patoq, out var handle2)) return false;
                 // An ask from an account already listed is not added twice, but the toast still
                 // shows.
-                if (AsksIn.All(mate => mate.Account != patoq))
+                if (AsksIn.All(mate => mate.AccountId != patoq))
                     AsksIn.Insert(0, new MateSaid(patoq, handle2, "away", "-", DateTime.UtcNow));
                 TalkNews = Words.T("{0} asked to be your friend", handle2);
                 Counted();
                 return true;
             case "around":
                 if (!TalkLines.IsAround(line, out var account4, out var where4, out var game4)) return false;
-                var i2 = Friends.FindIndex(mate => mate.Account == account4);
+                var i2 = Friends.FindIndex(mate => mate.AccountId == account4);
                 if (i2 >= 0) Friends[i2] = Friends[i2] with { Where = where4, Game = game4 };
                 TalkVersion++;
                 return true;

@@ -105,7 +105,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
         ThroneOffers = lines.Count == 0
             ? null
             : new ThroneOffers(
-                lines.Select(place => new ThroneOffer(place.Place, place.Throne, place.Cost, place.Bought, ThroneLines.Long(place.Suits))).ToArray(),
+                lines.Select(place => new ThroneOffer(place.Place, place.Rarity, place.Wanted, place.WithPrice, ThroneLines.Long(place.For))).ToArray(),
                 money,
                 DateTime.UtcNow);
         // Any fresh offer list ends a waiting purchase, whether or not it went through.
@@ -339,7 +339,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
     private static readonly HashSet<string> GoesOn = new(StringComparer.Ordinal)
         { "clock", "turn", "play", "run", "trick", "over", "score", "game", "break" };
 
-    private static readonly (double Once, double Every)? Hiccup = ReadHiccup();
+    private static readonly (double Period, double Length)? Hiccup = ReadHiccup();
 
     /// <summary>
     /// The words of the house.

@@ -28,7 +28,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
 		{
 			// A fell line clears the pending ask only when it names the same tree, so a late fell
 			// for an older ask leaves a newer one in place.
-			if (HandoverAsked is { } ask && ask.TreeId == treeId) { HandoverAsked = null; HandoverVersion++; }
+			if (HandoverAsked is { } ask && ask.Seat == treeId) { HandoverAsked = null; HandoverVersion++; }
 			return true;
 		}
 		if (HandoverLines.IsMoved(line, out appWho, out device))
@@ -161,7 +161,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
 					// An answer attaches to the last question with that id. Completion is checked
 					// only when an answer lands, so the final question must be answered before the
 					// suggestions publish.
-					var i = _suggestComing.FindLastIndex(row => row.Id == idOfBook);
+					var i = _suggestComing.FindLastIndex(row => row.Page == idOfBook);
 					if (i >= 0) { _suggestComing[i] = _suggestComing[i] with { Answer = text_ }; if (_suggestComing.Count >= _suggestExpected) SuggestionsCame(); }
 				}
 				return true;
@@ -414,6 +414,19 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
 			default:
 				return false;
 		}
+	}
+
+	private void SashCame()
+	{
+		if (_sashComing is not { } head) return;
+		// One's own sash carries the chests still waiting beside its badges, seals and mina.
+		Sash = new SashSaid(_badgesComing ?? new(), _chestsComing ?? new(), head.Seals, head.Mina);
+		_sashComing = null;
+		_badgesComing = null;
+		_chestsComing = null;
+		KeepWorn();
+		_honourAsking = false;
+		HonourVersion++;
 	}
 
 	private void TheirsCame()

@@ -337,7 +337,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
                 // keep the number the list gives.
                 if (offer.Mine != 0)
                 {
-                    Session.UnlockBack(offer.Back, copy: false);
+                    Session.UnlockBack(offer.Back, fresh: false);
                     Session.SetBackNo(offer.Back, offer.Mine);
                 }
             }
@@ -350,7 +350,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
 
         if (BackLines.IsLimitedGot(line, out var back, out var no))
         {
-            Session.UnlockBack(back, copy: true);
+            Session.UnlockBack(back, fresh: true);
             Session.SetBackNo(back, no);
             LastGot = null;
             LastLimited = (back, no);
@@ -496,10 +496,10 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
             }
             else
             {
-                // With no list being gathered, the auction replaces the one with the same Ask, or
+                // With no list being gathered, the auction replaces the one with the same Id, or
                 // joins the list if new, and the list is re-sorted by end.
                 var have = (Auctions ?? []).ToList();
-                var at = have.FindIndex(each => each.Ask == said.Ask);
+                var at = have.FindIndex(each => each.Id == said.Id);
                 if (at < 0)
                 {
                     have.Add(said);
@@ -602,6 +602,46 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
         }
 
         return false;
+    }
+
+    /// <summary>A gathered auctions list is published, by when each ends, and frees the market.</summary>
+    private void EndAuctions()
+    {
+        Auctions = _auctionsComing.OrderBy(each => each.Ends).ToArray();
+        _auctionsComing = null;
+        MarketBusy = false;
+        ShopVersion++;
+    }
+
+    /// <summary>A gathered wares list is published.</summary>
+    private void EndWares()
+    {
+        Wares = _waresComing.ToArray();
+        _waresComing = null;
+        ShopVersion++;
+    }
+
+    /// <summary>A gathered story is published for the auction it was told of.</summary>
+    private void EndTales()
+    {
+        Story = _talesComing.ToArray();
+        _talesComing = null;
+        ShopVersion++;
+    }
+
+    /// <summary>
+    /// A market deal touching this guest: its news is shown, a settled auction leaves the list,
+    /// and a back that came to this guest changes the wares, so they are asked again.
+    /// </summary>
+    private bool SheMarketed(long? auction, string news, bool mine)
+    {
+        MarketNews = news;
+        MarketBusy = false;
+        if (auction is { } settled && Auctions is { } have)
+            Auctions = have.Where(each => each.Id != settled).ToArray();
+        if (mine) _cord?.Tell("wares");
+        ShopVersion++;
+        return true;
     }
 
     /// <summary>A market back's name for the news line: a numbered copy says which.</summary>
@@ -716,7 +756,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
             // A prize back unlocks here, with its number if it has one.
             if (prize is { Back: { } prizeBack })
             {
-                Session.UnlockBack(prizeBack, copy: true);
+                Session.UnlockBack(prizeBack, fresh: true);
                 // A number of zero or less leaves the back without a number.
                 if (prize.Value.No > 0)
                 {

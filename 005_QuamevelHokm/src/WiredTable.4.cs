@@ -210,20 +210,20 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
 				// A coin row with no summary pending is refused.
 				if (_circleCoinsComing is not {} coinsComing) { return false; }
 				var coinRow = default(CircleCoinRow);
-				if (!PatoqLines.IsCoinRow(line, ref coinRow)) { return false; }
+				if (!PatoqLines.IsCoinRow(line, out coinRow)) { return false; }
 				coinsComing.Rows.Add(coinRow);
 				CoinsCame();
 				return true;
 			case "cup-row":
 				if (_circleCupsComing is not {} cupsComing) { return false; }
 				var cupRow = default(CircleCupRow);
-				if (!PatoqLines.IsCupRow(line, ref cupRow)) { return false; }
+				if (!PatoqLines.IsCupRow(line, out cupRow)) { return false; }
 				cupsComing.Rows.Add(cupRow);
 				CupsCame();
 				return true;
 			case "row":
 				var row = default(PatoqRow);
-				if (_rowsComing == null || !PatoqLines.IsRow(line, ref row)) { return false; }
+				if (_rowsComing == null || !PatoqLines.IsRow(line, out row)) { return false; }
 				_rowsComing.Add(row);
 				return true;
 			case "title":
@@ -408,7 +408,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
 		switch (Lines.Words(line)[0]) {
 			case "profile":
 				var head = default(ProfileHead);
-				if (ProfileLines.IsHead(line, ref head)) {
+				if (ProfileLines.IsHead(line, out head)) {
 					// A card is built up in a pending map from its head and later lines, and shown
 					// only at "profiled".
 					_cardsComing[CardKey(head.Whose, game)] = new(head, null, null, null, null, null, null, null, null, null, null, null);
@@ -422,7 +422,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
 				string account = null;
 				var rank = default(ProfileRank);
 				// Lines about a subject with no pending head are not consumed.
-				if (ProfileLines.IsStanding(line, ref account, ref rank) && _cardsComing.TryGetValue(CardKey(account, game), out var word)) {
+				if (ProfileLines.IsStanding(line, out account, out rank) && _cardsComing.TryGetValue(CardKey(account, game), out var word)) {
 					_cardsComing[CardKey(account, game)] = word with { Rank = rank };
 					return true;
 				}
@@ -430,7 +430,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
 			case "record":
 				string earner = null;
 				var record = default(ProfileRecord);
-				if (ProfileLines.IsRecord(line, ref earner, ref record) && _cardsComing.TryGetValue(CardKey(earner, game), out var rule)) {
+				if (ProfileLines.IsRecord(line, out earner, out record) && _cardsComing.TryGetValue(CardKey(earner, game), out var rule)) {
 					_cardsComing[CardKey(earner, game)] = rule with { Record = record };
 					return true;
 				}
@@ -447,7 +447,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
 			case "beside":
 				string about = null;
 				var near = default(ProfileNear);
-				if (ProfileLines.IsBeside(line, ref about, ref near) && _cardsComing.TryGetValue(CardKey(about, game), out var word2)) {
+				if (ProfileLines.IsBeside(line, out about, out near) && _cardsComing.TryGetValue(CardKey(about, game), out var word2)) {
 					_cardsComing[CardKey(about, game)] = word2 with { Beside = near };
 					return true;
 				}
@@ -455,7 +455,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
 			case "rival":
 				string about2 = null;
 				var near2 = default(ProfileNear);
-				if (ProfileLines.IsRival(line, ref about2, ref near2) && _cardsComing.TryGetValue(CardKey(about2, game), out var word3)) {
+				if (ProfileLines.IsRival(line, out about2, out near2) && _cardsComing.TryGetValue(CardKey(about2, game), out var word3)) {
 					_cardsComing[CardKey(about2, game)] = word3 with { Rival = near2 };
 					return true;
 				}
@@ -472,7 +472,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
 			case "versus":
 				string about3 = null;
 				var who = default(ProfileVersus);
-				if (ProfileLines.IsVersus(line, ref about3, ref who) && _cardsComing.TryGetValue(CardKey(about3, game), out var word4)) {
+				if (ProfileLines.IsVersus(line, out about3, out who) && _cardsComing.TryGetValue(CardKey(about3, game), out var word4)) {
 					_cardsComing[CardKey(about3, game)] = word4 with { Versus = who };
 					return true;
 				}
@@ -493,7 +493,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
 			case "shown":
 				string close = null;
 				var thing = default(ProfileShown);
-				if (ProfileLines.IsShown(line, ref close, ref thing) && _cardsComing.TryGetValue(CardKey(close, game), out var word7)) {
+				if (ProfileLines.IsShown(line, out close, out thing) && _cardsComing.TryGetValue(CardKey(close, game), out var word7)) {
 					_cardsComing[CardKey(close, game)] = word7 with { Shown = (word7.Shown ?? Array.Empty<ProfileShown>()).Append(thing).ToArray() };
 					return true;
 				}
@@ -520,7 +520,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
 				break;
 			case "saying":
 				var saying = default(MottoRow);
-				if (_mottosComing != null && ProfileLines.IsSaying(line, ref saying)) {
+				if (_mottosComing != null && ProfileLines.IsSaying(line, out saying)) {
 					_mottosComing.Add(saying);
 					if (_mottosComing.Count >= _mottosExpected) { MottosCame(); }
 					return true;

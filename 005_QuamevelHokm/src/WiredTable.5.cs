@@ -90,7 +90,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
             case "bid":
                 // Rows are accepted only while a batch is open. Stray rows outside a header are
                 // not claimed.
-                if (_bidsComing != null && PatoqLines.IsBidRow(line, ref bid))
+                if (_bidsComing != null && PatoqLines.IsBidRow(line, out bid))
                 {
                     _bidsComing.Add(bid);
 
@@ -229,15 +229,14 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
         {
             OfTheHouse = true,
             Cup = cup,
-        };
-
-        // A place name is given only for plain queued play. Cup games and resumed games get an
-        // empty name, and so does a queue entry that maps to no table in the current rooms.
-        wired.Place = !cup.HasValue && !ShelemBack
+            // A place name is given only for plain queued play. Cup games and resumed games get an
+            // empty name, and so does a queue entry that maps to no table in the current rooms.
+            Place = !cup.HasValue && !ShelemBack
                       && ShelemQueuedAt is { } queued
                       && Tables.PlaceAt(queued.Entry, ShelemRooms) is { } table
             ? table.Name
-            : string.Empty;
+            : string.Empty,
+        };
 
         // The buffered lines and the connection now belong to the returned ShelemWired. Clearing
         // them here stops a second TakeShelem from replaying the same lines or sharing the cord,
@@ -632,7 +631,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
     public List<(int, int, int, int, string)> ShelemBoard { get; } = new();
     public HashSet<long> ShelemCups { get; } = new();
 
-    private readonly Dictionary<long, (int, int, bool)> _shelemCupTo = new();
+    private readonly Dictionary<long, (int TablesTo, int FinalTo, bool Jokers)> _shelemCupTo = new();
     private readonly Dictionary<string, int> _languagesAsked = new(StringComparer.Ordinal);
     private readonly Queue<Gesture> _gestures = new();
     private readonly bool[] _gone = new bool[4];
@@ -738,7 +737,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
     public List<ChatSaid> Chats { get; } = new();
     public Dictionary<long, bool> TalkLocks { get; } = new();
     public Dictionary<long, int> NightEnds { get; } = new();
-    public List<(bool, long, DateTime, string)> InviteLinesSaid { get; } = new();
+    public List<(bool Kind, long Id, DateTime Made, string Raw)> InviteLinesSaid { get; } = new();
 
     private int _teaRefusedInHand = -1;
     private readonly List<string> _mustVouch = new();

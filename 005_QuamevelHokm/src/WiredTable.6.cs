@@ -384,7 +384,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
                 if (joined.IsCompletedSuccessfully)
                     joined.Result.Dispose();
                 else
-                    _ = joined.Exception?.Handle(static _ => true);
+                    joined.Exception?.Handle(static _ => true);
             }, TaskScheduler.Default);
         }
         // _left is set before the cord is dropped, so anything reacting to the disposal already

@@ -124,7 +124,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
             // takes at most one line per frame.
             do
             {
-                if (!_cord.TryTake(ref taken)) break;
+                if (!_cord.TryTake(out taken)) break;
                 _heard.Enqueue((taken, clock));
             } while (!LineAFrame);
         }
@@ -258,6 +258,15 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
         Version++;
     }
 
+    /// <summary>
+    /// The naras vote while it is open: the seconds left on it, each chair's answer, and whether
+    /// this chair has answered.
+    /// </summary>
+    public VoteState Vote => _mirror.VoteSeconds > 0
+        ? new VoteState(Math.Max(0, _voteEnds - Time.GetTicksMsec() / 1000d), _mirror.Votes,
+            _mirror.Me is { } me && _mirror.Votes[(int)me] is not null, false, _mirror.VoteSeconds)
+        : null;
+
     public void CastVote(bool yes)
     {
         if (_cord is null || Vote is not { Answered: false }) return;
@@ -354,10 +363,10 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
 
     private void CountCups()
     {
-        Cup("hokm", CupsOf(false));
-        Cup("pasur", CupsOf(true));
-        Cup("khabis", CupsOf(false, khabis: true));
-        Cup("shelem", CupsOf(false, shelem: true));
+        CountCups("hokm", CupsOf(false));
+        CountCups("pasur", CupsOf(true));
+        CountCups("khabis", CupsOf(false, khabis: true));
+        CountCups("shelem", CupsOf(false, shelem: true));
     }
 
     /// <summary>Whether the cups have been asked for and have come —

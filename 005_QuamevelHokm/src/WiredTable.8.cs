@@ -214,7 +214,7 @@ namespace Quamevel.Hokm
                     return true;
                 case "left" when Lines.IsLeft(line, out var leftCup, out var leftTable):
                     Mark(leftCup, false, -1);
-                    HearTable(leftTable);
+                    SetPurse(leftTable);
                     return true;
                 case "took" when CupLines.IsTook(line, out _, out var tookGot, out var tookHave, out var tookStand):
                     CupTook = TookLine(tookGot, tookHave, tookStand);
@@ -284,7 +284,7 @@ namespace Quamevel.Hokm
                     return true;
                 case "entered" when Lines.IsEntered(line, out var enteredCup, out var enteredTable):
                     Mark(enteredCup, true, 1);
-                    HearTable(enteredTable);
+                    SetPurse(enteredTable);
                     return true;
                 // A cup that cost nothing because of a card in your jar.
                 case "fromjar" when CupLines.IsFromJar(line, out var taken, out var free):

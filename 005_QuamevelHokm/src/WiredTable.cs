@@ -34,12 +34,12 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
     private List<HelpBookSaid> _suggestComing;
     private int _suggestExpected;
     private long? _helpWatched;
-    private (int, int, string[], long)? _sashComing;
+    private (int Badges, int Chests, string[] Seals, long Mina)? _sashComing;
     private List<BadgeRow> _badgesComing;
     private List<(string, int)> _chestsComing;
-    private (string, string, int, int)? _letterComing;
+    private (string On, string Period, int Count, int Decrees)? _letterComing;
     private List<DecreeRow> _decreesComing;
-    private (string, int, string[], long)? _theirsComing;
+    private (string Who, int BadgeCount, string[] Seals, long Mina)? _theirsComing;
     private List<BadgeRow> _theirBadges;
     private bool _honourAsking;
     private (string, int)? _badgeOpening;
@@ -82,11 +82,11 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
     private List<MemberSaid> _membersComing;
     private int _membersExpected;
 
-    private (long, int, int)? _boardComing;
+    private (long Patoq, int Rows, int Titles)? _boardComing;
     private List<PatoqRow> _rowsComing;
     private List<(string, string[])> _titlesComing;
-    private (long, int, List<CircleCoinRow>)? _circleCoinsComing;
-    private (long, int, List<CircleCupRow>)? _circleCupsComing;
+    private (long Patoq, int Circles, List<CircleCoinRow> Rows)? _circleCoinsComing;
+    private (long Patoq, int Cups, List<CircleCupRow> Rows)? _circleCupsComing;
     private string _codeAsked;
     private List<MottoRow> _mottosComing;
     private int _mottosExpected;
@@ -208,10 +208,10 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
     private double _teaEnds;
     private bool _teaAsking;
     private bool _glassesSaid;
-    private (string, int, int, Dictionary<string, TalarRow>)? _leadsComing;
-    private (string, string, int, int, List<TalarRow>)? _talarComing;
+    private (string Window, int Next, int Of, Dictionary<string, TalarRow> Into)? _leadsComing;
+    private (string Window, string Board, int Next, int Of, List<TalarRow> Into)? _talarComing;
     private const double HereEvery = 20d;
-    private (string, bool, long, int, int, int, int)? _friendsComing;
+    private (string Code, bool Hidden, long Unreads, int Friends, int Asks, int AskHers, int Blocked)? _friendsComing;
     private List<(string, MateSaid)> _matesComing;
     private List<ChatSaid> _chatsComing;
     private int _chatsExpected;
