@@ -601,6 +601,48 @@ public static partial class LiveTables
         wired.CollectLast();
     }
 
+    /// <summary>
+    /// What the tab shows of a table, read off its machine: whether the move is mine and how far
+    /// my clock has run, whether I sat out, the score, and whether the game is over.
+    /// </summary>
+    private static void Look(LiveTable table, bool onScreen)
+    {
+        (double Gone, double Whole)? clock = null;
+        switch (table.Source)
+        {
+            case WiredTable hokm:
+                table.MyTurn = hokm.WaitingOnMyCard || hokm.WaitingOnMyHokm;
+                if (hokm.TurnElapsed >= 0 && hokm.TurnSeconds > 0) clock = (hokm.TurnElapsed, hokm.TurnSeconds);
+                table.SatOut = hokm.SatOut(hokm.View.Me);
+                table.Score = $"{hokm.ScoreUs} - {hokm.ScoreThem}";
+                table.Over = hokm.GameOver;
+                break;
+            case PasurWired pasur:
+                table.MyTurn = pasur.Turn == pasur.Me && pasur.Winner is null;
+                // Pasur keeps no turn clock of its own, so the tab times the move from when it came.
+                if (table.MyTurn && !table.WasMine) table.PasurTurnSince = Time.GetTicksMsec();
+                if (table.MyTurn) clock = ((Time.GetTicksMsec() - table.PasurTurnSince) / 1000.0, Pace.TurnSeconds);
+                table.SatOut = pasur.SatOut(pasur.Me);
+                table.Over = pasur.Winner.HasValue;
+                break;
+            case KhabisWired khabis:
+                table.MyTurn = khabis.Turn == khabis.Me && khabis.Winner is null;
+                if (khabis.TurnClock is (var khabisGone, var khabisWhole)) clock = (khabisGone, khabisWhole);
+                table.SatOut = khabis.SatOut(khabis.Me);
+                table.Over = khabis.Winner.HasValue;
+                break;
+            case ShelemWired shelem:
+                table.MyTurn = shelem.Mirror.Turn == shelem.Mirror.Me && shelem.Mirror.Winner is null;
+                if (shelem.TurnClock is (var shelemGone, var shelemWhole)) clock = (shelemGone, shelemWhole);
+                table.SatOut = shelem.SatOut(shelem.Me);
+                table.Over = shelem.Winner.HasValue;
+                break;
+        }
+        table.WasMine = table.MyTurn;
+        table.ClockGone = clock is { } run && run.Whole > 0 ? Math.Clamp(run.Gone / run.Whole, 0, 1) : 0;
+        table.ClockLeft = clock is { } left ? Math.Max(0, left.Whole - left.Gone) : double.PositiveInfinity;
+    }
+
     /// <summary>True while a table's own connection is not open.</summary>
     private static bool Gone(LiveTable table) => table.Source switch
     {

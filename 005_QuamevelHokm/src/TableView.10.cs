@@ -254,7 +254,7 @@ public partial class TableView : Control
 		{
 			_lifted = slot.Card;
 			foreach (var other in _hand) other.Lifted = other == slot;
-			LayHand(redeal: false);
+			LayHand(false);
 		}
 	}
 
@@ -322,7 +322,7 @@ public partial class TableView : Control
 		if (cutting) Jolt(seconds * 0.55f, play);
 
 		// With no trump named, the led suit stands in as trump when picking the trick's winner.
-		var (mine, theirs) = Reckon(view, TrickRules.Best(trick, view.Trump ?? trick[0].Card.Suit, view.Call), foreplay: false);
+		var (mine, theirs) = Reckon(view, TrickRules.Best(trick, view.Trump ?? trick[0].Card.Suit, view.Call), counted: false);
 		Flourishing().Landed(trick, play, view.Trump, mine, theirs, seconds);
 		// Clearing the flying card waits for the end of the flight, so the slot lives as long as
 		// the tween moves it.
@@ -333,7 +333,7 @@ public partial class TableView : Control
 			_drawn = -1;
 		}));
 		// Relaid after the slot left the hand, so the fan closes the gap.
-		LayHand(redeal: false);
+		LayHand(false);
 	}
 
 	void Return(CardSlot slot)

@@ -333,7 +333,7 @@ public partial class TableView : Godot.Control
 
     void Wear(Mood mood)
     {
-        mood.Thing = Throwables.Shown(mood.Thing);
+        mood = mood with { Thing = Throwables.Shown(mood.Thing) };
         var worn = _moods[(int)mood.Seat];
         // A mood only ever rises; a level at or below the one worn is ignored.
         if (worn.GetValueOrDefault(mood.Thing) >= mood.Level) { return; }

@@ -41,11 +41,11 @@ public partial class TableView : Control
     private readonly List<CardSlot> _hand = new();
     private readonly List<CardSlot> _theirs = new();
     private readonly List<CardSlot> _piles = new();
-    private readonly Dictionary<(Team, int), (Vector2?, int)> _kept = new();
+    private readonly Dictionary<(Team Side, int Tag), (Vector2?, int)> _kept = new();
     private readonly Dictionary<(Team, int), Hourglass.Sand> _sand = new();
-    private readonly Dictionary<(Team, int), (CardSlot, Rect2, int)> _pileOf = new();
+    private readonly Dictionary<(Team, int), (CardSlot Pile, Rect2 Area, int)> _pileOf = new();
     private readonly Dictionary<(Team, int), Vector2> _lain = new();
-    private readonly List<(CardPlay, CardSlot)> _onTable = new();
+    private readonly List<(CardPlay Play, CardSlot Slot)> _onTable = new();
     private readonly HashSet<CardPlay> _veiled = new();
     private IReadOnlyList<CardPlay> _tableBefore = Array.Empty<CardPlay>();
     private IReadOnlyList<CardPlay> _announced = Array.Empty<CardPlay>();

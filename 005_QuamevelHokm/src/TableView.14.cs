@@ -22,7 +22,7 @@ namespace Quamevel.Hokm;
 
 public partial class TableView : Control
 {
-    internal static RoundPlayed PlayedRound(Team winner, Suit suit, int tricks, int loser, int worth = 1) => new(new HandResult(winner, default, tricks, loser, worth > 1, worth > 2, worth), (Suit?)suit, default);
+    internal static RoundPlayed PlayedRound(Team winner, Suit suit, int tricks, int loser, int worth = 1) => new(new Core.HandResult(winner, default, tricks, loser, worth > 1, worth > 2, worth), (Suit?)suit, default);
 
     /// <summary>Draws the trump-ring medallion onto <paramref name="canvas"/>, tilted with the
     /// seated layout when there is one.</summary>

@@ -504,14 +504,14 @@ public partial class TableView : Control
             var start = _layout.HokmPlate.Position.X / _layout.Width;
             // The ribbon starts at the hokm plate and reaches 0.46 of the width past it, capped at
             // 0.99.
-            SorushRibbon.Stand(start, Mathf.Min(0.99f, start + 0.46f), addressed: true);
+            SorushRibbon.Stand(start, Mathf.Min(0.99f, start + 0.46f), head: true);
         }
         else if (TableLayout.Corners)
         {
-            SorushRibbon.Stand(0.27f, 0.73f, addressed: true);
+            SorushRibbon.Stand(0.27f, 0.73f, head: true);
         }
         else
-            SorushRibbon.Stand(0.01f, 0.46f, addressed: true);
+            SorushRibbon.Stand(0.01f, 0.46f, head: true);
         Guide.Lasts = 9;
         // a line asked for on the command line is said instead of the guide's own
         var at = Array.IndexOf(Launch.Said, "--sorush");

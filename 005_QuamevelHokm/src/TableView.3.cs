@@ -341,7 +341,7 @@ public partial class TableView : Control
             new Rect2(band.Position.X + band.Size.X * 0.06f, band.Position.Y + rail * 0.015f, band.Size.X * 0.88f, rail * 0.085f),
             Mathf.RoundToInt(rail * 0.032f), Tiles.Ink, HorizontalAlignment.Center, VerticalAlignment.Center));
         var size = new Vector2(rail * 0.30f, rail * 0.075f);
-        var back = Tiles.On ? Kit.Button("I am back", size, Mathf.RoundToInt(rail * 0.032f)) : Look.Ghost("I am back", Mathf.RoundToInt(rail * 0.028f), false);
+        var back = Tiles.On ? Kit.Button("I am back", size, Mathf.RoundToInt(rail * 0.032f), Kit.Kind.Plain) : Look.Ghost("I am back", Mathf.RoundToInt(rail * 0.028f), false);
         back.Size = size;
         back.Position = new Vector2((Size.X - size.X) / 2, band.Position.Y + rail * 0.11f);
         back.Pressed += () => _source.SitIn();

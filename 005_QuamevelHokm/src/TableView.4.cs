@@ -25,7 +25,7 @@ public partial class TableView : Control
 		Seat itsOwn = default;
 		var echoesAt = System.Array.IndexOf(said, "--their-sash");
 		if (echoesAt >= 0 && echoesAt + 2 < said.Length
-				&& Lines.ReadSeat(said[echoesAt + 1], ref itsOwn)
+				&& Lines.ReadSeat(said[echoesAt + 1], out itsOwn)
 				&& double.TryParse(said[echoesAt + 2], out var laterBy))
 		{
 			// With processAlways the timer keeps running while the tree is paused.
@@ -55,7 +55,7 @@ public partial class TableView : Control
 		Seat whoseCard = default;
 		var itsNumber = System.Array.IndexOf(said, "--their-card");
 		if (itsNumber >= 0 && itsNumber + 2 < said.Length
-				&& Lines.ReadSeat(said[itsNumber + 1], ref whoseCard)
+				&& Lines.ReadSeat(said[itsNumber + 1], out whoseCard)
 				&& double.TryParse(said[itsNumber + 2], out var openedBy))
 		{
 			GetTree().CreateTimer(openedBy, processAlways: true).Timeout += () => ShowProfile(whoseCard);
@@ -203,10 +203,10 @@ public partial class TableView : Control
 		{
 			var back = said[pageAt + 1] == "back";
 			var card = back ? default(Card) : Card.FromOrdinal(int.Parse(said[pageAt + 1]));
-			var reading = back ? CardLore.BackOf(Backs.Worn(), Backs.WornNo()) : CardLore.For(card);
+			var reading = back ? CardLore.BackOf(Backs.Worn(Backs.Mine), Backs.WornNo(Backs.Mine, Backs.MyNo)) : CardLore.For(card);
 			if (reading is not null)
 			{
-				CallDeferred(Node.MethodName.AddChild, [back ? CardPage.OfBack(Backs.Worn(), 40, Backs.WornNo()) : new CardPage(card, reading) { ZIndex = 40 }]);
+				CallDeferred(Node.MethodName.AddChild, [back ? CardPage.OfBack(Backs.Worn(Backs.Mine), 40, Backs.WornNo(Backs.Mine, Backs.MyNo)) : new CardPage(card, reading) { ZIndex = 40 }]);
 			}
 		}
 		var tossAt = System.Array.IndexOf(said, "--toss");
@@ -340,7 +340,7 @@ public partial class TableView : Control
 		if (!ReferenceEquals(stood, _reachStood))
 		{
 			_reachStood = stood;
-			LayHand();
+			LayHand(false);
 		}
 		Frames.Step("source.Update");
 		_sashWire?.Update(delta);

@@ -72,7 +72,7 @@ namespace Quamevel.Hokm
 				// Each MoveChild to 0 pushes the node to the bottom of the under layer; after the
 				// glass is moved too, the order runs glass, ring, then the table top.
 				_under.MoveChild(_ring, 0);
-				_glass = new GlassPane(() => CardSlots);
+				_glass = new GlassPane(() => CardSlots());
 				_under.AddChild(_glass);
 				_under.MoveChild(_glass, 0);
 				_life = new TableLife { Layout = () => _layout };
@@ -192,22 +192,15 @@ namespace Quamevel.Hokm
 			_hokm = new HokmPlate { Size = _layout.HokmPlate.Size, OnTiles = TableLayout.Tiles };
 			_over.AddChild(_hokm);
 
-			// The NARAS call: a rosette with its word beside it; tapping it names the other suit.
+			// The centre sign: the game's length on a plaque, with the naras mark when naras is
+			// offered; tapping it tells what the calls without a hokm are.
 			_narasSign = new Drawn { MouseFilter = MouseFilterEnum.Ignore, Visible = false };
-			_narasSign.Paint = (on, size) =>
-			{
-				on.DrawTexture(Marks.Rosette, new Rect2(size.X / 2f - 24f, size.Y / 2f - 24f, 48, 48));
-				var writ = Look.Gold;
-				writ.A = 0.92f;
-				on.DrawString(Look.Serif, new Vector2(4f, size.Y + 16f),
-					_source.Naras == Suit.Spades ? Words.T("NARAS - SPADE") : Words.T("NARAS - CLUB"),
-					HorizontalAlignment.Left, -1f, 20, writ);
-			};
+			_narasSign.Paint = DrawSign;
 			_over.AddChild(_narasSign);
 			// Its own tap; one handler for both the sign and the tap.
 			_narasTap = new Control { MouseFilter = MouseFilterEnum.Stop, MouseDefaultCursorShape = CursorShape.PointingHand, Visible = false };
-			// The sign and the tap share one handler, so a left press on either sorts by the named
-			// suit and then accepts, and neither does it twice.
+			// The sign and the tap share one handler, so a left press on either opens or closes
+			// the naras told and is taken, and neither does it twice.
 			foreach (var tapped in new Control[] { _narasSign, _narasTap })
 			{
 				tapped.GuiInput += (InputEvent e) =>
@@ -216,8 +209,8 @@ namespace Quamevel.Hokm
 					// through.
 					if (e is InputEventMouseButton button && button.ButtonIndex == MouseButton.Left && button.Pressed)
 					{
-						_source.SortNaras();
-						AcceptGlyph();
+						_narasTold.Toggle();
+						tapped.AcceptEvent();
 					}
 				};
 			}
@@ -237,26 +230,26 @@ namespace Quamevel.Hokm
 			_over.AddChild(_myName);
 			_say = TableLayout.Tiles
 				? Tiles.RoundPiece("button-speech", _layout.RoundButton)
-				: Look.Round(_layout.RoundButton, (on, _) => Ring(on, _.X, 0.5f));
+				: Look.Round(_layout.RoundButton, (on, at) => Look.DrawSpeech(on, at, 26f, Look.Gold));
 			_say.Pressed += () => _phrases.Show();
 			_over.AddChild(_say);
 			_throw = TableLayout.Tiles
 				? Tiles.RoundPiece("button-throw", _layout.RoundButton)
-				: Look.Round(_layout.RoundButton, (on, _) => Hand(on, _.X, 0.5f));
-			_throw.Pressed += () => _tray.Open();
+				: Look.Round(_layout.RoundButton, (on, at) => Tray.DrawThing(on, "tomato", at, 30f));
+			_throw.Pressed += ToggleTray;
 			_over.AddChild(_throw);
 			_sort = TableLayout.Tiles
 				? (Tiles.Piece("button-sort") != null
 					? Tiles.RoundPiece("button-sort", _layout.SortButton.Size.X)
 					: Tiles.RoundPiece("button", _layout.SortButton.Size.X, DrawSort))
-				: Look.Round(_layout.SortButton.Size.X, (on, _) => Sort(on, _.X, 0.5f));
+				: Look.Round(_layout.SortButton.Size.X, (on, at) => DrawSort(on, at * 2));
 			// When the phrases are open, a tap on sort only closes them and leaves the hand as it
 			// is.
 			_sort.Pressed += () =>
 			{
 				// The tap sorts, unless the phrases are open; then it only closes them.
 				if (_phrases.Visible) _phrases.Hide();
-				else _source.SortHand();
+				else SortHand();
 			};
 			_sort.GuiInput += OnSortInput;
 			_sort.Visible = false;
@@ -267,7 +260,7 @@ namespace Quamevel.Hokm
 			BuildRun();
 			_exit = TableLayout.Tiles
 				? Tiles.RoundPiece("button", _layout.ExitButton.Size.X, Tiles.DrawExit)
-				: Look.Round(_layout.ExitButton.Size.X, (on, _) => Exit(on, _.X, 0.5f));
+				: Look.Round(_layout.ExitButton.Size.X, (on, at) => Tiles.DrawExit(on, at * 2));
 			_exit.TooltipText = "leave the table";
 			_exit.Pressed += WayOut;
 			_over.AddChild(_exit);
@@ -276,7 +269,7 @@ namespace Quamevel.Hokm
 				? (Tiles.Piece("button-view") != null
 					? Tiles.RoundPiece("button-view", _layout.ViewButton.Size.X)
 					: Tiles.RoundPiece("button", _layout.ViewButton.Size.X, DrawView))
-				: Look.Round(_layout.ViewButton.Size.X, (on, _) => Look.Round(on, _.X, 0.5f, Look.GoldBright));
+				: Look.Round(_layout.ViewButton.Size.X, (on, at) => DrawView(on, at * 2));
 			_view.TooltipText = "the view";
 			_view.Pressed += ChooseView;
 			_over.AddChild(_view);
@@ -284,7 +277,7 @@ namespace Quamevel.Hokm
 				? (Tiles.Piece("button-piles-home") != null
 					? Tiles.RoundPiece("button-piles-home", _layout.PilesHomeButton.Size.X)
 					: Tiles.RoundPiece("button", _layout.PilesHomeButton.Size.X, DrawPilesHome))
-				: Look.Round(_layout.PilesHomeButton.Size.X, (on, _) => Look.Round(on, _.X, 0.5f));
+				: Look.Round(_layout.PilesHomeButton.Size.X, (on, at) => DrawPilesHome(on, at * 2));
 			_pilesHome.Pressed += PilesHome;
 			_pilesHome.Visible = false;
 			_over.AddChild(_pilesHome);
@@ -305,8 +298,8 @@ namespace Quamevel.Hokm
 			{
 				Visible = false,
 				Mode = wired != null && wired.Counts
-					? (Session.SignedIn ? Tray.Counting.Signed : Tray.Counting.Guest)
-					: Tray.Counting.None
+					? (Session.SignedIn ? Tray.Counting.Counted : Tray.Counting.Guest)
+					: Tray.Counting.Free
 			};
 			_tray.ChangeAsked += PickTheTray;
 			_tray.MoreAsked += MoreOf;

@@ -351,6 +351,27 @@ public partial class TableView : Control
         return panel;
     }
 
+    /// <summary>
+    /// The chrome told what the view says now: the status line, the score sheet, the note and the
+    /// purse, the sort button and the run's lead.
+    /// </summary>
+    private void UpdateChrome(SeatView view, bool waiting)
+    {
+        var line = StatusLine(view);
+        SetStatus(line);
+        _status.Visible = !waiting && line.Length > 0;
+        _sheet.HandsUs = _source.ScoreUs;
+        _sheet.HandsThem = _source.ScoreThem;
+        (_sheet.TricksUs, _sheet.TricksThem) = TricksTaken(view);
+        _sheet.ToWin = _source.GameTo;
+        _sheet.QueueRedraw();
+        _note.Text = _source.Note;
+        _purse.Visible = !waiting && _source.Purse is not null;
+        if (_source.Purse is { } coins) _purse.Text = Words.Grouped(coins);
+        _sort.Visible = !waiting && _hand.Count > 1;
+        UpdateRun(view, waiting);
+    }
+
     private void PlaceChrome(bool waiting)
     {
         TableLayout l = _layout;

@@ -644,6 +644,9 @@ public partial class TableView : Control
         LayHand(false);
     }
 
+    /// <summary>Whether the middle card lies away from the hakem's partner's hand.</summary>
+    private static bool MiddleAway(SeatView view) => view.MiddleLying;
+
     private void SortHand()
     {
         if (_hand.Count < 2)

@@ -175,7 +175,7 @@ public partial class TableView : Control
             card.Size = placed.Size;
             card.PivotOffset = placed.Size / 2f;
             if (index >= before && arriving)
-                DealIn(card, placed.Position, angle, driftDown: false);
+                DealIn(card, placed.Position, angle);
             else if (card.Landing)
             {
                 // A card still settling in: book where it is headed instead of moving it.
@@ -565,6 +565,24 @@ public partial class TableView : Control
                 slot.Hop(0.32, 0, 0.5f, 1f);
                 slot.Flip(0.26, turnUp: false);
             }
+        }
+    }
+
+    /// <summary>
+    /// Lights the card taking the trick so far and puts out the rest; a leader still in the air
+    /// is lit when it lands.
+    /// </summary>
+    private void LightTheLeader(SeatView view, IReadOnlyList<CardPlay> now, Dictionary<CardPlay, double> landing)
+    {
+        if (now.Count == 0) return;
+        CardPlay best = TrickRules.Best(now, view.Trump ?? now[0].Card.Suit, view.Call);
+        foreach ((CardPlay play, CardSlot slot) in _onTable)
+        {
+            if (play != best) { slot.Leading = false; continue; }
+            if (landing.TryGetValue(play, out var wait) && wait > 0)
+                GetTree().CreateTimer(wait).Timeout += () => { if (GodotObject.IsInstanceValid(slot)) slot.Leading = true; };
+            else
+                slot.Leading = true;
         }
     }
 }

@@ -96,6 +96,65 @@ public partial class TableView : Control
         {
             held.QueueFree();
         }
+
+        // One side's tricks, a face-down card each at the keeper's corner. A trick the table keeps
+        // elsewhere lies where it was set down, turned as it was left; our own side's may be
+        // carried and turned. The pile in hand stays in hand, and a newly won trick hops down.
+        void Pile(int keeper, int corner, Team side, int tricks, bool grew)
+        {
+            var ours = side == Seats.TeamOf(view.Me);
+            for (var index = 0; index < tricks; index++)
+            {
+                var key = (side, index);
+                var area = _layout.TrickPile(corner, index, tricks);
+                CardSlot slot;
+                if (ours && held is { } inHand && inHand.Tag == index)
+                {
+                    slot = inHand;
+                    heldStays = true;
+                }
+                else
+                {
+                    slot = new CardSlot
+                    {
+                        FaceDown = true, Size = area.Size, PivotOffset = area.Size / 2, Tag = index,
+                        MouseFilter = ours ? MouseFilterEnum.Stop : MouseFilterEnum.Ignore,
+                    };
+                    _cards.AddChild(slot);
+                    var turns = TableLayout.PileTurned(index) ? 1 : 0;
+                    var at = area.Position;
+                    if (_kept.TryGetValue(key, out var kept))
+                    {
+                        turns = kept.Item2;
+                        if (kept.Item1 is { } share)
+                        {
+                            var covers = turns % 2 == 1 ? new Vector2(area.Size.Y, area.Size.X) : area.Size;
+                            if (!_lain.TryGetValue(key, out var centre))
+                                centre = _lain[key] = CardSlot.Clear(OnTable(share, keeper), covers, TableWhole, Barred(),
+                                    area.GetCenter());
+                            at = centre - area.Size / 2;
+                        }
+                    }
+                    slot.Position = at;
+                    slot.Quarters = turns;
+                    slot.Rotation = CardSlot.Clockwise(0, turns);
+                    if (ours)
+                    {
+                        slot.Keep = TableWhole;
+                        slot.Barred = Barred;
+                        slot.Kept = one => Remember(one, side);
+                        slot.KeptTurned = one => Remember(one, side);
+                        slot.Carried = SayCarried;
+                    }
+                    if (!_sand.TryGetValue(key, out var sand) && Hourglass.ForAPile() is { } glass)
+                        sand = _sand[key] = glass;
+                    slot.Sand = sand;
+                    if (grew && index == tricks - 1) slot.Hop();
+                }
+                _piles.Add(slot);
+                _pileOf[key] = (slot, area, keeper);
+            }
+        }
     }
 
     /// <summary>The table's whole stage, its width and height.</summary>
@@ -149,20 +208,21 @@ public partial class TableView : Control
         var into = _cards.GetGlobalTransform().AffineInverse();
         var standOut = TableWhole.Size.X * TableWhole.Size.Y * 0.25f;
 
-        Walk(this);
+        var reach = new Barring(into, standOut);
+        BarChildren(this, ref reach);
         foreach (var slot in _hand)
         {
-            Bar(slot);
+            BarControl(slot, ref reach);
         }
         foreach (var slot in _theirs)
         {
-            Bar(slot);
+            BarControl(slot, ref reach);
         }
         foreach (var fan in _fans)
         {
             foreach (var slot in fan)
             {
-                Bar(slot);
+                BarControl(slot, ref reach);
             }
         }
         return _barred;

@@ -107,7 +107,7 @@ public partial class TableView : Control
     private Button _middleCall;
     private bool _leftUp;
     private Vector2 _chooserShort, _chooserTall;
-    private (float pileCol, float pileRow, int us, int them, int left, int right, int right90, (int len, Seat? leader, Team winner) hand)? _pilesLaid;
+    private (float Width, float Height, int us, int them, int KeeperPlaceUs, int KeeperPlaceThem, int right90, (int len, Seat? leader, Team winner) hand)? _pilesLaid;
     public const string GathersIt = "I'll gather it";
     public const string GatherIt = "gather the trick";
     private string _moreOf;
@@ -373,6 +373,13 @@ public partial class TableView : Control
 
     private static bool SampleLost => Launch.Said.Contains("lost");
 
+    /// <summary>Whether a round went to our side, or to theirs.</summary>
+    private static bool IsOurs(RoundPlayed round, Team mine) => round.Result.Winner == mine;
+    private static bool IsTheirs(RoundPlayed round, Team mine) => round.Result.Winner != mine;
+
+    /// <summary>The names of a pair at the table, as the book writes them under its score.</summary>
+    private string PairNames(Seat one, Seat other) => Words.T("{0} and {1}", _source.NameOf(one), _source.NameOf(other));
+
     /// <summary>Made-up rounds for looking at the book without playing a game.</summary>
     private static IReadOnlyList<RoundPlayed> SampleRounds(Team mine)
     {
@@ -382,29 +389,29 @@ public partial class TableView : Control
         {
             return new[]
             {
-                SampleRound(other, Suit.Spades, 7, 3, 1), SampleRound(mine, Suit.Hearts, 7, 4, 1), SampleRound(other, Suit.Clubs, 7, 5, 1),
-                SampleRound(other, Suit.Diamonds, 7, 0, 2), SampleRound(mine, Suit.Spades, 7, 5, 1), SampleRound(other, Suit.Hearts, 7, 6, 1),
-                SampleRound(mine, Suit.Diamonds, 7, 2, 1), SampleRound(other, Suit.Clubs, 7, 4, 1), SampleRound(other, Suit.Spades, 7, 1, 1),
+                PlayedRound(other, Suit.Spades, 7, 3, 1), PlayedRound(mine, Suit.Hearts, 7, 4, 1), PlayedRound(other, Suit.Clubs, 7, 5, 1),
+                PlayedRound(other, Suit.Diamonds, 7, 0, 2), PlayedRound(mine, Suit.Spades, 7, 5, 1), PlayedRound(other, Suit.Hearts, 7, 6, 1),
+                PlayedRound(mine, Suit.Diamonds, 7, 2, 1), PlayedRound(other, Suit.Clubs, 7, 4, 1), PlayedRound(other, Suit.Spades, 7, 1, 1),
             };
         }
         if (Launch.Said.Contains("cup"))
         {
             return new[]
             {
-                SampleRound(mine, Suit.Diamonds, 7, 3, 1), SampleRound(other, Suit.Clubs, 7, 5, 1), SampleRound(mine, Suit.Hearts, 7, 0, 3),
-                SampleRound(mine, Suit.Spades, 7, 4, 1), SampleRound(mine, Suit.Diamonds, 7, 2, 1), SampleRound(mine, Suit.Hearts, 7, 6, 1),
+                PlayedRound(mine, Suit.Diamonds, 7, 3, 1), PlayedRound(other, Suit.Clubs, 7, 5, 1), PlayedRound(mine, Suit.Hearts, 7, 0, 3),
+                PlayedRound(mine, Suit.Spades, 7, 4, 1), PlayedRound(mine, Suit.Diamonds, 7, 2, 1), PlayedRound(mine, Suit.Hearts, 7, 6, 1),
             };
         }
         if (Launch.Said.Contains("long"))
         {
             // Thirteen rounds alternate between the sides and cycle through the suits. Their loser
             // tricks run 0 to 6.
-            return Enumerable.Range(0, 13).Select(i => SampleRound(i % 2 == 0 ? mine : other, (Suit)(i % 4), 7, i % 7, 1)).ToArray();
+            return Enumerable.Range(0, 13).Select(i => PlayedRound(i % 2 == 0 ? mine : other, (Suit)(i % 4), 7, i % 7, 1)).ToArray();
         }
         return new[]
         {
-            SampleRound(mine, Suit.Diamonds, 7, 3, 1), SampleRound(other, Suit.Hearts, 7, 4, 1), SampleRound(mine, Suit.Clubs, 7, 0, 2),
-            SampleRound(mine, Suit.Spades, 7, 2, 1), SampleRound(mine, Suit.Hearts, 7, 0, 2), SampleRound(mine, Suit.Clubs, 7, 6, 1),
+            PlayedRound(mine, Suit.Diamonds, 7, 3, 1), PlayedRound(other, Suit.Hearts, 7, 4, 1), PlayedRound(mine, Suit.Clubs, 7, 0, 2),
+            PlayedRound(mine, Suit.Spades, 7, 2, 1), PlayedRound(mine, Suit.Hearts, 7, 0, 2), PlayedRound(mine, Suit.Clubs, 7, 6, 1),
         };
     }
 
