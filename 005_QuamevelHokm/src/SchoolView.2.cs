@@ -9,51 +9,31 @@ namespace Quamevel.Hokm;
 /// The classroom: lessons that teach the game step by step on a table.
 public partial class SchoolView : Control
 {
-    /// The first lesson: how tricks add up to rounds and rounds to a whole game.
+    /// The first lesson: how tricks add up to rounds and rounds to a whole game. The table of
+    /// each step is laid by the score drill.
     private List<Step> Counting()
     {
+        // Shuffled once, when the lesson is built, not each time the step is laid.
+        var drill = new ScoreDrill { view = this, asks = Shuffled(new List<int> { 0, 3, 1 }) };
         var steps = new List<Step>
         {
-            new Step { Line = "The first side to take seven tricks wins the round.", Lay = () =>
-            {
-                ClearWon();
-                SeatWon(TheirWon, 7, TableLayout.TheirSeats, true);
-                SeatWon(OurWon, 7, TableLayout.OurSeats, true);
-            } },
-            new Step { Line = "And the first side to win seven rounds wins the whole game.", Lay = () =>
-            {
-                // With _ours at 12, this is 12/5 + 12%5 = 2 + 2 = 4.
-                var id = _ours/5 + _ours%5;
-                var tap = PileSpot((_layout.TableCentre.Y - _layout.TricksReach.Y/2f)/2f, id);
-                // A zero id lays no disc, so there is nothing to tap.
-                if (id != 0) SeatWon(Disc(tap, Tiles.RankBlack), id, LitPile(id));
-            } },
+            new Step { Line = "The first side to take seven tricks wins the round.", Lay = drill.ShowSevenFour },
+            new Step { Line = "And the first side to win seven rounds wins the whole game.", Lay = drill.ShowRounds },
         };
 
         // A kot spelled out, the sort of thing a new player finds in the middle of their
         // first game. Just the one possible answer
-        steps.Add(new Step { Line = "If one side takes seven tricks and the other takes none at all, that's called a kot. A kot counts as two rounds.", Lay = () =>
-            {
-                ClearWon();
-                SeatWon(TheirWon, 7, TableLayout.TheirSeats, true);
-                // The other side shows no tricks at all, which is what makes this a kot.
-                OurWon   = new int[0];
-                _shown = null;
-            }, Named = word => Same(word, Term("kot")) ? LitTheirs : null });
+        steps.Add(new Step { Line = "If one side takes seven tricks and the other takes none at all, that's called a kot. A kot counts as two rounds.",
+            Lay = drill.ShowSevenNil, Named = word => Same(word, Term("kot")) ? LitTheirs : null });
 
         steps.Add(new Step { Line = "If the Hakem's side loses a round, somebody else becomes the Hakem.",
-
-                Named = _ => HakemSeat() is int place ? TheirSurname(place) : null,
-                Lay = () => { _plates[0].IsHakem = true; _plates[0].QueueRedraw(); } });
-
-        // Shuffled once, when the lesson is built, not each time the step is laid.
-        var asks = Shuffled(new List<int> { 0, 3, 1 });
-        var ask = 0;
+                Named = drill.FindHakem,
+                Lay = drill.ShowHakemMove });
 
         steps.Add(new Step {
                 Line = "Is this a kot?", Named = word => Same(word, Term("kot")) ? LitTheirs : null,
-                Lay = () => _shown = "theirs",
-                Tap = hit => hit.PlayedBy == 1 && IsKot(GoneAshore) ? Verdict.Done : Verdict.Wrong
+                Lay = drill.Ask,
+                Tap = drill.Answer
             });
 
         return steps;

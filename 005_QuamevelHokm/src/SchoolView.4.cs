@@ -18,7 +18,7 @@ public partial class SchoolView : Control
     private List<Step> _steps = new();
 
     /// <summary>Every disc drawn on the table: where it sits, whose seat it belongs to and how it is painted.</summary>
-    private readonly List<(Rect2, int, Action<CanvasItem, Rect2>)> _discs = new();
+    private readonly List<(Rect2 space, int disc, Action<CanvasItem, Rect2> paint)> _discs = new();
     private readonly List<ReachSpot> _reachDiscs = new();
     private readonly HashSet<CardSlot> _glowing = new();
     /// <summary>

@@ -135,7 +135,7 @@ public partial class SchoolView : Control
 			}
 
 			mine.Remove(slot);
-			view.Fly(slot, view._layout.TrickCard(0).Position);
+			view.Fly(slot, view._layout.TrickCard(0).Position, 0);
 			view.Right(slot);
 			// Two tables are dealt; the second is the one with a trump already played.
 			if (++take >= 2)

@@ -192,7 +192,7 @@ public partial class SchoolView : Control
         _ink = new Drawn { MouseFilter = MouseFilterEnum.Ignore, Size = Size, Paint = (on, _) => DrawOver(on) };
         AddChild(_ink);
 
-        Sound.Music();
+        Sound.Music(null);
         _key = SchoolVoice.Key();
         _key.Pressed += Stirred;
         AddChild(_key);
@@ -525,7 +525,7 @@ public partial class SchoolView : Control
             // rank 0 to 12 maps to Rank values 2 to 14. A named rank is only found once its card
             // has been laid in rungs.
             for (int rank = 0; rank < 13; rank++)
-                if (string.Equals(word, Words.Rank(((Rank)(2 + rank)).Label()), StringComparison.OrdinalIgnoreCase) && rungs.TryGetValue((Rank)(2 + rank), out CardSlot? rung)) return rung;
+                if (string.Equals(word, (2 + rank <= 10 ? Words.N(2 + rank) : Words.T(RankWord((Rank)(2 + rank)))), StringComparison.OrdinalIgnoreCase) && rungs.TryGetValue((Rank)(2 + rank), out CardSlot? rung)) return rung;
             return null;
         }
 
@@ -574,10 +574,10 @@ public partial class SchoolView : Control
     /// <summary>درسِ سوم — دو سوی میز.</summary>
     private List<Step> TwoSides() => new()
     {
-        new Step { Line = "Hokm is played by four. Your place is at the bottom of the table.", Lay = () => SeatMarks(0) },
-        new Step { Line = "I'm sitting across from you. I'm your partner: we play together, and whatever one of us wins belongs to both of us.", Lay = () => SeatMarks(2) },
-        new Step { Line = "Salm and Tur, the two at the sides, are a team too, and they play against us.", Lay = () => SeatMarks(1, 3), Named = word => Same(word, Words.T("Salm")) ? 3 : Same(word, Words.T("Tur")) ? 1 : null },
-        new Step { Line = "Which one is your partner? Tap them.", Lay = () => SeatMarks(),
+        new Step { Line = "Hokm is played by four. Your place is at the bottom of the table.", Lay = () => TurnTo(0) },
+        new Step { Line = "I'm sitting across from you. I'm your partner: we play together, and whatever one of us wins belongs to both of us.", Lay = () => TurnTo(2) },
+        new Step { Line = "Salm and Tur, the two at the sides, are a team too, and they play against us.", Lay = () => TurnTo(1, 3), Named = word => Same(word, Words.T("Salm")) ? 3 : Same(word, Words.T("Tur")) ? 1 : null },
+        new Step { Line = "Which one is your partner? Tap them.", Lay = () => TurnTo(),
             Tap = hit =>
             {
                 // The side seats are answered as wrong; a tap on the learner's own seat is
@@ -613,7 +613,7 @@ public partial class SchoolView : Control
                 // always in the same seat.
                 Clear(); shown = Shuffled(shown).ToArray();
                 for (int place = 0; place < 4; place++)
-                    trick[place] = Lay(shown[place], Seats.Spot(place));
+                    trick[place] = Lay(shown[place], _layout.TrickCard(place).Position);
             },
             Tap = hit =>
             {
@@ -803,13 +803,33 @@ public partial class SchoolView : Control
         object? SuitNamed(string word) => Same(word, Words.Suit(trump)) ? LitHokm : null;
     }
 
+    /// <summary>The seats by their place round the table, the learner's first, in the order they play.</summary>
+    private static class Seats
+    {
+        public const int Bottom = 0, Right = 1, Top = 2, Left = 3;
+    }
+
+    /// <summary>Lays what comes before, then plays the card into the trick from that seat.</summary>
+    private CardSlot Play(Action before, Card card, int place, float after)
+    {
+        before();
+        return Played(place, card, after);
+    }
+
+    /// <summary>Spot i of the row of cards a lesson lays across the middle of the table; the row
+    /// is as long as the longest a lesson lays, a hand of eleven.</summary>
+    private Vector2 Spot(int i) => InRow(i, 11, _layout.TableCentre.Y - _layout.Card.Y / 2f, 0.9f);
+
+    /// <summary>Five cards of a shuffled pack laid as the learner's hand, in order.</summary>
+    private List<CardSlot> LayHand() => Hand(Shuffled(AllCards()).Take(5).OrderBy(card => card.Ordinal).ToList());
+
     /// <summary>درسِ هفتم — حاکم و گزینشِ حکم.</summary>
     private List<Step> TheHakem()
     {
         List<Step> j = new()
         {
             new Step { Line = "Who decides which suit is the hokm? The Hakem.",
-                Lay = () => SeatMarks(2), Named = Hakem },
+                Lay = () => TurnTo(2), Named = Hakem },
             new Step { Line = "The Hakem looks at their first five cards and makes the hokm the suit they have most of.",
                 Named = Hakem, Lay = () => { Clear(); LayHand(); } },
         };
@@ -828,7 +848,7 @@ public partial class SchoolView : Control
                 for (int index = 0; index < 5; index++) Lay(five[index], Spot(index));
             } });
         j.Add(new Step { Line = "Which suit will you make the hokm?",
-            Lay = () => SeatMarks(0),
+            Lay = () => TurnTo(0),
             Tap = Pick });
         j.Add(new Step { Line = "Good. Now the Hakem plays the first card of the game." });
 
