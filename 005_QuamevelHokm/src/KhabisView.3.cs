@@ -212,7 +212,7 @@ public partial class KhabisView : Control
         { _pressedFalsely = true; _tak.EmitSignal(BaseButton.SignalName.Pressed); return; }
 
         // the rehearser's own brain, the seeing as it stands
-        Move m = _rehearser.Choose(Game.View);
+        HaftKhabis.Core.Move m = _rehearser.Choose(Game.View);
         switch (m.Kind)
         {
             case MoveKind.Draw:
@@ -349,6 +349,14 @@ public partial class KhabisView : Control
         _ring.Paint = DrawRing;
         _ground.AddChild(_ring);
         LayTable(Tables.Worn(string.Empty, ""));
+    }
+
+    /// <summary>On the way out the back, the deck and the cloth go back to the plain ones the door shows.</summary>
+    private void Undress()
+    {
+        Backs.Dress("banner", 0);
+        CardArt.Deal(null);
+        Tables.Dress("tile", 0);
     }
 
     private void LayTable(string table, int no = 0)
@@ -533,7 +541,7 @@ public partial class KhabisView : Control
         _top.AddChild(_tak);
 
         _sortFace = new Drawn { MouseFilter = MouseFilterEnum.Ignore };
-        _sortFace.Paint = DrawSort;
+        _sortFace.Paint = ShelemView.DrawSort;
         _sort = Tiles.RoundPiece("button", _layout.SortButton.Size.X, null);
         _sort.AddChild(_sortFace);
         _sort.Pressed += () =>
@@ -545,7 +553,7 @@ public partial class KhabisView : Control
         _top.AddChild(_sort);
 
         _keep = Kit.Button("keep it", new Vector2(H * 0.22f, H * 0.07f), Mathf.RoundToInt(H * 0.03f), Kit.Kind.Plain);
-        _keep.Pressed += () => Act(Move.Pass);
+        _keep.Pressed += () => Act(HaftKhabis.Core.Move.Pass);
         _top.AddChild(_keep);
 
         foreach (Suit suit in Enum.GetValues<Suit>())

@@ -133,7 +133,7 @@ public partial class PasurSchoolView : Control
         GoBack.On(this, () => { Leave(); return true; }); // Android back = the human's cancel
         Shot.Take(this, Launch.Said);
         Sound.Wake();
-        Sound.Music();
+        Sound.Music(null);
         TreeExiting += PasurVoice.Hush;
     }
 
@@ -201,7 +201,7 @@ public partial class PasurSchoolView : Control
         {
             var mine = i == 0;
             var name = mine ? Session.Name : "Fereydun";
-            var plate = new SeatPlate { Seat = mine ? Seat.Middle : Seat.Opposite, IsMe = mine, PlayerName = name, OnTiles = TableLayout.Tiles, OnCloth = TableLayout.Cloth, MouseFilter = MouseFilterEnum.Ignore, Avatar = mine ? FaceArt.Of(FaceArt.Mine) : FaceArt.Of(School.KingName(Suit.Spades)) };
+            var plate = new SeatPlate { Seat = mine ? Seat.South : Seat.North, IsMe = mine, PlayerName = name, OnTiles = TableLayout.Tiles, OnCloth = TableLayout.Cloth, MouseFilter = MouseFilterEnum.Ignore, Avatar = mine ? FaceArt.Of(FaceArt.Mine) : FaceArt.Of(School.KingName(Suit.Spades)) };
             _plates[i] = plate;
             _top.AddChild(plate);
         }
@@ -218,7 +218,7 @@ public partial class PasurSchoolView : Control
         }
         for (var i = 0; i < 2; i++)
         {
-            var seat = i == 0 ? Seat.Middle : Seat.Opposite;
+            var seat = i == 0 ? Seat.South : Seat.North;
             var plate = _layout.Plate(seat);
             _plates[i].Position = plate.Position;
             _plates[i].Size = plate.Size;
@@ -902,6 +902,51 @@ public partial class PasurSchoolView : Control
 
     static string RankWord(Rank rank) => rank == Rank.Queen ? "queen" : rank == Rank.King ? "king" : "jack";
 
+    /// <summary>
+    /// A take judged by what it adds up to: short of eleven it waits for more picks, and past it,
+    /// or with other cards than the wanted ones, the line says so. In the line {0} is what the
+    /// taken cards add up to, {1} the held card and {2} the whole.
+    /// </summary>
+    Verdict SumJudge(Card held, IReadOnlyList<Card>? taken, IReadOnlyList<Card> wanted, string line)
+    {
+        if (taken == null) return Verdict.Hold;
+        var sum = taken.Sum(card => Takes.Value(card) ?? 0);
+        var own = Takes.Value(held) ?? 0;
+        if (own + sum < 11) return Verdict.Hold;
+        return own + sum == 11 && taken.OrderBy(card => card).SequenceEqual(wanted.OrderBy(card => card))
+            ? Verdict.Yes
+            : Verdict.No(line, sum, own, own + sum);
+    }
+
+    /// <summary>
+    /// Lesson one: a card dropped on a pile. The right pile takes it, the wrong one says why and
+    /// the card shakes back home; the step is done once the hand is empty.
+    /// </summary>
+    void ToPile(CardSlot slot, bool numbers)
+    {
+        var value = Takes.Value(slot.Card);
+        if (value.HasValue != numbers)
+        {
+            if (value is { } counts) Wrong(slot, PasurSchool.ValuesIsNumber, counts);
+            else Wrong(slot, PasurSchool.ValuesIsFace, RankWord(slot.Card.Rank));
+            return;
+        }
+        var pile = numbers ? _numbersPile : _facesPile;
+        _hand.Remove(slot);
+        _gone.Add(slot);
+        _lifted = null;
+        slot.Playable = false;
+        slot.Lifted = false;
+        slot.Repaint();
+        // Each card lands on top of the ones piled before it.
+        slot.ZIndex = 10 + _pileCount++;
+        Sound.Play("play");
+        slot.GlideTo(pile.GetCenter() - slot.Size / 2f, 0, 0.3, true);
+        slot.CreateTween().TweenProperty(slot, "scale", SmallSize / slot.Size, 0.3);
+        if (_hand.Count == 0) Rest();
+        else Settle(0.15);
+    }
+
     /// <summary>A wrong move is spoken and shown with its reason, and the card shakes at its home.</summary>
     void Wrong(CardSlot? slot, string line, params object[] args)
     {
@@ -1043,7 +1088,7 @@ public partial class PasurSchoolView : Control
 
     void DrawBubble(CanvasItem on, string text, bool waits)
     {
-        var plate = _layout.Plate(Seat.Opposite);
+        var plate = _layout.Plate(Seat.North);
         var (box, size) = BubbleBox(text, waits);
         var tail = new Godot.Vector2(plate.End.X - size * 0.2f, plate.Position.Y + plate.Size.Y * 0.35f);
         var start = new Godot.Vector2(box.Position.X + size, box.Position.Y + size * 1.4f);
@@ -1066,7 +1111,7 @@ public partial class PasurSchoolView : Control
     (Rect2 Box, int Size) BubbleBox(string text, bool waits)
     {
         var size = Mathf.RoundToInt(H * 0.03f);
-        var plate = _layout.Plate(Seat.Opposite);
+        var plate = _layout.Plate(Seat.North);
         var left = plate.End.X + size * 1.2f;
         // The bubble is capped at 95% of the screen height in width so lines stay short on wide
         // screens.

@@ -128,7 +128,7 @@ public partial class PasurView : Control
             _layout = TableLayout.Of(this, withPack: true);
             QueueRedraw();
             doubt.Lay(Size);
-            Settle(0, layHand: !_busy);
+            if (!_busy) Settle(0);
         };
         GoBack.On(this, StepBack);
         Shot.Take(this, Launch.Said);
@@ -166,16 +166,24 @@ public partial class PasurView : Control
 
     private void Dress()
     {
-        // Hooked before the tiles check so the session is disposed however the table was dressed.
-        TreeExiting += Session.Dispose;
+        // Hooked before the tiles check so the table is undressed however it was dressed.
+        TreeExiting += Undress;
         if (!Tiles.On) return;
         _dressing = new Control { MouseFilter = MouseFilterEnum.Ignore };
         _dressing.SetAnchorsPreset(LayoutPreset.FullRect);
         _ground.AddChild(_dressing);
         _ring = new Drawn { MouseFilter = MouseFilterEnum.Ignore };
-        _ring.Paint = PaintRing;
+        _ring.Paint = DrawTile;
         _ground.AddChild(_ring);
         LayTable(Tables.Worn(Worn.Table));
+    }
+
+    /// <summary>On the way out the back, the deck and the cloth go back to the plain ones the door shows.</summary>
+    private void Undress()
+    {
+        Backs.Dress("banner", 0);
+        CardArt.Deal(null);
+        Tables.Dress("tile", 0);
     }
 
     /// Lays the named table's ground under the cards.
@@ -360,8 +368,8 @@ public partial class PasurView : Control
         // only get wood.
         _tray = new Tray { Visible = false,
             Mode = Game.ThrowsCounted
-                ? (Session.SignedIn ? Tray.Counting.Picking : Tray.Counting.WoodOnly)
-                : Tray.Counting.Uncounted };
+                ? (Session.SignedIn ? Tray.Counting.Counted : Tray.Counting.Guest)
+                : Tray.Counting.Free };
         _tray.Armed += thing =>
         {
             // A throw disarms and hides the tray before sending, so one pick sends one throw.
@@ -540,6 +548,47 @@ public partial class PasurView : Control
         book.Cups += ToTheCup;
         _book = book;
         _top.AddChild(book);
+        Sound.Play("page", 0f);
+    }
+
+    /// <summary>
+    /// The sheet after a round: its tallies, the piles and the totals. Next deals the next round
+    /// (on a wired table the house deals it); once the game is decided the sheet offers again,
+    /// the door or the tournament. With tiles on, a decided game opens the book instead, as the
+    /// hokm table does.
+    /// </summary>
+    private void ShowSheet(RoundResult over)
+    {
+        if (Game.Winner is not null && TableLayout.Tiles) { ShowBook(); return; }
+        var game = Game;
+        _sheet = new PasurSheet
+        {
+            Round = over, Totals = new[] { game.Score(0), game.Score(1) }, Piles = new[] { game.Taken(0), game.Taken(1) },
+            Names = new[] { game.NameOf(0), game.NameOf(1) }, Winner = game.Winner,
+            Target = game.Rules.Target, MySide = game.Rules.SideOf(game.Me),
+            HouseDeals = game is PasurWired, Cup = game is PasurWired { CupEnd.Cup: not null },
+        };
+        _sheet.SetAnchorsPreset(LayoutPreset.FullRect);
+        _sheet.Next += () =>
+        {
+            _sheet?.QueueFree();
+            _sheet = null;
+            _busy = false;
+            Game.NextRound();
+        };
+        _sheet.Again += () =>
+        {
+            if (Game is PasurSolo solo)
+            {
+                Next = new PasurSolo(solo.Strength, (ulong)GD.Randi() << 32 | GD.Randi(), solo.Autoplay, false);
+                GetTree().ReloadCurrentScene();
+                return;
+            }
+            ToTheDoor();
+        };
+        _sheet.Door += ToTheDoor;
+        _sheet.Cups += ToTheCup;
+        _top.AddChild(_sheet);
         Sound.Play("page", 0f);
     }
 

@@ -42,7 +42,7 @@ public partial class ShelemSchoolView : Control
     private Suit? _hokm;
     private Call _round;
     private string _sum;
-    private (int, int, int)? _board;
+    private (int Bid, int Us, int Them)? _board;
     private int _asking;
     private int _lowest;
     private int _turn;
@@ -362,7 +362,7 @@ public partial class ShelemSchoolView : Control
         // A new lesson shows its title banner for 1.8 seconds.
         _banner = 1.8;
         _hokm = null;
-        _round = Call.None;
+        _round = Core.Call.Hokm;
         _bid = 0;
         Array.Clear(_points);
         Array.Clear(_taken);

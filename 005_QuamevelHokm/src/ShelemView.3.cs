@@ -32,9 +32,9 @@ public partial class ShelemView
     }
 
     /// <summary>
-    /// _shownCall is null before a call is shown, and then sorting uses Call.None.
+    /// _shownCall is null before a call is shown, and then sorting uses Call.Hokm.
     /// </summary>
-    List<Card> Sorted(IEnumerable<Card> cards) => Session.Sorting.Sort(cards, _shownTrump, JewelOf(_shownCall ?? Call.None));
+    List<Card> Sorted(IEnumerable<Card> cards) => Session.Sorting.Sort(cards, _shownTrump, JewelOf(_shownCall ?? Quamevel.Shelem.Core.Call.Hokm));
 
     void OnSortInput(InputEvent input)
     {
@@ -101,7 +101,7 @@ public partial class ShelemView
         _top!.AddChild(_sortPanel);
     }
 
-    static void DrawSort(CanvasItem on, Vector2 size)
+    internal static void DrawSort(CanvasItem on, Vector2 size)
     {
         float s = size.X;
         float w = Mathf.Max(1.5f, s * 0.045f);
@@ -135,7 +135,7 @@ public partial class ShelemView
         // On autoplay the seat never gets MyTurn, so in the demo the turn is read off the view
         // itself: an opening phase, this seat to play, and nothing early or pending.
         bool mine = MyTurn ||
-            (demo && !_busy && !_table.Pending && view.Phase == Phase.Opening && view.Turn == _table.Me &&
+            (demo && !_busy && !_table.Pending && view.Phase == Phase.Playing && view.Turn == _table.Me &&
              view.Early is null && view.RunNext is null && !_table.Answered);
         // The run is offered only before the trick has any card, while no run is already sent and
         // no sheet is shown. If any of these fails, an open pick is closed below.
@@ -197,7 +197,7 @@ public partial class ShelemView
         // In a game without a call, a trump run is cut after the picked card but never below two
         // cards: picking the first card of a five-card run keeps 2, picking the fourth keeps 4.
         // Any other run is always led whole.
-        int keep = view.Call == Call.None && Tricks.IsTrump(run[0], view.Trump)
+        int keep = view.Call == Quamevel.Shelem.Core.Call.Hokm && Tricks.IsTrump(run[0], view.Trump)
             ? Math.Max(2, run.ToList().IndexOf(card) + 1)
             : run.Count;
         LeadMyRun(run.Take(keep).ToArray());
@@ -258,7 +258,7 @@ public partial class ShelemView
         {
             var card = cards[i];
             var at = RunRow.InFront(_layout!, place, i, cards.Count);
-            var landed = NewCard(card, at.Size);
+            var landed = NewCard(card, at.Size, false, false);
             landed.ZIndex = 4;
             _runSlots[card] = landed;
             _runOrder.Add(card);
@@ -373,7 +373,7 @@ public partial class ShelemView
             {
                 continue;
             }
-            var twin = mine ? NewCard(card, CardSize, false, true) : NewCard(default, BackSize(seat), back: true);
+            var twin = mine ? NewCard(card, CardSize, false, true) : NewCard(default, BackSize(seat), true, false);
             twin.Position = slot.Position;
             twin.Rotation = slot.Rotation;
             if (mine)
@@ -429,6 +429,35 @@ public partial class ShelemView
         ShowSheet(round);
     }
 
+    /// <summary>
+    /// The sheet after a round: the bid, what each side took and the scores. Next plays on
+    /// (online the house deals, so it only closes); once the game is decided it offers again,
+    /// the door or the tournament. A solo round is kept here for the rounds list.
+    /// </summary>
+    void ShowSheet(RoundResult round)
+    {
+        if (_table is not ShelemWired) _rounds.Add(round);
+        _sheet = new ShelemSheet
+        {
+            Round = round, MyTeam = _table.MyTeam, Winner = _table.Winner, GameTo = _table.GameTo,
+            DeclarerName = _table.NameOf(round.Declarer), Mark = ShelemRounds.JewelOf(round),
+            AllPoints = _table.Rules.AllPoints, Online = _table.Online,
+        };
+        _sheet.SetAnchorsPreset(LayoutPreset.FullRect);
+        _sheet.Next += () =>
+        {
+            _sheet?.QueueFree();
+            _sheet = null;
+            _busy = false;
+            _table.NextRound();
+        };
+        _sheet.Again += PlayAgain;
+        _sheet.Door += ToTheDoor;
+        _sheet.Cups += ToTheCup;
+        _top!.AddChild(_sheet);
+        Sound.Play("page", 0f);
+    }
+
     // `--shelem-sweep [seconds]` plays the sweep with twelve set taken cards
     // that many seconds after launch (six when none are given): the pile
     // fades, the dozen cards arc out to a ring, turn face up, gather and
@@ -466,7 +495,7 @@ public partial class ShelemView
             }
             Settle(0.0);
             var face = new[] { 0, 0 };
-            var late = new RoundResult(1, me, me, 165, Call.None, Suit.Clubs, Array.Empty<Card>(), face,
+            var late = new RoundResult(1, me, me, 165, Quamevel.Shelem.Core.Call.Hokm, Suit.Clubs, Array.Empty<Card>(), face,
                 new[] { 12, 12 }, face, face);
             _busy = true;
             await Sweep(late);
@@ -508,7 +537,7 @@ public partial class ShelemView
             // follow clockwise, 30° apart.
             float angle = -Mathf.Pi / 2 + Mathf.Tau * i / 12;
             var spot = center + new Vector2(Mathf.Cos(angle) * rx, Mathf.Sin(angle) * ry);
-            var card = NewCard(known[i] ?? default, size, back: true);
+            var card = NewCard(known[i] ?? default, size, true, false);
             card.Position = from - size / 2;
             card.Scale = Vector2.One * 0.55f;
             card.Rotation = 0;

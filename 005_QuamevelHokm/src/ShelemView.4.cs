@@ -20,13 +20,13 @@ public partial class ShelemView : Control
     private float H => Size.Y;
     private Vector2 CardSize => _layout.Card;
     private Vector2 Middle => Tiles.On ? _layout.RingRect.GetCenter() : Size / 2f;
-    private bool MyWord => Mine(Quamevel.Shelem.Core.Phase.Word);
+    private bool MyWord => Mine(Quamevel.Shelem.Core.Phase.Bidding);
     private bool MyLaying => Mine(Quamevel.Shelem.Core.Phase.Laying);
     /// <summary>
     /// A card already chosen early or a queued run means the play is taken care of, so the hand is
     /// not offered even on our turn.
     /// </summary>
-    private bool MyTurn => Mine(Quamevel.Shelem.Core.Phase.Play) && !V.Early.HasValue && !V.RunNext.HasValue;
+    private bool MyTurn => Mine(Quamevel.Shelem.Core.Phase.Playing) && !V.Early.HasValue && !V.RunNext.HasValue;
 
     /// <summary>
     /// Nothing is ours while an animation runs, a reply is pending or already given, or autoplay
@@ -430,7 +430,7 @@ public partial class ShelemView : Control
         // or 505 points.
         _table = Next ?? ShelemSolo.Deal(
             Launch.Said.Contains("--shelem-200") ? 200 : 505,
-            Launch.Said.Contains("--shelem-easy") ? ShelemSolo.Level.Easy : ShelemSolo.Level.Normal,
+            Launch.Said.Contains("--shelem-easy") ? ShelemSolo.Level.Easy : ShelemSolo.Level.Hard,
             Launch.Said.Contains("--autoplay"),
             SaidSeed(),
             Launch.Said.Contains("--shelem-jokers"));
@@ -628,12 +628,20 @@ public partial class ShelemView : Control
         _dressing = new Control { MouseFilter = MouseFilterEnum.Ignore };
         _dressing.SetAnchorsPreset(LayoutPreset.FullRect);
         _ground.AddChild(_dressing);
-        _glass = new GlassPane(OnTheGlass);
+        _glass = new GlassPane(Slots);
         _ground.AddChild(_glass);
         _ring = new Drawn { MouseFilter = MouseFilterEnum.Ignore };
-        _ring.Paint = PaintRing;
+        _ring.Paint = DrawTheRing;
         _ground.AddChild(_ring);
         LayTable(Tables.Worn(string.Empty, PricePlace), 0);
+    }
+
+    /// <summary>On the way out the back, the deck and the cloth go back to the plain ones the door shows.</summary>
+    private void Undress()
+    {
+        Backs.Dress("banner", 0);
+        CardArt.Deal(null);
+        Tables.Dress("tile", 0);
     }
 
     /// <summary>Dresses the table in a place's cloth and lays its ground picture beneath.</summary>

@@ -23,14 +23,14 @@ public partial class ShelemView : Control
 
         foreach (var card in view.Hand)
         {
-            _mine[card] = NewCard(card, CardSize, facedown: false, dimWhenBare: true);
+            _mine[card] = NewCard(card, CardSize, faceDown: false, mine: true);
         }
         for (int seat = 0; seat < 4; seat++)
         {
             if (seat == _table.Me) continue;
             for (int i = 0; i < view.HandCounts[seat]; i++)
             {
-                var slot = NewCard(default, BackSize(seat), facedown: true, dimWhenBare: false);
+                var slot = NewCard(default, BackSize(seat), faceDown: true, mine: false);
                 slot.Position = Middle;
                 _theirs[seat].Add(slot);
             }
@@ -49,7 +49,7 @@ public partial class ShelemView : Control
             foreach (var play in view.Trick)
             {
                 var where = _layout.TrickCard(Place(play.Seat));
-                var slot = NewCard(play.Card, where.Size, facedown: false, dimWhenBare: false);
+                var slot = NewCard(play.Card, where.Size, faceDown: false, mine: false);
                 (slot.Home, slot.HomeAngle) = Lie(play.Card, play.Seat, where);
                 slot.Position = slot.Home;
                 slot.Rotation = slot.HomeAngle;
@@ -59,13 +59,13 @@ public partial class ShelemView : Control
             }
             // A run still under way is laid out without motion, because this layout rebuilds a
             // round already in progress.
-            if (view.RunBy is { } runner && view.RunLeft.Count > 0) LayRun(runner, view.RunLeft, animate: false);
+            if (view.RunBy is { } runner && view.RunLeft.Count > 0) LayRun(runner, view.RunLeft, flying: false);
         }
         else if (view.Phase == Phase.Bidding)
         {
             for (int i = 0; i < _table.Rules.WidowSize; i++)
             {
-                var slot = NewCard(default, WidowCard, facedown: true, dimWhenBare: false);
+                var slot = NewCard(default, WidowCard, faceDown: true, mine: false);
                 slot.Position = WidowHome(i);
                 _widow.Add(slot);
             }
@@ -85,7 +85,7 @@ public partial class ShelemView : Control
         // earlier round.
         _asking = view.NextBid; // the bidding strip opens where the round stands
         _busy = false;
-        SyncEarly(animate: false);
+        SyncEarly(flying: false);
         Settle(0);
     }
 
@@ -204,7 +204,7 @@ public partial class ShelemView : Control
             var taken = V.Hand.Where(card => !_mine.ContainsKey(card)).ToArray();
             for (int i = 0; i < taken.Length; i++)
             {
-                var slot = NewCard(taken[i], CardSize, facedown: false, dimWhenBare: true);
+                var slot = NewCard(taken[i], CardSize, faceDown: false, mine: true);
                 slot.Position = _widow[i].Position;
                 _mine[taken[i]] = slot;
             }
@@ -213,7 +213,7 @@ public partial class ShelemView : Control
         {
             foreach (var _ in _widow)
             {
-                var slot = NewCard(default, BackSize(declarer), facedown: true, dimWhenBare: false);
+                var slot = NewCard(default, BackSize(declarer), faceDown: true, mine: false);
                 slot.Position = Middle - BackSize(declarer) / 2;
                 _theirs[declarer].Add(slot);
             }
@@ -229,7 +229,7 @@ public partial class ShelemView : Control
     {
         _busy = true;
         _shownCall = call;
-        if (call != Call.None) { _score.Shine(); Sound.Play("hokm"); }
+        _score.Shine(); Sound.Play("hokm");
         if (seat == _table.Me)
         {
             foreach (var card in V.LaidDown)
@@ -313,7 +313,7 @@ public partial class ShelemView : Control
 
     private CardSlot LaidBack(Vector2 from)
     {
-        var slot = NewCard(default, _layout.PileSize, facedown: true, dimWhenBare: false);
+        var slot = NewCard(default, _layout.PileSize, faceDown: true, mine: false);
         slot.Position = from;
         return slot;
     }
@@ -327,7 +327,7 @@ public partial class ShelemView : Control
         int place = Place(seat);
         var where = _layout.TrickCard(place);
         var (rest, lean) = Lie(played.Card, seat, where);
-        var slot = NewCard(played.Card, where.Size, facedown: false, dimWhenBare: false);
+        var slot = NewCard(played.Card, where.Size, faceDown: false, mine: false);
         slot.ZIndex = 10 + _trick.Count;
         (slot.Home, slot.HomeAngle) = (rest, lean);
         CardThrow.AddSquareTap(slot, SquareTapped);

@@ -35,7 +35,7 @@ public partial class ShelemView : Control
     private ulong _sortPressedAt;
     private bool _sortHeld, _handSorted;
     private ulong _shovedAt;
-    private (int, int, int)? _shovedTo;
+    private (int Index, int Across, int Down)? _shovedTo;
     private const ulong ShoveEvery = 80;
     private RunLeadButton _runLead;
     private bool _runPicking;
@@ -67,7 +67,7 @@ public partial class ShelemView : Control
     private Suit? _shownTrump;
     private bool _busy, _seated, _reseating, _washing;
     private Card? _lifted;
-    private (int, int[])? _theyLift;
+    private (int seat, int[] who)? _theyLift;
     private string _liftSaid;
     private bool _calling;
     private ShelemSheet _sheet;
@@ -119,14 +119,14 @@ public partial class ShelemView : Control
 
     /// <summary>
     /// Only the three named calls carry over to their Hokm counterparts; every other call maps to
-    /// Nothing.
+    /// Hokm.
     /// </summary>
     private static Quamevel.Hokm.Core.Call JewelOf(Quamevel.Shelem.Core.Call call) => call switch
     {
-        { } c when c == Quamevel.Shelem.Core.Call.Hokm => Quamevel.Hokm.Core.Call.Hokm,
-        { } c when c == Quamevel.Shelem.Core.Call.Scipio => Quamevel.Hokm.Core.Call.Scipio,
-        { } c when c == Quamevel.Shelem.Core.Call.Shelem => Quamevel.Hokm.Core.Call.Shelem,
-        _ => Quamevel.Hokm.Core.Call.Nothing,
+        { } c when c == Quamevel.Shelem.Core.Call.Saras => Quamevel.Hokm.Core.Call.Saras,
+        { } c when c == Quamevel.Shelem.Core.Call.Naras => Quamevel.Hokm.Core.Call.Naras,
+        { } c when c == Quamevel.Shelem.Core.Call.TakNaras => Quamevel.Hokm.Core.Call.TakNaras,
+        _ => Quamevel.Hokm.Core.Call.Hokm,
     };
 
     /// <summary>
@@ -276,8 +276,8 @@ public partial class ShelemView : Control
             if (_earlySlots[seat] != slot) return;
             _earlySlots[seat] = null;
             _earlyGoing[seat] = false;
-            var revealed = mine ? NewCard(card, CardSize, foreignTurned: false, taken: true)
-                : NewCard(default, BackSize(seat), faceDown: true, sized: false);
+            var revealed = mine ? NewCard(card, CardSize, faceDown: false, mine: true)
+                : NewCard(default, BackSize(seat), faceDown: true, mine: false);
             revealed.Position = slot.Position + (slot.Size - revealed.Size) / 2f;
             revealed.Rotation = slot.Rotation;
             // The slot is swapped for an ordinary hand or back card so that the fans own it again.
@@ -428,7 +428,7 @@ public partial class ShelemView : Control
         {
             Visible = false,
             Mode = wired is { ThrowsCounted: true }
-                ? Session.SignedIn ? Tray.Counting.Your : Tray.Counting.Once
+                ? Session.SignedIn ? Tray.Counting.Counted : Tray.Counting.Guest
                 : Tray.Counting.Free,
         };
         _tray.Armed += thing => _armed = thing;
