@@ -28,7 +28,7 @@ public sealed partial class SoloTable : ITableSource
 
     /// <summary>
     /// A table dealt from the seed: the player at South and three bots; School plays its short
-    /// rules and never cuts, a road deck sits the road's bots.
+    /// rules, a road deck sits the road's bots, and the partner is asked to cut when the rules cut.
     /// </summary>
     public SoloTable(ulong seed, bool inSchool)
     {
@@ -36,13 +36,16 @@ public sealed partial class SoloTable : ITableSource
         InSchool = inSchool;
         Me = Seat.South;
         _game = new HokmGame(inSchool ? School.Rules : HokmRules.Standard, new SeededRandom(seed));
-        _who = Seats.All.Select((seat, i) => seat == Me ? null : BotNames[i - 1]).ToArray();
+        _who = Seats.All.Select((seat, i) => seat == Me ? null : (inSchool ? SchoolBots : BotNames)[i - 1]).ToArray();
         _table = new AutoTable(_game, Seats.All
             .Select(seat => seat == Me ? null : Road.GameOf(seed) > 0 ? Brains.Road() : Brains.Table()).ToArray());
-        _cuts = !inSchool && _game.Rules.TahBor;
+        _cuts = _game.Rules.TahBor;
     }
 
     private static readonly string[] BotNames = { "Bolt", "Gear", "Chip" };
+
+    /// <summary>School seats Fereydun's table as the lessons do: Tur at the right, Fereydun across, Salm at the left.</summary>
+    private static readonly string[] SchoolBots = { "Tur", School.Teacher, "Salm" };
 
     /// <summary>
     /// Makes a move and holds a trick it finished on screen for a while; the move that wins the
