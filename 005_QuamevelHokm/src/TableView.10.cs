@@ -58,7 +58,7 @@ public partial class TableView : Control
 			plate.IsHakem = !waiting && !_hidingHakem && view.Hakem == seatKey;
 			plate.IsTurn = !waiting && !_source.GameOver && _source.HandJustOver is null
 				&& view.Turn == seatKey
-				&& view.Phase is DealPhase.NeedData or DealPhase.NeedHokm;
+				&& view.Phase is DealPhase.Playing or DealPhase.NamingTrump;
 			// My own plate shows only while waiting; after that the cloth case below decides it.
 			plate.Visible = seatKey != view.Me || waiting;
 			plate.OnTiles = TableLayout.Tiles;
@@ -136,9 +136,9 @@ public partial class TableView : Control
 		var turnName = _source.NameOf(view.Turn);
 		if (turnName is not null && view.Turn != view.Me)
 		{
-			if (view.Phase == DealPhase.NeedData)
+			if (view.Phase == DealPhase.Playing)
 				return Words.T("{0} is thinking", turnName);
-			if (view.Phase == DealPhase.NeedHokm && view.Hakem == view.Turn)
+			if (view.Phase == DealPhase.NamingTrump && view.Hakem == view.Turn)
 				return Words.T("{0} is naming the hokm", turnName);
 		}
 
@@ -254,7 +254,7 @@ public partial class TableView : Control
 		{
 			_lifted = slot.Card;
 			foreach (var other in _hand) other.Lifted = other == slot;
-			LayHand(redeal: false);
+			LayHand(false);
 		}
 	}
 
@@ -322,7 +322,7 @@ public partial class TableView : Control
 		if (cutting) Jolt(seconds * 0.55f, play);
 
 		// With no trump named, the led suit stands in as trump when picking the trick's winner.
-		var (mine, theirs) = Reckon(view, TrickRules.Best(trick, view.Trump ?? trick[0].Card.Suit, view.Call), foreplay: false);
+		var (mine, theirs) = Reckon(view, TrickRules.Best(trick, view.Trump ?? trick[0].Card.Suit, view.Call), counted: false);
 		Flourishing().Landed(trick, play, view.Trump, mine, theirs, seconds);
 		// Clearing the flying card waits for the end of the flight, so the slot lives as long as
 		// the tween moves it.
@@ -333,7 +333,7 @@ public partial class TableView : Control
 			_drawn = -1;
 		}));
 		// Relaid after the slot left the hand, so the fan closes the gap.
-		LayHand(redeal: false);
+		LayHand(false);
 	}
 
 	void Return(CardSlot slot)

@@ -241,7 +241,7 @@ public partial class TableView : Godot.Control
         // timed.
         bool ticking = spent >= 0 && !_dealing && !_ceremony.Running && _source.OnTable.Count < 4
             && _source.HandJustOver == null && !_source.GameOver
-            && view.Phase is DealPhase.Trumping or DealPhase.Playing;
+            && view.Phase is DealPhase.NamingTrump or DealPhase.Playing;
         foreach (Seat seat in Seats.All)
         {
             SeatPlate plate = _plates[(int)seat];
@@ -333,7 +333,7 @@ public partial class TableView : Godot.Control
 
     void Wear(Mood mood)
     {
-        mood.Thing = Throwables.Shown(mood.Thing);
+        mood = mood with { Thing = Throwables.Shown(mood.Thing) };
         var worn = _moods[(int)mood.Seat];
         // A mood only ever rises; a level at or below the one worn is ignored.
         if (worn.GetValueOrDefault(mood.Thing) >= mood.Level) { return; }
@@ -372,7 +372,7 @@ public partial class TableView : Godot.Control
             {
                 Thing = thing, Middle = middle, HandTop = _layout.MyCard(0, 13).Position.Y - 12f,
                 MyTurn = () => _source.View.Turn == _source.View.Me
-                    && _source.View.Phase is DealPhase.Trumping or DealPhase.Playing,
+                    && _source.View.Phase is DealPhase.NamingTrump or DealPhase.Playing,
                 Thump = ShakeScreen, Size = new Vector2(_layout.Width, _layout.Height),
             });
             return;
@@ -511,7 +511,6 @@ public partial class TableView : Godot.Control
         Flourishing().Taken(trick, best, number, taking, around, wait);
     }
 
-    bool Lost => _source is WiredTable { Dropped: true, OfTheHouse: true };
 
     public override void _UnhandledInput(InputEvent @event)
     {

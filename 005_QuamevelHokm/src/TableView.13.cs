@@ -41,11 +41,11 @@ public partial class TableView : Control
     private readonly List<CardSlot> _hand = new();
     private readonly List<CardSlot> _theirs = new();
     private readonly List<CardSlot> _piles = new();
-    private readonly Dictionary<(Team, int), (Vector2?, int)> _kept = new();
+    private readonly Dictionary<(Team Side, int Tag), (Vector2?, int)> _kept = new();
     private readonly Dictionary<(Team, int), Hourglass.Sand> _sand = new();
-    private readonly Dictionary<(Team, int), (CardSlot, Rect2, int)> _pileOf = new();
+    private readonly Dictionary<(Team, int), (CardSlot Pile, Rect2 Area, int)> _pileOf = new();
     private readonly Dictionary<(Team, int), Vector2> _lain = new();
-    private readonly List<(CardPlay, CardSlot)> _onTable = new();
+    private readonly List<(CardPlay Play, CardSlot Slot)> _onTable = new();
     private readonly HashSet<CardPlay> _veiled = new();
     private IReadOnlyList<CardPlay> _tableBefore = Array.Empty<CardPlay>();
     private IReadOnlyList<CardPlay> _announced = Array.Empty<CardPlay>();
@@ -60,7 +60,7 @@ public partial class TableView : Control
     private int _flipsShown = -1;
     private int _dealtAt = -1;
     private string _dressed = "tile";
-    private readonly List<(Seat, Card?, double, bool)> _launches = new();
+    private readonly List<(Seat seat, Card? card, double at, bool middle)> _launches = new();
     private readonly List<Card> _order = new();
     private readonly List<Card> _seenMine = new();
     private readonly int[] _shown = new int[4];

@@ -384,7 +384,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
                 if (joined.IsCompletedSuccessfully)
                     joined.Result.Dispose();
                 else
-                    _ = joined.Exception?.Handle(static _ => true);
+                    joined.Exception?.Handle(static _ => true);
             }, TaskScheduler.Default);
         }
         // _left is set before the cord is dropped, so anything reacting to the disposal already
@@ -432,11 +432,11 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
     /// unfinished, and both the server's turn and the mirror point at us during play.
     /// </summary>
     public bool WaitingOnMyCard => !_answered && !Dropped && _mirror.Me is not null
-        && _mirror.Winner is null && _turnOf == _mirror.Me && _mirror.Phase == DealPhase.Play && _mirror.Turn == _mirror.Me
+        && _mirror.Winner is null && _turnOf == _mirror.Me && _mirror.Phase == DealPhase.Playing && _mirror.Turn == _mirror.Me
         // A sun the house is asking about belongs to its window, not the play button.
         && _mirror.Early is null && _runAsked is null && _mirror.MyRunNext is null;
     public bool WaitingOnMyHokm => !_answered && !Dropped && _mirror.Me is not null
-        && _mirror.Winner is null && _turnOf == _mirror.Me && _mirror.Phase == DealPhase.Declare
+        && _mirror.Winner is null && _turnOf == _mirror.Me && _mirror.Phase == DealPhase.NamingTrump
         && _mirror.Hakem == _mirror.Me;
     /// <summary>True when our line broke in the middle of a sitting that has not moved elsewhere.</summary>
     public bool Dropped => _cord?.Broke is not null && _mirror.Me is not null
@@ -487,7 +487,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
 
     public int SmokeOf(Seat seat) => _mirror.Smokes[(int)seat];
 
-    public IReadOnlyList<(string Week, int Places)> SealsOf(Seat seat) => _mirror.Seals[(int)seat];
+    public IReadOnlyList<(string, int)> SealsOf(Seat seat) => _mirror.Seals[(int)seat];
 
     public IReadOnlyList<WornCard> FlourishesOf(Seat seat) => _mirror.Flourishes[(int)seat];
     /// <summary>The flips, if the beat was taken; nothing otherwise.</summary>
@@ -513,7 +513,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
     public Seat PackHolder => _mirror.PackHolder;
 
     /// <summary>The cut this seat is asked for, with what is left of it, if one is being asked.</summary>
-    public (Seat, int? Answered, double Left)? TahBor
+    public (Seat, int?, double)? TahBor
         => _mirror.TahBor is (var seat, var answered, _, var left)
             ? (seat, answered, left / 1000d)
             : null;
