@@ -295,9 +295,13 @@ public partial class CupsView : Control
             var shares = NightPay.Shares(picked);
             var first = Drr(0, "the first", 5, whole, shares);
 
+            // One place's share of the night, the jar's part included.
+            Step Drr(int place, string who, int heap, long pot, System.Collections.Generic.IReadOnlyList<int> paid) =>
+                new(Words.N(pot * paid[place] / 100 + cup.JarTo(paid[place])), Words.T(who), Thing.Coins, heap);
+
             // The first share carries the night's own prize, a back or a cloth, where it has one.
-            if (back != null) { first.Thing = Thing.Back; first.Good = cup.Prize!.Good; }
-            else if (cloth != null) { first.Thing = Thing.Table; first.Good = cup.Prize!.Good; }
+            if (back != null) first = first with { Thing = Thing.Back, Good = cup.Prize!.Good };
+            else if (cloth != null) first = first with { Thing = Thing.Table, Good = cup.Prize!.Good };
 
             return (shares.Count > 1 ? Drr(1, "the second", 3, whole, shares) : null, first,
                 shares.Count > 2 ? Drr(2, "the third", 2, whole, shares) : null);
@@ -309,13 +313,13 @@ public partial class CupsView : Control
         // Widened to long for the same reason; the percentage steps below multiply this pool again
         // before dividing by 100.
         var pool = (long)cup.Entry * plays;
-        var podium = cup.Cap >= 8 ? new Step(Words.T("Crowned"), Words.T("the champions' badge"), Thing.Crowned) : null;
-        var edge = cup.Cap >= 8 ? new Step(Words.T("Finalist"), Words.T("the final table's badge"), Thing.Finalist) : null;
+        var podium = cup.Cap >= 8 ? (Step?)new Step(Words.T("Crowned"), Words.T("the champions' badge"), Thing.Crowned) : null;
+        var edge = cup.Cap >= 8 ? (Step?)new Step(Words.T("Finalist"), Words.T("the final table's badge"), Thing.Finalist) : null;
 
         var bought = cup.Tickets;
         if (bought != null)
         {
-            var other = Wire?.Cups.FirstOrDefault(c => c.Id == bought.Cup);
+            var other = Wire?.Cups.FirstOrDefault(c => c.Id == bought.For);
             var about = other?.Shown ?? Words.T("another tournament");
             // With the other cup unknown or free to enter, no coin split can be worked out, so the
             // champion's step shows only the tickets.

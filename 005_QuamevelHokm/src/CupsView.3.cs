@@ -21,9 +21,9 @@ public partial class CupsView : Control
 		// and stacked as one block.
 		if (stack is not (int g, int s, float blocked))
 		{
-			this.Write(on, Look.Bold, step.Big, big, Kit.OnNavy, inset, width,
+			Write(on, Look.Bold, step.Big, big, Kit.OnNavy, inset, width,
 				face.Position.Y + face.Size.Y * (middle ? (drawn ? 0.46f : 0.42f) : drawn ? 0.50f : 0.47f), HorizontalAlignment.Center);
-			this.Write(on, Look.Serif, step.Small, small, faint, inset, width, face.Position.Y + face.Size.Y * (middle ? (drawn ? 0.78f : 0.72f) : drawn ? 0.82f : 0.78f), HorizontalAlignment.Center);
+			Write(on, Look.Serif, step.Small, small, faint, inset, width, face.Position.Y + face.Size.Y * (middle ? (drawn ? 0.78f : 0.72f) : drawn ? 0.82f : 0.78f), HorizontalAlignment.Center);
 			return;
 		}
 
@@ -138,8 +138,8 @@ public partial class CupsView : Control
 	/// </summary>
 	private Action? Opens(Step? step) => step switch
 	{
-		{ Thing: Thing.Back } when Backs.Of(step.Value.Good) is { } code => () => this.AnnounceBack(code),
-		{ Thing: Thing.Table } when Tables.Of(step.Value.Good) is { } code => () => this.AnnounceTable(code),
+		{ Thing: Thing.Back } when Backs.Of(step.Value.Good) is { } code => () => this.AddChild(CardPage.OfBack(code)),
+		{ Thing: Thing.Table } when Tables.Of(step.Value.Good) is { } code => () => TablePage.Open(this, code),
 		{ Thing: Thing.Crowned } => () => this.OpenBadge("champion"),
 		{ Thing: Thing.Finalist } => () => this.OpenBadge("finalist"),
 		_ => null,
@@ -168,7 +168,7 @@ public partial class CupsView : Control
 		var pad = h * 0.05f;
 		// A past run is looked up only on the past view, and never for night cups.
 		var past = this._past && !cup.IsNight
-			? this.Wire?.Past.Where(p => p.Cup == cup.Id).Select(p => (PastCup?)p).FirstOrDefault()
+			? this.Wire?.Past.Where(p => p.Id == cup.Id).Select(p => (PastCup?)p).FirstOrDefault()
 			: null;
 		var night = cup.IsNight && cup.State is "playing" or "done" && this.Wire?.NightScores(cup.Id) is { Rows.Count: > 0 } scores
 			? scores
@@ -217,7 +217,7 @@ public partial class CupsView : Control
 				: playing && cup.Plays == 0 ? Words.T("no-one has played yet")
 				: playing ? Words.T("{0} played", cup.Plays)
 				: past is { } run ? Words.T("{0} played, {1} a place", run.Played, run.Entry)
-				: cup.Filling();
+				: Where(cup);
 			Write(on, Look.Serif, sub, Mathf.RoundToInt(this.H * 0.032f), Tiles.Cobalt, 0f, size.X, ht * (circled ? 0.76f : playing ? 0.74f : 0.742f));
 			var net = Mathf.RoundToInt(this.H * 0.034f);
 			var bonus = Mathf.RoundToInt(this.H * 0.03f);
@@ -232,7 +232,7 @@ public partial class CupsView : Control
 		{
 			var dia = h * 0.08f;
 			var roundId = cup.Id;
-			foyer.AddChild(this.Round("share", "share this tournament", dia, new Vector2((Words.Rtl ? w - h * 0.055f : h * 0.055f) - dia / 2f, h * 0.05f - dia / 2f), () => this.ShareChosen(roundId)));
+			foyer.AddChild(Round("share", "share this tournament", dia, new Vector2((Words.Rtl ? w - h * 0.055f : h * 0.055f) - dia / 2f, h * 0.05f - dia / 2f), () => this.ShareChosen(roundId)));
 		}
 
 		this.AddLeave(foyer, cup, w);
@@ -255,7 +255,7 @@ public partial class CupsView : Control
 
 				// Each button starts empty and hidden; LayTap gives it a place once the step has
 				// been drawn. The slot index matches the order pay, before, prize.
-				var tap = this.Bare(new Rect2(Vector2.Zero, Vector2.Zero));
+				var tap = Bare(new Rect2(Vector2.Zero, Vector2.Zero));
 				tap.Visible = false;
 				tap.Pressed += () =>
 				{
@@ -278,7 +278,7 @@ public partial class CupsView : Control
 		{
 			var bill = Mathf.Min(room.Size.X, room.Size.Y);
 			foyer.AddChild(new CupCircle { Mini = true, Position = room.Position + (room.Size - new Vector2(bill, bill)) / 2f, Size = new Vector2(bill, bill), H = h, Cup = cup,
-				Bracket = this.Wire?.BracketOf(cup.Id), State = this.CircleOf(cup.Id), Opened = this.OpenCup });
+				Bracket = this.Wire?.BracketOf(cup.Id), State = this.CircleOf(cup.Id), Opened = () => this.OpenCircle(cup.Id) });
 		}
 
 		if (understand)
@@ -286,14 +286,14 @@ public partial class CupsView : Control
 			var bracketId = cup.Id;
 			var dia = h * 0.052f;
 			var wide = h * 0.17f;
-			var chart = this.Bare(new Rect2(new Vector2(Words.Rtl ? room.Position.X : room.End.X - wide, room.Position.Y), new Vector2(wide, dia)));
+			var chart = Bare(new Rect2(new Vector2(Words.Rtl ? room.Position.X : room.End.X - wide, room.Position.Y), new Vector2(wide, dia)));
 			var chartWords = Words.T("bracket");
 			var chartSize = Mathf.RoundToInt(h * 0.026f);
 			chart.AddChild(new Drawn { Size = chart.Size, MouseFilter = MouseFilterEnum.Ignore, Paint = (on, size) =>
 			{
 				Write(on, Look.Serif, chartWords, chartSize, Tiles.Cobalt, 0f, size.X, size.Y * 0.5f + chartSize * 0.4f, HorizontalAlignment.Right);
 			} });
-			chart.Pressed += () => this.OpenBrackets(bracketId);
+			chart.Pressed += () => this.OpenCircle(bracketId);
 			foyer.AddChild(chart);
 		}
 
@@ -602,4 +602,46 @@ public partial class CupsView : Control
 		this._ticking.Add(rows);
 		return rows;
 	}
+
+	/// <summary>The size of the card's foot lines: three hundredths of the height.</summary>
+	private int H03 => Mathf.RoundToInt(this.H * 0.03f);
+
+	/// <summary>
+	/// Where a foot line stands with no heading over it, as a share of the card's height: the
+	/// given part of the way from the heading's row down to the big line's row.
+	/// </summary>
+	private float PickY(float part)
+	{
+		float heading = this._past ? 0.9f : 0.934f, big = this._past ? 0.96f : 0.98f;
+		return heading + (big - heading) * part;
+	}
+
+	/// <summary>Opens the share sheet over the chosen cup, or closes it when it is already open.</summary>
+	private void ShareChosen(long id)
+	{
+		if (this._swiped) return;
+		this._sharing = this._sharing == id ? null : id;
+		this._copied = false;
+		this.Again();
+	}
+
+	/// <summary>
+	/// The leading score at the player's own table in the round being drawn, or null when the
+	/// player sits at no table of it.
+	/// </summary>
+	private (int Score, int Table)? Leading()
+	{
+		var me = Lines.Handle(Session.Name);
+		var shelf = new TablesShelf { me = me };
+		return this._drawOf is { } id && this.Wire?.DrawOf(id)?.Tables.FirstOrDefault(bench => me.Length > 0 && shelf.Mine(bench)) is { Number: > 0 } own
+			? (Math.Max(own.A, own.B), own.Number)
+			: null;
+	}
+
+	/// <summary>How a round's table sorts for the player: see <see cref="TablesShelf.Order"/>.</summary>
+	private static int BenchOrder(Bench bench, string me) => new TablesShelf { me = me }.Order(bench);
+
+	/// <summary>Paints a round's tables through <see cref="TablesShelf.DrawShelf"/>.</summary>
+	private void PaintRounds(CanvasItem on, Vector2 size, WiredTable.RoundDraw draw, string me, List<Bench> shown, float head, float high) =>
+		new TablesShelf { me = me, draw = draw, h = this.H, head = head, high = high, shown = shown }.DrawShelf(on, size);
 }

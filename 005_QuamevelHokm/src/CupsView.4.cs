@@ -228,7 +228,7 @@ public partial class CupsView : Control
         bool poor = Session.Purse is { } purse && purse < cup.Entry;
         // Waiting count only counts when the wire's waits belong to this cup; a count for another
         // cup is read as zero.
-        int waits = wire?.NightWaits is { } rests && rests.Cup == cup.Id ? rests.Waits : 0;
+        int waits = wire?.NightWaits is { } rests && rests.Id == cup.Id ? rests.Tables : 0;
         // Entries stay open while the night is played, up to its last entry time.
         bool open = cup.State == "open" || (cup.State == "playing" && now < cup.LastEntry);
         if (_past)
@@ -659,8 +659,8 @@ public partial class CupsView : Control
     }
 
     private static void Write(CanvasItem on, Font font, string text, int size, Color colour,
-        float left, float width, float baseline, HorizontalAlignment align) =>
-        PatoqView.Write(on, font, text, size, colour, left, width, baseline, align, false);
+        float left, float width, float baseline, HorizontalAlignment align = HorizontalAlignment.Center, bool theirs = false) =>
+        PatoqView.Write(on, font, text, size, colour, left, width, baseline, align, theirs);
 
     /// <summary>Where a cup stands, spelt out: how long until it begins, the night's own clock
     /// while it is running, or how it ended.</summary>

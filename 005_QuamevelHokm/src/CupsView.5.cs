@@ -169,7 +169,7 @@ public partial class CupsView : Control
     }
 
     /// <summary>One crown piece, centred: the crown asset when present, the drawn crown otherwise.</summary>
-    internal static void DrawCrownPiece(CanvasItem on, Vector2 centre, float wide, float alpha)
+    internal static void DrawCrownPiece(CanvasItem on, Vector2 centre, float wide, float alpha = 1f)
     {
         if (Tiles.Piece("crown") is { } asset)
         { // the asset's own box, not a square — its native aspect
@@ -225,22 +225,22 @@ public partial class CupsView : Control
         // The Thursday Night cup comes in one of two forms depending on the flag. Its scoreboard
         // below is sent only in the playing form.
         table.Overhear(nightOpen
-            ? Lines.Cup(16, hundred, fairy, now - 9000, now + 1200, 5, "open", name: "Thursday Night")
+            ? Lines.Cup(16, hundred, fairy, now - 9000, now + 1200, 5, "open", false, name: "Thursday Night")
             : Lines.Cup(16, hundred, fairy, now - 9000, now - 2400, 22, "playing", true,
                     name: "Thursday Night"));
         table.Overhear(Lines.Cup(11, 100, 32, now - 3600, now + 5025, 21, "open", true, name: "The Friday Cup"));
-        table.Overhear(Lines.Cup(12, 50, 16, now - 600, now + 1510, 6, "open", name: "Evening Sixteen"));
-        table.Overhear(Lines.Cup(13, 250, 128, now + 7200, now + 90000, 0, "soon", name: "Fereydun's Weekly"));
-        table.Overhear(Lines.Cup(14, 25, 8, now - 7200, now - 900, 8, "playing", name: "Tea House Eight"));
-        table.Overhear(Lines.Cup(10, 100, 4, now - 90000, now - 20000, 4, "done", name: "Morning Four"));
-        table.Overhear(Lines.Cup(15, 100, 8, now - 240, 253370764800L, 5, "open", name: "Quick Eight"));
+        table.Overhear(Lines.Cup(12, 50, 16, now - 600, now + 1510, 6, "open", false, name: "Evening Sixteen"));
+        table.Overhear(Lines.Cup(13, 250, 128, now + 7200, now + 90000, 0, "soon", false, name: "Fereydun's Weekly"));
+        table.Overhear(Lines.Cup(14, 25, 8, now - 7200, now - 900, 8, "playing", false, name: "Tea House Eight"));
+        table.Overhear(Lines.Cup(10, 100, 4, now - 90000, now - 20000, 4, "done", false, name: "Morning Four"));
+        table.Overhear(Lines.Cup(15, 100, 8, now - 240, 253370764800L, 5, "open", false, name: "Quick Eight"));
         table.Overhear(Launch.Said.Contains("--cups-champions-only")
-            ? CupLines.Prizes(11, "all", 85, buyIn: 40)
-            : CupLines.Prizes(11, "final", 35, ante: 10, buyIn: 480)); // 35%, the 10-coin ante, 480 to enter
-        table.Overhear(CupLines.Prizes(12, "all", 45, buyIn: 100));
-        table.Overhear(CupLines.Prizes(13, "semi", 25, ante: 10, fill: 5, buyIn: 5120));
-        table.Overhear(CupLines.Prizes(14, "final", 35, ante: 10));
-        table.Overhear(CupLines.Prizes(10, "all", 45, buyIn: 60));
+            ? CupLines.Prizes(11, "all", 85, 0, 0, farr: 40)
+            : CupLines.Prizes(11, "final", 35, runnerUp: 10, 0, farr: 480)); // 35% to the champion, 10% to the runner-up, a farr pool of 480
+        table.Overhear(CupLines.Prizes(12, "all", 45, 0, 0, farr: 100));
+        table.Overhear(CupLines.Prizes(13, "semi", 25, runnerUp: 10, semi: 5, farr: 5120));
+        table.Overhear(CupLines.Prizes(14, "final", 35, runnerUp: 10, 0, 0));
+        table.Overhear(CupLines.Prizes(10, "all", 45, 0, 0, farr: 60));
         table.Overhear(CupLines.Stays(12));
         table.Overhear(CupLines.FromJar(13, 20000));
         table.Overhear(CupLines.FromJar(16, 6000));
@@ -281,7 +281,7 @@ public partial class CupsView : Control
         table.Overhear(LookLines.PastCup(new PastCup(16, now - 180000, 200, 22, 120, "Sara", "Kian",
             "Last Thursday Night")));
         table.Overhear(LookLines.PastCup(new PastCup(8, now - 270000, 50, 8, 0, "Omid", "Mina", "Morning Eight")));
-        table.Overhear(CupLines.Prizes(15, "final", 35, ante: 10));
+        table.Overhear(CupLines.Prizes(15, "final", 35, runnerUp: 10, 0, 0));
         table.Overhear(CupLines.Fills(15));
         table.Overhear(CupLines.Plays(15, 3));
         table.Overhear(CupLines.Plays(11, 5));

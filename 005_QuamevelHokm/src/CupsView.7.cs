@@ -20,6 +20,17 @@ public partial class CupsView : Control
 
     private sealed partial class hv
     {
+        internal CupsView drz;
+        internal WiredTable? wire;
+        internal CupSaid cup;
+        internal PastCup? past;
+        internal WiredTable.NightTable? scores;
+        internal WiredTable.RoundDraw? draw;
+        internal bool circled;
+        internal Rect2 room;
+        internal float h, pad;
+        internal int name;
+
         internal void DrawFlowLine(CanvasItem on, Vector2 s)
         {
             Kit.DrawPanel(on, new Rect2(Vector2.Zero, s), h, 0.11f);
@@ -45,7 +56,7 @@ public partial class CupsView : Control
             float goodBaseline = s.Y - h * 0.2f;
             int goodSize = Look.Fits(Look.Serif, good, Mathf.RoundToInt(h * 0.024f), s.X - pad * 3.2f);
             var goodWidth = Look.Serif.GetStringSize(
-                good, size: goodSize).X;
+                good, fontSize: goodSize).X;
             // The width is clamped to the space Write is given, so the rules start at the
             // caption's drawn edge even when Fits could not shrink it enough.
             goodWidth = Mathf.Min(goodWidth, s.X - pad * 3.2f);
@@ -269,6 +280,11 @@ public partial class CupsView : Control
             }
         }
     }
+
+    /// <summary>One cell of a table's row, at the row's baseline and ink and the shelf's big size.</summary>
+    private static void Cell(string text, Font font, float x, float width, HorizontalAlignment align, bool theirs,
+                             ref ShelfWrite w, ref ShelfRow line) =>
+        Write(w.on, font, text, w.big, line.ink, x, width, line.baseline, align, theirs);
 
     private struct ShelfWrite
     {

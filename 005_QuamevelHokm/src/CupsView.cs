@@ -106,7 +106,7 @@ public partial class CupsView : Control
 			var badge = Wire?.Sash?.Badges.FirstOrDefault(badge => badge.Id == id);
 			// A badge not found in the sash falls back to the seals worn this session, and to the
 			// default step when neither has it.
-			var step = badge is { Id: not null } row ? row.Step : Session.SealsWorn.Where(seal => seal.Badge == id).Select(seal => seal.Step).FirstOrDefault();
+			var step = badge is { Id: not null } row ? row.Step : Session.SealsWorn.Where(seal => seal.Name == id).Select(seal => seal.No).FirstOrDefault();
 			var card = new BadgeCard { Position = Kit.Page(Size).Position, Size = Kit.Page(Size).Size, Badge = id, Step = step, Wire = Wire };
 			card.Closed += () => { _badge = null; Again(); };
 			AddChild(card);
