@@ -246,12 +246,12 @@ public partial class FlourishGround : Control
     {
         return _playing switch
         {
-            "over" => new[] { (3, new Card(Suit.Spade, Rank.Nine)), (0, new Card(Suit.Heart, Rank.Ten)),
-                (1, new Card(Suit.Heart, Rank.King)), (2, new Card(Suit.Spade, Rank.Four)) },
-            "plain" => new[] { (1, new Card(Suit.Spade, Rank.Nine)), (2, new Card(Suit.Spade, Rank.Four)),
-                (3, new Card(Suit.Spade, Rank.Queen)), (0, new Card(Suit.Spade, Rank.Ace)) },
-            _ => new[] { (3, new Card(Suit.Spade, Rank.Nine)), (0, new Card(Suit.Heart, Rank.Ten)),
-                (1, new Card(Suit.Spade, Rank.Queen)), (2, new Card(Suit.Spade, Rank.Four)) },
+            "over" => new[] { (3, new Card(Suit.Spades, Rank.Nine)), (0, new Card(Suit.Hearts, Rank.Ten)),
+                (1, new Card(Suit.Hearts, Rank.King)), (2, new Card(Suit.Spades, Rank.Four)) },
+            "plain" => new[] { (1, new Card(Suit.Spades, Rank.Nine)), (2, new Card(Suit.Spades, Rank.Four)),
+                (3, new Card(Suit.Spades, Rank.Queen)), (0, new Card(Suit.Spades, Rank.Ace)) },
+            _ => new[] { (3, new Card(Suit.Spades, Rank.Nine)), (0, new Card(Suit.Hearts, Rank.Ten)),
+                (1, new Card(Suit.Spades, Rank.Queen)), (2, new Card(Suit.Spades, Rank.Four)) },
         };
     }
 
@@ -321,7 +321,7 @@ public partial class FlourishGround : Control
                 slot.Hop(Flight, 0, 0.8f);
                 slot.Flip(0.255, true);
                 // Hearts is passed here as trump, the same suit TrickRules.Best uses below.
-                trick.Landed(sofar, play, Suit.Heart, 0, _grand, Flight);
+                trick.Landed(sofar, play, Suit.Hearts, 0, _grand, Flight);
             }));
             stage.TweenProperty(slot, "position", at.Position, Flight)
                 .SetTrans(Tween.TransitionType.Cubic).SetEase(Tween.EaseType.Out);
@@ -330,7 +330,7 @@ public partial class FlourishGround : Control
         // This is when the last card settles. With four cards it is 0.4 + 3×1.1 + 0.34 = 4.04 s,
         // so the win is called at 4.40 s.
         double played = 0.4 + (plays.Length - 1) * Between + Flight;
-        CardPlay best = TrickRules.Best(plays, Suit.Heart);
+        CardPlay best = TrickRules.Best(plays, Suit.Hearts);
         // The slot for the winning card is found by its index, because slots are added in the same
         // order as plays.
         CardSlot taker = slots[Array.IndexOf(plays, best)];

@@ -273,7 +273,7 @@ public partial class FlourishPreview : Control
                 .SetEase(Tween.EaseType.Out);
         }
         double settled = 0.15 + (plays.Length - 1) * Between + Flight;
-        CardPlay best = TrickRules.Best(plays, hokm, Call.Hokm);
+        CardPlay best = TrickRules.Best(plays, hokm, Core.Call.Hokm);
         CardSlot taker = slots[Array.IndexOf(plays, best)];
         Tween held = CreateTween();
         // The winner is lifted 0.36 s after the last card settles, at 2.46 s.

@@ -184,7 +184,7 @@ public partial class FlourishSheet : Control
         // than leaving the cell looking empty.
         var shown = Flourish.Play(_beneath, _over, family, moment, card, from, middle, axes, Size,
             still: _still,
-            seed: (ulong)(7 + cell * 131), bite: _still != null ? 0 : 0.4 + cell * 0.15, animated: true);
+            seed: (ulong)(7 + cell * 131), wait: _still != null ? 0 : 0.4 + cell * 0.15, loops: true);
         // A null result means the family has nothing for this moment.
         if (shown == null)
         {
