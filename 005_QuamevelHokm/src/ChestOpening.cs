@@ -239,6 +239,69 @@ public partial class ChestOpening : Control
 
     private void Next(Beat beat) { _beat = beat; _inBeat = 0; }
 
+    /// <summary>Sends the chest's coins flying from its mouth into the purse, one after another,
+    /// their shares adding up to what it paid.</summary>
+    private void Throw()
+    {
+        _coins.Clear();
+        var coins = _spill.Coins;
+        if (coins <= 0) return;
+        var many = (int)Math.Clamp(coins / 25, 3, 14);
+        var mouth = new Vector2(Stage.GetCenter().X, Stage.Position.Y + Stage.Size.Y * 0.45f);
+        var to = _purse.GetCenter();
+        for (var n = 0; n < many; n++)
+            _coins.Add(new Flying
+            {
+                From = mouth + new Vector2((n - (many - 1) / 2f) * H * 0.012f, 0),
+                // The arc rises above the higher of its two ends.
+                Via = new Vector2((mouth.X + to.X) / 2, Mathf.Min(mouth.Y, to.Y) - H * 0.18f),
+                To = to,
+                Start = _t + n * 0.07,
+                Length = 0.65,
+                Worth = coins / many + (n < coins % many ? 1 : 0),
+            });
+    }
+
+    public override void _Draw()
+    {
+        // The page dims under the chest.
+        DrawRect(new Rect2(Vector2.Zero, Size), new Color(0, 0, 0, 0.72f));
+        if (_beat is Beat.Showing or Beat.Leaving && _thing >= 0 && _thing < _things.Count)
+        {
+            DrawThing(_things[_thing], (float)(_t - _thingAt));
+            return;
+        }
+        if (_beat == Beat.Refused)
+        {
+            DrawString(Look.Serif, new Vector2(0, H * 0.5f), _wire.ShopTrouble, HorizontalAlignment.Center, Size.X,
+                Mathf.RoundToInt(H * 0.034f), Tiles.Cream);
+            return;
+        }
+
+        // Shut while asking and turning, cracking over the crack beat, then open; a turning chest
+        // narrows to its edge at the swap and widens again in its new art.
+        var frame = _beat switch { Beat.Asking or Beat.Turn => 0, Beat.Crack => _inBeat < 0.17 ? 1 : 2, _ => 3 };
+        var squeeze = _beat == Beat.Turn ? Mathf.Abs(Mathf.Cos((float)(_inBeat / TurnSwap) * Mathf.Pi / 2)) : 1f;
+        if (_beat == Beat.Turn && _inBeat > TurnSwap)
+            squeeze = Mathf.Clamp((float)((_inBeat - TurnSwap) / (TurnLength - TurnSwap)), 0, 1);
+        if ((_frames[frame] ?? _frames[0]) is { } art)
+        {
+            var stage = Stage;
+            var wide = stage.Size.X * Mathf.Max(0.02f, squeeze);
+            DrawTextureRect(art, new Rect2(stage.GetCenter().X - wide / 2, stage.Position.Y, wide, stage.Size.Y), false);
+        }
+
+        // The coins in flight, each along its arc, spinning.
+        foreach (var c in _coins)
+        {
+            if (c.Landed || _t < c.Start) continue;
+            var k = (float)Math.Clamp((_t - c.Start) / c.Length, 0, 1);
+            var at = c.From.Lerp(c.Via, k).Lerp(c.Via.Lerp(c.To, k), k);
+            DrawFlyingCoin(at, H * 0.05f * (1 - 0.4f * k), (float)(_t - c.Start) * 9f);
+        }
+        DrawSum();
+    }
+
     // ---- reveal -----------------------------------------------------
 
     /// <summary>Lists what the chest held: first its coins, then each
@@ -262,7 +325,7 @@ public partial class ChestOpening : Control
             var sold = _wire.Goods.FirstOrDefault(g => g.Id == id);
             if (sold.Kind == "face" || FaceArt.IsWorld(id))
                 _things.Add((ShopView.GoodArt(id, "face"), Words.T("a new face"), Words.T("yours: choose it on your card"), null, null));
-            else if (Flourishes.Parts(id) is (var fam, var face) && Card.TryParse(face, ref card))
+            else if (Flourishes.Parts(id) is (var fam, var face) && Card.TryParse(face, out card))
                 _things.Add((null, Words.T("{0} on {1}", Words.T(FlourishCard.Name(fam)), Words.Card(card)),
                     Words.T("{0}: put it on in my cards",
                         Words.T("when it takes the trick, and on the cards it beats")), id, null));
@@ -439,7 +502,7 @@ public partial class ChestOpening : Control
         _preview = null;
         _previewOf = want;
         Card card = default;
-        if (want >= 0 && _things[want].Flourish is { } id && Flourishes.Parts(id) is (var fam, var face) && Card.TryParse(face, ref card))
+        if (want >= 0 && _things[want].Flourish is { } id && Flourishes.Parts(id) is (var fam, var face) && Card.TryParse(face, out card))
         {
             // Only flourishes get a preview, so the large panel size is always the right one here.
             var (panel, high) = ThingPanel(true);
@@ -472,7 +535,7 @@ public partial class ChestOpening : Control
         DrawSetTransform(centre, 0, new Vector2(pop, pop));
 
         Card card = default;
-        if (thing.Flourish is { } id && Flourishes.Parts(id) is (var family, var face) && Card.TryParse(face, ref card))
+        if (thing.Flourish is { } id && Flourishes.Parts(id) is (var family, var face) && Card.TryParse(face, out card))
         {
             // The card is drawn by hand only until the preview child exists, so the two never show
             // together.

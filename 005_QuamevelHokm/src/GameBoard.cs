@@ -205,7 +205,7 @@ public sealed class GameBoard
                 // here.
                 if (more == 0) MoreHeard();
                 return true;
-            case "rung" when _rungsComing is not null && LadderLines.IsRung(line, ref row):
+            case "rung" when _rungsComing is not null && LadderLines.IsRung(line, out row):
                 _rungsComing.Add(row);
                 // Rungs finish a further page at its stated count. A lead page has no count check
                 // and ends only at the rank line.
