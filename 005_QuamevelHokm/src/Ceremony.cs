@@ -241,8 +241,7 @@ public sealed class Ceremony
             // The cut is offered only after the chairs have had ChairsMove to move. The returned
             // Chairs time is still when they may start.
             var timing = HoldOut(layout, pack, cut, t + words.ChairsMove, words);
-            timing.Chairs = chairs;
-            return timing;
+            return timing with { Chairs = chairs };
         }
 
         _left = t + words.ChairsMove;

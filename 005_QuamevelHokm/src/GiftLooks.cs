@@ -29,7 +29,7 @@ public static class GiftLooks
     public static Material? For(PassLines.Stands stands) => stands switch
     {
         PassLines.Stands.Taken => _taken ??= Tone(saturation: .35f, brightness: .7f),
-        PassLines.Stands.Pending or PassLines.Stands.Hidden => _dark ??= Tone(saturation: 0f, brightness: .15f, tint: new Vector3(1.15f, .95f, 1.35f)),
+        PassLines.Stands.Far or PassLines.Stands.Locked => _dark ??= Tone(saturation: 0f, brightness: .15f, tint: new Vector3(1.15f, .95f, 1.35f)),
         _ => null
     };
 

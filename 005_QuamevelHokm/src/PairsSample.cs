@@ -98,7 +98,7 @@ public sealed class PairsSample
     {
         var cards = Enumerable.Range(0, 13).Select(slot => _matched[slot]
             ? new PairsCard(slot, Read(_hidden[slot]).Kind, Read(_hidden[slot]).Ordinal)
-            : new PairsCard(slot)).ToArray();
+            : new PairsCard(slot, null, 0)).ToArray();
         // Streak 1–2 needs one match, 3–4 needs two, 5 or more needs three; the sample's streak of
         // 3 gives a goal of 2.
         var goal = _streak < 3 ? 1 : _streak < 5 ? 2 : 3;
@@ -165,5 +165,5 @@ public sealed class PairsSample
     }
 
     PairsCard Shown(int slot)
-        => _matched[slot] ? new PairsCard(slot, Read(_hidden[slot]).Kind, Read(_hidden[slot]).Ordinal) : new(slot);
+        => _matched[slot] ? new PairsCard(slot, Read(_hidden[slot]).Kind, Read(_hidden[slot]).Ordinal) : new(slot, null, 0);
 }

@@ -78,9 +78,9 @@ public partial class TablesPage : Control
         _grounds = Layer();                       // the grounds, each fading in over the last
         _glass = new GlassPane(() => _cards.GetChildren().OfType<CardSlot>());
         AddChild(_glass);
-        _ring = new Drawn { MouseFilter = MouseFilterEnum.Ignore, Visible = false, Paint = (on, _) =>
+        _ring = new Drawn { MouseFilter = MouseFilterEnum.Ignore, Visible = false, Paint = (on, size) =>
         {
-            if (_shown != null) Tables.DrawRing(on, _shown, new Rect2(Vector2.Zero, on.Size), null, null, true, Tables.NoOf(_shown));
+            if (_shown != null) Tables.DrawRing(on, _shown, new Rect2(Vector2.Zero, size), null, null, true, Tables.NoOf(_shown));
         } };
         AddChild(_ring);
         _life = new TableLife { Layout = () => _layout };
