@@ -198,14 +198,14 @@ public partial class LadderView : Control
             if (lead is not { } leader)
             {
                 Look.DrawAvatar(on, new Vector2(At(start, portrait * 2f, size) + portrait, size.Y / 2f),
-                    portrait, string.Empty, null, night: true);
+                    portrait, string.Empty, null, true);
                 PatoqView.Write(on, Look.Serif, Words.T("nobody yet"), small, Tiles.InkSoft,
                     At(wordsAt, wordsWide, size), wordsWide, size.Y * 0.64f, along);
                 return;
             }
             Look.DrawAvatar(on, new Vector2(At(start, portrait * 2f, size) + portrait, size.Y / 2f),
                 portrait, leader.Handle, FaceArt.Of(
-                    leader.Face is { Length: > 0 } face ? face : Tiles.PortraitFor(leader.Handle)));
+                    leader.Face is { Length: > 0 } face ? face : Tiles.PortraitFor(leader.Handle)), false);
             PatoqView.Write(on, mine ? Look.Bold : Look.Serif, leader.Handle, small,
                 Tiles.Ink, At(wordsAt, wordsWide, size), wordsWide, size.Y * 0.62f, along);
             PatoqView.Write(on, Look.Serif, HallValue(board, leader.Value),
@@ -246,7 +246,7 @@ public partial class LadderView : Control
             Look.DrawAvatar(on, new Vector2(
                 At(startOfPortrait, portrait * 2f, size) + portrait, size.Y / 2f),
                 portrait, row.Handle, FaceArt.Of(
-                    row.Face is { Length: > 0 } face ? face : Tiles.PortraitFor(row.Handle)));
+                    row.Face is { Length: > 0 } face ? face : Tiles.PortraitFor(row.Handle)), false);
             var wordsAt = startOfPortrait + portrait * 2f + size.Y * 0.2f;
             var valueWide = size.X * 0.34f;
             var nameWide = size.X - wordsAt - valueWide - size.Y * 0.5f;
@@ -711,6 +711,105 @@ public partial class LadderView : Control
         }
     }
 
+    /// <summary>Our own rank on its shelf: the panel, our medal large with its name and our
+    /// farr under it, then the road of the six ranks as stones, two to a row from the bottom
+    /// up, the stretch after each filled as far as we have walked it. Each stone is noted in
+    /// <paramref name="hits"/> so a tap on it opens that rank's board.</summary>
+    private static void DrawShelf(CanvasItem on, Vector2 size, RankSaid rank, FarrSaid farr, RoadSaid road,
+        float h, int small, List<(Vector2 Centre, float Radius, int Step)> hits)
+    {
+        hits.Clear();
+        Kit.DrawPanel(on, new Rect2(Vector2.Zero, size), h, 0.11f);
+        var medal = Mathf.Min(size.X * 0.16f, h * 0.08f);
+        RankMark.Draw(on, new Vector2(size.X / 2f, h * 0.04f + medal), medal, rank?.Step);
+        var inset = size.X * 0.08f;
+        var said = rank is null ? Words.T("no rank yet") : RankMark.Said(rank);
+        PatoqView.Write(on, Look.Bold, said, Mathf.RoundToInt(h * 0.032f), Tiles.Ink, inset, size.X - inset * 2f,
+            h * 0.07f + medal * 2f, HorizontalAlignment.Center);
+        if (farr is not null)
+            PatoqView.WriteFarr(on, Look.Serif, Words.T("{0} farr", farr.Farr), small, Tiles.InkSoft,
+                inset, size.X - inset * 2f, h * 0.07f + medal * 2f + small * 1.5f, HorizontalAlignment.Center);
+
+        var ranks = LadderLines.Ranks.Length;
+        var a = new ShelfRoad
+        {
+            Inset = inset,
+            Wide = size.X - inset * 2f,
+            Top = h * 0.16f + medal * 2f,
+            Rows = (ranks + 1) / 2,
+            Mine = rank?.Step is { } step ? LadderLines.Of(step).RankIndex : -1,
+        };
+        // The rows share what is left under the heading; each stone takes up to a third of its row.
+        a.Pitch = (size.Y - a.Top - h * 0.03f) / a.Rows;
+        a.Radius = Mathf.Min(a.Pitch * 0.3f, a.Wide * 0.14f);
+        var line = Mathf.Max(2f, h * 0.006f);
+        for (var at = 0; at + 1 < ranks; at++)
+        {
+            // The stretch from one rank to the next: ink under, gold over as far as it is walked.
+            Vector2 from = Stone(at, ref a), to = Stone(at + 1, ref a);
+            on.DrawLine(from, to, Tiles.InkSoft with { A = 0.35f }, line, true);
+            var walked = road is { Stops.Count: > 0 } ? Filled(at, ref a, road, farr) : 0f;
+            if (walked > 0)
+                on.DrawLine(from, from.Lerp(to, walked), Tiles.Gold, line, true);
+        }
+        for (var at = 0; at < ranks; at++)
+        {
+            var centre = Stone(at, ref a);
+            RankMark.Draw(on, centre, a.Radius, at * LadderLines.StepsPerRank, false, at > a.Mine);
+            hits.Add((centre, a.Radius, at));
+        }
+    }
+
+    /// <summary>Where we stand on the shown board, under its column: our place, or our rank
+    /// when we have no place on it, and our farr.</summary>
+    private void AddMine(LadderSaid board, Rect2 where)
+    {
+        var mine = board.Mine;
+        var said = mine.Place is { } place ? Words.T("your place: {0}", place) : RankMark.Said(mine);
+        var farr = Thin ? PasurFarr(Wire) : MyFarr(Board);
+        var shown = farr is not null && mine.Step is not null ? Words.T("{0} farr", farr.Farr) : string.Empty;
+        var h = H;
+        var small = Small;
+        AddChild(new Drawn
+        {
+            Position = where.Position,
+            Size = where.Size,
+            MouseFilter = MouseFilterEnum.Ignore,
+            Paint = (on, size) => DrawMine(on, size, h, small, mine, said, shown),
+        });
+    }
+
+    /// <summary>Whether we hold a rank on the shown game's board.</summary>
+    private bool Ranked(WiredTable wire) => (Thin ? PasurRank(wire) : MyRank(wire?.BoardOf(Game)))?.Step is not null;
+
+    /// <summary>The chip for the whole world, cream when it is the one shown.</summary>
+    private static void DrawWholeChip(CanvasItem on, Vector2 size, bool whole, float h)
+    {
+        var face = new StyleBoxFlat
+        {
+            BgColor = whole ? Tiles.Cream : Kit.EnamelNavy with { A = 0.72f },
+            BorderColor = Tiles.Gold,
+            AntiAliasing = true,
+        };
+        face.SetBorderWidthAll(Mathf.Max(1, Mathf.RoundToInt(size.Y * 0.04f)));
+        face.SetCornerRadiusAll(Mathf.RoundToInt(size.Y / 2f));
+        on.DrawStyleBox(face, new Rect2(Vector2.Zero, size));
+        PatoqView.Write(on, whole ? Look.Bold : Look.Serif, Words.T("the world"), Mathf.RoundToInt(h * 0.024f),
+            whole ? Kit.EnamelNavy : Kit.OnNavy, size.Y * 0.3f, size.X - size.Y * 0.6f, size.Y * 0.62f,
+            HorizontalAlignment.Center);
+    }
+
+    /// <summary>One rank's chip: its medal, ringed in gold when its board is the one shown and
+    /// dimmed otherwise.</summary>
+    private static void DrawRankChip(CanvasItem on, Vector2 size, int rank, bool chosen, float h)
+    {
+        var centre = size / 2f;
+        var r = size.Y * 0.36f;
+        if (chosen)
+            on.DrawArc(centre, r * 1.28f, 0, Mathf.Tau, 48, Tiles.Gold, Mathf.Max(1.5f, h * 0.004f), true);
+        RankMark.Draw(on, centre, r, rank * LadderLines.StepsPerRank, false, !chosen);
+    }
+
     /// <summary>Where the shelf's road is laid: its inset, width and top, the stones'
     /// radius, its rows and their pitch, and the row the player stands on.</summary>
     private struct ShelfRoad
@@ -988,7 +1087,7 @@ public partial class LadderView : Control
             else
             {
                 PatoqView.DrawStar(canvas, centre, r);
-                PatoqView.DrawTabPicture(canvas, key == "friends" ? "people" : "ranks", centre, r * 0.58f);
+                PatoqView.DrawTabPicture(canvas, key == "friends" ? "people" : "ranks", centre, r * 0.58f, null);
             }
             PatoqView.Write(canvas, on ? Look.Bold : Look.Serif, name, fontSize, on ? Tiles.Cobalt : Tiles.Ink,
                 inset, s.X - inset * 2f, s.Y * 0.7f, HorizontalAlignment.Center);
@@ -1392,7 +1491,7 @@ public partial class LadderView : Control
                 var seal = coin * 2.6f + written;
                 var top = giftAt(centre) + h * 0.022f;
                 var coinAt = new Vector2(Words.Rtl ? centre.X + seal / 2f - coin : centre.X - seal / 2f + coin, top);
-                PatoqView.DrawCoin(on, coinAt, coin, taken ? 1 : null);
+                PatoqView.DrawCoin(on, coinAt, coin, taken ? 1 : null, null);
                 if (taken)
                 {
                     var tick = new[]
@@ -1450,7 +1549,7 @@ public partial class LadderView : Control
                     for (var ring = 4; ring >= 1; ring--)
                         on.DrawCircle(coinAt, coin * (1.1f + 0.13f * ring + 0.22f * beat),
                             Tiles.Gold with { A = 0.07f + 0.07f * beat }, true, -1f, true);
-                PatoqView.DrawCoin(on, coinAt, coin);
+                PatoqView.DrawCoin(on, coinAt, coin, null, null);
                 PatoqView.Write(on, Look.Bold, number, numberSize, Night.Pick(Tiles.Ink, Tiles.Gold),
                     Words.Rtl ? left : left + coin * 2f + gap, written + 2f, middle.Y + numberSize * 0.36f,
                     Words.Along(HorizontalAlignment.Left));
