@@ -203,28 +203,9 @@ public partial class CupsView : Control
 			Brought.For(art, Tables.Fetch(careerTable));
 		}
 
-		art.Paint = (on, size) =>
-		{
-			Write(on, Look.Bold, cup.Shown, name, Tiles.Ink, 0f, size.X, ht * (this._past ? 0.883f : 0.915f));
-			var foot = this.Foot(cup);
-			Write(on, Look.Serif, foot.Item1, this.H03, Tiles.InkSoft, 0f, size.X, ht * (this._past ? 0.9f : 0.934f));
-			Write(on, Look.Serif, foot.Item2, foot.Item1.Length == 0 ? this.H03 : Mathf.RoundToInt(this.H * 0.03f), foot.Item1.Length == 0 ? Tiles.Ink : Tiles.InkSoft, 0f, size.X, ht * (foot.Item1.Length == 0 ? this.PickY(0.16f) : (this._past ? 0.96f : 0.98f)));
-			Write(on, Look.Serif, foot.Item3, Mathf.RoundToInt(this.H * 0.024f), Tiles.Ink, 0f, size.X, ht * (this._past ? 0.985f : 0.995f));
-			var underneath = this.Under(cup, past, circled);
-			var playing = !this._past && cup.State == "playing";
-			var sub = circled
-				? Words.T("the picture is taken")
-				: playing && cup.Plays == 0 ? Words.T("no-one has played yet")
-				: playing ? Words.T("{0} played", cup.Plays)
-				: past is { } run ? Words.T("{0} played, {1} a place", run.Played, run.Entry)
-				: Where(cup);
-			Write(on, Look.Serif, sub, Mathf.RoundToInt(this.H * 0.032f), Tiles.Cobalt, 0f, size.X, ht * (circled ? 0.76f : playing ? 0.74f : 0.742f));
-			var net = Mathf.RoundToInt(this.H * 0.034f);
-			var bonus = Mathf.RoundToInt(this.H * 0.03f);
-			var (tally, bonuses) = past is { } bill ? (Words.T("{0} played, {1} a place", bill.Played, bill.Entry), string.Empty) : underneath;
-			Write(on, Look.Bold, tally, net, Kit.OnNavy, 0f, size.X, ht * (playing ? 0.78f : 0.818f));
-			Write(on, Look.Bold, bonuses, bonus, Kit.Navy, 0f, size.X, ht * 0.852f);
-		};
+		// The card's face is painted by its own painter, which holds what the card was built from.
+		var face = new hv { drz = this, wire = this.Wire, cup = cup, past = past, scores = night, draw = draw, circled = circled, room = room, h = h, pad = pad, name = name };
+		art.Paint = face.DrawFlowLine;
 
 		foyer.AddChild(art);
 
@@ -232,7 +213,7 @@ public partial class CupsView : Control
 		{
 			var dia = h * 0.08f;
 			var roundId = cup.Id;
-			foyer.AddChild(Round("share", "share this tournament", dia, new Vector2((Words.Rtl ? w - h * 0.055f : h * 0.055f) - dia / 2f, h * 0.05f - dia / 2f), () => this.ShareChosen(roundId)));
+			foyer.AddChild(Round("share", "share this tournament", dia, new Vector2((Words.Rtl ? w - h * 0.055f : h * 0.055f) - dia / 2f, h * 0.05f - dia / 2f), new ShareToggle { id = roundId, card = face }.Toggle));
 		}
 
 		this.AddLeave(foyer, cup, w);
@@ -278,7 +259,7 @@ public partial class CupsView : Control
 		{
 			var bill = Mathf.Min(room.Size.X, room.Size.Y);
 			foyer.AddChild(new CupCircle { Mini = true, Position = room.Position + (room.Size - new Vector2(bill, bill)) / 2f, Size = new Vector2(bill, bill), H = h, Cup = cup,
-				Bracket = this.Wire?.BracketOf(cup.Id), State = this.CircleOf(cup.Id), Opened = () => this.OpenCircle(cup.Id) });
+				Bracket = this.Wire?.BracketOf(cup.Id), State = this.CircleOf(cup.Id), Opened = new CircleOpener { id = cup.Id, card = face }.Open });
 		}
 
 		if (understand)
@@ -289,29 +270,24 @@ public partial class CupsView : Control
 			var chart = Bare(new Rect2(new Vector2(Words.Rtl ? room.Position.X : room.End.X - wide, room.Position.Y), new Vector2(wide, dia)));
 			var chartWords = Words.T("bracket");
 			var chartSize = Mathf.RoundToInt(h * 0.026f);
-			chart.AddChild(new Drawn { Size = chart.Size, MouseFilter = MouseFilterEnum.Ignore, Paint = (on, size) =>
-			{
-				Write(on, Look.Serif, chartWords, chartSize, Tiles.Cobalt, 0f, size.X, size.Y * 0.5f + chartSize * 0.4f, HorizontalAlignment.Right);
-			} });
-			chart.Pressed += () => this.OpenCircle(bracketId);
+			var pill = new CirclePill { says = chartWords, size = chartSize, id = bracketId, card = face };
+			chart.AddChild(new Drawn { Size = chart.Size, MouseFilter = MouseFilterEnum.Ignore, Paint = pill.DrawPill });
+			chart.Pressed += pill.Open;
 			foyer.AddChild(chart);
 		}
 
 		var y = ht - h * 0.14f;
 		var right = w * 0.47f;
 		var inset = pad * 1.3f;
-		var small = Mathf.RoundToInt(this._past ? h * 0.044f : h * 0.05f);
-		// The placing line is empty unless the cup sets a final score and someone is leading.
-		var placingBill = cup.FinalTo > 0 && this.Leading() is { } lead ? Words.T("to place: taking {0} now would end it at {1} points", lead.Score, lead.Score - cup.FinalTo) : string.Empty;
 		var placing = new Drawn { Position = new Vector2(Words.Rtl ? w - right : inset, y), Size = new Vector2(right - inset, h * 0.1f), MouseFilter = MouseFilterEnum.Ignore };
-		placing.Paint = (on, size) => Write(on, Look.Serif, placingBill, small, Tiles.Cobalt, 0f, size.X, size.Y / 2f + small * 0.3f);
+		placing.Paint = face.DrawDial;
 		foyer.AddChild(placing);
 		// Placing and the score rows are in _ticking so their countdowns and text redraw over time
 		// without rebuilding the card.
 		this._ticking.Add(placing);
 
 		var middle = new Drawn { Position = new Vector2(w / 2f, y), Size = new Vector2(1f, h * 0.1f), MouseFilter = MouseFilterEnum.Ignore };
-		middle.Paint = (on, size) => Write(on, Look.Serif, "·", Mathf.RoundToInt(h * 0.03f), Tiles.Cobalt, 0f, size.X, size.Y / 2f + h * 0.014f);
+		middle.Paint = face.DrawWire;
 		foyer.AddChild(middle);
 		var across = right - inset - pad * 0.3f;
 		var ask = new Rect2(Words.Rtl ? inset : w - inset - across, y, across, h * 0.1f);
@@ -601,41 +577,6 @@ public partial class CupsView : Control
 		};
 		this._ticking.Add(rows);
 		return rows;
-	}
-
-	/// <summary>The size of the card's foot lines: three hundredths of the height.</summary>
-	private int H03 => Mathf.RoundToInt(this.H * 0.03f);
-
-	/// <summary>
-	/// Where a foot line stands with no heading over it, as a share of the card's height: the
-	/// given part of the way from the heading's row down to the big line's row.
-	/// </summary>
-	private float PickY(float part)
-	{
-		float heading = this._past ? 0.9f : 0.934f, big = this._past ? 0.96f : 0.98f;
-		return heading + (big - heading) * part;
-	}
-
-	/// <summary>Opens the share sheet over the chosen cup, or closes it when it is already open.</summary>
-	private void ShareChosen(long id)
-	{
-		if (this._swiped) return;
-		this._sharing = this._sharing == id ? null : id;
-		this._copied = false;
-		this.Again();
-	}
-
-	/// <summary>
-	/// The leading score at the player's own table in the round being drawn, or null when the
-	/// player sits at no table of it.
-	/// </summary>
-	private (int Score, int Table)? Leading()
-	{
-		var me = Lines.Handle(Session.Name);
-		var shelf = new TablesShelf { me = me };
-		return this._drawOf is { } id && this.Wire?.DrawOf(id)?.Tables.FirstOrDefault(bench => me.Length > 0 && shelf.Mine(bench)) is { Number: > 0 } own
-			? (Math.Max(own.A, own.B), own.Number)
-			: null;
 	}
 
 	/// <summary>How a round's table sorts for the player: see <see cref="TablesShelf.Order"/>.</summary>

@@ -18,6 +18,7 @@ public partial class CupsView : Control
 
     private enum Thing { Nothing, Coins, Back, Table, Throne, Crowned, Finalist, Ticket, Jar }
 
+    /// <summary>The main bill's painter, and what the bill was built from.</summary>
     private sealed partial class hv
     {
         internal CupsView drz;
