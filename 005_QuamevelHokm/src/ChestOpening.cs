@@ -286,10 +286,16 @@ public partial class ChestOpening : Control
             squeeze = Mathf.Clamp((float)((_inBeat - TurnSwap) / (TurnLength - TurnSwap)), 0, 1);
         if ((_frames[frame] ?? _frames[0]) is { } art)
         {
-            var stage = Stage;
+            // The chest first rises from where it was tapped onto the stage.
+            var rise = Mathf.Clamp((float)_t / 0.35f, 0, 1);
+            var stage = new Rect2(_from.Position.Lerp(Stage.Position, rise), _from.Size.Lerp(Stage.Size, rise));
             var wide = stage.Size.X * Mathf.Max(0.02f, squeeze);
             DrawTextureRect(art, new Rect2(stage.GetCenter().X - wide / 2, stage.Position.Y, wide, stage.Size.Y), false);
         }
+        // Once turned, the chest it became is named under it.
+        if (_becameName is { Length: > 0 } named && _beat == Beat.Turn && _inBeat >= TurnSwap)
+            DrawString(Look.Bold, new Vector2(0, H * 0.8f), Words.T(named), HorizontalAlignment.Center, Size.X,
+                Mathf.RoundToInt(H * 0.04f), Tiles.Cream);
 
         // The coins in flight, each along its arc, spinning.
         foreach (var c in _coins)
