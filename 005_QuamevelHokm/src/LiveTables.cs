@@ -422,60 +422,6 @@ public static partial class LiveTables
         }
     }
 
-    /// <summary>Reads what the tab shows off the table's machine: whether the player has the
-    /// move and how much of the deciding clock is gone, whether they stood up, whether the game
-    /// is over, and the score. Hokm's clock comes over the wire; the other games carry none, so
-    /// Pasur's is counted here from when the move came to the player, PasurClock seconds long.</summary>
-    private static void Look(LiveTable table, bool onScreen)
-    {
-        var gone = 0d;
-        var left = double.MaxValue;
-        if (table.Hokm is { } hokm)
-        {
-            table.MyTurn = hokm.WaitingOnMyCard || hokm.WaitingOnMyHokm;
-            table.SatOut = hokm.InPlay && hokm.SatOut(hokm.View.Me);
-            table.Over = hokm.GameOver;
-            table.Score = Words.T("{0} : {1}", hokm.ScoreUs, hokm.ScoreThem);
-            // A clock that is not running reads -1, and leaves the edge whole.
-            if (hokm.TurnElapsed >= 0 && hokm.TurnSeconds > 0)
-            {
-                gone = hokm.TurnElapsed / hokm.TurnSeconds;
-                left = hokm.TurnSeconds - hokm.TurnElapsed;
-            }
-        }
-        else if (table.Pasur is { } pasur)
-        {
-            table.MyTurn = !pasur.Pending && !pasur.RoundOver && pasur.Winner is null && pasur.Turn == pasur.Me;
-            table.SatOut = pasur.SatOut(pasur.Me);
-            table.Over = pasur.Winner.HasValue;
-            table.Score = Words.T("{0} : {1}", pasur.Score(pasur.Me), pasur.Score(1 - pasur.Me));
-            // The clock starts when the move comes to the player.
-            if (table.MyTurn && !table.WasMine)
-                table.PasurTurnSince = Time.GetTicksMsec();
-            if (table.MyTurn)
-            {
-                var since = (Time.GetTicksMsec() - table.PasurTurnSince) / 1000d;
-                gone = since / PasurClock;
-                left = PasurClock - since;
-            }
-        }
-        else if (table.Khabis is { } khabis)
-        {
-            table.MyTurn = !khabis.Pending && !khabis.HandOver && khabis.Winner is null && khabis.Turn == khabis.Me;
-            table.SatOut = khabis.SatOut(khabis.Me);
-            table.Over = khabis.Winner.HasValue;
-        }
-        else if (table.Shelem is { } shelem)
-        {
-            table.MyTurn = !shelem.Pending && shelem.Winner is null && shelem.Mirror.Turn == shelem.Me;
-            table.SatOut = shelem.SatOut(shelem.Me);
-            table.Over = shelem.Winner is not null;
-        }
-        table.ClockGone = Math.Clamp(gone, 0, 1);
-        table.ClockLeft = Math.Max(0, left);
-        table.WasMine = table.MyTurn;
-    }
-
     private static void Dial(LiveTable table)
     {
         try

@@ -195,7 +195,7 @@ public static class School
         DealBatches = new[] { 5 },
         TricksToWinHand = 3,
         HandsToWinGame = 1,
-        FirstHakem = FirstHakemRule.Random,
+        FirstHakem = FirstHakemRule.Even,
     };
 
     /// <summary>The heads already cut out, by suit.</summary>

@@ -62,7 +62,7 @@ public sealed record SortPrefs(
 	public List<Cards.Card> Sort(
 		IEnumerable<Cards.Card> hand,
 		Cards.Suit? trump,
-		Hokm.Core.Call call = Hokm.Core.Call.Hokm)
+		Hokm.Core.Call call = Hokm.Core.Call.Null)
 	{
 		var all = hand.ToList();
 
@@ -124,25 +124,25 @@ public sealed record SortPrefs(
 
 	private static char Letter(Cards.Suit suit) => suit switch
 	{
-		Cards.Suit.Spades => 's',
-		Cards.Suit.Hearts => 'h',
-		Cards.Suit.Clubs => 'c',
+		Cards.Suit.Spade => 's',
+		Cards.Suit.Heart => 'h',
+		Cards.Suit.Club => 'c',
 		_ => 'd',
 	};
 
 	private static Cards.Suit? FromLetter(char letter) => letter switch
 	{
-		's' => Cards.Suit.Spades,
-		'h' => Cards.Suit.Hearts,
-		'c' => Cards.Suit.Clubs,
-		'd' => Cards.Suit.Diamonds,
+		's' => Cards.Suit.Spade,
+		'h' => Cards.Suit.Heart,
+		'c' => Cards.Suit.Club,
+		'd' => Cards.Suit.Diamond,
 		_ => null,
 	};
 
 	/// <summary>The standard order: spades, hearts, clubs, diamonds, all flags on.</summary>
 	public static readonly SortPrefs Standard = new(
 		[
-			Cards.Suit.Spades, Cards.Suit.Hearts, Cards.Suit.Clubs, Cards.Suit.Diamonds,
+			Cards.Suit.Spade, Cards.Suit.Heart, Cards.Suit.Club, Cards.Suit.Diamond,
 		],
 		HokmFirst: true,
 		Alternate: true,
