@@ -748,7 +748,7 @@ public partial class LadderView : Control
             // The stretch from one rank to the next: ink under, gold over as far as it is walked.
             Vector2 from = Stone(at, ref a), to = Stone(at + 1, ref a);
             on.DrawLine(from, to, Tiles.InkSoft with { A = 0.35f }, line, true);
-            var walked = road is { Stops.Count: > 0 } ? Filled(at, ref a, road, farr) : 0f;
+            var walked = road is not null && road.Stops.Count > at * LadderLines.StepsPerRank ? Filled(at, ref a, road, farr) : 0f;
             if (walked > 0)
                 on.DrawLine(from, from.Lerp(to, walked), Tiles.Gold, line, true);
         }
