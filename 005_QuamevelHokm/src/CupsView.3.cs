@@ -21,9 +21,9 @@ public partial class CupsView : Control
 		// and stacked as one block.
 		if (stack is not (int g, int s, float blocked))
 		{
-			this.Write(on, Look.Bold, step.Big, big, Kit.OnNavy, inset, width,
+			Write(on, Look.Bold, step.Big, big, Kit.OnNavy, inset, width,
 				face.Position.Y + face.Size.Y * (middle ? (drawn ? 0.46f : 0.42f) : drawn ? 0.50f : 0.47f), HorizontalAlignment.Center);
-			this.Write(on, Look.Serif, step.Small, small, faint, inset, width, face.Position.Y + face.Size.Y * (middle ? (drawn ? 0.78f : 0.72f) : drawn ? 0.82f : 0.78f), HorizontalAlignment.Center);
+			Write(on, Look.Serif, step.Small, small, faint, inset, width, face.Position.Y + face.Size.Y * (middle ? (drawn ? 0.78f : 0.72f) : drawn ? 0.82f : 0.78f), HorizontalAlignment.Center);
 			return;
 		}
 
@@ -138,8 +138,8 @@ public partial class CupsView : Control
 	/// </summary>
 	private Action? Opens(Step? step) => step switch
 	{
-		{ Thing: Thing.Back } when Backs.Of(step.Value.Good) is { } code => () => this.AnnounceBack(code),
-		{ Thing: Thing.Table } when Tables.Of(step.Value.Good) is { } code => () => this.AnnounceTable(code),
+		{ Thing: Thing.Back } when Backs.Of(step.Value.Good) is { } code => () => this.AddChild(CardPage.OfBack(code)),
+		{ Thing: Thing.Table } when Tables.Of(step.Value.Good) is { } code => () => TablePage.Open(this, code),
 		{ Thing: Thing.Crowned } => () => this.OpenBadge("champion"),
 		{ Thing: Thing.Finalist } => () => this.OpenBadge("finalist"),
 		_ => null,
@@ -168,7 +168,7 @@ public partial class CupsView : Control
 		var pad = h * 0.05f;
 		// A past run is looked up only on the past view, and never for night cups.
 		var past = this._past && !cup.IsNight
-			? this.Wire?.Past.Where(p => p.Cup == cup.Id).Select(p => (PastCup?)p).FirstOrDefault()
+			? this.Wire?.Past.Where(p => p.Id == cup.Id).Select(p => (PastCup?)p).FirstOrDefault()
 			: null;
 		var night = cup.IsNight && cup.State is "playing" or "done" && this.Wire?.NightScores(cup.Id) is { Rows.Count: > 0 } scores
 			? scores
@@ -203,28 +203,9 @@ public partial class CupsView : Control
 			Brought.For(art, Tables.Fetch(careerTable));
 		}
 
-		art.Paint = (on, size) =>
-		{
-			Write(on, Look.Bold, cup.Shown, name, Tiles.Ink, 0f, size.X, ht * (this._past ? 0.883f : 0.915f));
-			var foot = this.Foot(cup);
-			Write(on, Look.Serif, foot.Item1, this.H03, Tiles.InkSoft, 0f, size.X, ht * (this._past ? 0.9f : 0.934f));
-			Write(on, Look.Serif, foot.Item2, foot.Item1.Length == 0 ? this.H03 : Mathf.RoundToInt(this.H * 0.03f), foot.Item1.Length == 0 ? Tiles.Ink : Tiles.InkSoft, 0f, size.X, ht * (foot.Item1.Length == 0 ? this.PickY(0.16f) : (this._past ? 0.96f : 0.98f)));
-			Write(on, Look.Serif, foot.Item3, Mathf.RoundToInt(this.H * 0.024f), Tiles.Ink, 0f, size.X, ht * (this._past ? 0.985f : 0.995f));
-			var underneath = this.Under(cup, past, circled);
-			var playing = !this._past && cup.State == "playing";
-			var sub = circled
-				? Words.T("the picture is taken")
-				: playing && cup.Plays == 0 ? Words.T("no-one has played yet")
-				: playing ? Words.T("{0} played", cup.Plays)
-				: past is { } run ? Words.T("{0} played, {1} a place", run.Played, run.Entry)
-				: cup.Filling();
-			Write(on, Look.Serif, sub, Mathf.RoundToInt(this.H * 0.032f), Tiles.Cobalt, 0f, size.X, ht * (circled ? 0.76f : playing ? 0.74f : 0.742f));
-			var net = Mathf.RoundToInt(this.H * 0.034f);
-			var bonus = Mathf.RoundToInt(this.H * 0.03f);
-			var (tally, bonuses) = past is { } bill ? (Words.T("{0} played, {1} a place", bill.Played, bill.Entry), string.Empty) : underneath;
-			Write(on, Look.Bold, tally, net, Kit.OnNavy, 0f, size.X, ht * (playing ? 0.78f : 0.818f));
-			Write(on, Look.Bold, bonuses, bonus, Kit.Navy, 0f, size.X, ht * 0.852f);
-		};
+		// The card's face is painted by its own painter, which holds what the card was built from.
+		var face = new hv { drz = this, wire = this.Wire, cup = cup, past = past, scores = night, draw = draw, circled = circled, room = room, h = h, pad = pad, name = name };
+		art.Paint = face.DrawFlowLine;
 
 		foyer.AddChild(art);
 
@@ -232,7 +213,7 @@ public partial class CupsView : Control
 		{
 			var dia = h * 0.08f;
 			var roundId = cup.Id;
-			foyer.AddChild(this.Round("share", "share this tournament", dia, new Vector2((Words.Rtl ? w - h * 0.055f : h * 0.055f) - dia / 2f, h * 0.05f - dia / 2f), () => this.ShareChosen(roundId)));
+			foyer.AddChild(Round("share", "share this tournament", dia, new Vector2((Words.Rtl ? w - h * 0.055f : h * 0.055f) - dia / 2f, h * 0.05f - dia / 2f), new ShareToggle { id = roundId, card = face }.Toggle));
 		}
 
 		this.AddLeave(foyer, cup, w);
@@ -255,7 +236,7 @@ public partial class CupsView : Control
 
 				// Each button starts empty and hidden; LayTap gives it a place once the step has
 				// been drawn. The slot index matches the order pay, before, prize.
-				var tap = this.Bare(new Rect2(Vector2.Zero, Vector2.Zero));
+				var tap = Bare(new Rect2(Vector2.Zero, Vector2.Zero));
 				tap.Visible = false;
 				tap.Pressed += () =>
 				{
@@ -278,7 +259,7 @@ public partial class CupsView : Control
 		{
 			var bill = Mathf.Min(room.Size.X, room.Size.Y);
 			foyer.AddChild(new CupCircle { Mini = true, Position = room.Position + (room.Size - new Vector2(bill, bill)) / 2f, Size = new Vector2(bill, bill), H = h, Cup = cup,
-				Bracket = this.Wire?.BracketOf(cup.Id), State = this.CircleOf(cup.Id), Opened = this.OpenCup });
+				Bracket = this.Wire?.BracketOf(cup.Id), State = this.CircleOf(cup.Id), Opened = new CircleOpener { id = cup.Id, card = face }.Open });
 		}
 
 		if (understand)
@@ -286,32 +267,27 @@ public partial class CupsView : Control
 			var bracketId = cup.Id;
 			var dia = h * 0.052f;
 			var wide = h * 0.17f;
-			var chart = this.Bare(new Rect2(new Vector2(Words.Rtl ? room.Position.X : room.End.X - wide, room.Position.Y), new Vector2(wide, dia)));
+			var chart = Bare(new Rect2(new Vector2(Words.Rtl ? room.Position.X : room.End.X - wide, room.Position.Y), new Vector2(wide, dia)));
 			var chartWords = Words.T("bracket");
 			var chartSize = Mathf.RoundToInt(h * 0.026f);
-			chart.AddChild(new Drawn { Size = chart.Size, MouseFilter = MouseFilterEnum.Ignore, Paint = (on, size) =>
-			{
-				Write(on, Look.Serif, chartWords, chartSize, Tiles.Cobalt, 0f, size.X, size.Y * 0.5f + chartSize * 0.4f, HorizontalAlignment.Right);
-			} });
-			chart.Pressed += () => this.OpenBrackets(bracketId);
+			var pill = new CirclePill { says = chartWords, size = chartSize, id = bracketId, card = face };
+			chart.AddChild(new Drawn { Size = chart.Size, MouseFilter = MouseFilterEnum.Ignore, Paint = pill.DrawPill });
+			chart.Pressed += pill.Open;
 			foyer.AddChild(chart);
 		}
 
 		var y = ht - h * 0.14f;
 		var right = w * 0.47f;
 		var inset = pad * 1.3f;
-		var small = Mathf.RoundToInt(this._past ? h * 0.044f : h * 0.05f);
-		// The placing line is empty unless the cup sets a final score and someone is leading.
-		var placingBill = cup.FinalTo > 0 && this.Leading() is { } lead ? Words.T("to place: taking {0} now would end it at {1} points", lead.Score, lead.Score - cup.FinalTo) : string.Empty;
 		var placing = new Drawn { Position = new Vector2(Words.Rtl ? w - right : inset, y), Size = new Vector2(right - inset, h * 0.1f), MouseFilter = MouseFilterEnum.Ignore };
-		placing.Paint = (on, size) => Write(on, Look.Serif, placingBill, small, Tiles.Cobalt, 0f, size.X, size.Y / 2f + small * 0.3f);
+		placing.Paint = face.DrawDial;
 		foyer.AddChild(placing);
 		// Placing and the score rows are in _ticking so their countdowns and text redraw over time
 		// without rebuilding the card.
 		this._ticking.Add(placing);
 
 		var middle = new Drawn { Position = new Vector2(w / 2f, y), Size = new Vector2(1f, h * 0.1f), MouseFilter = MouseFilterEnum.Ignore };
-		middle.Paint = (on, size) => Write(on, Look.Serif, "·", Mathf.RoundToInt(h * 0.03f), Tiles.Cobalt, 0f, size.X, size.Y / 2f + h * 0.014f);
+		middle.Paint = face.DrawWire;
 		foyer.AddChild(middle);
 		var across = right - inset - pad * 0.3f;
 		var ask = new Rect2(Words.Rtl ? inset : w - inset - across, y, across, h * 0.1f);
@@ -602,4 +578,11 @@ public partial class CupsView : Control
 		this._ticking.Add(rows);
 		return rows;
 	}
+
+	/// <summary>How a round's table sorts for the player: see <see cref="TablesShelf.Order"/>.</summary>
+	private static int BenchOrder(Bench bench, string me) => new TablesShelf { me = me }.Order(bench);
+
+	/// <summary>Paints a round's tables through <see cref="TablesShelf.DrawShelf"/>.</summary>
+	private void PaintRounds(CanvasItem on, Vector2 size, WiredTable.RoundDraw draw, string me, List<Bench> shown, float head, float high) =>
+		new TablesShelf { me = me, draw = draw, h = this.H, head = head, high = high, shown = shown }.DrawShelf(on, size);
 }
