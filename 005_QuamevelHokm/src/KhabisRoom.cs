@@ -162,7 +162,7 @@ public sealed class KhabisRoom
                     Players = room.Players,
                     HandsToWin = room.Hands,
                 }, new RoomCord(chairs), players, new HardBrain())
-                { Dress = customs };
+                { Dress = customs, Faces = [.. sat.Select(one => one.face ?? string.Empty)] };
 
                 await host.Play(room._closing.Token);
                 await Task.Delay(TimeSpan.FromSeconds(2));

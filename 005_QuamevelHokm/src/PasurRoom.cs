@@ -79,7 +79,7 @@ namespace Quamevel.Hokm
                     var cords = taken.Select(one => one.Cord).Concat(Enumerable.Repeat<Transport.Cord>(null, 2)).Take(2).ToArray();
                     var worn = taken.Select(one => one.Worn).Concat(Enumerable.Repeat<IReadOnlyList<string>>(Array.Empty<string>(), 2)).Take(2).ToArray();
                     var dress = taken.Select(one => one.Dress).Concat(Enumerable.Repeat(PasurDress.Everybodys, 2)).Take(2).ToArray();
-                    await new PasurHost(PasurRules.House, new RoomCord(cords), names, new GreedyBrain()) { Worn = worn, Dress = dress }.Play(room._closing.Token);
+                    await new PasurHost(PasurRules.House, new RoomCord(cords), names, new GreedyBrain()) { Worn = worn, Dress = dress, Faces = taken.Select(one => one.Face ?? string.Empty).ToArray() }.Play(room._closing.Token);
                     await Task.Delay(TimeSpan.FromSeconds(2));
                 }
                 catch (OperationCanceledException) { }
