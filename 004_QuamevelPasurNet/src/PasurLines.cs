@@ -154,7 +154,7 @@ public static class PasurLines
             "pseat" or "pgame" or "pdraw" or "pnames" or "pseal" or "pdeal" or "pjack" or "phand" or "pturn"
                 or "pplay" or "ptake" or "pround" or "popen" or "pover" or "pgone" or "pback" or "pno"
                 or "pthrew" or "psaid" or "pworn" or "pcatchup" or CaughtUp or "psitout" or SitIn
-                or "psatin" or "pdress" or "pface" => true,
+                or "psatin" or "pdress" or "pface" or "pfarr" => true,
             _ => false,
         };
     }

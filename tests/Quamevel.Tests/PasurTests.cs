@@ -275,6 +275,10 @@ public class PasurTests
     }
 
     [Fact]
+    public void TheWorthOfAGameIsAPasurLineAsItIsInShelemAndKhabis()
+        => Assert.True(PasurLines.IsPasur(PasurLines.Farr(3, 5)));
+
+    [Fact]
     public void AMirrorDoubtsARoundWhoseNumbersDoNotKeepTheSeal()
     {
         var numbers = new[] { Ritual.NewNumber(), Ritual.NewNumber() };
