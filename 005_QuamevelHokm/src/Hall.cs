@@ -191,17 +191,18 @@ public sealed class Hall
     }
 
     /// <summary>
-    /// Everything up to the name: reads at most three lines, the table and
-    /// then the name, and keeps every line read, in order.
+    /// Everything up to the name: reads at most forty-one lines, the face and
+    /// the dress a seat may send before its hello, then the name, and keeps
+    /// every line read, in order.
     /// </summary>
     private static async Task<(string Name, string AccountId, List<string> Lines)?> Introduce(Cord cord)
     {
         var kept = new List<string>();
         string table = null;
         var waited = Stopwatch.StartNew();
-        for (int read = 0; read < 3; read++)
+        for (int read = 0; read <= 40; read++)
         {
-            // One shared deadline for all three reads, so a slow trickle of lines cannot stretch
+            // One shared deadline for all the reads, so a slow trickle of lines cannot stretch
             // the greeting past Doorway.Knocking.
             TimeSpan left = Doorway.Knocking - waited.Elapsed;
             if (left <= TimeSpan.Zero) return null;
@@ -210,6 +211,8 @@ public sealed class Hall
             kept.Add(line);
             // A table line may come before the name; a second one replaces the first.
             if (Lines.IsFace(line, out string t)) { table = t; continue; }
+            // The throne, back, deck, dress and flourishes a seat wears come before its hello too.
+            if (Host.ComesBeforeHello(line)) continue;
             if (Lines.IsHello(line, out string name)) return (name, table, kept);
             return null;
         }
