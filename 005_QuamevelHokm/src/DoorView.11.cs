@@ -172,11 +172,16 @@ public partial class DoorView : Control
             JoinHere(heard.Single().Where);
             return;
         }
-        // Pasur and shelem tables are only joined through this room, so a code not heard here ends
-        // with a message instead of a search on the network.
+        // Pasur, haft khabis and shelem tables are only joined through this room, so a code not
+        // heard here ends with a message instead of a search on the network.
         if (_pasurChosen)
         {
             Trouble("no pasur table in this room has that code");
+            return;
+        }
+        if (_khabisChosen)
+        {
+            Trouble("no haft khabis table in this room has that code");
             return;
         }
         if (_shelemChosen)
@@ -184,8 +189,8 @@ public partial class DoorView : Control
             Trouble("no shelem table in this room has that code");
             return;
         }
-        // Only a game other than pasur or shelem reaches the network search, and only when no
-        // table in this room announced the code.
+        // Only hokm reaches the network search, and only when no table in this room announced
+        // the code.
         Session.Source = Keeper.Find(Session.Name, code, _lanAllowed);
         Walk();
     }
