@@ -563,6 +563,9 @@ public partial class DoorView : Control
         if (Session.CupsOpen is { } cup) { Session.CupsOpen = null; ShowTheCupOf(cup); }
         else if (Session.BackToCircle != null) ShowThePatoqs();
         AskThePurse();
+        // "--host", "--join" or "--online" walks on to the table Keeper.Start puts down, once a run.
+        if (!_walkedThrough && (args.Contains("--host") || args.Contains("--join") || args.Contains("--online")))
+            _walkedThrough = _straightThrough = true;
         // "--alone" deals a game against the bots straight away, once a run.
         if (!_aloneShown && args.Contains("--alone")) { _aloneShown = true; Callable.From(PlayAlone).CallDeferred(); }
         // A player the door does not know yet is asked, once a run, whether they know cards at all.

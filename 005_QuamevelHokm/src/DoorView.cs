@@ -143,6 +143,7 @@ public partial class DoorView : Control
     private Button? _sit;
     private volatile bool _fresh;
     private bool _straightThrough;
+    private static bool _walkedThrough;
     private WiredTable? _online;
     private ShopView? _shop;
     private int _pricesAsked;
