@@ -229,7 +229,9 @@ public partial class DoorView : Control
         foreach (Node child in _list) child.QueueFree();
         _list.Clear();
 
-        if (_found.IsEmpty)
+        // This room keeps and joins Hokm tables, so only those heard are listed.
+        var heard = _found.Values.Where(table => table.Game == Beacon.Hokm).ToArray();
+        if (heard.Length == 0)
         {
             var none = Look.Text("nobody is keeping one yet", new Rect2(0, 0, 420, 40), 17, Look.BoneDim);
             none.CustomMinimumSize = new Vector2(420, 40);
@@ -237,7 +239,7 @@ public partial class DoorView : Control
             _list.Add(none);
             return;
         }
-        foreach (var found in _found.Values)
+        foreach (var found in heard)
         {
             var ivory = Look.Ghost(Words.T("{0}      table {1}", found.Name, found.Code), 19, false);
             ivory.CustomMinimumSize = new Vector2(420, 52);
