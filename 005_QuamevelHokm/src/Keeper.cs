@@ -295,8 +295,9 @@ public static partial class Keeper
             lan ? null : IPAddress.Loopback);
         foreach (var near in found)
         {
-            // With no code the first table heard is taken, whichever it is.
-            if (code is null || near.Code == code)
+            // With no code the first Hokm table heard is taken, whichever it is; the other games'
+            // tables are not sat at with a Hokm wire.
+            if ((code is null || near.Code == code) && near.Game == Beacon.Hokm)
             {
                 GD.Print($"found {near.Name}, table {near.Code}, at {near.Where}");
                 return near.Where;
