@@ -862,7 +862,7 @@ public partial class DoorView : Control
         Control[] kept =
         {
             _shop, _cups, _patoq, _ladder, _giftOpening, _letter, _pass, _mine, _sash, _newerCard,
-            _pairs, _pasurHall, _khabisHall,
+            _pairs, _pasurHall, _khabisHall, _shelemHall,
         };
         // Nodes not in the kept list are freed, so references to them are cleared just below.
         foreach (Node child in GetChildren())
