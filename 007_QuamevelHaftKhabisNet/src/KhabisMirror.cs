@@ -464,14 +464,16 @@ public sealed class KhabisMirror
         _pile.Add(card);
         Drawn = null;
 
-        // A seven adds the rules' draw to what is owed; a ten turns the direction.
+        // A seven adds the rules' draw to what is owed; a ten turns the direction. Neither applies
+        // to the last card, which ends the hand, as the game has it.
+        var last = seat >= 0 && seat < _counts.Length && _counts[seat] == 0;
         var owed = Top.Owed;
-        if (card.Rank == Rank.Seven && Rules.SevenDraws > 0)
+        if (card.Rank == Rank.Seven && Rules.SevenDraws > 0 && !last)
             owed += Rules.SevenDraws;
         // A named suit stands in for the card's own suit on the pile.
         Top = new PileTop(card, names ?? card.Suit, owed);
 
-        if (card.Rank == Rank.Ten && Rules.TenReverses)
+        if (card.Rank == Rank.Ten && Rules.TenReverses && !last)
             Direction = -Direction;
     }
 

@@ -9,7 +9,8 @@ namespace Quamevel.Tests;
 /// <summary>The host's log of a game: taken up again, refused when its shuffles do not hold, and checked by a mirror.</summary>
 public class HokmNetTests
 {
-    static readonly HokmRules Short = HokmRules.Standard with { HandsToWinGame = 3 };
+    // Four hands to win, so that even a shah kot leaves a second hand to cut the log in.
+    static readonly HokmRules Short = HokmRules.Standard with { HandsToWinGame = 4 };
 
     /// <summary>Four chairs whose players said hello and left: the host's brain covers every seat.</summary>
     sealed class LeftChairs(bool hellos, params Said[] then) : ITableCord
