@@ -309,6 +309,18 @@ public class ShelemTests
             [.. Enumerable.Range(0, 4).Select(seat => (IReadOnlyList<Card>)pack[(seat * 12)..(seat * 12 + 12)])], pack[48..], dealer: 0);
     }
 
+    // Seat 1 wins the bid at 100 and lays its spades back under a plain hokm call.
+    private static ShelemGame Laid()
+    {
+        var game = Ordered();
+        game.Bid(1, 100);
+        game.Pass(2);
+        game.Pass(3);
+        game.Pass(0);
+        game.Lay(1, game.Hand(1).Where(card => card.Suit == Suit.Spades).ToArray(), Call.Hokm);
+        return game;
+    }
+
     [Theory]
     [InlineData(3, 125)] // out of turn
     [InlineData(2, 120)] // does not raise the standing bid
@@ -326,12 +338,7 @@ public class ShelemTests
     [Fact]
     public void ACardThatDoesNotFollowTheLedSuitIsRefused()
     {
-        var game = Ordered();
-        game.Bid(1, 100);
-        game.Pass(2);
-        game.Pass(3);
-        game.Pass(0);
-        game.Lay(1, game.Hand(1).Where(card => card.Suit == Suit.Spades).ToArray(), Call.Hokm);
+        var game = Laid();
         game.Play(1, C(Suit.Diamonds, Rank.Two));
 
         Assert.Equal(Suit.Diamonds, game.Trump);
@@ -343,12 +350,7 @@ public class ShelemTests
     [Fact]
     public void AnEarlyCardIsSetDownOffTurnAndPlayedWhenTheTrickComes()
     {
-        var game = Ordered();
-        game.Bid(1, 100);
-        game.Pass(2);
-        game.Pass(3);
-        game.Pass(0);
-        game.Lay(1, game.Hand(1).Where(card => card.Suit == Suit.Spades).ToArray(), Call.Hokm);
+        var game = Laid();
         Assert.False(game.ViewFor(0).CanPlayEarly); // nothing led yet
         game.Play(1, C(Suit.Diamonds, Rank.Two));
 
