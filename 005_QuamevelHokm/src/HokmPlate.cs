@@ -131,9 +131,10 @@ public partial class HokmPlate : Control
             else
             {
                 DrawSign(new Vector2(door.Position.X, door.Position.Y + 37), door.Size.X, 30, Look.InkFaint);
-                DrawString(Look.Serif, new Vector2(sign, 48), Words.T("not yet"), HorizontalAlignment.Left, -1, 22, Look.Bone);
+                // A round called without a hokm is named by its call.
+                DrawString(Look.Serif, new Vector2(sign, 48), Named ? NameOf(Round) : Words.T("not yet"), HorizontalAlignment.Left, -1, 22, Look.Bone);
                 // An empty holder leaves this line blank.
-                string choosing = Hakem.Length == 0 ? "" : Hakem == "you" ? Words.T("you are choosing") : Words.T("{0} is choosing", Hakem);
+                string choosing = Hakem.Length == 0 ? "" : Named ? Words.T("hakem {0}", Hakem) : Hakem == "you" ? Words.T("you are choosing") : Words.T("{0} is choosing", Hakem);
                 DrawString(Look.Serif, new Vector2(sign, 66), choosing, HorizontalAlignment.Left, -1, 14, Look.BoneDim);
             }
         }

@@ -30,8 +30,7 @@ public partial class ReachHand : Node
     public Control? Target { get; private set; }
 
     /// Whether the ring shows: awake, on a control that is there to be seen.
-    public bool Shows => Awake && Target is { } on && GodotObject.IsInstanceValid(on) && on.IsVisibleInTree()
-        && !(Reach.QuietScene is { } quiet && GodotObject.IsInstanceValid(quiet) && GetTree().CurrentScene == quiet);
+    public bool Shows => Awake && Target is { } on && GodotObject.IsInstanceValid(on) && on.IsVisibleInTree();
 
     /// On a control the point roams freely over (Reach.Anywhere), rather than standing on it.
     public bool OnWhole => Target is { } on && GodotObject.IsInstanceValid(on) && on.HasMeta(Reach.Anywhere);

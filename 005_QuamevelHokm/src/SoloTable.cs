@@ -38,7 +38,8 @@ public sealed partial class SoloTable : ITableSource
         _game = new HokmGame(inSchool ? School.Rules : HokmRules.Standard, new SeededRandom(seed));
         _who = Seats.All.Select((seat, i) => seat == Me ? null : (inSchool ? SchoolBots : BotNames)[i - 1]).ToArray();
         _table = new AutoTable(_game, Seats.All
-            .Select(seat => seat == Me ? null : Road.GameOf(seed) > 0 ? Brains.Road() : Brains.Table()).ToArray());
+            .Select(seat => seat == Me ? null : Road.GameOf(seed) > 0 ? Brains.Road() : Brains.Table()).ToArray())
+        { WaitsForTheCut = _game.Rules.TahBor };
         _cuts = _game.Rules.TahBor;
     }
 

@@ -229,6 +229,8 @@ public partial class TableView : Control
 
 	void OnTapped(int ordinal)
 	{
+		// Keys and the pad tap cards, not the table: a card's tap collects the last deal as well.
+		if (_source.AwaitingLastTap) { _source.CollectLast(); return; }
 		var slot = HandSlot(ordinal);
 		if (slot is null) return;
 		if (PickRun(slot)) return;

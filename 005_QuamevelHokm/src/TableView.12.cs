@@ -20,7 +20,7 @@ public partial class TableView : Control
     double _sinceLetGo;           // since it was last known to be unheld
     bool _dialled;                // a connection has been opened for it
     bool _afresh;                 // a second connection is dialled for the kept game while the old one still works
-    bool Lost => _source is WiredTable w && w.Dropped;
+    bool Lost => _source is WiredTable { Dropped: true, OfTheHouse: true };
     Choice _asking;               // a rewind's question, its single owner here
     Control _lost;               // the stand-in's wall
     static bool _rehearsed;       // the drills are set once a run

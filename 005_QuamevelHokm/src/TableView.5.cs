@@ -231,7 +231,7 @@ namespace Quamevel.Hokm
 			_say = TableLayout.Tiles
 				? Tiles.RoundPiece("button-speech", _layout.RoundButton)
 				: Look.Round(_layout.RoundButton, (on, at) => Look.DrawSpeech(on, at, 26f, Look.Gold));
-			_say.Pressed += () => _phrases.Show();
+			_say.Pressed += TogglePhrases;
 			_over.AddChild(_say);
 			_throw = TableLayout.Tiles
 				? Tiles.RoundPiece("button-throw", _layout.RoundButton)
@@ -303,8 +303,10 @@ namespace Quamevel.Hokm
 			};
 			_tray.ChangeAsked += PickTheTray;
 			_tray.MoreAsked += MoreOf;
+			_tray.Armed += Arm;
 			_top.AddChild(_tray);
 			_phrases = new Phrases { Visible = false };
+			_phrases.Chosen += SayPhrase;
 			_top.AddChild(_phrases);
 			Reach.Open(this);
 			// The cut spot is added between Open and Quiet, so it joins the reach set before the

@@ -370,6 +370,19 @@ public partial class TableView : Control
         if (_source.Purse is { } coins) _purse.Text = Words.Grouped(coins);
         _sort.Visible = !waiting && _hand.Count > 1;
         UpdateRun(view, waiting);
+        // The hakem's panel shows while the source waits on our hokm and no deal or ceremony runs.
+        _chooser.Visible = !waiting && _source.WaitingOnMyHokm && !_dealing && !_ceremony.Running;
+        // An idle table says where it is and what it waits for, with the door on the panel.
+        _waitingTitle.Text = _source.Note;
+        _waitingLine.Text = _source.Status;
+        _waiting.Visible = waiting;
+        // The end of the game is opened once, when the source's game is over; the school ends its own.
+        if (_source.GameOver && !_endHeard && !InSchool)
+        {
+            _endHeard = true;
+            _dim.Visible = true;
+            ShowAccount(view);
+        }
     }
 
     private void PlaceChrome(bool waiting)

@@ -302,9 +302,16 @@ public partial class TableView : Control
     private void RunTheDeal(double delta)
     {
         _clock += delta;
-        // The headless client never builds slots.
+        // The headless client never builds slots; its hokm plate is told the hokm as the view names it.
         if (!TableLayout.Tiles)
         {
+            var named = _source.View;
+            var hakem = _hidingHakem ? string.Empty : HakemName(named);
+            if (_hokm.Trump != named.Trump || _hokm.Round != named.Call || _hokm.Hakem != hakem)
+            {
+                (_hokm.Trump, _hokm.Round, _hokm.Hakem) = (named.Trump, named.Call, hakem);
+                _hokm.QueueRedraw();
+            }
             return;
         }
         var view = _source.View;
