@@ -65,12 +65,9 @@ public partial class SchoolView : Control
         DrawOver(on);
     }
 
-    /// <summary>Clears the table and marks the given seats as the ones to act.</summary>
+    /// <summary>Marks the given seats as the ones to act, leaving what lies on the table.</summary>
     private void TurnTo(params int[] places)
     {
-        // The table is cleared before seats are marked, so a step starts from an empty table with
-        // only the new turn shown.
-        Clear();
         for (int place = 0; place < 4; place++)
         {
             // Seats missing from the list are switched off; calling with no seats leaves nobody to

@@ -452,4 +452,86 @@ public partial class SchoolView : Control
             }
         }
     }
+
+    // The lessons these drills teach, step by step, as Counting lays the score drill's.
+
+    /// The second lesson: the ladder of a suit, the bigger of two, and five put in order.
+    private List<Step> Ladder()
+    {
+        var pairs = new List<(Rank, Rank)> { (Rank.Ace, Rank.King), (Rank.Ace, Rank.Queen) };
+        // Two distinct ranks from one shuffled list, so a pair never ties.
+        while (pairs.Count < 6)
+        {
+            var two = Shuffled(Ranks()).Take(2).ToArray();
+            pairs.Add((two[0], two[1]));
+        }
+        var ranks = new RanksLesson { view = this, rungs = new(), suit = Families[_dice.Next(4)], pairs = Shuffled(pairs), shown = new CardSlot[2], five = new() };
+        return new List<Step>
+        {
+            new Step { Line = School.RanksLow, Lay = ranks.UpToTen, Named = ranks.Named, Between = ranks.Between },
+            new Step { Line = School.RanksCourt, Lay = ranks.UpToKing, Named = ranks.Named, Between = ranks.Between },
+            new Step { Line = School.RanksAce, Lay = ranks.UpToAce, Named = ranks.Named, Between = ranks.Between },
+            new Step { Line = School.RanksPick, Lay = ranks.ShowPair, Tap = ranks.PickBigger },
+            new Step { Line = School.RanksOrder, Lay = ranks.LayFive, Tap = ranks.PickSmallest },
+            new Step { Line = School.RanksDone },
+        };
+    }
+
+    /// The fourth lesson: four cards down, and the biggest takes the trick.
+    private List<Step> Tricks()
+    {
+        var trick = new TrickLesson { view = this, suit = Families[_dice.Next(4)], trick = new CardSlot[4] };
+        trick.shown = Shuffled(Ranks()).Take(4).Select(trick.CardOf).ToArray();
+        return new List<Step>
+        {
+            new Step { Line = School.TrickFirst, Lay = trick.PlayOut },
+            new Step { Line = School.TrickAll, Lay = trick.ShowWinner },
+            new Step { Line = School.TrickWords, Lay = trick.PlayWithHand },
+            new Step { Line = School.TrickGame, Lay = trick.DealTrick, Tap = trick.PickWinner },
+        };
+    }
+
+    /// The fifth lesson: the led suit is followed while it is held.
+    private List<Step> Following()
+    {
+        var follow = new FollowLesson { view = this, found = new(), hand = new() };
+        follow.example = follow.Deal();
+        return new List<Step>
+        {
+            new Step { Line = School.FollowRule, Lay = follow.ShowExample },
+            new Step { Line = School.FollowPale, Lay = follow.ShowLegal },
+            new Step { Line = School.FollowOther, Lay = follow.ShowFollowed },
+            new Step { Line = School.FollowGame, Lay = follow.Start, Named = follow.NamedSuit, Tap = follow.PickLegal },
+        };
+    }
+
+    /// The sixth lesson: the hokm, how it cuts, and when it may be played.
+    private List<Step> MagicSuit()
+    {
+        var trump = Families[_dice.Next(4)];
+        var hokm = new HokmLesson { view = this, trump = trump, plain = Families.Where(suit => suit != trump).ToArray(), trick = new CardSlot[4] };
+        return new List<Step>
+        {
+            new Step { Line = School.HokmMagic, Lay = hokm.ShowTrump, Named = hokm.NamedHokm },
+            new Step { Line = School.HokmBeats, Lay = hokm.ShowCut, Named = hokm.NamedHokm },
+            new Step { Line = School.HokmTwo, Lay = hokm.ShowOvercut, Named = hokm.NamedHokm },
+            new Step { Line = School.HokmOnly, Lay = hokm.ShowMustFollow, Named = hokm.NamedHokm },
+            new Step { Line = School.HokmWho, Args = new object[] { Words.Suit(trump) }, Lay = hokm.DealTrick, Named = hokm.NamedHokm, Tap = hokm.PickWinner },
+            new Step { Line = School.HokmTake, Lay = hokm.DealTable, Named = word => hokm.FindLed(word), Tap = hokm.PickTrump },
+        };
+    }
+
+    /// The seventh lesson: the hakem, and the suit he holds most of made the hokm.
+    private List<Step> Choosing()
+    {
+        var drill = new HakemDrill { view = this };
+        return new List<Step>
+        {
+            new Step { Line = School.HakemWho, Lay = drill.DealHakem, Named = word => drill.FindHakem(word) },
+            new Step { Line = School.HakemFive, Lay = drill.DealHakemCards, Named = word => drill.FindHakem(word) },
+            new Step { Line = School.HakemYou, Lay = drill.ShowFiveOnly },
+            new Step { Line = School.HakemGame, Lay = drill.ShowFive, Tap = drill.PickMost },
+            new Step { Line = School.HakemDone },
+        };
+    }
 }

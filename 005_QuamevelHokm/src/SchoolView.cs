@@ -307,16 +307,17 @@ public partial class SchoolView : Control
             return;
         }
 
-        // Lesson 8 and any number not listed fall through to Counting.
+        // Lesson 8 and any number not listed fall through to Counting. Lessons 2 and 4 to 7 are
+        // taught by their drills (SchoolView.5.cs, .6.cs), which check every answer.
         _steps = lesson switch
         {
             1 => ThePack(),
-            2 => WhichIsBigger(),
+            2 => Ladder(),
             3 => TwoSides(),
-            4 => ATrick(),
-            5 => FollowSuit(),
-            6 => TheHokm(),
-            7 => TheHakem(),
+            4 => Tricks(),
+            5 => Following(),
+            6 => MagicSuit(),
+            7 => Choosing(),
             _ => Counting(),
         };
         Later(NextStep, _banner);
@@ -670,6 +671,7 @@ public partial class SchoolView : Control
                 // The first try uses the same hand and led card shown in the earlier steps; later
                 // tries build a fresh one.
                 now = round++ == 0 ? example : Example();
+                _steps[_at].Args = new object[] { Words.Suit(now.led.Suit) };
                 hand.Clear();
                 found.Clear();
                 led = Play(() => { }, now.led, Seats.Left, 0f);
@@ -777,7 +779,7 @@ public partial class SchoolView : Control
         List<CardSlot> mine = new();
         // The learner's hand below holds no card of this suit, so playing a hokm is allowed.
         Suit ledNow = plain[0];
-        j.Add(new Step { Line = "You've got no {0}. Take this trick.",
+        j.Add(new Step { Line = "You've got no {0}. Take this trick.", Args = new object[] { Words.Suit(ledNow) },
             Named = word => Same(word, Words.Suit(ledNow)) ? table.FirstOrDefault() : Same(word, Words.Suit(trump)) ? mine.FirstOrDefault(slot => slot.Card.Suit == trump) : null,
             Lay = () =>
             {
