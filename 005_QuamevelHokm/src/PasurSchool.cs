@@ -188,6 +188,27 @@ public static class PasurSchool
     public const string SmallSeal    =
         "Here's my seal. You've earned it. Now go and play a real game.";
 
+    /// <summary>
+    /// The little game's sheet: the won or lost line, and on a win the school finished and, the
+    /// first time, the seal.
+    /// </summary>
+    public static void Ended(PasurSheet sheet, bool won)
+    {
+        string line = won ? SmallWon : SmallLost;
+        sheet.Saying = Words.T(line);
+        PasurVoice.Say(line);
+        if (!won) return;
+        // The little game is the last lesson: winning it finishes the school.
+        Finish(Lessons.Length);
+        // The seal is given only once, and marked before it is shown.
+        if (Session.HasPasurSeal) return;
+        Session.HasPasurSeal = true;
+        sheet.Saying += " " + Words.T(SmallSeal);
+        // Queued after the won line rather than said over it.
+        PasurVoice.Then(SmallSeal);
+        sheet.Seal = true;
+    }
+
     // --- drawing -----------------------------------------------------
 
     /// <summary>The school's seal -- a green disc stamped with a suit mark.</summary>

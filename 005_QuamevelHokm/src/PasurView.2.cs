@@ -380,8 +380,8 @@ public partial class PasurView
         var drawn = fresh && Tiles.On && !_opening && !washed && !caughtUp && Game.RoundNumber == 1 && Game.Draw is not null && !_housed;
         if (!drawn && !_opening) _housed = true;
         // With tiles on, a fresh deal first plays the shuffle ceremony and returns; the ceremony's
-        // callback re-enters with caughtUp and washed false, so this branch runs again only if
-        // _opening has been cleared by then.
+        // callback (or, with no draw to reveal, its end) re-enters with caughtUp and washed false,
+        // while _opening is still set, so this branch does not run again.
         if (fresh && Tiles.On && !_opening && !washed && !caughtUp)
         {
             _opening = true;
@@ -399,8 +399,9 @@ public partial class PasurView
             var flips = drawn ? Game.Draw.Flips.Select(f => (f.Seat, f.Card)).ToArray() : Array.Empty<(int Seat, Card Card)>();
             var lines = _ceremony.Play(_layout, Game.Dealer == Game.Me ? 0 : 2, flips, new Ceremony.Words("the cards are being shuffled", string.Empty, string.Empty, "dealing", 0, _ => { }, () => DealIn(fresh, false, false)));
             // The timer is made to run while the tree is paused, so the board is never left busy
-            // if the game is paused mid-ceremony.
-            GetTree().CreateTimer(lines.Total + 0.15, true).Timeout += () => { _opening = false; _busy = false; Settle(0); };
+            // if the game is paused mid-ceremony. With no draw the ceremony never calls Revealed,
+            // so the cards are dealt here, before _opening is cleared.
+            GetTree().CreateTimer(lines.Total + 0.15, true).Timeout += () => { _busy = false; if (flips.Length == 0) DealIn(fresh, false, false); _opening = false; Settle(0); };
             return;
         }
 

@@ -555,11 +555,11 @@ public partial class PasurView : Control
     /// The sheet after a round: its tallies, the piles and the totals. Next deals the next round
     /// (on a wired table the house deals it); once the game is decided the sheet offers again,
     /// the door or the tournament. With tiles on, a decided game opens the book instead, as the
-    /// hokm table does.
+    /// hokm table does; the school's game ends on the sheet, which carries its words and seal.
     /// </summary>
     private void ShowSheet(RoundResult over)
     {
-        if (Game.Winner is not null && TableLayout.Tiles) { ShowBook(); return; }
+        if (Game.Winner is not null && TableLayout.Tiles && !Game.InSchool) { ShowBook(); return; }
         var game = Game;
         _sheet = new PasurSheet
         {
@@ -568,6 +568,7 @@ public partial class PasurView : Control
             Target = game.Rules.Target, MySide = game.Rules.SideOf(game.Me),
             HouseDeals = game is PasurWired, Cup = game is PasurWired { CupEnd.Cup: not null },
         };
+        if (game.InSchool && game.Winner is { } won) PasurSchool.Ended(_sheet, won == game.Rules.SideOf(game.Me));
         _sheet.SetAnchorsPreset(LayoutPreset.FullRect);
         _sheet.Next += () =>
         {
@@ -580,7 +581,8 @@ public partial class PasurView : Control
         {
             if (Game is PasurSolo solo)
             {
-                Next = new PasurSolo(solo.Strength, (ulong)GD.Randi() << 32 | GD.Randi(), solo.Autoplay, false);
+                // The school's "another" is another little game against the teacher.
+                Next = new PasurSolo(solo.Strength, (ulong)GD.Randi() << 32 | GD.Randi(), solo.Autoplay, solo.InSchool);
                 GetTree().ReloadCurrentScene();
                 return;
             }

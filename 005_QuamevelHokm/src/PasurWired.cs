@@ -170,8 +170,26 @@ public sealed class PasurWired : IPasurTable {
 	public IReadOnlyList<Pasur.Core.Move> Legal() =>
 		Mirror.MyTurn ? Takes.Moves(Mirror.Hand, Mirror.Floor, Rules) : [];
 	public bool TryNext(out PasurEvent happened) {
-		while (_happened.Count == 0 && _lines.TryDequeue(out var line)) Take(line);
+		while (_happened.Count == 0 && _lines.TryPeek(out var line) && Whole(line)) {
+			_lines.Dequeue();
+			Take(line);
+		}
 		return _happened.TryDequeue(out happened);
+	}
+
+	/// <summary>False while the lines that end the round with this play have not arrived yet.</summary>
+	bool Whole(string line) {
+		// Only the round's last card is held: until the host's count and the opened numbers are
+		// queued behind it, and, when that count settles the game, its end too.
+		if (!line.StartsWith("pplay ", Std.Ordinal) || Mirror.Stock > 0 || Mirror.View().HandCounts.Sum() != 1) return true;
+		var rest = _lines.Skip(1).ToArray();
+		var round = Array.Find(rest, next => next.StartsWith("pround ", Std.Ordinal));
+		if (round is null || !rest.Any(next => next.StartsWith("popen ", Std.Ordinal))) return false;
+		// A game is settled only when the top score reaches the target and the two differ; a tie
+		// plays another round.
+		var settled = PasurLines.Words(round) is [_, _, var us, var them] && PasurLines.Int(us, out var ours)
+			&& PasurLines.Int(them, out var theirs) && Math.Max(ours, theirs) >= Mirror.Rules.Target && ours != theirs;
+		return !settled || rest.Any(next => next.StartsWith("pover ", Std.Ordinal));
 	}
 
 	public void Play(Pasur.Core.Move move) {
@@ -252,6 +270,11 @@ public sealed class PasurWired : IPasurTable {
 			// A play seen during the hand right after a catch-up is not animated, since it is
 			// already part of the restored state.
 			case "pplay" when Mirror.LastPlay is var (by, move, forced) && !_caughtUp:
+				// The round's last card: its count, its numbers and the game's end (Whole held the
+				// place for them) are heard with it, so the sheet knows the winner.
+				while (Mirror.RoundOver && _lines.TryPeek(out var next) && (next.StartsWith("pround ", Std.Ordinal)
+					|| next.StartsWith("popen ", Std.Ordinal) || next.StartsWith("pover ", Std.Ordinal)))
+					Take(_lines.Dequeue());
 				_happened.Enqueue(PasurEvent.Played(by, move, forced,
 					Mirror.RoundOver ? Mirror.LastRound : null));
 				break;
