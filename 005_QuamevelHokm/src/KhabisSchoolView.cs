@@ -346,6 +346,19 @@ public partial class KhabisSchoolView : Control
 		var top = H * 0.135f;
 		_again.Position = new Vector2(left, top);
 		_skip.Position = _again.Position + new Vector2(_again.Size.X + H * 0.02f, 0);
+		// The chairs, the pack beside the pile, Tak by my own chair and keep under the pack, as the
+		// game lays them.
+		for (int place = 0; place < 4; place++)
+		{
+			_plates[place].Position = _layout.Plate(place).Position;
+			_plates[place].Size = _layout.Plate(place).Size;
+		}
+		_pack.Size = PileSize; _pack.PivotOffset = PileSize / 2f;
+		_pack.Home = PackHome; _pack.Position = PackHome;
+		var mine = _layout.Plate(0);
+		_takFace.Size = _tak.Size;
+		_tak.Position = new Vector2(mine.End.X, Mathf.Min(_layout.MyCard(0, 1).Position.Y - 34 - _tak.Size.Y - H * 0.015f, mine.GetCenter().Y - _tak.Size.Y));
+		_keep.Position = PackHome + new Vector2(PileSize.X / 2 - _keep.Size.X / 2, PileSize.Y + H * 0.06f);
 		Settle(0);
 		_ink.QueueRedraw();
 	}
@@ -378,6 +391,14 @@ public partial class KhabisSchoolView : Control
 
 	void Settle(double seconds = 0.28)
 	{
+		// The suits stand round the pile while my jack waits for one to be named; keep only after a draw.
+		for (int i = 0; i < _suits.Count; i++)
+		{
+			float angle = -Mathf.Pi / 2 + i * Mathf.Pi / 2;
+			_suits[i].Visible = _naming;
+			_suits[i].Position = PileHome + PileSize / 2 + new Vector2(Mathf.Cos(angle) * PileSize.Y * 0.78f * 1.15f, Mathf.Sin(angle) * PileSize.Y * 0.78f) - _suits[i].Size / 2;
+		}
+		_keep.Visible = _drawn != null && !_naming;
 		for (int i = 0; i < _hand.Count; i++)
 			Glide(_hand[i], HandHome(i, _hand.Count), seconds, HandAngle(i, _hand.Count));
 		for (int place = 0; place < 4; place++)

@@ -604,9 +604,10 @@ public partial class KhabisView : Control {
 
 	/// The sheet after a hand: who went out and the wins so far. Next deals the next hand; once
 	/// the match is decided it offers again, the door or the tournament. With tiles on, a decided
-	/// match opens the book instead, as the hokm table does.
+	/// match opens the book instead, as the hokm table does; the school's hand ends on the sheet,
+	/// with its words.
 	private void ShowSheet(HandResult hand) {
-		if (Game.Winner is not null && TableLayout.Tiles) { ShowBook(); return; }
+		if (Game.Winner is not null && TableLayout.Tiles && !_school) { ShowBook(); return; }
 		_sheet = new KhabisSheet {
 			Names = Enumerable.Range(0, Players).Select(Game.NameOf).ToArray(),
 			Wins = Enumerable.Range(0, Players).Select(Game.Wins).ToArray(),
@@ -630,6 +631,7 @@ public partial class KhabisView : Control {
 		};
 		_sheet.Door += ToTheDoor;
 		_sheet.Cups += ToTheCup;
+		if (_school && Game.Winner is { } winner) KhabisSchool.Ended(_sheet, winner == Game.Me);
 		_top.AddChild(_sheet);
 		Sound.Play("page");
 	}

@@ -432,11 +432,13 @@ public partial class ShelemView
     /// <summary>
     /// The sheet after a round: the bid, what each side took and the scores. Next plays on
     /// (online the house deals, so it only closes); once the game is decided it offers again,
-    /// the door or the tournament. A solo round is kept here for the rounds list.
+    /// the door or the tournament. A solo round is kept here for the rounds list. With tiles on,
+    /// a decided game opens the book instead; the school's round ends on the sheet, with its words.
     /// </summary>
     void ShowSheet(RoundResult round)
     {
         if (_table is not ShelemWired) _rounds.Add(round);
+        if (_table.Winner is not null && Tiles.On && !_school) { ShowBook(round); return; }
         _sheet = new ShelemSheet
         {
             Round = round, MyTeam = _table.MyTeam, Winner = _table.Winner, GameTo = _table.GameTo,
@@ -454,6 +456,7 @@ public partial class ShelemView
         _sheet.Again += PlayAgain;
         _sheet.Door += ToTheDoor;
         _sheet.Cups += ToTheCup;
+        if (_school && _table.Winner is { } winner) ShelemSchool.Ended(_sheet, winner == _table.MyTeam);
         _top!.AddChild(_sheet);
         Sound.Play("page", 0f);
     }

@@ -545,6 +545,7 @@ public partial class ShelemView : Control
             _sheet.Cup = true;
             _sheet.CupSaid = end.Said;
         }
+        if (_book != null && end.Said is { Length: > 0 } said) _book.Plaque = (said, null);
         if (!end.Onward) return;
         _cupOverFor += delta;
         // The table moves on to the tournament after four seconds of the cup being over, counted

@@ -82,6 +82,47 @@ public partial class ShelemView : Control
     private double _cupOverFor;
     private bool _cupGoing;
 
+    /// The book shown when the game is over: both sides' scores, each round
+    /// with its call and the points taken, and the ledger.
+    private void ShowBook(RoundResult last)
+    {
+        int mine = _table.MyTeam, theirs = 1 - mine, me = _table.Me, next = ShelemRules.Next(me);
+        bool won = _table.Winner == mine;
+        var book = new Book
+        {
+            Title = Words.T(won ? "the game is ours" : "the game is theirs"),
+            Lost = !won,
+            Lanes = new[] { Words.T("us"), Words.T("them") },
+            ScoreLeft = last.Scores[mine],
+            ScoreRight = last.Scores[theirs],
+            NamesLeft = BothNames(me, ShelemRules.Partner(me)),
+            NamesRight = BothNames(next, ShelemRules.Partner(next)),
+            PlayedTo = Words.T("game to {0}", _table.GameTo),
+            OffersAgain = _table is ShelemSolo,
+            Cup = _table is ShelemWired { CupEnd.Cup: not null },
+        };
+        for (int seat = 0; seat < 4; seat++)
+            if (_plates[seat] is { } plate)
+                book.People.Add((plate, ShelemRules.TeamOf(seat) == _table.Winner));
+        var made = new int[2];
+        foreach (var round in _table is ShelemWired wired ? wired.Rounds : _rounds)
+        {
+            int side = round.DeclarerTeam == mine ? 0 : 1;
+            if (round.Made) made[side]++;
+            // The tile goes to the side the round went to: the hakem's when the bid was made.
+            book.Rounds.Add(new Book.Tile(round.Made ? side : 1 - side, Book.Tricks(round.Points[mine], round.Points[theirs]),
+                ShelemRounds.JewelOf(round), round.Sweep ? Words.T("Shelem!") : null, null));
+        }
+        _bookMade = made;
+        FillBookLedger(book);
+        book.Again += PlayAgain;
+        book.Door += ToTheDoor;
+        book.Cups += ToTheCup;
+        _book = book;
+        _top.AddChild(book);
+        Sound.Play("page", 0f);
+    }
+
     /// The book's lines for the table right now, said only where the shown
     /// thing changed.
     private void FillBookLedger(Book book)
