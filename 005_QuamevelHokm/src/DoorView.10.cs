@@ -163,9 +163,29 @@ public partial class DoorView : Control
         Title(40, 26);
         Corners();
         var panel = PanelBox(new Vector2(900, 440), 150);
+        // The room breathes as the tiled one does: a kept table's seats and start, and a join ticked
+        // until its deal arrives.
+        _hereShown = -1;
+        AddChild(new Ticker { Tick = TickRoom });
 
         const float left = 30f;
         const float right = 450f;
+
+        // Once a table is kept, the plate shows the keeper's side of the room, laid on paper as the
+        // tiled room lays it: the code, the seats filling, start and close.
+        if (RoomKept)
+        {
+            _roomMiddle = new Drawn
+            {
+                Position = new Vector2(left, 26), Size = new Vector2(840, 340), MouseFilter = MouseFilterEnum.Ignore,
+                Paint = (on, size) => on.DrawRect(new Rect2(Vector2.Zero, size), Kit.Paper),
+            };
+            panel.AddChild(_roomMiddle);
+            BuildKeeping();
+            _trouble = Look.Text(string.Empty, new Rect2(left, 380, 840, 30), 15, new Color("e8a33d"));
+            panel.AddChild(_trouble);
+            return;
+        }
 
         panel.AddChild(Look.Text("keep a table", new Rect2(left, 26, 380, 34), 26, Look.GoldBright));
         panel.AddChild(Look.Text("you deal. the others walk in from the list on the right, or type the code you read out.",
@@ -174,8 +194,11 @@ public partial class DoorView : Control
         var keep = Look.Ivory("keep a table", 22);
         keep.Position = new Vector2(left, 130);
         keep.Size = new Vector2(380, 54);
-        keep.Pressed += KeepATable;
+        keep.Pressed += KeepAHall;
         panel.AddChild(keep);
+        // Khabis and Shelem show their setup choices under the keep button, as the tiled room does.
+        if (_khabisChosen) AddKhabisRoomChoices(panel.Position + new Vector2(left + 280, 330));
+        if (_shelemChosen) AddShelemRoomChoices(panel.Position + new Vector2(left + 380, 330));
 
         // Whether strangers off the same network may find you by name.
         _lan = new CheckBox
@@ -229,8 +252,8 @@ public partial class DoorView : Control
         foreach (Node child in _list) child.QueueFree();
         _list.Clear();
 
-        // This room keeps and joins Hokm tables, so only those heard are listed.
-        var heard = _found.Values.Where(table => table.Game == Beacon.Hokm).ToArray();
+        // This room keeps and joins the chosen game's tables, so only those heard are listed.
+        var heard = _found.Values.Where(table => table.Game == RoomGame).ToArray();
         if (heard.Length == 0)
         {
             var none = Look.Text("nobody is keeping one yet", new Rect2(0, 0, 420, 40), 17, Look.BoneDim);
@@ -245,7 +268,7 @@ public partial class DoorView : Control
             ivory.CustomMinimumSize = new Vector2(420, 52);
             ivory.Alignment = HorizontalAlignment.Left;
             IPEndPoint where = found.Where;
-            ivory.Pressed += () => Join(where);
+            ivory.Pressed += () => JoinHere(where);
             _tables.AddChild(ivory);
             _list.Add(ivory);
         }
@@ -272,6 +295,7 @@ public partial class DoorView : Control
         // leaves these untouched.
         _pricesAsked = 0;
         _chosenPrice = null;
+        _chosenRounds = 0;
         Show(Session.SignedIn ? Panel.Online : Panel.SignIn);
     }
 
@@ -347,8 +371,10 @@ public partial class DoorView : Control
     {
         Title(40, 26);
         Corners();
-        // Until the house has sent its prices, no tiles are drawn and sitting stays disabled.
-        bool asking = _online == null || !_online.Choosing;
+        _closingSeen = Newer.Closing;
+        // Until the house has sent the chosen game's prices, no tiles are drawn and sitting stays
+        // disabled.
+        bool asking = _online == null || !HallChoosing;
         var panel = PanelBox(new Vector2(760, 440), 150);
         panel.AddChild(Look.Text(
             asking
@@ -362,7 +388,7 @@ public partial class DoorView : Control
 
         if (!asking && _online != null)
         {
-            IReadOnlyList<int> rooms = _online.Rooms;
+            IReadOnlyList<int> rooms = PricesOf(_chosenRounds);
             // At most four tiles to a row; more prices wrap into further rows. With three prices
             // each tile is (700 - 24) / 3, about 225 wide.
             int count = Math.Min(4, rooms.Count);

@@ -306,8 +306,9 @@ public partial class DoorView : Control
         };
         box.Paint = (on, s) => on.DrawStyleBox(Look.Plate(false, 14f, false), new Rect2(Vector2.Zero, s));
 
-        // Going back lets the door's connection go before the doors are shown again.
-        void Home() { LetGo(); Show(Panel.Doors); }
+        // Going back lets the door's connection go, and closes a table kept or joined in the room,
+        // before the doors are shown again.
+        void Home() { LetGo(); CloseHall(); Show(Panel.Doors); }
 
         AddChild(box);
         // With the painted tiles the way back is the game's own plaque at the top

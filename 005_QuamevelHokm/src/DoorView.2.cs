@@ -236,6 +236,8 @@ public partial class DoorView : Control {
       else BackToTheGear();
       return true;
     }
+    // Out of the room as its own door button goes: a kept table is closed and a join let go.
+    if (_panel == Panel.Room) CloseHall();
     GoHome();
     return true;
   }

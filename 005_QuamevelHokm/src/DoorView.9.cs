@@ -1001,15 +1001,16 @@ public partial class DoorView : Control
 
         Title(Mathf.RoundToInt(H * 0.122f), H * 0.118f);
         Corners();
+        // Play online and alone follow the chosen game, as the tiled door's ways do.
         (string Text, Action Go)[] ways =
         {
-            ("Play online", Session.SignedIn ? new Action(PlayOnline) : null),
+            ("Play online", GameWays()[0].Open),
             ("In this room", () =>
             {
                 LetGo();
                 Show(Panel.Room);
             }),
-            ("Alone", new Action(PlayAlone)),
+            ("Alone", GameWays()[2].Open),
             ("Tournament", null),
             ("Leaderboard", Session.SignedIn ? new Action(ShowTheLadder) : null),
             ("Wild tables", null),

@@ -623,18 +623,24 @@ public static partial class LiveTables
                 if (table.MyTurn && !table.WasMine) table.PasurTurnSince = Time.GetTicksMsec();
                 if (table.MyTurn) clock = ((Time.GetTicksMsec() - table.PasurTurnSince) / 1000.0, Pace.TurnSeconds);
                 table.SatOut = pasur.SatOut(pasur.Me);
+                table.Score = $"{pasur.Score(pasur.Rules.SideOf(pasur.Me))} - {pasur.Score(pasur.Rules.SideOf(1 - pasur.Me))}";
                 table.Over = pasur.Winner.HasValue;
                 break;
             case KhabisWired khabis:
                 table.MyTurn = khabis.Turn == khabis.Me && khabis.Winner is null;
                 if (khabis.TurnClock is (var khabisGone, var khabisWhole)) clock = (khabisGone, khabisWhole);
                 table.SatOut = khabis.SatOut(khabis.Me);
+                // Hands won round the table, this chair's first.
+                table.Score = string.Join(" - ", Enumerable.Range(0, khabis.Rules.Players).Select(at => khabis.Wins((khabis.Me + at) % khabis.Rules.Players)));
                 table.Over = khabis.Winner.HasValue;
                 break;
             case ShelemWired shelem:
                 table.MyTurn = shelem.Mirror.Turn == shelem.Mirror.Me && shelem.Mirror.Winner is null;
                 if (shelem.TurnClock is (var shelemGone, var shelemWhole)) clock = (shelemGone, shelemWhole);
                 table.SatOut = shelem.SatOut(shelem.Me);
+                var shelemScores = shelem.Mirror.View().Scores;
+                var ours = Quamevel.Shelem.Core.ShelemRules.TeamOf(shelem.Me);
+                table.Score = $"{shelemScores[ours]} - {shelemScores[1 - ours]}";
                 table.Over = shelem.Winner.HasValue;
                 break;
         }
