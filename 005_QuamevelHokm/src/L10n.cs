@@ -10,8 +10,8 @@ public static class L10n
     /// One of three words, as the player's face is a man's, a woman's or none (the house's robot).
     public static string Pick(string man, string woman, string robot) => Session.Face switch
     {
-        { Length: > 0 } face when face[0] == 'm' => Words.T(man),
-        { Length: > 0 } face when face[0] == 'w' => Words.T(woman),
+        var face when FaceArt.IsMan(face) => Words.T(man),
+        var face when FaceArt.IsWoman(face) => Words.T(woman),
         _ => Words.T(robot),
     };
 }

@@ -478,6 +478,9 @@ namespace Quamevel.Hokm
                 MaxLength = maxLength,
                 VirtualKeyboardType = keys,
             };
+            // With a controller there is no keyboard to type on but the game's own.
+            field.FocusEntered += () => { if (Input.GetConnectedJoypads().Count > 0) Typing.For(field); };
+            field.FocusExited += Typing.Away;
             bool light = onPaper && Quamevel.Hokm.Night.On;
             var normal = new StyleBoxFlat
             {

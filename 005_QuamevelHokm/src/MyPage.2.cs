@@ -226,6 +226,9 @@ public partial class MyPage : Control
 			on.DrawCircle(new Vector2(size.X / 2, bar + H * 0.056f / 2), H * 0.056f * 0.3f, PatoqView.Paper, true, -1, true);
 			PatoqView.Write(on, Look.Serif, Words.T(name), fontSize, Tiles.Ink,
 				0, size.X, bar + H * 0.005f, HorizontalAlignment.Center);
+			// The badges tab is marked while a chest waits to be taken.
+			if (key == "badges" && ChestsWait)
+				DrawNew(on, new Vector2(Words.Rtl ? H * 0.012f * 1.6f : size.X - H * 0.012f * 1.6f, H * 0.012f * 1.6f), H * 0.011f);
 		};
 		tab.AddChild(face);
 		return tab;

@@ -236,7 +236,7 @@ public partial class MyPage
             loose = h * 0.02f, rank = Session.Rank, farr = Session.Farr, road = Session.Road,
             wears = Session.SealsWorn.Select(worn => (worn.Name, worn.No)).ToArray(),
         };
-        own.mottoWords = own.mottoId.Length > 0 ? PlayerCard.Motto(own.mottoId) : Words.T("no motto");
+        own.mottoWords = own.mottoId.Length > 0 ? PlayerCard.Motto(own.mottoId) : Words.T("choose a motto");
         own.ranked = Session.SignedIn && own.rank?.Step != null;
         own.nameLine = own.face.Y + r * 1.1f + nameSize * 1.2f;
         own.mottoLine = own.nameLine + Small * 1.5f;
@@ -256,6 +256,14 @@ public partial class MyPage
             nameTap.Position = where.Position + new Vector2(inset, own.nameLine - nameSize * 1.2f);
             nameTap.Pressed += own.StartEditing;
             AddChild(nameTap);
+        }
+        // The motto, or the asking for one, opens the mottos to choose from.
+        if (own.mottoShown && !_editing)
+        {
+            var mottoTap = Bare(new Vector2(own.wide, Small * 1.4f));
+            mottoTap.Position = where.Position + new Vector2(inset, own.mottoLine - Small);
+            mottoTap.Pressed += ChooseMotto;
+            AddChild(mottoTap);
         }
         // The foot's buttons are placed and shown by the paint, which alone knows where it fits them.
         own.footSeal = Bare(Vector2.One);

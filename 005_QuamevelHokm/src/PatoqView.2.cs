@@ -535,8 +535,10 @@ public partial class PatoqView : Control
         {
             _friendSent = true;
             string code = field.Text.Trim();
-            // The code goes to the house as typed, trimmed.
-            wire.AddFriend(code);
+            // A positive number is sent as an account; anything else goes to the house as a code,
+            // as typed, trimmed.
+            if (long.TryParse(code, out long to) && to > 0) wire.FriendDeed("ask", to);
+            else wire.AddFriend(code);
             if (DisplayServer.VirtualKeyboardGetHeight() > 0) DisplayServer.VirtualKeyboardHide();
         }
         // The trouble of a sent request, or the code a friend's link brought.

@@ -47,6 +47,7 @@ public partial class PlayerCard : Control
     private static Font? _slanted;
     private string _tab = "record";
     private int _heard = -1;
+    private string? _saidHeard;
     private Control? _sheet;
 
     /// <summary>The serif face, leaning: for a Latin motto.</summary>
@@ -113,6 +114,8 @@ public partial class PlayerCard : Control
         Position = Vector2.Zero;
         MouseFilter = MouseFilterEnum.Stop;
         _tab = Array.IndexOf(Tabs, Opens) >= 0 ? Opens : "record";
+        // With no wire there is no house to ask: the card is tonight's alone.
+        if (Wire is null && Chair is not null) _tab = "tonight";
         if (Card is null && !Sampled && Wire is { } wire)
         {
             if (Chair is { } seat) wire.AskCard(seat);
@@ -124,9 +127,12 @@ public partial class PlayerCard : Control
 
     public override void _Process(double delta)
     {
-        // The card is laid again each time the house tells more of any card.
-        if (Wire is { } wire && wire.ProfileVersion != _heard) Build();
+        // The card is laid again each time the house tells more of any card, or answers a report or a befriending.
+        if (Wire is { } wire && (wire.ProfileVersion != _heard || Answer != _saidHeard)) Build();
     }
+
+    /// <summary>What the house said of a report, or of asking to be friends.</summary>
+    private string? Answer => ReportAnswer?.Invoke() ?? Wire?.BefriendSaid;
 
     public override void _GuiInput(InputEvent input)
     {
@@ -151,6 +157,7 @@ public partial class PlayerCard : Control
     private void Build()
     {
         _heard = Wire?.ProfileVersion ?? 0;
+        _saidHeard = Answer;
         _sheet?.QueueFree();
         Rect2 sheet = Sheet;
         var card = Card;
@@ -175,16 +182,16 @@ public partial class PlayerCard : Control
             on.DrawString(Look.Bold, new Vector2(left, pad + Look.Bold.GetAscent(big)), name, HorizontalAlignment.Left, wide, big, Tiles.Cobalt);
             string standing = IsBot ? Words.T("a bot") :
                 card?.Rank is { } rank ? Words.T("{0} · {1} farr", rank.Step is { } step ? RankMark.RankName(step) : Words.T("not ranked yet"), Words.N(rank.Farr)) :
-                Words.T("asking the house for the card");
+                Wire is null ? string.Empty : Words.T("asking the house for the card");
             on.DrawString(Look.Serif, new Vector2(left, pad + big * 1.1f + Look.Serif.GetAscent(small)), standing, HorizontalAlignment.Left, wide, small, Tiles.InkSoft);
             if (card?.Head.Motto is { Length: > 0 } motto)
                 on.DrawString(Words.Rtl ? Look.Serif : Slanted, new Vector2(left, pad + big * 1.1f + small * 2.4f), Motto(motto), HorizontalAlignment.Left, wide, small, Tiles.Ink);
         };
         _sheet.AddChild(head);
 
-        // The tabs under the head: tonight only at a table.
+        // The tabs under the head: tonight only at a table, the record and the showcase only with a house to ask.
         float tabTop = pad * 2f + h * 0.12f;
-        var shown = Tabs.Where(tab => tab != "tonight" || Chair is not null).ToArray();
+        var shown = Tabs.Where(tab => tab == "tonight" ? Chair is not null : Wire is not null).ToArray();
         var tabSize = new Vector2(h * 0.16f, h * 0.05f);
         for (int i = 0; i < shown.Length; i++)
         {
@@ -197,7 +204,7 @@ public partial class PlayerCard : Control
 
         float footHigh = h * 0.06f;
         var room = new Rect2(pad, tabTop + tabSize.Y + pad, sheet.Size.X - pad * 2f, sheet.Size.Y - tabTop - tabSize.Y - pad * 3f - footHigh);
-        if (card is null || card.Bare && _tab != "tonight")
+        if ((card is null || card.Bare) && _tab != "tonight")
             _sheet.AddChild(Said(Words.T("asking the house for the card"), room, Mathf.RoundToInt(h * 0.028f)));
         else if (_tab == "record")
         {
@@ -246,7 +253,7 @@ public partial class PlayerCard : Control
             _sheet!.AddChild(button);
         }
         // What the house said of a report, or of asking to be friends, above the foot.
-        string? said = ReportAnswer?.Invoke() ?? Wire?.BefriendSaid;
+        string? said = Answer;
         if (said is { Length: > 0 })
             _sheet!.AddChild(Said(Words.T(said), new Rect2(foot.Position - new Vector2(0f, foot.Size.Y), foot.Size), Mathf.RoundToInt(foot.Size.Y * 0.4f)));
     }

@@ -1172,7 +1172,7 @@ public static class Session
             return tame ? kept : "en";
         }
         set => Keep("language", string.IsNullOrWhiteSpace(value)
-            ? "en" : value.Trim().ToLowerInvariant(), "look");
+            ? "en" : value.Trim(), "look");
     }
 
     public static SortPrefs Sorting

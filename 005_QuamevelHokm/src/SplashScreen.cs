@@ -106,6 +106,10 @@ public partial class SplashScreen : Control
 		Pointer.Open();
 		Reach.Open(this);
 		Lift.Hold(this);
+		// The game's own keyboard, over every scene, for a field that takes focus while a controller is connected (Look.Field).
+		var typing = new CanvasLayer { Layer = 100, Name = "Typing" };
+		typing.AddChild(new Typing());
+		GetTree().Root.CallDeferred(Node.MethodName.AddChild, typing);
 
 		Session.Hear();
 		GoodsPacks.Open();
