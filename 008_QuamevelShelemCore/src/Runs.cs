@@ -26,8 +26,8 @@ public static partial class Runs
 
     /// <summary>
     /// The suit's run in the hand: from the call's highest card not gone down, the cards the hand
-    /// holds, unbroken. A trump run counts from two cards, a plain run is its top three; shorter
-    /// runs are none.
+    /// holds, unbroken. A trump run counts from two cards, a plain run only at exactly three;
+    /// other runs are none.
     /// </summary>
     public static IReadOnlyList<Card> Longest(
         IReadOnlyList<Card> hand,
@@ -43,7 +43,7 @@ public static partial class Runs
             : call.Down().Select(rank => new Card(suit, rank));
         Card[] run = [.. down.Where(card => !out_.Contains(card)).TakeWhile(hand.Contains)];
         if (suit == trump) return run.Length >= TrumpShortest ? run : [];
-        return run.Length >= PlainLength ? run[..PlainLength] : [];
+        return run.Length == PlainLength ? run : [];
     }
 
     /// <summary>The runs that can be matched with the cards not gone.</summary>

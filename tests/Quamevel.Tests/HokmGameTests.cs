@@ -27,17 +27,14 @@ public class HokmGameTests
     [InlineData("Road")]
     [InlineData("StandIn")]
     [InlineData("Table")]
-    [InlineData("Star")]
-    [InlineData("Judge")]
     public void EachBrainBidsAndPlaysOnlyWhatTheRulesAllow(string which)
     {
+        // Star is Table's brain and Judge is StandIn's sampler with fewer samples: no path of their own.
         IPlayerBrain brain = which switch
         {
             "Road" => Brains.Road(),
             "StandIn" => Brains.StandIn(),
-            "Table" => Brains.Table(),
-            "Star" => Brains.Star(),
-            _ => Brains.Judge(),
+            _ => Brains.Table(),
         };
         // Naras is on, so the calls played without a trump are offered too; the game refuses any
         // card that does not follow, so a hand played out is a hand of legal moves.
@@ -52,15 +49,24 @@ public class HokmGameTests
     [Fact]
     public void CoachGivesAdviceOnAPlayedHand()
     {
-        var game = new HokmGame(HokmRules.Standard with { HandsToWinGame = 1 }, new SeededRandom(3));
-        new AutoTable(game, Brains.Table()).PlayOut();
-        var view = game.ViewFor(Seat.South);
+        static IEnumerable<Card> Cards(string text) => text.Split(' ').Select(Card.Parse);
+        var rules = HokmRules.Standard;
+        // East leads a club and North's ace has the trick; South, void in clubs, trumps it anyway
+        // with the ace of hokm, a sure trick of its own thrown away.
+        var deal = new Deal(rules, Seat.East, Stacked(rules, Seat.East, new()
+        {
+            [Seat.South] = Cards("AH 2H AS KS 5S 6S AD KD 4D 5D 7D 8D 9D"),
+            [Seat.East] = Cards("2C 3C 4C 5C 6C 7C 2D 3D 6D 10D JD QD 2S"),
+            [Seat.North] = Cards("AC KC QC JC 3S 4S 7S 8S 9S 10S JS QS 3H"),
+            [Seat.West] = Cards("8C 9C 10C 4H 5H 6H 7H 8H 9H 10H JH QH KH"),
+        }));
+        deal.NameTrump(Seat.East, Suit.Hearts);
+        foreach (var (seat, card) in new[] { (Seat.East, "2C"), (Seat.North, "AC"), (Seat.West, "8C"), (Seat.South, "AH") })
+            deal.Play(seat, Card.Parse(card));
 
-        var advice = Coach.Review(view, Brains.Judge());
+        var advice = Coach.Review(deal.ViewFor(Seat.South), Brains.Judge());
 
-        Assert.True(advice.Trick >= -1 && advice.Trick < view.Played.Count / 4);
-        if (advice.Mine is { } mine) Assert.Contains(view.Played, play => play.Seat == Seat.South && play.Card == mine);
-        else Assert.Contains(advice.Kind, new[] { AdviceKind.WellPlayed, AdviceKind.TheirCards });
+        Assert.Equal((AdviceKind.TrumpedPartner, Card.Parse("AH")), (advice.Kind, advice.Mine));
     }
 
     /// <summary>A deck that deals each seat the cards given for it, in the order the batches go round from the hakem.</summary>

@@ -386,7 +386,7 @@ public class ShelemTests
     [InlineData("AH KH QH 3C", "", "AH KH QH", true)]
     [InlineData("AH KH QH 3C", "", "KH QH", false)] // not from the top
     [InlineData("KH QH 3C", "AH", "KH QH", true)] // the ace gone, the king is the top
-    [InlineData("AS KS QS JS", "", "AS KS QS", true)] // a plain run is its top three
+    [InlineData("AS KS QS JS", "", "AS KS QS", false)] // a plain run is exactly three: a longer one is led not at all
     [InlineData("AS KS QS JS", "", "AS KS QS JS", false)]
     [InlineData("AS KS 3S", "", "AS KS 3S", false)] // broken
     public void ARunIsLedOnlyFromTheTopOfASuit(string hand, string gone, string run, bool allowed)
@@ -421,6 +421,8 @@ public class ShelemTests
     {
         Assert.Equal(Cards("3S 4S 5S"), Runs.Longest(Cards("3S 4S 5S 2S AS"), Suit.Spades, null, [], Call.Naras));
         Assert.Empty(Runs.Longest(Cards("AS KS QS"), Suit.Spades, null, [], Call.Naras));
+        // A plain run longer than three may not be led, so it is not offered.
+        Assert.Empty(Runs.Open(Cards("3S 4S 5S 6S"), null, [], Call.Naras));
     }
 
     [Theory]
