@@ -68,11 +68,14 @@ public partial class SchoolView : Control
     /// <summary>Marks the given seats as the ones to act, leaving what lies on the table.</summary>
     private void TurnTo(params int[] places)
     {
+        // A seat still pointed at is let go first, so it cannot later restore an old turn mark.
+        Unshow();
         for (int place = 0; place < 4; place++)
         {
             // Seats missing from the list are switched off; calling with no seats leaves nobody to
             // act.
             _plates[place].IsTurn = Array.IndexOf(places, place) >= 0;
+            _plates[place].QueueRedraw();
         }
     }
 

@@ -376,11 +376,11 @@ public partial class TableView : Control
         _waitingTitle.Text = _source.Note;
         _waitingLine.Text = _source.Status;
         _waiting.Visible = waiting;
-        // The end of the game is opened once, when the source's game is over; the school ends its own.
-        if (_source.GameOver && !_endHeard && !InSchool)
+        // The end of the game is opened once, when the source's game is over, and filled again as
+        // the word after it (farr, flames, badges) comes in; the school ends its own.
+        if (_source.GameOver && !InSchool)
         {
-            _endHeard = true;
-            _dim.Visible = true;
+            if (!_endHeard) { _endHeard = true; _dim.Visible = true; }
             ShowAccount(view);
         }
     }
