@@ -376,7 +376,8 @@ public partial class PasurView
     private void DealIn(bool fresh, bool caughtUp = false, bool washed = false)
     {
         // The avatar draw runs only on the very first round of a freshly shown table; any other
-        // path marks the seats as housed at once, unless an opening is already running.
+        // path marks the seats as housed at once, unless an opening is already running, which
+        // houses them at its end.
         var drawn = fresh && Tiles.On && !_opening && !washed && !caughtUp && Game.RoundNumber == 1 && Game.Draw is not null && !_housed;
         if (!drawn && !_opening) _housed = true;
         // With tiles on, a fresh deal first plays the shuffle ceremony and returns; the ceremony's
@@ -401,7 +402,7 @@ public partial class PasurView
             // The timer is made to run while the tree is paused, so the board is never left busy
             // if the game is paused mid-ceremony. With no draw the ceremony never calls Revealed,
             // so the cards are dealt here, before _opening is cleared.
-            GetTree().CreateTimer(lines.Total + 0.15, true).Timeout += () => { _busy = false; if (flips.Length == 0) DealIn(fresh, false, false); _opening = false; Settle(0); };
+            GetTree().CreateTimer(lines.Total + 0.15, true).Timeout += () => { _busy = false; if (flips.Length == 0) DealIn(fresh, false, false); _opening = false; _housed = true; Settle(0); };
             return;
         }
 

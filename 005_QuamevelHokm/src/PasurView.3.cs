@@ -206,6 +206,8 @@ public partial class PasurView : Control
         // A game that does not deal itself is updated every frame, even while a play is still
         // being shown.
         if (!Game.DealsItself) Game.Update(delta);
+        // Once the house waits on the next deal, the sheet closes unless the game is won.
+        if (_sheet is not null && Game.DealWaiting && Game.Winner is null) { _sheet.QueueFree(); _sheet = null; _busy = false; }
         WatchTheCup(delta);
         // While a play is animating no further event is taken, so events are shown one at a time
         // in order.

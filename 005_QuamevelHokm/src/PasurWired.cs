@@ -183,13 +183,16 @@ public sealed class PasurWired : IPasurTable {
 		// queued behind it, and, when that count settles the game, its end too.
 		if (!line.StartsWith("pplay ", Std.Ordinal) || Mirror.Stock > 0 || Mirror.View().HandCounts.Sum() != 1) return true;
 		var rest = _lines.Skip(1).ToArray();
+		// Nothing more comes down a broken line, and a game's end already queued (a game ended
+		// without a count) is the last word: the play is let go with what is there.
+		if (_cord.Broke != null || rest.Any(next => next.StartsWith("pover ", Std.Ordinal))) return true;
 		var round = Array.Find(rest, next => next.StartsWith("pround ", Std.Ordinal));
 		if (round is null || !rest.Any(next => next.StartsWith("popen ", Std.Ordinal))) return false;
 		// A game is settled only when the top score reaches the target and the two differ; a tie
-		// plays another round.
+		// plays another round. A settled game waits for its end.
 		var settled = PasurLines.Words(round) is [_, _, var us, var them] && PasurLines.Int(us, out var ours)
 			&& PasurLines.Int(them, out var theirs) && Math.Max(ours, theirs) >= Mirror.Rules.Target && ours != theirs;
-		return !settled || rest.Any(next => next.StartsWith("pover ", Std.Ordinal));
+		return !settled;
 	}
 
 	public void Play(Pasur.Core.Move move) {
