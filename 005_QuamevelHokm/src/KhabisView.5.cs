@@ -625,6 +625,8 @@ public partial class KhabisView : Control {
 			Game.NextHand();
 		};
 		_sheet.Again += () => {
+			// The school's "another" is another hand against the teacher.
+			if (_school) { KhabisSchool.PlayTheHand(GetTree()); return; }
 			if (Game.Again() is not { } next) { ToTheDoor(); return; }
 			Next = next;
 			GetTree().ReloadCurrentScene();

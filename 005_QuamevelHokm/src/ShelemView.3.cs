@@ -453,7 +453,9 @@ public partial class ShelemView
             _busy = false;
             _table.NextRound();
         };
-        _sheet.Again += PlayAgain;
+        // The school's "another" is another practice round against the teacher.
+        if (_school) _sheet.Again += () => ShelemSchool.PlayTheRound(GetTree());
+        else _sheet.Again += PlayAgain;
         _sheet.Door += ToTheDoor;
         _sheet.Cups += ToTheCup;
         if (_school && _table.Winner is { } winner) ShelemSchool.Ended(_sheet, winner == _table.MyTeam);
