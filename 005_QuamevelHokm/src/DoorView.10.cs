@@ -166,6 +166,7 @@ public partial class DoorView : Control
         // The room breathes as the tiled one does: a kept table's seats and start, and a join ticked
         // until its deal arrives.
         _hereShown = -1;
+        _chairs.Clear();
         AddChild(new Ticker { Tick = TickRoom });
 
         const float left = 30f;

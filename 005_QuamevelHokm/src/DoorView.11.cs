@@ -260,7 +260,7 @@ public partial class DoorView : Control
     /// </summary>
     private void Title(int size, float top)
     {
-        var title = Look.Text("Hokm: Card Game of Kings".ToUpperInvariant(), new Rect2(0, top, W, size + 12),
+        var title = Look.Text((Chosen.Key == "hokm" ? "Hokm: Card Game of Kings" : Chosen.Word).ToUpperInvariant(), new Rect2(0, top, W, size + 12),
             size, Look.Cream, HorizontalAlignment.Center, VerticalAlignment.Top, Look.Title(size));
         AddChild(Look.Haloed(title, 9));
 

@@ -1001,20 +1001,20 @@ public partial class DoorView : Control
 
         Title(Mathf.RoundToInt(H * 0.122f), H * 0.118f);
         Corners();
-        // Play online and alone follow the chosen game, as the tiled door's ways do.
+        // The ways are the chosen game's own, as the tiled door's are; the first window turns the
+        // door to the next game, as the tiled door's drum does.
+        var game = GameWays();
+        int next = (Array.IndexOf(Games, Chosen) + 1) % Games.Length;
         (string Text, Action Go)[] ways =
         {
-            ("Play online", GameWays()[0].Open),
-            ("In this room", () =>
-            {
-                LetGo();
-                Show(Panel.Room);
-            }),
-            ("Alone", GameWays()[2].Open),
+            (Games[next].Word, () => { TurnedTo(next); Show(Panel.Doors); }),
+            ("Play online", game[0].Open),
+            ("In this room", game[1].Open),
+            ("Alone", game[2].Open),
+            ("The school", game[3].Open),
             ("Tournament", null),
-            ("Leaderboard", Session.SignedIn ? new Action(ShowTheLadder) : null),
+            ("Leaderboard", game[4].Open),
             ("Wild tables", null),
-            ("Skins", null),
         };
         float windowWide = H * 0.186f;
         var windowSize = new Vector2(windowWide, H * 0.0616f);
@@ -1046,7 +1046,7 @@ public partial class DoorView : Control
             new Color("e8a33d"), HorizontalAlignment.Center, VerticalAlignment.Top, Look.Bold);
         SayTheDoorLine();
         AddChild(_trouble);
-        AddChild(Look.Haloed(Look.Text("ONE KING. THREE SONS. FOUR SUITS.", new Rect2(0, H * 0.935f, W, 26), 15,
+        AddChild(Look.Haloed(Look.Text(Chosen.Motto, new Rect2(0, H * 0.935f, W, 26), 15,
             new Color(Look.Cream, 0.82f), HorizontalAlignment.Center, VerticalAlignment.Top, Look.Spaced), 6));
         _corner = CornerState();
         Listen();
