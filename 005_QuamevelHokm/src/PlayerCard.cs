@@ -48,6 +48,7 @@ public partial class PlayerCard : Control
     private string _tab = "record";
     private int _heard = -1;
     private string? _saidHeard;
+    private bool _reported, _befriended;
     private Control? _sheet;
 
     /// <summary>The serif face, leaning: for a Latin motto.</summary>
@@ -131,8 +132,8 @@ public partial class PlayerCard : Control
         if (Wire is { } wire && (wire.ProfileVersion != _heard || Answer != _saidHeard)) Build();
     }
 
-    /// <summary>What the house said of a report, or of asking to be friends.</summary>
-    private string? Answer => ReportAnswer?.Invoke() ?? Wire?.BefriendSaid;
+    /// <summary>What the house said of this card's report, or of its asking to be friends.</summary>
+    private string? Answer => (_reported ? ReportAnswer?.Invoke() : null) ?? (_befriended ? Wire?.BefriendSaid : null);
 
     public override void _GuiInput(InputEvent input)
     {
@@ -234,7 +235,7 @@ public partial class PlayerCard : Control
     private void LayFoot(Rect2 foot)
     {
         var deeds = new List<(string Word, Action Deed)> { ("close", () => EmitSignal(SignalName.Closed)) };
-        if (!Mine && Reporting is { } report) deeds.Add(("report", () => { report(); Build(); }));
+        if (!Mine && Reporting is { } report) deeds.Add(("report", () => { report(); _reported = true; Build(); }));
         if (TheirBadges is { } badges) deeds.Add(("their badges", badges));
         if (!Mine && Mute is { } mute)
         {
@@ -242,7 +243,7 @@ public partial class PlayerCard : Control
             deeds.Add((muted ? "hear them" : "mute them", () => { mute(!muted); Build(); }));
         }
         if (Asks && !Mine && Chair is { } seat && Wire is { } wire && Card?.Bond is null or "none")
-            deeds.Add(("ask to be friends", () => { wire.AskBySeat(seat); Build(); }));
+            deeds.Add(("ask to be friends", () => { wire.AskBySeat(seat); _befriended = true; Build(); }));
         float gap = foot.Size.Y * 0.3f, wide = (foot.Size.X - gap * (deeds.Count - 1)) / deeds.Count;
         for (int i = 0; i < deeds.Count; i++)
         {
