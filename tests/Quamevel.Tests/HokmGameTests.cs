@@ -23,6 +23,24 @@ public class HokmGameTests
         Assert.Null(table.Waiting);
     }
 
+    // The solo table (SoloTable) waits for the cut its rules ask: each hand stands still until
+    // the pack is cut, then the bots play on to a winner.
+    [Fact]
+    public void ATableThatWaitsForTheCutHoldsEachHandUntilThePackIsCut()
+    {
+        var game = new HokmGame(HokmRules.Standard, new SeededRandom(11));
+        var table = new AutoTable(game, Brains.Table()) { WaitsForTheCut = game.Rules.TahBor };
+        int cuts = 0;
+        for (table.PlayOut(); table.CutDue; table.PlayOut())
+        {
+            Assert.False(table.Step());
+            game.Cut(Cutting.ByTheTable((ulong)cuts++));
+        }
+
+        Assert.NotNull(game.Winner);
+        Assert.Equal(game.Hands.Count, cuts);
+    }
+
     [Theory]
     [InlineData("Road")]
     [InlineData("StandIn")]
