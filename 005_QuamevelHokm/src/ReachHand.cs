@@ -106,6 +106,8 @@ public partial class ReachHand : Node
                 break;
         }
         if (@event is InputEventJoypadButton { Pressed: true } && Bound(@event)) { GetViewport().SetInputAsHandled(); return; }
+        // The game's own keyboard feeds its Done as Enter to the field it writes in: that key passes while it shows.
+        if (@event is InputEventKey && Typing.Shown && @event.IsAction("ui_accept")) return;
 
         if (@event.IsActionPressed("ui_accept"))
         {
@@ -116,8 +118,8 @@ public partial class ReachHand : Node
         }
         if (@event.IsActionReleased("ui_accept") && Pressing)
         {
-            Pressing = false;
             Press();
+            Pressing = false;
             GetViewport().SetInputAsHandled();
             return;
         }

@@ -365,6 +365,9 @@ public partial class TableView : Control
         (_sheet.TricksUs, _sheet.TricksThem) = TricksTaken(view);
         _sheet.ToWin = _source.GameTo;
         _sheet.QueueRedraw();
+        // In the corners the hokm plate is the one board: it keeps the score the sheet would.
+        (int, int, int, int)? board = TableLayout.OneBoard ? (_sheet.HandsUs, _sheet.HandsThem, _sheet.TricksUs, _sheet.TricksThem) : null;
+        if (_hokm.Score != board) { _hokm.Score = board; _hokm.QueueRedraw(); }
         _note.Text = _source.Note;
         _purse.Visible = !waiting && _source.Purse is not null;
         if (_source.Purse is { } coins) _purse.Text = Words.Grouped(coins);

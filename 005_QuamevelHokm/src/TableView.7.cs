@@ -302,18 +302,18 @@ public partial class TableView : Control
     private void RunTheDeal(double delta)
     {
         _clock += delta;
-        // The headless client never builds slots; its hokm plate is told the hokm as the view names it.
-        if (!TableLayout.Tiles)
+        // The hokm plate is told the hakem and the hokm as the view names them, each hand; the tiled
+        // look names the hokm only once it has lit it (below).
+        var named = _source.View;
+        var hakem = _hidingHakem ? string.Empty : HakemName(named);
+        var (trump, call) = !TableLayout.Tiles || _hokmLit ? (named.Trump, named.Call) : (null, Core.Call.Hokm);
+        if (_hokm.Trump != trump || _hokm.Round != call || _hokm.Hakem != hakem)
         {
-            var named = _source.View;
-            var hakem = _hidingHakem ? string.Empty : HakemName(named);
-            if (_hokm.Trump != named.Trump || _hokm.Round != named.Call || _hokm.Hakem != hakem)
-            {
-                (_hokm.Trump, _hokm.Round, _hokm.Hakem) = (named.Trump, named.Call, hakem);
-                _hokm.QueueRedraw();
-            }
-            return;
+            (_hokm.Trump, _hokm.Round, _hokm.Hakem) = (trump, call, hakem);
+            _hokm.QueueRedraw();
         }
+        // The headless client never builds slots.
+        if (!TableLayout.Tiles) return;
         var view = _source.View;
 
         // Every launch that is due is handled in one frame; fans are synced once per seat

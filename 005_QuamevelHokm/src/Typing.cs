@@ -305,14 +305,12 @@ internal partial class Typing : Control
 
     private void Done()
     {
-        // Submitted as the field does on Enter, and the screens take that as Send: a fed Enter is
-        // ui_accept, which the hand (Reach) takes for its own press while a pad steers.
-        _field?.EmitSignal(LineEdit.SignalName.TextSubmitted, _field.Text);
+        Send(Godot.Key.Enter); // LineEdit submits, and the screens take that as Send.
 
         // Its own focus goes back with it: nothing is in the field after that,
         // and an open field is what OSK.cs sets the OS keyboard up for.
         var field = _field;
-        // The delay lets the submit above be handled first, while the field still holds focus;
+        // The delay lets the Enter fed above be handled first, while the field still holds focus;
         // the field is checked again, since it may have gone or lost focus in the meantime.
         GetTree().CreateTimer(0.12).Timeout += () =>
         {

@@ -281,6 +281,7 @@ namespace Quamevel.Hokm
                     CupWon = Words.T("number {0} of {1} is yours", wonNumber, CupsView.PrizeName(wonPrize));
                     CupNews = CupWon;
                     CupsVersion++;
+                    Version++;
                     return true;
                 case "entered" when Lines.IsEntered(line, out var enteredCup, out var enteredTable):
                     Mark(enteredCup, true, 1);

@@ -708,9 +708,12 @@ public sealed partial class Host
 
         _cord.TellAll(Lines.CutAsk(cutter, (int)CutClock.TotalMilliseconds));
         var clock = Stopwatch.StartNew();
+        // Under pacing the cutter's clock starts as the held pack reaches it, as the client's does;
+        // a cut said before then (a bot's, at once) is still taken.
+        var reached = Paced ? (Drew ? CutReachedAfterDraw : CutReached) - _sinceHakem!.Elapsed : TimeSpan.Zero;
         while (true)
         {
-            var left = CutClock + CutGrace - clock.Elapsed;
+            var left = reached + CutClock + CutGrace - clock.Elapsed;
             if (left <= TimeSpan.Zero) break;
             var heard = await Listen(left);
             if (heard is null) break;
