@@ -397,12 +397,12 @@ public partial class PasurView
             Settle(0);
             _stock = 0;
             ShowPack();
-            var flips = drawn ? Game.Draw.Flips.Select(f => (f.Seat, f.Card)).ToArray() : Array.Empty<(int Seat, Card Card)>();
+            var flips = drawn ? Game.Draw.Flips.Select(f => (f.Seat == Game.Me ? 0 : 2, f.Card)).ToArray() : Array.Empty<(int Seat, Card Card)>();
             var lines = _ceremony.Play(_layout, Game.Dealer == Game.Me ? 0 : 2, flips, new Ceremony.Words("the cards are being shuffled", string.Empty, string.Empty, "dealing", 0, _ => { }, () => DealIn(fresh, false, false)));
             // The timer is made to run while the tree is paused, so the board is never left busy
             // if the game is paused mid-ceremony. With no draw the ceremony never calls Revealed,
             // so the cards are dealt here, before _opening is cleared.
-            GetTree().CreateTimer(lines.Total + 0.15, true).Timeout += () => { _busy = false; if (flips.Length == 0) DealIn(fresh, false, false); _opening = false; _housed = true; Settle(0); };
+            GetTree().CreateTimer(lines.Total + 0.15, true).Timeout += () => { _busy = false; if (flips.Length == 0) DealIn(fresh, false, false); _ceremony.PutAway(PackHome, PackSize, 0.55, () => { }); _opening = false; _housed = true; Settle(0); };
             return;
         }
 
@@ -419,9 +419,9 @@ public partial class PasurView
             ShowPile(1);
         }
         var off = 0.0;
-        // A washed deal keeps the pack count it already shows; only a plain fresh deal reads the
-        // stock from the game.
-        if (fresh && !washed) { _stock = Game.Stock; ShowPack(); }
+        // A washed deal keeps the pack count it already shows; every other deal, fresh or topping
+        // up the hands, reads the stock from the game.
+        if (!washed) { _stock = Game.Stock; ShowPack(); }
         // The tick sound counts cards only when topping up a hand or after a wash, not on the
         // first deal of a round.
         var counting = !fresh || washed;

@@ -135,7 +135,7 @@ public partial class PasurView : Control
 
     /// <summary>What this card may do to the floor, as the rules put it.</summary>
     List<IReadOnlyList<Card>> Left(Card card) =>
-        Takes.Options(card, Game.Floor, Game.Rules.Eleven).Where(option => option.All(c => NotWaiting(_floor.GetValueOrDefault(c)))).ToList();
+        Takes.Options(card, Game.Floor, Game.Rules.Eleven).Where(option => option.All(c => NotWaiting(_floor.GetValueOrDefault(c))) && _picked.All(option.Contains)).ToList();
 
     HashSet<Card> Lit(Card card) => Left(card).SelectMany(o => o).ToHashSet();
 

@@ -77,6 +77,12 @@ public sealed class PasurWired : IPasurTable {
 			if (kind == Board.Game) Board.Take(name);
 			return;
 		}
+		if (Lines.IsPurse(line, out var coins)) { Purse = coins; return; }
+		var farrWords = PasurLines.Words(line);
+		if (farrWords is ["pfarr", var fn, var fd]
+			&& PasurLines.Int(fn, out var farrN) && PasurLines.Int(fd, out var farrD)) {
+			Farr = (farrN, farrD); return;
+		}
 		if (CupEnd.Hear(line)) return;
 		// While catching up, lines go straight to the mirror instead of the queue, and only when
 		// nothing is queued, so order is kept. When the catch-up ends, the next hand counts as a
@@ -243,12 +249,6 @@ public sealed class PasurWired : IPasurTable {
 			_happened.Enqueue(PasurEvent.Dealt(true, true));
 	}
 	void Take(string line) {
-		if (Lines.IsPurse(line, out var coins)) { Purse = coins; return; }
-		var farrWords = PasurLines.Words(line);
-		if (farrWords is ["pfarr", var fn, var fd]
-			&& PasurLines.Int(fn, out var farrN) && PasurLines.Int(fd, out var farrD)) {
-			Farr = (farrN, farrD); return;
-		}
 		// Lines the mirror rejects produce no event and leave the turn and deal state unchanged.
 		if (!Mirror.Take(line)) return;
 		var head = PasurLines.Words(line)[0];
