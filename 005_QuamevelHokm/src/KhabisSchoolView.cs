@@ -400,7 +400,13 @@ public partial class KhabisSchoolView : Control
 		}
 		_keep.Visible = _drawn != null && !_naming;
 		for (int i = 0; i < _hand.Count; i++)
-			Glide(_hand[i], HandHome(i, _hand.Count), seconds, HandAngle(i, _hand.Count));
+		{
+			// The card I last touched stands raised and marked, as at the table.
+			_hand[i].Lifted = _hand[i] == _lifted; _hand[i].Repaint();
+			Glide(_hand[i], HandHome(i, _hand.Count) - new Vector2(0, HandLift.Of(_hand[i])), seconds, HandAngle(i, _hand.Count));
+		}
+		for (int place = 0; place < 4; place++) { _plates[place].IsTurn = place == _turn; _plates[place].QueueRedraw(); }
+		_pack.Playable = Current?.PackLit == true; _pack.Repaint();
 		for (int place = 0; place < 4; place++)
 			for (int i = 0; i < _theirs[place].Count; i++)
 				Glide(_theirs[place][i], TheirHome(place, i, _theirs[place].Count), seconds);

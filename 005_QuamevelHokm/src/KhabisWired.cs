@@ -239,6 +239,18 @@ public sealed class KhabisWired : IKhabisTable
             return;
         }
         if (CupEnd.Hear(line)) return;
+        if (Lines.IsPurse(line, out var coins))
+        {
+            Purse = coins;
+            return;
+        }
+        var farring = KhabisLines.Words(line);
+        if (farring is ["kfarr", var a, var b]
+            && KhabisLines.Int(a, out var firstFar) && KhabisLines.Int(b, out var secondFar))
+        {
+            Farr = (firstFar, secondFar);
+            return;
+        }
         // While the mirror is catching up, or when a kcatchup line arrives with nothing queued,
         // lines go straight to the mirror and skip the queue; once the catch-up ends, the next
         // khand is marked as caught up.
@@ -287,6 +299,8 @@ public sealed class KhabisWired : IKhabisTable
             // win reaches Rules.HandsToWin, a kend after kover is needed too.
             case "kplay" when Mirror.Count(seat) == 1:
             {
+                // Nothing more comes down a broken line: the play is let go with what is there.
+                if (_cord.Broke is not null) return true;
                 var rest = _lines.Skip(1).ToArray();
                 var over = Array.FindIndex(rest, next => next.StartsWith("kover ", StringComparison.Ordinal));
                 if (over < 0) return false;
@@ -302,18 +316,6 @@ public sealed class KhabisWired : IKhabisTable
 
     private void Take(string line)
     {
-        if (Lines.IsPurse(line, out var coins))
-        {
-            Purse = coins;
-            return;
-        }
-        var farring = KhabisLines.Words(line);
-        if (farring is ["kfarr", var a, var b]
-            && KhabisLines.Int(a, out var firstFar) && KhabisLines.Int(b, out var secondFar))
-        {
-            Farr = (firstFar, secondFar);
-            return;
-        }
         var heard = KhabisLines.Words(line);
         var say = heard.Length > 0 ? heard[0] : "";
         var seat = heard.Length > 1 && KhabisLines.Int(heard[1], out var whose) ? whose : -1;

@@ -95,7 +95,7 @@ public sealed partial class ShelemWired : IShelemTable
         if (_cord.Broke is null && mine.CanPlayEarly && mine.EarlyLegal.Contains(card))
         {
             _cord.Tell(ShelemLines.Early(card));
-            // The card is kept until the room's view carries an early card of its own.
+            // The card is kept until the room settles it: this seat's shcame or shplay, or a new deal (Take).
             _earlyAsked = card;
         }
     }
@@ -296,6 +296,16 @@ public sealed partial class ShelemWired : IShelemTable
             return;
         }
         if (CupEnd.Hear(line)) return;
+        if (Lines.IsPurse(line, out var coins))
+        {
+            Purse = coins;
+            return;
+        }
+        if (ShelemLines.Words(line) is ["shfarr", var a, var b] && ShelemLines.Int(a, out var before) && ShelemLines.Int(b, out var after))
+        {
+            Farr = (before, after);
+            return;
+        }
         // While catching up, lines are applied at once rather than queued, but only when nothing
         // is already queued, so the order of lines is kept.
         if (_lines.Count == 0 && (Mirror.CatchingUp || line.StartsWith("shcatchup ", System.StringComparison.Ordinal)))
@@ -333,17 +343,7 @@ public sealed partial class ShelemWired : IShelemTable
     /// </summary>
     private void Take(string line)
     {
-        if (Lines.IsPurse(line, out var coins))
-        {
-            Purse = coins;
-            return;
-        }
         var heard = ShelemLines.Words(line);
-        if (heard is ["shfarr", var a, var b] && ShelemLines.Int(a, out var before) && ShelemLines.Int(b, out var after))
-        {
-            Farr = (before, after);
-            return;
-        }
         var say = heard.Length > 0 ? heard[0] : "";
         var seat = heard.Length > 1 && ShelemLines.Int(heard[1], out var whose) ? whose : -1;
         // The trump and the trick are read before the mirror hears a card, so the event can say
@@ -351,6 +351,7 @@ public sealed partial class ShelemWired : IShelemTable
         var trumpBefore = Mirror.Trump;
         var trickBefore = Mirror.View().Trick;
         if (!Mirror.Hear(line)) return;
+        if (say is "shcame" or "shplay" && seat == Mirror.Me || say is "shdeal") _earlyAsked = null;
         if (say is "shcatchup") TakenBack = true;
         // During a catch-up no events are made; once it is over the table is laid as it stands.
         if (Mirror.CatchingUp) return;
@@ -415,6 +416,8 @@ public sealed partial class ShelemWired : IShelemTable
     /// <summary>Whether a line can be taken now, or has to wait for the lines that complete it.</summary>
     private bool Whole(string line)
     {
+        // Nothing more comes down a broken line: whatever is held is let go with what is there.
+        if (_cord.Broke is not null) return true;
         // When this seat wins the bid, the win is held back until a widow line is queued behind
         // it, so the widow cards arrive together with the win.
         if (line.StartsWith("shwon ", System.StringComparison.Ordinal)
