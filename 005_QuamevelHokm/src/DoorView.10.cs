@@ -109,7 +109,7 @@ public partial class DoorView : Control
             _shop = null;
             // Out of the prize wall, not out of the door: the table is still
             // there, if we are still walking in on it.
-            Show((fromPrices && _online is { } wire && (wire.Choosing || wire.QueuedAt != null)) ? Panel.Online : Panel.Doors);
+            Show((fromPrices && (HallChoosing || HallQueuedAt != null)) ? Panel.Online : Panel.Doors);
         };
         _shop.SignIn += () =>
         {

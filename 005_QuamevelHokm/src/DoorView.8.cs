@@ -556,6 +556,8 @@ public partial class DoorView : Control
         TakeFriend(args);
         LookForAnInviteOnce();
         RoomFromFlags(args);
+        RoomFromTheCommandLine();
+        if (!_schoolShown && args.Contains("--school")) { _schoolShown = true; SchoolView.Open(this); }
         GiftFromTheCommandLine();
         if (args.Contains("--prices-sample")) ShowPricesSample();
         if (args.Contains("--sash-sample")) ShowTheSash();
@@ -566,8 +568,8 @@ public partial class DoorView : Control
         // "--host", "--join" or "--online" walks on to the table Keeper.Start puts down, once a run.
         if (!_walkedThrough && (args.Contains("--host") || args.Contains("--join") || args.Contains("--online")))
             _walkedThrough = _straightThrough = true;
-        // "--alone" deals a game against the bots straight away, once a run.
-        if (!_aloneShown && args.Contains("--alone")) { _aloneShown = true; Callable.From(PlayAlone).CallDeferred(); }
+        // "--alone" deals a game against the bots once the splash has lifted the door, once a run.
+        if (!_aloneShown && args.Contains("--alone")) { _aloneShown = true; SplashScreen.WhenLifted(() => Callable.From(PlayAlone).CallDeferred()); }
         // A player the door does not know yet is asked, once a run, whether they know cards at all.
         else if (!Session.Known && !_eveningAsked) { _eveningAsked = true; GetTree().CreateTimer(1.0).Timeout += FirstEvening; }
     }

@@ -562,15 +562,18 @@ public partial class DoorView : Control
                     return;
                 }
 
-                // The page and the chosen price are read before LetGo, which clears the
-                // connection; the price is put back only if a fresh connection opens.
+                // The page, the chosen price and the side games' queues are read before LetGo,
+                // which clears the connection; they are put back only if a fresh connection opens,
+                // where the side games' SitAt...WhenOffered checks sit at them again.
                 bool atThePrices = _panel == Panel.Online;
                 int? price = _chosenPrice;
+                var queued = (_online.PasurQueuedAt, _online.KhabisQueuedAt, _online.ShelemQueuedAt);
                 GiftHungUp();
                 LetGo();
                 if (atThePrices && Connect(false, true))
                 {
                     _chosenPrice = price;
+                    (_pasurSitAt, _khabisSitAt, _shelemSitAt) = queued;
                 }
 
                 // Every page laid over the door is told of the hang-up, after LetGo, so none of

@@ -101,7 +101,7 @@ public partial class DoorView
         AddChild(Kit.Ground(Size, "online"));
         _grown = 1f;
         _lift = 0f;
-        AddChild(Kit.Back(H, Safe, () => Show(DoorView.Panel.Doors), "the door"));
+        AddChild(Kit.Back(H, Safe, () => { LetGo(); Show(DoorView.Panel.Doors); }, "the door"));
         var purse = Kit.Purse(H, W, Safe, PricesPurseNow, ShowTheKiosk, true);
         AddChild(purse);
         var sheet = new Rect2(Safe + (H * 0.03f), H * 0.28f, W - (2f * (Safe + (H * 0.03f))), (H * 0.675f) + Extra);
