@@ -554,7 +554,7 @@ public partial class PatoqView : Control
                 word is null ? Tiles.Cobalt : Tiles.RedInk,
                 HorizontalAlignment.Center, VerticalAlignment.Top));
         float half = (text - H * 0.02f) / 2;
-        AddRow([Simple("close", Kind.Plain, () => { _friendSent = false; _asking = null; _friendCodeTyped = string.Empty; }, half, null, false, false, false),
+        AddRow([Simple("close", Kind.Plain, () => { _friendSent = false; _asking = null; _friendCodeTyped = string.Empty; Fresh(); }, half, null, false, false, false),
             Simple("add", Kind.Main, Add, half, "plus", wire.TalkAsked, false, false)],
             new Vector2(at.X + pad, at.Y + h - H * 0.13f), new Vector2(text, H * 0.07f));
     }

@@ -25,8 +25,8 @@ public partial class PlayerCard : Control
     public Texture2D? Face { get; init; }
     public bool IsBot { get; init; }
     public bool Mine { get; init; }
-    /// <summary>The cup seals the seat wears: the week and the place taken.</summary>
-    public IReadOnlyList<(string Week, int Places)> Seals { get; init; } = [];
+    /// <summary>The seals the seat wears: each badge and its step.</summary>
+    public IReadOnlyList<(string Badge, int Step)> Seals { get; init; } = [];
     public WiredTable? Wire { get; init; }
     /// <summary>How the seat is doing at this table tonight, a word and its value each.</summary>
     public List<(string Word, string Value)> Tonight { get; } = new();
@@ -206,7 +206,7 @@ public partial class PlayerCard : Control
         float footHigh = h * 0.06f;
         var room = new Rect2(pad, tabTop + tabSize.Y + pad, sheet.Size.X - pad * 2f, sheet.Size.Y - tabTop - tabSize.Y - pad * 3f - footHigh);
         if ((card is null || card.Bare) && _tab != "tonight")
-            _sheet.AddChild(Said(Words.T("asking the house for the card"), room, Mathf.RoundToInt(h * 0.028f)));
+            _sheet.AddChild(Said(Words.T(Wire?.ProfileTrouble ?? "asking the house for the card"), room, Mathf.RoundToInt(h * 0.028f)));
         else if (_tab == "record")
         {
             if (card.Record.HasValue)
@@ -226,7 +226,7 @@ public partial class PlayerCard : Control
         }
         else
             _sheet.AddChild(Said(string.Join("\n", Tonight.Select(line => Words.T(line.Word) + " · " + line.Value)
-                .Concat(Seals.Select(seal => Words.T("{0}: place {1}", seal.Week, Words.N(seal.Places))))), room, Mathf.RoundToInt(h * 0.028f)));
+                .Concat(Seals.Select(seal => BadgeArt.Name(seal.Badge) + " · " + BadgeArt.Metal(seal.Step)))), room, Mathf.RoundToInt(h * 0.028f)));
 
         LayFoot(new Rect2(pad, sheet.Size.Y - pad - footHigh, sheet.Size.X - pad * 2f, footHigh));
     }

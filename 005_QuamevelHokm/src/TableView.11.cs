@@ -108,9 +108,9 @@ public partial class TableView : Godot.Control
             bool teammate = Seats.TeamOf(seat) == Seats.TeamOf(view.Me);
             bool mine = seat == view.Me;
             bool sampled = Launch.Said.Contains("--card-sample");
-            // Outside sample mode the wire is null at a table that is not wired, which withholds
+            // Outside sample mode the wire is null at a table that is not the house's, which withholds
             // reporting, badges and the report answer below.
-            WiredTable? wire = sampled ? PlayerCard.Sample(Lines.Word(seat)) : _source as WiredTable;
+            WiredTable? wire = sampled ? PlayerCard.Sample(Lines.Word(seat)) : _source is WiredTable { OfTheHouse: true } house ? house : null;
             // A picture of a given tab opens it.
             int pick = Array.IndexOf(_args, "--card-tab");
             // Without a tab given after the flag, or with the flag as the last argument, the card

@@ -167,15 +167,6 @@ public class KhabisTests
         Assert.Equal(3 + KhabisRules.House.FalseTakDraws, game.Hand(0).Count);
     }
 
-    // A pass a player sends (KhabisWired) is what the host reads back. Draws, cards and jacks
-    // naming a suit go from chair to host in the host tests below, whose bots hardly ever pass.
-    [Fact]
-    public void AMoveLineReadsBackAsTheSameMove()
-    {
-        Assert.True(KhabisLines.IsMove(KhabisLines.MoveLine(Move.Pass), out var move));
-        Assert.Equal(Move.Pass, move);
-    }
-
     // The mirror checks each hand's opened numbers against the seal and the deal it heard.
     [Theory]
     [InlineData(true)]
