@@ -286,6 +286,8 @@ public sealed class KhabisWired : IKhabisTable
     /// <summary>False while the lines that belong with this one have not arrived yet.</summary>
     private bool Whole(string line)
     {
+        // Nothing more comes down a broken line: whatever is held is let go with what is there.
+        if (_cord.Broke is not null) return true;
         var words = KhabisLines.Words(line);
         // A line with no seat number after its word is never held back.
         if (words.Length < 2 || !KhabisLines.Int(words[1], out var seat)) return true;
@@ -299,8 +301,6 @@ public sealed class KhabisWired : IKhabisTable
             // win reaches Rules.HandsToWin, a kend after kover is needed too.
             case "kplay" when Mirror.Count(seat) == 1:
             {
-                // Nothing more comes down a broken line: the play is let go with what is there.
-                if (_cord.Broke is not null) return true;
                 var rest = _lines.Skip(1).ToArray();
                 var over = Array.FindIndex(rest, next => next.StartsWith("kover ", StringComparison.Ordinal));
                 if (over < 0) return false;

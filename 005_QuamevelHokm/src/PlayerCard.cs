@@ -183,7 +183,7 @@ public partial class PlayerCard : Control
             on.DrawString(Look.Bold, new Vector2(left, pad + Look.Bold.GetAscent(big)), name, HorizontalAlignment.Left, wide, big, Tiles.Cobalt);
             string standing = IsBot ? Words.T("a bot") :
                 card?.Rank is { } rank ? Words.T("{0} · {1} farr", rank.Step is { } step ? RankMark.RankName(step) : Words.T("not ranked yet"), Words.N(rank.Farr)) :
-                Wire is null ? string.Empty : Words.T("asking the house for the card");
+                Wire is null ? string.Empty : Words.T(Wire.ProfileTrouble ?? "asking the house for the card");
             on.DrawString(Look.Serif, new Vector2(left, pad + big * 1.1f + Look.Serif.GetAscent(small)), standing, HorizontalAlignment.Left, wide, small, Tiles.InkSoft);
             if (card?.Head.Motto is { Length: > 0 } motto)
                 on.DrawString(Words.Rtl ? Look.Serif : Slanted, new Vector2(left, pad + big * 1.1f + small * 2.4f), Motto(motto), HorizontalAlignment.Left, wide, small, Tiles.Ink);
