@@ -567,7 +567,7 @@ public partial class DoorView : Control
                 // where the side games' SitAt...WhenOffered checks sit at them again.
                 bool atThePrices = _panel == Panel.Online;
                 int? price = _chosenPrice;
-                var queued = (_online.PasurQueuedAt, _online.KhabisQueuedAt, _online.ShelemQueuedAt);
+                var queued = (_online.PasurQueuedAt ?? _pasurSitAt, _online.KhabisQueuedAt ?? _khabisSitAt, _online.ShelemQueuedAt ?? _shelemSitAt);
                 GiftHungUp();
                 LetGo();
                 if (atThePrices && Connect(false, true))
@@ -726,6 +726,7 @@ public partial class DoorView : Control
         _giftAsked = false;
         _backToDoors = false;
         _signingOut = false;
+        (_pasurSitAt, _khabisSitAt, _shelemSitAt) = (null, null, null);
     }
 
     /// <summary>

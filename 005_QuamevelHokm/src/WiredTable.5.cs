@@ -764,9 +764,10 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
     public bool Choosing => Rooms.Count > 0 && !_sat;
 
     /// <summary>
-    /// Counts as hung up only before sitting. A broken cord after sitting shows up elsewhere.
+    /// Counts as hung up before sitting, and while a side game's queue is held (Hokm's fallen
+    /// queue is QueueFell). A broken cord at a table shows up elsewhere.
     /// </summary>
-    public bool HungUp => _cord?.Broke != null && !_sat;
+    public bool HungUp => _cord?.Broke != null && (!_sat || PasurQueuedAt != null || KhabisQueuedAt != null || ShelemQueuedAt != null);
 
     public int? QueuedAt { get; private set; }
 
