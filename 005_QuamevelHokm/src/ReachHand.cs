@@ -45,6 +45,8 @@ public partial class ReachHand : Node
 
     public override void _Ready()
     {
+        // Godot's own ui_accept holds Enter and Space but no pad button: every pad's A (cross) presses too.
+        InputMap.ActionAddEvent("ui_accept", new InputEventJoypadButton { ButtonIndex = JoyButton.A, Device = -1 });
         var layer = new CanvasLayer { Layer = 120 };
         AddChild(layer);
         _halo = new ReachHalo(this) { MouseFilter = Control.MouseFilterEnum.Ignore };
