@@ -414,8 +414,10 @@ public partial class KhabisSchoolView : Control
 
 	static void Glide(CardSlot slot, Vector2 to, double seconds, float angle = 0)
 	{
-		// A zero time stops any glide still running before the card is placed, so a stale tween
-		// cannot drag it back.
+		// The place is kept as the card's home, where a wrong or short throw flies it back. A zero
+		// time stops any glide still running before the card is placed, so a stale tween cannot
+		// drag it back.
+		slot.Home = to; slot.HomeAngle = angle;
 		if (seconds <= 0) { slot.Settle(); slot.Position = to; slot.Rotation = angle; }
 		else slot.GlideTo(to, angle, seconds);
 	}

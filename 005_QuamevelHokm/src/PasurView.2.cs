@@ -401,8 +401,9 @@ public partial class PasurView
             var lines = _ceremony.Play(_layout, Game.Dealer == Game.Me ? 0 : 2, flips, new Ceremony.Words("the cards are being shuffled", string.Empty, string.Empty, "dealing", 0, _ => { }, () => DealIn(fresh, false, false)));
             // The timer is made to run while the tree is paused, so the board is never left busy
             // if the game is paused mid-ceremony. With no draw the ceremony never calls Revealed,
-            // so the cards are dealt here, before _opening is cleared.
-            GetTree().CreateTimer(lines.Total + 0.15, true).Timeout += () => { _busy = false; if (flips.Length == 0) DealIn(fresh, false, false); _ceremony.PutAway(PackHome, PackSize, 0.55, () => { }); _opening = false; _housed = true; Settle(0); };
+            // so the cards are dealt here, before _opening is cleared. The ceremony's stack then flies
+            // onto the view's pack, which stays hidden (_packComing) until it lands.
+            GetTree().CreateTimer(lines.Total + 0.15, true).Timeout += () => { _busy = false; if (flips.Length == 0) DealIn(fresh, false, false); _packComing = true; _ceremony.PutAway(PackHome, PackSize, 0.55, () => { _packComing = false; ShowPack(); }); _opening = false; _housed = true; Settle(0); };
             return;
         }
 
