@@ -90,6 +90,7 @@ public partial class ReachHand : Node
 
     public override void _Input(InputEvent @event)
     {
+        bool slept = !Awake;
         switch (@event)
         {
             case InputEventMouseMotion { Relative: var moved } when moved.LengthSquared() > 4:
@@ -113,7 +114,8 @@ public partial class ReachHand : Node
 
         if (@event.IsActionPressed("ui_accept"))
         {
-            if (!Awake) { Wake(@event is InputEventJoypadButton); return; }
+            // A press from sleep only wakes the hand: a pad's A woke it above, so it is handled here too.
+            if (slept) { Wake(@event is InputEventJoypadButton); if (@event is InputEventJoypadButton) GetViewport().SetInputAsHandled(); return; }
             Pressing = true;
             GetViewport().SetInputAsHandled();
             return;

@@ -421,6 +421,8 @@ public class ShelemTests
     {
         Assert.Equal(Cards("3S 4S 5S"), Runs.Longest(Cards("3S 4S 5S 2S AS"), Suit.Spades, null, [], Call.Naras));
         Assert.Empty(Runs.Longest(Cards("AS KS QS"), Suit.Spades, null, [], Call.Naras));
+        // A plain run longer than three may not be led, so it is not offered.
+        Assert.Empty(Runs.Open(Cards("3S 4S 5S 6S"), null, [], Call.Naras));
     }
 
     [Theory]
