@@ -131,7 +131,7 @@ public partial class ReachHand : Node
         foreach (var (action, way) in Ways)
         {
             if (!@event.IsActionPressed(action, true)) continue;
-            if (!Awake) { Wake(@event is InputEventJoypadButton or InputEventJoypadMotion); }
+            if (slept) { Wake(@event is InputEventJoypadButton or InputEventJoypadMotion); }
             else Step(way);
             GetViewport().SetInputAsHandled();
             return;
