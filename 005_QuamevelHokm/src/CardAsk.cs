@@ -110,6 +110,11 @@ public sealed class CardAsk
             }
         }
 
+        if (At(_holdAt) is { InMyHand: true })
+        {
+            return;
+        }
+
         // Clearing _holding makes the page try happen only once per press.
         _holding = false;
         if (Ask(_holdAt))
