@@ -49,6 +49,7 @@ public sealed class CupTableEnd
         if (Lines.IsKnocked(line, out cup, out round))
         {
             Cup = cup;
+            Onward = false;
             Said ??= Words.T("you went out in round {0}", round);
             return true;
         }
