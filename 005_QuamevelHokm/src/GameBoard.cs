@@ -333,6 +333,7 @@ public sealed class GameBoard
 
         Session.KeepRoad(Game, Road);
         _stops = null;
+        Asking = false;
         _stopsComing = null;
         Version++;
     }
