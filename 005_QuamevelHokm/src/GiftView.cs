@@ -169,9 +169,10 @@ public partial class GiftSpot : Control
     private void OpenAt(Vector2 at)
     {
         if (Things.Count == 0 || Open is null) return;
-        // Picks the gift by which even slice of the width was hit; the clamp keeps a click on the
-        // far edge in range.
-        int i = Mathf.Clamp((int)(at.X / Size.X * Things.Count), 0, Things.Count - 1);
+        // Picks the gift whose drawn square was hit, from the boxes GiftArt.Draw packs the row
+        // into; a click in a margin or a gap opens nothing.
+        int i = GiftLooks.Boxes(new Rect2(Vector2.Zero, Size), Things.Count).ToList().FindIndex(box => box.HasPoint(at));
+        if (i < 0) return;
         Open(Things[i]);
     }
 }
