@@ -401,9 +401,9 @@ public partial class HokmPlate : Control
     /// <summary>
     /// A well cut out of the plate and recoloured towards a side's colour, pixel by pixel in
     /// proportion to how strongly it carries the well's own tint, so the grain of the art stays.
-    /// Cached per colour, and cleared when the plate changes.
+    /// Cached per row and colour, and cleared when the plate changes.
     /// </summary>
-    private static Texture2D Well(Texture2D board, Rect2[] wells, bool? red)
+    private static Texture2D Well(Texture2D board, Rect2[] wells, int row, bool? red)
     {
         // The cache holds cuts of one texture only. A different board object empties it, so a cut
         // from an old plate is never drawn on a new one.
@@ -412,10 +412,10 @@ public partial class HokmPlate : Control
             _wellsCutFrom = board;
             WellsCut.Clear();
         }
-        // Key 0 is a null side (the well's own colour), 1 is red and 2 is not red. A null result
-        // is stored as well, so a plate whose image cannot be read is not retried until the plate
-        // changes, and DrawTheWell draws its plain chip instead.
-        int key = red == null ? 0 : red.Value ? 1 : 2;
+        // Key 0 is a null side (the well's own colour), 1 is red and 2 is not red; the second row
+        // adds 3. A null result is stored as well, so a plate whose image cannot be read is not
+        // retried until the plate changes, and DrawTheWell draws its plain chip instead.
+        int key = (red == null ? 0 : red.Value ? 1 : 2) + 3 * row;
         if (WellsCut.TryGetValue(key, out var cut))
             return cut;
         return WellsCut[key] = Compute();
@@ -436,10 +436,10 @@ public partial class HokmPlate : Control
             // below read each one alike.
             image.Convert(Image.Format.Rgba8);
             var size = new Vector2(image.GetWidth(), image.GetHeight());
-            // The cut region is taken from the first well rectangle, whatever the row being drawn.
-            var rect = wells[0];
+            // The cut region is taken from the well rectangle of the row being drawn.
+            var rect = wells[row];
             var well = image.GetRegion(new Rect2I((Vector2I)(rect.Position * size).Round(), (Vector2I)(rect.Size * size).Round()));
-            bool ours = red == null;
+            bool ours = row == 0;
             int w0 = well.GetWidth(), h0 = well.GetHeight();
             // How much each pixel carries the well's tint, graded between 0 and 1.
             var how = new float[w0 * h0];
@@ -448,9 +448,9 @@ public partial class HokmPlate : Control
                 {
                     var p = well.GetPixel(x0, y0);
                     // The weight is how far one channel rises above the others, scaled so an
-                    // excess of 0.16 counts fully. For a null side, blue is weighed against red
+                    // excess of 0.16 counts fully. For the first row, blue is weighed against red
                     // and against green times 1.25. Example: B 0.40, R 0.30, G 0.20 gives (0.40 −
-                    // 0.30) / 0.16 = 0.625, while B 0.60 clamps to 1. For a side with a colour,
+                    // 0.30) / 0.16 = 0.625, while B 0.60 clamps to 1. For the second row,
                     // red must beat the larger of green and blue by a factor of 1.6.
                     how[y0 * w0 + x0] = ours
                             ? Mathf.Clamp((p.B - Mathf.Max(p.R, p.G * 1.25f)) / 0.16f, 0, 1)
@@ -560,7 +560,7 @@ public partial class HokmPlate : Control
             var regionBox = new Rect2I((Vector2I)(res.Position * size).Round(), (Vector2I)(res.Size * size).Round());
             var region = image.GetRegion(regionBox);
             // Place 0 is weighed on blue and place 1 on red, whatever side colour is asked for.
-            // This mirrors Well, where the choice of weighing follows the side colour.
+            // Well weighs its rows the same way.
             bool placeInRow0 = at == 0;
             // Hold fraction per pixel in [0, 1] so the graded edge still paints a continuous strip.
             int w0 = region.GetWidth(), h0 = region.GetHeight();
@@ -657,7 +657,7 @@ public partial class HokmPlate : Control
         if (row == 0 ? red == null : red == true)
             return;
         var rect = new Rect2(wells[row].Position * Size, wells[row].Size * Size);
-        if (Well(board, wells, red) is {} recoloured)
+        if (Well(board, wells, row, red) is {} recoloured)
             DrawTextureRect(recoloured, rect, false);
         else
         {
