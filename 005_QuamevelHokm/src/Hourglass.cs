@@ -156,7 +156,9 @@ public static class Hourglass
 
         void Lay(float across, float deep, int at)
         {
-            Points[at] = level * across + floor * deep;
+            var spot = level * across + floor * deep;
+            Points[at] = card.Position + spot * scale;
+            Uvs[at] = spot / Hourglass.Cut;
         }
 
         void Cut(int piece)
