@@ -99,7 +99,7 @@ public sealed class KhabisSolo : IKhabisTable
 	public int? Winner => _game.Winner;
 
 	/// The same faces sat down again, dealt from a fresh seed.
-	public IKhabisTable Again() => new KhabisSolo(Players, Strength, (ulong)GD.Randi() << 32 | GD.Randi(), Autoplay);
+	public IKhabisTable Again() => new KhabisSolo(Players, Strength, (ulong)GD.Randi() << 32 | GD.Randi(), Autoplay, InSchool);
 
 	public IReadOnlyList<HaftKhabis.Core.Move> Legal() => _game.Legal(Me);
 
@@ -142,9 +142,14 @@ public sealed class KhabisSolo : IKhabisTable
 			// else has said it first.
 			if (_botSays[s] is { } botSays && TakSeconds - left >= botSays)
 			{
-				// If the game refuses, someone else said it first; the clock stays as it is and
-				// stops counting down for this seat.
-				if (!_game.SayTak(s)) continue;
+				// If the game refuses, someone else said it first; the clock for this seat is
+				// taken down.
+				if (!_game.SayTak(s))
+				{
+					_takClock[s] = null;
+					_botSays[s] = null;
+					continue;
+				}
 				Said(s);
 				continue;
 			}
