@@ -47,6 +47,8 @@ public static class Kit
     const string TakesTheWhole = "kit_whole";
     /// The metres a page has dropped its `Sheet` for the scrolling news.
     const string Dropped = "kit_drop";
+    /// The metres a raised control has been lifted by for its parent's drop.
+    const string Lifted = "kit_lift";
     /// Every page that has asked for the whole screen, in order down the screen.
     /// A page leaves it when it leaves the tree or is unseated.
     static readonly List<Control> Wholes = [];
@@ -429,6 +431,7 @@ public static class Kit
         if (page.GetParent() is Control by && by.HasMeta(Dropped))
         {
             page.SetMeta(Dropped, by.GetMeta(Dropped));
+            Lift(page, by.GetMeta(Dropped).AsSingle());
             page.Position = Vector2.Zero;
             page.Size = screen;
             return;
@@ -438,8 +441,20 @@ public static class Kit
         // of the screen.
         float drop = NewsDrop(screen);
         page.SetMeta(Dropped, drop);
+        Lift(page, drop);
         page.Position = new Vector2(0f, drop);
         page.Size = new Vector2(screen.X, screen.Y - drop);
+    }
+
+    /// Raised controls already on the page follow its new drop.
+    static void Lift(Control page, float drop)
+    {
+        foreach (var child in page.GetChildren())
+            if (child is Control head && head.HasMeta(Lifted))
+            {
+                head.Position += new Vector2(0f, head.GetMeta(Lifted).AsSingle() - drop);
+                head.SetMeta(Lifted, drop);
+            }
     }
 
     /// Forgets what `Seat` marked on a page.
@@ -473,15 +488,14 @@ public static class Kit
         if (Mathf.IsEqualApprox(tall, NewsTall)) return;
         NewsTall = tall;
 
-        // Every whole-screen page is laid out again, except those inside one that
-        // has dropped already.
+        // Every whole-screen page is laid out again, outer pages first, so a page inside one that
+        // has dropped takes its parent's new drop.
+        Wholes.Sort((a, b) => Depth(a).CompareTo(Depth(b)));
+        static int Depth(Control page) =>
+            GodotObject.IsInstanceValid(page) && page.IsInsideTree() ? page.GetPath().GetNameCount() : 0;
         foreach (var page in Wholes.ToArray())
         {
             if (!GodotObject.IsInstanceValid(page) || !page.IsInsideTree()) continue;
-            // Nested pages are skipped because their parent's drop is copied into them only when
-            // they are seated.
-            if (page.GetParent() is Control by && by.HasMeta(Dropped)) continue;
-
             // whole: false is enough here, since TakesTheWhole is already on every page in the
             // list.
             Seat(page, whole: false);
@@ -509,7 +523,10 @@ public static class Kit
             // The lift is applied each time the control enters the tree, using the drop its parent
             // carries at that moment. A parent without a drop leaves it where it is.
             if (head.GetParent() is Control by && by.HasMeta(Dropped))
+            {
                 head.Position -= new Vector2(0f, by.GetMeta(Dropped).AsSingle());
+                head.SetMeta(Lifted, by.GetMeta(Dropped));
+            }
         };
         return head;
     }
