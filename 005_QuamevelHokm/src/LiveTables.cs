@@ -460,6 +460,7 @@ public static partial class LiveTables
             table.Pasur = pasur;
             table.Hokm = null;
             table.Khabis = null;
+            table.Shelem = null;
             table.Dialling = null;
             GD.Print("a pasur chair out of sight is sat down");
             Version++;
@@ -473,6 +474,7 @@ public static partial class LiveTables
             table.Khabis = khabis;
             table.Hokm = null;
             table.Pasur = null;
+            table.Shelem = null;
             table.Dialling = null;
             GD.Print("a haft khabis chair out of sight is sat down");
             Version++;
