@@ -327,11 +327,11 @@ public partial class MyPage : Control
         {
             var wears = sash.Wears.Select(badge => badge.Id).ToList();
             var asked = Session.BadgeChestsAsked;
-            // Worn badges come first in worn order; unworn ones give IndexOf -1 and so sort before
+            // Worn badges come first in worn order; unworn ones give IndexOf -1 and are sorted after
             // them, then by kept, step and last step.
             seals.AddRange(sash.Badges
                 .Where(badge => badge.Step > 0)
-                .OrderBy(badge => wears.IndexOf(badge.Id))
+                .OrderBy(badge => wears.IndexOf(badge.Id) is var place && place >= 0 ? place : int.MaxValue)
                 .ThenByDescending(badge => badge.Capped)
                 .ThenByDescending(badge => badge.Step)
                 .ThenByDescending(badge => badge.Steps.Length == 0 ? 0 : badge.Steps[^1])
