@@ -163,7 +163,7 @@ public partial class MyPage : Control
                     PatoqView.Write(on, Look.Serif, MyClock.HourIn(zone), Mathf.RoundToInt(H * 0.026f),
                         chosen ? Kit.PaperInk : Colors.White.Darkened(0.3f), s.X * 0.06f, s.X * 0.88f, s.Y * 0.84f, HorizontalAlignment.Center, false);
                 };
-                list.AddChild(face);
+                pressed.AddChild(face);
                 pressed.MouseEntered += () => face.Position = new Vector2(0f, -H * 0.006f);
                 pressed.MouseExited += () => face.Position = Vector2.Zero;
                 // Choosing a clock clears the typing and rebuilds the page, which closes the
