@@ -372,7 +372,7 @@ public partial class PatoqView : Control
     Control Podium(string[] names, string[] shown, string[] details, bool[] mine, float wide,
         long[] accounts)
     {
-        var stand = H * 0.22f;
+        var stand = H * 0.26f / 3;
         var podium = new Drawn
         {
             CustomMinimumSize = new Vector2(wide, H * 0.26f),
@@ -385,9 +385,10 @@ public partial class PatoqView : Control
             var first = size.X * 0.27f;
             var tops = new[] { stand * 2f, stand, 0f };
             // Steps are laid out as second, third, first by index: index 0 is the leftmost step at
-            // the full height drop, index 2 stands tallest. At a width of 1000, the lefts are 0,
-            // 245 and 250 with widths 240, 260 and 270, so the third and first steps overlap.
-            var lefts = new[] { 0f, escutcheon + (first - third) / 2, escutcheon + first - third };
+            // the full height drop, index 2 stands tallest. At a width of 1000, the lefts are 115,
+            // 355 and 615 with widths 240, 260 and 270, side by side and centred.
+            var off = (size.X - escutcheon - third - first) / 2;
+            var lefts = new[] { off, off + escutcheon, off + escutcheon + third };
             var widths = new[] { escutcheon, third, first };
             // Painted from index 2 down so the leftmost step goes over the others where they
             // overlap; fewer than three names leave the missing steps unpainted.
@@ -410,6 +411,17 @@ public partial class PatoqView : Control
             for (var place = 0; place < names.Length; place++)
             {
                 var centre = lefts[place] + widths[place] / 2;
+                var tall = stand * (3 - place) - tops[place];
+                var read = mine[place] ? Look.Bold : Look.Mono;
+                Write(canvas, read, names[place], Mathf.RoundToInt(tall * 0.28f), mine[place] ? Tiles.RedInk : Tiles.Ink,
+                    lefts[place], widths[place], tops[place] + tall * 0.34f,
+                    HorizontalAlignment.Center, true);
+                Write(canvas, Look.Bold, shown[place], Mathf.RoundToInt(tall * 0.28f), Tiles.Ink,
+                    lefts[place], widths[place], tops[place] + tall * 0.66f,
+                    HorizontalAlignment.Center, false);
+                Write(canvas, Look.Mono, details[place], Mathf.RoundToInt(tall * 0.2f), Tiles.InkSoft,
+                    lefts[place], widths[place], tops[place] + tall * 0.92f,
+                    HorizontalAlignment.Center, false);
                 if (place == 0)
                     canvas.DrawColoredPolygon(new[]
                         {
@@ -453,7 +465,8 @@ public partial class PatoqView : Control
                     var escutcheon = wide * 0.24f;
                     var third = wide * 0.26f;
                     var first = wide * 0.27f;
-                    var lefts = new[] { 0f, escutcheon + (first - third) / 2, escutcheon + first - third };
+                    var off = (wide - escutcheon - third - first) / 2;
+                    var lefts = new[] { off, off + escutcheon, off + escutcheon + third };
                     var widths = new[] { escutcheon, third, first };
                     if (up.Position.X >= lefts[place] && up.Position.X <= lefts[place] + widths[place])
                     {
