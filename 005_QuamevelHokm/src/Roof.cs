@@ -139,7 +139,7 @@ public partial class Roof : Node3D
 
         var needs = Turn(place);
         // The 0.65 is the distance from the table centre to a seat before Seat pushes it back.
-        // Round, Laid and Look all repeat the same sum, so they have to change together.
+        // Round and Look repeat the same sum, so they have to change together.
         var outward = 0.65f + Seat;
         var on = new Vector3(Mathf.Sin(needs) * outward, 0, Mathf.Cos(needs) * outward);
 
@@ -225,7 +225,7 @@ public partial class Roof : Node3D
         // the centre. It is used only when no table model exists.
         if (!Prop("table", new(Side, High, Side), Vector3.Zero, Wood))
         {
-            Add(Slab(new(Side, 0.06f, Side), Wood), new(0, High, 0));
+            Add(Slab(new(Side, 0.06f, Side), Wood), new(0, High - 0.03f, 0));
             for (var leg = 0; leg < 4; leg++)
             {
                 var angle = leg * Mathf.Pi / 2;
@@ -326,10 +326,10 @@ public partial class Roof : Node3D
         for (var i = 0; i < count; i++)
         {
             var mine = new Vector3((i - (count - 1) / 2f) * LaidPitch, 0, -LaidInset);
-            // Round adds the seat's distance from the centre, and this line takes it back off. The
-            // result is the offset turned to the seat's direction and measured from the table
-            // centre. At place 0 with LaidInset 0.36, card i lands at z = −0.36.
-            var at = Round(needs, mine) - new Vector3(Mathf.Sin(needs), 0, Mathf.Cos(needs)) * (0.65f + Seat);
+            // Round adds the seat's distance from the centre, and this line takes the Seat part
+            // back off. The result is the offset turned to the seat's direction and measured from
+            // the seat's table edge. At place 0 with LaidInset 0.36, card i lands at z = 0.29.
+            var at = Round(needs, mine) - new Vector3(Mathf.Sin(needs), 0, Mathf.Cos(needs)) * Seat;
             Flat(Pack.Back(this), at, Mathf.RadToDeg(needs), i);
         }
     }
