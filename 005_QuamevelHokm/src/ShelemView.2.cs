@@ -405,11 +405,12 @@ public partial class ShelemView : Control
 		void add(CardSlot slot)
 		{
 			if (!GodotObject.IsInstanceValid(slot) || slot.IsQueuedForDeletion()) return;
-			var rect = new Rect2(into * slot.GlobalPosition, slot.Size * into.Scale);
+			// Measured about the card's centre, which a turn about its middle leaves in place.
+			var rect = new Rect2(into * slot.GetGlobalTransform() * (slot.Size / 2) - slot.Size * into.Scale / 2, slot.Size * into.Scale);
 			// A card turned a quarter is grown by half the width/height difference on each side,
-			// so its width and height end up swapped around the same centre. For 60x90 the growth
-			// is -15, giving 90x60.
-			if (rect.Size != Vector2.Zero && slot.Quarters % 2 == 1) rect = rect.Grow((rect.Size.X - rect.Size.Y) / 2);
+			// so its width and height end up swapped around the same centre. For 60x90 the left
+			// and right grow by 15 and the top and bottom by -15, giving 90x60.
+			if (rect.Size != Vector2.Zero && slot.Quarters % 2 == 1) rect = rect.GrowIndividual((rect.Size.Y - rect.Size.X) / 2, (rect.Size.X - rect.Size.Y) / 2, (rect.Size.Y - rect.Size.X) / 2, (rect.Size.X - rect.Size.Y) / 2);
 			_barred.Add(rect);
 		}
 		// the plates and buttons on the screen, walked with the same layer and the same cap
