@@ -19,7 +19,7 @@ public sealed class SlipperStroke : Stroke
 
     public override string Name => "slipper";
 
-    public override bool Has(Moment moment) => moment != Moment.Win;
+    public override bool Has(Moment moment) => true;
 
     public override void Lay(Flourish on, RandomNumberGenerator dice)
     {
