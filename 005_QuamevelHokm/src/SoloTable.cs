@@ -106,6 +106,7 @@ public sealed partial class SoloTable : ITableSource
                 else if (move[0] == 'm' && table.WaitingOnMyHokm && table.View.CanCallMiddle) table.CallMiddle();
                 else if (move[0] == 'c' && table.MyTurn) table.PlayMine(Card.FromOrdinal(note));
                 else if (move[0] == 'r' && table.WaitingOnMyCard) table.LeadRun(table.RunFrom(note));
+                else if (move[0] == 't' && table._game.TakeMiddle((Seat)note)) table.Remember(move);
                 else throw new InvalidOperationException("the kept move " + move + " does not fit the game");
             }
             // Brings the bots back up to the point where play stopped, so the restored table waits
@@ -136,7 +137,7 @@ public sealed partial class SoloTable : ITableSource
     /// <summary>True when the seat was restored from a kept game rather than dealt fresh.</summary>
     public bool Resumed { get; private set; }
 
-    /// <summary>The moves a kept game is replayed from: "n1" for naras on, a hokm "h3", a call "k1", the middle "m0", a card "c14", a run "r305", a cut "x14".</summary>
+    /// <summary>The moves a kept game is replayed from: "n1" for naras on, a hokm "h3", a call "k1", the middle "m0", a card "c14", a run "r305", a cut "x14", our middle taken up "t0".</summary>
     private readonly List<string> _moves = new();
 
     /// <summary>
@@ -720,6 +721,7 @@ public sealed partial class SoloTable : ITableSource
     public void TakeMiddle()
     {
         if (!View.CanTakeMiddle || !_game.TakeMiddle(Me)) return;
+        Remember($"t{(int)Me}");
         Version++;
     }
 
