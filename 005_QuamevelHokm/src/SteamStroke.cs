@@ -22,7 +22,7 @@ public sealed class SteamStroke : Stroke
 
     public override string Name => "steam";
 
-    public override bool Has(Moment moment) => moment != Moment.Win;
+    public override bool Has(Moment moment) => true;
 
     public override float Lasts(Moment moment) => moment != Moment.Loss ? base.Lasts(moment) : 1.1f;
 
