@@ -490,7 +490,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
                     // would not update the list entry.
                     if (full.Id == gotId) { full = full with { Mine = true }; _goods[goodAt] = full; }
                 }
-                bool isFace = _goods.Any(good => good.Kind == "face") || FaceArt.IsWorld(gotId) && FaceArt.Of(gotId) != null;
+                bool isFace = _goods.Any(good => good.Kind == "face" && good.Id == gotId) || FaceArt.IsWorld(gotId) && FaceArt.Of(gotId) != null;
                 if (isFace) Session.OwnFace(gotId, true);
                 bool isFlourish = FlourishLines.Short(gotId) != null;
                 if (isFlourish) Flourishes.Own(gotId);
