@@ -443,7 +443,15 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
                     return false;
                 // A page for a chat that is no longer open is still taken, so it is not passed on
                 // to other readers, but it is dropped.
-                if (Open is not { } open || open.Pair != onPair || open.Other != atOther) return true;
+                // Its msg lines are gathered and dropped with it, so they are not read as live notes.
+                if (Open is not { } open || open.Pair != onPair || open.Other != atOther)
+                {
+                    _notesComing = notes > 0 ? new List<NoteSaid>(notes) : null;
+                    _notesExpected = notes > 0 ? notes : -1;
+                    _notesStale = notes > 0;
+                    return true;
+                }
+                _notesStale = false;
                 open.Talk = opened;
                 open.Muted = muted;
                 _notesComing = new List<NoteSaid>(notes);
@@ -557,10 +565,13 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
         Counted();
     }
 
+    /// <summary>Whether the page being gathered belongs to a chat no longer open.</summary>
+    private bool _notesStale;
+
     /// <summary>The page, merged so a younger reply that came first is not lost.</summary>
     private void PageCame()
     {
-        if (Open is { } open && _notesComing is { } notes)
+        if (!_notesStale && Open is { } open && _notesComing is { } notes)
         {
             // An empty page that arrives after the chat is already loaded means that nothing older
             // is left.
@@ -576,6 +587,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
         }
         _notesComing = null;
         _notesExpected = -1;
+        _notesStale = false;
         TalkVersion++;
     }
 
