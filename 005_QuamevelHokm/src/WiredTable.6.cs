@@ -184,6 +184,8 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
         EraseWentTo = null;
         DoorTrouble = null;
         _onMyWord = false;
+        _mustErase = false;
+        _mustProve = null;
         Version++;
     }
 
