@@ -176,7 +176,7 @@ public static class Words
         Packs[pack.Code] = pack;
 
         // Only the tongue being spoken, or English under every tongue, changes what is shown.
-        if (pack.Code == Code || pack.Code == "en")
+        if (pack.Code == Session.Language || pack.Code == "en")
         {
             Apply();
         }
