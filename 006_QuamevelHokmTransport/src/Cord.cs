@@ -62,7 +62,14 @@ public sealed class Cord : IDisposable
         await _bell.WaitAsync(within) && Taken(out var line) ? line : null;
 
     /// <summary>Whether a line has arrived, taking it without waiting for one.</summary>
-    public bool TryTake(out string? line) => Taken(out line);
+    public bool TryTake(out string? line)
+    {
+        line = string.Empty;
+        if (!_bell.Wait(0)) return false;                 // a line is taken with its ring, as Hear takes it
+        if (Taken(out line)) return true;
+        Ring();                                           // a ring with no line (the cord closing) is put back
+        return false;
+    }
 
     private bool Taken(out string? line)
     {

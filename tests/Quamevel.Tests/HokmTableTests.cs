@@ -168,6 +168,23 @@ public class HokmTableTests
     }
 
     [Fact]
+    public async Task HearWaitsForTheNextLineAfterALineWasTaken()
+    {
+        using var door = new Doorway(IPAddress.Loopback, 0);
+        var answering = door.Next(new CancellationTokenSource(TimeSpan.FromSeconds(5)).Token);
+        using var cord = await Doorway.Join(new IPEndPoint(IPAddress.Loopback, door.Port), TimeSpan.FromSeconds(5));
+        using var far = await answering;
+        using var wait = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+
+        cord.Tell("one");
+        while (!far.TryTake(out _)) await Task.Delay(10, wait.Token);
+        var hearing = far.Hear(TimeSpan.FromSeconds(5));
+        cord.Tell("two");
+
+        Assert.Equal("two", await hearing);
+    }
+
+    [Fact]
     public async Task AWsAddressIsDialledOverAWebSocket()
     {
         var free = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
