@@ -150,7 +150,7 @@ public sealed class Doorway : IDisposable
         {
             // The flag is raised before disposing, so no answer can add a cord to the table while
             // it is being torn down.
-            lock (chairs) given = true;
+            lock (chairs) { given = true; _seated = 0; }
             table.Dispose();
             if (trouble is OperationCanceledException)
                 throw new TimeoutException("the table never filled");

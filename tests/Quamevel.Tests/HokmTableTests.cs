@@ -136,6 +136,26 @@ public class HokmTableTests
     }
 
     [Fact]
+    public async Task AFillTriedAgainAfterATimeoutSeatsTheFirstChair()
+    {
+        using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        using var door = new Doorway(IPAddress.Loopback, 0);
+        var first = door.Fill(TimeSpan.FromSeconds(2));
+        using (var early = await Doorway.Join(new IPEndPoint(IPAddress.Loopback, door.Port), TimeSpan.FromSeconds(5)))
+        {
+            early.Tell(Lines.Hello("early"));
+            while (door.Seated == 0) await Task.Delay(10, stop.Token);
+            await Assert.ThrowsAsync<TimeoutException>(() => first);
+        }
+
+        var filling = door.Fill(TimeSpan.FromSeconds(10));
+        await FillWithBots(door, Short, stop.Token);
+        using var seated = await filling;
+
+        Assert.NotNull(seated.At(Seats.All[0]));
+    }
+
+    [Fact]
     public async Task ABeaconIsFoundAroundThisMachine()
     {
         using var door = new Doorway(IPAddress.Loopback, 0);
