@@ -38,7 +38,7 @@ public static class CopyLines
         string[]? f = Lines.Words(line);
         // A valid line holds at least one number and at most Most of them, so 3 to 2 + Most words.
         // Unlike Numbers, duplicates and order are kept as sent.
-        if (f == null || f.Length < 4 || f.Length > 2 + Most || f[0] != "numbers" || !CupLines.IsGood(f[1])) return false;
+        if (f == null || f.Length < 3 || f.Length > 2 + Most || f[0] != "numbers" || !CupLines.IsGood(f[1])) return false;
         List<int> n = new();
         foreach (string at in f.Skip(2)) {
             // NumberStyles.None refuses signs, spaces and separators, so "+3" or "1,000" fails the

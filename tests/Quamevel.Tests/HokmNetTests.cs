@@ -116,4 +116,12 @@ public class HokmNetTests
         }
         Assert.DoesNotContain(said, line => Lines.Verb(line) == "cutting");
     }
+
+    [Fact]
+    public void ANumbersLineWithOneCopyReadsBack()
+    {
+        Assert.True(CopyLines.IsNumbers(CopyLines.Numbers("sardine", [3]), out var good, out var numbers));
+        Assert.Equal("sardine", good);
+        Assert.Equal([3], numbers);
+    }
 }
