@@ -324,9 +324,9 @@ public static class TalkLines
     {
         when = default;
         // NumberStyles.None rejects signs, spaces and separators, so times before 1970 cannot be
-        // read; a number past the range FromUnixTimeSeconds takes throws rather than returning
-        // false.
+        // read; a number past the range FromUnixTimeSeconds takes returns false.
         if (!long.TryParse(word, NumberStyles.None, CultureInfo.InvariantCulture, out var seconds)) return false;
+        if (seconds > DateTimeOffset.MaxValue.ToUnixTimeSeconds()) return false;
         when = DateTimeOffset.FromUnixTimeSeconds(seconds).UtcDateTime; return true;
     }
 
