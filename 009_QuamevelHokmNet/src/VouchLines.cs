@@ -102,7 +102,7 @@ public static class VouchLines
         // Two fields is a look with no code; three carries the code already tidied by Code.
         if (fields is not ([_, _] or [_, _, _]) || fields[0] != "vouch-look") return false;
         word = fields[1];
-        code = fields.Length == 3 ? fields[2] : null;
+        code = fields.Length == 3 ? Some(fields[2]) : null;
         return true;
     }
 
