@@ -308,7 +308,7 @@ public partial class SchoolView : Control
         }
 
         // Lesson 8 and any number not listed fall through to Counting. Lessons 2 and 4 to 7 are
-        // taught by their drills (SchoolView.5.cs, .6.cs), which check every answer.
+        // taught by their drills (SchoolView.Lessons.cs, SchoolView.Drills.cs), which check every answer.
         _steps = lesson switch
         {
             1 => ThePack(),
