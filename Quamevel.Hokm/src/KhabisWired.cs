@@ -147,8 +147,8 @@ public sealed class KhabisWired : IKhabisTable
 
     public bool OfTheHouse { get; init; }
     public long? Cup { get; init; }
-    public (long Id, int Wins)? CupWaits { get; private set; }
-    public (long Id, int Wins)? CupSoon { get; private set; }
+    public (long Id, int Round)? CupWaits { get; private set; }
+    public (long Id, int Minutes)? CupSoon { get; private set; }
 
     /// <summary>Tweens pause while the table is not on screen (Quamevel.Hokm.Net.TableEnd).</summary>
     public void Behind(double seconds)

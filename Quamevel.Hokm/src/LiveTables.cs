@@ -7,7 +7,7 @@ namespace Quamevel.Hokm;
 public static partial class LiveTables
 {
     private static readonly System.Collections.Generic.List<LiveTable> All_ = new();
-    private static readonly System.Collections.Generic.HashSet<(long Cup, int Game)> Called = new();
+    private static readonly System.Collections.Generic.HashSet<(long Cup, int Round)> Called = new();
     private static readonly System.Collections.Generic.HashSet<string> Troubled = new();
     private static object? _shown;
     private static ulong _openedAt;
@@ -231,7 +231,7 @@ public static partial class LiveTables
     /// A cup announces a round as it begins: the round's table is dialled now, in a tab of its
     /// own, watched before the host is seated there.
     /// </summary>
-    public static void Heard((long Cup, int Game) call)
+    public static void Heard((long Cup, int Round) call)
     {
         // Each cup round is answered once; a repeated announcement is ignored even after its tab
         // is gone.
@@ -253,7 +253,7 @@ public static partial class LiveTables
         var waiting = new LiveTable(call.Cup);
         Dial(waiting);
         All_.Add(waiting);
-        GD.Print($"tournament {call.Cup} round {call.Game}: its table is dialled beside this one");
+        GD.Print($"tournament {call.Cup} round {call.Round}: its table is dialled beside this one");
         CupCame?.Invoke(call.Cup);
         Version++;
     }

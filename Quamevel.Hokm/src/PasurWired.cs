@@ -226,8 +226,8 @@ public sealed class PasurWired : IPasurTable {
 	public bool LeftIt { get; private set; }
 
 	public long? Cup { get; set; }
-	public (long Id, int Number)? CupWaits { get; private set; }
-	public (long Id, int Number)? CupSoon { get; private set; }
+	public (long Id, int Round)? CupWaits { get; private set; }
+	public (long Id, int Minutes)? CupSoon { get; private set; }
 	public void Behind() {
 		_behind = true;
 		// Drains every pending line and event without showing them, so the mirror reaches the

@@ -43,8 +43,8 @@ public sealed partial class ShelemWired : IShelemTable
     public bool Online => true;
     public bool OfTheHouse { get; init; }
     public long? Cup { get; init; }
-    public (long Cup, int Size)? CupWaits { get; private set; }
-    public (long Cup, int Size)? CupSoon { get; private set; }
+    public (long Cup, int Round)? CupWaits { get; private set; }
+    public (long Cup, int Minutes)? CupSoon { get; private set; }
     public ShelemMirror Mirror { get; } = new();
     public GameBoard Board { get; } = GameBoard.AtTable("shelem");
     public string Place { get; init; } = string.Empty;

@@ -382,8 +382,8 @@ public partial class TableTabs : Control
         // Each distinct (id, minutes) pair is announced once. A new minute count announces again.
         if (soon == null || Equals(soon, _soonSeen)) return;
         _soonSeen = soon;
-        Note(soon.Value.Item2 <= 1 ? Words.T("your tournament starts in a minute")
-            : Words.T("your tournament starts in {0} minutes", soon.Value.Item2), null);
+        Note(soon.Value.Minutes <= 1 ? Words.T("your tournament starts in a minute")
+            : Words.T("your tournament starts in {0} minutes", soon.Value.Minutes), null);
     }
 
     /// <summary>Says something across the screen for a while, taking the place of

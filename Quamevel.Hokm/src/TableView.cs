@@ -20,7 +20,7 @@ public partial class TableView : Control
     private int _kotsThem;
     private int _scoredAt;
     private const double CupSoonShown = 12, CupAfterTheGame = 4;
-    private (long at, int minutes)? _cupSoonSeen;
+    private (long cup, int minutes)? _cupSoonSeen;
     private double _cupSoonLeft, _cupOverFor;
     private bool _cupGoing;
     private Button _cupPill;
@@ -448,14 +448,14 @@ public partial class TableView : Control
             return;
         }
         RehearseTheCup(wired);
-        // The soon-notice is shown once per distinct (at, minutes) pair. It is skipped when that
+        // The soon-notice is shown once per distinct (cup, minutes) pair. It is skipped when that
         // tournament is the one this table was already called to.
-        if (wired.CupSoon is { } soon && soon != _cupSoonSeen && soon.Item1 != wired.CalledTo?.Item1)
+        if (wired.CupSoon is { } soon && soon != _cupSoonSeen && soon.Id != wired.CalledTo?.Item1)
         {
             _cupSoonSeen = soon;
             _cupSoonLeft = CupSoonShown;
             // A start in one minute or less uses the singular line.
-            Pill(soon.Item2 <= 1 ? "your tournament starts in a minute" : Words.T("your tournament starts in {0} minutes", soon.Item2),
+            Pill(soon.Minutes <= 1 ? "your tournament starts in a minute" : Words.T("your tournament starts in {0} minutes", soon.Minutes),
                 Kit.Kind.Plain, Unpill);
         }
         if (_cupSoonLeft > 0)

@@ -484,7 +484,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
 
     public (long Id, int No)? CalledTo { get; private set; }
 
-    public (long Id, int No)? CupSoon { get; private set; }
+    public (long Id, int Minutes)? CupSoon { get; private set; }
 
     public (long Id, int No)? CupWaits { get; private set; }
 
