@@ -218,19 +218,19 @@ public sealed class KhabisWired : IKhabisTable
             _gestures.Enqueue(new KhabisGesture(speaker, -1, null, question));
             return;
         }
-        if (ThrowLines.IsStock(line, out var drower, out var throws))
+        if (ThrowLines.IsStock(line, out var thing, out var left))
         {
-            Session.StockSaid(drower, throws);
+            Session.StockSaid(thing, left);
             return;
         }
-        if (CupLines.IsWaits(line, out var hoist, out var waited))
+        if (CupLines.IsWaits(line, out var waitsCup, out var waitsRound))
         {
-            CupWaits = (hoist, waited);
+            CupWaits = (waitsCup, waitsRound);
             return;
         }
-        if (CupLines.IsSoon(line, out var down, out var fors))
+        if (CupLines.IsSoon(line, out var soonCup, out var soonMinutes))
         {
-            CupSoon = (down, fors);
+            CupSoon = (soonCup, soonMinutes);
             return;
         }
         if (GameLines.IsIn(line, out var game, out var token))

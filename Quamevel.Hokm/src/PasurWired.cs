@@ -43,12 +43,12 @@ public sealed class PasurWired : IPasurTable {
 		foreach (var b in heard) Hear(b);
 	}
 	void Hear(string line) {
-		if (CupLines.IsWaits(line, out var cc, out var cn)) {
-			CupWaits = (cc, cn);
+		if (CupLines.IsWaits(line, out var waitsCup, out var waitsRound)) {
+			CupWaits = (waitsCup, waitsRound);
 			return;
 		}
-		if (CupLines.IsSoon(line, out var sc, out var sn)) {
-			CupSoon = (sc, sn);
+		if (CupLines.IsSoon(line, out var soonCup, out var soonMinutes)) {
+			CupSoon = (soonCup, soonMinutes);
 			return;
 		}
 		if (PasurLines.IsWorn(line, out var ws, out var flaps)) {
@@ -69,8 +69,8 @@ public sealed class PasurWired : IPasurTable {
 			_gestures.Enqueue(new PasurGesture(ss, null, token));
 			return;
 		}
-		if (ThrowLines.IsStock(line, out var stock, out var who)) {
-			Session.StockSaid(stock, who);
+		if (ThrowLines.IsStock(line, out var thing, out var left)) {
+			Session.StockSaid(thing, left);
 			return;
 		}
 		if (GameLines.IsIn(line, out var kind, out var name)) {

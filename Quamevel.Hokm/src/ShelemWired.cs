@@ -275,19 +275,19 @@ public sealed partial class ShelemWired : IShelemTable
             if (!_behind) _arranged.Enqueue(new ShelemArranged(index, across, down, withTurn, turns, true, true));
             return;
         }
-        if (ThrowLines.IsStock(line, out var stock, out var price))
+        if (ThrowLines.IsStock(line, out var thing, out var left))
         {
-            Session.StockSaid(stock, price);
+            Session.StockSaid(thing, left);
             return;
         }
-        if (CupLines.IsWaits(line, out var waiting, out var seats))
+        if (CupLines.IsWaits(line, out var waitsCup, out var waitsRound))
         {
-            CupWaits = (waiting, seats);
+            CupWaits = (waitsCup, waitsRound);
             return;
         }
-        if (CupLines.IsSoon(line, out var arriving, out var waited))
+        if (CupLines.IsSoon(line, out var soonCup, out var soonMinutes))
         {
-            CupSoon = (arriving, waited);
+            CupSoon = (soonCup, soonMinutes);
             return;
         }
         if (GameLines.IsIn(line, out var there, out var only))

@@ -321,8 +321,8 @@ namespace Quamevel.Hokm
                     CupRest.End(knockedCup);
                     CupsVersion++;
                     return true;
-                case "cupsoon" when CupLines.IsSoon(line, out var soonAt, out var soonGiven):
-                    CupSoon = (soonAt, soonGiven);
+                case "cupsoon" when CupLines.IsSoon(line, out var soonCup, out var soonMinutes):
+                    CupSoon = (soonCup, soonMinutes);
                     Version++;
                     return true;
                 case "through" when Lines.IsThrough(line, out _, out var throughRound):
@@ -498,8 +498,8 @@ namespace Quamevel.Hokm
                     }
                     CupsVersion++;
                     return true;
-                case "cupwaits" when CupLines.IsWaits(line, out var waitsCup, out var waitsFor):
-                    CupWaits = (waitsCup, waitsFor);
+                case "cupwaits" when CupLines.IsWaits(line, out var waitsCup, out var waitsRound):
+                    CupWaits = (waitsCup, waitsRound);
                     Sound.Play("tour-start", 0f);
                     Version++;
                     return true;
