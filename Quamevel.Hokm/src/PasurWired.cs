@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Godot;
 
-using Std = System.StringComparison;
-
 using Quamevel.Hokm.Net;
 using Quamevel.Hokm.Transport;
 using Quamevel.Cards;
@@ -87,7 +85,7 @@ public sealed class PasurWired : IPasurTable {
 		// While catching up, lines go straight to the mirror instead of the queue, and only when
 		// nothing is queued, so order is kept. When the catch-up ends, the next hand counts as a
 		// fresh deal and is flagged as caught up.
-		if (_lines.Count == 0 && (Mirror.CatchingUp || line.StartsWith("pcatchup ", Std.Ordinal))) {
+		if (_lines.Count == 0 && (Mirror.CatchingUp || line.StartsWith("pcatchup ", StringComparison.Ordinal))) {
 			Take(line);
 			if (!Mirror.CatchingUp) {
 				_roundDealt = false;
@@ -97,7 +95,7 @@ public sealed class PasurWired : IPasurTable {
 		}
 		// Before the first deal, lines are applied at once so names and rules exist before
 		// anything animates. A "pdeal" always waits in the queue so the deal can be staged.
-		if (_lines.Count == 0 && !Mirror.Started && !line.StartsWith("pdeal ", Std.Ordinal)) {
+		if (_lines.Count == 0 && !Mirror.Started && !line.StartsWith("pdeal ", StringComparison.Ordinal)) {
 			Take(line);
 			return;
 		}
@@ -169,7 +167,7 @@ public sealed class PasurWired : IPasurTable {
 	public bool ThrowsCounted { get; }
 
 	/// <summary>A named deal sitting unhandled: NextRound has something to act on.</summary>
-	public bool DealWaiting => _lines.Any(line => line.StartsWith("pdeal ", Std.Ordinal));
+	public bool DealWaiting => _lines.Any(line => line.StartsWith("pdeal ", StringComparison.Ordinal));
 
 	/// <summary>The line to the table is gone with nothing left to play.</summary>
 	public bool Lost => _cord.Broke != null && _lines.Count == 0 && !Mirror.Winner.HasValue;
@@ -187,13 +185,13 @@ public sealed class PasurWired : IPasurTable {
 	bool Whole(string line) {
 		// Only the round's last card is held: until the host's count and the opened numbers are
 		// queued behind it, and, when that count settles the game, its end too.
-		if (!line.StartsWith("pplay ", Std.Ordinal) || Mirror.Stock > 0 || Mirror.View().HandCounts.Sum() != 1) return true;
+		if (!line.StartsWith("pplay ", StringComparison.Ordinal) || Mirror.Stock > 0 || Mirror.View().HandCounts.Sum() != 1) return true;
 		var rest = _lines.Skip(1).ToArray();
 		// Nothing more comes down a broken line, and a game's end already queued (a game ended
 		// without a count) is the last word: the play is let go with what is there.
-		if (_cord.Broke != null || rest.Any(next => next.StartsWith("pover ", Std.Ordinal))) return true;
-		var round = Array.Find(rest, next => next.StartsWith("pround ", Std.Ordinal));
-		if (round is null || !rest.Any(next => next.StartsWith("popen ", Std.Ordinal))) return false;
+		if (_cord.Broke != null || rest.Any(next => next.StartsWith("pover ", StringComparison.Ordinal))) return true;
+		var round = Array.Find(rest, next => next.StartsWith("pround ", StringComparison.Ordinal));
+		if (round is null || !rest.Any(next => next.StartsWith("popen ", StringComparison.Ordinal))) return false;
 		// A game is settled only when the top score reaches the target and the two differ; a tie
 		// plays another round. A settled game waits for its end.
 		var settled = PasurLines.Words(round) is [_, _, var us, var them] && PasurLines.Int(us, out var ours)
@@ -275,8 +273,8 @@ public sealed class PasurWired : IPasurTable {
 			case "pplay" when Mirror.LastPlay is var (by, move, forced) && !_caughtUp:
 				// The round's last card: its count, its numbers and the game's end (Whole held the
 				// place for them) are heard with it, so the sheet knows the winner.
-				while (Mirror.RoundOver && _lines.TryPeek(out var next) && (next.StartsWith("pround ", Std.Ordinal)
-					|| next.StartsWith("popen ", Std.Ordinal) || next.StartsWith("pover ", Std.Ordinal)))
+				while (Mirror.RoundOver && _lines.TryPeek(out var next) && (next.StartsWith("pround ", StringComparison.Ordinal)
+					|| next.StartsWith("popen ", StringComparison.Ordinal) || next.StartsWith("pover ", StringComparison.Ordinal)))
 					Take(_lines.Dequeue());
 				_happened.Enqueue(PasurEvent.Played(by, move, forced,
 					Mirror.RoundOver ? Mirror.LastRound : null));
