@@ -459,10 +459,10 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
                 if (notes == 0) PageCame();
                 return true;
             case "msg":
-                if (!TalkLines.IsMessage(line, out var talk2, out var from, out var id,
-                        out var at, out var read, out var text2, out var wrote2))
+                if (!TalkLines.IsMessage(line, out var talk2, out var id, out var from,
+                        out var at, out var down, out var fromHandle, out var text2))
                     return false;
-                var note = new NoteSaid(from, talk2, id, at, read, text2, wrote2);
+                var note = new NoteSaid(id, talk2, from, at, down, fromHandle, text2);
                 // While a page is being gathered, msg lines count toward it; after it closes they
                 // are live notes.
                 if (_notesComing != null && _notesExpected >= 0) { _notesComing.Add(note); if (_notesComing.Count >= _notesExpected) PageCame(); }
