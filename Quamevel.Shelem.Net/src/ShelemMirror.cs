@@ -190,15 +190,15 @@ public sealed class ShelemMirror
                 }
                 break;
             case "shdeal":
-                if (words.Length != 4 || !Int(words, 1, out var dealRound) || !Seat(words, 2, out var dealer)
-                    || !Int(words, 3, out var opener))
+                if (words.Length != 4 || !Int(words, 1, out var deal) || !Seat(words, 2, out var dealer)
+                    || !Int(words, 3, out var roundNumber))
                 {
                     break;
                 }
-                // A deal with no seal naming this round is recorded as doubt but is still dealt;
+                // A deal with no seal naming this deal is recorded as doubt but is still dealt;
                 // doubt never blocks play.
-                var innocent = _sealed is null || _sealedDeal != dealRound;
-                if (innocent && Doubt is null)
+                var unsealed = _sealed is null || _sealedDeal != deal;
+                if (unsealed && Doubt is null)
                 {
                     Doubt = line;
                 }
@@ -206,8 +206,8 @@ public sealed class ShelemMirror
                 _dealtMine = null;
                 _widowMine = null;
                 _dealtNext = true;
-                // The third word, the opener, is passed on as the round number.
-                Deal(dealer, opener);
+                // The fourth word, the round number, is passed on as the round.
+                Deal(dealer, roundNumber);
                 break;
             case "shhand":
                 if (!ShelemLines.TryCards(words.Skip(1), out var seen))
