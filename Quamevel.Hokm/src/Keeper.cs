@@ -2,7 +2,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using Godot;
-using GBot = Quamevel.Hokm.Bots.Brains;
 using Quamevel.Hokm.Bots;
 using Quamevel.Hokm.Core;
 using Quamevel.Hokm.Net;
@@ -74,7 +73,7 @@ public static partial class Keeper
                 // disposed when play ends.
                 using var seated = await filling;
                 await PlayWithTheDoorOpen(
-                    new Host(Rules, seated, GBot.StandIn())
+                    new Host(Rules, seated, Brains.StandIn())
                     {
                         Paced = true,
                         NarasVote = true,
@@ -244,7 +243,7 @@ public static partial class Keeper
     public static ITableSource Start(string[] args)
     {
         var f = Flags.Read(args);
-        var auto = f.Auto ? GBot.Table() : null;
+        var auto = f.Auto ? Brains.Table() : null;
         try
         {
             var name = f.Named || !Session.Known ? f.Name : Session.Name;
@@ -353,7 +352,7 @@ public static partial class Keeper
             var name = BotName(taken);
             // A chair beyond the face list gets an empty face.
             var face = taken < faces.Count ? faces[taken] : string.Empty;
-            var bot = new BotPlayer(Rules, GBot.Table(), name)
+            var bot = new BotPlayer(Rules, Brains.Table(), name)
             {
                 Face = face,
                 Answers = new Tempers(Throwables.Kind),

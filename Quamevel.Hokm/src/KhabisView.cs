@@ -5,7 +5,6 @@ using Godot;
 using Quamevel.Cards;
 using Quamevel.HaftKhabis.Bots;
 using Quamevel.HaftKhabis.Core;
-using Booking = Quamevel.Hokm.Book;
 
 namespace Quamevel.Hokm;
 
@@ -91,7 +90,7 @@ public partial class KhabisView : Control
 		// Seats sorted by wins, most first; lanes, standings and each round tile all use this
 		// order, so a tile's lane is the winner's index in it.
 		var order = Enumerable.Range(0, Players).OrderByDescending(Game.Wins).ToArray();
-		var book = new Booking()
+		var book = new Book()
 		{
 			Title = won ? Words.T("You won") : Words.T("{0} won", Game.NameOf(Game.Winner!.Value)),
 			Under = Words.T("first to win {0} hands", Game.Rules.HandsToWin),
@@ -103,12 +102,12 @@ public partial class KhabisView : Control
 		};
 		foreach (var seat in order)
 		{
-			book.Standings.Add(new Booking.Standing(Game.NameOf(seat), Game.Wins(seat)));
+			book.Standings.Add(new Book.Standing(Game.NameOf(seat), Game.Wins(seat)));
 			if (_plates[seat] is { } plate)
 				book.People.Add((plate, seat == Game.Winner));
 		}
 		foreach (var hand in Game.Results)
-			book.Rounds.Add(new Booking.Tile(Array.IndexOf(order, hand.Winner), Words.T("OUT"), null, null, order.Select(seat => seat == hand.Winner ? "" : Words.N(hand.CardsLeft[seat])).ToArray()));
+			book.Rounds.Add(new Book.Tile(Array.IndexOf(order, hand.Winner), Words.T("OUT"), null, null, order.Select(seat => seat == hand.Winner ? "" : Words.N(hand.CardsLeft[seat])).ToArray()));
 		FillBookLedger(book);
 
 		book.Again += () =>
@@ -127,7 +126,7 @@ public partial class KhabisView : Control
 	}
 
 	/// <summary>What the book shows in money - the coins paid, or else what is in the purse.</summary>
-	private void FillBookLedger(Booking book)
+	private void FillBookLedger(Book book)
 	{
 		// Ledger and notes are cleared first because this runs again on every change and would
 		// otherwise stack duplicate lines.
@@ -140,10 +139,10 @@ public partial class KhabisView : Control
 		}
 		// PaidBy gives the coins settled when there are any; with none settled the purse itself is
 		// shown instead, and with neither the ledger stays empty.
-		switch (Booking.PaidBy(wired.Purse))
+		switch (Book.PaidBy(wired.Purse))
 		{
 			case { } paid:
-				book.Ledger.Add(new Booking.Line(Words.T("coins"), LadderView.Signed((int)paid), Booking.Sign.Coin, paid < 0));
+				book.Ledger.Add(new Book.Line(Words.T("coins"), LadderView.Signed((int)paid), Book.Sign.Coin, paid < 0));
 				break;
 			case null when wired.Purse is { } kept:
 				book.Notes.Add(Words.T("{0} in your purse", kept));

@@ -1,4 +1,4 @@
-using GD = Godot;
+using Godot;
 
 namespace Quamevel.Hokm;
 
@@ -18,10 +18,10 @@ public static class Shamseh
     private const float Inner = 1f;
     private const float Outer = 1.7f;
 
-    private static readonly GD.Vector2 Cut = new GD.Vector2(600f, 840f);
-    private static readonly GD.Rect2 Box = new GD.Rect2(38f, 133f, 524f, 572f);
-    private static readonly GD.Vector2 Middle = new GD.Vector2(300.06f, 418.95f);
-    private static readonly GD.Vector2 Ring = new GD.Vector2(152.34f, 166.07f);
+    private static readonly Vector2 Cut = new Vector2(600f, 840f);
+    private static readonly Rect2 Box = new Rect2(38f, 133f, 524f, 572f);
+    private static readonly Vector2 Middle = new Vector2(300.06f, 418.95f);
+    private static readonly Vector2 Ring = new Vector2(152.34f, 166.07f);
 
     // The drawing's vertices and their UVs, both sized from the same count
     // so the two cannot disagree.
@@ -31,9 +31,9 @@ public static class Shamseh
     /// Each spoke adds an inner and an outer vertex, and the two extra close the strip: 48 spokes
     /// give 98 vertices.
     /// </summary>
-    private static readonly GD.Vector2[] Points = new GD.Vector2[Spokes * 2 + 2];
-    private static readonly GD.Vector2[] Uvs = new GD.Vector2[Spokes * 2 + 2];
-    private static readonly GD.Color[] White = { GD.Colors.White };
+    private static readonly Vector2[] Points = new Vector2[Spokes * 2 + 2];
+    private static readonly Vector2[] Uvs = new Vector2[Spokes * 2 + 2];
+    private static readonly Color[] White = { Colors.White };
 
     // Index list over the vertex strip: two triangles per step.
     private static readonly int[] Corners = Stitched();
@@ -44,7 +44,7 @@ public static class Shamseh
     /// appeared: every card that shows at the same instant stands the same
     /// way up.
     /// </summary>
-    public static float Turned => (float)(GD.Time.GetTicksMsec() / 1000.0 % Seconds / Seconds) * GD.Mathf.Tau;
+    public static float Turned => (float)(Time.GetTicksMsec() / 1000.0 % Seconds / Seconds) * Mathf.Tau;
 
     private static int[] Stitched()
     {

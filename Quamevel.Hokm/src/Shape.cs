@@ -1,4 +1,4 @@
-using GD = Godot;
+using Godot;
 
 namespace Quamevel.Hokm;
 
@@ -19,7 +19,7 @@ public static class Shape
     /// now, and again, deferred, whenever the root window is resized.
     /// Safe to call from a scene's own <c>_Ready</c>; later calls do nothing.
     /// </summary>
-    public static void Hold(GD.Node node)
+    public static void Hold(Node node)
     {
         // The handler is connected only once; a second call would add another.
         if (_held)
@@ -30,7 +30,7 @@ public static class Shape
         var root = node.GetTree().Root;
         var designed = root.ContentScaleSize;
         // Width over 4:3 gives the taller height, so a designed width of 1280 gives 960.
-        var tallest = new GD.Vector2I(designed.X, GD.Mathf.RoundToInt(designed.X / Tallest));
+        var tallest = new Vector2I(designed.X, Mathf.RoundToInt(designed.X / Tallest));
 
         void Apply()
         {
@@ -43,7 +43,7 @@ public static class Shape
             // Narrower than 4:3 keeps the taller size; otherwise expand at the
             // designed size. Only changed values are written back.
             bool portrait = (float)size.X / size.Y < Tallest;
-            var aspect = portrait ? GD.Window.ContentScaleAspectEnum.Keep : GD.Window.ContentScaleAspectEnum.Expand;
+            var aspect = portrait ? Window.ContentScaleAspectEnum.Keep : Window.ContentScaleAspectEnum.Expand;
             var scaleSize = portrait ? tallest : designed;
             if (root.ContentScaleAspect != aspect)
             {
@@ -59,7 +59,7 @@ public static class Shape
         // signal.
         root.SizeChanged += () =>
         {
-            GD.Callable.From(Apply).CallDeferred();
+            Callable.From(Apply).CallDeferred();
         };
 
         Apply();

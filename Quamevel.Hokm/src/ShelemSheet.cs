@@ -1,7 +1,6 @@
 using System.Linq;
 using Godot;
 using Quamevel.Shelem.Core;
-using Text = System.String;
 
 namespace Quamevel.Hokm;
 
@@ -310,6 +309,6 @@ public partial class ShelemSheet : Control
 		}
 	}
 
-	private static Text Signed(int number) =>
-		(number > 0 ? "+" : number < 0 ? "-" : Text.Empty) + Words.N(System.Math.Abs(number));
+	private static string Signed(int number) =>
+		(number > 0 ? "+" : number < 0 ? "-" : string.Empty) + Words.N(System.Math.Abs(number));
 }

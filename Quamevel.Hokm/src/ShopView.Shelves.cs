@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using GodotMath = Godot.Mathf;
 using Quamevel.Cards;
 using Quamevel.Hokm.Bots;
 using Quamevel.Hokm.Core;
@@ -155,7 +154,7 @@ namespace Quamevel.Hokm
             }
             float radius = across / 2f;
             on.DrawCircle(at, radius, new Color(Tiles.DayCobalt, 0.82f), true, -1f, true);
-            on.DrawArc(at, radius, 0f, GodotMath.Tau, 32, Tiles.Gold, GodotMath.Max(1f, radius * 0.1f), true);
+            on.DrawArc(at, radius, 0f, Mathf.Tau, 32, Tiles.Gold, Mathf.Max(1f, radius * 0.1f), true);
             float arm = radius * 0.45f;
             on.DrawColoredPolygon(new[] { at + new Vector2(-arm * 0.7f, -arm), at + new Vector2(arm * 1.1f, 0f), at + new Vector2(-arm * 0.7f, arm) }, Tiles.Cream);
         }
@@ -197,9 +196,9 @@ namespace Quamevel.Hokm
             float gap = H * 0.035f;
             // Cards are sized so five fit across with four gaps, and no wider than 70% of the
             // space below the heading.
-            float wide = GodotMath.Min(bottom * 0.7f, (across - gap * 4) / 5f);
+            float wide = Mathf.Min(bottom * 0.7f, (across - gap * 4) / 5f);
             // Cards are 1.4 times as tall as wide, capped at the full height of that space.
-            float tall = GodotMath.Min(bottom, wide * 1.4f);
+            float tall = Mathf.Min(bottom, wide * 1.4f);
             float header = H * 0.085f;
             float width = panel.Size.X - H * 0.06f;
             var scroll = new ScrollContainer
@@ -233,7 +232,7 @@ namespace Quamevel.Hokm
             {
                 Position = new Vector2(0f, at), Size = new Vector2(width, header), MouseFilter = MouseFilterEnum.Ignore,
                 Paint = (on, size) => on.DrawString(Look.Bold, new Vector2(0f, size.Y * 0.62f + h * 0.0255f * 0.36f),
-                    Words.T("a new card every day"), HorizontalAlignment.Center, size.X, GodotMath.RoundToInt(h * 0.0255f), Tiles.Cobalt),
+                    Words.T("a new card every day"), HorizontalAlignment.Center, size.X, Mathf.RoundToInt(h * 0.0255f), Tiles.Cobalt),
             });
             at += header;
             Row(board, numbered, at, wide, tall, gap, width, limited);
@@ -282,17 +281,17 @@ namespace Quamevel.Hokm
                     var room = new Rect2(bleed, s.Y * 0.06f, s.X - bleed * 2, s.Y * 0.46f);
                     // One scale serves both axes, the smaller of the two, so the back keeps its
                     // aspect and is centred in its room.
-                    float fit = GodotMath.Min(room.Size.X / showing.GetWidth(), room.Size.Y / showing.GetHeight());
+                    float fit = Mathf.Min(room.Size.X / showing.GetWidth(), room.Size.Y / showing.GetHeight());
                     var drawn = new Vector2(showing.GetWidth(), showing.GetHeight()) * fit;
                     var at = new Rect2(room.Position + (room.Size - drawn) / 2f, drawn);
                     on.DrawTextureRect(showing, at, false);
                     // Its mark and its name, over the picture.
                     BackPlates.Engrave(on, back, offer.Mine, at);
                 }
-                int kind = GodotMath.RoundToInt(GodotMath.Min(H * 0.032f, s.Y * 0.065f));
+                int kind = Mathf.RoundToInt(Mathf.Min(H * 0.032f, s.Y * 0.065f));
                 string name = Words.T(Backs.Called(back));
                 PatoqView.Write(on, Look.Bold, name, Look.Fits(Look.Bold, name, kind, s.X * 0.88f), Tiles.Cobalt, s.X * 0.06f, s.X * 0.88f, s.Y * 0.58f + kind * 0.5f, HorizontalAlignment.Center);
-                int small = GodotMath.RoundToInt(kind * 0.8f);
+                int small = Mathf.RoundToInt(kind * 0.8f);
                 PatoqView.Write(on, Look.Bold, Words.T("limited"), small, LimitedColour, s.X * 0.06f, s.X * 0.88f, s.Y * 0.58f + kind * 1.75f, HorizontalAlignment.Center);
                 if (mine) return;
                 string left = gone ? Words.T("All {0} gone", offer.Edition)
@@ -396,12 +395,12 @@ namespace Quamevel.Hokm
                 string thing = good.Kind == "throwables" ? ThrowLines.ThingOf(good.Id) : null;
                 var card = CardFace(size, Good(good.Id, good.Kind), 0.5f, (on, s) =>
                 {
-                    int kind = GodotMath.RoundToInt(GodotMath.Min(H * 0.032f, s.Y * 0.065f));
+                    int kind = Mathf.RoundToInt(Mathf.Min(H * 0.032f, s.Y * 0.065f));
                     PatoqView.Write(on, Look.Bold, Words.T(good.Name), kind, Tiles.Cobalt, s.X * 0.06f, s.X * 0.88f, s.Y * 0.63f + kind * 0.5f, HorizontalAlignment.Center);
                     // How many of a stocked thing the player already has.
                     if (thing != null && canBuy)
                     {
-                        int small = GodotMath.RoundToInt(kind * 0.8f);
+                        int small = Mathf.RoundToInt(kind * 0.8f);
                         int held = Session.StockOf(thing);
                         PatoqView.Write(on, Look.Serif, held > 0 ? Words.T("you have {0}", held) : Words.T("you have none yet"),
                             small, held > 0 ? Tiles.Ink : Tiles.InkSoft, s.X * 0.06f, s.X * 0.88f, s.Y * 0.63f + kind * 1.9f, HorizontalAlignment.Center);
@@ -452,21 +451,21 @@ namespace Quamevel.Hokm
                 // Coin pictures 1 to 5 are spread over the bundles from cheapest to dearest. With
                 // three bundles they get 1, 3 and 5. A lone bundle gets 3, and no extra guard is
                 // needed against dividing by zero.
-                int mark = bundles.Length <= 1 ? 3 : 1 + GodotMath.RoundToInt(i * 4f / (bundles.Length - 1));
+                int mark = bundles.Length <= 1 ? 3 : 1 + Mathf.RoundToInt(i * 4f / (bundles.Length - 1));
                 float pill = PillHigh(size);
                 int bonus = BonusOver(bundles[0], bundle);
                 var card = CardFace(size, Shelved($"coins-{mark}"), 0.42f, (on, s) =>
                 {
-                    int kind = GodotMath.RoundToInt(GodotMath.Min(H * 0.05f, s.X * 0.17f));
+                    int kind = Mathf.RoundToInt(Mathf.Min(H * 0.05f, s.X * 0.17f));
                     on.DrawString(Look.Bold, new Vector2(0f, s.Y * 0.62f + kind * 0.36f),
                         Words.Grouped(bundle.Coins), HorizontalAlignment.Center, s.X, kind, Tiles.Cobalt);
                     if (bonus <= 0) return;
                     string note = "+" + Words.N(bonus) + "%";
-                    int small = GodotMath.RoundToInt(kind * 0.5f);
+                    int small = Mathf.RoundToInt(kind * 0.5f);
                     float width = Look.Bold.GetStringSize(note, HorizontalAlignment.Left, -1f, small).X + small * 1.2f;
                     var tag = new StyleBoxFlat { BgColor = Tiles.Gold, BorderColor = WrittenGold, AntiAliasing = true };
                     tag.SetBorderWidthAll(1);
-                    tag.SetCornerRadiusAll(GodotMath.RoundToInt(small * 0.7f));
+                    tag.SetCornerRadiusAll(Mathf.RoundToInt(small * 0.7f));
                     var at = new Rect2((s.X - width) / 2f, s.Y * 0.62f + kind * 0.75f, width, small * 1.5f);
                     on.DrawStyleBox(tag, at);
                     on.DrawString(Look.Bold, new Vector2(at.Position.X, at.Position.Y + at.Size.Y / 2f + small * 0.36f), note,
@@ -510,7 +509,7 @@ namespace Quamevel.Hokm
             var panel = Panel;
             // The note sits midway between the heading and the bottom of the cards area, in a band
             // 5% of H tall.
-            AddChild(Look.Text(english, new Rect2(panel.Position.X, top + (CardsBottom - top) / 2f - H * 0.025f, panel.Size.X, H * 0.05f), GodotMath.RoundToInt(H * 0.03f), Tiles.InkSoft, HorizontalAlignment.Center));
+            AddChild(Look.Text(english, new Rect2(panel.Position.X, top + (CardsBottom - top) / 2f - H * 0.025f, panel.Size.X, H * 0.05f), Mathf.RoundToInt(H * 0.03f), Tiles.InkSoft, HorizontalAlignment.Center));
         }
 
         /// <summary>The shared purse mark, for any header that wants the same one as

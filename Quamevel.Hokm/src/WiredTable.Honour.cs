@@ -3,7 +3,7 @@ using Quamevel.Hokm.Core;
 using Quamevel.Hokm.Net;
 using Quamevel.Hokm.Transport;
 using System.Linq;
-using G = Godot;
+using Godot;
 
 namespace Quamevel.Hokm;
 
@@ -46,7 +46,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
 			HandoverOutcome = null;
 			// Absolute deadline in seconds on the engine's monotonic clock. For example, at 120000
 			// ms with seconds = 30, the ask ends at 150.0.
-			_handoverEnds = G.Time.GetTicksMsec() / 1000.0 + seconds;
+			_handoverEnds = Time.GetTicksMsec() / 1000.0 + seconds;
 			Status = Words.T("asking your {0} to hand the game over", DeviceWords(who, device));
 			Version++;
 			return true;

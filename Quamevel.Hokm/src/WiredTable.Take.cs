@@ -6,8 +6,6 @@ using Quamevel.Cards;
 using Quamevel.Hokm.Core;
 using Quamevel.Hokm.Net;
 using Quamevel.Hokm.Transport;
-using Line = Quamevel.Hokm.Net.Lines;
-using DeckLine = Quamevel.Hokm.Net.DeckLines;
 
 namespace Quamevel.Hokm;
 
@@ -33,7 +31,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
         _mirror.Take(line);
         _mirrored = null;
 
-        if (Line.IsVoteAsk(line, out int voteSeconds))
+        if (Lines.IsVoteAsk(line, out int voteSeconds))
         {
             // The vote deadline is kept in seconds on the engine's clock, so with voteSeconds 20
             // and 100000 ms elapsed it ends at 120.0.
@@ -46,11 +44,11 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
             int si = Array.IndexOf(Launch.Said, "--vote");
             if (si >= 0 && si + 1 < Launch.Said.Length
                 && (Launch.Said[si + 1] == "yes" || Launch.Said[si + 1] == "no")
-                && !_catchingUp) _cord?.Tell(Line.Vote(Launch.Said[si + 1] == "yes"));
+                && !_catchingUp) _cord?.Tell(Lines.Vote(Launch.Said[si + 1] == "yes"));
             Version++;
         }
-        else if (Line.IsVoted(line, out Seat _, out bool _)) Version++;
-        else if (Line.IsVoteOver(line, out bool vb))
+        else if (Lines.IsVoted(line, out Seat _, out bool _)) Version++;
+        else if (Lines.IsVoteOver(line, out bool vb))
         {
             // Only a yes outcome changes the status; a no vote leaves the status as it was.
             if (vb) Status = Words.T("this table plays naras and saras");
@@ -60,15 +58,15 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
         // The pending early request is dropped once the server settles it for this seat: my own
         // early-up or early-mine line, my turn coming round, or a new deal.
         if (_earlyAsked is not null && _mirror.Me is Seat earlyMe
-            && ((Line.IsEarlyUp(line, out Seat earlyAw) && earlyAw == earlyMe)
-                || (Line.IsEarlyMine(line, out Seat earlyCaught, out _) && earlyCaught == earlyMe)
-                || line == Line.Turn(earlyMe) || line.StartsWith("dealt ", StringComparison.Ordinal)))
+            && ((Lines.IsEarlyUp(line, out Seat earlyAw) && earlyAw == earlyMe)
+                || (Lines.IsEarlyMine(line, out Seat earlyCaught, out _) && earlyCaught == earlyMe)
+                || line == Lines.Turn(earlyMe) || line.StartsWith("dealt ", StringComparison.Ordinal)))
             _earlyAsked = null;
         // A pending run request is dropped on the run being led, any refusal, a new deal or any
         // turn, so the prompt cannot outlive the moment it was asked in.
         if (_runAsked != null)
         {
-            if (Line.IsRunLed(line, out _, out _)
+            if (Lines.IsRunLed(line, out _, out _)
                 || line.StartsWith("no ", StringComparison.Ordinal)
                 || line.StartsWith("dealt ", StringComparison.Ordinal)
                 || line.StartsWith("turn ", StringComparison.Ordinal))
@@ -86,7 +84,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
             return;
         }
 
-        string[] words = Line.Words(line);
+        string[] words = Lines.Words(line);
         // Vouch lines are handled before the word switch and only on the housed connection.
         if (Housed && words.Length > 0 && TakeVouch(line, words)) return;
         if (words is { Length: 2 } && words[0] == "face")
@@ -111,17 +109,17 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
         // Cosmetic lines from the account (throne, card back, deck, held numbers, table dress) are
         // only applied on the housed connection and are otherwise swallowed without a Version
         // bump.
-        if (Line.IsThrone(line, out string throne, out int tNo))
+        if (Lines.IsThrone(line, out string throne, out int tNo))
         {
             if (Housed) Session.ThroneFromAccount(throne, "curtain", tNo);
             return;
         }
-        if (Line.IsCardBack(line, out string back, out int bNo))
+        if (Lines.IsCardBack(line, out string back, out int bNo))
         {
             if (Housed) Session.BackFromAccount(back, "banner", bNo);
             return;
         }
-        if (DeckLine.IsWear(line, out string deck))
+        if (DeckLines.IsWear(line, out string deck))
         {
             if (Housed) Session.DeckFromAccount(deck);
             return;
@@ -131,7 +129,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
             if (Housed) Backs.Hold(hadan, nos);
             return;
         }
-        if (Line.IsDress(line, out string table, out int tileNo, out int posNo))
+        if (Lines.IsDress(line, out string table, out int tileNo, out int posNo))
         {
             if (Housed) Session.TableFromAccount(table, "tile", tileNo, posNo);
             return;
@@ -184,7 +182,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
         switch (words[0])
         {
             case "rooms":
-                if (!Line.IsRooms(line, out int[] rooms)) break;
+                if (!Lines.IsRooms(line, out int[] rooms)) break;
                 Rooms = rooms;
                 Status = "pick a table";
                 // An automatic player or a wanted table sits down as soon as the rooms list comes
@@ -193,13 +191,13 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
                 if (Auto != null || Wants != null) SitAt(Wants ?? rooms[0], Wants == null ? 0 : WantsRounds);
                 break;
             case "shortrooms":
-                if (!Line.IsShortRooms(line, out int gameNo, out int[] shorton)) break;
+                if (!Lines.IsShortRooms(line, out int gameNo, out int[] shorton)) break;
                 // A new dictionary is built instead of editing the old one, so anything still
                 // holding the previous ShortRooms does not see it change underneath.
                 ShortRooms = new Dictionary<int, int[]>(ShortRooms) { [gameNo] = shorton };
                 break;
             case "shortqueues":
-                if (!Line.IsShortQueues(line, out int shortGame, out (int, int)[] heldQueues)) break;
+                if (!Lines.IsShortQueues(line, out int shortGame, out (int, int)[] heldQueues)) break;
                 // Every queue entry for this game is dropped before the new ones are added, so a
                 // size the server leaves out reads as empty rather than stale.
                 Dictionary<(int, int), int> shortQueues = ShortQueues.Where(queue => queue.Key.Item2 != shortGame)
@@ -210,14 +208,14 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
                 QueuesTold++;
                 break;
             case "queues":
-                if (!Line.IsQueues(line, out (int, int)[] queued)) break;
+                if (!Lines.IsQueues(line, out (int, int)[] queued)) break;
                 // If a size appears more than once, the last entry wins.
                 Queues = queued.GroupBy(queue => queue.Item1)
                     .ToDictionary(group => group.Key, group => Math.Clamp(group.Last().Item2, 0, 3));
                 QueuesTold++;
                 break;
             case "waiting":
-                if (!Line.IsWaiting(line, out int waitingTable, out int waitingWith)) break;
+                if (!Lines.IsWaiting(line, out int waitingTable, out int waitingWith)) break;
                 // With 4 or more waiting the table is full and dealing; QueuedWith is still
                 // clamped to 1..4, so a sent 0 shows as 1.
                 Status = waitingWith >= 4 ? "dealing" : Words.T("{0} of 4 at the {1} table", waitingWith, waitingTable);
@@ -225,14 +223,14 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
                 QueuesTold++;
                 break;
             case "where":
-                if (Line.IsWhere(line, out string whereAt) && whereAt != Session.Server) Session.Server = whereAt;
+                if (Lines.IsWhere(line, out string whereAt) && whereAt != Session.Server) Session.Server = whereAt;
                 break;
             case "clock":
-                if (!Line.IsClock(line, out int clockSeconds)) break;
+                if (!Lines.IsClock(line, out int clockSeconds)) break;
                 _turnSeconds = clockSeconds;
                 break;
             case "purse":
-                if (!Line.IsPurse(line, out long purseStock)) break;
+                if (!Lines.IsPurse(line, out long purseStock)) break;
                 PurseHeard = true;
                 Greeted();
                 // The purse still counts as heard and the greeting still fires before this early
@@ -242,7 +240,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
                 else { _purse = null; Session.Purse = null; ShopVersion++; }
                 break;
             case "kiosk":
-                if (!Line.IsKiosk(line, out _, out _, out int goodsComing, out int chestComing)) break;
+                if (!Lines.IsKiosk(line, out _, out _, out int goodsComing, out int chestComing)) break;
                 // A kiosk line starts a fresh listing: goods, chests and the unwatched list are
                 // emptied, and the box, sale and stores lines that follow fill them again.
                 _goods.Clear();
@@ -263,19 +261,19 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
             case "given":
                 // Gift ids are matched to chest art through the chests already laid out, so the
                 // given line is expected after the box lines.
-                if (!Line.IsGiven(line, out (long, string)[] given)) break;
+                if (!Lines.IsGiven(line, out (long, string)[] given)) break;
                 Session.GivenChests = given
                     .Select(gift => (gift.Item1, Kiosk.ArtOf(Kiosk.Laid(_chests), gift.Item2)))
                     .ToArray();
                 ShopVersion++;
                 break;
             case "coming":
-                if (!Line.IsComing(line, out string[] coming)) break;
+                if (!Lines.IsComing(line, out string[] coming)) break;
                 Session.FreeChestsComing = coming.Select(id => Kiosk.ArtOf(Kiosk.Laid(_chests), id)).ToArray();
                 ShopVersion++;
                 break;
             case "spilled":
-                if (!Line.IsSpilled(line, out string spilledOpens, out long spilledKopecks, out int chestsLeft,
+                if (!Lines.IsSpilled(line, out string spilledOpens, out long spilledKopecks, out int chestsLeft,
                                     out string[] spilledIds))
                     break;
                 LastSpill = new Spilled(spilledOpens, spilledKopecks, spilledIds);
@@ -333,7 +331,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
                 _pilesHeard.Clear();
                 break;
             case "piled":
-                if (Line.IsPiled(line, out Seat pilee, out int talon, out int left, out int burned, out int first))
+                if (Lines.IsPiled(line, out Seat pilee, out int talon, out int left, out int burned, out int first))
                 {
                     // Piles are buffered while catching up and released in arrival order at
                     // caughtup; both branches return, so piled lines never bump Version.
@@ -341,19 +339,19 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
                     _arranged.Enqueue(new Arranged(pilee, talon, left, burned, first, true, false));
                     return;
                 }
-                if (!Line.IsPiledTurn(line, out Seat turnPilee, out int turnTalon, out int turnFirst)) break;
+                if (!Lines.IsPiledTurn(line, out Seat turnPilee, out int turnTalon, out int turnFirst)) break;
                 if (_catchingUp) { _pilesHeard.Add(new Arranged(turnPilee, turnTalon, 0, 0, turnFirst, false, false)); return; }
                 _arranged.Enqueue(new Arranged(turnPilee, turnTalon, 0, 0, turnFirst, false, false));
                 return;
             case "shoved":
-                if (!Line.IsShoved(line, out Seat shovee, out int shoveTalon, out int shoveLeft, out int shoveBurned,
+                if (!Lines.IsShoved(line, out Seat shovee, out int shoveTalon, out int shoveLeft, out int shoveBurned,
                                    out int shoveFirst))
                     break;
                 // Shoves are not buffered during catch-up: a replayed shove is dropped entirely.
                 if (!_catchingUp) _arranged.Enqueue(new Arranged(shovee, shoveTalon, shoveLeft, shoveBurned, shoveFirst, true, true));
                 return;
             case "mood":
-                if (!Line.IsMood(line, out Seat moodSeat, out string moodSaid, out int moodNo))
+                if (!Lines.IsMood(line, out Seat moodSeat, out string moodSaid, out int moodNo))
                     break;
                 if (_catchingUp) { _moodsHeard.Add(new Mood(moodSeat, moodSaid, moodNo, false)); break; }
                 _moods.Enqueue(new Mood(moodSeat, moodSaid, moodNo, false));
@@ -382,7 +380,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
                 _cord.Tell("cuts");
                 if (_sayings == null) _cord.Tell("sayings");
                 _number = Ritual.NewNumber();
-                _cord.Tell(Line.Commit(Ritual.Fingerprint(_number)));
+                _cord.Tell(Lines.Commit(Ritual.Fingerprint(_number)));
                 _mirror.Promised(_number);
                 _mirrored = null;
                 // The frame and away time at the shuffle are kept, so a late commit can be told
@@ -398,13 +396,13 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
             case "open":
                 // The number is revealed only when one was committed this session and the table is
                 // live.
-                if (_number != null && !_catchingUp) _cord.Tell(Line.Reveal(_number));
+                if (_number != null && !_catchingUp) _cord.Tell(Lines.Reveal(_number));
                 break;
             case "commit":
                 // A late-marked commit for my own seat, in the same frame as the shuffle and after
                 // being away at least Asleep, tells the mirror that my commitment came in late.
                 if (!_catchingUp && _shuffledIn == _frame && _awayAtShuffle >= Asleep
-                    && Line.IsCommitted(line, out Seat committer, out _, out bool lateIn) && lateIn
+                    && Lines.IsCommitted(line, out Seat committer, out _, out bool lateIn) && lateIn
                     && committer == _mirror.Me)
                 {
                     _mirror.Late();
@@ -412,21 +410,21 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
                 }
                 break;
             case "squared":
-                if (Line.IsSquared(line, out Seat _) && !_catchingUp) _squared = true;
+                if (Lines.IsSquared(line, out Seat _) && !_catchingUp) _squared = true;
                 break;
             // Chair-kept returns without bumping Version.
             case ChairKeptWord:
                 ChairKept = true;
                 return;
             case "box":
-                if (!Line.IsBox(line, out string boxId, out long boxKopeck, out long boxWat,
+                if (!Lines.IsBox(line, out string boxId, out long boxKopeck, out long boxWat,
                                 out long boxVotes, out string boxWord, out string boxOpens))
                     break;
                 _chests.Add(new Boxed(boxId, boxOpens, boxKopeck, boxWat, boxVotes, boxWord));
                 ShopVersion++;
                 break;
             case "gifted":
-                if (!Line.IsGifted(line, out long theirs, out string opened, out long spendKopecks, out string[] ids))
+                if (!Lines.IsGifted(line, out long theirs, out string opened, out long spendKopecks, out string[] ids))
                     break;
                 LastSpill = new Spilled(opened, spendKopecks, ids);
                 Session.GivenChests = Session.GivenChests.Where(gift => gift.Id != theirs).ToArray();
@@ -434,11 +432,11 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
                 ShopVersion++;
                 break;
             case "stayed":
-                if (!Line.IsStayed(line)) break;
+                if (!Lines.IsStayed(line)) break;
                 Stayed = true;
                 break;
             case "stores":
-                if (!Line.IsStores(line, out string[] stores)) break;
+                if (!Lines.IsStores(line, out string[] stores)) break;
                 Stores = stores;
                 ShopHeard = true;
                 // Owned faces are rebuilt as the faces marked mine in this listing plus any older
@@ -459,7 +457,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
                 ShopVersion++;
                 break;
             case "bought":
-                if (!Line.IsBought(line, out string boughtId, out string boughtMark, out long boughtAt, out string[] boughtLimbs)) break;
+                if (!Lines.IsBought(line, out string boughtId, out string boughtMark, out long boughtAt, out string[] boughtLimbs)) break;
                 // A purchase this client asked for either opens for viewing at once or is kept as
                 // just bought; a purchase from elsewhere is added to unwatched, once per id.
                 if (_buying)
@@ -477,7 +475,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
                 ShopVersion++;
                 break;
             case "got":
-                if (!Line.IsGot(line, out string gotId)) break;
+                if (!Lines.IsGot(line, out string gotId)) break;
                 LimitedSaid();
                 Thrones.Held(gotId, true);
                 Backs.Held(gotId, true);
@@ -516,7 +514,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
                 _moreTrouble = Plain(noMore);
                 break;
             case "sale":
-                if (!Line.IsSale(line, out string id, out string kind, out long priceKopeck, out int priceWat,
+                if (!Lines.IsSale(line, out string id, out string kind, out long priceKopeck, out int priceWat,
                                  out bool mine, out string opens))
                     break;
                 _goods.Add(new Sold(id, kind, opens, priceKopeck, priceWat, mine));
@@ -545,45 +543,45 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
                 ShopVersion++;
                 break;
             case "season":
-                if (!Line.IsSeason(line, out string seasonEnd, out long seasonHours, out string seasonOwned, out string seasonEver)) break;
+                if (!Lines.IsSeason(line, out string seasonEnd, out long seasonHours, out string seasonOwned, out string seasonEver)) break;
                 SeasonNow.Said(seasonEnd, seasonHours, seasonOwned, seasonEver);
                 ShopVersion++;
                 break;
             case "three":
-                if (!Line.IsThree(line, out long threeCost, out int threeCount, out string[] standing, out bool[] threeReal, out long[] threeWorth)) break;
+                if (!Lines.IsThree(line, out long threeCost, out int threeCount, out string[] standing, out bool[] threeReal, out long[] threeWorth)) break;
                 Three = new DayThree(standing, threeCost, threeReal, threeCount, DateTime.UtcNow, threeWorth);
                 BuyingThree = false;
                 ShopVersion++;
                 break;
             case "notice":
-                if (!Line.IsNotice(line, out long noticeAt, out string noticeText)) break;
+                if (!Lines.IsNotice(line, out long noticeAt, out string noticeText)) break;
                 _noticeSaid = true;
                 Newer.HearNotice(noticeAt, noticeText);
                 break;
             case "notice-":
-                if (Line.IsNoticeOff(line)) Newer.HearNoNotice();
+                if (Lines.IsNoticeOff(line)) Newer.HearNoNotice();
                 break;
             case "update":
-                if (!Line.IsUpdate(line, out bool updateNeeded, out string updateAt)) break;
+                if (!Lines.IsUpdate(line, out bool updateNeeded, out string updateAt)) break;
                 _newerSaid = true;
                 if (updateNeeded) Greeted();
                 Newer.Hear(updateNeeded, updateAt);
                 break;
             case "closing":
-                if (!Line.IsClosing(line, out int closingIn)) break;
+                if (!Lines.IsClosing(line, out int closingIn)) break;
                 _closingSaid = true;
                 Newer.HearClosing(true, closingIn);
                 break;
             case "closing-":
-                if (Line.IsClosingOff(line)) Newer.HearClosing(false, 0);
+                if (Lines.IsClosingOff(line)) Newer.HearClosing(false, 0);
                 break;
             case "device":
                 // Only an empty device request is answered with this device's details.
-                if (Line.IsDevice(line, out IReadOnlyDictionary<string, string> deviceAsked) && deviceAsked.Count == 0)
-                    _cord?.Tell(Line.Device(DeviceCard.About()));
+                if (Lines.IsDevice(line, out IReadOnlyDictionary<string, string> deviceAsked) && deviceAsked.Count == 0)
+                    _cord?.Tell(Lines.Device(DeviceCard.About()));
                 break;
             case "zone":
-                if (!Line.IsZone(line, out string zone)) break;
+                if (!Lines.IsZone(line, out string zone)) break;
                 // A zone from the server is adopted as is; without one, the saved clock or else
                 // the device's own is sent up.
                 if (zone != null)
@@ -593,13 +591,13 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
                 }
                 string savedClock = Session.Clock;
                 string myClock = !string.IsNullOrEmpty(savedClock) ? savedClock : MyClock.Device();
-                if (myClock != null) _cord?.Tell(Line.Zone(myClock));
+                if (myClock != null) _cord?.Tell(Lines.Zone(myClock));
                 break;
             case "sorting":
-                if (Line.IsSorting(line, out string sorting)) Session.SortingFromAccount(SortPrefs.Read(sorting));
+                if (Lines.IsSorting(line, out string sorting)) Session.SortingFromAccount(SortPrefs.Read(sorting));
                 break;
             case "languages":
-                if (!Line.IsLanguageList(line, out (string, int, string)[] languages)) break;
+                if (!Lines.IsLanguageList(line, out (string, int, string)[] languages)) break;
                 // A new list resets the pending requests. Only readable codes newer than the held
                 // pack are asked for, and at most MostLanguages at a time.
                 _languagesAwaited = 0;
@@ -608,7 +606,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
                 {
                     if (Words.IsCode(langCode) && langVersion > Words.Held(langCode) && _languagesAsked.Count < MostLanguages)
                     {
-                        _cord?.Tell(Line.Language(langCode, Words.Held(langCode)));
+                        _cord?.Tell(Lines.Language(langCode, Words.Held(langCode)));
                         _languagesAsked[langCode] = langVersion;
                         _languagesAwaited++;
                     }
@@ -617,27 +615,27 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
             case "language":
                 // A pack is used only if it was asked for and carries exactly the version asked
                 // for; any other answer just clears the request.
-                if (!Line.IsLanguage(line, out string packCode, out int packVersion, out string packed) || packed == null
+                if (!Lines.IsLanguage(line, out string packCode, out int packVersion, out string packed) || packed == null
                     || !_languagesAsked.Remove(packCode, out int packAsked))
                     break;
                 if (_languagesAwaited > 0) _languagesAwaited--;
                 if (packVersion != packAsked) break;
-                string unpacked = Line.Unpacked(packed);
+                string unpacked = Lines.Unpacked(packed);
                 if (unpacked == null || !Words.Take(unpacked, packCode, packAsked)) break;
                 GD.Print($"the {packCode} pack came from the server: version {packVersion}");
                 break;
             case "newcomer":
-                if (Line.IsNewcomer(line)) _newcomerSaid = true;
+                if (Lines.IsNewcomer(line)) _newcomerSaid = true;
                 break;
             case "named":
-                if (!Line.IsNamed(line, out string newName, out int? namesLeft)) break;
-                Session.Name = Line.Spaced(newName);
+                if (!Lines.IsNamed(line, out string newName, out int? namesLeft)) break;
+                Session.Name = Lines.Spaced(newName);
                 Session.NamesLeft = namesLeft;
                 // A rename is only marked done once rooms have been listed.
                 if (Rooms.Count > 0) Renaming = false;
                 break;
             case "sent":
-                if (!Line.IsSent(line, out string codeTo, out int codeDigits, out int codeMinutes)) break;
+                if (!Lines.IsSent(line, out string codeTo, out int codeDigits, out int codeMinutes)) break;
                 _knocking = false;
                 CodeWentTo = codeTo;
                 CodeDigits = codeDigits;
@@ -646,7 +644,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
                 Status = Words.T("a code went to {0}", codeTo);
                 break;
             case "signed":
-                if (!Line.IsSigned(line, out string signedAs, out long signedPurse, out long brought)) break;
+                if (!Lines.IsSigned(line, out string signedAs, out long signedPurse, out long brought)) break;
                 _outHere = false;
                 // The newcomer flag heard before signing in is passed on once and then reset.
                 Newcomer = _newcomerSaid;
@@ -665,7 +663,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
                 Status = brought > 0 ? Words.T("signed in, bringing {0}", brought) : "signed in";
                 break;
             case "out":
-                if (!Line.IsOut(line)) break;
+                if (!Lines.IsOut(line)) break;
                 Session.PersonIs(string.Empty, false);
                 SignedInAs = null;
                 Session.SignedInAs = string.Empty;
@@ -685,7 +683,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
                 Status = "signed out";
                 break;
             case "erasing":
-                if (!Line.IsErasing(line, out string eraseTo, out int eraseDigits, out int eraseMinutes)) break;
+                if (!Lines.IsErasing(line, out string eraseTo, out int eraseDigits, out int eraseMinutes)) break;
                 AskingToGo = false;
                 EraseAnswered = true;
                 EraseWentTo = eraseTo;
@@ -699,11 +697,11 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
                 {
                     _onMyWord = false;
                     ProvingToGo = true;
-                    _cord?.Tell(Line.EraseWith((string)null));
+                    _cord?.Tell(Lines.EraseWith((string)null));
                 }
                 break;
             case "parting":
-                if (!Line.IsParting(line, out DateOnly partingOn)) break;
+                if (!Lines.IsParting(line, out DateOnly partingOn)) break;
                 PartingOn = partingOn;
                 ProvingToGo = false;
                 EraseAnswered = false;
@@ -712,7 +710,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
                 Session.ForgetThePerson(false);
                 break;
             case "forgotten":
-                if (!Line.IsForgotten(line)) break;
+                if (!Lines.IsForgotten(line)) break;
                 Forgotten = true;
                 ProvingToGo = false;
                 EraseAnswered = false;
@@ -724,18 +722,18 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
                 Status = string.Empty;
                 break;
             case "reported":
-                if (!Line.IsReportedName(line, out Seat _)) break;
+                if (!Lines.IsReportedName(line, out Seat _)) break;
                 _reporting = false;
                 ReportSaid = "reported: the house will look at it";
                 break;
             case "sitout":
-                if (!Line.IsSatOut(line, out Seat outSeat)) break;
+                if (!Lines.IsSatOut(line, out Seat outSeat)) break;
                 // The seat is used as an index, so Seat values must fit in the 4-chair arrays.
                 _satOut[(int)outSeat] = true;
                 if (!_catchingUp && outSeat != _mirror.Me) Status = Words.T("{0} is sitting out, the table is playing for them", _mirror.Names[(int)outSeat]);
                 break;
             case "sitin":
-                if (!Line.IsSatIn(line, out Seat inSeat)) break;
+                if (!Lines.IsSatIn(line, out Seat inSeat)) break;
                 _satOut[(int)inSeat] = false;
                 break;
             case "gone":
@@ -768,7 +766,7 @@ public sealed partial class WiredTable : ICallingOff, IHandingOver, ITableSource
                 _pilesHeard.Clear();
                 break;
             case "glanced":
-                if (!Line.IsGlanced(line, out Seat glancer, out bool glancing)) break;
+                if (!Lines.IsGlanced(line, out Seat glancer, out bool glancing)) break;
                 if (!_catchingUp && glancer != _mirror.Me) _glancing[(int)glancer] = glancing;
                 // Glances return without bumping Version.
                 return;
