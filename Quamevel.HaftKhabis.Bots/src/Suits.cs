@@ -27,11 +27,10 @@ public static class Suits
 
         // OrderBy is stable, so once all three keys tie, enum order decides; without a view or
         // victim the middle key is false for every suit.
-        Suit choice = Enum.GetValues<Suit>()
+        return Enum.GetValues<Suit>()
             .OrderByDescending(suit => counts[(int)suit])
             .ThenByDescending(suit => view is not null && victim is int seat && view.SeenLacking(seat, suit))
             .ThenByDescending(suit => suit == inForce)
             .First();
-        return choice;
     }
 }

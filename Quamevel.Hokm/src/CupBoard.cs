@@ -17,20 +17,18 @@ public partial class CupBoard : Control
     private static void DrawTheBoard(CanvasItem on, Texture2D board, Vector2 s)
     {
         int sheetWide = board.GetWidth();
-        int sheetHigh = board.GetHeight();
-        int oneAcross = sheetWide;
         float scale = s.X / Wide;
         // Turns the board's own 1000-wide units into pixels of the sheet actually loaded. A
         // 2000-pixel-wide sheet gives 2, so every slice rectangle below can stay in board units.
-        float back = oneAcross / Wide;
+        float back = sheetWide / Wide;
         void Lay(Rect2 where, float x, float y, float wide, float high) =>
             on.DrawTextureRectRegion(board, where,
                 new Rect2(x * back, y * back, wide * back, high * back));
-        float sliceFoot = (float)188 * scale;
+        float sliceFoot = 188f * scale;
         float repeats = s.Y - SliceTop * scale - sliceFoot;
         Lay(new Rect2(0, 0, s.X, SliceTop * scale), 0, 0, Wide, SliceTop);
         // The foot is cut from y 415 with height 188, which ends at 603, the full picture height.
-        Lay(new Rect2(0, s.Y - sliceFoot, s.X, sliceFoot), 0, SliceFoot, Wide, (float)188);
+        Lay(new Rect2(0, s.Y - sliceFoot, s.X, sliceFoot), 0, SliceFoot, Wide, 188f);
         // The middle is cut 880 wide from x 60, leaving the 60-wide strips at 0 and 940 for the
         // sides (60 + 880 + 60 = 1000).
         Lay(new Rect2(Side * scale, SliceTop * scale, s.X - Side * scale * 2, repeats),

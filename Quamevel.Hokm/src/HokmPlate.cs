@@ -536,19 +536,17 @@ public partial class HokmPlate : Control
 
     private static Texture2D OwnWell(Texture2D line, Rect2[] wells, int place, bool? red)
     {
-        var texture = line;
-        int at = place;
         bool ours = red == null;
         // Unlike Well, this cache is keyed by texture, well and colour together, so cuts for
         // different plates can live side by side. Nothing here ever removes an entry.
-        var key = (texture, at, ours ? 0 : red.Value ? 1 : 2);
+        var key = (line, place, ours ? 0 : red.Value ? 1 : 2);
         if (OwnWells.TryGetValue(key, out var cut))
             return cut;
         return OwnWells[key] = Compute();
 
         Texture2D Compute()
         {
-            var image = texture.GetImage();
+            var image = line.GetImage();
             if (image == null || image.IsEmpty())
                 return null;
             if (image.IsCompressed() && image.Decompress() != Error.Ok)
@@ -556,12 +554,12 @@ public partial class HokmPlate : Control
             image.ClearMipmaps();
             image.Convert(Image.Format.Rgba8);
             var size = new Vector2(image.GetWidth(), image.GetHeight());
-            var res = wells[at];
+            var res = wells[place];
             var regionBox = new Rect2I((Vector2I)(res.Position * size).Round(), (Vector2I)(res.Size * size).Round());
             var region = image.GetRegion(regionBox);
             // Place 0 is weighed on blue and place 1 on red, whatever side colour is asked for.
             // Well weighs its rows the same way.
-            bool placeInRow0 = at == 0;
+            bool placeInRow0 = place == 0;
             // Hold fraction per pixel in [0, 1] so the graded edge still paints a continuous strip.
             int w0 = region.GetWidth(), h0 = region.GetHeight();
             var hold = new float[w0 * h0];

@@ -233,7 +233,7 @@ public static partial class Keeper
         // A driven machine takes the road's next seed only when --road is said.
         var streets = auto is null || Launch.Said.Contains("--road");
         // With no road seed, the engine's microsecond clock seeds the table.
-        return new SoloTable((streets ? Road.NextSeed : null) ?? (ulong)Godot.Time.GetTicksUsec(), false) { Auto = auto };
+        return new SoloTable((streets ? Road.NextSeed : null) ?? Godot.Time.GetTicksUsec(), false) { Auto = auto };
     }
 
     /// <summary>

@@ -224,7 +224,7 @@ public partial class SashView : Control
             if (picture != null) Tiles.DrawInOval(on, picture, centre, new(face, face), 1f);
             else Tiles.DrawInitial(on, centre, new(face, face), name, false);
             Tiles.DrawFaceRim(on, centre, face, face * 1.1f, Tiles.Gold);
-            on.DrawArc(centre, face * 1.1f, 0, (float)Mathf.Tau, 48, Tiles.Ink with { A = 0.6f }, 1.5f, true);
+            on.DrawArc(centre, face * 1.1f, 0, Mathf.Tau, 48, Tiles.Ink with { A = 0.6f }, 1.5f, true);
 
             var nameSize = Mathf.RoundToInt(paper * 0.032f);
             PatoqView.Write(on, Look.Bold, name, nameSize, Tiles.Ink, pad, across,
@@ -257,7 +257,7 @@ public partial class SashView : Control
             else
             {
                 on.DrawCircle(medal, big, Tiles.InkSoft with { A = 0.12f }, antialiased: true);
-                on.DrawArc(medal, big, 0, (float)Mathf.Tau, 48, Tiles.InkSoft with { A = 0.4f }, 2f, true);
+                on.DrawArc(medal, big, 0, Mathf.Tau, 48, Tiles.InkSoft with { A = 0.4f }, 2f, true);
                 // A sash that answered but holds nothing worn gets the no-badge line; no sash at
                 // all means the house is still being asked, or did not answer.
                 var empty = sash is not null
@@ -522,7 +522,7 @@ public partial class SashView : Control
         // Fewer than four thresholds gives a 0-to-1 span, so the bar is drawn from the value
         // against one.
         if (steps.Length < 4) return (0, 1);
-        var at = Math.Clamp((int)badge.Step, 0, 4);
+        var at = Math.Clamp(badge.Step, 0, 4);
         // The steps array holds four thresholds; step 0 measures from zero to the first, step 4
         // pins both ends to the last so the bar reads full. With steps {10, 100, 500, 2000} and
         // step 2, the span is 100 to 500.

@@ -97,7 +97,7 @@ public partial class ShopView
             Size = panel.Size,
             MouseFilter = Control.MouseFilterEnum.Ignore,
             // a lock, not a paragraph of method: the one word above it already says what it is
-            Paint = (on, s) => DoorView.DrawLock(on, new((float)s.X / 2, (bottom - panel.Position.Y + s.Y) / 2), bodkin),
+            Paint = (on, s) => DoorView.DrawLock(on, new(s.X / 2, (bottom - panel.Position.Y + s.Y) / 2), bodkin),
         });
     }
 

@@ -44,9 +44,9 @@ public sealed class SnakesStroke : Stroke
         var sockets = (from card in beaten orderby card.GetCenter().X select card).ToList();
         var nips = sockets.Count switch
         {
-            0 => new[] { ((float)1, (Rect2?)null) },
+            0 => new[] { (1f, (Rect2?)null) },
             1 => new[] { (sockets[0].GetCenter().X < centre - 1f ? -1f : 1f, (Rect2?)sockets[0]) },
-            _ => new[] { ((float)-1, (Rect2?)sockets[0]), (1f, (Rect2?)sockets[sockets.Count - 1]) },
+            _ => new[] { (-1f, (Rect2?)sockets[0]), (1f, (Rect2?)sockets[sockets.Count - 1]) },
         };
         foreach (var (side, socket) in nips)
         {
