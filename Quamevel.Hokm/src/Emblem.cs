@@ -94,8 +94,8 @@ namespace Quamevel.Hokm
                 // Symbol fill and drop come from the per-frame tables, with 0.58 and no drop when
                 // the frame art is missing.
                 var fill = frameArt != null && field != null
-                    ? frame is >= 1 and <= 14 ? Room[frame - 1] : 0.5f : 0.58f;
-                var drop = frameArt != null && field != null ? frame is >= 1 and <= 14 ? Drop[frame - 1] : 0f : 0f;
+                    ? frame is >= 1 and <= MostFrames ? Room[frame - 1] : 0.5f : 0.58f;
+                var drop = frameArt != null && field != null ? frame is >= 1 and <= MostFrames ? Drop[frame - 1] : 0f : 0f;
                 var size = new Vector2(r, r) * fill * 2;
                 on.DrawTextureRect(glyph, Fitted(glyph, new Rect2(
                     centre + new Vector2(0, r * drop) - new Vector2(r, r) * fill, size)), false);

@@ -50,10 +50,10 @@ public static class Fanus {
     private static readonly float Held = HeldLight();
 
     /// <summary>The lantern's grid.</summary>
-    private static readonly Sheet Card = new(8, 12);
+    private static readonly Sheet Card = new(Across, Down);
 
     /// <summary>The flame's grid.</summary>
-    private static readonly Sheet Tongue = new(4, 16);
+    private static readonly Sheet Tongue = new(FlameAcross, FlameDown);
 
     private static float HeldLight()
     {

@@ -35,7 +35,7 @@ public partial class SplashScreen : Control
 	private float _elapsed;
 	private ulong _wokeAt;
 	private readonly TextureRect[] _letters = new TextureRect[9];
-	private readonly bool[] _sounded = new bool[5];
+	private readonly bool[] _sounded = new bool[Ticks];
 
 	// The one draw, read and warmed on a thread, and kept alive until the
 	// door has woken.
