@@ -9,7 +9,7 @@ using Quamevel.Hokm.Transport;
 
 namespace Quamevel.Hokm;
 
-// #204: a player's badge sash.
+// A player's badge sash.
 public partial class SashView : Control
 {
     [Signal] public delegate void ClosedEventHandler();
@@ -36,7 +36,7 @@ public partial class SashView : Control
     private WiredTable _wire;
     private double _sinceAsked;
 
-    // #141's UI evidence: the player's view laid out with a canned tally, so the
+    // UI evidence: the player's view laid out with a canned tally, so the
     // sash can be pixel-shot where nobody is playing. Set where _Ready looks at
     // the arguments.
     public bool Sampled { get; private set; }
