@@ -4,7 +4,7 @@ using Quamevel.Hokm.Net;
 
 namespace Quamevel.Hokm;
 
-/// <summary>Telling time where the reader lives (issue 23). The game keeps moments in UTC; this is the
+/// <summary>Telling time where the reader lives. The game keeps moments in UTC; this is the
 /// one place they become a date and a time someone's kitchen clock would recognise.
 ///
 /// On Windows the device reports its zone by a Windows id, which Godot's tzdata does not know by that
@@ -92,7 +92,7 @@ public static class MyClock
 
     /// <summary>The day as a player reads it: the span's date is already chosen for the reader, and
     /// what they want then is the day rather than a clock. The season goes with the calendar in
-    /// force (issue 23): under Persian there is no "January", and saying one is the English leaking.
+    /// force: under Persian there is no "January", and saying one is the English leaking.
     /// `whole` adds the year for a record kept off the box (a hand's number in the archive), since a
     /// row handed back days later could be last year's.</summary>
     public static string Day(DateOnly day, bool whole = false)
@@ -136,7 +136,7 @@ public static class MyClock
         => TimeZoneInfo.TryFindSystemTimeZoneById(zone, out TimeZoneInfo found)
             ? Said(There(DateTime.UtcNow, found)) : string.Empty;
 
-    /// <summary>The zones a player may settle on, each by one city (issue 33), leaving out those the
+    /// <summary>The zones a player may settle on, each by one city, leaving out those the
     /// host has no data for. The device's own and the one in force are put first when they are not
     /// already there, because a reader should find "here" without typing it, and "in use" without
     /// scrolling past forty cities to meet it.</summary>
@@ -230,7 +230,7 @@ public static class MyClock
         return folded.ToString().TrimEnd();
     }
 
-    /// <summary>The cities the picker offers, each under its zone id (issue 33).</summary>
+    /// <summary>The cities the picker offers, each under its zone id.</summary>
     public static readonly (string Id, string Name)[] Places =
     [
         ("Pacific/Honolulu", "Honolulu"), ("America/Anchorage", "Anchorage"), ("America/Los_Angeles", "Los Angeles"),
