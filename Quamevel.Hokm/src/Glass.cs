@@ -2,13 +2,12 @@ using Godot;
 
 namespace Quamevel.Hokm;
 
-/// A thing someone threw, wherever they are (#468). Alone in the middle, it
+/// A thing someone threw, wherever they are. Alone in the middle, it
 /// comes in, holds a moment, and dies away. At a seat it lands pressed to
-/// the glass and slides down — under the JS layer the images fell out and
-/// lay somewhere, which no hand of real glass ever did; tea comes in steaming
+/// the glass and slides down; tea comes in steaming
 /// and brings the steam down with it; a mark that hits stays stuck (a splat
 /// has no "wrong side up").
-/// #108 — each view's own words, read aloud on landing and carried by a
+/// Each view's own words, read aloud on landing and carried by a
 /// thing wherever it goes, so the bot's mark and a throw in progress are
 /// one contract.
 public partial class Glass : Control
@@ -19,10 +18,10 @@ public partial class Glass : Control
     /// The line the hand's glass begins at — where a thing lands hangs above it.
     public float HandTop { get; init; }
     /// Who is playing right now: their glass dims so what they play under
-    /// it still shows (#133).
+    /// it still shows.
     public System.Func<bool>? MyTurn { get; init; }
     /// The glass striking (or the offering settling) — the table carries the
-    /// thump; the shatter is the sample's. (#241)
+    /// thump; the shatter is the sample's.
     public System.Action? Thump { get; init; }
     private readonly RandomNumberGenerator _dice = new();
     private Flight _flight;
@@ -31,7 +30,7 @@ public partial class Glass : Control
     private Vector2 _at, _rest;
     private float _wiped = -1;
     private bool _landed;
-    // 07-card-flights.html: the images arrive, hold for Hold, then die
+    // The images arrive, hold for Hold, then die
     // away. A glass that is still read is what lets it be read.
     private const float Hold = 1.5f;
     private const float Fading = 0.4f;
@@ -40,7 +39,7 @@ public partial class Glass : Control
     private (float X, float From, float Len, float Spin, float Size)[] _rain = System.Array.Empty<(float, float, float, float, float)>();
 
     /// When the view has been struck flat — the moment to hang the thump and
-    /// the glass shatter on (#241): it has stopped arriving.
+    /// the glass shatter on: it has stopped arriving.
     private float Landed => _flight switch
     {
         Flight.Offering => 0.6f,
@@ -84,13 +83,13 @@ public partial class Glass : Control
         _rest = new(Size.X * _dice.RandfRange(.38f, .62f), HandTop - _big * .55f);
         _rain = new (float, float, float, float, float)[28];
         for (int i = 0; i < _rain.Length; i++)
-            _rain[i] = (_dice.RandfRange(.03f, .97f) * Size.X,    // GD Rain's x (#472)
+            _rain[i] = (_dice.RandfRange(.03f, .97f) * Size.X,    // the drop's x
                 _dice.RandfRange(0f, .9f),
                 _dice.RandfRange(.9f, 1.3f),
                 _dice.RandfRange(-4f, 4f),
                 _big * _dice.RandfRange(.8f, 1.4f));
         if (_flight is Flight.Striker or Flight.Offering)
-            Sound.Later("glass", Landed);           // thump then shatter (#241) — guarded at play
+            Sound.Later("glass", Landed);           // thump then shatter — guarded at play
         // Each flight's own sample, heard when it lands (at once for a shower).
         Sound.Later(Throwables.SoundOf(Thing), _flight == Flight.Shower ? .2f : Landed);
     }
@@ -98,14 +97,14 @@ public partial class Glass : Control
     public override void _Process(double delta)
     {
         _t += (float)delta;
-        // A view the player has answered is gone (07): the text
+        // A view the player has answered is gone: the text
         // wipes away. This is what lets the 1.5s Hold be a plateau rather
         // than a wait.
         if (_t >= Total || (_wiped >= 0 && _t - _wiped >= Wiping)) { QueueFree(); return; }
         if (!_landed && _t >= _come && _flight == Flight.Striker)
         {
             _landed = true;
-            // The table's thump, on the landing frame. (#241)
+            // The table's thump, on the landing frame.
             Thump?.Invoke();
         }
         QueueRedraw();
@@ -116,7 +115,7 @@ public partial class Glass : Control
         // Before Landed a tap passes through to the table; once _wiped is set, later taps are
         // ignored so the wipe clock is never restarted.
         if (_wiped >= 0 || _t < Landed || _flight is Flight.Striker or Flight.Shower)
-            return;                                 // the striker and the shower are not tangible (#85)
+            return;                                 // the striker and the shower are not tangible
         Vector2? pointer = input switch
         {
             InputEventMouseButton m when m.Pressed && m.ButtonIndex == MouseButton.Left => m.Position,
@@ -125,7 +124,7 @@ public partial class Glass : Control
         };
         if (pointer is not { } at)
             return;
-        // The iPad rim held the wipe past Ranges.TapSlop (#440).
+        // The iPad rim held the wipe past Ranges.TapSlop.
         var grip = _flight == Flight.Burst ? _at : _rest;
         // A Burst is gripped where it struck (_at) with a 0.75 * _big radius; the others rest at
         // _rest with 0.6 * _big, so a tap elsewhere reaches the table.
@@ -149,7 +148,7 @@ public partial class Glass : Control
         DrawSetTransform(Vector2.Zero, 0, Vector2.One);
     }
 
-    /// How much of a landed glass remains, over the whole of its stay (#133):
+    /// How much of a landed glass remains, over the whole of its stay:
     /// dimmed on the player's turn, fading at the end of its stay, and gone
     /// quickly once wiped.
     private float Staying()
@@ -167,10 +166,10 @@ public partial class Glass : Control
     private void Coming(string view, float turn)
     {
         // _come is never zero, so the division is safe; s runs 0 to 1 over the first 0.42s.
-        float s = Mathf.Clamp(_t / _come, 0f, 1f);  // 07: the text comes TO you (#46)
+        float s = Mathf.Clamp(_t / _come, 0f, 1f);  // the text comes TO you
         // Size is divided by scale, so the thing starts at an eighth of _big and reaches _big as s
         // reaches 1.
-        float scale = Mathf.Lerp(8f, 1f, s);     // starts small, lands full size (07)
+        float scale = Mathf.Lerp(8f, 1f, s);     // starts small, lands full size
 
         DrawSetTransform(Middle.Lerp(_at, s), turn, Vector2.One);
         Throwables.Draw(this, Thing, view, Vector2.Zero, _big / scale, new Color(1, 1, 1, Mathf.Clamp(_t / .08f, 0f, 1f)));
@@ -182,7 +181,7 @@ public partial class Glass : Control
     {
         if (_t < _come) { Coming("mark", _spin * .8f * _t / _come); return; }
         float rt = _t - _come;
-        Vector2 scale = rt < .08f ? new(1.12f, .9f) : Vector2.One;   // the strike (#107)
+        Vector2 scale = rt < .08f ? new(1.12f, .9f) : Vector2.One;   // the strike
         // After the strike it drifts sideways and falls faster and faster,
         // turning as it goes.
         Vector2 slide = new(_spin * rt * _big * .3f, 1300f * rt * rt);
@@ -190,14 +189,14 @@ public partial class Glass : Control
         Throwables.Draw(this, Thing, "mark", Vector2.Zero, _big);
     }
 
-    /// The splat (07): comes in wobbling, pops onto the glass, and stays
+    /// The splat: comes in wobbling, pops onto the glass, and stays
     /// stuck until it fades or is wiped.
     private void Burst()
     {
         if (_t < _come) { Coming("face", .25f * Mathf.Sin(_t * 18f)); return; }
-        // C15/#417: the mark settles before it goes — a pop past 1.06,
+        // The mark settles before it goes — a pop past 1.06,
         // back to rest, THEN the felt's remaining 1.9s. A wet thing lands
-        // bigger than it flew (1.3x, #538).
+        // bigger than it flew (1.3x).
         float rt = _t - _come;
         // Scale rises from 0.6 to 1.06 over 0.07s, returns to 1 by 0.16s, then holds.
         float settle = rt < .07f ? Mathf.Lerp(.6f, 1.06f, rt / .07f)
@@ -215,9 +214,8 @@ public partial class Glass : Control
         Throwables.Draw(this, Thing, "mark", Vector2.Zero, _big * 1.3f, new Color(1, 1, 1, Staying()));
     }
 
-    /// The offering lands bowl-first on the glass (#149): it eases in from
+    /// The offering lands bowl-first on the glass: it eases in from
     /// the middle, wobbles to rest, holds, and — tea or coffee — steams.
-    /// JS Z.offer (#107).
     private void Offering()
     {
         float s = Mathf.Clamp(_t / Landed, 0f, 1f);
@@ -240,7 +238,7 @@ public partial class Glass : Control
     }
 
     /// A thing that falls: it arcs up over the middle and drops onto its
-    /// rest, swaying as it goes. JS Z.fall (#107).
+    /// rest, swaying as it goes.
     private void Fall()
     {
         float s = Mathf.Clamp(_t / Landed, 0f, 1f);
@@ -257,7 +255,7 @@ public partial class Glass : Control
         Throwables.Draw(this, Thing, "face", Vector2.Zero, _big * Mathf.Lerp(.3f, 1f, Mathf.Min(s * 2f, 1f)), new Color(1, 1, 1, s >= 1 ? Staying() : Mathf.Clamp(_t / .15f, 0f, 1f)));
     }
 
-    /// GD Rain/Shower (#472): each drop arcs up out of the screen from the
+    /// The shower: each drop arcs up out of the screen from the
     /// middle and comes down past the bottom edge at its own x.
     private void Rain()
     {
@@ -282,14 +280,14 @@ public partial class Glass : Control
     private static Vector2 Arc(Vector2 from, Vector2 over, Vector2 to, float s)
         => (1 - s) * (1 - s) * from + 2 * (1 - s) * s * over + s * s * to;
 
-    /// 07.md: three wisps, a dark line under a light one for contrast.
+    /// Three wisps, a dark line under a light one for contrast.
     private void Steam(Vector2 from, float alpha)
     {
         float rt = _big * .6f;
         for (int i = 0; i < 3; i++)
         {
             // Each wisp is a third of a cycle behind the last, and one cycle takes about 1.8s.
-            float s = (_t * .55f + i / 3f) % 1f;       // wisps in LOOP2 (#36)
+            float s = (_t * .55f + i / 3f) % 1f;
             Vector2 at = from + new Vector2((i - 1) * rt * .14f, -s * rt * Fading);
             // A 7-point wavering line rising from the cup.
             var pts = new Vector2[7];
