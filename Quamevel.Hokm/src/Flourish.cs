@@ -5,7 +5,7 @@ using Godot;
 
 namespace Quamevel.Hokm;
 
-/// <summary>One played card’s flourish (#210, #327).
+/// <summary>One played card’s flourish.
 /// One family acts at one <see cref="Moment"/>: mystical was burst (and a launch and a fall);
 /// rounded was a start and a close; angular is struck twice (start and close),
 /// naval flies to its hand facing the way the card came. The card rides marked above the
@@ -89,7 +89,7 @@ public partial class Flourish : Control
     /// <summary>Its mate stood where it did, facing the way it did — the mated
     /// daggers that part and come together again.</summary>
     public bool Paired { get; init; }
-    /// <summary>It plays and then waits (#210): runs on to its end and holds it,
+    /// <summary>It plays and then waits: runs on to its end and holds it,
     /// until the card needs the room (a lifted card leaving the fan); its mate
     /// stays (a daggers’ far blow).</summary>
     public bool Lingers { get; init; }
@@ -100,7 +100,7 @@ public partial class Flourish : Control
     /// <summary>Holds or releases the card’s face.</summary>
     public System.Action<bool> Veil { get; init; }
 
-    /// <summary>The card’s face stands blank while the flourish plays (#210) —
+    /// <summary>The card’s face stands blank while the flourish plays —
     /// what hides it is the caller’s table mark, counted here.</summary>
     public void Hold()
     {
@@ -165,14 +165,14 @@ public partial class Flourish : Control
         Mathf.RoundToInt(few * (Calm ? 0.5f : 1f) * (Grand > 0 ? 1.4f : 1)));
 
     /// <summary>The amount a thing fades at once, measured above; one that lingers
-    /// stands through the run like a held seal (#210).</summary>
+    /// stands through the run like a held seal.</summary>
     public float Fades(float from) => Lingers ? 1 : 1 - Brush.Span(T, from);
 
     // Colour: the game’s suit palette, in game light — the preview’s pastel
     // does not carry to the real table. The face fills the slot so a pen
     // laid over it lands where a pen laid over the art does.
     public Rect2 Face => new(Vector2.Zero, Card.Size);
-    /// <summary>The game’s composed faces where the family has them (#210).</summary>
+    /// <summary>The game’s composed faces where the family has them.</summary>
     public Texture2D[] Art { get; private set; }
 
 
@@ -183,7 +183,7 @@ public partial class Flourish : Control
         Card.Position.Y + Mathf.Max(-Unit * 0.06f, size * 0.5f - Unit * 0.4f));
     /// <summary>Where a stroke ended when its slot stood somewhere else: the whole
     /// frame as it was, the same way round — the sweeps between the cloth and the
-    /// seats are read at their near ends (#210).</summary>
+    /// seats are read at their near ends.</summary>
     public Vector2 FromPoint(Vector2 point) =>
         From.GetCenter() + (point - From.GetCenter()).Rotated(_fromLean - _turn);
     public string Family { get; init; } = "fire";
@@ -191,7 +191,7 @@ public partial class Flourish : Control
     public ulong Seed { get; init; } = 1;
     /// <summary>Every card the flourish stands on, passed to the file alongside
     /// the target: a flourish that names a second one draws it beneath like this,
-    /// the note inside the note (#210).</summary>
+    /// the note inside the note.</summary>
     public Rect2[] Beaten { get; private set; } = [];
     private Rect2[] _beaten = [];
 
@@ -242,15 +242,15 @@ public partial class Flourish : Control
     }
 
     /// <summary>The ride this moved the two passes over: the card’s slot and turn,
-    /// the cloth card it starts at, and the ones it stands on, changed together
-    /// (#210). It runs on the run’s clock so it ends where the answer begins, and
+    /// the cloth card it starts at, and the ones it stands on, changed together.
+    /// It runs on the run’s clock so it ends where the answer begins, and
     /// kills whatever the last one began.</summary>
     public void Follow(Rect2 lies, float lean, Rect2 from, float fromLean,
                        IReadOnlyList<Rect2> beaten, double over)
     {
         // An established flourish takes the interval between what it was told and now
         // and spreads it over the run it has left, and asked for the same thing again
-        // changes nothing and leaves it running (#327).
+        // changes nothing and leaves it running.
         if (!IsInsideTree() || _letting) return;
         var shift = lies.GetCenter() - Card.GetCenter();
         var shiftWas = _shift; var turnWas = _turn;
@@ -414,7 +414,7 @@ public partial class Flourish : Control
         var elapsed = _t - Wait;
         // During Wait all four passes stay hidden and nothing is redrawn.
         if (elapsed < 0) { Seen(false); return; }
-        // A rank animation (#210) keeps the card going on its last state: it plays
+        // A rank animation keeps the card going on its last state: it plays
         // and then waits, until the card leaves.
         if (elapsed >= _length && Lingers && !Loops)
         {
@@ -468,7 +468,7 @@ public partial class Flourish : Control
     /// <summary>Fades the marked card and the effect under it, then removes them,
     /// after <paramref name="after"/> more seconds. Pay off a held run’s shown
     /// sweep the way the card's playing does: the damage lands, then the card
-    /// leaves, and only then is the play finished from #133.</summary>
+    /// leaves, and only then is the play finished.</summary>
     public void Let(double after = 0, double over = 0.18)
     {
         // A second Let does nothing, so the fade and free are queued once.
