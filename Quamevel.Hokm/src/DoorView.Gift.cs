@@ -98,7 +98,7 @@ public partial class DoorView : Control {
       slider.AddThemeStyleboxOverride("grabber_area_highlight", Bar(Tiles.Cobalt, thick));
       slider.AddThemeIconOverride("grabber", bead);
       slider.AddThemeIconOverride("grabber_highlight", bead);
-      slider.ValueChanged += _ => set((float)_);
+      slider.ValueChanged += value => set((float)value);
       AddChild(slider);
     }
     // The heading, the slider height and the rule's gap move the cursor past both sound columns.
