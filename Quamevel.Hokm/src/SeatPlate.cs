@@ -821,24 +821,24 @@ public partial class SeatPlate : Control
 
     private void DrawOnTiles()
     {
-        var fram = Tiles.Piece(Round ? "round-frame" : "portrait-frame");
+        var frame = Tiles.Piece(Round ? "round-frame" : "portrait-frame");
         var plaque = Tiles.Piece(Round ? "my-plaque" : "name-plaque");
         // If the theme lacks either piece, the plate is drawn in the cloth style instead.
-        if (fram is null || plaque is null)
+        if (frame is null || plaque is null)
         {
             DrawOnCloth();
             return;
         }
         // The frame keeps its ratio, and the name plaque hangs from its foot.
-        var fraimRatio = (float)fram.GetWidth() / fram.GetHeight();
+        var frameRatio = (float)frame.GetWidth() / frame.GetHeight();
         var plaqueRatio = (float)plaque.GetWidth() / plaque.GetHeight();
         // Frame width that fits both the frame and the plaque hanging below it. The total height
         // is the frame's height plus 60% of the plaque's height, the plaque being band = 0.82
         // (0.85 round) of the width. For example, with frame ratio 1 and plaque ratio 4, the
         // height-per-width is 1 + 0.82·0.6/4 ≈ 1.123, so a 112-high box allows a frame about 100
         // wide.
-        var cardWidth = Mathf.Min(Size.X, Size.Y / (1 / fraimRatio + (Round ? 0.85f : 0.82f) * 0.6f / plaqueRatio));
-        var cardHeight = cardWidth / fraimRatio;
+        var cardWidth = Mathf.Min(Size.X, Size.Y / (1 / frameRatio + (Round ? 0.85f : 0.82f) * 0.6f / plaqueRatio));
+        var cardHeight = cardWidth / frameRatio;
         var band = cardWidth * (Round ? 0.85f : 0.82f);
         var high = band / plaqueRatio;
         var topLeft = new Vector2((Size.X - cardWidth) / 2, 0);
@@ -860,7 +860,7 @@ public partial class SeatPlate : Control
             return;
         }
         DrawTheGlow(cardRect, Round ? cardWidth / 2 : cardWidth * 0.06f);
-        DrawTextureRect(fram, cardRect, false, Lifted(IsEmpty ? 0.6f : 1f) * Night.Painted);
+        DrawTextureRect(frame, cardRect, false, Lifted(IsEmpty ? 0.6f : 1f) * Night.Painted);
         var centre = topLeft + (Round ? Tiles.RoundWindowCentre : Tiles.TallWindowCentre) * new Vector2(cardWidth, cardHeight);
         var radii = Round
             ? new Vector2(cardWidth, cardWidth) * 0.455f
