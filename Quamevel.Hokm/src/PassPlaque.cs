@@ -335,16 +335,16 @@ public partial class PassPlaque : Control
         // The yard the plate was cut for: a space of its own at the right end, with
         // the writing kept to the rest.
         Vector2 Art(float x, float y) => new(x * painted.GetWidth(), y * painted.GetHeight());
-        float p0 = (size.X - 130 * kx) * 0.62f;
-        float p = size.X - 6 * kx - p0;
-        var gv = Art(TwigsFrom, 0);
-        var gv2 = Art(0.45f, PlateTop);
+        float plateWide = (size.X - 130 * kx) * 0.62f;
+        float plateX = size.X - 6 * kx - plateWide;
+        var cropFrom = Art(TwigsFrom, 0);
+        var cropSize = Art(0.45f, PlateTop);
         // Keeps the cropped region's proportions: it is 0.45 of the picture wide and 0.24 of it
-        // high, drawn p0 wide.
-        float ph = p0 * gv2.Y / gv2.X;
+        // high, drawn plateWide across.
+        float plateHigh = plateWide * cropSize.Y / cropSize.X;
         // The crop starts 3 units above the plate's top edge, and its bottom edge sits just below
         // the top.
-        DrawTextureRectRegion(painted, new Rect2(p, 3 * kx - ph, p0, ph), new Rect2(gv, gv2));
+        DrawTextureRectRegion(painted, new Rect2(plateX, 3 * kx - plateHigh, plateWide, plateHigh), new Rect2(cropFrom, cropSize));
 
         // The lanterns sit over the plate and its rules, so the cut is hidden.
         Vector2 niche = new Vector2(68, 75) * kx;
