@@ -156,7 +156,7 @@ public partial class PassPlaque : Control
     void DrawCircling(CanvasItem on)
     {
         float long_ = EdgeLong;
-        float k = _hover * _hover * (3 - 2 * _hover);
+        float eased = _hover * _hover * (3 - 2 * _hover);
         // The head of the chase completes one lap every Round seconds.
         float spot = (float)(Time.GetTicksMsec() / 1000.0 % Round / Round) * long_;
         float r = Size.Y * 0.04f;
@@ -168,7 +168,7 @@ public partial class PassPlaque : Control
             var at = OnTheEdge(spot - i * Trail * long_ / 14);
             for (int layer = 3; layer >= 1; layer--)
                 on.DrawCircle(at, r * (0.45f + layer * 0.4f) * (0.6f + 0.4f * f),
-                    new Color(1, 0.80f, 0.45f, 0.11f * k * f * (4 - layer)));
+                    new Color(1, 0.80f, 0.45f, 0.11f * eased * f * (4 - layer)));
         }
     }
 
@@ -379,8 +379,8 @@ public partial class PassPlaque : Control
                 for (int i = 5; i >= 1; i--)
                     DrawCircle(niche, mouthR * (0.35f + i * 0.11f), new Color(DoorPass.Amber.R, DoorPass.Amber.G, DoorPass.Amber.B, 0.06f + 0.08f * glow));
             Color held = _waiting > 0 ? new Color(1.25f + 0.2f * glow, 1.15f + 0.15f * glow, 1f) : new Color(0.85f, 0.82f, 0.78f);
-            float k0 = _hover * _hover * (3 - 2 * _hover);
-            held = held.Lerp(new Color(1.4f, 1.3f, 1.1f), k0 * 0.8f);
+            float eased = _hover * _hover * (3 - 2 * _hover);
+            held = held.Lerp(new Color(1.4f, 1.3f, 1.1f), eased * 0.8f);
             DrawTextureRect(figure, new Rect2(niche - fsize / 2, fsize), false, held);
         }
 
