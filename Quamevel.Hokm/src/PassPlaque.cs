@@ -354,7 +354,7 @@ public partial class PassPlaque : Control
         // on the card.
         float front = mouthR / (NicheRadius * painted.GetHeight());   // card px per picture px
         var donut = new Vector2[64];
-        var donuti = new Vector2[64];
+        var donutUv = new Vector2[64];
         for (int i = 0; i < 64; i++)
         {
             var dir = Vector2.FromAngle(Mathf.Tau * i / 64);
@@ -362,26 +362,26 @@ public partial class PassPlaque : Control
             // Texture coordinates run from 0 to 1 across the picture. The ring's radius in card
             // pixels is turned into picture pixels through front, then into a share of the
             // picture's size, and set around the niche's centre.
-            donuti[i] = NicheMiddle + dir * saw / front / painted.GetSize();
+            donutUv[i] = NicheMiddle + dir * saw / front / painted.GetSize();
         }
         // The dark disc fills the opening first, so the picture's ring drawn over it shows nothing
         // of the page behind.
         DrawCircle(niche, mouthR, slate);
-        DrawColoredPolygon(donut, Colors.White, donuti, painted);
+        DrawColoredPolygon(donut, Colors.White, donutUv, painted);
 
         // One figure held up in the opening, over the plate and the writing, so the
         // invitation to pull wants it rather than fights it.
         if (DoorPass.Piece("door") is { } figure)
         {
-            float fw = mouthR * 1.75f;
-            var fsize = new Vector2(fw * figure.GetWidth() / figure.GetHeight(), fw);
+            float figureHigh = mouthR * 1.75f;
+            var figureSize = new Vector2(figureHigh * figure.GetWidth() / figure.GetHeight(), figureHigh);
             if (glow > 0)
                 for (int i = 5; i >= 1; i--)
                     DrawCircle(niche, mouthR * (0.35f + i * 0.11f), new Color(DoorPass.Amber.R, DoorPass.Amber.G, DoorPass.Amber.B, 0.06f + 0.08f * glow));
             Color held = _waiting > 0 ? new Color(1.25f + 0.2f * glow, 1.15f + 0.15f * glow, 1f) : new Color(0.85f, 0.82f, 0.78f);
             float eased = _hover * _hover * (3 - 2 * _hover);
             held = held.Lerp(new Color(1.4f, 1.3f, 1.1f), eased * 0.8f);
-            DrawTextureRect(figure, new Rect2(niche - fsize / 2, fsize), false, held);
+            DrawTextureRect(figure, new Rect2(niche - figureSize / 2, figureSize), false, held);
         }
 
         float left = 134 * kx;
@@ -390,13 +390,13 @@ public partial class PassPlaque : Control
         var aft = Words.Rtl ? HorizontalAlignment.Left : HorizontalAlignment.Right;
         // In right-to-left layouts this mirrors a span of the given width across the text column,
         // so the same layout serves both directions.
-        float Eli(float x, float across) => Words.Rtl ? left + wide - (x - left) - across : x;
+        float Mirrored(float x, float across) => Words.Rtl ? left + wide - (x - left) - across : x;
         var rows = Words.Rtl ? PersianRows : LatinRows;
         PatoqView.Write(this, Look.Bold, Words.T("Ten Lanterns"), Mathf.RoundToInt(rows.Name * kx), DoorPass.GoldInk, left, wide, rows.NameLine * kx, lead);
-        PatoqView.Write(this, Look.Bold, Words.T("Free season pass"), Mathf.RoundToInt(rows.Tag * kx), DoorPass.Amber, Eli(left, wide * 0.58f), wide * 0.58f, rows.TagLine * kx, lead);
+        PatoqView.Write(this, Look.Bold, Words.T("Free season pass"), Mathf.RoundToInt(rows.Tag * kx), DoorPass.Amber, Mirrored(left, wide * 0.58f), wide * 0.58f, rows.TagLine * kx, lead);
         if (_hours >= 0)
             PatoqView.Write(this, Look.Serif, DoorPass.Left(System.TimeSpan.FromHours(_hours)), Mathf.RoundToInt(rows.Days * kx),
-                DoorPass.SilverInk, Eli(left + wide * 0.58f, wide * 0.42f), wide * 0.42f, rows.TagLine * kx, aft);
+                DoorPass.SilverInk, Mirrored(left + wide * 0.58f, wide * 0.42f), wide * 0.42f, rows.TagLine * kx, aft);
 
         PassSaid? book = Pass?.Invoke();
         if (book is not null)
@@ -406,7 +406,7 @@ public partial class PassPlaque : Control
             // The row's width is the pictures plus 5-unit gaps between them. Example: three
             // 34-unit pictures give 3 × 34 + 2 × 5 = 112 units.
             float gifted = pic * colour.Count + 5 * kx * System.Math.Max(0, colour.Count - 1);
-            float at = Eli(left, gifted);
+            float at = Mirrored(left, gifted);
             foreach (string thing in colour)
             {
                 GiftArt.DrawOne(this, new Rect2(at, rows.PictureTop * kx, pic, pic), thing);
@@ -414,7 +414,7 @@ public partial class PassPlaque : Control
             }
             if (more > 0)
                 PatoqView.Write(this, Look.Bold, Signed(Words.T("+{0} more prizes", Words.N(more))), Mathf.RoundToInt(rows.More * kx), DoorPass.Amber,
-                    Eli(left + gifted + 8 * kx, wide - gifted - 8 * kx), wide - gifted - 8 * kx, rows.MoreLine * kx, lead);
+                    Mirrored(left + gifted + 8 * kx, wide - gifted - 8 * kx), wide - gifted - 8 * kx, rows.MoreLine * kx, lead);
             int done = book.Steps.Count(step => step.Flames <= book.Flames);
             // Cast to nullable so FirstOrDefault gives null when every step is reached, rather
             // than a default step that would look like a real target.
@@ -423,7 +423,7 @@ public partial class PassPlaque : Control
             // then counts from zero.
             int since = book.Steps.Where(step => step.Flames <= book.Flames).Select(step => step.Flames).DefaultIfEmpty(0).Max();
             float barWide = wide * 0.5f;
-            float barLeft = Eli(left, barWide);
+            float barLeft = Mirrored(left, barWide);
             PatoqView.Write(this, Look.Bold, Words.T("step {0} of {1}", Words.N(done), Words.N(book.Steps.Count)), Mathf.RoundToInt(rows.Step * kx),
                 Colors.White, barLeft, barWide, rows.StepLine * kx, lead);
             var bar = new Rect2(barLeft, rows.BarTop * kx, barWide, Mathf.Max(3, rows.BarHigh * kx));
@@ -442,7 +442,7 @@ public partial class PassPlaque : Control
         // A button on the card, with a name on it, is plainer than a watermark —
         // and the face this sits on is a dim shadow of itself.
         var pill = new Vector2(wide * 0.46f, 30 * kx);
-        var button = new Rect2(Eli(left + wide - pill.X, pill.X), 104 * kx, pill.X, pill.Y);
+        var button = new Rect2(Mirrored(left + wide - pill.X, pill.X), 104 * kx, pill.X, pill.Y);
         var tab = new StyleBoxFlat { BgColor = DoorPass.Amber, BorderColor = new Color("8a5a12"), AntiAliasing = true };
         tab.SetBorderWidthAll(Mathf.Max(1, Mathf.RoundToInt(pill.Y * 0.07f)));
         tab.SetCornerRadiusAll(Mathf.RoundToInt(pill.Y / 2));
