@@ -491,13 +491,13 @@ public partial class TableView : Control
                 Mathf.Clamp(l.SayButton.Position.X, 8f, Mathf.Max(8, l.Width - Phrases.Extent.X - 8)),
                 Mathf.Max(8, tab - Phrases.Extent.Y));
         }
-        bool middleCard = _source.View.CanCallMiddle;
-        _middleCall.Visible = middleCard;
-        bool caller = _source.View.CanCallNaras;
-        _noHokmRow.Visible = caller;
+        bool canCallMiddle = _source.View.CanCallMiddle;
+        _middleCall.Visible = canCallMiddle;
+        bool canCallNaras = _source.View.CanCallNaras;
+        _noHokmRow.Visible = canCallNaras;
         // Height is the short or tall base plus the no-hokm row when the player may call it.
-        Vector2 fan = (middleCard ? _chooserTall : _chooserShort) + new Vector2(0, caller ? _noHokmRise : 0);
-        _noHokmRow.Position = new Vector2(0, (middleCard ? _chooserTall : _chooserShort).Y - (TableLayout.Tiles ? _layout.Height * 0.36f * 0.04f : 6));
+        Vector2 fan = (canCallMiddle ? _chooserTall : _chooserShort) + new Vector2(0, canCallNaras ? _noHokmRise : 0);
+        _noHokmRow.Position = new Vector2(0, (canCallMiddle ? _chooserTall : _chooserShort).Y - (TableLayout.Tiles ? _layout.Height * 0.36f * 0.04f : 6));
         // Resizing and redrawing only on a change spares a redraw on each refresh.
         if (_chooser.Size != fan)
         {
