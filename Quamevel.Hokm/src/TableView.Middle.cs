@@ -472,7 +472,7 @@ public partial class TableView : Control
         _pilesHome.Position = l.PilesHomeButton.Position;
         _pilesHome.Size = l.PilesHomeButton.Size;
         float tab = l.SortButton.Position.Y - 12;
-        float homeBottom = l.ThrowButton.End.X;
+        float throwRight = l.ThrowButton.End.X;
         if (TableLayout.Corners)
         {
             Vector2 rests = l.CornerOpens;
@@ -485,7 +485,7 @@ public partial class TableView : Control
         }
         else
         {
-            _tray.Stand(new Vector2(homeBottom, tab));
+            _tray.Stand(new Vector2(throwRight, tab));
             // Clamped to at least 8 pixels from either screen edge.
             _phrases.Position = new Vector2(
                 Mathf.Clamp(l.SayButton.Position.X, 8f, Mathf.Max(8, l.Width - Phrases.Extent.X - 8)),
@@ -496,12 +496,12 @@ public partial class TableView : Control
         bool canCallNaras = _source.View.CanCallNaras;
         _noHokmRow.Visible = canCallNaras;
         // Height is the short or tall base plus the no-hokm row when the player may call it.
-        Vector2 fan = (canCallMiddle ? _chooserTall : _chooserShort) + new Vector2(0, canCallNaras ? _noHokmRise : 0);
+        Vector2 chooserSize = (canCallMiddle ? _chooserTall : _chooserShort) + new Vector2(0, canCallNaras ? _noHokmRise : 0);
         _noHokmRow.Position = new Vector2(0, (canCallMiddle ? _chooserTall : _chooserShort).Y - (TableLayout.Tiles ? _layout.Height * 0.36f * 0.04f : 6));
         // Resizing and redrawing only on a change spares a redraw on each refresh.
-        if (_chooser.Size != fan)
+        if (_chooser.Size != chooserSize)
         {
-            _chooser.Size = fan;
+            _chooser.Size = chooserSize;
             _chooser.QueueRedraw();
         }
         _chooser.Position = l.TableCentre - _chooser.Size / 2 - new Vector2(0, 20);
