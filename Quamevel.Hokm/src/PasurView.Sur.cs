@@ -56,20 +56,20 @@ public partial class PasurView : Control
         int step = 0;
         // The burst is sized against the seal's radius so the two scale together; at a radius of
         // 43 the burst's half-width is 100, a little over twice the seal.
-        float fell2 = radius / 0.43f;
-        Drawn burst2 = burstFrames == null ? null : new()
+        float burstRadius = radius / 0.43f;
+        Drawn burstArt = burstFrames == null ? null : new()
         {
             MouseFilter = MouseFilterEnum.Ignore,
-            Size = new Vector2(fell2, fell2) * 2,
-            Position = fell.GetCenter() - new Vector2(fell2, fell2),
+            Size = new Vector2(burstRadius, burstRadius) * 2,
+            Position = fell.GetCenter() - new Vector2(burstRadius, burstRadius),
             Visible = false,
             ZIndex = 22,
         };
-        if (burst2 != null)
+        if (burstArt != null)
         {
-            burst2.Paint = (on, size) =>
+            burstArt.Paint = (on, size) =>
                 on.DrawTextureRect(burstFrames[step], new Rect2(Vector2.Zero, size), false);
-            _top.AddChild(burst2);
+            _top.AddChild(burstArt);
         }
         Tween stamping = stamp.CreateTween().SetParallel();
         stamping.TweenProperty(stamp, "scale", Vector2.One, 0.16).SetTrans(Tween.TransitionType.Quad).SetEase(Tween.EaseType.In);
@@ -91,14 +91,14 @@ public partial class PasurView : Control
         Tween dabbing = stamp.CreateTween();
         dabbing.TweenProperty(stamp, "scale", Vector2.One * 1.06f, 0.07);
         dabbing.TweenProperty(stamp, "scale", Vector2.One, 0.08);
-        if (burst2 != null)
+        if (burstArt != null)
         {
-            burst2.Visible = true;
-            Tween glints = burst2.CreateTween();
+            burstArt.Visible = true;
+            Tween glints = burstArt.CreateTween();
             // The tween runs 0 to 3.99 so the truncated frame index moves through 0, 1, 2, 3; the
             // Min keeps the last frame within the four-frame strip.
-            glints.TweenMethod(Callable.From<float>(f => { step = Math.Min(3, (int)f); burst2.QueueRedraw(); }), 0f, 3.99f, 0.36);
-            glints.TweenCallback(Callable.From(burst2.QueueFree));
+            glints.TweenMethod(Callable.From<float>(f => { step = Math.Min(3, (int)f); burstArt.QueueRedraw(); }), 0f, 3.99f, 0.36);
+            glints.TweenCallback(Callable.From(burstArt.QueueFree));
         }
         if (painted != null)
         {
