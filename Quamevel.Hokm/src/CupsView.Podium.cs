@@ -82,11 +82,11 @@ public partial class CupsView : Control
         {
             // The jar is held to its own aspect, bounded both by 0.56 of the bill's width and by
             // the rise.
-            var sizeJ = Mathf.Min(s.X * 0.56f, rise * jar.GetWidth() / jar.GetHeight());
-            var hJ = sizeJ * jar.GetHeight() / jar.GetWidth();
+            var jarWide = Mathf.Min(s.X * 0.56f, rise * jar.GetWidth() / jar.GetHeight());
+            var jarHigh = jarWide * jar.GetHeight() / jar.GetWidth();
             // The jar's foot sits 4% below the floor line, so it seems to rest on it rather than
             // float.
-            on.DrawTextureRect(jar, new Rect2(foot.X - sizeJ / 2, foot.Y - hJ * 0.96f, sizeJ, hJ), false);
+            on.DrawTextureRect(jar, new Rect2(foot.X - jarWide / 2, foot.Y - jarHigh * 0.96f, jarWide, jarHigh), false);
         }
         else
             DrawHeap(on, foot, Mathf.Min(s.X * 0.6f, rise * 1.25f), cup.Entry >= 200 ? 5 : cup.Entry >= 100 ? 4 : cup.Entry >= 50 ? 3 : 2, rise);
@@ -572,10 +572,10 @@ public partial class CupsView : Control
                 DrawTicket(on, at, Mathf.Min(headroomMax * 0.6f, face.Size.X * 0.42f));
                 break;
             case Thing.Jar when Tiles.Cups("jar") is { } jar:
-                var sizeJar = Mathf.Min(face.Size.X * 0.6f, headroomMax * jar.GetWidth() / jar.GetHeight());
-                var hJar = sizeJar * jar.GetHeight() / jar.GetWidth();
+                var jarWide = Mathf.Min(face.Size.X * 0.6f, headroomMax * jar.GetWidth() / jar.GetHeight());
+                var jarHigh = jarWide * jar.GetHeight() / jar.GetWidth();
                 // The jar is sunk a little into the plate, as the heap is below.
-                on.DrawTextureRect(jar, new Rect2(at.X - sizeJar / 2f, at.Y + lip * 0.3f - hJar * 0.96f, sizeJar, hJar), false);
+                on.DrawTextureRect(jar, new Rect2(at.X - jarWide / 2f, at.Y + lip * 0.3f - jarHigh * 0.96f, jarWide, jarHigh), false);
                 break;
             case Thing.Nothing:
                 break;
