@@ -166,16 +166,16 @@ public partial class CupsView : Control
         var upright = tall - bevel;
         // The back keeps its picture's aspect; its height is the tall less the bevel, which is
         // left for the crown above.
-        var sizeP = new Vector2(upright * picture.GetWidth() / picture.GetHeight(), upright);
-        var rectP = new Rect2(foot.X - sizeP.X / 2, foot.Y - upright, sizeP.X, upright);
+        var backSize = new Vector2(upright * picture.GetWidth() / picture.GetHeight(), upright);
+        var backRect = new Rect2(foot.X - backSize.X / 2, foot.Y - upright, backSize.X, upright);
 
         var thick = Mathf.Max(2, H * 0.005f);
-        on.DrawRect(new Rect2(rectP.Position + new Vector2(0, 3), rectP.Size).Grow(thick + 1),
+        on.DrawRect(new Rect2(backRect.Position + new Vector2(0, 3), backRect.Size).Grow(thick + 1),
             new Color(0, 0, 0, 0.2f));
-        on.DrawRect(rectP.Grow(thick), Tiles.Gold);
-        on.DrawTextureRect(picture, rectP, false);
+        on.DrawRect(backRect.Grow(thick), Tiles.Gold);
+        on.DrawTextureRect(picture, backRect, false);
 
-        DrawCrownPiece(on, new Vector2(foot.X, rectP.Position.Y - bevel * 0.55f), bevel * 2.1f);
+        DrawCrownPiece(on, new Vector2(foot.X, backRect.Position.Y - bevel * 0.55f), bevel * 2.1f);
     }
 
     /// <summary>
