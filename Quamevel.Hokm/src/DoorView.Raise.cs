@@ -56,7 +56,7 @@ public partial class DoorView : Control
         var drum = new FanusDrum
         {
             Position = new Vector2(Middle(500), Top(-7)),
-            Scale2 = s,
+            DrumScale = s,
             Games = Games.Select(game => (Word: game.Word, Key: game.Key)).ToArray(),
             At = Array.FindIndex(Games, game => game == Chosen),
             Pool = pool,

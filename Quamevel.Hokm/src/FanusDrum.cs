@@ -34,7 +34,7 @@ public partial class FanusDrum : Control
     Texture2D _top, _foot;
     string _named = string.Empty;
 
-    public float Scale2 { get; init; } = 1f;
+    public float DrumScale { get; init; } = 1f;
     public int At { get; init; }
     public (string Title, string ImageName)[] Games { get; init; } = [];
     public FanusPool Pool { get; init; }
@@ -51,7 +51,7 @@ public partial class FanusDrum : Control
         // Negative starting positions are clamped to the first face.
         Target = _settledOn = Mathf.Max(0, At);
         Now = Target;
-        Size = new Vector2(670, 535) * Scale2;
+        Size = new Vector2(670, 535) * DrumScale;
         MouseDefaultCursorShape = CursorShape.PointingHand;
         _top = DoorView.DoorPicture("res://assets/door/lantern/brass-top.png");
         _foot = DoorView.DoorPicture("res://assets/door/lantern/brass-foot.png");
@@ -218,7 +218,7 @@ public partial class FanusDrum : Control
             AcceptEvent();
             // Movement past 12 scaled pixels counts as a drag; release flings on with 60% of the
             // last measured speed and rounds to the nearest whole face.
-            if (MathF.Abs(button.Position.X - _pressedAt.X) > 12 * Scale2)
+            if (MathF.Abs(button.Position.X - _pressedAt.X) > 12 * DrumScale)
             {
                 _speed = _lastSpeed * .6f;
                 Go(Mathf.RoundToInt(Now + _speed * .15f));
@@ -231,10 +231,10 @@ public partial class FanusDrum : Control
                 return;
             }
             // A click off the middle turns one step toward that side.
-            var half = button.Position.X - Middle * Scale2;
+            var half = button.Position.X - Middle * DrumScale;
             // Presses within 170 scaled pixels of the middle count as the face in front; farther
             // out they step one face toward that side.
-            if (MathF.Abs(half) > 170 * Scale2)
+            if (MathF.Abs(half) > 170 * DrumScale)
                 Go(Target + (half < 0 ? -1 : 1));
             else
             {
@@ -248,10 +248,10 @@ public partial class FanusDrum : Control
         else if (e is InputEventMouseMotion motion && _held)
         {
             var pulled = motion.Position.X - _pressedAt.X;
-            if (MathF.Abs(pulled) < 12 * Scale2) return;
+            if (MathF.Abs(pulled) < 12 * DrumScale) return;
             MouseDefaultCursorShape = CursorShape.Drag;
             // Dragging 330 scaled pixels left turns exactly one face forward.
-            var now = _from - pulled / (330 * Scale2);
+            var now = _from - pulled / (330 * DrumScale);
             var moment = Time.GetTicksMsec();
             // Two motion events in the same millisecond would divide by zero, so speed is only
             // updated when time has moved.
@@ -266,7 +266,7 @@ public partial class FanusDrum : Control
 
     public override void _Draw()
     {
-        var scale = Scale2;
+        var scale = DrumScale;
         // Draws six faces starting two behind the current one; faces 60 degrees apart mean only
         // about three are ever on the visible half.
         var from = Mathf.FloorToInt(Now) - 2;
