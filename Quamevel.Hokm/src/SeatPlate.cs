@@ -1191,8 +1191,8 @@ public partial class SeatPlate : Control
                     // is 0 at both ends and full once head is past about 0.11, so the jump back to
                     // the start is never seen.
                     var head = Mathf.PosMod(now / mover.Period + mover.Phase, 1f);
-                    var high_ = Down(mover.To, mover.ToFoot);
-                    DrawSetTransform(new Vector2(pixel.X, Mathf.Lerp(pixel.Y, high_, head)), 0);
+                    var toY = Down(mover.To, mover.ToFoot);
+                    DrawSetTransform(new Vector2(pixel.X, Mathf.Lerp(pixel.Y, toY, head)), 0);
                     DrawTextureRect(picture, new Rect2(-wide / 2, -high / 2, wide, high), false, new Color(1, 1, 1, shown * Mathf.Clamp(Mathf.Sin(head * MathF.PI) * 3, 0, 1)));
                     break;   // invisible at either end of its way
                 }
@@ -1202,24 +1202,24 @@ public partial class SeatPlate : Control
                     // the mover drawn before it.
                     DrawSetTransform(Vector2.Zero, 0);
                     var down = Down(mover.To, mover.ToFoot);
-                    // Stream tiles the picture down from pixel.Y to the To line. phase_ slides the
+                    // Stream tiles the picture down from pixel.Y to the To line. offset slides the
                     // tiles by Much·unit pixels per second and wraps at one picture height, so the
                     // column scrolls endlessly.
-                    var phase_ = Mathf.PosMod(now * mover.Much * unit + mover.Phase * high, high);
-                    var at = pixel.Y - high + phase_;
+                    var offset = Mathf.PosMod(now * mover.Much * unit + mover.Phase * high, high);
+                    var at = pixel.Y - high + offset;
                     while (at < down)
                     {
                         // Each tile is cut to the visible band. The source region below takes the
                         // same fraction of the texture's height, so the cut tile is clipped rather
                         // than squeezed.
-                        var shown_ = Mathf.Max(at, pixel.Y);
+                        var visibleTop = Mathf.Max(at, pixel.Y);
                         var hidden = Mathf.Min(at + high, down);
-                        if (hidden > shown_)
+                        if (hidden > visibleTop)
                         {
-                            var from = (shown_ - at) / high * picture.GetHeight();
-                            var to = (hidden - shown_) / high * picture.GetHeight();
+                            var from = (visibleTop - at) / high * picture.GetHeight();
+                            var to = (hidden - visibleTop) / high * picture.GetHeight();
                             DrawTextureRectRegion(picture,
-                                new Rect2(pixel.X - wide / 2, shown_, wide, hidden - shown_),
+                                new Rect2(pixel.X - wide / 2, visibleTop, wide, hidden - visibleTop),
                                 new Rect2(0, from, picture.GetWidth(), to),
                                 new Color(1, 1, 1, shown * 0.9f), false);
                         }
@@ -1288,9 +1288,9 @@ public partial class SeatPlate : Control
         if (Thrones.LaidOut(Sat, Round) is { } figures && _throne is not null)
         {
             // Fitted into the room the throne's lay leaves for it.
-            var scale1 = throne.Size.Y / _throne.Picture.GetHeight();
-            fastened = throne.Position.Y + figures.RoomTop * scale1;
-            var roomHigh = (figures.RoomBottom - figures.RoomTop) * scale1;
+            var scale = throne.Size.Y / _throne.Picture.GetHeight();
+            fastened = throne.Position.Y + figures.RoomTop * scale;
+            var roomHigh = (figures.RoomBottom - figures.RoomTop) * scale;
             // Height-to-width ratio of the crown as drawn, with the chain rows counted at 0.4. The
             // width is then capped so the whole piece, plus 6% clearance, fills at most 94% of the
             // room the lay leaves.
@@ -1345,11 +1345,11 @@ public partial class SeatPlate : Control
         // The trick mark of a watched table rides at the plaque's right corner.
         if (Glancing && !IsEmpty)
         {
-            var high2 = high * 0.4f;
-            var at = new Vector2(plaqueRect.End.X - high2 * 0.7f, plaqueRect.Position.Y + high2 * 0.25f);
-            DrawCircle(at, high2 + Mathf.Max(1.5f, high2 * 0.12f), Tiles.Gold);
-            DrawCircle(at, high2, Kit.EnamelNavy);
-            TableView.DrawTrickMark(this, at, high2 * 1.5f);
+            var markRadius = high * 0.4f;
+            var at = new Vector2(plaqueRect.End.X - markRadius * 0.7f, plaqueRect.Position.Y + markRadius * 0.25f);
+            DrawCircle(at, markRadius + Mathf.Max(1.5f, markRadius * 0.12f), Tiles.Gold);
+            DrawCircle(at, markRadius, Kit.EnamelNavy);
+            TableView.DrawTrickMark(this, at, markRadius * 1.5f);
         }
         if (Under is not { } line)
         {
