@@ -1297,13 +1297,13 @@ public partial class SeatPlate : Control
             var sized = sign.GetHeight() * (cutAt * 0.4f + 1 - cutAt) / sign.GetWidth();
             wide = Mathf.Min(wide, roomHigh * 0.94f / (sized * 1.06f));
         }
-        var high = wide / sign.GetWidth();
+        var signScale = wide / sign.GetWidth();
         // The picture's top cutAt share holds the chain's rows. On screen that share is squeezed
         // to 0.4 of its height, so the crown body below it keeps its full proportion.
-        var court = sign.GetHeight() * cutAt;            // the chain's rows within the picture
-        var crown = court * high * 0.4f;
-        var lower = (sign.GetHeight() - court) * high;  // the crown itself
-        var chained = crown + lower;
+        var chainRows = sign.GetHeight() * cutAt;            // the chain's rows within the picture
+        var chainHigh = chainRows * signScale * 0.4f;
+        var crownHigh = (sign.GetHeight() - chainRows) * signScale;  // the crown itself
+        var chained = chainHigh + crownHigh;
         var rest = centre.Y - radii.Y - band - chained * 1.06f;
         // Smoothstep of the crown's progress, 3t² − 2t³, so the crown eases out from its fastening
         // and eases into its rest. At _crown 0.5 it has come exactly halfway; at 0.9 it has come
@@ -1319,15 +1319,15 @@ public partial class SeatPlate : Control
             // The chain is drawn only as long as the gap between fastening and crown, capped at
             // the texture's own height. Its rows are taken from the texture's foot, so the links
             // nearest the crown stay the same as it descends.
-            var pixels = Mathf.Min(length / high, chain.GetHeight());
-            var pixel = chain.GetWidth() * high;
-            DrawTextureRectRegion(chain, new Rect2(centre.X - pixel / 2, y - pixels * high, pixel, pixels * high), new Rect2(0, chain.GetHeight() - pixels, chain.GetWidth(), pixels), shown, false);
+            var pixels = Mathf.Min(length / signScale, chain.GetHeight());
+            var pixel = chain.GetWidth() * signScale;
+            DrawTextureRectRegion(chain, new Rect2(centre.X - pixel / 2, y - pixels * signScale, pixel, pixels * signScale), new Rect2(0, chain.GetHeight() - pixels, chain.GetWidth(), pixels), shown, false);
         }
-        DrawTextureRectRegion(sign, new Rect2(centre.X - wide / 2, y, wide, crown), new Rect2(0, 0, sign.GetWidth(), court), shown, false);
-        DrawTextureRectRegion(sign, new Rect2(centre.X - wide / 2, y + crown, wide, lower), new Rect2(0, court, sign.GetWidth(), sign.GetHeight() - court), shown, false);
+        DrawTextureRectRegion(sign, new Rect2(centre.X - wide / 2, y, wide, chainHigh), new Rect2(0, 0, sign.GetWidth(), chainRows), shown, false);
+        DrawTextureRectRegion(sign, new Rect2(centre.X - wide / 2, y + chainHigh, wide, crownHigh), new Rect2(0, chainRows, sign.GetWidth(), sign.GetHeight() - chainRows), shown, false);
         // Clickable once it has nearly come to rest.
         if (_crown >= 0.9f)
-            MarkTheCrown(new Rect2(centre.X - wide / 2, y + crown, wide, lower));
+            MarkTheCrown(new Rect2(centre.X - wide / 2, y + chainHigh, wide, crownHigh));
     }
 
     /// <summary>The player's name over the plaque, and the line under it where there is one.
