@@ -64,11 +64,11 @@ public partial class DoorView : Control {
     var pad = width * Edge;
     var wide = width - pad * 2;
     var body = Mathf.RoundToInt(H * 0.04f);
-    var centre = Words.Along(HorizontalAlignment.Left);
+    var leading = Words.Along(HorizontalAlignment.Left);
     var y = panel.Position.Y + high * Edge;
     var head = body * 1.75f;
     var bar = H * 0.026f;
-    var barH = new Vector2(H * 0.2f, H * 0.065f);
+    var buttonSize = new Vector2(H * 0.2f, H * 0.065f);
     var gap = H * 0.02f;
     var half = (wide - gap) / 2;
     float Column(int column) => Words.Rtl
@@ -86,7 +86,7 @@ public partial class DoorView : Control {
       var loud = sound.Loud;
       var set = sound.Set;
       AddChild(Look.Text(what, new Rect2(Column(column), y, half, body * 1.4f), body,
-          Tiles.Cobalt, centre, VerticalAlignment.Top, Look.Bold));
+          Tiles.Cobalt, leading, VerticalAlignment.Top, Look.Bold));
       var slider = new HSlider {
           MinValue = 0, MaxValue = 1, Step = 0.05, Value = loud,
           Position = new Vector2(Column(column), y + head),
@@ -104,8 +104,8 @@ public partial class DoorView : Control {
     // The heading, the slider height and the rule's gap move the cursor past both sound columns.
     y += head + H * 0.05f + bar;               // the rule that closes their stack
     AddChild(Look.Text("table music", new Rect2(Column(1), y, half, body * 1.4f), body,
-        Tiles.Cobalt, centre, VerticalAlignment.Top, Look.Bold));
-    var tabSize = new Vector2(H * 0.1f, barH.Y);
+        Tiles.Cobalt, leading, VerticalAlignment.Top, Look.Bold));
+    var tabSize = new Vector2(H * 0.1f, buttonSize.Y);
     for (var i = 0; i < 3; ++i) {
       var tune = i + 1;
       var current = Session.TableTune == tune;
@@ -118,25 +118,25 @@ public partial class DoorView : Control {
       AddChild(check);
     }
     AddChild(Look.Text("flourishes", new Rect2(Column(0), y, half, body * 1.4f), body,
-        Tiles.Cobalt, centre, VerticalAlignment.Top, Look.Bold));
+        Tiles.Cobalt, leading, VerticalAlignment.Top, Look.Bold));
     y += head;
     var offers = new[] { (false, "in full"), (true, "calm") };
     for (var i = 0; i < offers.Length; ++i) {
       var (calm, word) = offers[i];
       var current = Session.FlourishesCalm == calm;
-      var check = Tiles.PlaqueButton(word, barH, Mathf.RoundToInt(H * 0.03f), !current);
+      var check = Tiles.PlaqueButton(word, buttonSize, Mathf.RoundToInt(H * 0.03f), !current);
       var x = Words.Rtl
-          ? panel.End.X - pad - barH.X - i * (barH.X + gap)
-          : panel.Position.X + pad + i * (barH.X + gap);
+          ? panel.End.X - pad - buttonSize.X - i * (buttonSize.X + gap)
+          : panel.Position.X + pad + i * (buttonSize.X + gap);
       check.Position = new Vector2(x, y);
       if (!current) check.Pressed += () => Session.FlourishesCalm = calm;
       AddChild(check);
     }
-    y += barH.Y + bar;                          // the rule that closes their stack
+    y += buttonSize.Y + bar;                          // the rule that closes their stack
     AddChild(Look.Text("support", new Rect2(panel.Position.X + pad, y,
-        wide, body * 1.4f), body, Tiles.Cobalt, centre, VerticalAlignment.Top, Look.Bold));
+        wide, body * 1.4f), body, Tiles.Cobalt, leading, VerticalAlignment.Top, Look.Bold));
     y += head;
-    var supportSize = new Vector2(H * 0.34f, barH.Y);
+    var supportSize = new Vector2(H * 0.34f, buttonSize.Y);
     var speak = Tiles.PlaqueButton("write to support", supportSize, Mathf.RoundToInt(H * 0.03f), true);
     speak.Position = new Vector2(Words.Rtl ? panel.End.X - pad - speak.Size.X : panel.Position.X + pad, y);
     speak.Pressed += ShowSupport;
@@ -151,11 +151,11 @@ public partial class DoorView : Control {
       trial.Pressed += ShowFeel;
       AddChild(trial);
     }
-    y += barH.Y + bar;                          // the rule that closes their stack
+    y += buttonSize.Y + bar;                          // the rule that closes their stack
     AddChild(Look.Text("privacy", new Rect2(panel.Position.X + pad, y,
-        wide, body * 1.4f), body, Tiles.Cobalt, centre, VerticalAlignment.Top, Look.Bold));
+        wide, body * 1.4f), body, Tiles.Cobalt, leading, VerticalAlignment.Top, Look.Bold));
     y += head;
-    var pair = new Vector2(H * 0.34f, barH.Y);
+    var pair = new Vector2(H * 0.34f, buttonSize.Y);
     var policy = Tiles.PlaqueButton("privacy policy", pair, Mathf.RoundToInt(H * 0.03f), true);
     policy.Position = new Vector2(Words.Rtl ? panel.End.X - pad - pair.X : panel.Position.X + pad, y);
     policy.Pressed += () => OS.ShellOpen(PrivacyAt);
@@ -165,7 +165,7 @@ public partial class DoorView : Control {
     erase.Position = new Vector2(Words.Rtl ? policy.Position.X - gap - pair.X : policy.Position.X + pair.X + gap, y);
     erase.Pressed += EraseAtTheDoor;
     AddChild(erase);
-    var bottom = y + barH.Y;
+    var bottom = y + buttonSize.Y;
     // The frame is first given a fixed height, then cut to the lines laid on it plus the same
     // margin as at the top.
     frame.Size = new Vector2(width, bottom + high * Edge - panel.Position.Y);
