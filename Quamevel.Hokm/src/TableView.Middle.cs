@@ -14,24 +14,24 @@ public partial class TableView : Control
 {
     private Control BuildTileChooser()
     {
-        Vector2 fan = _layout.Chooser;
-        float top = fan.Y;
+        Vector2 chooserSize = _layout.Chooser;
+        float chooserHeight = chooserSize.Y;
         Drawn c = new()
         {
-            Size = fan,
+            Size = chooserSize,
             Visible = false,
             MouseFilter = MouseFilterEnum.Stop,
         };
         c.Paint = (on, size) => Kit.DrawPanel(on, new Rect2(Vector2.Zero, size), _layout.Height, 0.11f);
-        c.AddChild(Look.Text("name the hokm", new Rect2(0, top * 0.130f, fan.X, top * 0.160f),
-            Mathf.RoundToInt(top * 0.130f), Tiles.Ink, HorizontalAlignment.Center));
-        c.AddChild(Look.Text("you are hakem this round. these are your first five.", new Rect2(0, top * 0.30f, fan.X, top * 0.10f),
-            Mathf.RoundToInt(top * 0.065f), Tiles.InkSoft, HorizontalAlignment.Center));
+        c.AddChild(Look.Text("name the hokm", new Rect2(0, chooserHeight * 0.130f, chooserSize.X, chooserHeight * 0.160f),
+            Mathf.RoundToInt(chooserHeight * 0.130f), Tiles.Ink, HorizontalAlignment.Center));
+        c.AddChild(Look.Text("you are hakem this round. these are your first five.", new Rect2(0, chooserHeight * 0.30f, chooserSize.X, chooserHeight * 0.10f),
+            Mathf.RoundToInt(chooserHeight * 0.065f), Tiles.InkSoft, HorizontalAlignment.Center));
         Suit[] suits = [Suit.Spades, Suit.Hearts, Suit.Diamonds, Suit.Clubs];
-        float tile = top * 0.36f, gap = tile * 0.18f;
+        float tile = chooserHeight * 0.36f, gap = tile * 0.18f;
         // Centres the four tiles with three gaps between them: the width left over is split evenly
         // on both sides.
-        float left = (fan.X - suits.Length * tile - (suits.Length - 1) * gap) / 2;
+        float left = (chooserSize.X - suits.Length * tile - (suits.Length - 1) * gap) / 2;
         for (int i = 0; i < suits.Length; i++)
         {
             Suit suit = suits[i];
@@ -39,7 +39,7 @@ public partial class TableView : Control
             {
                 Suit = suit,
                 OnTiles = true,
-                Position = new Vector2(left + i * (tile + gap), top * 0.46f),
+                Position = new Vector2(left + i * (tile + gap), chooserHeight * 0.46f),
                 Size = new Vector2(tile, tile),
             };
             pick.Pressed += () => _source.NameHokm(suit);
@@ -47,24 +47,24 @@ public partial class TableView : Control
         }
         // The chooser grows to the tall size when the middle call button shows, and grows again by
         // _noHokmRise when the no-hokm row shows; PlaceChrome picks among these.
-        _chooserShort = fan;
-        _chooserTall = new Vector2(fan.X, top * 1.20f);
-        Vector2 callSize = new(top * 0.96f, top * 0.20f);
-        _middleCall = Kit.Button("partner's middle", callSize, Mathf.RoundToInt(top * 0.075f), Kit.Kind.Main);
-        _middleCall.Position = new Vector2((fan.X - callSize.X) / 2, top * 0.90f);
+        _chooserShort = chooserSize;
+        _chooserTall = new Vector2(chooserSize.X, chooserHeight * 1.20f);
+        Vector2 callSize = new(chooserHeight * 0.96f, chooserHeight * 0.20f);
+        _middleCall = Kit.Button("partner's middle", callSize, Mathf.RoundToInt(chooserHeight * 0.075f), Kit.Kind.Main);
+        _middleCall.Position = new Vector2((chooserSize.X - callSize.X) / 2, chooserHeight * 0.90f);
         _middleCall.Visible = false;
         _middleCall.Pressed += () => _source.CallMiddle();
         c.AddChild(_middleCall);
-        _noHokmRise = top * 0.36f;
-        _noHokmRow = new Control { Size = new Vector2(fan.X, _noHokmRise), Visible = false };
-        Vector2 naringSize = new(fan.X * 0.295f, top * 0.17f);
+        _noHokmRise = chooserHeight * 0.36f;
+        _noHokmRow = new Control { Size = new Vector2(chooserSize.X, _noHokmRise), Visible = false };
+        Vector2 naringSize = new(chooserSize.X * 0.295f, chooserHeight * 0.17f);
         // Three buttons and four equal gaps, one on each outer edge and two between, fill the full
         // width.
-        float rowGap = (fan.X - 3 * naringSize.X) / 4;
+        float rowGap = (chooserSize.X - 3 * naringSize.X) / 4;
         for (int i = 0; i < Calls.NoHokm.Count; i++)
         {
             Call call = Calls.NoHokm[i];
-            Button pick = Kit.Button(HokmPlate.NameOf(call), naringSize, Mathf.RoundToInt(top * 0.070f), Kit.Kind.Plain);
+            Button pick = Kit.Button(HokmPlate.NameOf(call), naringSize, Mathf.RoundToInt(chooserHeight * 0.070f), Kit.Kind.Plain);
             Jewelled(pick, call, naringSize.Y * 0.6f);
             // Right-to-left text mirrors the row.
             int at = Words.Rtl ? Calls.NoHokm.Count - 1 - i : i;
@@ -72,7 +72,7 @@ public partial class TableView : Control
             pick.Pressed += () => _source.CallNoHokm(call);
             _noHokmRow.AddChild(pick);
         }
-        Label rule = Look.Text("no hokm: saras ace high, naras two high, tak naras ace then two", new Rect2(fan.X * 0.04f, naringSize.Y + top * 0.02f, fan.X * 0.92f, top * 0.090f), Mathf.RoundToInt(top * 0.052f), Tiles.InkSoft, HorizontalAlignment.Center);
+        Label rule = Look.Text("no hokm: saras ace high, naras two high, tak naras ace then two", new Rect2(chooserSize.X * 0.04f, naringSize.Y + chooserHeight * 0.02f, chooserSize.X * 0.92f, chooserHeight * 0.090f), Mathf.RoundToInt(chooserHeight * 0.052f), Tiles.InkSoft, HorizontalAlignment.Center);
         _noHokmRow.AddChild(rule);
         c.AddChild(_noHokmRow);
         return c;
