@@ -266,7 +266,6 @@ public partial class FanusDrum : Control
 
     public override void _Draw()
     {
-        var scale = DrumScale;
         // Draws six faces starting two behind the current one; faces 60 degrees apart mean only
         // about three are ever on the visible half.
         var from = Mathf.FloorToInt(Now) - 2;
@@ -286,12 +285,12 @@ public partial class FanusDrum : Control
                 // Slices facing away or nearly edge-on are skipped; the clamps below keep the sine
                 // from folding back past the drum's edge.
                 if (middle <= 0.02f) continue;
-                var left = (Middle + Radius * MathF.Sin(Mathf.Max(a, -MathF.PI / 2))) * scale;
-                var right = (Middle + Radius * MathF.Sin(Mathf.Min(b, MathF.PI / 2))) * scale;
+                var left = (Middle + Radius * MathF.Sin(Mathf.Max(a, -MathF.PI / 2))) * DrumScale;
+                var right = (Middle + Radius * MathF.Sin(Mathf.Min(b, MathF.PI / 2))) * DrumScale;
                 // The top and foot bow inward as a slice turns away, by BowTop and BowFoot at full
                 // turn.
-                var top = (Top + BowTop * (1 - middle)) * scale;
-                var height = (Foot - BowFoot * (1 - middle)) * scale - top;
+                var top = (Top + BowTop * (1 - middle)) * DrumScale;
+                var height = (Foot - BowFoot * (1 - middle)) * DrumScale - top;
                 // Shading darkens slices toward the edge, down to 28% brightness at 90 degrees.
                 var paint = 1f - MathF.Pow(1 - middle, 1.3f) * .72f;
                 DrawTextureRectRegion(plate,
@@ -303,19 +302,19 @@ public partial class FanusDrum : Control
             var seam = lean + MathF.PI / 6;
             var across = MathF.Cos(seam);
             if (across <= 0.05f) continue;
-            var x = (Middle + Radius * MathF.Sin(seam)) * scale;
-            var thick = 12 * across * scale;
-            var apexTop = (Top + BowTop * (1 - across)) * scale;
-            var apexHeight = (Foot - BowFoot * (1 - across)) * scale - apexTop;
+            var x = (Middle + Radius * MathF.Sin(seam)) * DrumScale;
+            var thick = 12 * across * DrumScale;
+            var apexTop = (Top + BowTop * (1 - across)) * DrumScale;
+            var apexHeight = (Foot - BowFoot * (1 - across)) * DrumScale - apexTop;
             DrawRect(new Rect2(x - thick, apexTop, thick * 2, apexHeight), new Color("7a4d12"));
             DrawRect(new Rect2(x - thick * .6f, apexTop, thick * 1.2f, apexHeight), new Color("c9992f"));
             DrawRect(new Rect2(x - thick * .25f, apexTop, thick * .5f, apexHeight), new Color("f6d068"));
         }
         if (_top is not null)
-            DrawTextureRect(_top, new Rect2(new Vector2(0, -ChainsAdded * BrassY) * scale,
-                new Vector2(_top.GetWidth() * BrassX, _top.GetHeight() * BrassY) * scale), false);
+            DrawTextureRect(_top, new Rect2(new Vector2(0, -ChainsAdded * BrassY) * DrumScale,
+                new Vector2(_top.GetWidth() * BrassX, _top.GetHeight() * BrassY) * DrumScale), false);
         if (_foot is not null)
-            DrawTextureRect(_foot, new Rect2(new Vector2(0, FootBrass) * scale,
-                new Vector2(_foot.GetWidth() * BrassX, _foot.GetHeight() * BrassY) * scale), false);
+            DrawTextureRect(_foot, new Rect2(new Vector2(0, FootBrass) * DrumScale,
+                new Vector2(_foot.GetWidth() * BrassX, _foot.GetHeight() * BrassY) * DrumScale), false);
     }
 }
