@@ -309,14 +309,8 @@ public partial class PasurView : Control
         _score.QueueRedraw();
     }
 
-    /// <summary>How much a collection comes to at this table's rules: the clubs, the ten of diamonds, the two of clubs, each jack and ace, and each sur, as <see cref="PasurRules"/> counts them.</summary>
-    private int PointsOf(IReadOnlyCollection<Card> taken, int surs) =>
-        (taken.Count(card => card.Suit == Suit.Clubs) >= Game.Rules.ClubsNeeded ? Game.Rules.ClubsPoints : 0)
-        + (taken.Any(card => card.Suit == Suit.Diamonds && card.Rank == Rank.Ten) ? Game.Rules.TenOfDiamondsPoints : 0)
-        + (taken.Any(card => card.Suit == Suit.Clubs && card.Rank == Rank.Two) ? Game.Rules.TwoOfClubsPoints : 0)
-        + taken.Count(card => card.Rank == Rank.Jack) * Game.Rules.JackPoints
-        + taken.Count(card => card.Rank == Rank.Ace) * Game.Rules.AcePoints
-        + surs * Game.Rules.SurPoints;
+    /// <summary>How much a collection comes to at this table's rules, counted as the round's own tally counts it.</summary>
+    private int PointsOf(IReadOnlyCollection<Card> taken, int surs) => SideTally.Of(0, taken, surs, Game.Rules).Points;
 
     /// <summary>The card to where it waits at the side, no longer playable.</summary>
     private static void Away(CardSlot one, Vector2 to)
