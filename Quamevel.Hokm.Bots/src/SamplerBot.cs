@@ -228,9 +228,10 @@ public sealed class SamplerBot : IPlayerBrain
         var we = won[mine] > won[theirs];
         var taken = we ? won[theirs] : won[mine];
         var hakem = (int)Seats.TeamOf(view.Hakem);
-        // A loser that took at least one trick gives 1 point. A clean sweep gives 2 against the
-        // hakem's opponents and 3 against the hakem's team.
-        var points = taken > 0 ? 1 : (we ? mine : theirs) == hakem ? 2 : 3;
+        // A loser that took at least one trick gives 1 point, as does any hand played without a
+        // trump. A clean sweep under a hokm gives 2 against the hakem's opponents and 3 against
+        // the hakem's team.
+        var points = taken > 0 || view.NoHokm ? 1 : (we ? mine : theirs) == hakem ? 2 : 3;
         // The trick difference, weighted by 0.01, only breaks ties between deals with equal
         // points.
         return (we ? points : -points) + 0.01 * (won[mine] - won[theirs]);

@@ -170,8 +170,8 @@ public static class HelpLines
     }
 
     /// <summary>
-    /// Nothing here caps the count at MostPieces, so a payload longer than 72 * 8000 Base64
-    /// characters produces pieces that IsPiece rejects.
+    /// A payload longer than 72 * 8000 Base64 characters would give pieces that IsPiece rejects,
+    /// so it gives none.
     /// </summary>
     public static IReadOnlyList<string> Pieces(long ticket, string kind, byte[] bytes)
     {
@@ -180,6 +180,7 @@ public static class HelpLines
         // trailing piece; an empty array still yields one piece with empty data. Example: 20000
         // characters give 3 pieces of 8000, 8000 and 4000.
         int count = Math.Max(1, (full.Length + PieceLength - 1) / PieceLength);
+        if (count > MostPieces) return [];
         var result = new List<string>(count);
         for (int index = 0; index < count; index++)
             result.Add(Piece(ticket, kind, index + 1,

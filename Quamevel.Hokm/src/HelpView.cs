@@ -155,8 +155,9 @@ public partial class HelpView : Control
             // exists, because it travels with the new ticket id.
             byte[] shot = _withShot ? LastTable.Jpeg() : null;
             Wire.SendWith(opened, shot, LastTable.LogTail());
-            // The last table is forgotten only once its picture has actually gone out. With the
-            // picture off it stays for a later question.
+            // The last table is forgotten only once its picture was handed to the wire, which
+            // sends none too large for the house to take. With the picture off it stays for a
+            // later question.
             if (shot != null) LastTable.Forget();
             // The draft is reset to its starting state: picture on, no kind, empty words, no
             // suggestion open, page pointing at the new ticket.

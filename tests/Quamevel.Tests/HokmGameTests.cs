@@ -208,4 +208,16 @@ public class HokmGameTests
         // Once the ace of clubs and the king are gone, the queen is on top.
         Assert.True(Runs.Allowed(hand.Append(C("JC")).Append(C("10C")).ToArray(), Suit.Spades, [C("AC"), C("KC")], new[] { C("QC"), C("JC"), C("10C") }));
     }
+
+    [Fact]
+    public void TheSamplerWeighsASweepUnderSarasAsOneHand()
+    {
+        // South, the hakem, leads one of its last two aces at six tricks to none: the seventh
+        // sweeps a saras hand, which scores one hand and never a kot.
+        Card[] aces = [Card.Parse("AS"), Card.Parse("AH")];
+        var view = new SeatView(Seat.South, Seat.South, null, DealPhase.Playing, Seat.South, aces, [], Seat.South,
+            6, 0, [], aces, [2, 2, 2, 2], HokmRules.Standard.Direction, 7, Call: Call.Saras);
+
+        Assert.All(Brains.Judge().Weigh(view), score => Assert.Equal(1.07, score, 6));
+    }
 }

@@ -124,4 +124,12 @@ public class HokmNetTests
         Assert.Equal("sardine", good);
         Assert.Equal([3], numbers);
     }
+
+    [Fact]
+    public void AShotTooLargeForTheHouseGivesNoPieceItRefuses()
+    {
+        // 432,000 bytes are 72 pieces of 8000 Base64 characters, the most a ticket takes.
+        Assert.Equal(HelpLines.MostPieces, HelpLines.Pieces(7, "shot", new byte[432_000]).Count);
+        Assert.Empty(HelpLines.Pieces(7, "shot", new byte[432_001]));
+    }
 }
